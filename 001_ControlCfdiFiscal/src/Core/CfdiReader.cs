@@ -1,0 +1,4 @@
+using System.Security.Cryptography;
+using ControlCfdiFiscal.Core;
+
+namespace ControlCfdiFiscal.Core;

@@ -1,0 +1,7 @@
+using System.Windows.Controls;
+
+namespace ControlCfdiFiscal;
+
+public sealed partial class PreloadAdditionalView : UserControl
+{
+}

@@ -1,0 +1,10 @@
+namespace ControlCfdiFiscal.Core;
+
+/// <summary>
+/// Where a rental income candidate comes from.
+/// </summary>
+public enum RentalIncomeSourceKind
+{
+    ManualPueEvidence,
+    RepDecision
+}
