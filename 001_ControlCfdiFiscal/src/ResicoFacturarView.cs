@@ -8,7 +8,7 @@ public sealed class ResicoPfView : ResicoView
     /// <summary>
     /// Constructor only selects the flavor; all screen setup happens in the shared base view.
     /// </summary>
-    public ResicoPfView() : base(ResicoFlavor.Pf) { }
+    public ResicoPfView() : base(ResicoFlavor.PersonaFisica) { }
 }
 
 /// <summary>RESICO PM view.</summary>
@@ -17,5 +17,5 @@ public sealed class ResicoPmView : ResicoView
     /// <summary>
     /// Same shared screen as the Pf view, configured by the Pm flavor.
     /// </summary>
-    public ResicoPmView() : base(ResicoFlavor.Pm) { }
+    public ResicoPmView() : base(ResicoFlavor.PersonaMoral) { }
 }

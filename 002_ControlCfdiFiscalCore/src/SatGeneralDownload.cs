@@ -1,4 +1,4 @@
-using ControlCfdiFiscal.Core.Satp;
+using ControlCfdiFiscal.Core;
 
 namespace ControlCfdiFiscal.Core;
 

@@ -2,13 +2,6 @@ using System.Globalization;
 
 namespace ControlCfdiFiscal.Core;
 
-public enum SatAccessMode { WebServiceWithFiel, CiecWithRestrictions }
-
-public sealed record PlannedSatRequest(Guid Id, string Direction, string Status, string? SatRequestId, string IssuedFromLocalText, string IssuedToLocalText);
-
-public sealed record SatDownloadPlan(int FormatVersion, Guid Id, string Rfc, string Period, string AccessMode,
-    DateTimeOffset CreatedUtc, IReadOnlyList<PlannedSatRequest> Requests, string RequiredDisclosure);
-
 public sealed record LocalOrganizationReport(int FormatVersion, string Rfc, string Period, DateTimeOffset IncorporatedUtc,
     DateTimeOffset? DownloadedUtc, string SatStatus, DateTimeOffset? SatStatusCheckedUtc, bool DownloadCompletenessVerified,
     bool FiscalPeriodValidated, string Criterion, IReadOnlyList<string> Warnings, IReadOnlyList<OrganizedXml> Files)

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ControlCfdiFiscal.Core.FiscalVerification;
+using ControlCfdiFiscal.Core;
 using System.Linq;
 namespace ControlCfdiFiscal.Core.PfGeneral;
 public static class Pf612Report{

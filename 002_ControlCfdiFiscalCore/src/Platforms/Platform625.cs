@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ControlCfdiFiscal.Core.Activity;
+using ControlCfdiFiscal.Core;
 using ControlCfdiFiscal.Core.PfGeneral;
 
 namespace ControlCfdiFiscal.Core.Platforms;

@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using ControlCfdiFiscal.Core.Cfdi;
+using ControlCfdiFiscal.Core;
 namespace ControlCfdiFiscal.Core.PreloadProfiles;
 
 /// <summary>

@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text;using System.Text.Json;using System.Collections.Concurrent;
 using ControlCfdiFiscal.Core.PfGeneral;
 using ControlCfdiFiscal.Core.PreloadProfiles;
-using ControlCfdiFiscal.Core.Preparation;
+using ControlCfdiFiscal.Core;
 
 namespace ControlCfdiFiscal.Core.Rental606;
 public static class Rental606Workflow

@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Xml;
 using System.Xml.Linq;
-using ControlCfdiFiscal.Core.Legacy;
+using ControlCfdiFiscal.Core;
 namespace ControlCfdiFiscal.Core.Resico;
 
 public static class ResicoCashPaper

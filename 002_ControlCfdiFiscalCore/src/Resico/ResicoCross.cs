@@ -1,6 +1,5 @@
 using System.Text.Json;
-using ControlCfdiFiscal.Core.Internal;
-using ControlCfdiFiscal.Core.Sat;
+using ControlCfdiFiscal.Core;
 
 namespace ControlCfdiFiscal.Core.Resico;
 

@@ -1,22 +1,20 @@
-using ControlCfdiFiscal.Core.Security;
+using ControlCfdiFiscal.Core;
 
 namespace ControlCfdiFiscal.Core.Resico;
-
-public enum ResicoFlavor { Pf, Pm }
 
 public sealed record ResicoModuleContext(TaxpayerProfile Profile, ResicoFlavor Flavor)
 {
     /// <summary>
-    /// Any flavor other than Pf maps to the PM key.
+    /// Any flavor other than PersonaFisica maps to the PM key.
     /// </summary>
-    public string ModuleKey => Flavor == ResicoFlavor.Pf ? "RESICO-PF" : "RESICO-PM";
+    public string ModuleKey => Flavor == ResicoFlavor.PersonaFisica ? "RESICO-PF" : "RESICO-PM";
     public void Validate()
     {
         // Profile.Validate returns null when the profile is valid; any message it returns becomes
         // the exception text, otherwise a generic message is used.
         if (!Enum.IsDefined(Flavor) || Profile is null || Profile.Validate() is not null)
             throw new ArgumentException(Profile?.Validate() ?? "Contexto RESICO inválido.");
-        var expected = Flavor == ResicoFlavor.Pf ? TaxpayerKind.Persona_Fisica : TaxpayerKind.Persona_Moral;
+        var expected = Flavor == ResicoFlavor.PersonaFisica ? TaxpayerKind.Persona_Fisica : TaxpayerKind.Persona_Moral;
         // The RFC kind must match the flavor: Pf needs a persona física profile, Pm a persona
         // moral.
         if (Profile.Kind != expected)

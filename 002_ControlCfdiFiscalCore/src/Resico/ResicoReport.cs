@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ControlCfdiFiscal.Core;
-using ControlCfdiFiscal.Core.Rules;
+using ControlCfdiFiscal.Core;
 
 namespace ControlCfdiFiscal.Core.Resico
 {
