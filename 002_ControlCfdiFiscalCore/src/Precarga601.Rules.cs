@@ -223,18 +223,21 @@ public static class Precarga601Rules
             BloqueosNomina = payrollIssues,
             IsrEsEstimacionXml = i.UsarIsrXmlSinAjustes
         };
-        result.ModoIsr = i.UsarIsrXmlSinAjustes
-            ? "Estimación XML con supuestos; sin ajustes adicionales ni revisión fiscal automática"
-            : "Capturas y confirmación manuales";
-        result.SupuestosIsr = i.UsarIsrXmlSinAjustes ? "PTU, anticipos a socios, pérdidas, pagos provisionales anteriores, ISR art. 54 y otros créditos: 0 solo como supuestos de esta estimación. Ajustes manuales de ingresos conservados, no aplicados en modo XML. No confirma cobertura, procedencia del coeficiente ni impuesto definitivo." : "";
-        result.CoberturaIngresos = incomeCoverage;
-        // Uses the raw XML amounts, before concept edits and "sin" flags. A null operand makes the
-        // difference null.
-        result.DiferenciaIvaDocumental = d.Iva("Emitido", "Traslado") - d.PotencialBancario() - d.Iva("Emitido", "Retención");
-        result.IvaEsEstimacionXml = i.UsarIvaXmlSinAjustes;
-        result.ModoIva = i.UsarIvaXmlSinAjustes
-            ? "Estimación documental XML, sin ajustes adicionales; no revisión fiscal"
-            : "Ajustes/capturas manuales";
+        result = result with
+        {
+            ModoIsr = i.UsarIsrXmlSinAjustes
+                ? "Estimación XML con supuestos; sin ajustes adicionales ni revisión fiscal automática"
+                : "Capturas y confirmación manuales",
+            SupuestosIsr = i.UsarIsrXmlSinAjustes ? "PTU, anticipos a socios, pérdidas, pagos provisionales anteriores, ISR art. 54 y otros créditos: 0 solo como supuestos de esta estimación. Ajustes manuales de ingresos conservados, no aplicados en modo XML. No confirma cobertura, procedencia del coeficiente ni impuesto definitivo." : "",
+            CoberturaIngresos = incomeCoverage,
+            // Uses the raw XML amounts, before concept edits and "sin" flags. A null operand makes the
+            // difference null.
+            DiferenciaIvaDocumental = d.Iva("Emitido", "Traslado") - d.PotencialBancario() - d.Iva("Emitido", "Retención"),
+            IvaEsEstimacionXml = i.UsarIvaXmlSinAjustes,
+            ModoIva = i.UsarIvaXmlSinAjustes
+                ? "Estimación documental XML, sin ajustes adicionales; no revisión fiscal"
+                : "Ajustes/capturas manuales"
+        };
         return result;
     }
 }

@@ -31,8 +31,8 @@ public static class PreloadBookPresentation
         // From the second month on, ISR under these profiles needs a previous-period figure;
         // without it the payable amount is withheld.
         if (c.Code == "ISR" &&
-            r.Context.Profile is PreloadProfile.Profile1PrefillingOutsideIeps
-                or PreloadProfile.Profile1PrefillingWithIeps &&
+            r.Context.Profile is PreloadProfile.Pf612
+                or PreloadProfile.ResicoPm &&
             r.Context.Taxpayer.Month > 1)
             return MetricValue(r.Metrics
                 .LastOrDefault(m => m.Code == "Previous")) is null

@@ -16,7 +16,7 @@ public static class PreloadCaptureWorkflow
         c.Validate();
         // The Form601 profile is always rejected here. The file must match the context's RFC, year
         // and profile, and every collection is capped.
-        if (c.Profile == PreloadProfile.Form601 || y.FormatVersion != 1 || y.Profile != c.Profile || y.Rfc != c.Taxpayer.Rfc || y.Year != c.Taxpayer.Year || y.Periods.Count > 12 || y.Adjustments.Count > 1000 || y.Voids.Count > 1000 || y.VatCredits.Count > 1000 || y.History.Count > 5000 || y.SourceDecisions.Count > 2000) throw new ArgumentException("Expediente no corresponde al RFC, ejercicio y perfil; 601 conserva su formato propio.");
+        if (c.Profile == PreloadProfile.Pm601 || y.FormatVersion != 1 || y.Profile != c.Profile || y.Rfc != c.Taxpayer.Rfc || y.Year != c.Taxpayer.Year || y.Periods.Count > 12 || y.Adjustments.Count > 1000 || y.Voids.Count > 1000 || y.VatCredits.Count > 1000 || y.History.Count > 5000 || y.SourceDecisions.Count > 2000) throw new ArgumentException("Expediente no corresponde al RFC, ejercicio y perfil; 601 conserva su formato propio.");
         // UUIDs are unique ignoring case. Any include, payment-date or exchange-rate decision
         // requires support text, and a rate given must be positive.
         if (y.SourceDecisions.Select(s => s.Uuid).Distinct(StringComparer.OrdinalIgnoreCase).Count() != y.SourceDecisions.Count || y.SourceDecisions.Any(s => !Guid.TryParse(s.Uuid, out _) || s.PueExchangeRate is <= 0m || s.Support.Length > 4000 || ((s.Include.HasValue || s.PuePaymentDate.HasValue || s.PueExchangeRate.HasValue) && string.IsNullOrWhiteSpace(s.Support)))) throw new ArgumentException("Decisión de fuente requiere UUID y soporte; conversión positiva.");

@@ -29,7 +29,7 @@ public static class PreloadPaperBuilder
         var repeatedRepKeys = new HashSet<string>(StringComparer.Ordinal);
         if (context.Profile is PreloadProfile.ResicoPf or PreloadProfile.ResicoPm)
         {
-            var result = ResicoCashPaper.Build(new ResicoWorkingSession { Dossier = cashDossier, Flavor = context.Profile == PreloadProfile.ResicoPf ? ResicoFlavor.PersonaFisica : ResicoFlavor.PersonasMorales, SourceDecisions = captures.SourceDecisions.Select(d => new ResicoSourceDecision { Uuid = d.Uuid, Include = d.Include, PuePaymentDate = d.PuePaymentDate, PueExchangeRate = d.PueExchangeRate, Reason = d.Support }).ToList() });
+            var result = ResicoCashPaper.Build(new ResicoWorkingSession { Dossier = cashDossier, Flavor = context.Profile == PreloadProfile.ResicoPf ? ResicoFlavor.PersonaFisica : ResicoFlavor.PersonaMoral, SourceDecisions = captures.SourceDecisions.Select(d => new ResicoSourceDecision { Uuid = d.Uuid, Include = d.Include, PuePaymentDate = d.PuePaymentDate, PueExchangeRate = d.PueExchangeRate, Reason = d.Support }).ToList() });
             // A REP row whose invoice and installment appear more than once is never recomputed
             // from DR taxes, so a doubled installment cannot be priced twice.
             repeatedRepKeys.UnionWith(result.Cash.Where(r => r.Source.StartsWith("REP", StringComparison.Ordinal)).GroupBy(r => (r.InvoiceUuid, r.Installment)).Where(g => g.Count() > 1).SelectMany(g => g.Select(r => r.Key)));

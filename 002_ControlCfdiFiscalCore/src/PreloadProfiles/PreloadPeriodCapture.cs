@@ -1,7 +1,8 @@
 namespace ControlCfdiFiscal.Core.PreloadProfiles;
 
 /// <summary>
-/// One month's captures of a profile preload. Null XML modes mean no mode has been chosen yet.
+/// One month's captures of a profile preload. The shared XML mode starts on; a null ISR or IVA
+/// mode follows the shared one until that concept is set on its own.
 /// </summary>
 public sealed class PreloadPeriodCapture
 {
@@ -12,7 +13,7 @@ public sealed class PreloadPeriodCapture
     public HashSet<string> NoApply { get; set; } = [];
     public HashSet<string> Reviews { get; set; } = [];
     public Dictionary<string, PreloadTextConfirmation> TextConfirmations { get; set; } = [];
-    public bool? XmlMode { get; set; }
+    public bool XmlMode { get; set; } = true;
     public bool? IsrXmlMode { get; set; }
     public bool? VatXmlMode { get; set; }
     public string ModeOrigin { get; set; } = "";
@@ -21,4 +22,15 @@ public sealed class PreloadPeriodCapture
     public string SourceFingerprint { get; set; } = "";
     public string XmlLoadMode { get; set; } = "month";
     public PayrollPresencePeriod? PayrollPresence { get; set; }
+
+    /// <summary>
+    /// Whether the concept ("ISR", "IVA", "NOMINA") takes its figures from the XML. Payroll and any
+    /// other concept use the shared mode.
+    /// </summary>
+    public bool IsXml(string concept) => concept switch
+    {
+        "ISR" => IsrXmlMode ?? XmlMode,
+        "IVA" => VatXmlMode ?? XmlMode,
+        _ => XmlMode
+    };
 }

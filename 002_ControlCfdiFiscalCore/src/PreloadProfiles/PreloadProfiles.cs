@@ -14,7 +14,7 @@ public sealed record PreloadPayroll(string? Uuid, string? Worker, string? Name, 
 /// Unlike PreloadPayroll, Uuid is non-nullable here, so every issue names a receipt; Blocking marks
 /// which issues are flagged as blocking.
 /// </summary>
-public sealed record PreloadIssue(string Uuid, string Concept, string Period, string Detail, bool Blocking);
+public sealed record PreloadIssue(string Uuid, string Concept, string Period, string Detail, bool Blocking = false);
 
 /// <summary>
 /// Clave de enlace (CURP + no.trabajador + UUID) de la nómina de una captura para cruzarla

@@ -121,10 +121,10 @@ public static class PreloadV58Report
         foreach (var (row, binding) in book.Layout.OrderBy(x => x.Key))
         {
             var sheetName = binding.Key == "Total" ? "Concentrado anual" : binding.Concept switch { "ISR" => "ISR propio", "IVA" => "IVA", "NOMINA" => "Nomina", _ => "ISR propio" };
-            AddMetric(sheets[sheetName], book, row, binding, "Ediciones conceptos", month, binding.Key.StartsWith("Concept:", StringComparison.Ordinal) ? Fiscal601RowKind.Detail : Fiscal601RowKind.Normal);
+            AddMetric(sheets[sheetName], book, row, binding, "Ediciones conceptos", month, binding.Key.StartsWith("Concept:", StringComparison.Ordinal) ? Fiscal601RowKind.Quantity : Fiscal601RowKind.Normal);
             // These keys appear twice: once in their own sheet and once in "Concentrado anual".
             if (binding.Key is "IncomeMonth" or "Expenses" or "VatOutput" or "VatInput" or "Concept:ISR" or "Concept:IVA" or "PayrollGross" or "Concept:NOMINA" or "Total")
-                AddMetric(sheets["Concentrado anual"], book, row, binding, sheetName, month, binding.Key.StartsWith("Concept:", StringComparison.Ordinal) ? Fiscal601RowKind.Detail : Fiscal601RowKind.Normal);
+                AddMetric(sheets["Concentrado anual"], book, row, binding, sheetName, month, binding.Key.StartsWith("Concept:", StringComparison.Ordinal) ? Fiscal601RowKind.Quantity : Fiscal601RowKind.Normal);
         }
         sheets["Concentrado anual"].Text(Fiscal601RowKind.Note, "Concentrado informativo de meses con datos. No es declaracion anual ni transforma estimaciones en pagos efectuados.");
 
@@ -223,7 +223,7 @@ public static class PreloadV58Report
         var paper = book.Paper;
         // For these two profiles the first argument passed to the paper lookups is 1 instead of
         // the month. VAT fields always pass the month itself.
-        var m = book.Context.Profile is PreloadProfile.Technology or PreloadProfile.PersonalCare ? 1 : month;
+        var m = book.Context.Profile is PreloadProfile.Pf612 or PreloadProfile.ResicoPm ? 1 : month;
         // Quarterly rentals have no comparable monthly original, so the difference falls back to
         // the full capture.
         if (book.Context.Profile == PreloadProfile.Rental606 && book.Capture.Period(month).Choices.GetValueOrDefault("RentalFrequency") == "Trimestral") return null;

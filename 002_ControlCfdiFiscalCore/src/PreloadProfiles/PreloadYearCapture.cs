@@ -17,7 +17,7 @@ public sealed class PreloadSourceDecision
 
 public sealed class PreloadYearCapture
 {
-    public PreloadProfile Profile { get; set; } = null!;
+    public PreloadProfile Profile { get; set; }
     public int Year { get; set; }
     public int FormatVersion { get; set; } = 1;
     public string TextContractsVersion { get; set; } = "";

@@ -44,18 +44,18 @@ public static class StateTaxSources
      var p=perceptions[i];
      var gross=D(p,"ImporteGravado");var exempt=D(p,"ImporteExento");
      // Total is gravado plus exento only when both parse; one missing value leaves the total null.
-     rows.Add(new(Id(d.Uuid,"N-P",i+1),d.Uuid,StateTaxKind.Nomina,A(p,"TipoPercepcion"),A(p,"Concepto"),issued,direction,d.Currency,gross is{} g&&exempt is{} e?g+e:null,gross,exempt,null,null,"",warning,true));
+     rows.Add(new(Id(d.Uuid,"N-P",i+1),d.Uuid,StateTaxKind.Isn,A(p,"TipoPercepcion"),A(p,"Concepto"),issued,direction,d.Currency,gross is{} g&&exempt is{} e?g+e:null,gross,exempt,null,null,"",warning,true));
     }
     var otherPayments=root?.Element(N+"OtrosPagos")?.Elements(N+"OtroPago").ToArray()??[];
     for(var i=0;i<otherPayments.Length;i++)
     {
      var p=otherPayments[i];
-     rows.Add(new(Id(d.Uuid,"N-O",i+1),d.Uuid,StateTaxKind.Nomina,A(p,"TipoOtroPago"),A(p,"Concepto"),issued,direction,d.Currency,D(p,"Importe"),null,null,null,null,"",$"OtrosPagos: su naturaleza y entrega al trabajador requieren revisión; {warning}",true));
+     rows.Add(new(Id(d.Uuid,"N-O",i+1),d.Uuid,StateTaxKind.Isn,A(p,"TipoOtroPago"),A(p,"Concepto"),issued,direction,d.Currency,D(p,"Importe"),null,null,null,null,"",$"OtrosPagos: su naturaleza y entrega al trabajador requieren revisión; {warning}",true));
     }
     // A receipt with no perceptions or other payments still gets one placeholder row so it stays
     // visible.
     if(perceptions.Length==0&&otherPayments.Length==0)
-     rows.Add(new(Id(d.Uuid,"N-SIN-DESGLOSE",1),d.Uuid,StateTaxKind.Nomina,"Sin desglose","Nómina sin partidas de percepciones",issued,direction,d.Currency,null,null,null,null,null,"","No sumar encabezados y partidas; XML incompleto para precarga ISN.",true));
+     rows.Add(new(Id(d.Uuid,"N-SIN-DESGLOSE",1),d.Uuid,StateTaxKind.Isn,"Sin desglose","Nómina sin partidas de percepciones",issued,direction,d.Currency,null,null,null,null,null,"","No sumar encabezados y partidas; XML incompleto para precarga ISN.",true));
     continue;
    }
    if(d.Type is not("I"or"E")) continue;
@@ -74,7 +74,7 @@ public static class StateTaxSources
    if(repMonth.Contains(d.Uuid)) note+=" REP del periodo vinculado; conciliar partidas/cobro.";
    if(d.Currency!="MXN") note+=" Moneda extranjera: conversión estatal pendiente.";
    // Base is subtotal minus discount only in MXN; other currencies get a null base.
-   rows.Add(new(Id(d.Uuid,d.Type=="E"?"ISH-E":"ISH-I",1),d.Uuid,StateTaxKind.Hospedaje,d.Type=="E"?"Nota de crédito emitida":"Ingreso emitido",concept,d.IssuedAt,direction,d.Currency,d.Currency=="MXN"?d.Subtotal-d.Discount:null,null,null,amount,rates.Length==1?rates[0]:null,taxes,note,true));
+   rows.Add(new(Id(d.Uuid,d.Type=="E"?"ISH-E":"ISH-I",1),d.Uuid,StateTaxKind.Ish,d.Type=="E"?"Nota de crédito emitida":"Ingreso emitido",concept,d.IssuedAt,direction,d.Currency,d.Currency=="MXN"?d.Subtotal-d.Discount:null,null,null,amount,rates.Length==1?rates[0]:null,taxes,note,true));
   }
   return rows.OrderBy(x=>x.Kind).ThenBy(x=>x.Date).ThenBy(x=>x.Uuid,StringComparer.OrdinalIgnoreCase).ThenBy(x=>x.Key,StringComparer.OrdinalIgnoreCase).ToArray();
  }
