@@ -25,7 +25,7 @@ public static class Pf612Rules
     public static string Source(int year) => Resource.RootElement.GetProperty("sources").EnumerateArray().Single(s=>s.GetProperty("year").GetString()==year.ToString()).GetProperty("url").GetString()!;
     public static string SourceHash(int year) => Resource.RootElement.GetProperty("sources").EnumerateArray().Single(s=>s.GetProperty("year").GetString()==year.ToString()).GetProperty("pdfSha256").GetString()!;
     public static string Version(int year,Pf612Flavor flavor){
-        if(year is<2025 or >2026||flavor!=Pf612Flavor.PfGeneral)throw new ArgumentException(year is<2025 or >2026?FiscalYearTables.PendingMessage(year):"PF612: sólo persona física.");
+        if(year is<2025 or >2026||flavor!=Pf612Flavor.PersonaFisica)throw new ArgumentException(year is<2025 or >2026?FiscalYearTables.PendingMessage(year):"PF612: sólo persona física.");
         // The version string ties a result to the tariff table and to the hash of its published
         // PDF, so a changed resource yields a different version.
         return $"PF612-{year}-1 / {TariffVersion} / PDF-SHA256:{SourceHash(year)}";

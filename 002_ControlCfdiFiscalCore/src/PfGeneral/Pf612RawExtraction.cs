@@ -14,7 +14,7 @@ internal static class Pf612RawExtraction
     static string Txt(XElement e,string a)=>(string?)e?.Attribute(a)??"";
     static DateTime? Date(XElement e,string a)=>DateTime.TryParse(Txt(e,a),CultureInfo.InvariantCulture,DateTimeStyles.None,out var d)?d:null;
     public static Pm601Paper Build(Dossier dossier,IReadOnlySet<string>? acceptedRegimes=null){
-        new Pf612ModuleContext(dossier.Profile,dossier.Profile.Kind==PfProfileKind.Natural?Pf612Flavor.Pf612:Pf612Flavor.Moral604).Validate();
+        new Pf612ModuleContext(dossier.Profile,dossier.Profile.Kind==TaxpayerKind.PersonaFisica?Pf612Flavor.PersonaFisica:Pf612Flavor.PersonaMoral).Validate();
         // With no regimes given, only regime 612 passes the check below.
         acceptedRegimes ??=new HashSet<string>{"612"};
         var paper=new Pm601Paper{Dossier=dossier};

@@ -12,7 +12,7 @@ public sealed record Pf612ModuleContext(TaxpayerProfile Profile, Pf612Flavor Fla
         // here; the profile's message is used when there is one, otherwise the generic text.
         if (!Enum.IsDefined(Flavor) || Profile is null || Profile.Validate() is not null)
             throw new ArgumentException(Profile?.Validate() ?? "Contexto PF612 inválido.");
-        if (Flavor != Pf612Flavor.PersonaFisicaOrdinario) throw new ArgumentException("Módulo612 solo persona física.");
+        if (Flavor != Pf612Flavor.PersonaFisica) throw new ArgumentException("Módulo612 solo persona física.");
         if (Profile.Kind != TaxpayerKind.PersonaFisica) throw new ArgumentException("El RFC/tipo no coincide con el módulo PF612 seleccionado.");
         // Only the 2025 and 2026 years pass; any other year is rejected rather than calculated
         // with these rules.

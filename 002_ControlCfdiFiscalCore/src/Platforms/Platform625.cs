@@ -22,7 +22,7 @@ public sealed record Platform625Context(TaxpayerProfile Profile)
 
         // Only individual (PF) taxpayers for tax years 2025 or 2026 pass, so any other kind or
         // year throws before preparation starts.
-        if (Profile.Kind != TaxpayerKind.PF || Profile.Year is not (2025 or 2026))
+        if (Profile.Kind != TaxpayerKind.PersonaFisica || Profile.Year is not (2025 or 2026))
         {
             throw new ArgumentException("Preparación plataformas625: PF2025/2026 explícita.");
         }

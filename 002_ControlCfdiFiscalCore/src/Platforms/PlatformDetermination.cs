@@ -131,7 +131,7 @@ public static class PlatformDetermination
         // Each row produces one ISR and one VAT claim. This uses Single on the ISR and IVA
         // outputs, so both must have been emitted, which IsIncluded always ensures, including the
         // not-applicable case.
-        s.Composition=rows.SelectMany(c=>new[]{CompositionTax.Isr,CompositionTax.Vat}.Select(t=>new ActivityCompositionClaim{CashEventKey=c.CashEventKey,SourceSha256=c.SourceSha256,ComponentKey=c.CashEventKey+":"+t,Tax=t,Route=t==CompositionTax.Isr && mixed?CompositionRoute.Pf612Composite:CompositionRoute.Platform625,OwnerObligationKey=t==CompositionTax.Isr && mixed ? "ISR612-compuesto" : "625-"+t,Evidence=c.Evidence,Reviewed=t==CompositionTax.Isr?output.Single(o=>o.Code=="ISR").Pending.Count==0:output.Single(o=>o.Code=="IVA").Pending.Count==0})).ToList();
+        s.Composition=rows.SelectMany(c=>new[]{CompositionTax.Isr,CompositionTax.Vat}.Select(t=>new ActivityCompositionClaim{CashEventKey=c.CashEventKey,SourceSha256=c.SourceSha256,ComponentKey=c.CashEventKey+":"+t,Tax=t,Route=t==CompositionTax.Isr && mixed?CompositionRoute.General612Mixed:CompositionRoute.PlatformOnly,OwnerObligationKey=t==CompositionTax.Isr && mixed ? "ISR612-compuesto" : "625-"+t,Evidence=c.Evidence,Reviewed=t==CompositionTax.Isr?output.Single(o=>o.Code=="ISR").Pending.Count==0:output.Single(o=>o.Code=="IVA").Pending.Count==0})).ToList();
         PlatformState.Record(s);
         return new(p.Rfc,p.Period,s.RuleVersion,output,warnings,mixedResult);
         List<string> Errors()

@@ -181,7 +181,7 @@ public static class Rental606Determination
         // calculation.
         var g=Base(false);CheckCash(g,false);Ready(g,"INCOME","ISR_RET");
         if(p.LastProvisionalSpecialRequested==true)g.Add("OpciónRLISR194 último provisional/anual fuera alcance ordinario.");
-        if(p.DeductionOption==Rental606DeductionOption.Undecided||p.ExerciseOptionConsistencyReviewed!=true||p.FirstFilingElectionReviewed!=true||p.ExerciseOptionEvidence.Length==0)
+        if(p.DeductionOption==Rental606DeductionOption.Unknown||p.ExerciseOptionConsistencyReviewed!=true||p.FirstFilingElectionReviewed!=true||p.ExerciseOptionEvidence.Length==0)
             g.Add("Elección del ejercicio/primera provisional/todos inmuebles pendiente; no optimizar por periodo.");
         if(p.IsrPeriodMode==Rental606PeriodMode.Quarterly)
         {
@@ -205,13 +205,13 @@ public static class Rental606Determination
             // A manual value overrides the XML value. The month still blocks until it is reviewed
             // and has evidence.
             if(m==null||!r.Reviewed||r.Evidence.Length==0)g.Add("Ingreso mensual/UMA pendiente:"+r.Period);
-            else if(m>lim.High)g.Add("Ingreso mensual supera10UMA:"+r.Period);
-            else if(m>lim.Low&&p.QuarterBoundarySpecificReviewed!=true)g.Add("Intervalo centavos UMA requiere revisión específica:"+r.Period);
-            warnings.Add(r.Period+" límite interpretativoUMA "+lim.Low+"–"+lim.High);
+            else if(m>lim.Maximum)g.Add("Ingreso mensual supera10UMA:"+r.Period);
+            else if(m>lim.Minimum&&p.QuarterBoundarySpecificReviewed!=true)g.Add("Intervalo centavos UMA requiere revisión específica:"+r.Period);
+            warnings.Add(r.Period+" límite interpretativoUMA "+lim.Minimum+"–"+lim.Maximum);
         }
         }
         if(p.FirstProvisionalAlreadyFiled==null)g.Add("Confirmar si ya se presentó primera provisional.");
-        if(p.FirstProvisionalAlreadyFiled==true&&(p.FirstFiledDeductionOption==Rental606DeductionOption.Undecided||p.FirstFiledDeductionOption!=p.DeductionOption||p.FirstProvisionalFiledDate==null||p.FirstFilingEvidence.Length==0))g.Add("Elección distinta/primera declaración pendiente: no cambiar opción en posteriores provisionales.");
+        if(p.FirstProvisionalAlreadyFiled==true&&(p.FirstFiledDeductionOption==Rental606DeductionOption.Unknown||p.FirstFiledDeductionOption!=p.DeductionOption||p.FirstProvisionalFiledDate==null||p.FirstFilingEvidence.Length==0))g.Add("Elección distinta/primera declaración pendiente: no cambiar opción en posteriores provisionales.");
         decimal nonClaimedDeductions=0;
         // Lots use the current taxpayer year; month alone would incorrectly mix years.
         foreach(var l in s.DeductionLots.Where(l=>l.AppliedPeriod==IsrPeriod(s))){if(l.Reviewed==true&&l.ValidAmount!=null&&l.PreviouslyClaimed!=null&&l.ApplyNow!=null&&l.Evidence.Length>0&&l.SourcePeriod.StartsWith(t.Year+"-")&&DateTime.TryParseExact(l.SourcePeriod,"yyyy-MM",null,DateTimeStyles.None,out var d)&&d<=new DateTime(t.Year,Rental606Rules.LastMonth(t.Month,p.IsrPeriodMode),1)&&l.PreviouslyClaimed>=0&&l.ValidAmount>=0&&l.ApplyNow>=0&&l.PreviouslyClaimed+l.ApplyNow<=l.ValidAmount){nonClaimedDeductions+=l.ApplyNow!.Value;continue;}g.Add("Deducción no tomada sin procedencia/aplicación válida:"+l.Key);}
@@ -242,7 +242,7 @@ public static class Rental606Determination
         Rental606Arithmetic? calc=null;
         // Requires income, a deduction and the ISR withheld. ArgumentException messages from the
         // rules become blockers instead of propagating.
-        if(Value("INCOME")!=null&&actual!=null)if(Value("ISR_RET") is {} ret&&p.IsrPeriodMode!=Rental606PeriodMode.Undecided)try{calc=Rental606Rules.Calculate(t.Year,p.IsrPeriodMode,Value("INCOME")!.Value,actual.Value,ret);}catch(ArgumentException x){g.Add(x.Message);}
+        if(Value("INCOME")!=null&&actual!=null)if(Value("ISR_RET") is {} ret&&p.IsrPeriodMode!=Rental606PeriodMode.Unknown)try{calc=Rental606Rules.Calculate(t.Year,p.IsrPeriodMode,Value("INCOME")!.Value,actual.Value,ret);}catch(ArgumentException x){g.Add(x.Message);}
         Return("ISR",IsrPeriod(s),g,calc?.TaxCents,calc?.Payable,calc?.UnappliedRetention);
         var iva=Base(true);
         // When VAT is quarterly, the quarter-eligibility blockers raised for ISR also block VAT.
@@ -281,7 +281,7 @@ public static class Rental606Determination
             var a=new List<string>();
             if(!p.Reviewed||p.ResidentPfReviewed!=true||string.IsNullOrWhiteSpace(p.Responsible)||string.IsNullOrWhiteSpace(p.Evidence))
                 a.Add("Perfil606/residencia/responsable/evidencia pendientes.");
-            if(p.RegisteredFrequencyReviewed!=true||p.IsrPeriodMode==Rental606PeriodMode.Undecided)
+            if(p.RegisteredFrequencyReviewed!=true||p.IsrPeriodMode==Rental606PeriodMode.Unknown)
                 a.Add("Frecuencia registrada no confirmada.");
             // Coverage is checked separately for the VAT month and the ISR period. An unconfirmed
             // coverage means a zero cannot be trusted.
@@ -328,7 +328,7 @@ public static class Rental606Determination
                     // The null-conditional makes this fire only when a property exists with an
                     // empty account. A missing property is caught on the next line.
                     if(property?.CadastralAccount.Length==0)e.Add("Cuenta predial pendiente; ingreso se conserva en estimación:"+c.CashEventKey);
-                    if(property==null||property.TaxTreatmentReviewed!=true||property.Evidence.Length==0||property.Use==Rental606PropertyUse.Undecided)e.Add("Inmueble/uso sin revisión:"+c.CashEventKey);
+                    if(property==null||property.TaxTreatmentReviewed!=true||property.Evidence.Length==0||property.Use==Rental606PropertyUse.Unknown)e.Add("Inmueble/uso sin revisión:"+c.CashEventKey);
                     if(property?.Use==Rental606PropertyUse.LodgingOrSpecial||property?.Sublease==true||property?.CoOwnership==true||property?.OwnOrFreeUse==true)
                         e.Add("Inmueble especial: revisar cuota legal/subarrendamiento/metros/representante, sin automatismo.");
                     // A residential property must carry zero output VAT. A null amount, meaning

@@ -15,7 +15,7 @@ public static class Rental606Rules
     public static IReadOnlyList<Pf612Bracket> Tariff(int year,Rental606PeriodMode mode)
     {
         // Only 2025 and 2026 are accepted; None is rejected before any rows are read.
-        if(year is not (2025 or 2026) || mode==Rental606PeriodMode.None)throw new ArgumentException("Ejercicio/frecuencia606 requeridos.");
+        if(year is not (2025 or 2026) || mode==Rental606PeriodMode.Unknown)throw new ArgumentException("Ejercicio/frecuencia606 requeridos.");
         var rows=Data.RootElement.GetProperty("rows").EnumerateArray().Where(r=>r.GetProperty("year").GetInt32()==year&&r.GetProperty("frequency").GetString()==mode.ToString());
         // A null upper marks the open top bracket; amounts are stored as invariant strings so
         // parsing never depends on the machine culture.

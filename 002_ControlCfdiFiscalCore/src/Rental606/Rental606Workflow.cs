@@ -8,7 +8,7 @@ namespace ControlCfdiFiscal.Core.Rental606;
 public static class Rental606Workflow
 {
     static readonly IReadOnlySet<string> Regimes=new HashSet<string>{"606","612","625"};
-    public static Rental606Session Create(TaxpayerProfile p){var e=p.Validate();if(e!=null)throw new ArgumentException(e);if(p.Kind!=PersonKind.PhysicalPerson||p.Year is not (2025 or 2026))throw new ArgumentException("Preparación606: PF y ejercicio2025/2026 requeridos.");var s=new Rental606Session{Profile=new Rental606Profile{Taxpayer=p},Ledger=Pf612Determination.Create(new Dossier{Profile=p},Pf612Flavor.PersonaFisica),RuleVersion=Rental606Rules.Version};Rental606Determination.Initialize(s);return s;}
+    public static Rental606Session Create(TaxpayerProfile p){var e=p.Validate();if(e!=null)throw new ArgumentException(e);if(p.Kind!=TaxpayerKind.PersonaFisica||p.Year is not (2025 or 2026))throw new ArgumentException("Preparación606: PF y ejercicio2025/2026 requeridos.");var s=new Rental606Session{Profile=new Rental606Profile{Taxpayer=p},Ledger=Pf612Determination.Create(new Dossier{Profile=p},Pf612Flavor.PersonaFisica),RuleVersion=Rental606Rules.Version};Rental606Determination.Initialize(s);return s;}
     public static Pf612Paper Sources(Rental606Preparation s)
     {
         // Reutiliza la misma extracción SAT de efectivo; sin segunda interpretación.

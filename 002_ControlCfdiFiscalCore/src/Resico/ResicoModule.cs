@@ -14,7 +14,7 @@ public sealed record ResicoModuleContext(TaxpayerProfile Profile, ResicoFlavor F
         // the exception text, otherwise a generic message is used.
         if (!Enum.IsDefined(Flavor) || Profile is null || Profile.Validate() is not null)
             throw new ArgumentException(Profile?.Validate() ?? "Contexto RESICO inválido.");
-        var expected = Flavor == ResicoFlavor.PersonaFisica ? TaxpayerKind.Persona_Fisica : TaxpayerKind.Persona_Moral;
+        var expected = Flavor == ResicoFlavor.PersonaFisica ? TaxpayerKind.PersonaFisica : TaxpayerKind.PersonaMoral;
         // The RFC kind must match the flavor: Pf needs a persona física profile, Pm a persona
         // moral.
         if (Profile.Kind != expected)

@@ -13,7 +13,7 @@ static class ResicoRawExtraction
     static DateTime? Date(XElement e, string a) => DateTime.TryParse(Txt(e, a), CultureInfo.InvariantCulture, DateTimeStyles.None, out var v) ? v : null;
     public static Pm601Paper Build(Dossier dossier)
     {
-        var context = new ResicoModuleContext(dossier.Profile, dossier.Profile.Kind == ProfileKind.Individual ? ResicoFlavor.PhysicalPerson : ResicoFlavor.LegalEntity);
+        var context = new ResicoModuleContext(dossier.Profile, dossier.Profile.Kind == TaxpayerKind.PersonaFisica ? ResicoFlavor.PersonaFisica : ResicoFlavor.PersonaMoral);
         context.Validate();
         var paper = new Pm601Paper { Dossier = dossier };
         // Keys are UUIDs compared without regard to case; ToDictionary throws if two documents

@@ -16,7 +16,7 @@ namespace ControlCfdiFiscal.Core.Resico
             var result = ResicoDetermination.Calculate(s);
             var paper = ResicoDetermination.Rebase(s);
             var profile = s.Dossier.Profile;
-            var regime = s.Flavor == ResicoFlavor.Natural ? "RESICO P.F." : "RESICO P.M.";
+            var regime = s.Flavor == ResicoFlavor.PersonaFisica ? "RESICO P.F." : "RESICO P.M.";
             // The name comes first from an invoice the taxpayer issued, then from one it received,
             // skipping empty names; the fixed text is used only when neither gives a name. Both
             // lookups assume IssuerName and ReceiverName are never null, since Length is read on
@@ -83,7 +83,7 @@ namespace ControlCfdiFiscal.Core.Resico
             Add("Historial local", new object[]{"Evento"}, s.History.Select(h=>new object[]{h}));
             // The yearly summary is added for individuals only. It runs from January through the
             // report month, so a March report has three month rows plus the total.
-            if (s.Flavor == ResicoFlavor.Natural)
+            if (s.Flavor == ResicoFlavor.PersonaFisica)
             {
                 // The sum starts at zero instead of null so that a year with all months present
                 // adds up, for example 100 + 120 + 90 = 310.
