@@ -113,9 +113,9 @@ public static class RentalPueDiagnostic
             // Any missing history, UUID or hash mismatch, or blocking assessment of either the
             // current state or the last response flags SAT; no service call is made.
             add(h is null || !Same(h.Uuid, doc.Uuid) || !Same(h.XmlSha256, entry.Sha256)
-                || SatCalculationPolicy.Evaluate(h.CurrentAssessment).BlockAutomaticUse
+                || SatCalculationPolicy.Evaluate(h.CurrentAssessment, false).BlockAutomaticUse
                 || h.LastResponse is null || SatCalculationPolicy.Evaluate(
-                    SatResponseInterpreter.Interpret(h.LastResponse)).BlockAutomaticUse,
+                    SatResponseInterpreter.Interpret(h.LastResponse), false).BlockAutomaticUse,
                 "SAT", "Evidencia SAT local ausente, adversa o inconsistente. No se consultó el servicio ni se certifica vigencia actual.");
             add(doc.Discount != 0 || doc.Concepts.Any(c => c.Discount != 0),
                 "DISCOUNT", "Descuentos pendientes de tratamiento fuera de este diagnóstico inicial.");
