@@ -44,8 +44,8 @@ internal static partial class LicensingAccess
     /// Clock problems on the paid path block work outright instead of falling back to the trial, so
     /// a rolled-back clock cannot turn an expired license into a fresh demo.
     /// </summary>
-    private static bool PaidClockIssue(LicenseResult result) => result is LicenseResult.ClockTampered or LicenseResult.MonotonicClockUnavailable;
-    private static string PaidClockMessage(LicenseResult result) => result == LicenseResult.ClockTampered
+    private static bool PaidClockIssue(LicenseResult result) => result is LicenseResult.ClockRollback or LicenseResult.LocalClockStateInvalid;
+    private static string PaidClockMessage(LicenseResult result) => result == LicenseResult.ClockRollback
         ? "El reloj de Windows retrocedió más de cinco minutos. Revisa la fecha y hora antes de continuar; tus archivos anteriores siguen disponibles."
         : "No se pudo leer el reloj protegido de la licencia. Conserva el archivo para soporte; tus archivos anteriores siguen disponibles.";
 
@@ -61,7 +61,7 @@ internal static partial class LicensingAccess
         catch (ArgumentException ex) { Tell(owner, ex.Message, System.Windows.MessageBoxImage.Warning); return false; }
         var now = UtcNow();
         var paid = Paid(now);
-        if (paid.Result == LicenseResult.Ok) return true;
+        if (paid.Result == LicenseResult.Valid) return true;
         // Checked before the trial store so a clock fault never prompts for or consumes a trial.
         if (PaidClockIssue(paid.Result)) { Tell(owner, PaidClockMessage(paid.Result), System.Windows.MessageBoxImage.Warning); return false; }
         try
@@ -100,7 +100,7 @@ internal static partial class LicensingAccess
         catch (ArgumentException ex) { Tell(owner, ex.Message, System.Windows.MessageBoxImage.Warning); return false; }
         var now = UtcNow();
         var paid = Paid(now);
-        if (paid.Result == LicenseResult.Ok) return true;
+        if (paid.Result == LicenseResult.Valid) return true;
         if (PaidClockIssue(paid.Result)) { Tell(owner, PaidClockMessage(paid.Result), System.Windows.MessageBoxImage.Warning); return false; }
         try
         {
@@ -126,13 +126,13 @@ internal static partial class LicensingAccess
     internal static bool EnsurePdfOrPrint(System.Windows.Window owner)
     {
         var paid = Paid(UtcNow());
-        if (paid.Result == LicenseResult.Ok) return true;
+        if (paid.Result == LicenseResult.Valid) return true;
         if (PaidClockIssue(paid.Result)) { Tell(owner, PaidClockMessage(paid.Result), System.Windows.MessageBoxImage.Warning); return false; }
         Tell(owner, "PDF e impresión disponibles con licencia anual.");
         return false;
     }
 
-    internal static bool HasPaidLicense => Paid(UtcNow()).Result == LicenseResult.Ok;
+    internal static bool HasPaidLicense => Paid(UtcNow()).Result == LicenseResult.Valid;
 
     /// <summary>
     /// Read-only check: it never writes to the ledger, so it only admits an RFC already recorded in
@@ -145,13 +145,13 @@ internal static partial class LicensingAccess
             var rfc = TrialPolicy.NormalizeRfc(confirmedRfc);
             var now = UtcNow();
             var paid = Paid(now);
-            if (paid.Result == LicenseResult.Ok) return true;
+            if (paid.Result == LicenseResult.Valid) return true;
             if (PaidClockIssue(paid.Result)) return false;
             var trial = TrialStore().Read();
             // Ordinal match against the normalized value, so the RFC must be normalized exactly as
             // it was when the trial recorded it.
             return trial is not null && trial.UsedTaxpayerRfcs.Contains(rfc, StringComparer.Ordinal)
-                && TrialPolicy.Check(trial, now).Result == TrialResult.Ok;
+                && TrialPolicy.Check(trial, now).Result == TrialResult.Allowed;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or System.Security.Cryptography.CryptographicException or InvalidOperationException or ArgumentException)
         {
@@ -168,10 +168,10 @@ internal static partial class LicensingAccess
         {
             var now = UtcNow();
             var paid = Paid(now);
-            if (paid.Result == LicenseResult.Ok) return true;
+            if (paid.Result == LicenseResult.Valid) return true;
             if (PaidClockIssue(paid.Result)) return false;
             var trial = TrialStore().Read();
-            return trial is not null && TrialPolicy.Check(trial, now).Result == TrialResult.Ok;
+            return trial is not null && TrialPolicy.Check(trial, now).Result == TrialResult.Allowed;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or System.Security.Cryptography.CryptographicException or InvalidOperationException or ArgumentException)
         {
@@ -185,7 +185,7 @@ internal static partial class LicensingAccess
     internal static void RequirePdfOrPrint()
     {
         var paid = Paid(UtcNow());
-        if (paid.Result != LicenseResult.Ok)
+        if (paid.Result != LicenseResult.Valid)
             throw new InvalidOperationException(PaidClockIssue(paid.Result)
                 ? PaidClockMessage(paid.Result)
                 : "PDF e impresión disponibles con licencia anual.");
@@ -200,14 +200,14 @@ internal static partial class LicensingAccess
         var rfc = TrialPolicy.NormalizeRfc(confirmedRfc);
         var now = UtcNow();
         var paid = Paid(now);
-        if (paid.Result == LicenseResult.Ok) return;
+        if (paid.Result == LicenseResult.Valid) return;
         if (PaidClockIssue(paid.Result)) throw new InvalidOperationException(PaidClockMessage(paid.Result));
         var decision = TrialStore().BeginTaxpayerWork(rfc, now);
-        if (decision.Result == TrialResult.Ok) return;
+        if (decision.Result == TrialResult.Allowed) return;
         // Any result other than the two named ones is reported as a clock rollback.
         var message = decision.Result switch
         {
-            TrialResult.ExpiredWorkBlocked => "La prueba terminó. Tus archivos exportados siguen disponibles.",
+            TrialResult.Expired => "La prueba terminó. Tus archivos exportados siguen disponibles.",
             TrialResult.TaxpayerLimitReached => "La prueba permite 5 RFC distintos en total.",
             _ => "El reloj de esta computadora retrocedió. Revisa la fecha antes de continuar.",
         };
@@ -220,10 +220,10 @@ internal static partial class LicensingAccess
     /// </summary>
     private static bool Admit(System.Windows.Window owner, TrialResult result)
     {
-        if (result == TrialResult.Ok) return true;
+        if (result == TrialResult.Allowed) return true;
         var message = result switch
         {
-            TrialResult.ExpiredWorkBlocked => "La prueba terminó. Tus archivos exportados siguen disponibles.",
+            TrialResult.Expired => "La prueba terminó. Tus archivos exportados siguen disponibles.",
             TrialResult.TaxpayerLimitReached => "La prueba permite trabajar con 5 RFC distintos en total. Quitar uno de una lista no libera cupo.",
             _ => "El reloj de esta computadora retrocedió. Revisa la fecha antes de continuar.",
         };
@@ -238,14 +238,14 @@ internal static partial class LicensingAccess
         {
             var now = UtcNow();
             var paid = Paid(now);
-            if (paid.Result == LicenseResult.Ok)
+            if (paid.Result == LicenseResult.Valid)
                 status = "Licencia vigente hasta " + paid.Payload!.ExpiresUtc.ToLocalTime().ToString("dd/MM/yyyy") + ".";
             else if (PaidClockIssue(paid.Result)) status = PaidClockMessage(paid.Result);
             else
             {
                 var trial = TrialStore().Read();
                 status = trial is null ? "Prueba sin activar."
-                    : TrialPolicy.Check(trial, now).Result != TrialResult.Ok
+                    : TrialPolicy.Check(trial, now).Result != TrialResult.Allowed
                     ? $"La prueba terminó. Tus archivos exportados siguen disponibles. {trial.UsedTaxpayerRfcs.Length} de 5 RFC usados."
                     : $"Demo: vence {trial.ActivatedUtc.Add(TrialPolicy.Duration).ToLocalTime():dd/MM/yyyy HH:mm} · {trial.UsedTaxpayerRfcs.Length} de 5 RFC usados.";
             }
@@ -285,19 +285,19 @@ internal static partial class LicensingAccess
                 var result = ImportLicenseFile(open.FileName);
                 var message = result switch
                 {
-                    LicenseResult.Ok => "Licencia activada para esta computadora.",
-                    LicenseResult.DeviceMismatch => "La licencia pertenece a otra computadora.",
-                    LicenseResult.NotYetValid => "La licencia todavía no inicia.",
+                    LicenseResult.Valid => "Licencia activada para esta computadora.",
+                    LicenseResult.WrongComputer => "La licencia pertenece a otra computadora.",
+                    LicenseResult.NotStarted => "La licencia todavía no inicia.",
                     LicenseResult.Expired => "La licencia ya venció.",
-                    LicenseResult.ClockTampered => PaidClockMessage(result),
-                    LicenseResult.MonotonicClockUnavailable => PaidClockMessage(result),
+                    LicenseResult.ClockRollback => PaidClockMessage(result),
+                    LicenseResult.LocalClockStateInvalid => PaidClockMessage(result),
                     _ => "Archivo de licencia inválido o firma no reconocida.",
                 };
-                Tell(dialog, message, result == LicenseResult.Ok ? System.Windows.MessageBoxImage.Information : System.Windows.MessageBoxImage.Warning);
+                Tell(dialog, message, result == LicenseResult.Valid ? System.Windows.MessageBoxImage.Information : System.Windows.MessageBoxImage.Warning);
                 // The dialog stays open on failure so the user can pick another file.
-                if (result == LicenseResult.Ok) dialog.Close();
+                if (result == LicenseResult.Valid) dialog.Close();
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or System.Security.Cryptography.CryptographicException or ArgumentException or System.Security.SecurityException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or System.Security.Cryptography.CryptographicException or ArgumentException or InvalidOperationException or System.Security.SecurityException)
             {
                 Tell(dialog, "No se pudo instalar la licencia. Revisa el archivo y el permiso de escritura.", System.Windows.MessageBoxImage.Warning);
             }

@@ -30,7 +30,7 @@ internal sealed partial class PaidClockStore
         PaidClockState? current = Read(path, license);
         var decision = PaidClockPolicy.Observe(current, license.LicenseId, license.DeviceCode, nowUtc);
         // State is written only when the decision is Ok and the state has changed.
-        if (decision.Result == PaidClockResult.Ok && decision.State != current) Write(path, decision.State);
+        if (decision.Result == PaidClockResult.Allowed && decision.State != current) Write(path, decision.State);
         return decision;
     }
 
