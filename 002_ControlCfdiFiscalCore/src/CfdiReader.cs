@@ -105,13 +105,13 @@ public sealed class CfdiReader
                 // The raw Monto text is kept so decimal places can be counted as written. The
                 // parsed decimal keeps trailing zeros, but a separate text check is clearer.
                 var paymentDate = Date(Required(payment, "FechaPago")); var paymentCurrency = Required(payment, "MonedaP"); var amount = Number(payment, "Monto"); var amountText = Text(payment, "Monto"); var decimalAt = amountText.IndexOf('.');
-                if (amount <= 0) findings.Add(new Finding("PAGO_MONTO_NO_POSITIVO", $"Pago {paymentNumber}: Monto debe ser mayor que cero.", Blocking: true));
+                if (amount <= 0) findings.Add(new Finding("PAGO_MONTO_NO_POSITIVO", $"Pago {paymentNumber}: Monto debe ser mayor que cero.", BlocksReview: true));
                 // Example: "100.123" in MXN has three decimals and is flagged. "100.10" passes.
                 // Other currencies are not checked for precision.
-                if (paymentCurrency is "MXN" or "USD" or "EUR" && decimalAt >= 0 && amountText.Length - decimalAt - 1 > 2) findings.Add(new Finding("PAGO_MONTO_PRECISION", $"Pago {paymentNumber}: Monto excede dos decimales para {paymentCurrency}. No se redondea ni modifica el XML recibido.", Blocking: true));
+                if (paymentCurrency is "MXN" or "USD" or "EUR" && decimalAt >= 0 && amountText.Length - decimalAt - 1 > 2) findings.Add(new Finding("PAGO_MONTO_PRECISION", $"Pago {paymentNumber}: Monto excede dos decimales para {paymentCurrency}. No se redondea ni modifica el XML recibido.", BlocksReview: true));
                 // Only a missing attribute is flagged here. A TipoCambioP other than 1 is caught
                 // later in CheckPaymentAmountTotal.
-                if (paymentCurrency == "MXN" && payment.Attribute("TipoCambioP") is null) findings.Add(new Finding("PAGO_CAMBIO_MXN_FALTANTE", $"Pago {paymentNumber}: falta TipoCambioP explícito igual a 1 para MXN. La coincidencia aritmética del total no subsana este atributo.", Blocking: true));
+                if (paymentCurrency == "MXN" && payment.Attribute("TipoCambioP") is null) findings.Add(new Finding("PAGO_CAMBIO_MXN_FALTANTE", $"Pago {paymentNumber}: falta TipoCambioP explícito igual a 1 para MXN. La coincidencia aritmética del total no subsana este atributo.", BlocksReview: true));
                 if ((paymentCurrency is "USD" or "EUR")) findings.Add(new Finding("PAGO_CAMBIO_RANGO_PENDIENTE", $"Pago {paymentNumber}: rango de TipoCambioP no comprobado contra referencia y catálogo vigentes de la fecha. La presencia de Confirmacion no acredita su autorización por el PAC."));
                 foreach (var document in payment.Elements(Pagos + "DoctoRelacionado"))
                 {
@@ -124,8 +124,8 @@ public sealed class CfdiReader
                         if (Text(d, "TipoFactorDR") == "Exento") continue;
                         // TryCheck returning false means the bounds could not be computed. That is
                         // reported apart from a computed range that rejects the value.
-                        if (!PaymentDrBounds.TryCheck(Text(d, "BaseDR"), Text(d, "TasaOCuotaDR"), Text(d, "ImporteDR"), out var inside)) findings.Add(new Finding("PAGO_DR_MARGEN_NO_COMPROBADO", $"Pago {paymentNumber}, documento {paymentLink.InvoiceUuid}: límites de ImporteDR no comprobados por datos o precisión fuera del alcance; revisar.", Blocking: true));
-                        else if (!inside) findings.Add(new Finding("PAGO_DR_FUERA_MARGEN", $"Pago {paymentNumber}, documento {paymentLink.InvoiceUuid}: ImporteDR fuera de los límites calculados con los decimales escritos de BaseDR e ImporteDR. Revisar impuesto {Text(d, "ImpuestoDR")}.", Blocking: true));
+                        if (!PaymentDrBounds.TryCheck(Text(d, "BaseDR"), Text(d, "TasaOCuotaDR"), Text(d, "ImporteDR"), out var inside)) findings.Add(new Finding("PAGO_DR_MARGEN_NO_COMPROBADO", $"Pago {paymentNumber}, documento {paymentLink.InvoiceUuid}: límites de ImporteDR no comprobados por datos o precisión fuera del alcance; revisar.", BlocksReview: true));
+                        else if (!inside) findings.Add(new Finding("PAGO_DR_FUERA_MARGEN", $"Pago {paymentNumber}, documento {paymentLink.InvoiceUuid}: ImporteDR fuera de los límites calculados con los decimales escritos de BaseDR e ImporteDR. Revisar impuesto {Text(d, "ImpuestoDR")}.", BlocksReview: true));
                     }
                     // Mismo criterio: ausencia de nodos no prueba exención ni importe cero.
                     ReadPaymentTaxes(document.Element(Pagos + "ImpuestosDR"), "DR", $"REP documento; pago {paymentNumber}; UUID {paymentLink.InvoiceUuid}; moneda {paymentLink.InvoiceCurrency}", taxes);
@@ -150,9 +150,9 @@ public sealed class CfdiReader
         }
         // A type "P" document without any DoctoRelacionado is blocking, whether the Pagos node is
         // missing or empty.
-        if (type == "P" && links.Count == 0) findings.Add(new Finding("PAGO_INCOMPLETO", "CFDI de pago sin documentos relacionados del complemento Pagos 2.0.", Blocking: true));
+        if (type == "P" && links.Count == 0) findings.Add(new Finding("PAGO_INCOMPLETO", "CFDI de pago sin documentos relacionados del complemento Pagos 2.0.", BlocksReview: true));
         if (type == "N") findings.Add(new Finding("NOMINA", "Nómina identificada: el desglose laboral y el cálculo requieren el módulo de nómina."));
-        if (type == "N" && !complements.Any(x => x.Name == Nomina + "Nomina")) findings.Add(new Finding("NOMINA_INCOMPLETA", "CFDI de nómina sin complemento de nómina reconocido.", Blocking: true));
+        if (type == "N" && !complements.Any(x => x.Name == Nomina + "Nomina")) findings.Add(new Finding("NOMINA_INCOMPLETA", "CFDI de nómina sin complemento de nómina reconocido.", BlocksReview: true));
         if (type is "I" or "E")
         {
             // Missing global totals count as zero, so a document without global Impuestos is
@@ -164,7 +164,7 @@ public sealed class CfdiReader
             if (subtotal != concepts.Sum(c => c.Amount)) findings.Add(new Finding("SUBTOTAL_REVISAR", "El subtotal difiere de la suma de conceptos; revisar redondeos."));
         }
         // Only blank or missing values are checked. Their content is not validated.
-        foreach (var field in new[] { "Sello", "NoCertificado", "Certificado", "LugarExpedicion", "Exportacion" }) if (string.IsNullOrWhiteSpace(Text(root, field))) findings.Add(new Finding("CAMPO_FALTANTE", $"Falta el atributo {field} del comprobante.", Blocking: true));
+        foreach (var field in new[] { "Sello", "NoCertificado", "Certificado", "LugarExpedicion", "Exportacion" }) if (string.IsNullOrWhiteSpace(Text(root, field))) findings.Add(new Finding("CAMPO_FALTANTE", $"Falta el atributo {field} del comprobante.", BlocksReview: true));
         foreach (var c in complements.Where(x => x.Name != Timbre + "TimbreFiscalDigital" && x.Name != Pagos + "Pagos" && x.Name != Nomina + "Nomina" && x.Name != Local + "ImpuestosLocales")) findings.Add(new Finding("COMPLEMENTO_PENDIENTE", $"Complemento conservado en el XML, sin desglose: {c.Name.LocalName}."));
         // RFCs are upper-cased with the invariant culture, so comparisons do not depend on the
         // source casing or the machine locale.
@@ -229,7 +229,7 @@ public sealed class CfdiReader
                 paymentNumber++;
                 var paymentDate = Date(Required(payment, "FechaPago")); var paymentCurrency = Required(payment, "MonedaP");
                 var amount = Number(payment, "Monto");
-                if (amount <= 0) findings.Add(new Finding("PAGO_MONTO_NO_POSITIVO", $"Pago {paymentNumber}: Monto debe ser mayor que cero.", Blocking: true));
+                if (amount <= 0) findings.Add(new Finding("PAGO_MONTO_NO_POSITIVO", $"Pago {paymentNumber}: Monto debe ser mayor que cero.", BlocksReview: true));
                 var relatedNodes = payment.Elements(Cfdi33View.Pagos10 + "DoctoRelacionado").ToArray();
                 foreach (var document in relatedNodes)
                 {
@@ -263,9 +263,9 @@ public sealed class CfdiReader
             }
             findings.Add(new Finding("PAGO_10", "Complemento de pagos 1.0 (época CFDI 3.3): el SAT no exigía totales ni impuestos por documento relacionado, por lo que esas columnas pueden quedar vacías. Comprobaciones documentales limitadas; no habilita cálculo automático."));
         }
-        if (type == "P" && links.Count == 0) findings.Add(new Finding("PAGO_INCOMPLETO", "CFDI de pago sin documentos relacionados del complemento de pagos 1.0.", Blocking: true));
+        if (type == "P" && links.Count == 0) findings.Add(new Finding("PAGO_INCOMPLETO", "CFDI de pago sin documentos relacionados del complemento de pagos 1.0.", BlocksReview: true));
         if (type == "N") findings.Add(new Finding("NOMINA", "Nómina identificada: el desglose laboral y el cálculo requieren el módulo de nómina."));
-        if (type == "N" && !complements.Any(x => x.Name == Nomina + "Nomina")) findings.Add(new Finding("NOMINA_INCOMPLETA", "CFDI de nómina sin complemento de nómina reconocido.", Blocking: true));
+        if (type == "N" && !complements.Any(x => x.Name == Nomina + "Nomina")) findings.Add(new Finding("NOMINA_INCOMPLETA", "CFDI de nómina sin complemento de nómina reconocido.", BlocksReview: true));
         if (type is "I" or "E")
         {
             var tran = OptionalNumber(globalTaxes, "TotalImpuestosTrasladados") ?? 0m; var ret = OptionalNumber(globalTaxes, "TotalImpuestosRetenidos") ?? 0m;
@@ -273,7 +273,7 @@ public sealed class CfdiReader
             if (subtotal != concepts.Sum(c => c.Amount)) findings.Add(new Finding("SUBTOTAL_REVISAR", "El subtotal difiere de la suma de conceptos; revisar redondeos."));
         }
         // Exportacion is left out because it does not exist in 3.3.
-        foreach (var field in new[] { "Sello", "NoCertificado", "Certificado", "LugarExpedicion" }) if (string.IsNullOrWhiteSpace(Text(root, field))) findings.Add(new Finding("CAMPO_FALTANTE", $"Falta el atributo {field} del comprobante.", Blocking: true));
+        foreach (var field in new[] { "Sello", "NoCertificado", "Certificado", "LugarExpedicion" }) if (string.IsNullOrWhiteSpace(Text(root, field))) findings.Add(new Finding("CAMPO_FALTANTE", $"Falta el atributo {field} del comprobante.", BlocksReview: true));
         foreach (var c in complements.Where(x => x.Name != Timbre + "TimbreFiscalDigital" && x.Name != Cfdi33View.Pagos10 + "Pagos" && x.Name != Nomina + "Nomina" && x.Name != Local + "ImpuestosLocales")) findings.Add(new Finding("COMPLEMENTO_PENDIENTE", $"Complemento conservado en el XML, sin desglose: {c.Name.LocalName}."));
         return new CfdiDocument(uuid, date, type, Required(issuer, "Rfc").ToUpperInvariant(), Text(issuer, "Nombre"), Required(recipient, "Rfc").ToUpperInvariant(), Text(recipient, "Nombre"), currency, OptionalNumber(root, "TipoCambio"), subtotal, discount, total, Text(root, "MetodoPago"), Text(root, "FormaPago"), Text(recipient, "UsoCFDI"), concepts, taxes, related, links, findings, complements.Select(x => x.Name.LocalName).ToArray());
     }
@@ -285,22 +285,22 @@ public sealed class CfdiReader
     private static void CheckPaymentAmountTotal(XElement paymentsNode, List<Finding> findings)
     {
         var totals = paymentsNode.Elements(Pagos + "Totales").ToArray();
-        if (totals.Length != 1 || totals[0].Attribute("MontoTotalPagos") is null) { findings.Add(new Finding("PAGO_TOTAL_FALTANTE", "Se requiere un único nodo Totales con MontoTotalPagos para comprobar el total del REP.", Blocking: true)); return; }
+        if (totals.Length != 1 || totals[0].Attribute("MontoTotalPagos") is null) { findings.Add(new Finding("PAGO_TOTAL_FALTANTE", "Se requiere un único nodo Totales con MontoTotalPagos para comprobar el total del REP.", BlocksReview: true)); return; }
         var declared = Number(totals[0], "MontoTotalPagos"); var payments = paymentsNode.Elements(Pagos + "Pago").ToArray();
-        if (payments.Length == 0) { findings.Add(new Finding("PAGO_TOTAL_SIN_PAGOS", "No hay nodos Pago para comprobar MontoTotalPagos.", Blocking: true)); return; }
+        if (payments.Length == 0) { findings.Add(new Finding("PAGO_TOTAL_SIN_PAGOS", "No hay nodos Pago para comprobar MontoTotalPagos.", BlocksReview: true)); return; }
         // Any currency outside MXN, USD and EUR stops the check without blocking. The total is
         // left unverified rather than guessed.
         if (payments.Any(p => Text(p, "MonedaP") is not ("MXN" or "USD" or "EUR"))) { findings.Add(new Finding("PAGO_TOTAL_NO_COMPROBADO", "MontoTotalPagos no comprobado: esta etapa contempla MXN, USD y EUR; otras monedas requieren ampliación.")); return; }
         // A missing TipoCambioP on MXN is allowed here and counts as 1. Only an explicit value
         // other than 1 stops the check.
-        if (payments.Any(p => Text(p, "MonedaP") == "MXN" && OptionalNumber(p, "TipoCambioP") is { } exchange && exchange != 1m)) { findings.Add(new Finding("PAGO_TOTAL_CAMBIO", "Un pago MXN declara TipoCambioP distinto de 1. Revisar antes de comprobar el total.", Blocking: true)); return; }
-        if (payments.Any(p => Text(p, "MonedaP") != "MXN" && (OptionalNumber(p, "TipoCambioP") ?? 0) <= 0)) { findings.Add(new Finding("PAGO_TOTAL_NO_COMPROBADO", "MontoTotalPagos no comprobado: falta un TipoCambioP positivo para USD/EUR. No se supone el tipo de cambio.", Blocking: true)); return; }
+        if (payments.Any(p => Text(p, "MonedaP") == "MXN" && OptionalNumber(p, "TipoCambioP") is { } exchange && exchange != 1m)) { findings.Add(new Finding("PAGO_TOTAL_CAMBIO", "Un pago MXN declara TipoCambioP distinto de 1. Revisar antes de comprobar el total.", BlocksReview: true)); return; }
+        if (payments.Any(p => Text(p, "MonedaP") != "MXN" && (OptionalNumber(p, "TipoCambioP") ?? 0) <= 0)) { findings.Add(new Finding("PAGO_TOTAL_NO_COMPROBADO", "MontoTotalPagos no comprobado: falta un TipoCambioP positivo para USD/EUR. No se supone el tipo de cambio.", BlocksReview: true)); return; }
         // Converted sum rounded half away from zero to cents. Example: 100 USD × 17.1234 =
         // 1712.34, plus 50.005 MXN gives 1762.345, which rounds to 1762.35.
         var calculated = decimal.Round(payments.Sum(p => Number(p, "Monto") * (Text(p, "MonedaP") == "MXN" ? 1m : Number(p, "TipoCambioP"))), 2, MidpointRounding.AwayFromZero);
         findings.Add(declared == calculated
             ? new Finding("PAGO_TOTAL_COINCIDE", "MontoTotalPagos coincide con la suma convertida a MXN y redondeada a dos decimales usando TipoCambioP del XML. No valida el tipo de cambio fiscal, totales de impuestos ni cobro bancario.")
-            : new Finding("PAGO_TOTAL_DIFERENCIA", "MontoTotalPagos difiere de la suma convertida a MXN usando TipoCambioP del XML y redondeada a dos decimales. Revisión requerida; no se ajustan importes.", Blocking: true));
+            : new Finding("PAGO_TOTAL_DIFERENCIA", "MontoTotalPagos difiere de la suma convertida a MXN usando TipoCambioP del XML y redondeada a dos decimales. Revisión requerida; no se ajustan importes.", BlocksReview: true));
     }
 
     /// <summary>
@@ -352,7 +352,7 @@ public sealed class CfdiReader
             // Rounded to cents, half away from zero, after the MXN conversion. Only the declared
             // field is compared unrounded.
             var calculated = decimal.Round(rows.Sum(t => (basis ? t.Base : t.Amount) ?? 0m), 2, MidpointRounding.AwayFromZero);
-            if (rows.Length == 0 || declared != calculated) { differences = true; findings.Add(new Finding("PAGO_TOTALES_IMP_DIFERENCIA", $"{field}: falta el detalle o el total, o no coincide con la suma redondeada de ImpuestosP. Revisión documental requerida; no se modifican importes.", Blocking: true)); }
+            if (rows.Length == 0 || declared != calculated) { differences = true; findings.Add(new Finding("PAGO_TOTALES_IMP_DIFERENCIA", $"{field}: falta el detalle o el total, o no coincide con la suma redondeada de ImpuestosP. Revisión documental requerida; no se modifican importes.", BlocksReview: true)); }
         }
     }
 
@@ -365,10 +365,10 @@ public sealed class CfdiReader
     {
         var documents = links.Select(link => new PaymentConversionBounds.Document(Text(link, "ImpPagado"), Text(link, "EquivalenciaDR"), Text(link, "MonedaDR"))).ToArray();
         if (!PaymentConversionBounds.TryAggregate(Text(payment, "MonedaP"), documents, out var bounds))
-            return new Finding("PAGO_APLICADO_CONVERSION_REVISAR", $"Pago {number}: no fue posible comprobar los límites de conversión. Revisión manual requerida.", Blocking: true);
+            return new Finding("PAGO_APLICADO_CONVERSION_REVISAR", $"Pago {number}: no fue posible comprobar los límites de conversión. Revisión manual requerida.", BlocksReview: true);
         var range = FormattableString.Invariant($"[{bounds.Lower:0.00}, {bounds.Upper:0.00}]");
         if (!bounds.Contains(amount))
-            return new Finding("PAGO_APLICADO_FUERA_MARGEN", $"Pago {number}: Monto fuera de los límites agregados {range} en {Text(payment, "MonedaP")}. Revisar comprobante y documentos relacionados.", Blocking: true);
+            return new Finding("PAGO_APLICADO_FUERA_MARGEN", $"Pago {number}: Monto fuera de los límites agregados {range} en {Text(payment, "MonedaP")}. Revisar comprobante y documentos relacionados.", BlocksReview: true);
         return new Finding("PAGO_APLICADO_DENTRO_MARGEN", $"Pago {number}: Monto dentro de los límites agregados {range} en {Text(payment, "MonedaP")}. Coincidencia documental de conversión; no aprueba el CFDI, impuestos, banco ni estado SAT.");
     }
 
@@ -379,7 +379,7 @@ public sealed class CfdiReader
         // More than ten decimals in EquivalenciaDR stops both the applied-amount check and the
         // DR/P check for this payment.
         if (links.Any(x => { var text = Text(x, "EquivalenciaDR"); var at = text.IndexOf('.'); return at >= 0 && text.Length - at - 1 > 10; }))
-        { findings.Add(new Finding("PAGO_EQUIVALENCIA_PRECISION", $"Pago {number}: EquivalenciaDR contiene más de diez decimales. Revisar el comprobante; no se modifica el XML ni se aprueban las comparaciones de aplicación o DR/P.", Blocking: true)); return; }
+        { findings.Add(new Finding("PAGO_EQUIVALENCIA_PRECISION", $"Pago {number}: EquivalenciaDR contiene más de diez decimales. Revisar el comprobante; no se modifica el XML ni se aprueban las comparaciones de aplicación o DR/P.", BlocksReview: true)); return; }
         var paymentCurrency = Required(payment, "MonedaP");
         // Every document needs a positive EquivalenciaDR, and it must be exactly 1 when MonedaDR
         // equals MonedaP. Otherwise the tax comparison is skipped without blocking.
@@ -397,7 +397,7 @@ public sealed class CfdiReader
         findings.Add(applied > amount
             ? anyConversion
                 ? AssessConversionBounds(payment, links, number, amount)
-                : new Finding("PAGO_APLICADO_EXCEDE", $"Pago {number}: la suma aplicada supera Monto en la misma moneda. No corresponden márgenes por conversión; revisar documentos e importes.", Blocking: true)
+                : new Finding("PAGO_APLICADO_EXCEDE", $"Pago {number}: la suma aplicada supera Monto en la misma moneda. No corresponden márgenes por conversión; revisar documentos e importes.", BlocksReview: true)
             : applied < amount
                 ? new Finding("PAGO_APLICADO_REMANENTE", $"Pago {number}: la suma aplicada (truncada si hubo conversión) es menor que Monto. Revisar la diferencia; no se asigna automáticamente a otra factura ni se trata como ingreso adicional.")
                 : new Finding("PAGO_APLICADO_COINCIDE", $"Pago {number}: la suma aplicada (truncada si hubo conversión) coincide con Monto. No valida banco, integridad de facturas ni todos los límites SAT."));
