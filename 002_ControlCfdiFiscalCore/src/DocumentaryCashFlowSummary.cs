@@ -49,14 +49,14 @@ public static class DocumentaryCashFlowSummary
         // go negative.
         return new(dossier.Profile.Period, captured, paymentDocuments.Length - captured, captured - itemArray.Length, unsafeValues, excluded, outside, Array.AsReadOnly(itemArray), Array.AsReadOnly(buckets));
     }
-    private static bool NeedsSatReview(ImportedDocument entry) => entry.SatHistory is null || !Same(entry.SatHistory.Uuid, entry.Document.Uuid) || !Same(entry.SatHistory.XmlSha256, entry.Sha256) || SatCalculationPolicy.Evaluate(entry.SatHistory.CurrentAssessment).BlockAutomaticUse;
+    private static bool NeedsSatReview(ImportedDocument entry) => entry.SatHistory is null || !Same(entry.SatHistory.Uuid, entry.Document.Uuid) || !Same(entry.SatHistory.XmlSha256, entry.Sha256) || SatCalculationPolicy.Evaluate(entry.SatHistory.CurrentAssessment, false).BlockAutomaticUse;
     private static bool HasAdverseSat(ImportedDocument entry)
     {
         var history = entry.SatHistory;
         if (history is null) return false;
         if (!Same(history.Uuid, entry.Document.Uuid) || !Same(history.XmlSha256, entry.Sha256)) return true;
         var last = history.LastResponse;
-        return last is not null && SatCalculationPolicy.Evaluate(SatResponseInterpreter.Interpret(last)).BlockAutomaticUse;
+        return last is not null && SatCalculationPolicy.Evaluate(SatResponseInterpreter.Interpret(last), false).BlockAutomaticUse;
     }
     private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 }

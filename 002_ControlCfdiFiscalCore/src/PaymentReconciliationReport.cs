@@ -147,7 +147,7 @@ public static class PaymentReconciliationReport
             string manualStatus = manual_voids.TryGetValue(manual.Id, out _)
                 ? "ANULADA"
                 : active_decisions_by_evidence.TryGetValue(manual.Id, out ManualRepDecisionView? confirmed)
-                    ? confirmed.State == ManualRepDecisionState.Probable
+                    ? confirmed.State == ManualRepDecisionState.ConfirmadaDocumentalmente
                         ? "VÍNCULO DOCUMENTAL CONFIRMADO · REVISIÓN FISCAL PENDIENTE"
                         : "VÍNCULO REQUIERE REVISIÓN · USO FISCAL NO HABILITADO"
                     : "SIN VÍNCULO DOCUMENTAL ACTIVO · PENDIENTE DE CONCILIACIÓN";
@@ -221,7 +221,7 @@ public static class PaymentReconciliationReport
         SatAssessment current = history.CurrentAssessment;
         // Operator confirmation is not allowed here, so this report never unblocks automatic use
         // on its own.
-        SatCalculationDecision decision = SatCalculationPolicy.Evaluate(current, allowOperatorConfirmation: false);
+        SatCalculationDecision decision = SatCalculationPolicy.Evaluate(current, includedPreviously: false);
         // A failed query has no response time, so the attempt's completion time is shown instead.
         string response = current.QueryOutcome == SatQueryOutcome.ConsultaFallida
             ? $"Última consulta fallida ({history.LatestAttempt.CompletedUtc.ToUniversalTime():O}); no hay estatus actualizado."

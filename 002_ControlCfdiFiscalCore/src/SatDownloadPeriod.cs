@@ -40,7 +40,7 @@ public static class SatCalculationPolicy
                 "CFDI cancelado: conservar XML e historial, revisar sustitución y cobros/pagos. No eliminar la operación ni modificar importes silenciosamente.");
         if (assessment.DocumentState is SatDocumentState.Desconocido or SatDocumentState.NoEncontrado)
             return new(true, true, includedPreviously, "Estado no resuelto: verificar datos y evidencia antes de utilizar el comprobante.");
-        if (assessment.CancellationProcess is SatCancellationProcess.Cancelado or SatCancellationProcess.CanceladoConAceptacion)
+        if (assessment.CancellationProcess is SatCancellationProcess.CanceladoSinAceptacion or SatCancellationProcess.CanceladoConAceptacion)
             return new(true, true, includedPreviously, "Respuesta inconsistente: vigente con proceso cancelado. Requiere nueva consulta y revisión.");
         // This is the only path that lifts the automatic-use block, and review is still required.
         return new(
