@@ -19,5 +19,6 @@ public enum ProposedFiscalTreatment
     DeduccionIsr,
     IvaTrasladado,
     IvaAcreditable,
-    NoIncluir
+    NoIncluir,
+    IvaRetenido
 }

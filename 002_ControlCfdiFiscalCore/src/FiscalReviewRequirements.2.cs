@@ -141,7 +141,7 @@ public static class FiscalReviewRequirements
 		// value, before the year and month go to For, which can still throw for a year other than
 		// 2026.
 		if (proposal.SourceProfile is null ||
-				proposal.SourceProfile.Kind != TaxpayerRegimeKind.PfGeneral2026 ||
+				proposal.SourceProfile.Kind != TaxpayerKind.PersonaFisica ||
 				proposal.Regime != "PF_GENERAL_2026" ||
 				!Enum.IsDefined(view.State))
 			throw new ArgumentException("Propuesta fuera del alcance de requisitos PF general.");
@@ -153,7 +153,7 @@ public static class FiscalReviewRequirements
 				"catálogo normativo completo.");
 		// Any state other than Active keeps the requirements only as history, and this warning
 		// comes before the windows.
-		if (view.State != FiscalProposalState.Active)
+		if (view.State != FiscalProposalState.PendienteDeRevisionFiscal)
 			text.AppendLine("Propuesta anulada o con evidencia cambiada: requisitos sólo " +
 					"históricos; no habilitan revisión aprobatoria ni reactivan evidencia.");
 		// Dates use invariant culture, so the output stays yyyy-MM-dd whatever the culture of the

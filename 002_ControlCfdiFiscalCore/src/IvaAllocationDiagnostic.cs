@@ -50,7 +50,7 @@ public sealed record IvaAllocationDiagnostic(
 
         // Any state other than Verified, including states added later to the enum, gets the
         // historical-snapshot warning.
-        if (State != IvaAllocationState.Verified)
+        if (State != IvaAllocationState.RegistradaSinAprobacionFiscal)
             sb.AppendLine("Sólo instantánea HISTÓRICA: no acredita que estas cifras correspondan a fuentes actuales.");
 
         foreach (var check in Arithmetic)

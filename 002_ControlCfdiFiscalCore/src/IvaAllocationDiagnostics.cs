@@ -36,7 +36,7 @@ public static class IvaAllocationDiagnostics
         if(pairs.Any(x=>x.Candidate.Rate is not (0m or .16m))) Add("TASA-SUPUESTO","La tasa documental requiere comprobar su supuesto específico; no se concede estímulo ni elegibilidad por la tasa.");
         // Document-level adjustments are read only for an active allocation; voided or changed
         // snapshots get just the historical signal.
-        if(view.State!=IvaAllocationState.Active)
+        if(view.State!=IvaAllocationState.RegistradaSinAprobacionFiscal)
             Add("HISTORICO","Registro anulado o con evidencia cambiada. No evaluar procedencia actual desde esta instantánea.");
         else
             {

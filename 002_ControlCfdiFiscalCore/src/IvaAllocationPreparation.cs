@@ -15,8 +15,8 @@ public static class IvaAllocationPreparation
     {
         FiscalProposalView view = FiscalProposalLedger.Views(dossier).SingleOrDefault(x => x.Proposal.Id == proposalId)
             ?? throw new ArgumentException("Propuesta no localizada.");
-        if (view.State != FiscalProposalState.PendienteRevision
-            || view.Proposal.Treatment is not (ProposedFiscalTreatment.PagoDeduccionParcial or ProposedFiscalTreatment.NoCausaPorPago))
+        if (view.State != FiscalProposalState.PendienteDeRevisionFiscal
+            || view.Proposal.Treatment is not (ProposedFiscalTreatment.IvaTrasladado or ProposedFiscalTreatment.IvaAcreditable))
             throw new ArgumentException("Selecciona una propuesta IVA pendiente y con evidencia sin cambios. ISR y no inclusión no se asignan aquí.");
         FiscalProposal proposal = view.Proposal;
         DocumentaryCashFlowItem row = proposal.Source;

@@ -11,7 +11,7 @@ public sealed record TaxpayerProfile(string Rfc, TaxpayerKind Kind, int Year, in
     {
         // Natural persons carry a four-letter prefix (13 characters total), companies three (12
         // total); this offset also locates the date digits.
-        int dateOffset = Kind == TaxpayerKind.NaturalPerson ? 4 : 3;
+        int dateOffset = Kind == TaxpayerKind.PersonaFisica ? 4 : 3;
         if (string.IsNullOrEmpty(Rfc) || !Enum.IsDefined(Kind) ||
             !Regex.IsMatch(Rfc, $"^[A-ZÑ&]{{{dateOffset}}}[0-9]{{6}}[A-Z0-9]{{3}}$"))
             return "El RFC no corresponde al tipo seleccionado: 13 caracteres para persona física o 12 para persona moral.";
