@@ -85,7 +85,7 @@ public static class SatMetadataReader
             var type = fields["EfectoComprobante"];
             if (type is not ("I" or "E" or "T" or "N" or "P") || string.IsNullOrWhiteSpace(fields["Estatus"]) || fields["Estatus"].Length > 64)
                 throw new InvalidDataException("Tipo o estado de metadata no admitido.");
-            var expectedRfc = query.Direction == SatDownloadDirection.Issued ? fields["RfcEmisor"] : fields["RfcReceptor"];
+            var expectedRfc = query.Direction == SatDownloadDirection.Emitidos ? fields["RfcEmisor"] : fields["RfcReceptor"];
             // The RFC comparison is ordinal and case-sensitive. The interval bounds are inclusive
             // at both ends.
             if (expectedRfc != query.RequesterRfc || issued < query.Interval.Start || issued > query.Interval.End)

@@ -12,7 +12,7 @@ public static class EntitlementPolicy
         if(feature==EntitlementFeature.OpenExistingOutput)return true;
         // A trial unlocks only import, calculate and package generation; any other feature
         // requires a valid licence.
-        bool trialAllows=trial?.Result==TrialResult.Allowed&&feature is EntitlementFeature.ImportAutomatic or EntitlementFeature.Calculate or EntitlementFeature.GeneratePackage;
+        bool trialAllows=trial?.Result==TrialResult.Allowed&&feature is EntitlementFeature.DownloadXml or EntitlementFeature.StartTaxpayerWork or EntitlementFeature.ExportExcel;
         return license.Result==LicenseResult.Valid||trialAllows;
     }
 }
