@@ -14,6 +14,12 @@ public static class PortableBackupCipher
     public const int MaxPlainBytes = 128 * 1024 * 1024, Iterations = 600000; const int HeaderSize = 40, Overhead = HeaderSize + 16; static readonly UTF8Encoding StrictUtf8 = new(false, true);
     static void ValidatePassword(ReadOnlySpan<char> password) { var c = password.Length; if (c is < 12 or > 1024 || password.IsWhiteSpace()) throw new ArgumentException("Usa una contraseña de respaldo de 12 a 1024 caracteres, no sólo espacios. No uses la contraseña del SAT."); try { StrictUtf8.GetByteCount(password); } catch (EncoderFallbackException) { throw new ArgumentException("La contraseña contiene caracteres Unicode incompletos."); } }
     /// <summary>
+    /// The exact inverse of Decrypt: a fresh salt and nonce per backup, the header written first
+    /// and passed as associated data. The key is always zeroed.
+    /// </summary>
+    public static byte[] Encrypt(ReadOnlySpan<byte> plain, ReadOnlySpan<char> password)
+    { ValidatePassword(password); if (plain.Length is 0 or > MaxPlainBytes) throw new ArgumentException("Tamaño de respaldo no compatible."); var b = new byte[plain.Length + Overhead]; "CFB1"u8.CopyTo(b); BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(4, 4), Iterations); RandomNumberGenerator.Fill(b.AsSpan(8, 16)); RandomNumberGenerator.Fill(b.AsSpan(24, 12)); BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(36, 4), plain.Length); Span<byte> key = stackalloc byte[32]; try { Rfc2898DeriveBytes.Pbkdf2(password, b.AsSpan(8, 16), key, Iterations, HashAlgorithmName.SHA256); using var g = new AesGcm(key, 16); g.Encrypt(b.AsSpan(24, 12), plain, b.AsSpan(Overhead), b.AsSpan(HeaderSize, 16), b.AsSpan(0, HeaderSize)); return b; } finally { CryptographicOperations.ZeroMemory(key); } }
+    /// <summary>
     /// The size, the magic, the iteration count and the stored length are all checked before the
     /// costly key derivation. The whole header is passed as associated data, so any change to it
     /// fails authentication. The key is always zeroed, and the plaintext is zeroed too if
