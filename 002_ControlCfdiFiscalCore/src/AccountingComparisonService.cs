@@ -25,5 +25,6 @@ public enum AccountingComparisonState
 public enum AccountingEvidenceRole
 {
     WorkingPaper,
-    FiledDeclaration
+    FiledDeclaration,
+    ProofPdf, SourceDocument
 }

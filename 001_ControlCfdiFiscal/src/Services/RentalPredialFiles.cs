@@ -54,7 +54,7 @@ public static class RentalPredialFiles
         => Task.Run(() =>
         {
             RentalPredialLedger.Validate(book);
-            AccountingSourceInspector.ValidateReference(source, AccountingEvidenceRole.Entrada);
+            AccountingSourceInspector.ValidateReference(source, AccountingEvidenceRole.ProofPdf);
             // Repeats the PDF and size rule for sources that did not come from ObserveAsync.
             if (!source.Path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) || source.Length > 8 * 1024 * 1024) throw new ArgumentException("PDF individual de hasta 8 MiB requerido.");
             using FileStream lease = Lease(source, token);
