@@ -34,15 +34,15 @@ public sealed partial class EncryptedDocumentaryComparisonStore
         if (capture.FormatVersion != 1 || capture.Scope is null || capture.WorkingPaper is null || capture.Declaration is null || capture.SavedUtc == default || capture.SavedUtc.Offset != TimeSpan.Zero)
             throw new ArgumentException("Captura documental incompleta.");
 
-        AccountingSourceInspector.ValidateReference(capture.WorkingPaper.Source, AccountingEvidenceRole.TypedWorkingPaperAmount);
-        AccountingSourceInspector.ValidateReference(capture.Declaration.Source, AccountingEvidenceRole.LocalAccountingDeclaration);
+        AccountingSourceInspector.ValidateReference(capture.WorkingPaper.Source, AccountingEvidenceRole.WorkingPaper);
+        AccountingSourceInspector.ValidateReference(capture.Declaration.Source, AccountingEvidenceRole.FiledDeclaration);
 
         // Runs the comparison only to surface its validation errors. Each source's own recorded
         // hash is passed as the observed hash, and confirmed is false, so validation does not
         // depend on the current file contents.
         WorkingPaperDeclarationComparison.Compare(capture.Scope, [
-            capture.WorkingPaper.Evidence(AccountingEvidenceRole.TypedWorkingPaperAmount, capture.Scope, capture.WorkingPaper.Source.Sha256, confirmed: false, dependenciesPending: true),
-            capture.Declaration.Evidence(AccountingEvidenceRole.LocalAccountingDeclaration, capture.Scope, capture.Declaration.Source.Sha256, confirmed: false, dependenciesPending: true)
+            capture.WorkingPaper.Evidence(AccountingEvidenceRole.WorkingPaper, capture.Scope, capture.WorkingPaper.Source.Sha256, confirmed: false, dependenciesPending: true),
+            capture.Declaration.Evidence(AccountingEvidenceRole.FiledDeclaration, capture.Scope, capture.Declaration.Source.Sha256, confirmed: false, dependenciesPending: true)
         ]);
     }
 
@@ -98,6 +98,26 @@ public sealed partial class EncryptedDocumentaryComparisonStore
     }
 
     /// <summary>
+    /// Checks the exact JSON shape first, then reads it with unknown members refused and runs
+    /// Validate, so Load and the portable backup accept only what SaveNew writes.
+    /// </summary>
+    internal static SavedDocumentaryComparison DeserializeValidated(ReadOnlyMemory<byte> plain)
+    {
+        try
+        {
+            using (var document = JsonDocument.Parse(plain, new JsonDocumentOptions { MaxDepth = 16 })) Shape(document.RootElement);
+            var capture = JsonSerializer.Deserialize<SavedDocumentaryComparison>(plain.Span, new JsonSerializerOptions { UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow })
+                ?? throw new InvalidDataException("Captura documental vacía.");
+            Validate(capture);
+            return capture;
+        }
+        catch (Exception ex) when (ex is JsonException or ArgumentException or InvalidOperationException or FormatException)
+        {
+            throw new InvalidDataException("Captura documental incompatible o inconsistente.", ex);
+        }
+    }
+
+    /// <summary>
     /// Requires exactly the listed properties, each once. Only the property named by nullable may
     /// hold JSON null.
     /// </summary>
@@ -117,11 +137,11 @@ public sealed partial class EncryptedDocumentaryComparisonStore
         var scope = root.GetProperty(nameof(SavedDocumentaryComparison.Scope));
         Fields(scope, [nameof(AccountingComparisonScope.Profile), nameof(AccountingComparisonScope.StartMonth), nameof(AccountingComparisonScope.Obligation), nameof(AccountingComparisonScope.Measure), nameof(AccountingComparisonScope.Currency)]);
         var profile = scope.GetProperty(nameof(AccountingComparisonScope.Profile));
-        Fields(profile, [nameof(AssistedProfile.Rfc), nameof(AssistedProfile.Kind), nameof(AssistedProfile.Year), nameof(AssistedProfile.Month), nameof(AssistedProfile.Period)]);
-        var period = profile.GetProperty(nameof(AssistedProfile.Period));
+        Fields(profile, [nameof(TaxpayerProfile.Rfc), nameof(TaxpayerProfile.Kind), nameof(TaxpayerProfile.Year), nameof(TaxpayerProfile.Month), nameof(TaxpayerProfile.Period)]);
+        var period = profile.GetProperty(nameof(TaxpayerProfile.Period));
         // Period must equal Year-Month with the month zero-padded. For example, Year 2026 with
         // Month 3 must be "2026-03".
-        if (period.GetString() != $"{profile.GetProperty(nameof(AssistedProfile.Year)).GetInt32()}-{profile.GetProperty(nameof(AssistedProfile.Month)).GetInt32():00}")
+        if (period.GetString() != $"{profile.GetProperty(nameof(TaxpayerProfile.Year)).GetInt32()}-{profile.GetProperty(nameof(TaxpayerProfile.Month)).GetInt32():00}")
             throw new InvalidDataException("Periodo calculado inconsistente.");
         foreach (var pair in new[] { nameof(SavedDocumentaryComparison.WorkingPaper), nameof(SavedDocumentaryComparison.Declaration) })
         {
