@@ -162,6 +162,49 @@ internal static partial class DocumentaryBatchStore
     }
 
     /// <summary>
+    /// Reads a batch as SerializeValidated and SaveNew write it (version 1 to 3): exact shape,
+    /// unknown members refused, every original XML read again and the stored summary recomputed
+    /// from it. A cancelled or inconsistent batch is refused.
+    /// </summary>
+    internal static DocumentaryBatch DeserializeValidated(byte[] plain)
+    {
+        try
+        {
+            using (JsonDocument document = JsonDocument.Parse(plain, new JsonDocumentOptions { MaxDepth = 32 }))
+            {
+                Shape(document.RootElement);
+            }
+            Payload payload = JsonSerializer.Deserialize<Payload>(plain, new JsonSerializerOptions
+            {
+                MaxDepth = 32,
+                UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow
+            }) ?? throw new InvalidDataException("Lote vacío.");
+            if (payload.Version is < 1 or > 3 || payload.Originals is null || payload.Outcomes is null || payload.Result is null
+                || payload.Result.WasCancelled || payload.Originals.Any(x => x?.Source is null || x.Xml is null)
+                || payload.Outcomes.Any(x => x is null) || payload.Conflicts?.Any(x => x is null) == true)
+            {
+                throw new InvalidDataException("Lote incompatible o cancelado.");
+            }
+            // Each variant is rebuilt from its own bytes, so its UUID and SHA-256 come from the
+            // XML, never from the file.
+            var variants = payload.Originals.Select(x => new DocumentaryVariant(x.Source, x.Xml, new CfdiReader().Read(x.Xml))).ToList();
+            var batch = new DocumentaryBatch(variants, [.. payload.Outcomes],
+                new XmlBatchResult(payload.Result.SourceFiles, payload.Result.EntriesReviewed, payload.Result.WasCancelled),
+                payload.Result.RejectedEntries, payload.Conflicts, payload.Coverage, importerIdentity: payload.Version == 3);
+            if (batch.Result != payload.Result)
+            {
+                throw new InvalidDataException("El resumen del lote no corresponde a sus XML.");
+            }
+            return batch;
+        }
+        catch (Exception error) when (error is JsonException or ArgumentException or InvalidOperationException
+                                      or FormatException or OverflowException or System.Xml.XmlException)
+        {
+            throw new InvalidDataException("Lote local incompatible; conserva el lote de origen.", error);
+        }
+    }
+
+    /// <summary>
     /// Checks that an object has exactly the required names plus any of the optional ones, each at
     /// most once, in any order.
     /// </summary>

@@ -127,6 +127,26 @@ public sealed partial class EncryptedRentalWorkingPaperStore
     }
 
     /// <summary>
+    /// Reads a capture as SaveNew writes it, refusing unknown members, and revalidates it with
+    /// Validate; any failure is reported as incompatible data.
+    /// </summary>
+    internal static SavedRentalWorkingPaper DeserializeValidated(byte[] plain)
+    {
+        try
+        {
+            SavedRentalWorkingPaper capture = JsonSerializer.Deserialize<SavedRentalWorkingPaper>(plain,
+                new JsonSerializerOptions { UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow })
+                ?? throw new InvalidDataException("Captura vacía.");
+            Validate(capture);
+            return capture;
+        }
+        catch (Exception error) when (error is JsonException or ArgumentException)
+        {
+            throw new InvalidDataException("Captura de arrendamiento incompatible o inconsistente.", error);
+        }
+    }
+
+    /// <summary>
     /// Same as Capture, but produces a version 3 capture tied to a reviewed predial link.
     /// </summary>
     public static SavedRentalWorkingPaper CaptureLinked(
@@ -141,10 +161,10 @@ public sealed partial class EncryptedRentalWorkingPaperStore
         };
         // Copies AllocationIds into a new read-only array, so later changes to the caller's
         // collection cannot alter the saved capture.
-        capture.PredialLink = link with
+        capture = capture with { PredialLink = link with
         {
             AllocationIds = Array.AsReadOnly(link.AllocationIds.ToArray())
-        };
+        } };
         // Validates again because the link and version were applied after Capture's own checks.
         Validate(capture);
         return capture;

@@ -178,6 +178,37 @@ public sealed partial class EncryptedRentalLinkedIncomeStore
         if (data.Length > MaxPlainBytes) { CryptographicOperations.ZeroMemory(data); throw new InvalidDataException("La captura excede el límite de tamaño."); }
         return data;
     }
+    /// <summary>
+    /// Reads back exactly what SerializeValidated writes: every object closed to its own fields,
+    /// the profile as its four fields, then the whole capture through Validate.
+    /// </summary>
+    internal static SavedRentalLinkedIncomeCapture DeserializeValidated(ReadOnlyMemory<byte> plain)
+    {
+        if (plain.Length is 0 or > MaxPlainBytes) throw new InvalidDataException("Tamaño de captura de fuentes seleccionadas incompatible.");
+        try
+        {
+            using var document = JsonDocument.Parse(plain, new JsonDocumentOptions { MaxDepth = 16 }); var root = document.RootElement;
+            Closed(root, [nameof(SavedRentalLinkedIncomeCapture.FormatVersion), nameof(SavedRentalLinkedIncomeCapture.Profile), nameof(SavedRentalLinkedIncomeCapture.ContextSha256), nameof(SavedRentalLinkedIncomeCapture.SourceContextSha256), nameof(SavedRentalLinkedIncomeCapture.BridgeVersion), nameof(SavedRentalLinkedIncomeCapture.WorkingPaperVersion), nameof(SavedRentalLinkedIncomeCapture.TaxRuleVersion), nameof(SavedRentalLinkedIncomeCapture.TariffSourceSha256), nameof(SavedRentalLinkedIncomeCapture.Sources), nameof(SavedRentalLinkedIncomeCapture.Rows), nameof(SavedRentalLinkedIncomeCapture.ReviewedPredial), nameof(SavedRentalLinkedIncomeCapture.Actor), nameof(SavedRentalLinkedIncomeCapture.Reason), nameof(SavedRentalLinkedIncomeCapture.SavedUtc)]);
+            var profile = root.GetProperty(nameof(SavedRentalLinkedIncomeCapture.Profile)); Closed(profile, [nameof(TaxpayerProfile.Rfc), nameof(TaxpayerProfile.Kind), nameof(TaxpayerProfile.Year), nameof(TaxpayerProfile.Month)]);
+            var sources = root.GetProperty(nameof(SavedRentalLinkedIncomeCapture.Sources)); var rows = root.GetProperty(nameof(SavedRentalLinkedIncomeCapture.Rows));
+            // Lists are bounded before any element is read; Validate then requires 1 to 100 paired entries.
+            if (sources.ValueKind != JsonValueKind.Array || rows.ValueKind != JsonValueKind.Array || sources.GetArrayLength() > 100 || rows.GetArrayLength() > 100) throw new InvalidDataException("Listas de fuentes o filas incompatibles.");
+            foreach (var source in sources.EnumerateArray()) Closed(source, [nameof(RentalLinkedIncomeCandidate.DecisionId), nameof(RentalLinkedIncomeCandidate.EvidenceId), nameof(RentalLinkedIncomeCandidate.InvoiceUuid), nameof(RentalLinkedIncomeCandidate.RepUuid), nameof(RentalLinkedIncomeCandidate.PaymentNumber), nameof(RentalLinkedIncomeCandidate.Installment), nameof(RentalLinkedIncomeCandidate.PaymentDate), nameof(RentalLinkedIncomeCandidate.DocumentedAmount), nameof(RentalLinkedIncomeCandidate.InvoiceSubtotal), nameof(RentalLinkedIncomeCandidate.InvoiceVat), nameof(RentalLinkedIncomeCandidate.InvoiceWithheldIsr), nameof(RentalLinkedIncomeCandidate.InvoiceWithheldVat)]);
+            foreach (var row in rows.EnumerateArray()) Closed(row, [nameof(RentalLinkedIncomeRowInput.DecisionId), nameof(RentalLinkedIncomeRowInput.IncomeWithoutVat), nameof(RentalLinkedIncomeRowInput.VatTransferred), nameof(RentalLinkedIncomeRowInput.WithheldIsr), nameof(RentalLinkedIncomeRowInput.VatWithheld), nameof(RentalLinkedIncomeRowInput.PropertyReference), nameof(RentalLinkedIncomeRowInput.Reason)]);
+            T Read<T>(JsonElement parent, string name) => parent.GetProperty(name).Deserialize<T>() ?? throw new InvalidDataException("Campo nulo en la captura.");
+            var capture = new SavedRentalLinkedIncomeCapture(Read<int>(root, nameof(SavedRentalLinkedIncomeCapture.FormatVersion)),
+                new TaxpayerProfile(Read<string>(profile, nameof(TaxpayerProfile.Rfc)), Read<TaxpayerKind>(profile, nameof(TaxpayerProfile.Kind)), Read<int>(profile, nameof(TaxpayerProfile.Year)), Read<int>(profile, nameof(TaxpayerProfile.Month))),
+                Read<string>(root, nameof(SavedRentalLinkedIncomeCapture.ContextSha256)), Read<string>(root, nameof(SavedRentalLinkedIncomeCapture.SourceContextSha256)),
+                Read<string>(root, nameof(SavedRentalLinkedIncomeCapture.BridgeVersion)), Read<string>(root, nameof(SavedRentalLinkedIncomeCapture.WorkingPaperVersion)),
+                Read<string>(root, nameof(SavedRentalLinkedIncomeCapture.TaxRuleVersion)), Read<string>(root, nameof(SavedRentalLinkedIncomeCapture.TariffSourceSha256)),
+                Read<RentalLinkedIncomeCandidate[]>(root, nameof(SavedRentalLinkedIncomeCapture.Sources)), Read<RentalLinkedIncomeRowInput[]>(root, nameof(SavedRentalLinkedIncomeCapture.Rows)),
+                Read<decimal>(root, nameof(SavedRentalLinkedIncomeCapture.ReviewedPredial)), Read<string>(root, nameof(SavedRentalLinkedIncomeCapture.Actor)),
+                Read<string>(root, nameof(SavedRentalLinkedIncomeCapture.Reason)), Read<DateTimeOffset>(root, nameof(SavedRentalLinkedIncomeCapture.SavedUtc)));
+            Validate(capture); return capture;
+        }
+        catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidOperationException or FormatException)
+        { throw new InvalidDataException("Captura de fuentes seleccionadas incompatible o inconsistente; ausencia no es cero.", exception); }
+    }
     private static void Closed(JsonElement element, string[] fields)
     {
         if (element.ValueKind != JsonValueKind.Object) throw new InvalidDataException("Objeto requerido en la captura."); var missing = fields.ToHashSet(StringComparer.Ordinal);
