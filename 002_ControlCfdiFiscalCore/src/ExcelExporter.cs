@@ -89,8 +89,11 @@ public static partial class ExcelExporter
     }
 
     static void Report(Stream stream, IEnumerable<Pm601ReportTable> tables, string module, string rfc, string company, string period, string state, string rules, DateTimeOffset generated)
+        => Fiscal601ReportWorkbook.Write(stream, Sheets([], tables, module, rfc, company, period, state, rules, generated), module + " · " + rfc + " · " + period);
+
+    /// <summary>Appends one sheet per report table to sheets and returns the list.</summary>
+    internal static List<Fiscal601Sheet> Sheets(List<Fiscal601Sheet> sheets, IEnumerable<Pm601ReportTable> tables, string module, string rfc, string company, string period, string state, string rules, DateTimeOffset generated)
     {
-        var sheets = new List<Fiscal601Sheet>();
         foreach (var table in tables)
         {
             var rows = table.CopyRows();
@@ -102,7 +105,7 @@ public static partial class ExcelExporter
             for (int i = 0; i < rows.Length; i++) sheet.Add(i == 0 ? Fiscal601RowKind.Header : Fiscal601RowKind.Normal, rows[i]);
             sheets.Add(sheet);
         }
-        Fiscal601ReportWorkbook.Write(stream, sheets, module + " · " + rfc + " · " + period);
+        return sheets;
     }
 
     /// <summary>Excel sheet names: at most 31 characters, no []:*?/\ and unique without regard to case.</summary>
