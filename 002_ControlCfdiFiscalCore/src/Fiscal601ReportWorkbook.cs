@@ -41,7 +41,7 @@ internal static class Fiscal601ReportWorkbook
             throw new ArgumentException("Nombre de hoja inválido o repetido.");
         var office = OfficeReportBrand.Current();
         using var zip = new ZipArchive(stream, ZipArchiveMode.Create, true);
-        void Part(string path, XElement root) { using var entry = zip.CreateEntry(path, CompressionLevel.Optimal).Open(); new XDocument(new XDeclaration("1.0", "UTF-8", "yes"), root).Save(entry, SaveOptions.DisableFormatting); }
+        void Part(string path, XElement root) { using var entry = zip.CreateEntry(path, CompressionLevel.Optimal).Open(); using var writer = System.Xml.XmlWriter.Create(entry, new System.Xml.XmlWriterSettings { Encoding = new UTF8Encoding(false) }); new XDocument(new XDeclaration("1.0", "UTF-8", "yes"), root).Save(writer); }
         var range = Enumerable.Range(1, sheets.Count).ToArray();
         Part("[Content_Types].xml", new XElement(T + "Types",
             new XElement(T + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")),
