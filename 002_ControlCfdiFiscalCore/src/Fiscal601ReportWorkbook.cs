@@ -87,7 +87,8 @@ internal static class Fiscal601ReportWorkbook
                 var element = Cell(reference, cell.Value, Style(row.Kind, cell));
                 if (element is null) continue;
                 cells.Add(element);
-                if (cell.Location is { Length: > 0 } location) links.Add(new XElement(S + "hyperlink", new XAttribute("ref", reference), new XAttribute("location", location), new XAttribute("display", Clean(Text(cell.Value)))));
+                // A bare sheet name as location points to that sheet's A1.
+                if (cell.Location is { Length: > 0 } location) links.Add(new XElement(S + "hyperlink", new XAttribute("ref", reference), new XAttribute("location", location.Contains('!') ? location : "'" + location.Replace("'", "''") + "'!A1"), new XAttribute("display", Clean(Text(cell.Value)))));
                 // Merged text rows do not widen their first column.
                 if (!row.Merge) widths[c] = Math.Max(widths.GetValueOrDefault(c), Math.Min(60, Text(cell.Value is Fiscal601Formula f ? f.Cached : cell.Value).Length + 2));
             }
