@@ -15,7 +15,6 @@ namespace ControlCfdiFiscal;
 
 internal sealed partial class SatBatchWindow : Window
 {
-    private readonly ObservableCollection<SatBatchRow> rows = new();
     private readonly DataGrid table = new()
     {
         AutoGenerateColumns = false,
@@ -70,9 +69,7 @@ internal sealed partial class SatBatchWindow : Window
     private readonly Button open = new() { Content = "Abrir resultados" };
     private readonly Button publishLocal = new() { Content = "Publicar XML ya descargados" };
     private readonly DispatcherTimer pulse = new() { Interval = TimeSpan.FromSeconds(1) };
-    private readonly HashSet<SatBatchRow> subscribedRows = new();
     private string activePhaseText = "";
-    internal readonly List<OrganizedOutputResult> PreloadOutputs = new();
     private DateTime filesCheckedUtc = DateTime.MinValue;
     private string filesCheckedFor = "";
     private readonly SavedFielCatalog savedCatalog;

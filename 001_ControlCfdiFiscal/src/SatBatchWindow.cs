@@ -7,8 +7,6 @@ using MediaColor = System.Windows.Media.Color;
 using MediaColors = System.Windows.Media.Colors;
 using MediaBrush = System.Windows.Media.SolidColorBrush;
 using Threading = System.Windows.Threading;
-using static ControlCfdiFiscal.WindowChrome;
-using static ControlCfdiFiscal.SatBatchResources;
 
 namespace ControlCfdiFiscal;
 
@@ -19,16 +17,6 @@ internal sealed partial class SatBatchWindow : Window
     /// replaced.
     /// </summary>
     private readonly ObservableCollection<SatBatchRow> rows = [];
-    private readonly DataGrid table;
-    private readonly ComboBox period;
-    private readonly DatePicker from, through;
-    private readonly StackPanel dates;
-    private readonly TextBox destination;
-    private readonly CheckBox consent, reviewedMissing, generatePdf;
-    private readonly TextBlock selectionInfo, count, periodInfo, status, activity;
-    private readonly Button add, edit, remove, load, reset, importExcel, choose, recover305,
-        savedRfcs, saveSelected, start, stop, open, publishLocal;
-    private readonly Threading.DispatcherTimer pulse;
     /// <summary>
     /// Stays null until a batch has been assigned.
     /// </summary>
@@ -41,11 +29,8 @@ internal sealed partial class SatBatchWindow : Window
     /// appears at most once.
     /// </summary>
     private readonly HashSet<SatBatchRow> subscribedRows = [];
-    private readonly SavedFielCatalog savedCatalog;
-    private readonly SatBatchRuntime runtime;
     private DateTimeOffset? lastOperationUtc;
     private long scopeRevision;
-    private string activePhaseText = "";
     private bool publishedResultsKnown;
     /// <summary>
     /// MinValue stands for no local proof recorded yet, so any elapsed-time check against it counts
@@ -59,8 +44,6 @@ internal sealed partial class SatBatchWindow : Window
     private bool startingExecution;
     private string? recoveryContinuationRoot;
 
-    private DateTime filesCheckedUtc;
-    private string filesCheckedFor = "";
     private bool filesOnDisk;
     /// <summary>
     /// The property is get-only, so the list instance never changes, but callers can still add or

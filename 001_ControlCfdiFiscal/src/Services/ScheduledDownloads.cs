@@ -5,6 +5,10 @@ namespace ControlCfdiFiscal.Services;
 
 internal enum ScheduledFrequency
 {
+    /// <summary>
+    /// Frequencies are stored as their names' numeric values, so reordering members changes how
+    /// saved plans read back.
+    /// </summary>
     Daily,
     Weekly,
     Monthly
@@ -27,7 +31,10 @@ internal enum ScheduledOutcome
     WaitingSat,
     Review,
     Paused,
-    Finished
+    Finished,
+    Idle,
+    Conflict,
+    Disabled
 }
 
 /// <summary>

@@ -3,38 +3,6 @@ using ControlCfdiFiscal.Core;
 
 namespace ControlCfdiFiscal.Services;
 
-/// <summary>Frecuencia de una única descarga SAT existente.</summary>
-public enum ScheduledFrequency
-{
-    /// <summary>
-    /// Frequencies are stored as their names' numeric values, so reordering members changes how
-    /// saved plans read back.
-    /// </summary>
-    Daily,
-    Weekly,
-    Monthly
-}
-
-/// <summary>Rango de fechas state-free usado cada vez que vence la programación.</summary>
-public enum ScheduledPeriod
-{
-    PreviousDay,
-    PreviousWeek,
-    PreviousMonth,
-    CurrentMonthToDate
-}
-
-/// <summary>Resultado recordado para la sesión y la UI local.</summary>
-public enum ScheduledOutcome
-{
-    Idle,
-    Running,
-    Conflict,
-    Success,
-    PartialFailure,
-    Disabled
-}
-
 /// <summary>
 /// Estado local mínimo protegido por la cuenta Windows. Carece de carpetas,
 /// fecha inicial, última época y credenciales; toda consulta se revalida juntos.
