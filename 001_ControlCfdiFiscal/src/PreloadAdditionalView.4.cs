@@ -6,7 +6,7 @@ using System.Linq;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using ConceptExcel601;
+using static ConceptExcel601;
 using ControlCfdiFiscal.Core.PreloadProfiles;
 
 public sealed partial class PreloadAdditionalView : UserControl

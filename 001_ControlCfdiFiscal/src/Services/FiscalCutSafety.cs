@@ -1,5 +1,3 @@
-using ControlCfdiFiscal.Storage;
-using static ControlCfdiFiscal.Storage.JsonFiles;
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;

@@ -30,7 +30,7 @@ internal sealed class GeneralSatExcelCoordinator(
 
     internal GeneralSatExcelResult ExportNew(
         string destination,
-        GeneralExcelFormat format = GeneralExcelFormat.Compact,
+        GeneralExcelFormat format = GeneralExcelFormat.Summary,
         CancellationToken cancellation = default,
         Action<int>? progress = null)
     {

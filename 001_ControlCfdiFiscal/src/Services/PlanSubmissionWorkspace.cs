@@ -54,7 +54,7 @@ internal sealed class PlanSubmissionWorkspace
         string encryptedPlan,
         ControlCfdiFiscal.Core.SatDownloadDirection direction,
         ControlCfdiFiscal.Core.SatRequestedDocumentState
-            state = ControlCfdiFiscal.Core.SatRequestedDocumentState.All,
+            state = ControlCfdiFiscal.Core.SatRequestedDocumentState.Todos,
         string? testRoot = null)
     {
         var plan = new EncryptedSatPlanStore().Load(encryptedPlan);

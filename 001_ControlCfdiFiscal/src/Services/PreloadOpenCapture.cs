@@ -1,8 +1,8 @@
-using Core = ControlCfdiFiscal.Core.PreloadProfiles;
+using Profiles = ControlCfdiFiscal.Core.PreloadProfiles;
 
 namespace ControlCfdiFiscal.Services;
 
 /// <summary>
 /// Pairs a preload context with its year capture.
 /// </summary>
-public sealed record PreloadOpenCapture(Core.PreloadContext Context, Core.PreloadYearCapture Capture);
+public sealed record PreloadOpenCapture(Profiles.PreloadContext Context, Profiles.PreloadYearCapture Capture);

@@ -1,4 +1,4 @@
-using ControlCfdiFiscal.Core.Models;
+using ControlCfdiFiscal.Core;
 using System.Collections.Concurrent;
 
 namespace ControlCfdiFiscal.Services

@@ -1,4 +1,4 @@
-using ControlCfdiFiscal.Core.Models;
+using ControlCfdiFiscal.Core;
 
 namespace ControlCfdiFiscal.Services
 {

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Security;
 using ControlCfdiFiscal.Core;
-using ControlCfdiFiscal.Workers;
 using System.Security.Cryptography;
 
 namespace ControlCfdiFiscal.Services;

@@ -1,5 +1,4 @@
 using ControlCfdiFiscal.Core;
-using ControlCfdiFiscal.Models;
 
 namespace ControlCfdiFiscal.Services;
 
