@@ -281,7 +281,7 @@ public sealed partial class Pm601View : UserControl
             var snapshot = await System.Threading.Tasks.Task.Run(()=>ExcelExporter.CreatePm601Report(session));
             // The tables are tagged with the RFC, period, rules, generation time and a hash of the
             // same tables, so the exported pages carry the fingerprint of their own content.
-            var report=snapshot with{Tables=FiscalUi.IdentifyTables(snapshot.Tables,snapshot.Rfc,snapshot.Period,snapshot.Rules,snapshot.GeneratedUtc,FiscalUi.HashTables(snapshot.Tables))};
+            var report=snapshot with{Tables=FiscalUi.IdentifyTables(snapshot.Tables,snapshot.Rfc,snapshot.Period,snapshot.Rules,snapshot.GeneratedUtc,FiscalUi.ReportFingerprint(snapshot.Tables))};
             // Checked after the background snapshot and before any file is written, so a context
             // change during the snapshot produces no report.
             if(ReadProfile()!=session.Dossier.Profile) throw new ArgumentException("Cambió el contexto; no se exportó.");
