@@ -41,7 +41,7 @@ public sealed class CoverageReviewWindow : Window
         // Enabling requires an idle model, a prepared candidate, a chosen extent, consent and a
         // non-blank reason; the NoMaterialRecordsDeclared extent is also refused when the snapshot
         // holds zero references, so an empty month can only document gaps.
-        void Update() => add.IsEnabled = !model.IsBusy && candidate is not null && extent.SelectedItem is CoverageReviewExtent extentValue && !(extentValue == CoverageReviewExtent.NoMaterialRecordsDeclared && candidate.Snapshot.References.Count == 0) && consent.IsChecked == true && !string.IsNullOrWhiteSpace(reason.Text);
+        void Update() => add.IsEnabled = !model.IsBusy && candidate is not null && extent.SelectedItem is CoverageReviewExtent extentValue && !(extentValue == CoverageReviewExtent.ReferenciasLocalesRevisadas && candidate.Snapshot.References.Count == 0) && consent.IsChecked == true && !string.IsNullOrWhiteSpace(reason.Text);
         // Refresh first clears the candidate, consent, preview, history and detail, so a failed
         // prepare leaves nothing stale that add or cancel could act on. An ArgumentException is
         // shown in the status line instead of propagating, and Update still runs afterwards.
@@ -51,7 +51,7 @@ public sealed class CoverageReviewWindow : Window
         month.SelectionChanged += (_,_) => Refresh(); obligation.SelectionChanged += (_,_) => Refresh(); extent.SelectionChanged += (_,_) => { consent.IsChecked = false; Update(); }; reason.TextChanged += (_,_) => { consent.IsChecked = false; Update(); };
         consent.Checked += (_,_)=>Update(); consent.Unchecked += (_,_)=>Update();
         // Cancel is enabled only for entries not already Voided, and only while the model is idle.
-        history.SelectionChanged += (_,_) => { var choice = history.SelectedItem as HistoryChoice; cancel.IsEnabled = !model.IsBusy && choice is not null && choice.Value.State != CoverageReviewState.Voided; detail.Text = choice is null ? "" : $"{choice.Value.Detail}\n{choice.Value.Review.Extent} · Motivo: {choice.Value.Review.Reason}\nRegistró: {choice.Value.Review.Actor} · UTC {choice.Value.Review.RecordedUtc:O}\nContexto: {choice.Value.Review.Source.ContextSha256}"; };
+        history.SelectionChanged += (_,_) => { var choice = history.SelectedItem as HistoryChoice; cancel.IsEnabled = !model.IsBusy && choice is not null && choice.Value.State != CoverageReviewState.Anulada; detail.Text = choice is null ? "" : $"{choice.Value.Detail}\n{choice.Value.Review.Extent} · Motivo: {choice.Value.Review.Reason}\nRegistró: {choice.Value.Review.Actor} · UTC {choice.Value.Review.RecordedUtc:O}\nContexto: {choice.Value.Review.Source.ContextSha256}"; };
         // The guards are rechecked on click, not trusted from IsEnabled. If registration throws,
         // the candidate is dropped and consent cleared, which disables add until Refresh prepares
         // a new one.
@@ -63,7 +63,7 @@ public sealed class CoverageReviewWindow : Window
         // Setting the selections fires SelectionChanged, which already refreshes. The final
         // explicit Refresh covers the case where model.Month is not in the list and no change
         // event fires.
-        month.SelectedItem = model.Month; obligation.SelectedItem = CoverageObligation.IsrMonthly; extent.SelectedItem = CoverageReviewExtent.MaterialInvoicesLocated; Refresh();
+        month.SelectedItem = model.Month; obligation.SelectedItem = CoverageObligation.Isr; extent.SelectedItem = CoverageReviewExtent.FaltantesDocumentados; Refresh();
     }
 
     /// <summary>

@@ -57,11 +57,11 @@ public sealed class FiscalProposalWindow : Window
         {
             ItemsSource = new[]
             {
-                new TreatmentChoice(ProposedFiscalTreatment.IsrIncome, "Ingreso ISR — propuesta por revisar"),
-                new TreatmentChoice(ProposedFiscalTreatment.IsrDeduction, "Deducción ISR — propuesta por revisar"),
-                new TreatmentChoice(ProposedFiscalTreatment.IvaTransferredPendingProration, "IVA trasladado — propuesta por revisar"),
-                new TreatmentChoice(ProposedFiscalTreatment.IvaCreditablePendingProration, "IVA acreditable — propuesta por revisar"),
-                new TreatmentChoice(ProposedFiscalTreatment.Excluded, "No incluir — propuesta por revisar")
+                new TreatmentChoice(ProposedFiscalTreatment.IngresoIsr, "Ingreso ISR — propuesta por revisar"),
+                new TreatmentChoice(ProposedFiscalTreatment.DeduccionIsr, "Deducción ISR — propuesta por revisar"),
+                new TreatmentChoice(ProposedFiscalTreatment.IvaTrasladado, "IVA trasladado — propuesta por revisar"),
+                new TreatmentChoice(ProposedFiscalTreatment.IvaAcreditable, "IVA acreditable — propuesta por revisar"),
+                new TreatmentChoice(ProposedFiscalTreatment.NoIncluir, "No incluir — propuesta por revisar")
             }
         };
         panel.Children.Add(treatment);
@@ -170,17 +170,17 @@ public sealed class FiscalProposalWindow : Window
             var selected = history.SelectedItem as HistoryChoice;
             // Only voided proposals lose the void action. Any other state can still be voided, and
             // the history keeps the voided entry rather than removing it.
-            cancel.IsEnabled = selected is not null && selected.View.State != FiscalProposalState.Voided;
+            cancel.IsEnabled = selected is not null && selected.View.State != FiscalProposalState.Anulada;
             // The allocation ledger opens for any IVA proposal whatever its state, so past
             // allocations of voided proposals stay reviewable. Preparing a new allocation below
             // also requires the Pending state.
             ledger.IsEnabled = !model.IsBusy && selected is not null
-                && selected.View.Proposal.Treatment is ProposedFiscalTreatment.IvaTransferredPendingProration
-                    or ProposedFiscalTreatment.IvaCreditablePendingProration;
+                && selected.View.Proposal.Treatment is ProposedFiscalTreatment.IvaTrasladado
+                    or ProposedFiscalTreatment.IvaAcreditable;
             allocation.IsEnabled = !model.IsBusy && selected is not null
-                && selected.View.State == FiscalProposalState.Pending
-                && selected.View.Proposal.Treatment is ProposedFiscalTreatment.IvaTransferredPendingProration
-                    or ProposedFiscalTreatment.IvaCreditablePendingProration;
+                && selected.View.State == FiscalProposalState.PendienteDeRevisionFiscal
+                && selected.View.Proposal.Treatment is ProposedFiscalTreatment.IvaTrasladado
+                    or ProposedFiscalTreatment.IvaAcreditable;
             detail.Text = selected is null
                 ? ""
                 : $"{selected.View.Detail}\nID {selected.View.Proposal.Id} · Motivo: {selected.View.Proposal.Reason}\nResponsable: {selected.View.Proposal.Actor} · UTC {selected.View.Proposal.RecordedUtc:O}";

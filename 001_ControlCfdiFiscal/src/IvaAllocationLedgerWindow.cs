@@ -102,7 +102,7 @@ public sealed class IvaAllocationLedgerWindow : Window
             register.IsEnabled = !model.IsBusy && draft is not null && consent.IsChecked == true;
             // Voided records stay listed for history but can never be voided again, and a blank or
             // whitespace-only reason keeps the button off.
-            cancel.IsEnabled = !model.IsBusy && history.SelectedItem is Choice { View.State: not IvaAllocationState.Voided } && voidConsent.IsChecked == true && !string.IsNullOrWhiteSpace(reason.Text);
+            cancel.IsEnabled = !model.IsBusy && history.SelectedItem is Choice { View.State: not IvaAllocationState.Anulada } && voidConsent.IsChecked == true && !string.IsNullOrWhiteSpace(reason.Text);
         }
 
         void Refresh()

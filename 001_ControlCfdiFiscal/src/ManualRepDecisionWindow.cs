@@ -60,7 +60,7 @@ public sealed class ManualRepDecisionWindow : Window
         consent.Checked += (_, _) => Validate(); consent.Unchecked += (_, _) => Validate();
         // Only non-cancelled links can be voided. Voiding an already cancelled entry would add
         // nothing, since the history keeps it either way.
-        history.SelectionChanged += (_, _) => { var selected = history.SelectedItem as HistoryChoice; historyDetail.Text = selected is null ? "Selecciona un vínculo." : $"{selected.View.Detail}\nConfirmó {selected.View.Decision.Actor} · Motivo original: {selected.View.Decision.Reason}"; cancel.IsEnabled = selected is not null && selected.View.State != ManualRepDecisionState.Cancelled; };
+        history.SelectionChanged += (_, _) => { var selected = history.SelectedItem as HistoryChoice; historyDetail.Text = selected is null ? "Selecciona un vínculo." : $"{selected.View.Detail}\nConfirmó {selected.View.Decision.Actor} · Motivo original: {selected.View.Decision.Reason}"; cancel.IsEnabled = selected is not null && selected.View.State != ManualRepDecisionState.Anulada; };
         // Re-checks consent and the candidate type even though the button state already implies
         // them. The reason is cleared before Reset, because Reset does not touch the text box.
         confirm.Click += (_, _) => { if (consent.IsChecked != true || candidates.SelectedItem is not ManualRepCandidate candidate) return; try { model.ConfirmRepDecision(evidence.Id, candidate, reason.Text); status.Text = model.Status; reason.Clear(); Reset(); } catch (ArgumentException ex) { status.Text = ex.Message; consent.IsChecked = false; } };

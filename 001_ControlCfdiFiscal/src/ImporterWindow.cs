@@ -1,0 +1,200 @@
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using ControlCfdiFiscal.Core;
+using ControlCfdiFiscal.Services;
+using ControlCfdiFiscal.ViewModels;
+
+namespace ControlCfdiFiscal;
+
+/// <summary>
+/// Main window of the importer: the working dossier with its document grid, and the hub that
+/// opens every other screen. It answers the model's questions with Windows dialogs.
+/// </summary>
+public sealed class ImporterWindow : Window, IUserDialogs
+{
+    private readonly MainViewModel model;
+    private readonly WrapPanel hub = new();
+
+    public ImporterWindow()
+    {
+        model = new MainViewModel(this);
+        DataContext = model;
+        Title = "Importador CFDI · Control CFDI Fiscal";
+        Width = 1180; Height = 860; MinWidth = 640; MinHeight = 480;
+        MainWindowShortcuts.Attach(this, model);
+
+        var layout = new Grid { Margin = new Thickness(16) };
+        void Row(UIElement element)
+        {
+            layout.RowDefinitions.Add(new RowDefinition());
+            Grid.SetRow(element, layout.RowDefinitions.Count - 1);
+            layout.Children.Add(element);
+        }
+        var heading = new StackPanel();
+        heading.Children.Add(new TextBlock { Text = "Importador CFDI", FontSize = 24, FontWeight = FontWeights.SemiBold });
+        heading.Children.Add(Bound(new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8) }, TextBlock.TextProperty, nameof(MainViewModel.DossierName)));
+        Row(heading);
+
+        // Profile of a new dossier; an open dossier keeps its own profile until "Nuevo expediente".
+        var profile = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+        BindingOperations.SetBinding(profile, IsEnabledProperty, new Binding(nameof(MainViewModel.CanEditProfile)));
+        Field(profile, "RFC del expediente", Bound(new TextBox { MinWidth = 150, MaxLength = 13, CharacterCasing = CharacterCasing.Upper }, TextBox.TextProperty, nameof(MainViewModel.Rfc)));
+        Field(profile, "Tipo de persona", Bound(new ComboBox { ItemsSource = model.Kinds, MinWidth = 140 }, ComboBox.SelectedItemProperty, nameof(MainViewModel.Kind)));
+        Field(profile, "Ejercicio", Bound(new TextBox { MinWidth = 70, MaxLength = 4 }, TextBox.TextProperty, nameof(MainViewModel.Year)));
+        Field(profile, "Mes", Bound(new ComboBox { ItemsSource = model.Months, DisplayMemberPath = nameof(MonthChoice.Name), SelectedValuePath = nameof(MonthChoice.Number), MinWidth = 130 }, ComboBox.SelectedValueProperty, nameof(MainViewModel.Month)));
+        Row(profile);
+
+        var actions = new WrapPanel();
+        Command(actions, "Importar XML o ZIP…", model.ImportFilesCommand);
+        Command(actions, "Importar carpeta…", model.ImportFolderCommand);
+        Command(actions, "Abrir expediente (Ctrl+O)", model.OpenCommand);
+        Command(actions, "Guardar expediente (Ctrl+S)", model.SaveCommand);
+        Command(actions, "Abrir respaldo portable (Ctrl+Shift+O)", model.OpenPortableCommand);
+        Command(actions, "Exportar respaldo portable (Ctrl+Shift+S)", model.ExportPortableCommand);
+        Command(actions, "Exportar Excel…", model.ExportExcelCommand);
+        Command(actions, "Releer XML con el lector actual", model.RereadCommand);
+        Command(actions, "Nuevo expediente", model.NewCommand);
+        Row(actions);
+
+        var grid = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true, MaxHeight = 380, MinHeight = 160, Margin = new Thickness(0, 8, 0, 8), SelectionMode = DataGridSelectionMode.Single };
+        foreach (var (header, path) in new[] { ("UUID", nameof(DocumentRow.Uuid)), ("Archivo", nameof(DocumentRow.FileName)), ("Dirección", nameof(DocumentRow.Direction)),
+            ("Tipo", nameof(DocumentRow.Type)), ("Fecha", nameof(DocumentRow.Date)), ("Moneda", nameof(DocumentRow.Currency)), ("Total", nameof(DocumentRow.Total)),
+            ("Revisión", nameof(DocumentRow.Review)), ("Incidencias", nameof(DocumentRow.Incidences)) })
+            grid.Columns.Add(new DataGridTextColumn { Header = header, Binding = new Binding(path) { StringFormat = path == nameof(DocumentRow.Date) ? "yyyy-MM-dd" : null } });
+        grid.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(MainViewModel.Rows)));
+        grid.SetBinding(System.Windows.Controls.Primitives.Selector.SelectedItemProperty, new Binding(nameof(MainViewModel.Selected)) { Mode = BindingMode.TwoWay });
+        Row(grid);
+
+        // Actions on the selected CFDI: review state with reason, SAT status, manual payment evidence.
+        var selection = new WrapPanel();
+        var review = new ComboBox { ItemsSource = Enum.GetValues<ReviewState>(), MinWidth = 120 };
+        var reason = new TextBox { MinWidth = 280, MaxLength = 500 };
+        Field(selection, "Estado de revisión", review);
+        Field(selection, "Motivo del cambio", reason);
+        Button("Aplicar revisión", selection, () =>
+        {
+            if (review.SelectedItem is not ReviewState state) return;
+            try { model.SetReview(state, reason.Text); reason.Clear(); }
+            catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { MessageBox.Show(this, ex.Message, "Revisión", MessageBoxButton.OK, MessageBoxImage.Warning); }
+        });
+        Command(selection, "Consultar estatus SAT", model.QuerySatCommand);
+        Button("Evidencia manual de cobro/pago", selection, () => { if (model.Selected is { } row) new ManualPaymentWindow(model, row.Entry) { Owner = this }.ShowDialog(); });
+        Row(selection);
+
+        var sat = new StackPanel { Margin = new Thickness(0, 8, 0, 8) };
+        sat.Children.Add(Bound(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, nameof(MainViewModel.SatSummary)));
+        sat.Children.Add(Bound(new DataGrid { IsReadOnly = true, MaxHeight = 160 }, ItemsControl.ItemsSourceProperty, nameof(MainViewModel.SatAttempts)));
+        Row(sat);
+
+        Row(Bound(new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 12), Foreground = System.Windows.Media.Brushes.DarkSlateBlue }, TextBlock.TextProperty, nameof(MainViewModel.Status)));
+
+        Row(new TextBlock { Text = "Pantallas", FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 12, 0, 6) });
+        Row(hub);
+        // One line per first-level screen.
+        Hub("Conciliación documental de pagos", () => new PaymentReconciliationWindow(model.PaymentReconciliation(), true, false) { Owner = this }.ShowDialog());
+        Hub("Revisión local de cobertura", () => new CoverageReviewWindow(model) { Owner = this }.ShowDialog());
+        Hub("Guía visual", () => VisualGuide.Open(this));
+
+        Content = layout;
+        ImporterWindowAccessibility.Attach(this, layout);
+    }
+
+    private void Hub(string caption, Action open) => Button(caption, hub, () =>
+    {
+        try { open(); }
+        catch (ArgumentException ex) { MessageBox.Show(this, ex.Message, caption, MessageBoxButton.OK, MessageBoxImage.Information); }
+    });
+
+    private static void Field(Panel panel, string caption, Control input)
+    {
+        panel.Children.Add(new TextBlock { Text = caption, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 6) });
+        input.Margin = new Thickness(0, 0, 14, 6);
+        panel.Children.Add(input);
+    }
+
+    private static void Command(Panel panel, string caption, System.Windows.Input.ICommand command) =>
+        panel.Children.Add(new Button { Content = caption, Command = command, Padding = new Thickness(10, 5, 10, 5), Margin = new Thickness(0, 0, 8, 6) });
+
+    private static void Button(string caption, Panel panel, Action action)
+    {
+        var button = new Button { Content = caption, Padding = new Thickness(10, 5, 10, 5), Margin = new Thickness(0, 0, 8, 6) };
+        button.Click += (_, _) => action();
+        panel.Children.Add(button);
+    }
+
+    private static T Bound<T>(T element, DependencyProperty property, string path) where T : FrameworkElement
+    {
+        element.SetBinding(property, new Binding(path) { Mode = property == TextBlock.TextProperty || property == ItemsControl.ItemsSourceProperty ? BindingMode.OneWay : BindingMode.TwoWay });
+        return element;
+    }
+
+    private string[] Pick(string filter, bool many)
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = filter, Multiselect = many, CheckFileExists = true };
+        return dialog.ShowDialog(this) == true ? dialog.FileNames : [];
+    }
+
+    private string SelectFolder(string title)
+    {
+        var dialog = new Microsoft.Win32.OpenFolderDialog { Title = title };
+        return dialog.ShowDialog(this) == true ? dialog.FolderName : "";
+    }
+
+    private string Save(string title, string filter, string suggestedName)
+    {
+        var dialog = new Microsoft.Win32.SaveFileDialog { Title = title, Filter = filter, FileName = suggestedName, OverwritePrompt = true };
+        return dialog.ShowDialog(this) == true ? dialog.FileName : "";
+    }
+
+    public string[] SelectXmlFiles() => Pick("XML o ZIP de CFDI (*.xml;*.zip)|*.xml;*.zip", true);
+    public string SelectXmlFolder() => SelectFolder("Carpeta con XML o ZIP de CFDI");
+    public string SaveDossier(string suggestedName) => Save("Guardar expediente", "Expediente cifrado (*.cff)|*.cff", suggestedName);
+    public string OpenDossier() => Pick("Expediente cifrado (*.cff)|*.cff", false).FirstOrDefault() ?? "";
+    public string SaveExcel(string suggestedName) => Save("Exportar Excel", "Libro de Excel (*.xlsx)|*.xlsx", suggestedName);
+    public string SelectPortablePath(bool exporting) => exporting
+        ? Save("Exportar respaldo portable", "Respaldo portable (*.cfb)|*.cfb", "Respaldo-expediente.cfb")
+        : Pick("Respaldo portable (*.cfb)|*.cfb|Todos los archivos (*.*)|*.*", false).FirstOrDefault() ?? "";
+
+    public bool ConfirmReplaceSession() => MessageBox.Show(this,
+        "¿Cerrar el expediente abierto? Los cambios que no hayas guardado se perderán.", "Reemplazar expediente",
+        MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes;
+
+    public bool ConfirmSatQuery() => MessageBox.Show(this,
+        "Se enviarán al SAT el UUID, los RFC y el total del CFDI seleccionado para consultar su estatus. La respuesta no acredita deducibilidad. ¿Continuar?",
+        "Consultar estatus SAT", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes;
+
+    /// <summary>
+    /// The password is copied out of the PasswordBox's protected buffer into a char array the model
+    /// clears after use; exporting asks twice. Cancel or a mismatch returns an empty array.
+    /// </summary>
+    public char[] RequestPortablePassword(bool exporting)
+    {
+        var panel = new StackPanel { Margin = new Thickness(16) };
+        var first = new PasswordBox();
+        var second = new PasswordBox();
+        panel.Children.Add(new TextBlock { Text = exporting ? "Contraseña del respaldo (guárdala: sin ella no se puede abrir)" : "Contraseña del respaldo", TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(first);
+        if (exporting) { panel.Children.Add(new TextBlock { Text = "Repite la contraseña", Margin = new Thickness(0, 8, 0, 0) }); panel.Children.Add(second); }
+        var ok = new Button { Content = "Aceptar", IsDefault = true, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 12, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        panel.Children.Add(ok);
+        var dialog = new Window { Title = "Respaldo portable", Owner = this, Width = 420, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = panel };
+        ok.Click += (_, _) => dialog.DialogResult = true;
+        dialog.Loaded += (_, _) => first.Focus();
+        if (dialog.ShowDialog() != true) return [];
+        if (exporting && first.Password != second.Password)
+        {
+            MessageBox.Show(this, "Las contraseñas no coinciden.", "Respaldo portable", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return [];
+        }
+        var pointer = Marshal.SecureStringToGlobalAllocUnicode(first.SecurePassword);
+        try
+        {
+            var password = new char[first.SecurePassword.Length];
+            Marshal.Copy(pointer, password, 0, password.Length);
+            return password;
+        }
+        finally { Marshal.ZeroFreeGlobalAllocUnicode(pointer); }
+    }
+}
