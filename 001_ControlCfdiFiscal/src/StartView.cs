@@ -108,7 +108,7 @@ public sealed class StartView : UserControl {
                 // The RFC is trimmed and upper-cased before validation, so " abc " is validated
                 // and stored as "ABC".
                 var profile = new TaxpayerProfile(rfc.Text.Trim().ToUpperInvariant(),
-                    module is 0 or 2 ? TaxpayerKind.LegalEntity : TaxpayerKind.Individual,
+                    module is 0 or 2 ? TaxpayerKind.PersonaMoral : TaxpayerKind.PersonaFisica,
                     (int)year.SelectedItem!, (int)((FiscalUi.Option)month.SelectedItem).Value);
                 // Validation failures become ArgumentException, so they appear through the same
                 // error path as any other failure.
@@ -208,7 +208,7 @@ public sealed class StartView : UserControl {
         try {
             var module = (int)((FiscalUi.Option)regime.SelectedItem).Value;
             var profile = new TaxpayerProfile(rfc.Text.Trim().ToUpperInvariant(),
-                module is 0 or 2 ? TaxpayerKind.LegalEntity : TaxpayerKind.Individual,
+                module is 0 or 2 ? TaxpayerKind.PersonaMoral : TaxpayerKind.PersonaFisica,
                 (int)year.SelectedItem!, (int)((FiscalUi.Option)month.SelectedItem).Value);
             string? reason = profile.Validate();
             if (reason != null) {

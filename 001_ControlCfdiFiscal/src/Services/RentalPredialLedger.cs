@@ -47,7 +47,7 @@ public static class RentalPredialLedger
 
     public static void Validate(RentalPredialBook book)
     {
-        ArgumentNullException.ThrowIfNull(book); ArgumentNullException.ThrowIfNull(book.Identity); book.Identity.Validate(book.Year); At(book.CreatedUtc, DateTimeOffset.MinValue);
+        ArgumentNullException.ThrowIfNull(book); ArgumentNullException.ThrowIfNull(book.Identity); book.Identity.Validate(book.Year, 1); At(book.CreatedUtc, DateTimeOffset.MinValue);
         // Void counts cannot exceed their targets because ValidateVoids rejects a second void for
         // the same target.
         if (book.Id == Guid.Empty || book.Receipts.Count > MaxReceipts || book.Allocations.Count > MaxAllocations || book.ReceiptVoids.Count > book.Receipts.Count || book.AllocationVoids.Count > book.Allocations.Count) throw new ArgumentException("Identidad o tamaño del registro incompatible.");
@@ -97,7 +97,7 @@ public static class RentalPredialLedger
                 throw new ArgumentException("El historial contenía recibos simultáneos con la misma identidad o PDF.");
             }
             var replay = new Dictionary<Guid,RentalPredialAllocation>(); var history = book.Allocations.Where(x => x.ReceiptId == receipt.Id).ToArray();
-            foreach (var item in history.Select(x => (x.RecordedUtc, Added:true, x.Id)).Concat(book.AllocationVoids.Where(x => history.Any(a => a.Id == x.TargetId)).Select(x => (x.RecordedUtc, Added:false, x.TargetId))).OrderBy(x => x.RecordedUtc))
+            foreach (var item in history.Select(x => (x.RecordedUtc, Added:true, x.Id)).Concat(book.AllocationVoids.Where(x => history.Any(a => a.Id == x.TargetId)).Select(x => (x.RecordedUtc, Added:false, Id: x.TargetId))).OrderBy(x => x.RecordedUtc))
             {
                 // Replaying adds and voids in time order catches a row that was once duplicate or
                 // over the declared amount, even if a later void would hide it in the current
