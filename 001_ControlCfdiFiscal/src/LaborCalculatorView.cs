@@ -67,7 +67,7 @@ public sealed class LaborCalculatorView : UserControl
   if(!sessions.TryGetValue((y,m), out draft!)){sessions[(y,m)]=draft=new();
    var last=new DateTime(y,m,DateTime.DaysInMonth(y,m));draft.Dates["pago"]=last;draft.Dates["inicio"]=new(y,m,1);draft.Dates["fin"]=last;draft.Dates["ingreso"]=null;draft.Dates["baja"]=null;draft.Dates["despido"]=null;
    foreach(var (k,v) in new[]{
-  ("sd",""),("dias",DateTime.DaysInMonth(y,m).ToString()),("jor","8"),("uma",LaborFiscalEngine.Uma(DateOnly.FromDateTime(last)).ToString(CultureInfo.InvariantCulture)),("smg",LaborFiscalEngine.Minimum(DateOnly.FromDateTime(last)).ToString(CultureInfo.InvariantCulture)),("fi","1.0493"),("agu","15"),("pv","25"),("pv_p","25"),("pv_d","0"),("ag_d","0"),("subdias","30.4")
+  ("sd",""),("dias",DateTime.DaysInMonth(y,m).ToString()),("jor","8"),("uma",LaborFiscalEngine.Uma(DateOnly.FromDateTime(last)).ToString(CultureInfo.InvariantCulture)),("smg",LaborFiscalEngine.Minimum(DateOnly.FromDateTime(last),S("zona")=="Frontera norte").ToString(CultureInfo.InvariantCulture)),("fi","1.0493"),("agu","15"),("pv","25"),("pv_p","25"),("pv_d","0"),("ag_d","0"),("subdias","30.4")
   })draft.Values[k]=v;
    foreach(var k in new[]{"he_h","de_d","dom_d","ptu","pun_m","asi_m","bon_m","des_m","fah_m","hab_v","hab_w","ali_v","ali_w","oes_v","oes_w","usedPV","usedAG","usedPTU","sbc","annualSalary","annualSocial","socialUsed","sdi","ultimo","dp","vp","vt","ap","otp","odd","baseVencidos","acuerdo50","priorBase","priorIsr","priorSub"})
   draft.Values[k]=k is "sbc"or"sdi"or"annualSalary"or"annualSocial"or"baseVencidos"or"acuerdo50"or"ultimo"? "" : "0";

@@ -19,7 +19,7 @@ public static class LaborPayrollCalculator
             // One segment per calendar month, clipped to end, with no incidences; e.g. Jan 20 to
             // Feb 10 gives 12 days in January and 10 in February, each with that month's UMA and
             // minimum.
-            list.Add(new SalarySegment(d.Year, d.Month, month.DayNumber - d.DayNumber + 1, 0, 0, 0, LaborFiscalEngine.Uma(d), LaborFiscalEngine.Minimum(d)));
+            list.Add(new SalarySegment(d.Year, d.Month, month.DayNumber - d.DayNumber + 1, 0, 0, 0, LaborFiscalEngine.Uma(d), LaborFiscalEngine.Minimum(d, false)));
             d = month.AddDays(1);
         }
         return list.Count > 2 ? Array.Empty<SalarySegment>() : list.AsReadOnly();

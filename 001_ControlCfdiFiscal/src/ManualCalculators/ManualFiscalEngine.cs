@@ -184,10 +184,10 @@ namespace ControlCfdiFiscal.ManualCalculators
         private static IReadOnlyList<PlatformAmount> PlatformAmounts(ManualContext c, ManualDraft d, Func<string, decimal> v)
         {
             if (d.Choice("PlatformActivity") == "Varias actividades")
-                return new[] { new PlatformAmount(PlatformActivity.Transport, "Transporte / entrega", v("PlatformTransport"), v("DirectTransport")), new(PlatformActivity.Lodging, "Hospedaje", v("PlatformLodging"), v("DirectLodging")), new(PlatformActivity.Goods, "Bienes / servicios", v("PlatformGoods"), v("DirectGoods")) };
+                return new[] { new PlatformAmount(PlatformActivity.TransportDelivery, "Transporte / entrega", v("PlatformTransport"), v("DirectTransport")), new(PlatformActivity.Lodging, "Hospedaje", v("PlatformLodging"), v("DirectLodging")), new(PlatformActivity.GoodsServices, "Bienes / servicios", v("PlatformGoods"), v("DirectGoods")) };
             // Throws while no single activity has been chosen. Any unexpected choice text counts
             // as not chosen.
-            var act = d.Choice("PlatformActivity") switch { "Transporte / entrega" => PlatformActivity.Transport, "Hospedaje" => PlatformActivity.Lodging, "Bienes / servicios" => PlatformActivity.Goods, _ => throw new ArgumentException("Actividad de plataforma pendiente") };
+            var act = d.Choice("PlatformActivity") switch { "Transporte / entrega" => PlatformActivity.TransportDelivery, "Hospedaje" => PlatformActivity.Lodging, "Bienes / servicios" => PlatformActivity.GoodsServices, _ => throw new ArgumentException("Actividad de plataforma pendiente") };
             return new[] { new PlatformAmount(act, d.Choice("PlatformActivity"), v("PlatformIncome"), v("DirectIncome")) };
         }
         public static bool OtherBusiness(ManualDraft d) => d.Choice("OtherBusiness") == "Sí";
