@@ -176,6 +176,190 @@ namespace ControlCfdiFiscal.ManualCalculators
             void Add(string k, string l, string tax = "ISR", bool a = false, bool coef = false) => f.Add(new ManualField(k, l, tax, a, coef));
         }
 
+        /// <summary>
+        /// Reads every captured field and works out ISR and VAT for the period. A tax stays null
+        /// (never zero) while one of its inputs or a shaping choice is missing; the missing items
+        /// are listed as pending instead.
+        /// </summary>
+        public static ManualResult Calculate(ManualContext c, ManualDraft d)
+        {
+            var es = System.Globalization.CultureInfo.GetCultureInfo("es-MX");
+            var fields = Fields(c, d);
+            var inputs = new List<ManualInput>();
+            foreach (var f in fields)
+            {
+                string text = d.Values.GetValueOrDefault(f.Key, "");
+                if (d.NoApply.Contains(f.Key)) inputs.Add(new(f.Key, f.Label, f.Tax, text, 0m, "No aplica · cero declarado"));
+                else inputs.Add(new(f.Key, f.Label, f.Tax, text, Parse(text, f.Coefficient, out var parsed) ? parsed : null, d.ExampleFields.Contains(f.Key) ? "Ejemplo" : text.Length == 0 ? "Pendiente" : "Capturado"));
+            }
+            // Absent keys (fields this route does not ask for) count as zero.
+            decimal v(string key) => inputs.FirstOrDefault(i => i.Key == key)?.Value ?? 0m;
+            var choices = ChoiceFields(c, d).Select(x => x.Label + ": " + (d.Choice(x.Key).Length == 0 ? "Pendiente" : d.Choice(x.Key))).ToList();
+            var shared = ChoiceFields(c, d).Where(x => d.Choice(x.Key).Length == 0).Select(x => "elige " + x.Label.ToLowerInvariant()).ToList();
+            if (!FiscalYearTables.IsLoaded(c.Year)) shared.Insert(0, FiscalYearTables.PendingMessage(c.Year));
+            if (c.Regime == ManualRegime.Platform625 && d.Choice("PlatformAccount").StartsWith("Extranjera")) shared.Add("cuenta de depósito extranjera: fuera del alcance de esta calculadora");
+            var isrPending = new List<string>(shared); var vatPending = new List<string>(shared);
+            isrPending.AddRange(inputs.Where(i => i.Tax == "ISR" && i.Value is null).Select(i => "falta " + i.Label));
+            vatPending.AddRange(inputs.Where(i => i.Tax == "IVA" && i.Value is null).Select(i => "falta " + i.Label));
+            var notes = new List<string>();
+            var isrRows = new List<ManualRow>(); var vatRows = new List<ManualRow>();
+            decimal? isrPayable = null, isrCredit = null;
+            bool quarter = IsQuarter(c, d);
+            string isrPeriod = quarter ? QuarterPeriod(c) : $"{c.Year}-{c.Month:00}";
+            string vatPeriod = c.Regime == ManualRegime.Rental606 ? (RentalQuarterVat(c, d) ? QuarterPeriod(c) : $"{c.Year}-{VatMonth(c, d):00}") : $"{c.Year}-{c.Month:00}";
+            // Credits (previous payments and withholding) never turn the payable negative; the
+            // unused part is reported apart as an informative credit.
+            void Settle(decimal caused, params (string Label, decimal Amount)[] credits)
+            {
+                isrRows.Add(new("ISR causado", Cent(caused)));
+                foreach (var (label, amount) in credits) isrRows.Add(new("Menos " + label, amount));
+                var net = Cent(caused) - credits.Sum(x => x.Amount);
+                isrPayable = Math.Max(0m, net); isrCredit = Math.Max(0m, -net);
+            }
+            // Cumulative (or quarterly) art. 96 tariff: the monthly table times the months.
+            decimal Tariff(decimal basis, int months)
+            {
+                if (basis <= 0) { isrRows.Add(new("Base gravable", 0m)); return 0m; }
+                var table = c.Year == 2026 ? Isr2026Tariffs.ForMonth(2026, months) : MonthlyBrackets(c.Year).Select(b => new IsrBracket(Cent((b.Lower - 0.01m) * months + 0.01m), b.Upper is null ? null : Cent(b.Upper.Value * months), Cent(b.Fixed * months), b.Percent)).ToArray();
+                var row = table.Last(b => basis >= b.Lower);
+                isrRows.Add(new("Base gravable", Cent(basis)));
+                isrRows.Add(new("Límite inferior", row.Lower));
+                isrRows.Add(new("Excedente sobre límite inferior", Cent(basis - row.Lower)));
+                isrRows.Add(new("Tasa sobre excedente", row.Percent, "%"));
+                isrRows.Add(new("Cuota fija", row.Fixed));
+                return Cent(row.Fixed + (basis - row.Lower) * row.Percent / 100m);
+            }
+            if (isrPending.Count == 0)
+            {
+                switch (c.Regime)
+                {
+                    case ManualRegime.Pm601:
+                    {
+                        decimal income = v("Income") + v("PriorIncome"), profit = Cent(income * v("Coefficient"));
+                        decimal basis = Math.Max(0m, profit - v("Ptu") - v("Advances") - v("Loss"));
+                        isrRows.Add(new("Ingresos nominales acumulados", income)); isrRows.Add(new("Coeficiente de utilidad", v("Coefficient") * 100m, "%")); isrRows.Add(new("Utilidad fiscal estimada", profit));
+                        isrRows.Add(new("Menos PTU, anticipos y pérdida", v("Ptu") + v("Advances") + v("Loss"))); isrRows.Add(new("Resultado fiscal", basis)); isrRows.Add(new("Tasa", 30m, "%"));
+                        Settle(basis * .30m, ("pagos provisionales anteriores", v("PreviousPayments")), ("ISR retenido", v("Withholding")));
+                        break;
+                    }
+                    case ManualRegime.ResicoPf:
+                    {
+                        var r = Core.Resico.ResicoRules.Pf(v("Income"), v("Withholding"));
+                        isrRows.Add(new("Ingresos cobrados del mes", r.Basis)); isrRows.Add(new("Tasa RESICO", r.Rate * 100m, "%"));
+                        Settle(r.Caused, ("ISR retenido", v("Withholding")));
+                        decimal total = v("PriorIncome") + v("Income");
+                        notes.Add(Core.Resico.ResicoRules.LimitMessage(Core.Resico.ResicoFlavor.PersonaFisica, total, c.Year, total > 3_500_000m && v("PriorIncome") <= 3_500_000m ? c.Month : null));
+                        break;
+                    }
+                    case ManualRegime.ResicoPm:
+                    {
+                        decimal income = v("Income") + v("PriorIncome"), deductions = v("Deductions") + v("PriorDeductions");
+                        var r = Core.Resico.ResicoRules.Pm(income, deductions, v("Ptu"), v("Loss"), v("PreviousPayments"), v("Withholding"));
+                        isrRows.Add(new("Ingresos cobrados acumulados", r.Income)); isrRows.Add(new("Deducciones autorizadas acumuladas", r.Deductions)); isrRows.Add(new("PTU pagada", r.Ptu));
+                        isrRows.Add(new("Utilidad fiscal", r.Utility)); isrRows.Add(new("Pérdida aplicada", r.LossApplied)); isrRows.Add(new("Resultado fiscal", r.TaxBasis)); isrRows.Add(new("Tasa", 30m, "%"));
+                        Settle(r.Caused, ("pagos provisionales anteriores", v("PreviousPayments")), ("ISR retenido art. 54", v("Withholding")));
+                        notes.Add(Core.Resico.ResicoRules.LimitMessage(Core.Resico.ResicoFlavor.PersonaMoral, income, c.Year, null));
+                        break;
+                    }
+                    case ManualRegime.Pf612:
+                    {
+                        decimal income = v("Income") + v("PriorIncome"), deductions = v("Deductions") + v("PriorDeductions");
+                        isrRows.Add(new("Ingresos acumulados", income)); isrRows.Add(new("Deducciones acumuladas", deductions)); isrRows.Add(new("PTU y pérdida aplicadas", v("Ptu") + v("Loss")));
+                        Settle(Tariff(income - deductions - v("Ptu") - v("Loss"), c.Month), ("pagos provisionales anteriores", v("PreviousPayments")), ("ISR retenido", v("Withholding")));
+                        break;
+                    }
+                    case ManualRegime.Platform625:
+                    {
+                        var amounts = PlatformAmounts(c, d, v);
+                        decimal rated = 0m, direct = 0m;
+                        foreach (var a in amounts)
+                        {
+                            var rate = Core.Platforms.PlatformRules.Rate(c.Year, a.Activity);
+                            isrRows.Add(new(a.Label + " · tasa", rate * 100m, "%"));
+                            rated += Cent((a.Platform + a.Direct) * rate); direct += Cent(a.Direct * rate);
+                        }
+                        if (!OtherBusiness(d)) Settle(rated, ("ISR retenido por plataforma", v("Withholding")), ("ISR propio ya pagado del mes", v("SameMonthPaid")));
+                        else if (d.Choice("PlatformRoute") == "Mixto con actividad 612")
+                        {
+                            decimal income = amounts.Sum(a => a.Platform + a.Direct) + v("PriorIncome") + v("GeneralIncome") + v("GeneralPriorIncome");
+                            decimal deductions = v("Deductions") + v("PriorDeductions") + v("GeneralDeductions") + v("GeneralPriorDeductions");
+                            isrRows.Add(new("Ingresos acumulados (plataformas y 612)", income)); isrRows.Add(new("Deducciones acumuladas", deductions)); isrRows.Add(new("PTU y pérdida aplicadas", v("Ptu") + v("Loss")));
+                            Settle(Tariff(income - deductions - v("Ptu") - v("Loss"), c.Month), ("pagos provisionales anteriores", v("PreviousPayments")), ("ISR retenido por plataformas", v("Withholding")), ("ISR retenido otro negocio", v("GeneralWithholding")));
+                        }
+                        else
+                        {
+                            // Definitive platform ISR: the platform's withholding settles platform
+                            // collections, direct collections pay the same rate, and the other
+                            // business pays its own cumulative 612 payment.
+                            decimal income = v("GeneralIncome") + v("GeneralPriorIncome"), deductions = v("GeneralDeductions") + v("GeneralPriorDeductions");
+                            isrRows.Add(new("ISR definitivo de cobros directos", direct));
+                            isrRows.Add(new("Otro negocio: ingresos acumulados", income)); isrRows.Add(new("Otro negocio: deducciones acumuladas", deductions));
+                            var general = Tariff(income - deductions - v("Ptu") - v("Loss"), c.Month);
+                            Settle(direct + general, ("pagos provisionales anteriores", v("PreviousPayments")), ("ISR retenido otro negocio", v("GeneralWithholding")));
+                            notes.Add("ISR definitivo de plataformas: la retención de la plataforma cubre sus cobros; no se acredita contra el otro negocio.");
+                        }
+                        break;
+                    }
+                    default:
+                    {
+                        decimal income = quarter ? Enumerable.Range(((c.Month - 1) / 3) * 3 + 1, 3).Sum(m => v("Rent" + m.ToString("00"))) : v("Income");
+                        decimal deduction = d.Choice("RentalMethod") == "35% más predial" ? Cent(income * .35m) + v("Predial") : v("Deductions");
+                        isrRows.Add(new("Rentas cobradas del " + (quarter ? "trimestre" : "mes"), income));
+                        isrRows.Add(new(d.Choice("RentalMethod") == "35% más predial" ? "Deducción opcional 35% más predial" : "Deducciones reales", deduction));
+                        isrRows.Add(new("Deducciones pendientes aplicadas", v("CarryDeductions")));
+                        Settle(Tariff(income - deduction - v("CarryDeductions"), quarter ? 3 : 1), ("ISR retenido", v("Withholding")));
+                        if (quarter && d.Choice("QuarterEligible") == "Solo arrendamiento")
+                            foreach (int m in Enumerable.Range(((c.Month - 1) / 3) * 3 + 1, 3).Where(m => v("Rent" + m.ToString("00")) > RentalMonthlyLimit(c.Year, m)))
+                                notes.Add($"Límite de 10 UMA mensuales rebasado en {es.DateTimeFormat.GetMonthName(m)} ({RentalMonthlyLimit(c.Year, m).ToString("N2", es)}): revisa el derecho al pago trimestral.");
+                        break;
+                    }
+                }
+            }
+            decimal? vatPayable = null, vatCredit = null, vatRemaining = null;
+            if (vatPending.Count == 0)
+            {
+                if (c.Regime == ManualRegime.Rental606 && RentalExempt(d))
+                {
+                    vatRows.Add(new("Casa habitación sin muebles: actos exentos", 0m)); vatPayable = 0m;
+                }
+                else if (c.Regime == ManualRegime.Platform625 && d.Choice("PlatformVat") == "Definitivo")
+                {
+                    // Definitive VAT: the platform's withholding settles platform sales and direct
+                    // collections pay 8% of their value; another business keeps ordinary VAT.
+                    decimal direct = PlatformAmounts(c, d, v).Sum(a => a.Direct), own = Cent(Core.Platforms.PlatformRules.DefinitiveDirectVat(direct));
+                    vatRows.Add(new("IVA trasladado por plataforma", v("VatOutput"))); vatRows.Add(new("IVA retenido por plataforma (definitivo)", v("VatWithholding")));
+                    vatRows.Add(new("IVA definitivo de cobros directos (8%)", own));
+                    decimal general = v("GeneralVatOutput") - v("GeneralVatInput") - v("GeneralVatWithholding");
+                    if (OtherBusiness(d)) vatRows.Add(new("Otro negocio: IVA neto", general));
+                    vatPayable = Math.Max(0m, own + general); vatCredit = Math.Max(0m, -(own + general));
+                }
+                else
+                {
+                    decimal output = v("VatOutput") + v("GeneralVatOutput"), input = v("VatInput") + v("GeneralVatInput"), withheld = v("VatWithholding") + v("GeneralVatWithholding");
+                    vatRows.Add(new("IVA trasladado cobrado", output)); vatRows.Add(new("Menos IVA acreditable", input)); vatRows.Add(new("Menos IVA retenido", withheld));
+                    vatRows.Add(new("Más otros cargos", v("VatCharges"))); vatRows.Add(new("Menos otros acreditamientos", v("VatExtraCredit")));
+                    decimal net = output - input - withheld + v("VatCharges") - v("VatExtraCredit");
+                    // A prior balance only reduces a positive result; what is left of it carries on.
+                    decimal applied = Math.Min(v("VatPrior"), Math.Max(0m, net));
+                    vatRows.Add(new("IVA del periodo", net)); vatRows.Add(new("Saldo a favor anterior aplicado", applied));
+                    vatPayable = Math.Max(0m, net) - applied; vatCredit = Math.Max(0m, -net); vatRemaining = v("VatPrior") - applied;
+                }
+            }
+            if (c.Regime == ManualRegime.Rental606 && quarter && !RentalQuarterVat(c, d)) notes.Add("El IVA se calcula por mes aunque el ISR sea trimestral.");
+            notes.Add("Las cifras son las capturadas; no se leen CFDI ni se validan requisitos de deducción o acreditamiento.");
+            return new(c, Name(c.Regime), isrPeriod, DateTimeOffset.Now, d.Example,
+                new(isrPayable, isrCredit, null, isrRows.AsReadOnly(), isrPending.AsReadOnly()),
+                new(vatPayable, vatCredit, vatRemaining, vatRows.AsReadOnly(), vatPending.AsReadOnly()),
+                inputs.AsReadOnly(), choices.AsReadOnly(), notes.AsReadOnly(),
+                "LISR, LIVA y " + Rmf(c.Year) + " · " + Version)
+            { VatPeriod = vatPeriod };
+        }
+
+        /// <summary>
+        /// Monthly art. 96 tariff of the year: 2026 from the Core table, 2025 from the salary engine's.
+        /// </summary>
+        private static IReadOnlyList<IsrBracket> MonthlyBrackets(int year) => year == 2026 ? Isr2026Tariffs.ForMonth(2026, 1) : SalaryFiscalEngine.MonthlyBrackets2025();
+
         private sealed record PlatformAmount(PlatformActivity Activity, string Label, decimal Platform, decimal Direct);
         /// <summary>
         /// With several activities, it returns one entry per activity built from the per-activity

@@ -320,6 +320,12 @@ public static class SalaryFiscalEngine
         new[]{0,3.29m,85.61m,205.80m,272.37m,377.65m,1152.27m,2126.95m,5218.92m,7527.59m,27150.83m},
         new[]{0,4.70m,122.30m,294.00m,389.10m,539.50m,1646.10m,3038.50m,7455.60m,10753.70m,38786.90m},
         new[]{0,7.05m,183.45m,441.00m,583.65m,809.25m,2469.15m,4557.75m,11183.40m,16130.55m,58180.35m}};
+    /// <summary>
+    /// The 2025 monthly tariff as brackets, for callers that scale it to cumulative months.
+    /// </summary>
+    public static IReadOnlyList<IsrBracket> MonthlyBrackets2025() => MonthlyLow2025
+        .Select((low, i) => new IsrBracket(low, i + 1 < MonthlyLow2025.Length ? MonthlyLow2025[i + 1] - .01m : null, MonthlyFixed2025[i], Rates[i] * 100m))
+        .ToArray();
     static readonly decimal[] MonthlyLow2025 = {.01m,746.05m,6332.06m,11128.02m,12935.83m,15487.72m,31236.50m,49233.01m,93993.91m,125325.21m,375975.62m};
     static readonly decimal[] MonthlyFixed2025 = {0,14.32m,371.83m,893.63m,1182.88m,1640.18m,5004.12m,9236.89m,22665.17m,32691.18m,117912.32m};
 }
