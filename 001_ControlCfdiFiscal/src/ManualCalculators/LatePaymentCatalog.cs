@@ -61,7 +61,7 @@ public sealed class LatePaymentCatalog
         var dof = LatePaymentDofData.Load(data);
         // These constants describe the bundled resource and must move together with it. LastMonth
         // has to be that file's latest key, because a cache is accepted only at or after it.
-        initial = new(data, SourceUrl(2026), new(2026, 10, 15, 0, 0, 0, TimeSpan.Zero), "2026-09")
+        initial = new(data, SourceUrl(2026), new(2026, 9, 15, 0, 0, 0, TimeSpan.Zero), "2026-08")
         {
             DofPublications = dof
         };
@@ -143,7 +143,7 @@ public sealed class LatePaymentCatalog
             var values = ParseOfficialCsv(csv);
             Validate(values);
             VerifyOverlap(initial.Data, values);
-            // Validate has already required at least 693 keys, so Max is never empty here. Ordinal
+            // Validate has already required at least 692 keys, so Max is never empty here. Ordinal
             // order on "yyyy-MM" gives the latest month.
             var last = values.Keys.Max(StringComparer.Ordinal)!;
             // A download may match the current month but never go back before it.
@@ -318,9 +318,9 @@ public sealed class LatePaymentCatalog
 
     public static void Validate(IReadOnlyDictionary<string, decimal> values)
     {
-        // At least January 1969–September 2026, ordered, contiguous, positive
+        // At least January 1969–August 2026, ordered, contiguous, positive
         // and with the July 2018 base value close to 100.
-        if (values.Count is < 693 or > 1200 || !values.ContainsKey("1969-01"))
+        if (values.Count is < 692 or > 1200 || !values.ContainsKey("1969-01"))
         {
             throw new InvalidDataException("La serie SP1 no cubre desde enero de 1969.");
         }

@@ -21,11 +21,11 @@ internal static class LatePaymentDofData
                 "Falta la evidencia DOF mensual incluida.");
         using var document = JsonDocument.Parse(stream);
         var records = document.RootElement.GetProperty("records");
-        // The bundle must hold exactly 177 months, January 2012 through September 2026, so a
+        // The bundle must hold exactly 176 months, January 2012 through August 2026, so a
         // truncated or padded file fails before any month is read.
-        if (records.GetArrayLength() != 177)
+        if (records.GetArrayLength() != 176)
             throw new InvalidDataException(
-                "La evidencia DOF debe cubrir 177 meses.");
+                "La evidencia DOF debe cubrir 176 meses.");
         var result = new Dictionary<string, DofPublication>(StringComparer.Ordinal);
         var expected = new DateOnly(2012, 1, 1);
         foreach (var item in records.EnumerateArray())
@@ -108,9 +108,9 @@ internal static class LatePaymentDofData
                     primaryDate, source, inheritedUntil, correctedSource)))
                 throw new InvalidDataException("Mes DOF duplicado: " + month);
         }
-        // After 177 months starting in January 2012, expected ends at October 2026; this also
+        // After 176 months starting in January 2012, expected ends at September 2026; this also
         // guards the count check above.
-        if (expected != new DateOnly(2026, 10, 1))
+        if (expected != new DateOnly(2026, 9, 1))
             throw new InvalidDataException(
                 "El fin de la evidencia DOF incluida es inesperado.");
         return result;
