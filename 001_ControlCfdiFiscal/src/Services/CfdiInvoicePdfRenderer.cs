@@ -7,10 +7,11 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using ControlCfdiFiscal.Core;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using QRCoder;
 
 namespace ControlCfdiFiscal.Services;
@@ -675,7 +676,8 @@ internal static class CfdiInvoicePdfRenderer
         using (var qrGraphic = new PngByteQRCode(qrData))
         {
             var png = qrGraphic.GetGraphic(4);
-            var image = qrRow.Cells[0].AddImage("base64:" + Convert.ToBase64String(png));
+            ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
+            var image = qrRow.Cells[0].AddImage(ImageSource.FromBinary("qr-" + Convert.ToHexString(SHA256.HashData(png)) + ".png", () => png));
             image.Width = Unit.FromCentimeter(2.7); image.Height = Unit.FromCentimeter(2.7);
         }
         var chain = CfdiPdfRenderer.Chain(stamp);
@@ -697,7 +699,7 @@ internal static class CfdiInvoicePdfRenderer
         // the header setup above).
         if (current.Type != "N") Footer(section.Footers.FirstPage);
         token.ThrowIfCancellationRequested();
-        var renderer = new PdfDocumentRenderer { Document = document }; renderer.RenderDocument();
+        var renderer = new PdfDocumentRenderer(true) { Document = document }; renderer.RenderDocument();
         // The page count is checked only after a full render. Past 250 pages an exception is
         // thrown and no bytes are returned.
         if (renderer.PdfDocument.PageCount > 250)

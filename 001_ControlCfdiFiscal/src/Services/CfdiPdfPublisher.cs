@@ -157,15 +157,17 @@ internal static class CfdiPdfPublisher
     {
         if (items.Length == 0) return null;
         if (items.Length > 300) throw new InvalidOperationException("Máximo 300 comprobantes por PDF combinado; selecciona un lote menor.");
-        var index = new MigraDoc.DocumentObjectModel.Document();
-        index.Styles["Normal"].Font.Name="Arial"; index.Styles["Normal"].Font.Size=MigraDoc.DocumentObjectModel.Unit.FromPoint(9);
+        var index = new MigraDocCore.DocumentObjectModel.Document();
+        index.Styles["Normal"].Font.Name="Arial"; index.Styles["Normal"].Font.Size=MigraDocCore.DocumentObjectModel.Unit.FromPoint(9);
         var section = index.AddSection();
-        section.PageSetup.PageFormat = MigraDoc.DocumentObjectModel.PageFormat.Letter;
-        section.AddParagraph("Índice de comprobantes - conversión local").Format.Font.Size=MigraDoc.DocumentObjectModel.Unit.FromPoint(16);
+        section.PageSetup.PageFormat = MigraDocCore.DocumentObjectModel.PageFormat.Letter;
+        section.AddParagraph("Índice de comprobantes - conversión local").Format.Font.Size=MigraDocCore.DocumentObjectModel.Unit.FromPoint(16);
         section.AddParagraph("Incluye sólo los PDF generados en esta operación, una vez por UUID. No incorpora archivos existentes ni certifica un periodo completo. Usa los marcadores del visor para navegar.");
         foreach (var item in items) section.AddParagraph(item.Uuid+" | "+item.Status);
-        var indexRenderer = new MigraDoc.Rendering.PdfDocumentRenderer { Document = index }; indexRenderer.RenderDocument();
-        var output = indexRenderer.PdfDocument;
+        var indexRenderer = new MigraDocCore.Rendering.PdfDocumentRenderer(true) { Document = index }; indexRenderer.RenderDocument();
+        // The index is rendered by MigraDocCore (PdfSharpCore) and reopened with PDFsharp, which merges the CFDI PDFs.
+        var indexStream = new MemoryStream(); indexRenderer.PdfDocument.Save(indexStream, false); indexStream.Position = 0;
+        var output = PdfSharp.Pdf.IO.PdfReader.Open(indexStream, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
         var opened = new List<PdfSharp.Pdf.PdfDocument>();
         long totalBytes = 0;
         // Each source is hashed again against the hash recorded at publishing, so a file changed

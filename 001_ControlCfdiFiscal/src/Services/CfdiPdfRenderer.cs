@@ -8,10 +8,11 @@ using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
 using ControlCfdiFiscal.Core;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using QRCoder;
 
 namespace ControlCfdiFiscal.Services;
@@ -219,7 +220,8 @@ internal static class CfdiPdfRenderer
         using var qr = QRCodeGenerator.GenerateQrCode(query, QRCodeGenerator.ECCLevel.M, false);
         using var png = new PngByteQRCode(qr);
         var imageBytes = png.GetGraphic(5);
-        var image = section.AddImage("base64:" + Convert.ToBase64String(imageBytes)); image.Width = Unit.FromCentimeter(3.5); image.Height = Unit.FromCentimeter(3.5);
+        ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
+        var image = section.AddImage(ImageSource.FromBinary("qr-" + Convert.ToHexString(SHA256.HashData(imageBytes)) + ".png", () => imageBytes)); image.Width = Unit.FromCentimeter(3.5); image.Height = Unit.FromCentimeter(3.5);
         T2("QR para consultar el comprobante en el SAT. Escanearlo envía sus datos de consulta al SAT; generar este PDF no realiza esa consulta.");
         if (root.Element(C + "Addenda") is not null) T2("Addenda comercial presente; no incluida en esta representación. Consúltala en el XML.");
         if (document.Findings.Count > 0)
@@ -229,7 +231,7 @@ internal static class CfdiPdfRenderer
         }
         T2("XML SHA-256: " + variant.Sha256 + " | Plantilla: CFDI-PDF-1");
         token.ThrowIfCancellationRequested();
-        var renderer = new PdfDocumentRenderer { Document = pdf };
+        var renderer = new PdfDocumentRenderer(true) { Document = pdf };
         renderer.RenderDocument();
         // The page limit can only be checked after layout, so an oversized PDF is discarded rather
         // than truncated.

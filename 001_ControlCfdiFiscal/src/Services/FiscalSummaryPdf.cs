@@ -4,9 +4,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using ControlCfdiFiscal.Core;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
-using Color = MigraDoc.DocumentObjectModel.Color;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
+using Color = MigraDocCore.DocumentObjectModel.Color;
 
 namespace ControlCfdiFiscal.Services;
 
@@ -29,7 +29,7 @@ public static class FiscalSummaryPdf
         var heading = document.Styles["Heading1"]!;
         heading.Font.Size = 15;
         heading.Font.Bold = true;
-        heading.Font.Color = Color.FromRgb(16, 59, 82);
+        heading.Font.Color = new Color(16, 59, 82);
 
         var section = document.AddSection();
         section.PageSetup.PageFormat = PageFormat.A4;
@@ -47,7 +47,7 @@ public static class FiscalSummaryPdf
         section.AddParagraph("Periodo: " + period + " · generado " + generated.ToString("yyyy-MM-dd HH:mm 'UTC'"));
         var state_paragraph = section.AddParagraph(state);
         state_paragraph.Format.Font.Bold = true;
-        state_paragraph.Format.Font.Color = Color.FromRgb(149, 68, 23);
+        state_paragraph.Format.Font.Color = new Color(149, 68, 23);
 
         var summary = tables.FirstOrDefault(t => t.Name == "Resumen obligaciones");
         if (summary is not null)
@@ -117,7 +117,7 @@ public static class FiscalSummaryPdf
         section.AddParagraph("Reglas: " + rules);
         section.AddParagraph("Huella del resultado/entradas: " + fingerprint);
         section.AddParagraph("Resumen derivado de las mismas tablas del Excel. Los documentos, pagos, ajustes, soporte y detalle de cálculo se consultan en el expediente y los anexos. No confirma vigencia SAT ni equivale a declaración presentada o impuesto definitivo.");
-        var renderer = new PdfDocumentRenderer { Document = document };
+        var renderer = new PdfDocumentRenderer(true) { Document = document };
         renderer.RenderDocument();
         // false leaves the destination stream open, so the caller keeps ownership of it.
         renderer.PdfDocument.Save(destination, false);

@@ -1,7 +1,8 @@
 using System.IO;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
 using PdfSharp.Drawing;
 using ControlCfdiFiscal.Core;
 
@@ -18,7 +19,7 @@ internal static class OfficePdfLetterhead
     /// <summary>Ancho máximo del logo en una marca apaisada.</summary>
     internal const double LogoMaxWidthMm = 36;
 
-    private static readonly Color Ink = Color.FromRgb(16, 59, 82);
+    private static readonly Color Ink = new Color(16, 59, 82);
 
     /// <summary>
     /// Ancho destinado al logo en el encabezado de 11 mm (proporcional, con tope).
@@ -68,16 +69,17 @@ internal static class OfficePdfLetterhead
         var row = table.AddRow();
         row.VerticalAlignment = VerticalAlignment.Center;
         row.Borders.Bottom.Width = 0.6;
-        row.Borders.Bottom.Color = Color.FromRgb(212, 224, 230);
+        row.Borders.Bottom.Color = new Color(212, 224, 230);
 
         int c = 0;
         if (logoW > 0)
         {
             // A logo file on disk is preferred; otherwise the PNG bytes are embedded through
             // MigraDoc's base64 image source.
-            string imageSource = office.LogoPath is { } p && File.Exists(p)
-                ? p
-                : "base64:" + Convert.ToBase64String(office.LogoPng!);
+            ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
+            var imageSource = office.LogoPath is { } p && File.Exists(p)
+                ? ImageSource.FromFile(p)
+                : ImageSource.FromBinary("logo-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(office.LogoPng!)) + ".png", () => office.LogoPng!);
             var image = row.Cells[c++].AddImage(imageSource);
             image.LockAspectRatio = true;
             // This recomputes the uncapped width. When the cap applied, the image width is fixed;

@@ -1,4 +1,4 @@
-using System.Globalization; using MigraDoc.DocumentObjectModel; using MigraDoc.DocumentObjectModel.Tables; using MigraDoc.Rendering; using Color=MigraDoc.DocumentObjectModel.Color; using Colors=MigraDoc.DocumentObjectModel.Colors; using Document=MigraDoc.DocumentObjectModel.Document; using Orientation=MigraDoc.DocumentObjectModel.Orientation; using ParagraphAlignment=MigraDoc.DocumentObjectModel.ParagraphAlignment; using ControlCfdiFiscal.Core; using ControlCfdiFiscal.Core.PfGeneral;
+using System.Globalization; using MigraDocCore.DocumentObjectModel; using MigraDocCore.DocumentObjectModel.Tables; using MigraDocCore.Rendering; using Color=MigraDocCore.DocumentObjectModel.Color; using Colors=MigraDocCore.DocumentObjectModel.Colors; using Document=MigraDocCore.DocumentObjectModel.Document; using Orientation=MigraDocCore.DocumentObjectModel.Orientation; using ParagraphAlignment=MigraDocCore.DocumentObjectModel.ParagraphAlignment; using ControlCfdiFiscal.Core; using ControlCfdiFiscal.Core.PfGeneral;
 namespace ControlCfdiFiscal.Services;
 public static class Pf612PdfRenderer
 {
@@ -9,7 +9,7 @@ public static class Pf612PdfRenderer
         LicensingAccess.RequirePdfOrPrint();
         var document=new Document();document.Info.Title=$"{snapshot.ModuleLabel} | {snapshot.Rfc} | {snapshot.Period}";document.Info.Author="Control CFDI Integral";document.Info.Subject=$"{TemplateVersion} | {snapshot.State} | {snapshot.Rules}";
         var normal=document.Styles["Normal"];normal.Font.Name="Arial";normal.Font.Size=8.5;normal.ParagraphFormat.SpaceAfter=4;
-        var heading=document.Styles["Heading1"];heading.Font.Size=15;heading.Font.Color=Color.FromRgb(16,59,82);heading.ParagraphFormat.KeepWithNext=true;heading.ParagraphFormat.SpaceAfter=8;
+        var heading=document.Styles["Heading1"];heading.Font.Size=15;heading.Font.Color=new Color(16,59,82);heading.ParagraphFormat.KeepWithNext=true;heading.ParagraphFormat.SpaceAfter=8;
         // Tables missing from the Order switch sort last with rank 21. OrderBy is stable, so their
         // original order among themselves is kept.
         var tables=snapshot.Tables.Where(t=>t.Name is not("Historial local" or "Importaciones")).OrderBy(t=>Order(t.Name)).ToArray();
@@ -25,7 +25,7 @@ public static class Pf612PdfRenderer
             { section.AddParagraph("PAPEL DE TRABAJO FISCAL","Heading1");
               var title=section.AddParagraph(snapshot.Company);title.Format.Font.Size=18;title.Format.Font.Bold=true;
               section.AddParagraph($"RFC {snapshot.Rfc}  •  {snapshot.Period}  •  {snapshot.ModuleLabel} / régimen612");
-              var state=section.AddParagraph(snapshot.State);state.Format.Font.Bold=true;state.Format.Font.Color=Color.FromRgb(149,68,23);
+              var state=section.AddParagraph(snapshot.State);state.Format.Font.Bold=true;state.Format.Font.Color=new Color(149,68,23);
             }else section.AddParagraph(table.Name,"Heading1");
             var rows=PdfRows(table);var heads=rows[0].Select(v=>v?.ToString()??"").ToArray();
             var columns=Columns(table.Name,heads);
@@ -39,13 +39,13 @@ public static class Pf612PdfRenderer
             // A table with no data rows gets a note instead of an empty grid, and skips the UUID
             // and extended-note paragraphs.
             if(rows.Length<=1){section.AddParagraph("Sin registros documentales seleccionados. Esto no equivale a un cero fiscal.");continue;}
-            var grid=section.AddTable();grid.Borders.Color=Color.FromRgb(212,224,230);grid.Borders.Width=0.35;grid.Format.Font.Size=columns.Length>8?7.5:8.2;grid.Format.SpaceAfter=2;grid.Format.SpaceBefore=1;grid.Rows.LeftIndent=Unit.Zero;grid.TopPadding=Unit.FromMillimeter(1);grid.BottomPadding=Unit.FromMillimeter(1);
+            var grid=section.AddTable();grid.Borders.Color=new Color(212,224,230);grid.Borders.Width=0.35;grid.Format.Font.Size=columns.Length>8?7.5:8.2;grid.Format.SpaceAfter=2;grid.Format.SpaceBefore=1;grid.Rows.LeftIndent=Unit.Zero;grid.TopPadding=Unit.FromMillimeter(1);grid.BottomPadding=Unit.FromMillimeter(1);
             // Widths are proportional shares of the 273 mm printable width, which is 297 mm A4
             // landscape minus two 12 mm margins. For example, weights 2.6 and 1.5 give about 173
             // mm and 100 mm.
             var weights=columns.Select(i=>Weight(heads[i])).ToArray();var widths=weights.Select(w=>273*w/weights.Sum()).ToArray();
             foreach(var width in widths)grid.AddColumn(Unit.FromMillimeter(width));
-            var header=grid.AddRow();header.HeadingFormat=true;header.Shading.Color=Color.FromRgb(16,59,82);header.Format.Font.Color=Colors.White;header.Format.Font.Bold=true;
+            var header=grid.AddRow();header.HeadingFormat=true;header.Shading.Color=new Color(16,59,82);header.Format.Font.Color=Colors.White;header.Format.Font.Bold=true;
             // Break lengths come from the column width in millimeters times 0.7 (0.72 for body
             // cells), with a floor of 16. For example, a 20 mm column breaks after 16 characters
             // without spaces, and a 40 mm column after 28.
@@ -54,7 +54,7 @@ public static class Pf612PdfRenderer
             {
                 // The heading row counts toward Rows.Count. The first data row makes the count 2,
                 // so it is shaded, and every other row after it.
-                var tableRow=grid.AddRow();tableRow.VerticalAlignment=VerticalAlignment.Top;if(grid.Rows.Count%2==0)tableRow.Shading.Color=Color.FromRgb(243,247,249);
+                var tableRow=grid.AddRow();tableRow.VerticalAlignment=VerticalAlignment.Top;if(grid.Rows.Count%2==0)tableRow.Shading.Color=new Color(243,247,249);
                 for(var i=0;i<columns.Length;i++)
                 {
                     var source=columns[i];var value=row.ElementAtOrDefault(source);var text=Format(value,heads[source],row);
@@ -84,7 +84,7 @@ public static class Pf612PdfRenderer
             foreach(var(note,index)in extended.Select((n,i)=>(n,i)))section.AddParagraph($"Nota {index+1}. {BreakTokens(note,85)}");
             if(table.Name=="Portada y alcance")section.AddParagraph("Organización: ingresos y egresos separados; impuestos y pagos por sus UUID; nómina separada del ISR propio. El Excel conserva bitácora completa y huellas. Este PDF omite la bitácora técnica duplicada, CURP, NSS y sellos/certificados; incluye cifras, capturas, ajustes, motivos y trazas vigentes. Los impuestos por concepto equivalentes se agrupan por UUID, fuente, tipo, tasa y fecha, con cantidad de renglones. El detalle completo y auditoría de importaciones se conservan en Excel.");
         }
-        var renderer=new PdfDocumentRenderer{Document=document};renderer.RenderDocument();
+        var renderer=new PdfDocumentRenderer(true){Document=document};renderer.RenderDocument();
         // The page count is known only after rendering, so this limit is checked against the
         // finished document before anything is written to the destination. An oversized report is
         // never saved partially.

@@ -11,7 +11,7 @@ public static class PlatformPdfRenderer
     {
         // The licensing check runs before any document work.
         LicensingAccess.RequirePdfOrPrint();
-        var document = new MigraDoc.DocumentObjectModel.Document();
+        var document = new MigraDocCore.DocumentObjectModel.Document();
         document.Info.Title = snapshot.ModuleLabel + " | " + snapshot.Rfc + " | " + snapshot.Period;
         document.Info.Author = "Control CFDI Integral";
         document.Info.Subject = TemplateVersion + " | " + snapshot.State + " | " + snapshot.Rules;
@@ -20,7 +20,7 @@ public static class PlatformPdfRenderer
         normal.ParagraphFormat.SpaceAfter = 4;
         var heading = document.Styles["Heading1"]!;
         heading.Font.Size = 15;
-        heading.Font.Color = MigraDoc.DocumentObjectModel.Color.FromRgb(16,59,82);
+        heading.Font.Color = new MigraDocCore.DocumentObjectModel.Color(16,59,82);
         heading.ParagraphFormat.KeepWithNext = true;
         heading.ParagraphFormat.SpaceAfter = 8;
         // Wide tables are split first, then the local history and import tables are dropped, then
@@ -31,12 +31,12 @@ public static class PlatformPdfRenderer
         foreach (var table in tables)
         {
             var section = document.AddSection();
-            section.PageSetup.PageFormat = MigraDoc.DocumentObjectModel.PageFormat.A4;
-            section.PageSetup.Orientation = MigraDoc.DocumentObjectModel.Orientation.Landscape;
-            section.PageSetup.LeftMargin = MigraDoc.DocumentObjectModel.Unit.FromMillimeter(12);
-            section.PageSetup.RightMargin = MigraDoc.DocumentObjectModel.Unit.FromMillimeter(12);
-            section.PageSetup.TopMargin = MigraDoc.DocumentObjectModel.Unit.FromMillimeter(15);
-            section.PageSetup.BottomMargin = MigraDoc.DocumentObjectModel.Unit.FromMillimeter(15);
+            section.PageSetup.PageFormat = MigraDocCore.DocumentObjectModel.PageFormat.A4;
+            section.PageSetup.Orientation = MigraDocCore.DocumentObjectModel.Orientation.Landscape;
+            section.PageSetup.LeftMargin = MigraDocCore.DocumentObjectModel.Unit.FromMillimeter(12);
+            section.PageSetup.RightMargin = MigraDocCore.DocumentObjectModel.Unit.FromMillimeter(12);
+            section.PageSetup.TopMargin = MigraDocCore.DocumentObjectModel.Unit.FromMillimeter(15);
+            section.PageSetup.BottomMargin = MigraDocCore.DocumentObjectModel.Unit.FromMillimeter(15);
             OfficePdfLetterhead.Header(section, PdfBranding,
                 snapshot.Rfc + "  |  " + snapshot.Period + "  |  " + snapshot.ModuleLabel + "  |  " + snapshot.State,
                 273);
@@ -51,7 +51,7 @@ public static class PlatformPdfRenderer
                 section.AddParagraph("RFC " + snapshot.Rfc + "  •  " + snapshot.Period + "  •  " + snapshot.ModuleLabel + " / régimen625");
                 var state = section.AddParagraph(snapshot.State);
                 state.Format.Font.Bold = true;
-                state.Format.Font.Color = MigraDoc.DocumentObjectModel.Color.FromRgb(149,68,23);
+                state.Format.Font.Color = new MigraDocCore.DocumentObjectModel.Color(149,68,23);
             }
             else section.AddParagraph(table.Name, "Heading1");
             var rows = PdfRows(table);
@@ -75,24 +75,24 @@ public static class PlatformPdfRenderer
             else
             {
                 var t = section.AddTable();
-                t.Borders.Color = MigraDoc.DocumentObjectModel.Color.FromRgb(212,224,230);
+                t.Borders.Color = new MigraDocCore.DocumentObjectModel.Color(212,224,230);
                 t.Borders.Width = 0.35;
                 t.Format.Font.Size = columns.Length > 8 ? 7.5 : 8.2;
                 t.Format.SpaceAfter = 2; t.Format.SpaceBefore = 1;
-                t.Rows.LeftIndent = MigraDoc.DocumentObjectModel.Unit.Zero;
-                t.TopPadding = MigraDoc.DocumentObjectModel.Unit.FromMillimeter(1);
-                t.BottomPadding = MigraDoc.DocumentObjectModel.Unit.FromMillimeter(1);
+                t.Rows.LeftIndent = MigraDocCore.DocumentObjectModel.Unit.Zero;
+                t.TopPadding = MigraDocCore.DocumentObjectModel.Unit.FromMillimeter(1);
+                t.BottomPadding = MigraDocCore.DocumentObjectModel.Unit.FromMillimeter(1);
                 var weights = columns.Select(i => Weight(headings[i])).ToArray();
                 // Widths are proportional to weights. For example, weights 2.6 and 1.5 give about
                 // 173 mm and 100 mm.
                 var widths = weights.Select(w => 273 * w / weights.Sum()).ToArray();
                 foreach (var width in widths)
-                    t.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromMillimeter(width));
+                    t.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromMillimeter(width));
                 var header = t.AddRow();
                 // HeadingFormat makes the header row repeat on each page the table spans.
                 header.HeadingFormat = true;
-                header.Shading.Color = MigraDoc.DocumentObjectModel.Color.FromRgb(16,59,82);
-                header.Format.Font.Color = MigraDoc.DocumentObjectModel.Colors.White;
+                header.Shading.Color = new MigraDocCore.DocumentObjectModel.Color(16,59,82);
+                header.Format.Font.Color = MigraDocCore.DocumentObjectModel.Colors.White;
                 header.Format.Font.Bold = true;
                 for (var c = 0; c < columns.Length; c++)
                     header[c].AddParagraph(BreakTokens(headings[columns[c]],
@@ -100,11 +100,11 @@ public static class PlatformPdfRenderer
                 foreach (var values in rows.Skip(1))
                 {
                     var row = t.AddRow();
-                    row.VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Top;
+                    row.VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Top;
                     // The header row is counted, so the first data row (Count 2) gets the shading
                     // and rows alternate from there.
                     if (t.Rows.Count % 2 == 0)
-                        row.Shading.Color = MigraDoc.DocumentObjectModel.Color.FromRgb(243,247,249);
+                        row.Shading.Color = new MigraDocCore.DocumentObjectModel.Color(243,247,249);
                     for (var c = 0; c < columns.Length; c++)
                     {
                         var source = columns[c];
@@ -117,8 +117,8 @@ public static class PlatformPdfRenderer
                         { notes.Add(headings[source] + " / " + values.ElementAtOrDefault(0) + ": " + text);
                             text = "Nota " + (notes.Count) + "; texto íntegro al final de esta sección."; }
                         var paragraph = row[c].AddParagraph(BreakTokens(text, Math.Max(16, (int)(widths[c] * .72))));
-                        if (raw is decimal or int or long) paragraph.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
-                        if (raw is null) { paragraph.Format.Font.Color = MigraDoc.DocumentObjectModel.Colors.Gray; paragraph.Format.Font.Italic = true; }
+                        if (raw is decimal or int or long) paragraph.Format.Alignment = MigraDocCore.DocumentObjectModel.ParagraphAlignment.Right;
+                        if (raw is null) { paragraph.Format.Font.Color = MigraDocCore.DocumentObjectModel.Colors.Gray; paragraph.Format.Font.Italic = true; }
                     }
                 }
                 if (headings.Any(h => h is "UUIDs" or "UUID facturas" or "UUID complementos"))
@@ -145,7 +145,7 @@ public static class PlatformPdfRenderer
                     " El Excel conserva el detalle de hojas y el historial local; ninguno confirma vigencia, presentación ni aprobación SAT.");
             }
         }
-        var renderer = new MigraDoc.Rendering.PdfDocumentRenderer { Document = document };
+        var renderer = new MigraDocCore.Rendering.PdfDocumentRenderer(true) { Document = document };
         renderer.RenderDocument();
         // The whole document is rendered before the page check. A result over 350 pages throws and
         // nothing is written to the destination.

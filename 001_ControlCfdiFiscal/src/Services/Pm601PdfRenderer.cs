@@ -9,10 +9,10 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using ControlCfdiFiscal.Core;
-using MigraDoc.DocumentObjectModel;
-using DocumentFormat = MigraDoc.DocumentObjectModel.PageFormat;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using DocumentFormat = MigraDocCore.DocumentObjectModel.PageFormat;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 namespace ControlCfdiFiscal.Services;
 
 public static class Pm601PdfRenderer
@@ -28,7 +28,7 @@ public static class Pm601PdfRenderer
         document.Info.Author="Control CFDI Integral";
         document.Info.Subject=TemplateVersion+" | "+snapshot.State+" | "+snapshot.Rules;
         var normal=document.Styles["Normal"];normal.Font.Name="Arial";normal.Font.Size=Unit.FromPoint(8.5);normal.ParagraphFormat.SpaceAfter=Unit.FromPoint(4);
-        var heading=document.Styles["Heading1"];heading.Font.Size=15;heading.Font.Color=Color.FromRgb(16,59,82);heading.ParagraphFormat.KeepWithNext=true;heading.ParagraphFormat.SpaceAfter=8;
+        var heading=document.Styles["Heading1"];heading.Font.Size=15;heading.Font.Color=new Color(16,59,82);heading.ParagraphFormat.KeepWithNext=true;heading.ParagraphFormat.SpaceAfter=8;
         // Sheets not listed in Order sort after all known ones with rank 21. OrderBy is stable, so
         // those sheets keep their snapshot order.
         var sheets=snapshot.Tables.Where(t=>t.Name is not ("Historial local" or "Importaciones")).OrderBy(t=>Order(t.Name)).ToArray();
@@ -50,7 +50,7 @@ public static class Pm601PdfRenderer
                 section.AddParagraph("PAPEL DE TRABAJO FISCAL","Heading1");
                 var title=section.AddParagraph(snapshot.Company);title.Format.Font.Size=18;title.Format.Font.Bold=true;
                 section.AddParagraph("RFC "+snapshot.Rfc+"  •  "+snapshot.Period+"  •  Persona moral, régimen general 601");
-                var stateParagraph=section.AddParagraph(snapshot.State);stateParagraph.Format.Font.Bold=true;stateParagraph.Format.Font.Color=Color.FromRgb(149,68,23);
+                var stateParagraph=section.AddParagraph(snapshot.State);stateParagraph.Format.Font.Bold=true;stateParagraph.Format.Font.Color=new Color(149,68,23);
             }
             else section.AddParagraph(sheet.Name,"Heading1");
             var rows=PdfRows(sheet);
@@ -68,10 +68,10 @@ public static class Pm601PdfRenderer
             if(rows.Length==1)section.AddParagraph("Sin registros documentales seleccionados. Esto no equivale a un cero fiscal.");
             else
             {
-                var table=section.AddTable();table.Borders.Color=Color.FromRgb(212,224,230);table.Borders.Width=0.35;table.Format.Font.Size=Unit.FromPoint(selected.Length>8?7.5:8.2);table.Format.SpaceAfter=Unit.FromPoint(2);table.Format.SpaceBefore=Unit.FromPoint(1);table.Rows.LeftIndent=Unit.Zero;table.TopPadding=Unit.FromMillimeter(1);table.BottomPadding=Unit.FromMillimeter(1);
+                var table=section.AddTable();table.Borders.Color=new Color(212,224,230);table.Borders.Width=0.35;table.Format.Font.Size=Unit.FromPoint(selected.Length>8?7.5:8.2);table.Format.SpaceAfter=Unit.FromPoint(2);table.Format.SpaceBefore=Unit.FromPoint(1);table.Rows.LeftIndent=Unit.Zero;table.TopPadding=Unit.FromMillimeter(1);table.BottomPadding=Unit.FromMillimeter(1);
                 // Peso por tipo: los importes y la revisión necesitan espacio legible.
                 var weights=selected.Select(i=>Weight(headings[i])).ToArray();var columns=weights.Select(w=>273.0*w/weights.Sum()).ToArray();foreach(var width in columns)table.AddColumn(Unit.FromMillimeter(width));
-                var heads=table.AddRow();heads.HeadingFormat=true;heads.Shading.Color=Color.FromRgb(16,59,82);heads.Format.Font.Color=Colors.White;heads.Format.Font.Bold=true;
+                var heads=table.AddRow();heads.HeadingFormat=true;heads.Shading.Color=new Color(16,59,82);heads.Format.Font.Color=Colors.White;heads.Format.Font.Bold=true;
                 // Roughly 0.7 characters per millimetre of column width sets the longest unbroken
                 // token. The floor is 16, so narrow columns do not break every few letters.
                 for(int i=0;i<selected.Length;i++)heads[i].AddParagraph(BreakTokens(headings[selected[i]],Math.Max(16,(int)(columns[i]*.7))));
@@ -79,7 +79,7 @@ public static class Pm601PdfRenderer
                 {
                     // Rows.Count already includes the heading row, so the first data row gets
                     // count 2 and is shaded. Shading then alternates from there.
-                    var row=table.AddRow();row.VerticalAlignment=VerticalAlignment.Top;if(table.Rows.Count%2==0)row.Shading.Color=Color.FromRgb(243,247,249);
+                    var row=table.AddRow();row.VerticalAlignment=VerticalAlignment.Top;if(table.Rows.Count%2==0)row.Shading.Color=new Color(243,247,249);
                     for(int i=0;i<selected.Length;i++)
                     {
                         // Texts over 450 characters move to a note that is numbered within this
@@ -115,7 +115,7 @@ public static class Pm601PdfRenderer
         // The whole document is rendered before the page count is checked, so an oversized report
         // throws before anything is written to the destination stream. A truncated PDF is never
         // saved.
-        var renderer=new PdfDocumentRenderer{Document=document};renderer.RenderDocument();
+        var renderer=new PdfDocumentRenderer(true){Document=document};renderer.RenderDocument();
         if(renderer.PdfDocument.PageCount>350)throw new InvalidOperationException("Reporte supera350páginas; reduzca fuentes o exporte Excel. No se publica un PDF recortado.");
         renderer.PdfDocument.Save(destination,false);
     }

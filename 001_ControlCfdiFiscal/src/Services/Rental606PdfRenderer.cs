@@ -5,9 +5,9 @@ using System.Text;
 using ControlCfdiFiscal.Core;
 using ControlCfdiFiscal.Core.Rental606;
 using global::PdfSharp.Pdf;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 
 public static class Rental606PdfRenderer
 {
@@ -23,7 +23,7 @@ public static class Rental606PdfRenderer
         var normal = document.Styles["Normal"]!;
         normal.Font.Name = "Arial"; normal.Font.Size = Unit.FromPoint(8.5); normal.ParagraphFormat.SpaceAfter = Unit.FromPoint(4);
         var heading = document.Styles["Heading1"]!;
-        heading.Font.Size = Unit.FromPoint(15); heading.Font.Color = Color.FromRgb(16, 59, 82);
+        heading.Font.Size = Unit.FromPoint(15); heading.Font.Color = new Color(16, 59, 82);
         heading.ParagraphFormat.KeepWithNext = true;
         heading.ParagraphFormat.SpaceAfter = Unit.FromPoint(8);
         // Sections are filtered and ordered by their exact names after splitting. The local
@@ -46,7 +46,7 @@ public static class Rental606PdfRenderer
                 var company = section.AddParagraph(snapshot.Company);
                 company.Format.Font.Size = Unit.FromPoint(18); company.Format.Font.Bold = true;
                 section.AddParagraph($"RFC {snapshot.Rfc}  •  {snapshot.Period}  •  {snapshot.ModuleLabel} / régimen606");
-                var state = section.AddParagraph(snapshot.State); state.Format.Font.Bold = true; state.Format.Font.Color = Color.FromRgb(149, 68, 23);
+                var state = section.AddParagraph(snapshot.State); state.Format.Font.Bold = true; state.Format.Font.Color = new Color(149, 68, 23);
             }
             else section.AddParagraph(table.Name, "Heading1");
 
@@ -66,7 +66,7 @@ public static class Rental606PdfRenderer
             else
             {
                 var pdfTable = section.AddTable();
-                pdfTable.Borders.Color = Color.FromRgb(212, 224, 230); pdfTable.Borders.Width = Unit.FromPoint(.35);
+                pdfTable.Borders.Color = new Color(212, 224, 230); pdfTable.Borders.Width = Unit.FromPoint(.35);
                 pdfTable.Format.Font.Size = Unit.FromPoint(columns.Length > 8 ? 7.5 : 8.2);
                 pdfTable.Format.SpaceAfter = Unit.FromPoint(2); pdfTable.Format.SpaceBefore = Unit.FromPoint(1);
                 pdfTable.Rows.LeftIndent = Unit.Zero; pdfTable.TopPadding = Unit.FromMillimeter(1); pdfTable.BottomPadding = Unit.FromMillimeter(1);
@@ -78,7 +78,7 @@ public static class Rental606PdfRenderer
                 // Full tax/payment models are laid out automatically over fixed A4 landscape pages
                 // with bounded column groups and repeated headers; no browser print dialog is used.
                 foreach (var width in widths) pdfTable.AddColumn(Unit.FromMillimeter(width));
-                var head = pdfTable.AddRow(); head.HeadingFormat = true; head.Shading.Color = Color.FromRgb(16, 59, 82); head.Format.Font.Color = Colors.White; head.Format.Font.Bold = true;
+                var head = pdfTable.AddRow(); head.HeadingFormat = true; head.Shading.Color = new Color(16, 59, 82); head.Format.Font.Color = Colors.White; head.Format.Font.Bold = true;
                 // Header tokens are broken at about 0.7 characters per millimetre of column width,
                 // and never below 16 characters.
                 for (var i = 0; i < columns.Length; i++) head.Cells[i].AddParagraph(BreakTokens(headings[columns[i]], Math.Max(16, (int)(widths[i] * .7))));
@@ -87,7 +87,7 @@ public static class Rental606PdfRenderer
                     var row = pdfTable.AddRow(); row.VerticalAlignment = VerticalAlignment.Top;
                     // The row count already includes the header, so the first data row is shaded
                     // and shading then alternates.
-                    if (pdfTable.Rows.Count % 2 == 0) row.Shading.Color = Color.FromRgb(243, 247, 249);
+                    if (pdfTable.Rows.Count % 2 == 0) row.Shading.Color = new Color(243, 247, 249);
                     for (var i = 0; i < columns.Length; i++)
                     {
                         var c = columns[i];
@@ -119,7 +119,7 @@ public static class Rental606PdfRenderer
                     section.AddParagraph("Este PDF muestra importes, capturas, ajustes, motivos y fuentes del expediente606. El Excel conserva el detalle de hojas y el historial local; ninguno confirma vigencia, presentación ni aprobación SAT.");
             }
         }
-        var renderer = new PdfDocumentRenderer { Document = document }; renderer.RenderDocument();
+        var renderer = new PdfDocumentRenderer(true) { Document = document }; renderer.RenderDocument();
         // The page limit can only be checked after the whole document has been laid out, so
         // rendering happens first. An oversized report throws before anything is written to the
         // destination, so a truncated PDF is never produced.

@@ -2,9 +2,9 @@ using System.Globalization;
 using System.IO;
 using ControlCfdiFiscal.Core;
 using ControlCfdiFiscal.Core.Resico;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using PdfSharp.Pdf;
 
 namespace ControlCfdiFiscal.Services;
@@ -29,7 +29,7 @@ public static class ResicoPdfRenderer
         normal.ParagraphFormat.SpaceAfter = 4;
         Style heading = document.Styles["Heading1"];
         heading.Font.Size = 15;
-        heading.Font.Color = Color.FromRgb(16, 59, 82);
+        heading.Font.Color = new Color(16, 59, 82);
         // KeepWithNext keeps each section title on the same page as its table or first paragraph.
         heading.ParagraphFormat.KeepWithNext = true;
         heading.ParagraphFormat.SpaceAfter = 8;
@@ -54,7 +54,7 @@ public static class ResicoPdfRenderer
                 Paragraph company = section.AddParagraph(snapshot.Company);
                 company.Format.Font.Size = 18; company.Format.Font.Bold = true;
                 section.AddParagraph("RFC " + snapshot.Rfc + "  •  " + snapshot.Period + "  •  " + snapshot.ModuleLabel + " / régimen626");
-                Paragraph state = section.AddParagraph(snapshot.State); state.Format.Font.Bold = true; state.Format.Font.Color = Color.FromRgb(149, 68, 23);
+                Paragraph state = section.AddParagraph(snapshot.State); state.Format.Font.Bold = true; state.Format.Font.Color = new Color(149, 68, 23);
             }
             else section.AddParagraph(table.Name, "Heading1");
             object[][] rows = PdfRows(table);
@@ -72,7 +72,7 @@ public static class ResicoPdfRenderer
             else
             {
                 Table pdfTable = section.AddTable();
-                pdfTable.Borders.Color = Color.FromRgb(212, 224, 230);
+                pdfTable.Borders.Color = new Color(212, 224, 230);
                 pdfTable.Borders.Width = .35;
                 pdfTable.Format.Font.Size = cols.Length > 8 ? 7.5 : 8.2;
                 pdfTable.Format.SpaceAfter = 2;
@@ -85,7 +85,7 @@ public static class ResicoPdfRenderer
                 // give about 119.6, 69.0 and 69.0 mm.
                 double[] widths = weights.Select(w => 273 * w / weights.Sum()).ToArray();
                 foreach (double width in widths) pdfTable.AddColumn(Unit.FromMillimeter(width));
-                Row headerRow = pdfTable.AddRow(); headerRow.HeadingFormat = true; headerRow.Shading.Color = Color.FromRgb(16, 59, 82);
+                Row headerRow = pdfTable.AddRow(); headerRow.HeadingFormat = true; headerRow.Shading.Color = new Color(16, 59, 82);
                 headerRow.Format.Font.Color = Colors.White; headerRow.Format.Font.Bold = true;
                 // The number of characters allowed before a forced break is roughly 0.7 per
                 // millimetre of column width, with a floor of 16, so long unbroken tokens such as
@@ -96,7 +96,7 @@ public static class ResicoPdfRenderer
                     Row row = pdfTable.AddRow(); row.VerticalAlignment = VerticalAlignment.Top;
                     // The header row is counted in Rows, so the check runs after AddRow and shades
                     // every other data row, starting with the second.
-                    if (pdfTable.Rows.Count % 2 == 0) row.Shading.Color = Color.FromRgb(243, 247, 249);
+                    if (pdfTable.Rows.Count % 2 == 0) row.Shading.Color = new Color(243, 247, 249);
                     for (int c = 0; c < cols.Length; c++)
                     {
                         int col = cols[c]; object? value = data.ElementAtOrDefault(col);
@@ -131,7 +131,7 @@ public static class ResicoPdfRenderer
                 if (table.Name == "Portada y alcance") section.AddParagraph("Organización: ingresos y egresos separados; impuestos y pagos por sus UUID; nómina separada del ISR propio. El Excel conserva bitácora completa y huellas. Este PDF omite la bitácora técnica duplicada, CURP, NSS y sellos/certificados; incluye cifras, capturas, ajustes, motivos y trazas vigentes. Los impuestos por concepto equivalentes se agrupan por UUID, fuente, tipo, tasa y fecha, con cantidad de renglones. El detalle completo y auditoría de importaciones se conservan en Excel.");
             }
         }
-        PdfDocumentRenderer renderer = new() { Document = document };
+        PdfDocumentRenderer renderer = new(true) { Document = document };
         renderer.RenderDocument();
         // The page limit is checked after rendering, because the count is only known then.
         // Throwing before Save means nothing is written to the destination for an over-long
