@@ -96,6 +96,7 @@ public sealed class ImporterWindow : Window, IUserDialogs
         Hub("Conciliación documental de pagos", () => new PaymentReconciliationWindow(model.PaymentReconciliation(), true, false) { Owner = this }.ShowDialog());
         Hub("Revisión local de cobertura", () => new CoverageReviewWindow(model) { Owner = this }.ShowDialog());
         Hub("Guía visual", () => VisualGuide.Open(this));
+        Hub("Demo y licencia", () => LicensingAccess.ShowStatus(this));
 
         Content = layout;
         ImporterWindowAccessibility.Attach(this, layout);
