@@ -288,7 +288,7 @@ public partial class CiecWindow : Window
     private async Task<bool> EnsureVcRuntimeAsync()
     {
         var state = CiecVcRuntime.State();
-        if (state == CiecVcState.Ready) return true;
+        if (state == CiecVcState.Ok) return true;
         var answer = MessageBox.Show(this, CiecVcRuntime.Question(state), "Componente de Microsoft para la CIEC",
             state == CiecVcState.Missing ? MessageBoxButton.YesNo : MessageBoxButton.YesNoCancel,
             MessageBoxImage.Information, MessageBoxResult.Yes);

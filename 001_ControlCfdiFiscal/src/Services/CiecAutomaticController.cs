@@ -12,6 +12,67 @@ internal sealed class CiecAutomaticController(CiecFiles files, ICiecAutoPortal p
         return new(paused, cancelled, files.AutomationSummary);
     }
 
+    /// <summary>
+    /// Saved requests are recovered first, never sent again. Then every slice of the plan is
+    /// queried page by page; a page with a UUID that is neither among the accepted XML nor in an
+    /// earlier request is selected and requested once, recorded before the click, and recovered
+    /// by folio before the next page. Any pause, access loss or cancel keeps the journal.
+    /// </summary>
+    internal async Task<CiecAutoRunResult> RunAsync(CancellationToken token)
+    {
+        try
+        {
+            foreach (var saved in Journal.Requests.Where(r => r.State is "MayHaveBeenSubmitted" or "Pending").ToArray())
+                if (!await RecoverAsync(saved, token)) return Finish(true, false, Journal.Status);
+            var context = files.Context;
+            // Only received slices use the all-days option, so an issued-only task never opens the
+            // received page to ask.
+            var allDays = (context.Both || !context.Issued) && await portal.SupportsAllReceivedDaysAsync(token);
+            var accepted = await files.AcceptedUuidsAsync(token);
+            var requested = Journal.Requests.Where(r => r.State != "NotSubmitted").SelectMany(r => r.Uuids).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            foreach (var slice in CiecAutoPlan.Build(context, allDays))
+            {
+                token.ThrowIfCancellationRequested();
+                status.Invoke($"Consultando {(slice.Issued ? "emitidos" : "recibidos")} del {slice.From:dd/MM/yyyy} al {slice.To:dd/MM/yyyy}.");
+                var pages = await portal.QueryAsync(slice, token);
+                Journal.IntervalsQueried++;
+                Journal.Save(files);
+                foreach (var page in pages)
+                {
+                    if (page.Uuids.All(u => accepted.Contains(u) || requested.Contains(u))) continue;
+                    // The baseline lets a request without a visible folio be matched later to the
+                    // single new recovery row.
+                    var baseline = (await portal.RecoveryAsync(token)).Select(r => r.Folio).ToArray();
+                    await portal.SelectAsync(slice, page, token);
+                    var request = new CiecAutoRequest { StartedLocal = DateTime.Now, Page = page.Index, Slice = slice, Uuids = page.Uuids, BaselineFolios = baseline };
+                    Journal.Requests.Add(request);
+                    Journal.Status = "Solicitud en curso; si se interrumpe, se recupera sin volver a solicitar.";
+                    // Saved before the click: from here on the request may exist at SAT.
+                    Journal.Save(files);
+                    var reply = await portal.RequestAsync(page.Uuids, token);
+                    if (!reply.Triggered)
+                    {
+                        request.State = "NotSubmitted";
+                        Journal.Save(files);
+                        if (reply.AccessRequired) throw new CiecAutoAccessRequired();
+                        throw new CiecAutoPause("El portal no aceptó la solicitud de descarga de los CFDI seleccionados; no se envió. Se conserva la tarea.");
+                    }
+                    if (reply.Folio is { } folio && CiecAutoJournal.ValidFolio(folio)) { request.Folio = folio; request.State = "Pending"; }
+                    Journal.Save(files);
+                    requested.UnionWith(page.Uuids);
+                    if (!await RecoverAsync(request, token)) return Finish(true, false, Journal.Status);
+                    accepted = await files.AcceptedUuidsAsync(token);
+                }
+            }
+            return Finish(false, false, Journal.Requests.Any(r => r.State == "Partial")
+                ? "Consulta automática terminada con paquetes incompletos; se conservan sus folios sin repetir solicitudes."
+                : "Consulta automática terminada; paquetes recibidos y conciliados por UUID.");
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { return Finish(false, true, "Descarga automática detenida; se conservan las solicitudes registradas y los XML recibidos."); }
+        catch (CiecAutoPause pause) { return Finish(true, false, pause.Message); }
+        catch (CiecAutoAccessRequired access) { return Finish(true, false, access.Message); }
+    }
+
     /// <summary>Con folio consulta repetidamente y descarga al primer estado listo. Sin folio solo adopta una fila nueva con RFC, XML, cantidad y hora compatibles; en ambos casos evita crear una solicitud duplicada.</summary>
     private async Task<bool> RecoverAsync(CiecAutoRequest request, CancellationToken token)
     {
@@ -78,7 +139,7 @@ internal sealed class CiecAutomaticController(CiecFiles files, ICiecAutoPortal p
     }
 }
 
-internal sealed record CiecAutoSlice(bool Issued, DateTime From, DateTime To, bool AllDays)
+internal sealed record CiecAutoSlice(bool Issued, DateTime From, DateTime To, bool AllDays = false)
 {
     /// <summary>
     /// Example: issued, 1 to 31 March 2024 gives "E20240301-20240331"; received uses "R".

@@ -133,7 +133,7 @@ internal static class CiecCalendarDiagnostics
     /// </summary>
     private static bool TagSafe(string tag) => tag is not null && Regex.IsMatch(tag, "^[A-Z][A-Z0-9]{0,19}$", RegexOptions.CultureInvariant);
 
-    internal static CiecCalendarInspectionResult Save(string output, string host, string code, Snapshot? snapshot)
+    internal static CiecCalendarInspectionResult Save(string output, string host, string code, Snapshot? snapshot = null)
     {
         if (snapshot is not null)
             snapshot = Parse(JsonSerializer.Serialize(snapshot, Options));

@@ -128,6 +128,47 @@ internal sealed class CiecFiles
     {
         await gate.WaitAsync(); try { interrupted++; SaveManifest(); } finally { gate.Release(); }
     }
+    /// <summary>
+    /// Receives one completed browser download under the gate: an XML or metadata TXT as is, a ZIP
+    /// package entry by entry (only .xml and .txt entries, each read up to the 10 MB limit). The
+    /// manifest is saved afterwards even when cancellation stops a package part-way.
+    /// </summary>
+    internal async Task ReceiveAsync(string path, string kind, CancellationToken cancellation)
+    {
+        await gate.WaitAsync(cancellation);
+        try
+        {
+            path = SubmissionStoragePath.Check(path);
+            if (new FileInfo(path).Length is < 1 or > MaxDownloadBytes) { Reject("Descarga vacía o mayor a 10 MB"); return; }
+            var bytes = await File.ReadAllBytesAsync(path, cancellation);
+            downloaded++;
+            if (kind != ".zip") { Receive(bytes, kind, cancellation); return; }
+            try
+            {
+                using var archive = new System.IO.Compression.ZipArchive(new MemoryStream(bytes, false), System.IO.Compression.ZipArchiveMode.Read);
+                foreach (var entry in archive.Entries)
+                {
+                    cancellation.ThrowIfCancellationRequested();
+                    if (entry.FullName.EndsWith('/')) continue;
+                    var extension = Path.GetExtension(entry.Name).ToLowerInvariant();
+                    if (extension is not (".xml" or ".txt") || entry.Length > MaxDownloadBytes) { Reject("Entrada del paquete no admitida o mayor a 10 MB"); continue; }
+                    using var content = entry.Open();
+                    using var buffer = new MemoryStream();
+                    // The declared length is not trusted: reading stops one byte past the limit.
+                    var chunk = new byte[81920];
+                    int read;
+                    while (buffer.Length <= MaxDownloadBytes && (read = await content.ReadAsync(chunk, cancellation)) > 0) buffer.Write(chunk, 0, read);
+                    if (buffer.Length > MaxDownloadBytes) { Reject("Entrada del paquete mayor a 10 MB"); continue; }
+                    Receive(buffer.ToArray(), extension, cancellation);
+                }
+            }
+            catch (InvalidDataException) { Reject("Paquete ZIP ilegible"); }
+        }
+        finally
+        {
+            try { SaveManifest(); } finally { gate.Release(); }
+        }
+    }
     private void Receive(byte[] bytes, string ext, CancellationToken cancellation)
     {
         cancellation.ThrowIfCancellationRequested();

@@ -152,7 +152,7 @@ internal static class CiecInventoryReceipt
                     accept($"{original.Direction}/{Path.GetFileName(original.Path)}", Capture(original, context));
                 }
                 return new XmlBatchResult(originals.Length, originals.Length, false);
-            }, coverageApplied: true);
+            }, importerIdentity: true);
             if (batch.Conflicts.Count != 0 || batch.Result.RejectedEntries != 0) throw Invalid();
             var start = month < context.From ? context.From : month;
             var end = month.AddMonths(1).AddDays(-1) > context.To ? context.To : month.AddMonths(1).AddDays(-1);

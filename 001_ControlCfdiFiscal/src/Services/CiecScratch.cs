@@ -102,6 +102,31 @@ internal sealed partial class CiecScratch
     internal bool Delete() => DeleteOwned(DirectoryPath);
 
     /// <summary>
+    /// Deletes a session folder only when it is a GUID-named child of Root carrying this program's
+    /// marker and owner file, its browser is gone and its host has released it or is gone too. An
+    /// unknown process state keeps the folder. True when the folder no longer exists.
+    /// </summary>
+    internal static bool DeleteOwned(string full)
+    {
+        try
+        {
+            full = SubmissionStoragePath.Check(full);
+            if (!Directory.Exists(full)) return true;
+            var marker = Path.Combine(full, "Owned-v14.4.marker");
+            if (!string.Equals(Path.GetDirectoryName(full), Path.TrimEndingDirectorySeparator(SubmissionStoragePath.Check(Root)), StringComparison.OrdinalIgnoreCase)
+                || !Guid.TryParseExact(Path.GetFileName(full), "N", out _) || !File.Exists(marker)
+                || new FileInfo(marker).Length > 64 || File.ReadAllText(marker) != "ControlCfdiFiscal-CIEC-v1"
+                || ReadOwner(full) is not { } owner)
+                return false;
+            if (owner.BrowserPid is int browser && ProcessAlive(browser, owner.BrowserStartedUtcTicks) != false) return false;
+            if (!owner.Released && ProcessAlive(owner.HostPid, owner.HostStartedUtcTicks) != false) return false;
+            Directory.Delete(full, true);
+            return !Directory.Exists(full);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or ArgumentException) { return false; }
+    }
+
+    /// <summary>
     /// Returns how many marked folders could not be deleted; returns 0 when the root does not
     /// exist.
     /// </summary>

@@ -241,7 +241,7 @@ internal sealed partial class CiecWebAutomaticPortal : ICiecAutoPortal
         // attempt cannot be mistaken for this one.
         requesting = true; nativeFolio = null; nativeError = false;
         try {
-            var clicked = await session.ExecuteAutomaticAsync(new { Action = "Request", UUIDS = selectedUuids }, token);
+            var clicked = await session.ExecuteAutomaticAsync(new { Op = "Request", Uuids = selectedUuids }, token);
             if (clicked.GetProperty("Code").GetString() == "access") return new(false, null, true);
             // Any code other than clicked or uncertain means no request was sent, so the reply is
             // not-requested. Access problems are reported separately above.
