@@ -5,13 +5,13 @@ namespace ControlCfdiFiscal.Tests;
 /// <summary>Builds small CFDI 4.0 invoices for the tests.</summary>
 static class CfdiSamples
 {
-    public static byte[] Invoice(string uuid, string issuer, string recipient, decimal subtotal, string date = "2025-03-10T10:00:00")
+    public static byte[] Invoice(string uuid, string issuer, string recipient, decimal subtotal, string date = "2025-03-10T10:00:00", string regime = "601")
     {
         decimal vat = Math.Round(subtotal * 0.16m, 2), total = subtotal + vat;
         string xml = $"""
             <?xml version="1.0" encoding="utf-8"?>
             <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="4.0" Fecha="{date}" SubTotal="{subtotal:0.00}" Moneda="MXN" Total="{total:0.00}" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" FormaPago="03" LugarExpedicion="64000">
-              <cfdi:Emisor Rfc="{issuer}" Nombre="EMISOR" RegimenFiscal="601"/>
+              <cfdi:Emisor Rfc="{issuer}" Nombre="EMISOR" RegimenFiscal="{regime}"/>
               <cfdi:Receptor Rfc="{recipient}" Nombre="RECEPTOR" DomicilioFiscalReceptor="64000" RegimenFiscalReceptor="601" UsoCFDI="G03"/>
               <cfdi:Conceptos>
                 <cfdi:Concepto ClaveProdServ="80111600" Cantidad="1" ClaveUnidad="E48" Descripcion="Servicio" ValorUnitario="{subtotal:0.00}" Importe="{subtotal:0.00}" ObjetoImp="02">
