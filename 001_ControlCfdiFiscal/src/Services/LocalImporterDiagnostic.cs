@@ -54,7 +54,7 @@ internal static class LocalImporterDiagnostic
         // The third entry repeats the first invoice's bytes, so a correct conversion yields 2
         // unique documents and 0 rejected entries. Three entries come from one duplicate plus two
         // distinct UUIDs.
-        using var stream = new MemoryStream(); var conversion = new GeneralExcelConverter().ConvertCaptured(stream, (accept, _) => { accept("prueba-1.xml", first); accept("prueba-2.xml", second); accept("duplicado.xml", first); return new XmlBatchResult(3, 3, false); }, GeneralExcelFormat.Xlsx, null, null); if (conversion.UniqueDocuments != 2 || conversion.RejectedEntries != 0) throw new InvalidDataException("Conversión ficticia incompleta.");
+        using var stream = new MemoryStream(); var conversion = new GeneralExcelConverter().ConvertCaptured(stream, (accept, _) => { accept("prueba-1.xml", first); accept("prueba-2.xml", second); accept("duplicado.xml", first); return new XmlBatchResult(3, 3, false); }, GeneralExcelFormat.Complete, null, null); if (conversion.UniqueDocuments != 2 || conversion.RejectedEntries != 0) throw new InvalidDataException("Conversión ficticia incompleta.");
         return stream.ToArray();
     }
     internal static void ProbeWorkbook() => VerifySampleWorkbook(BuildSampleWorkbook());

@@ -28,9 +28,9 @@ public static class PublicCertificatePreview
             var match = CertificateRfcIdentity.CompareCertificate(copy, expectedRfc);
             var relation = match switch
             {
-                CertificateRfcMatch.SameRfc => "Coincidencia textual de RFC; no acredita identidad ni autorización.",
-                CertificateRfcMatch.DifferentRfc => "El RFC del certificado no coincide con el capturado.",
-                CertificateRfcMatch.CompanyRepresentativeFormat =>
+                CertificateRfcMatch.Coincide => "Coincidencia textual de RFC; no acredita identidad ni autorización.",
+                CertificateRfcMatch.Distinto => "El RFC del certificado no coincide con el capturado.",
+                CertificateRfcMatch.CompuestoRequiereValidacion =>
                     CertificateRfcIdentity.MatchesDownloadRfc(copy, expectedRfc)
                         ? "Formato empresa / representante: el RFC capturado coincide con el de la empresa para descarga piloto; no acredita representación legal."
                         : "Formato empresa / representante: el RFC capturado no corresponde a la empresa; no se habilita para descarga.",
