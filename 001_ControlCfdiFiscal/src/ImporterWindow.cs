@@ -95,11 +95,23 @@ public sealed class ImporterWindow : Window, IUserDialogs
         // One line per first-level screen.
         Hub("Conciliación documental de pagos", () => new PaymentReconciliationWindow(model.PaymentReconciliation(), true, false) { Owner = this }.ShowDialog());
         Hub("Revisión local de cobertura", () => new CoverageReviewWindow(model) { Owner = this }.ShowDialog());
+        Hub("Calculadoras manuales", OpenCalculators);
+        Hub("Comprobar el programa en esta PC", () => new LocalDiagnosticWindow { Owner = this }.ShowDialog());
+        Hub("Marca del despacho en reportes", () => new OfficeBrandingWindow { Owner = this }.ShowDialog());
         Hub("Guía visual", () => VisualGuide.Open(this));
         Hub("Demo y licencia", () => LicensingAccess.ShowStatus(this));
 
         Content = layout;
         ImporterWindowAccessibility.Attach(this, layout);
+    }
+
+    /// <summary>The calculators are a UserControl; the host window's title follows the calculator and period shown.</summary>
+    private void OpenCalculators()
+    {
+        var view = new ManualFiscalCalculatorsView();
+        var host = new Window { Content = view, Owner = this, Title = view.ContextLabel, Width = 1180, Height = 860, MinWidth = 640, MinHeight = 480 };
+        view.ContextChanged += () => host.Title = view.ContextLabel;
+        host.ShowDialog();
     }
 
     private void Hub(string caption, Action open) => Button(caption, hub, () =>
