@@ -116,4 +116,23 @@ public class CalculatorTests
         Assert.Equal(2_400m, r.Vat.Payable);
         Assert.Equal(3_802.82m, r.Total);
     }
+
+    [Fact]
+    public void ReportExcel_WritesTheSheetsAndTheComputedTotal()
+    {
+        var context = new ManualContext(ManualRegime.Pf612, 2026, 1);
+        var draft = new ManualDraft();
+        foreach (var field in ManualFiscalEngine.Fields(context, draft)) draft.Values[field.Key] = "0";
+        draft.Values["Income"] = "20000"; draft.Values["Deductions"] = "5000";
+        var snapshot = CalculatorReportFactory.Manual(ManualFiscalEngine.Calculate(context, draft), new ReportIdentity { Name = "Prueba" });
+        using var stream = new MemoryStream();
+        CalculatorReportExcel.Export(stream, snapshot, true, true);
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(stream.ToArray()));
+        System.Xml.Linq.XNamespace s = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        System.Xml.Linq.XDocument Part(string path) { using var entry = zip.GetEntry(path)!.Open(); return System.Xml.Linq.XDocument.Load(entry); }
+        Assert.Equal(["Resumen", "Procedimientos"], Part("xl/workbook.xml").Descendants(s + "sheet").Select(x => (string)x.Attribute("name")!));
+        // The ISR of 1,402.82 is written as a number on the row of "ISR a pagar".
+        var row = Part("xl/worksheets/sheet1.xml").Descendants(s + "row").Single(r => r.Elements(s + "c").First().Value == "ISR a pagar");
+        Assert.Equal("1402.82", row.Elements(s + "c").ElementAt(1).Element(s + "v")!.Value);
+    }
 }
