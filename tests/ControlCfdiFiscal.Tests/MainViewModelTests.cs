@@ -88,4 +88,13 @@ public class MainViewModelTests
         Assert.Equal(3, review.Review.Source.Month);
         Assert.Equal(CoverageReviewState.RegistradaSinAprobacionFiscal, review.State);
     }
+
+    [Fact]
+    public void LocalDiagnosticPassesTheSampleWorkbookCheck()
+    {
+        // The Windows encryption probe is replaced (DPAPI is Windows only); the workbook probe is the
+        // program's own: three captured entries through GeneralExcelConverter, then the sheet check.
+        var report = ControlCfdiFiscal.Services.LocalImporterDiagnostic.RunWith(() => { }, () => { }, ControlCfdiFiscal.Services.LocalImporterDiagnostic.ProbeWorkbook);
+        Assert.True(report.Checks.Single(x => x.Code == "XML_EXCEL").Passed);
+    }
 }
