@@ -85,6 +85,46 @@ public partial class CiecWindow : Window
 
     internal string? SelectedResumeReport => selectedResume;
 
+    /// <summary>
+    /// Opens the program's own SAT portal session for an automatic task: a saved task continues
+    /// from its Recepcion-CIEC.json, otherwise this window's RFC, period, type and folder start a
+    /// new one. The user signs in on the portal page itself; no password is taken here.
+    /// </summary>
+    private void OpenAutomaticPortal(object sender, RoutedEventArgs e)
+    {
+        if (operation is not null) return;
+        try
+        {
+            if (Consent.IsChecked != true) throw new ArgumentException("Autoriza la consulta y el guardado local.");
+            var answer = MessageBox.Show(this, "Sí: continuar una tarea automática guardada (Recepcion-CIEC.json).\nNo: nueva tarea con el RFC, periodo, tipo y carpeta capturados.",
+                "Portal SAT automático", MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.No);
+            if (answer == MessageBoxResult.Cancel) return;
+            CiecFiles files;
+            if (answer == MessageBoxResult.Yes)
+            {
+                var picker = new OpenFileDialog { Title = "Tarea automática CIEC guardada", Filter = "Tarea CIEC|Recepcion-CIEC.json", CheckFileExists = true };
+                if (picker.ShowDialog(this) != true) return;
+                files = CiecFiles.OpenSaved(picker.FileName);
+                if (!LicensingAccess.EnsureWork(this, files.Context.Rfc)) return;
+            }
+            else
+            {
+                if (From.SelectedDate is null || To.SelectedDate is null) throw new ArgumentException("Selecciona las fechas inicial y final.");
+                var task = new CiecContext(Rfc.Text, From.SelectedDate.Value, To.SelectedDate.Value, Direction.SelectedIndex == 0, Destination.Text) { Both = Direction.SelectedIndex == 2 }.Checked();
+                if (!Directory.Exists(task.Destination)) throw new ArgumentException("Elige una carpeta existente.");
+                if (!LicensingAccess.EnsureWork(this, task.Rfc)) return;
+                files = new CiecFiles(task);
+            }
+            // Profiles of earlier sessions that could not be removed are retried on every opening.
+            CiecScratch.RetryPending();
+            new CiecPortalWindow(files) { Owner = this }.ShowDialog();
+            output = files.Context.Destination;
+            Status.Text = (files.AutomationSummary ?? "Sesión del portal cerrada.") + " La tarea se conserva en " + files.Output;
+            Busy(false);
+        }
+        catch (Exception ex) { Status.Text = SafeError(ex); }
+    }
+
     private string? ChoosePending()
     {
         var pending = CiecWorkspace.Pending();

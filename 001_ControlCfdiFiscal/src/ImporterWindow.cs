@@ -95,6 +95,7 @@ public sealed class ImporterWindow : Window, IUserDialogs
         // One line per first-level screen.
         Hub("Conciliación documental de pagos", () => new PaymentReconciliationWindow(model.PaymentReconciliation(), true, false) { Owner = this }.ShowDialog());
         Hub("Revisión local de cobertura", () => new CoverageReviewWindow(model) { Owner = this }.ShowDialog());
+        Hub("Descarga con CIEC", () => new CiecWindow { Owner = this }.ShowDialog());
         Hub("Calculadoras manuales", OpenCalculators);
         Hub("Comprobar el programa en esta PC", () => new LocalDiagnosticWindow { Owner = this }.ShowDialog());
         Hub("Marca del despacho en reportes", () => new OfficeBrandingWindow { Owner = this }.ShowDialog());
