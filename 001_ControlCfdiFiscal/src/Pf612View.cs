@@ -35,16 +35,16 @@ public class Pf612View : UserControl
     private static void Bool(DataGrid grid, string heading, string property) => grid.Columns.Add(new DataGridCheckBoxColumn { Header = heading, IsThreeState = true, Width = 110, Binding = new Binding(property) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged } });
     private static void Pick(DataGrid grid, string heading, string property, string[] values) => grid.Columns.Add(new DataGridComboBoxColumn { Header = heading, Width = 190, ItemsSource = values, SelectedItemBinding = new Binding(property) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged } });
     public Func<TaxpayerProfile, bool>? ComposedIn625 { get; set; }
-    public Pf612View() : this(Pf612Flavor.Physical) { }
+    public Pf612View() : this(Pf612Flavor.PersonaFisica) { }
     private Pf612View(Pf612Flavor flavor)
     {
         this.flavor = flavor; Language = XmlLanguage.GetLanguage("es-MX");
         var sq = "P.F. Actividad Empresarial y Profesional";
         var all = new StackPanel { Margin = new Thickness(16) };
         Content = new ScrollViewer { Content = all, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        all.Children.Add(new TextBlock { Text = sq + " / régimen612", FontSize = 24, FontWeight = FontWeights.SemiBold }); all.Children.Add(new TextBlock { Text = flavor == Pf612Flavor.Physical ? "ISR provisional acumulado enero a mes: ingresos, deducciones autorizadas, PTU, pérdidas y pagos reales. IVA mensual." : "ISR provisional sobre utilidad cobrada/pagada acumulada, sin coeficiente. PTU pagada acumulada; inversiones fiscales validadas.", TextWrapping = TextWrapping.Wrap, Margin = new(0, 5, 0, 10) });
+        all.Children.Add(new TextBlock { Text = sq + " / régimen612", FontSize = 24, FontWeight = FontWeights.SemiBold }); all.Children.Add(new TextBlock { Text = flavor == Pf612Flavor.PersonaFisica ? "ISR provisional acumulado enero a mes: ingresos, deducciones autorizadas, PTU, pérdidas y pagos reales. IVA mensual." : "ISR provisional sobre utilidad cobrada/pagada acumulada, sin coeficiente. PTU pagada acumulada; inversiones fiscales validadas.", TextWrapping = TextWrapping.Wrap, Margin = new(0, 5, 0, 10) });
         var identity = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3 }; all.Children.Add(identity);
-        foreach (var field in new[] { ("RFC " + (flavor == Pf612Flavor.Physical ? "PF13" : "PM12"), rfc, "Rfc"), ("Ejercicio2025/2026", year, "Year"), ("Mes1-12", month, "Month") })
+        foreach (var field in new[] { ("RFC " + (flavor == Pf612Flavor.PersonaFisica ? "PF13" : "PM12"), rfc, "Rfc"), ("Ejercicio2025/2026", year, "Year"), ("Mes1-12", month, "Month") })
         { var slot = new StackPanel { Margin = new(0, 0, 8, 8) }; slot.Children.Add(new TextBlock { Text = field.Item1 }); slot.Children.Add(field.Item2); identity.Children.Add(slot); AutomationProperties.SetAutomationId(field.Item2, sq.Replace(" ", "") + field.Item3); busyControls.Add(field.Item2); field.Item2.TextChanged += (_, _) => { if (session is not null && !sync) { tabs.Visibility = Visibility.Collapsed; result = null; results.ItemsSource = null; total.Text = "Contexto cambiado: vuelve a cargar el RFC/periodo correcto. Sesión previa conservada."; } }; }
         var buttons = new WrapPanel(); all.Children.Add(buttons);
         cancelImport = FiscalUi.Button("Cancelar importación", RequestCancel, "Pf612.CancelImport"); cancelImport.IsEnabled = false; buttons.Children.Add(cancelImport);
@@ -111,7 +111,7 @@ public class Pf612View : UserControl
     private TaxpayerProfile Profile()
     {
         if (!int.TryParse(year.Text, out int y) || !int.TryParse(month.Text, out int m)) throw new ArgumentException("Ejercicio/mes inválidos.");
-        TaxpayerProfile p = new(rfc.Text.Trim().ToUpperInvariant(), flavor == Pf612Flavor.Physical ? TaxpayerKind.Physical : TaxpayerKind.Moral, y, m);
+        TaxpayerProfile p = new(rfc.Text.Trim().ToUpperInvariant(), flavor == Pf612Flavor.PersonaFisica ? TaxpayerKind.PersonaFisica : TaxpayerKind.PersonaMoral, y, m);
         new Pf612ModuleContext(p, flavor).Validate(); return p;
     }
     private bool Commit()

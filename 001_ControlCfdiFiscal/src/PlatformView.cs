@@ -503,7 +503,7 @@ public sealed class PlatformView : UserControl
     /// FirstOtherIsrMonth of 3 qualifies months 3 through 12.
     /// </summary>
     public bool OwnsMixed(Core.TaxpayerProfile p) => session?.Profile.Taxpayer == p
-        && session.Profile.IsrOption == PlatformIsrOption.General612
+        && session.Profile.IsrOption == PlatformIsrOption.Provisional
         && (session.Profile.HasGeneral612Activities.GetValueOrDefault()
             || (session.Profile.FirstOtherIsrMonth is int first && first <= p.Month));
     public bool HasUnsavedChanges => dirty;

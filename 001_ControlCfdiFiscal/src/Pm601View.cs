@@ -379,7 +379,7 @@ public sealed partial class Pm601View : UserControl
         if(IsBusy||!LicensingAccess.EnsureWork(Window.GetWindow(this),p.Rfc))return false;
         // Only corporate profiles with a valid RFC are accepted. RulesFor is called for the year
         // before any state is cleared, so a year without rules fails first.
-        if(p.Kind!=TaxpayerKind.CorporateDepreciationThreeYears||p.Validate()!=null)throw new ArgumentException("Elige persona moral y RFC válido para601.");Pm601Session.RulesFor(p.Year);
+        if(p.Kind!=TaxpayerKind.PersonaMoral||p.Validate()!=null)throw new ArgumentException("Elige persona moral y RFC válido para601.");Pm601Session.RulesFor(p.Year);
         // Re-selecting the context already in use keeps the session and unsaved work, and only
         // rewrites the header boxes.
         if(fiscalSession?.Dossier.Profile==p){rfc.Text=p.Rfc;year.Text=p.Year.ToString();month.Text=p.Month.ToString();reviewTabs.Visibility=Visibility.Visible;return true;}
@@ -394,11 +394,41 @@ public sealed partial class Pm601View : UserControl
     }
     public Task OpenWork()=>OpenFiscalSession();
     /// <summary>
+    /// Saves the session as a new encrypted .cfpm601 file for this Windows user; an existing file
+    /// is never overwritten.
+    /// </summary>
+    async System.Threading.Tasks.Task SaveFiscalSession()
+    {
+        if(IsBusy||fiscalSession==null||!CommitFiscalEdits()||!LicensingAccess.EnsureWork(Window.GetWindow(this),fiscalSession.Dossier.Profile.Rfc))return;
+        try{
+            if(ReadProfile()!=fiscalSession.Dossier.Profile) throw new ArgumentException("Recarga al cambiar RFC/periodo.");
+            var session=fiscalSession;var p=session.Dossier.Profile;var save=new SaveFileDialog{Title="Guardar trabajo local PM601 cifrado",Filter="Trabajo PM601|*.cfpm601",DefaultExt=".cfpm601",AddExtension=true,OverwritePrompt=false,FileName=$"PM601_{p.Rfc}_{p.Period}_{DateTime.Now:yyyyMMdd-HHmmss}.cfpm601"};if(save.ShowDialog(Window.GetWindow(this))!=true)return;
+            if(File.Exists(save.FileName))throw new IOException("El archivo existe; elige un nombre nuevo. Se conserva la versión anterior.");
+            SetBusy(true);await System.Threading.Tasks.Task.Run(()=>new Pm601SessionStore().SaveNew(save.FileName,session));
+            dirty=false;sessionPath.Text="Guardado: "+save.FileName;status.Text="Trabajo local cifrado para esta cuenta Windows. Al reabrir se renuevan revisión y resultados.";
+        }catch(Exception exception)when(Expected(exception)||exception is System.Security.Cryptography.CryptographicException){status.Text="No se guardó. "+exception.Message;}finally{SetBusy(false);}
+    }
+    /// <summary>
+    /// Reopens a saved .cfpm601 file. The session replaces the current one only after the store
+    /// has revalidated it; its review and results must be renewed.
+    /// </summary>
+    async System.Threading.Tasks.Task OpenFiscalSession()
+    {
+        if(IsBusy||!ConfirmNewWork())return;
+        var open=new OpenFileDialog{Title="Reabrir trabajo local PM601",Filter="Trabajo PM601|*.cfpm601"};if(open.ShowDialog(Window.GetWindow(this))!=true)return;
+        try{
+            SetBusy(true);var session=await System.Threading.Tasks.Task.Run(()=>new Pm601SessionStore().Load(open.FileName));var p=session.Dossier.Profile;
+            rfc.Text=p.Rfc;year.Text=p.Year.ToString();month.Text=p.Month.ToString();foreach(var t in new[]{coefficient,nominal,reductions,previous,credits,evidence})t.Text="";
+            loaded=Pm601Extraction.Build(session.Dossier,new Pm601Inputs(null,null,null,null,null,""));AttachFiscalSession(session);DisplayReview(Pm601Determination.DocumentaryPaper(session));
+            sessionPath.Text="Reabierto: "+open.FileName;status.Text="Trabajo reabierto: XML y capturas recuperados; revisa y vuelve a determinar.";reviewTabs.SelectedIndex=0;
+        }catch(Exception exception)when(Expected(exception)||exception is System.Security.Cryptography.CryptographicException){status.Text="No se abrió; el trabajo anterior se conserva. "+exception.Message;}finally{SetBusy(false);}
+    }
+    /// <summary>
     /// The RFC is trimmed and upper-cased before comparison, so " abc…" and "ABC…" give the same
     /// profile. Non-numeric year or month throws an ArgumentException, which callers treat as an
     /// expected error.
     /// </summary>
-    TaxpayerProfile ReadProfile(){if(!Int32.TryParse(year.Text,out var ejercicio)||!Int32.TryParse(month.Text,out var mes))throw new ArgumentException("Ejercicio y mes deben ser números enteros.");var p=new TaxpayerProfile(rfc.Text.Trim().ToUpperInvariant(),TaxpayerKind.CorporateDepreciationThreeYears,ejercicio,mes);var validation=p.Validate();if(validation!=null)throw new ArgumentException(validation);return p;}
+    TaxpayerProfile ReadProfile(){if(!Int32.TryParse(year.Text,out var ejercicio)||!Int32.TryParse(month.Text,out var mes))throw new ArgumentException("Ejercicio y mes deben ser números enteros.");var p=new TaxpayerProfile(rfc.Text.Trim().ToUpperInvariant(),TaxpayerKind.PersonaMoral,ejercicio,mes);var validation=p.Validate();if(validation!=null)throw new ArgumentException(validation);return p;}
     /// <summary>
     /// An empty box becomes null, which means pending rather than zero. AllowDecimalPoint alone
     /// rejects signs, thousands separators and exponents, so "1,234.5" and "-3" both fail, while
@@ -492,7 +522,7 @@ public sealed partial class Pm601View : UserControl
     /// captures stored with the loaded paper. Unparseable captures disable export instead of
     /// throwing.
     /// </summary>
-    void SetBusy(bool busy){IsBusy=busy;cancelImport.IsEnabled=busy&&importCancellation!=null;reviewTabs.IsEnabled=!busy;applicable.IsEnabled=!busy;saveSession.IsEnabled=!busy&&fiscalSession!=null;openSession.IsEnabled=!busy;sourceDecisions.IsEnabled=incomeFields.IsEnabled=determinationFields.IsEnabled=fiscalSettings.IsEnabled=!busy;files.IsEnabled=folder.IsEnabled=!busy;review.IsEnabled=!busy&&loaded!=null;foreach(var field in Inputs)field.IsEnabled=!busy;generate.IsEnabled=!busy&&loaded!=null&&loaded.Dossier.Documents.Count>0&&Int32.TryParse(year.Text,out var ej)&&Int32.TryParse(month.Text,out var me)&&loaded.Dossier.Profile==new TaxpayerProfile(rfc.Text.Trim().ToUpperInvariant(),TaxpayerKind.CorporateDepreciationThreeYears,ej,me);if(!busy&&generate.IsEnabled){try{generate.IsEnabled=ReadInputs()==loaded.Inputs;}catch(ArgumentException){generate.IsEnabled=false;}}generatePdf.IsEnabled=generate.IsEnabled;}
+    void SetBusy(bool busy){IsBusy=busy;cancelImport.IsEnabled=busy&&importCancellation!=null;reviewTabs.IsEnabled=!busy;applicable.IsEnabled=!busy;saveSession.IsEnabled=!busy&&fiscalSession!=null;openSession.IsEnabled=!busy;sourceDecisions.IsEnabled=incomeFields.IsEnabled=determinationFields.IsEnabled=fiscalSettings.IsEnabled=!busy;files.IsEnabled=folder.IsEnabled=!busy;review.IsEnabled=!busy&&loaded!=null;foreach(var field in Inputs)field.IsEnabled=!busy;generate.IsEnabled=!busy&&loaded!=null&&loaded.Dossier.Documents.Count>0&&Int32.TryParse(year.Text,out var ej)&&Int32.TryParse(month.Text,out var me)&&loaded.Dossier.Profile==new TaxpayerProfile(rfc.Text.Trim().ToUpperInvariant(),TaxpayerKind.PersonaMoral,ej,me);if(!busy&&generate.IsEnabled){try{generate.IsEnabled=ReadInputs()==loaded.Inputs;}catch(ArgumentException){generate.IsEnabled=false;}}generatePdf.IsEnabled=generate.IsEnabled;}
     /// <summary>
     /// Only these exception types become a status message. Any other exception propagates out of
     /// the handler.

@@ -175,7 +175,7 @@ public sealed class Rental606View : UserControl
         if (!int.TryParse(year.Text, out var parsedYear) || !int.TryParse(month.Text, out var parsedMonth)) throw new ArgumentException("Selecciona ejercicio y mes.");
         // The RFC is trimmed and upper-cased so comparisons with stored profiles are not affected
         // by spacing or case.
-        return new TaxpayerProfile(rfc.Text.Trim().ToUpperInvariant(), TaxpayerKind.NaturalPerson, parsedYear, parsedMonth);
+        return new TaxpayerProfile(rfc.Text.Trim().ToUpperInvariant(), TaxpayerKind.PersonaFisica, parsedYear, parsedMonth);
     }
 
     private void CreateProfile()
@@ -543,7 +543,7 @@ public sealed class Rental606View : UserControl
             var p = s.Properties.SingleOrDefault(p => p.Key == c.PropertyKey);
             // A row is classified only when its property is reviewed, has evidence, and has one of
             // these three uses. Other rows keep their current nature.
-            if (p?.TaxTreatmentReviewed == true && p.Evidence.Length > 0 && p.Use is Rental606PropertyUse.LongTermHousing or Rental606PropertyUse.TemporaryHousing or Rental606PropertyUse.NonResidential)
+            if (p?.TaxTreatmentReviewed == true && p.Evidence.Length > 0 && p.Use is Rental606PropertyUse.Residential or Rental606PropertyUse.FurnishedResidential or Rental606PropertyUse.Commercial)
             {
                 c.Nature = "Renta"; c.IsrReviewed = c.VatUseReviewed = true; c.Evidence = p.Evidence + " / clasificación guardada";
             }

@@ -129,14 +129,14 @@ public sealed class RentalIsrCalculatorWindow : Window {
     /// invalid RFC or period, or on a mismatch with the fixed profile. The review windows' click
     /// handlers catch exactly that exception.
     /// </summary>
-    internal TaxpayerProfile GetReviewProfile() { var identity = new RentalTaxpayerIdentity(taxpayerRfc.Text.Trim().ToUpperInvariant(), TaxpayerKind.Individual, "PF_RENTAL_MONTHLY_2026"); identity.Validate(2026, month.SelectedIndex + 1); if (profileContext != null && !identity.Matches(profileContext, 2026, month.SelectedIndex + 1)) { throw new ArgumentException("El contexto no coincide con el perfil fijado."); } return new TaxpayerProfile(identity.Rfc, identity.Kind, 2026, month.SelectedIndex + 1); }
+    internal TaxpayerProfile GetReviewProfile() { var identity = new RentalTaxpayerIdentity(taxpayerRfc.Text.Trim().ToUpperInvariant(), TaxpayerKind.PersonaFisica, "PF_RENTAL_MONTHLY_2026"); identity.Validate(2026, month.SelectedIndex + 1); if (profileContext != null && !identity.Matches(profileContext, 2026, month.SelectedIndex + 1)) { throw new ArgumentException("El contexto no coincide con el perfil fijado."); } return new TaxpayerProfile(identity.Rfc, identity.Kind, 2026, month.SelectedIndex + 1); }
 
     private void Calculate() {
         // Invalidate runs first, so a failed calculation leaves no earlier result available to
         // export or save.
         Invalidate();
         try {
-            var identity = new RentalTaxpayerIdentity(taxpayerRfc.Text.Trim().ToUpperInvariant(), TaxpayerKind.Individual, "PF_RENTAL_MONTHLY_2026");
+            var identity = new RentalTaxpayerIdentity(taxpayerRfc.Text.Trim().ToUpperInvariant(), TaxpayerKind.PersonaFisica, "PF_RENTAL_MONTHLY_2026");
             identity.Validate(2026, month.SelectedIndex + 1);
             if (profileContext != null && !identity.Matches(profileContext, 2026, month.SelectedIndex + 1)) { throw new ArgumentException("RFC o periodo distintos del perfil fijado. Abre una captura independiente para otro contribuyente o periodo."); }
             // Only 0 and 1 are valid methods; -1 means nothing was chosen. The index is later cast

@@ -48,6 +48,30 @@ public sealed partial class EncryptedRentalPredialStore
         // Windows user or a different Purpose.
         token.ThrowIfCancellationRequested();var full=PathFor(path,true);using var stream=new FileStream(full,FileMode.Open,FileAccess.Read,FileShare.Read);if(stream.Length<5||stream.Length>Limit)throw new InvalidDataException("Tamaño incompatible.");var bytes=new byte[(int)stream.Length];stream.ReadExactly(bytes);if(!bytes.AsSpan(0,4).SequenceEqual("CFP1"u8))throw new InvalidDataException("No es un registro de predial.");var raw=ProtectedData.Unprotect(bytes.AsSpan(4).ToArray(),Purpose,DataProtectionScope.CurrentUser);try{token.ThrowIfCancellationRequested();return Deserialize(raw);}finally{CryptographicOperations.ZeroMemory(raw);}
     }
+    /// <summary>
+    /// Reads the payload SaveNew writes: every member checked by name before binding, list sizes
+    /// bounded, then the whole book revalidated by the ledger. Any failure is incompatible data.
+    /// </summary>
+    private static RentalPredialBook Deserialize(byte[] raw)
+    {
+        try
+        {
+            using var doc=JsonDocument.Parse(raw);var root=doc.RootElement;
+            RequireKnown(root,nameof(Payload.FormatVersion),nameof(Payload.Version),nameof(Payload.Id),nameof(Payload.Identity),nameof(Payload.Year),nameof(Payload.CreatedUtc),nameof(Payload.Receipts),nameof(Payload.Allocations),nameof(Payload.ReceiptVoids),nameof(Payload.AllocationVoids));
+            RequireKnown(root.GetProperty(nameof(Payload.Identity)),nameof(RentalTaxpayerIdentity.Rfc),nameof(RentalTaxpayerIdentity.Kind),nameof(RentalTaxpayerIdentity.Regime));
+            Rows(root.GetProperty(nameof(Payload.Receipts)),RentalPredialLedger.MaxReceipts,r=>{RequireKnown(r,nameof(RentalPredialReceipt.Id),nameof(RentalPredialReceipt.Authority),nameof(RentalPredialReceipt.PropertyReference),nameof(RentalPredialReceipt.Folio),nameof(RentalPredialReceipt.PaymentDate),nameof(RentalPredialReceipt.DeclaredPredial),nameof(RentalPredialReceipt.Source),nameof(RentalPredialReceipt.Note),nameof(RentalPredialReceipt.Actor),nameof(RentalPredialReceipt.RecordedUtc));RequireKnown(r.GetProperty(nameof(RentalPredialReceipt.Source)),nameof(LocalAccountingSource.Path),nameof(LocalAccountingSource.Sha256),nameof(LocalAccountingSource.Length),nameof(LocalAccountingSource.CapturedUtc));});
+            Rows(root.GetProperty(nameof(Payload.Allocations)),RentalPredialLedger.MaxAllocations,r=>RequireKnown(r,nameof(RentalPredialAllocation.Id),nameof(RentalPredialAllocation.ReceiptId),nameof(RentalPredialAllocation.Month),nameof(RentalPredialAllocation.Amount),nameof(RentalPredialAllocation.Reason),nameof(RentalPredialAllocation.Actor),nameof(RentalPredialAllocation.RecordedUtc)));
+            void Void(JsonElement r)=>RequireKnown(r,nameof(RentalPredialVoid.TargetId),nameof(RentalPredialVoid.Reason),nameof(RentalPredialVoid.Actor),nameof(RentalPredialVoid.RecordedUtc));
+            Rows(root.GetProperty(nameof(Payload.ReceiptVoids)),RentalPredialLedger.MaxReceipts,Void);Rows(root.GetProperty(nameof(Payload.AllocationVoids)),RentalPredialLedger.MaxAllocations,Void);
+            var p=root.Deserialize<Payload>()??throw new InvalidDataException("Registro vacío.");
+            if(p.FormatVersion!=1||p.Version!=RentalPredialLedger.Version)throw new InvalidDataException("Versión de registro de predial incompatible.");
+            var book=new RentalPredialBook(p.Id,p.Identity,p.Year,p.CreatedUtc,p.Receipts,p.Allocations,p.ReceiptVoids,p.AllocationVoids);RentalPredialLedger.Validate(book);return book;
+        }
+        catch(Exception error) when (error is JsonException or ArgumentException or KeyNotFoundException or FormatException)
+        {
+            throw new InvalidDataException("Registro de predial incompatible o inconsistente.",error);
+        }
+    }
     private sealed record Payload(int FormatVersion,string Version,Guid Id,RentalTaxpayerIdentity Identity,int Year,DateTimeOffset CreatedUtc,RentalPredialReceipt[] Receipts,RentalPredialAllocation[] Allocations,RentalPredialVoid[] ReceiptVoids,RentalPredialVoid[] AllocationVoids);
     /// <summary>
     /// Each listed name must appear exactly once and be non-null. A repeated name fails because the

@@ -97,7 +97,7 @@ public sealed partial class EncryptedRentalWorkingPaperStore
             RentalPredialMonthlyBridge.ValidateLink(link);
             // A linked capture must use the authorized method and match the link's period and
             // assigned amount, and the link cannot have been reviewed after the capture was saved.
-            if (capture.Method != RentalDeductionMethod.Authorized ||
+            if (capture.Method != RentalDeductionMethod.Optional35Percent ||
                 capture.Year != link.Year ||
                 capture.Month != link.Month ||
                 capture.Predial != link.AssignedAmount ||
@@ -123,7 +123,7 @@ public sealed partial class EncryptedRentalWorkingPaperStore
             capture.Method,
             capture.Predial,
             true,
-            capture.Method == RentalDeductionMethod.Authorized));
+            capture.Method == RentalDeductionMethod.Optional35Percent));
     }
 
     /// <summary>

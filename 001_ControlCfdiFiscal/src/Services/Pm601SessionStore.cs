@@ -113,7 +113,7 @@ public sealed class Pm601SessionStore
     {
         // Each Validate pass runs on deserialized input, so nulls are rejected explicitly instead
         // of being treated as defaults; the accepted years are only 2025 and 2026.
-        if (s?.Dossier is null || s.Dossier.Profile is null || s.Dossier.Profile.Kind != TaxpayerKind.Persona ||
+        if (s?.Dossier is null || s.Dossier.Profile is null || s.Dossier.Profile.Kind != TaxpayerKind.PersonaMoral ||
             s.Dossier.Profile.Validate() is not null || s.Dossier.Profile.Year is < 2025 or > 2026 ||
             s.Fields is null || s.Documents is null || s.Obligations is null || s.History is null || s.RevisionSnapshot is null ||
             s.History.Count > 10000 || s.RuleVersion != Pm601Session.RulesFor(s.Dossier.Profile.Year))

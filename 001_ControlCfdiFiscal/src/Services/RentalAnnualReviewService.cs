@@ -151,20 +151,20 @@ public static class RentalAnnualReviewService
         // only when the same amount appears in two or more distinct months, so two captures of one
         // month with equal predial are not flagged here. Example: 1500.00 in months 02 and 05 is
         // listed as "02, 05".
-        IGrouping<decimal, RentalPeriodSource>[] duplicates = snapshot.Sources.Where(x => x.Capture.Method == RentalDeductionMethod.Actual && x.Capture.Predial is > 0).GroupBy(x => x.Capture.Predial!.Value).Where(g => g.Select(x => x.Capture.Month).Distinct().Count() > 1).OrderBy(g => g.Key).ToArray();
+        IGrouping<decimal, RentalPeriodSource>[] duplicates = snapshot.Sources.Where(x => x.Capture.Method == RentalDeductionMethod.Optional35Percent && x.Capture.Predial is > 0).GroupBy(x => x.Capture.Predial!.Value).Where(g => g.Select(x => x.Capture.Month).Distinct().Count() > 1).OrderBy(g => g.Key).ToArray();
         foreach (IGrouping<decimal, RentalPeriodSource> duplicate in duplicates)
             text.AppendLine("Predial " + duplicate.Key.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " repetido en meses " + Months(duplicate.Select(x => x.Capture.Month).Distinct().Order()) + ": revisar recibos y aplicación. Importe igual NO prueba duplicidad.");
         if (duplicates.Length == 0) text.AppendLine("Sin importes positivos iguales de predial entre meses de la opción 35%. Esto NO descarta duplicaciones ni prueba procedencia.");
         // Persisted-method captures carry no predial breakdown. They are only mentioned, never
         // compared as zero.
-        if (snapshot.Sources.Any(x => x.Capture.Method == RentalDeductionMethod.Persisted)) text.AppendLine("En deducciones revisadas, el predial no está desglosado en la captura; no se interpreta como cero ni se compara su aplicación.");
+        if (snapshot.Sources.Any(x => x.Capture.Method == RentalDeductionMethod.ReviewedActual)) text.AppendLine("En deducciones revisadas, el predial no está desglosado en la captura; no se interpreta como cero ni se compara su aplicación.");
         text.AppendLine("No se dispone de recibos, pagos/inmuebles vinculados ni saldo aplicado. No se calcula prorrateo, disponible, exceso o arrastre; requiere control documental separado.");
         text.AppendLine("3. TRAZAS DE LAS CAPTURAS");
         foreach (RentalPeriodSource item in snapshot.Sources)
         {
             SavedRentalWorkingPaper cap = item.Capture;
-            text.AppendLine($"Mes {cap.Month:00} · {(cap.Method == RentalDeductionMethod.Actual ? "35% más predial" : "Deducciones revisadas")} · formato {cap.FormatVersion} · guardada UTC {cap.SavedUtc:O}");
-            text.AppendLine(cap.Method == RentalDeductionMethod.Actual ? "Predial capturado (MXN, no aplicación acreditada): " + cap.Predial!.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "Predial no desglosado: incluido sólo si procedía en el total revisado; no se presume cero.");
+            text.AppendLine($"Mes {cap.Month:00} · {(cap.Method == RentalDeductionMethod.Optional35Percent ? "35% más predial" : "Deducciones revisadas")} · formato {cap.FormatVersion} · guardada UTC {cap.SavedUtc:O}");
+            text.AppendLine(cap.Method == RentalDeductionMethod.Optional35Percent ? "Predial capturado (MXN, no aplicación acreditada): " + cap.Predial!.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "Predial no desglosado: incluido sólo si procedía en el total revisado; no se presume cero.");
             text.AppendLine("Ruta: " + item.Path);
             text.AppendLine($"SHA-256 (archivo cifrado): {item.Sha256} · bytes: {item.Length}");
             text.AppendLine($"Referencias: {cap.WorkingPaperVersion} / {cap.TaxRuleVersion} / {cap.TariffSourceSha256}");

@@ -51,7 +51,7 @@ public sealed partial class EncryptedRentalLinkedIncomeStore
         ArgumentNullException.ThrowIfNull(result); var rows = result.Rows.ToArray(); var selection = result.Selection; var input = result.Input;
         // Only reviewed working-paper inputs in MXN with no extra deductions and the profile's
         // year and month are accepted. Income and ISR totals must equal the row sums exactly.
-        if (input.Method != RentalDeductionMethod.PapelDeTrabajo || input.ReviewedPredial is null || !input.ExerciseChoiceReviewed
+        if (input.Method != RentalDeductionMethod.Optional35Percent || input.ReviewedPredial is null || !input.ExerciseChoiceReviewed
             || !input.PredialPeriodReviewed || !input.TaxInput.MonthlyRentalScopeReviewed || input.TaxInput.SpecialRulesRequired
             || input.TaxInput.Currency != "MXN" || input.TaxInput.ReviewedDeductions != 0M
             || input.TaxInput.Year != selection.Profile.Year || input.TaxInput.Month != selection.Profile.Month

@@ -171,7 +171,7 @@ public static class RentalPredialMonthlyBridge
             // supplied as the property-tax amount.
             var input = new RentalIsrWorkingPaperInput(new AssistedRentalIsrInput(snapshot.Profile.Year,
                 snapshot.Profile.Month, "MXN", income, 0, withheld, scopeReviewed, false),
-                RentalDeductionMethod.Method1ActualExpenses, snapshot.Amount, scopeReviewed, predialReviewed);
+                RentalDeductionMethod.Optional35Percent, snapshot.Amount, scopeReviewed, predialReviewed);
             string report = RentalIsrWorkingPaper.Describe(input) + "\n" + Describe(snapshot)
                 + $"\nRevisión DECLARADA por {actor} · UTC {link.ReviewedUtc:O}\nMotivo/fundamento declarado: {reason}\nNo es aprobación independiente ni envío SAT.\n";
             return new RentalPredialMonthlyResult(snapshot, input, link, report);

@@ -18,7 +18,7 @@ public static class RentalPueSupportFiles
     static RentalPueObservation Find(RentalPueDiagnosticSnapshot snapshot,RentalIncomeSourceIdentity identity)
     {
         ArgumentNullException.ThrowIfNull(identity);
-        if(identity.Kind!=RentalIncomeSourceKind.Pue)throw new ArgumentException("El soporte requiere una referencia de evidencia PUE, no una decisión REP.");
+        if(identity.Kind!=RentalIncomeSourceKind.ManualPueEvidence)throw new ArgumentException("El soporte requiere una referencia de evidencia PUE, no una decisión REP.");
         // Match is by source identity across every invoice's evidence; zero matches or more than
         // one invoice holding it are both rejected.
         return snapshot.Invoices.SingleOrDefault(row=>row.Evidence.Any(e=>e.SourceIdentity==identity))??throw new ArgumentException("La evidencia PUE no existe o está anulada en este expediente.");
