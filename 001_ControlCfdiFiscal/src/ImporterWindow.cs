@@ -95,6 +95,8 @@ public sealed class ImporterWindow : Window, IUserDialogs
         // One line per first-level screen.
         Hub("Conciliación documental de pagos", () => new PaymentReconciliationWindow(model.PaymentReconciliation(), true, false) { Owner = this }.ShowDialog());
         Hub("Revisión local de cobertura", () => new CoverageReviewWindow(model) { Owner = this }.ShowDialog());
+        Hub("Trabajo fiscal por régimen", () => new ModuleHostWindow { Owner = this }.Show());
+        Hub("Arrendamiento · ISR mensual asistido", () => new RentalIsrCalculatorWindow { Owner = this }.ShowDialog());
         Hub("Guía visual", () => VisualGuide.Open(this));
         Hub("Demo y licencia", () => LicensingAccess.ShowStatus(this));
 

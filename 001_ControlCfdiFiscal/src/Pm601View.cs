@@ -419,7 +419,7 @@ public sealed partial class Pm601View : UserControl
         try{
             SetBusy(true);var session=await System.Threading.Tasks.Task.Run(()=>new Pm601SessionStore().Load(open.FileName));var p=session.Dossier.Profile;
             rfc.Text=p.Rfc;year.Text=p.Year.ToString();month.Text=p.Month.ToString();foreach(var t in new[]{coefficient,nominal,reductions,previous,credits,evidence})t.Text="";
-            loaded=Pm601Extraction.Build(session.Dossier,new Pm601Inputs(null,null,null,null,null,""));AttachFiscalSession(session);DisplayReview(Pm601Determination.DocumentaryPaper(session));
+            loaded=Pm601Extraction.Build(session.Dossier,new Pm601Inputs(null,null,null,null,null,""));AttachFiscalSession(session);
             sessionPath.Text="Reabierto: "+open.FileName;status.Text="Trabajo reabierto: XML y capturas recuperados; revisa y vuelve a determinar.";reviewTabs.SelectedIndex=0;
         }catch(Exception exception)when(Expected(exception)||exception is System.Security.Cryptography.CryptographicException){status.Text="No se abrió; el trabajo anterior se conserva. "+exception.Message;}finally{SetBusy(false);}
     }
