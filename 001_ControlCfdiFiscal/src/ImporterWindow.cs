@@ -96,6 +96,8 @@ public sealed class ImporterWindow : Window, IUserDialogs
         Hub("Conciliación documental de pagos", () => new PaymentReconciliationWindow(model.PaymentReconciliation(), true, false) { Owner = this }.ShowDialog());
         Hub("Revisión local de cobertura", () => new CoverageReviewWindow(model) { Owner = this }.ShowDialog());
         Hub("Descarga con CIEC", () => new CiecWindow { Owner = this }.ShowDialog());
+        Hub("Trabajo fiscal por régimen", () => new ModuleHostWindow { Owner = this }.Show());
+        Hub("Arrendamiento · ISR mensual asistido", () => new RentalIsrCalculatorWindow { Owner = this }.ShowDialog());
         Hub("Calculadoras manuales", OpenCalculators);
         Hub("Comprobar el programa en esta PC", () => new LocalDiagnosticWindow { Owner = this }.ShowDialog());
         Hub("Marca del despacho en reportes", () => new OfficeBrandingWindow { Owner = this }.ShowDialog());
