@@ -37,9 +37,12 @@ public class CiecTests
 
     static CiecContext March() => new(Rfc, new DateTime(2025, 3, 1), new DateTime(2025, 3, 31), false, Directory.CreateTempSubdirectory().FullName);
 
-    [Fact]
+    // The CIEC work folders must be local Windows paths with a drive letter (SubmissionStoragePath), so the
+    // download runs only on Windows.
+    [SkippableFact]
     public async Task OneMonthOfReceivedCfdiIsDownloadedAndInventoried()
     {
+        Skip.IfNot(OperatingSystem.IsWindows(), "CIEC work folders are Windows paths.");
         var portal = Portal();
         var context = March();
         byte[]? image = null;
@@ -65,9 +68,10 @@ public class CiecTests
         finally { Directory.Delete(Path.GetDirectoryName(result.Folder)!, true); }
     }
 
-    [Fact]
+    [SkippableFact]
     public async Task AWrongCaptchaAnswerEndsInTheLoginFailure()
     {
+        Skip.IfNot(OperatingSystem.IsWindows(), "CIEC work folders are Windows paths.");
         var context = March();
 
         var failure = await Assert.ThrowsAsync<ExplainedIOException>(() => new CiecHttpClient(() => StandIn(Portal())).DownloadAsync(context, Password,

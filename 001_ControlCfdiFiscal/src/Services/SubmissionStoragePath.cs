@@ -13,11 +13,10 @@ internal static class SubmissionStoragePath
         if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Ruta vacía.");
         var full = Path.GetFullPath(path);
         // Rejects UNC paths, paths without "X:\" form, and any further colon such as alternate
-        // data streams. Only Windows has drive letters; elsewhere (the tests on Linux) a rooted
-        // full path is the local form.
-        if (OperatingSystem.IsWindows() && (full.StartsWith("\\\\", StringComparison.Ordinal)
+        // data streams.
+        if (full.StartsWith("\\\\", StringComparison.Ordinal)
             || (full.Length < 3 || full[1] != ':' || full[2] != '\\'
-                || full.AsSpan(2).Contains(':'))))
+                || full.AsSpan(2).Contains(':')))
             throw new ExplainedIOException(
                 "La carpeta debe estar en un disco de esta computadora (por ejemplo C:\\renvaFen-Resultados). No se admiten carpetas de red.");
         // Walks every ancestor; parts that do not yet exist are skipped, so paths for files about
