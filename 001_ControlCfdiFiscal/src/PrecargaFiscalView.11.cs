@@ -184,7 +184,7 @@ public sealed partial class PrecargaFiscalView : UserControl
         // The RFC is checked through a throwaway profile with a fixed kind, year and month; only
         // the RFC's own validity decides the mark.
         requiredFeedback.Mark(rfc, new TaxpayerProfile(rfc.Text.Trim(),
-                TaxpayerKind.PersonaFisicaActividad, 2026, 1).Validate() != null, () =>
+                TaxpayerKind.PersonaMoral, 2026, 1).Validate() != null, () =>
                 RequiredInputFeedback.Focus(rfc), !string.IsNullOrWhiteSpace(rfc.Text));
         // Only the years 2025 and 2026 are accepted; any other number or non-numeric text marks
         // the field.

@@ -116,7 +116,7 @@ public sealed partial class PrecargaFiscalView
         {
             if (!int.TryParse(year.Text, out var y) || !int.TryParse(month.Text, out var m))
                 throw new ArgumentException("Ejercicio y mes deben ser números enteros.");
-            var next = new TaxpayerProfile(rfc.Text.Trim(), TaxpayerKind.Persona, y, m);
+            var next = new TaxpayerProfile(rfc.Text.Trim(), TaxpayerKind.PersonaMoral, y, m);
             var bad = next.Validate(); if (bad != null) throw new ArgumentException(bad);
             string folder;
             // A local QA session supplies the folder directly and skips the picker.

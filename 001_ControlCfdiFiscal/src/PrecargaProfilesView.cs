@@ -53,7 +53,7 @@ public sealed class PrecargaProfilesView : UserControl
 
     private UserControl Create(PreloadProfile p)
     {
-        UserControl view = p == PreloadProfile.Emitted ? new PrecargaFiscalView() : new PreloadAdditionalView(p, null);
+        UserControl view = p == PreloadProfile.Pm601 ? new PrecargaFiscalView() : new PreloadAdditionalView(p, null);
         if (view is PreloadAdditionalView additional)
         {
             additional.SelectSibling = c => selector.SelectedIndex = (int)c;

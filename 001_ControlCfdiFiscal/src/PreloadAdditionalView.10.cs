@@ -255,7 +255,7 @@ public sealed partial class PreloadAdditionalView : UserControl
          }
       private void CompleteRequired(string key,string concept)
          {
-         if(profile==PreloadProfile.RentalPortalApproved)
+         if(profile==PreloadProfile.Rental606)
             {
             // Switching to another concept closes the open detail view first, because the open
             // methods return early while details are already showing.

@@ -88,7 +88,7 @@ public sealed partial class PreloadAdditionalView : UserControl
 
         internal void OpenDetails()
         {
-            if (owner.view.profile == PreloadProfile.PaymentPlatforms)
+            if (owner.view.profile == PreloadProfile.Rental606)
             {
                 owner.view.OpenRentalDetails(concept.Code);
                 return;

@@ -29,7 +29,7 @@ public sealed partial class PreloadAdditionalView : UserControl
         // Profile None is rejected; per the message, 601 keeps its own view. The check runs after
         // every field is assigned, so the object is fully initialized even though construction
         // fails.
-        if (profile == PreloadProfile.None) throw new ArgumentException("601 conserva su vista.");
+        if (profile == PreloadProfile.Pm601) throw new ArgumentException("601 conserva su vista.");
         this.profile = profile; this.store = store ?? new PreloadProfileCaptureStore();
         // Each profile maps to the code passed to the state-tax widget. Any other profile gets an
         // empty string. Dossier and taxpayer are read lazily because data and context are still
@@ -42,9 +42,9 @@ public sealed partial class PreloadAdditionalView : UserControl
             {
                 PreloadProfile.ResicoPf => "RESICO-PF",
                 PreloadProfile.ResicoPm => "RESICO-PM",
-                PreloadProfile.RealEstateIndependent => "PF612",
-                PreloadProfile.RealEstateDividends => "PF625",
-                PreloadProfile.RentalIndividuals => "PF606",
+                PreloadProfile.Pf612 => "PF612",
+                PreloadProfile.Platform625 => "PF625",
+                PreloadProfile.Rental606 => "PF606",
                 _ => ""
             });
         var root=new DockPanel{Margin=new(7),Background=Brushes.White};Content=root;tabs.MinHeight=280;
@@ -79,9 +79,9 @@ public sealed partial class PreloadAdditionalView : UserControl
         var integration=new StackPanel();integration.Children.Add(new Expander{Header="Supuestos, cobertura y reglas",Content=summaryRules});integration.Children.Add(tabs);
         summaryIntegration.Header="Integración documental, gastos, pagos y obligaciones adicionales";summaryIntegration.Content=integration;summaryIntegration.Margin=new(0,6,0,6);
         ConfigureInputs();
-        essentialExpander=new(){Header="Datos esenciales del perfil y nómina",Content=essential,IsExpanded=profile==PreloadProfile.RealEstateDividends};
+        essentialExpander=new(){Header="Datos esenciales del perfil y nómina",Content=essential,IsExpanded=profile==PreloadProfile.Platform625};
         manualExpander=new(){Header="Capturas y ajustes manuales (opcional)",Content=manual};
-        if(profile==PreloadProfile.RentalIndividuals)
+        if(profile==PreloadProfile.Rental606)
             BuildRentalSummaryQuick(top);
         else
             BuildProfileSummaryQuick(top);

@@ -18,7 +18,7 @@ public sealed partial class PreloadAdditionalView:UserControl
         Field(manual,"Evidence","Notas / referencias (opcional)","Fecha, antecedente y referencia documental. No introducir credenciales. Se conserva separado del XML.");
         Choice(essential,"PayrollApplies","Nómina emitida en este mes",["Sí","No"]);
             Field(manual,"PayrollSalaryIsr","ISR salarios (fila de nómina)","");Field(manual,"PayrollAssimilatedIsr","ISR asimilados (fila de nómina)","");
-        if(profile==PreloadProfile.Art113Plataformas)
+        if(profile==PreloadProfile.Rental606)
         {
             ((Panel)essential).Children.Add(Text("Opciones globales para todas las rentas del ejercicio. El uso IVA se declara aquí; no hay catálogo por inmueble. Reales requiere total manual revisado, sin sumar automáticamente todos los gastos XML.",12));
             Choice(essential,"RentalMethod","Deducción ISR global del ejercicio",["35%","Reales"]);Choice(essential,"RentalVatType","Uso global para IVA de las rentas",["Gravada","Habitación exenta","Mixta"]);
@@ -27,7 +27,7 @@ public sealed partial class PreloadAdditionalView:UserControl
             Choice(manual,"RentalLastAnnual","Último periodo: cálculo anualizado",["No","Sí"]);
             foreach(var f in new[]{("AnnualIncome","Ingreso anual sin IVA"),("AnnualDeductions","Deducción anual autorizada"),("AnnualWithheld","Retención ISR anual efectiva"),("AnnualPrevious","Pagos provisionales anuales reales")})Field(manual,f.Item1,f.Item2,"");
         }
-        if(profile==PreloadProfile.Art114Plataformas)
+        if(profile==PreloadProfile.Platform625)
         {
             ((Panel)essential).Children.Add(Text("Mixto AE queda PENDIENTE: requiere clasificación e integración externa confiable. Este corte no calcula esa modalidad.",12));
             Choice(essential,"PlatformMode","Modalidad ISR plataformas",["Provisional exclusivo","Definitivo","Mixto AE"]);Choice(essential,"PlatformVatMode","Modalidad IVA plataformas",["Ordinario","Definitivo"]);Choice(essential,"PlatformDeposit","Depósito 2026: país de cuenta",["México","Extranjero"]);
@@ -37,9 +37,9 @@ public sealed partial class PreloadAdditionalView:UserControl
         }
         // For the two cumulative profiles the override replaces the accumulated income. For the
         // others it replaces only the period's income.
-        Field(manual,"IncomeOverride",profile is PreloadProfile.Art99IngresosPlanes or PreloadProfile.Art106Salarios?"Ingreso cobrado acumulado (reemplazo total)":"Ingreso cobrado del periodo ISR (reemplazo)","");
-        Field(manual,"ExtraIncome",profile==PreloadProfile.Art114Plataformas?"Cobros directos ADICIONALES a XML":"Ingreso adicional / ajuste firmado","");
-        if(profile is PreloadProfile.Art99IngresosPlanes or PreloadProfile.Art106Salarios)
+        Field(manual,"IncomeOverride",profile is PreloadProfile.Pf612 or PreloadProfile.ResicoPm?"Ingreso cobrado acumulado (reemplazo total)":"Ingreso cobrado del periodo ISR (reemplazo)","");
+        Field(manual,"ExtraIncome",profile==PreloadProfile.Platform625?"Cobros directos ADICIONALES a XML":"Ingreso adicional / ajuste firmado","");
+        if(profile is PreloadProfile.Pf612 or PreloadProfile.ResicoPm)
         {
             Field(manual,"DeductionOverride","Deducción acumulada total (incluye nómina/activos)","");Field(manual,"DeductionAdjustment","Ajuste adicional deducción firmado","");Field(manual,"InvestmentDeduction","Deducción fiscal inversiones adicional","");Field(manual,"PayrollDeduction","Nómina adicional no incluida en XML","");
             Choice(manual,"PayrollExemptFactor","Factor deducible exento nómina externo",["47%","53%"]);
@@ -47,15 +47,15 @@ public sealed partial class PreloadAdditionalView:UserControl
         }
         // The salary profile has no total withholding replacement. Its own-withholding field below
         // is relabelled instead.
-        if(profile!=PreloadProfile.Art106Salarios)Field(manual,"WithholdingOverride","ISR retenido propio total (reemplazo)","");
-        Field(manual,"OwnWithholding",profile==PreloadProfile.Art106Salarios?"ISR propio art.54 efectivo capturado":"ISR retenido adicional sustentado","");
+        if(profile!=PreloadProfile.ResicoPm)Field(manual,"WithholdingOverride","ISR retenido propio total (reemplazo)","");
+        Field(manual,"OwnWithholding",profile==PreloadProfile.ResicoPm?"ISR propio art.54 efectivo capturado":"ISR retenido adicional sustentado","");
         Field(manual,"VatOutputOverride","IVA trasladado periodo IVA (reemplazo)","");Field(manual,"VatInputOverride","IVA acreditable periodo IVA (reemplazo)","");Field(manual,"VatWithheldOverride","IVA retenido clientes (reemplazo)","");Field(manual,"VatAdjustment","Ajuste IVA acreditable firmado","");Field(manual,"VatCharges","Otros cargos IVA sustentados","");
         Choice(manual,"VatConsolidated","IVA consolidado completo de este RFC",["Sí","No"]);
         manual.Children.Add(Text("Responsable IVA: control compartido por los cinco perfiles nuevos, por RFC/ejercicio. 601 conserva su expediente independiente. Rectificación solo sin aplicaciones de saldos; se conserva historial.",12));
         var actions=new WrapPanel();manual.Children.Add(actions);
             Button(actions,"Registrar ajuste",Adjustment);Button(actions,"Ver / anular ajustes",Adjustments);Button(actions,"Fecha real PUE / excluir fuente",SourceDecision);Button(actions,"Saldo IVA declarado",VatCredit);
         // Only the rental profile offers the excess deduction action.
-        if(profile==PreloadProfile.Art113Plataformas)Button(actions,"Exceso deducciones 606",RentalExcess);
+        if(profile==PreloadProfile.Rental606)Button(actions,"Exceso deducciones 606",RentalExcess);
         Button(actions,"Elegir / rectificar responsable IVA",ClaimOwner);
     }
     PreloadContext ReadContext()
@@ -73,7 +73,7 @@ public sealed partial class PreloadAdditionalView:UserControl
     void RefreshDetailAvailability()
     {
         // The rental profile has its own availability refresh pair instead of the generic one.
-        if(profile==PreloadProfile.Art113Plataformas){RefreshRentalAuto();RefreshRentalApproved();return;}
+        if(profile==PreloadProfile.Rental606){RefreshRentalAuto();RefreshRentalApproved();return;}
         RefreshProfileAuto();
     }
     void ContextChanged()
@@ -179,7 +179,7 @@ public sealed partial class PreloadAdditionalView:UserControl
         }
         finally{setting=false;}
     }
-    string ActiveConcept=>profile==PreloadProfile.Art113Plataformas?rentalConcept:profileConcept;
+    string ActiveConcept=>profile==PreloadProfile.Rental606?rentalConcept:profileConcept;
     bool ActiveXml=>context is null||capture is null||capture.Period(context.Taxpayer.Month).IsXml(ActiveConcept);
     /// <summary>
     /// Evidence has no concept of its own and follows whichever concept is active for the profile.

@@ -42,9 +42,9 @@ public sealed partial class PreloadAdditionalView : UserControl
         {
             if (ids != null && key.Length > 0)
             {
-                var monthlyIso = (profile is PreloadProfile.Iva or PreloadProfile.Isr) && key is "IsrIncome" or "IsrDeductions";
+                var monthlyIso = (profile is PreloadProfile.ResicoPm or PreloadProfile.Pf612) && key is "IsrIncome" or "IsrDeductions";
                 var vatKey = key.StartsWith("Vat", StringComparison.Ordinal) || key == "CashVat";
-                var quarterlyIso = profile == PreloadProfile.Arrendamiento && capture?.Period(displayMonth).Choices
+                var quarterlyIso = profile == PreloadProfile.Rental606 && capture?.Period(displayMonth).Choices
                     .GetValueOrDefault(vatKey ? "VatFrequency" : "RentalFrequency") == "Trimestral";
                 // Start month of the window. The ISR income and deduction keys under Iva or Isr
                 // accumulate from January. A quarterly Arrendamiento takes the quarter start, e.g.
@@ -75,7 +75,7 @@ public sealed partial class PreloadAdditionalView : UserControl
             // cash with payment form "01" passes.
             if (key == "CashVat")
             {
-                var first = profile == PreloadProfile.Arrendamiento && capture?.Period(displayMonth).Choices
+                var first = profile == PreloadProfile.Rental606 && capture?.Period(displayMonth).Choices
                     .GetValueOrDefault("VatFrequency") == "Trimestral"
                     ? (displayMonth - 1) / 3 * 3 + 1
                     : displayMonth;

@@ -175,7 +175,7 @@ public sealed partial class PreloadAdditionalView : UserControl
         // evidence checks.
         var rows = paper.Payroll.Where(x => !x.Date.HasValue || x.Date.Value.Month == context?.Taxpayer.Month).ToArray();
         if (rows.Length > 0) Table("Nómina emitida del periodo", rows, rows.Select(x => x.Uuid));
-        else if (profile == PreloadProfile.ArrendamientoReal) OpenRentalDetails("NOMINA");
+        else if (profile == PreloadProfile.Rental606) OpenRentalDetails("NOMINA");
         else OpenProfileDetails("NOMINA");
     }
     private void ExportPdf()

@@ -43,9 +43,9 @@ public sealed partial class PreloadAdditionalView : System.Windows.Controls.User
                         : null
                     : null;
             }
-            if (key == "IsrIncome" && profile == ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.ClientsWithPlatforms)
+            if (key == "IsrIncome" && profile == ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.Platform625)
                 amount = Amount("PlatformIncome");
-            if (key == "IsrHeld" && profile == ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.ClientsWithPlatforms)
+            if (key == "IsrHeld" && profile == ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.Platform625)
                 amount = Amount("PlatformActualHeld");
             if (key is "Ptu" or "Losses") amount = Amount(key);
             if (key is "VatBasis16" or "VatPaidBasis16") amount = ProfileVatBasis(key == "VatPaidBasis16");
@@ -56,7 +56,7 @@ public sealed partial class PreloadAdditionalView : System.Windows.Controls.User
             row.Ids = key is "PayrollWorkers" or "PayrollCfdiCount" or "PayrollSalaryIsr" or "PayrollGross" or "PayrollExemptConsidered" or "PayrollPay" or "PayrollAssimilatedIsr" ? ControlCfdiFiscal.Core.PreloadProfiles.PreloadPayrollSources.Ids(payroll, key) : metric?.Uuids.Split(' ', StringSplitOptions.RemoveEmptyEntries) ?? (key is "VatInput" or "VatPaidBasis16" ? inputIds : uuids);
             // With platforms, the period's retention documents come first in the id list so
             // income, withheld and VAT rows point at their documentary source as well.
-            if (profile == ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.ClientsWithPlatforms && (key is "IsrIncome" or "IsrHeld" or "VatBasis16" or "VatOutput" or "VatClientRetention"))
+            if (profile == ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.Platform625 && (key is "IsrIncome" or "IsrHeld" or "VatBasis16" or "VatOutput" or "VatClientRetention"))
                 row.Ids = (paper?.Retentions.Where(r => r.Document.Period == context!.Taxpayer.Period).Select(r => r.Document.Uuid).Concat(row.Ids).Distinct().ToArray() ?? row.Ids);
             // Cash VAT ignores metric ids and lists only cash rows paid in one exhibition with a
             // transfer above zero; empty UUIDs are dropped.
@@ -104,7 +104,7 @@ public sealed partial class PreloadAdditionalView : System.Windows.Controls.User
             if (code == "NOMINA") foot.Text += "\nISR de empleados separado del ISR propio. RFC observados; sin XML no confirma ausencia de trabajadores." + (Amount("PayrollCurpConflicts") > 0 ? "\nCURP distintas entre CFDI del mismo RFC: revisar originales." : "");
             if (code == "IVA") foot.Text += "\nIVA candidato sujeto a procedencia; saldo a favor separado. Retenciones a proveedores son otra obligación.";
             if (activeXml && concept is not null && code == "IVA") foot.Text += "\nAjustes, otros cargos y saldo anterior aplicados: 0 SUPUESTO; antecedentes conservados sin aplicar.";
-            if (activeXml && concept is not null && code == "ISR") foot.Text += "\n" + (profile is ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.IndividualUntilGoal or ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.IndividualPrevious ? "PTU, pérdidas, pagos anteriores y ajustes adicionales: 0 SUPUESTO; antecedentes reales desconocidos." : "Ingresos y retenciones adicionales: 0 SUPUESTO; se conservan las retenciones documentadas.");
+            if (activeXml && concept is not null && code == "ISR") foot.Text += "\n" + (profile is ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.ResicoPm or ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.Pf612 ? "PTU, pérdidas, pagos anteriores y ajustes adicionales: 0 SUPUESTO; antecedentes reales desconocidos." : "Ingresos y retenciones adicionales: 0 SUPUESTO; se conservan las retenciones documentadas.");
         }
     }
 
@@ -114,7 +114,7 @@ public sealed partial class PreloadAdditionalView : System.Windows.Controls.User
         var rows = paper.Cash.Where(c => c.Period == context.Taxpayer.Period && c.Direction == (paid ? "Recibido" : "Emitido") && (!paid || c.VatCandidate == true)).ToArray();
         // For platform profiles with retentions in the period, the output 16% basis comes from the
         // retention documents instead of the emitted cash rows.
-        if (!paid && profile == ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.ClientsWithPlatforms && paper.Retentions.Any(r => r.Document.Period == context.Taxpayer.Period))
+        if (!paid && profile == ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.Platform625 && paper.Retentions.Any(r => r.Document.Period == context.Taxpayer.Period))
             return ControlCfdiFiscal.Core.PreloadProfiles.PreloadPaper.Sum(paper.Retentions.Where(r => r.Document.Period == context.Taxpayer.Period).SelectMany(r => r.Document.Details).Select(d => d.VatBase16), false);
         if (rows.Length == 0) return null;
         // One row with an invalid link or incomplete VAT makes the whole basis unknown; otherwise

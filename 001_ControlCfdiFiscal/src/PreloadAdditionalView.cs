@@ -58,7 +58,7 @@ public sealed partial class PreloadAdditionalView : UserControl
             // except PayrollDeduction, unless the profile is RentProperty. IVA shows Vat and
             // Platform metrics. Any other concept shows only Payroll metrics.
             foreach (var metric in result.Metrics.Where(m => concept.Code == "ISR"
-                ? !m.Code.StartsWith("Vat") && (profile == PreloadProfile.RentProperty
+                ? !m.Code.StartsWith("Vat") && (profile == PreloadProfile.Rental606
                     || !m.Code.StartsWith("Payroll") || m.Code == "PayrollDeduction")
                 : concept.Code == "IVA"
                     ? m.Code.StartsWith("Vat") || m.Code.StartsWith("Platform")
@@ -345,7 +345,7 @@ public sealed partial class PreloadAdditionalView : UserControl
 
     private void Adjustment()
     {
-        if (!(profile == PreloadProfile.RentProperty ? RentalManualAllowed() : ProfileManualAllowed())) return;
+        if (!(profile == PreloadProfile.Rental606 ? RentalManualAllowed() : ProfileManualAllowed())) return;
         if (context == null || capture == null) return;
         var values = Editor("Ajuste firmado con soporte",
             ("Concept", "Concepto: Ingreso / Deducción / IVA / Retención ISR", "Ingreso"),
@@ -368,7 +368,7 @@ public sealed partial class PreloadAdditionalView : UserControl
 
     private void Adjustments()
     {
-        if (!(profile == PreloadProfile.RentProperty ? RentalManualAllowed() : ProfileManualAllowed())) return;
+        if (!(profile == PreloadProfile.Rental606 ? RentalManualAllowed() : ProfileManualAllowed())) return;
         if (capture == null) return;
         // The retained adjustments are shown first so the user can copy an Id. Voiding keeps
         // history, and an empty Id just exits.

@@ -126,7 +126,7 @@ public sealed partial class PreloadAdditionalView : UserControl
     {
         // Rental profile 6067 uses its own manual-capture permission check; every other profile
         // uses the general one.
-        if (!(profile == PreloadProfile.RentalIncome6067 ? RentalManualAllowed() : ProfileManualAllowed())) return;
+        if (!(profile == PreloadProfile.Rental606 ? RentalManualAllowed() : ProfileManualAllowed())) return;
         if (capture is null || context is null) return;
         var v = Editor("Saldo IVA declarado: lote y aplicación",
             ("Origin", "Periodo origen yyyy-MM anterior al actual", string.Empty),
@@ -192,7 +192,7 @@ public sealed partial class PreloadAdditionalView : UserControl
 
     private void RentalExcess()
     {
-        if (!(profile == PreloadProfile.RentalIncome6067 ? RentalManualAllowed() : ProfileManualAllowed())) return;
+        if (!(profile == PreloadProfile.Rental606 ? RentalManualAllowed() : ProfileManualAllowed())) return;
         if (capture is null || context is null) return;
         var v = Editor("Exceso 606 mismo ejercicio",
             ("Origin", "Periodo origen yyyy-MM", string.Empty),

@@ -56,7 +56,7 @@ internal sealed class StateTaxEditorWindow : Window
         // so a placeholder manual source is rebuilt for each one. Without it, those allocations
         // could not be selected, edited or reset in the list. The kind is ISN only when the key
         // starts with "manual:isn:"; any other manual key is treated as ISH.
-        foreach(string key in period.Allocations.Select(a=>a.SourceKey).Distinct(StringComparer.OrdinalIgnoreCase).Where(k=>k.StartsWith("manual:",StringComparison.OrdinalIgnoreCase)&&!sources.Any(s=>s.Key.Equals(k,StringComparison.OrdinalIgnoreCase))))sources.Add(new(key,"",key.StartsWith("manual:isn:",StringComparison.OrdinalIgnoreCase)?StateTaxKind.ISN:StateTaxKind.ISH,"Importe manual","Captura manual del periodo",null,"Emitido","MXN",null,null,null,null,null,"","Importe capturado por el usuario",true));
+        foreach(string key in period.Allocations.Select(a=>a.SourceKey).Distinct(StringComparer.OrdinalIgnoreCase).Where(k=>k.StartsWith("manual:",StringComparison.OrdinalIgnoreCase)&&!sources.Any(s=>s.Key.Equals(k,StringComparison.OrdinalIgnoreCase))))sources.Add(new(key,"",key.StartsWith("manual:isn:",StringComparison.OrdinalIgnoreCase)?StateTaxKind.Isn:StateTaxKind.Ish,"Importe manual","Captura manual del periodo",null,"Emitido","MXN",null,null,null,null,null,"","Importe capturado por el usuario",true));
         var root=new DockPanel{Margin=new(8)};Content=root;
         var top=new Border{Background=new SolidColorBrush(Color.FromRgb(27,66,91)),Padding=new(9),Child=new TextBlock{Text="Impuestos estatales · "+profile.Period+" · "+profile.Rfc,Foreground=Brushes.White,FontSize=16}};DockPanel.SetDock(top,Dock.Top);root.Children.Add(top);
         var footerButtons=new WrapPanel();Button(footerButtons,"Guardar y calcular",Save);Button(footerButtons,"Cerrar",Close);
@@ -191,7 +191,7 @@ internal sealed class StateTaxEditorWindow : Window
         var sourceActions=new WrapPanel();
         Button(sourceActions,"Ver CFDI",()=>{if(sourceList.SelectedItem is not StateTaxSource source)return;var document=dossier.Documents.FirstOrDefault(d=>d.Document.Uuid.Equals(source.Uuid,StringComparison.OrdinalIgnoreCase));if(document!=null)CfdiSourcePreviewWindow.Show(this,document);});
         Button(sourceActions,"Agregar importe sin XML",()=>{
-            var source=new StateTaxSource("manual:"+(isn.IsChecked==true?"isn":"ish")+":"+Guid.NewGuid().ToString("N"),"",isn.IsChecked==true?StateTaxKind.ISN:StateTaxKind.ISH,"Importe manual","Captura manual del periodo",null,"Emitido","MXN",null,null,null,null,null,"","Importe capturado por el usuario",true);
+            var source=new StateTaxSource("manual:"+(isn.IsChecked==true?"isn":"ish")+":"+Guid.NewGuid().ToString("N"),"",isn.IsChecked==true?StateTaxKind.Isn:StateTaxKind.Ish,"Importe manual","Captura manual del periodo",null,"Emitido","MXN",null,null,null,null,null,"","Importe capturado por el usuario",true);
             sources.Add(source);sourceList.Items.Add(source);sourceList.SelectedItem=source;
         });
         allocationBody.Children.Add(sourceActions);
@@ -216,7 +216,7 @@ internal sealed class StateTaxEditorWindow : Window
     /// isnSource. The platform row also needs the Plataforma channel or an amount already typed, so
     /// a typed withholding value stays visible.
     /// </summary>
-    private void UpdateAllocationFields(){var source=sourceList.SelectedItem as StateTaxSource;bool isnSource=source?.Kind==StateTaxKind.ISH;lodgingRow.Visibility=isnSource?Visibility.Visible:Visibility.Collapsed;platformRow.Visibility=isnSource && (channel.SelectedItem?.ToString()=="Plataforma" || platformAmount.Text.Length>0)?Visibility.Visible:Visibility.Collapsed;}
+    private void UpdateAllocationFields(){var source=sourceList.SelectedItem as StateTaxSource;bool isnSource=source?.Kind==StateTaxKind.Ish;lodgingRow.Visibility=isnSource?Visibility.Visible:Visibility.Collapsed;platformRow.Visibility=isnSource && (channel.SelectedItem?.ToString()=="Plataforma" || platformAmount.Text.Length>0)?Visibility.Visible:Visibility.Collapsed;}
 
     private static string SourceHelp(StateTaxSource source)
     {
@@ -224,7 +224,7 @@ internal sealed class StateTaxEditorWindow : Window
             return "Ayuda: esta base de hospedaje la capturas directamente para el periodo abierto, sin CFDI. Ejemplo: base local 1,000 MXN; el programa aplica la tasa de la modalidad y el estado elegidos.";
         if(source.Key.StartsWith("manual:isn:",StringComparison.OrdinalIgnoreCase))
             return "Ayuda: esta partida de nomina se captura sin CFDI y se asigna al establecimiento. Ejemplo: pago gravado de 1,000 MXN; captura la base que deseas considerar.";
-        if(source.Kind==StateTaxKind.ISN)
+        if(source.Kind==StateTaxKind.Isn)
             return source.Description.Contains("SUBSIDIO",StringComparison.OrdinalIgnoreCase)
                 ?"Ayuda: el subsidio aparece como otro pago de nomina; no se suma por solo verlo. Ejemplo: si no forma parte de la base que decides usar, elige Exclude."
                 :"Ayuda: esta percepcion de nomina es candidata a ISN. Ejemplo: si el sueldo de 1,000 MXN corresponde al establecimiento, elige Include y captura la base local; puedes corregirla o excluirla.";
@@ -365,8 +365,8 @@ internal sealed class StateTaxEditorWindow : Window
         else if(issue.Contains("Cuota municipal",StringComparison.OrdinalIgnoreCase)){siteDetails.IsExpanded=true;message.Text="La cuota municipal sigue pendiente de determinar; este subtotal no la incluye. Revisa Avisos y cobertura.";target=SiteControl(f=>f.Municipality);}
         else if(issue.Contains("municipio",StringComparison.OrdinalIgnoreCase)){siteDetails.IsExpanded=true;target=SiteControl(f=>f.Municipality);}
         else if(issue.Contains("8 UMA",StringComparison.OrdinalIgnoreCase)||issue.Contains("deducción",StringComparison.OrdinalIgnoreCase)){siteDetails.IsExpanded=true;target=SiteControl(f=>f.Deduction);}
-        else if(issue.Contains("pago estatal",StringComparison.OrdinalIgnoreCase)){siteDetails.IsExpanded=true;target=line.Kind==StateTaxKind.ISN?SiteControl(f=>f.IsnPayment):SiteControl(f=>f.IshPayment);}
-        else if(issue.Contains("ausencia",StringComparison.OrdinalIgnoreCase)||issue.Contains("sin operaciones",StringComparison.OrdinalIgnoreCase)){siteDetails.IsExpanded=true;target=line.Kind==StateTaxKind.ISN?SiteControl(f=>f.NoPayroll):SiteControl(f=>f.NoLodging);}
+        else if(issue.Contains("pago estatal",StringComparison.OrdinalIgnoreCase)){siteDetails.IsExpanded=true;target=line.Kind==StateTaxKind.Isn?SiteControl(f=>f.IsnPayment):SiteControl(f=>f.IshPayment);}
+        else if(issue.Contains("ausencia",StringComparison.OrdinalIgnoreCase)||issue.Contains("sin operaciones",StringComparison.OrdinalIgnoreCase)){siteDetails.IsExpanded=true;target=line.Kind==StateTaxKind.Isn?SiteControl(f=>f.NoPayroll):SiteControl(f=>f.NoLodging);}
         else if(issue.Contains("establecimiento",StringComparison.OrdinalIgnoreCase)&&year.Sites.Count==0)target=state;
         else
         {
@@ -403,7 +403,7 @@ internal sealed class StateTaxEditorWindow : Window
             // the calculation.
             string titleFinal=line.Origin=="Manual final"?"Impuesto a pagar manual":"Calculado";
             p.Children.Add(Label(line.Kind+" · "+line.SiteName+" · "+line.State+" · "+FrequencyLabel(line.Frequency)));
-            p.Children.Add(Label("Documentado: "+StateTaxAmount.Display(line.Documented)+" | Base revisada: "+StateTaxAmount.Display(line.Base)+" | Principal: "+StateTaxAmount.Display(line.Principal)+" | Adicional: "+StateTaxAmount.Display(line.Additional)+" | "+titleFinal+": "+StateTaxAmount.Display(line.Calculated)+" | Plataforma: "+(line.Kind==StateTaxKind.ISN?"No aplica":StateTaxAmount.Display(line.PlatformWithheld))+" | Pago realizado: "+StateTaxAmount.Display(line.Payments)+" | Por conciliar: "+StateTaxAmount.Display(line.Payable)));
+            p.Children.Add(Label("Documentado: "+StateTaxAmount.Display(line.Documented)+" | Base revisada: "+StateTaxAmount.Display(line.Base)+" | Principal: "+StateTaxAmount.Display(line.Principal)+" | Adicional: "+StateTaxAmount.Display(line.Additional)+" | "+titleFinal+": "+StateTaxAmount.Display(line.Calculated)+" | Plataforma: "+(line.Kind==StateTaxKind.Isn?"No aplica":StateTaxAmount.Display(line.PlatformWithheld))+" | Pago realizado: "+StateTaxAmount.Display(line.Payments)+" | Por conciliar: "+StateTaxAmount.Display(line.Payable)));
             foreach(var c in line.Components)p.Children.Add(Label("  "+c.Key+": "+StateTaxAmount.Display(c.Value)));
             p.Children.Add(Label("Regla: "+(line.RuleStatus==StateTaxRuleStatus.Verified?line.RuleSource:"Regla pendiente de verificación")));
             if(line.Pending.Count==0)p.Children.Add(Label("Sin pendientes para este calculo."));

@@ -97,7 +97,7 @@ public sealed partial class PreloadAdditionalView
     {
         // Manual edits are blocked only for the 2025 real-estate profile with loaded capture and
         // context while XML is active. Every other case allows editing.
-        if (profile != PreloadProfile.RealEstateIncome2025 || capture is null || context is null || !ActiveXml) return true;
+        if (profile != PreloadProfile.Rental606 || capture is null || context is null || !ActiveXml) return true;
         status.Text = "Desmarca Usar XML en detalles para editar importes o aplicar ajustes. Las capturas se conservan.";
         return false;
     }

@@ -15,6 +15,26 @@ public static class Precarga601IsrMode
     public const string Assumptions = "PTU, anticipos a socios, pérdidas, pagos provisionales anteriores, ISR art. 54 y otros créditos: 0 solo como supuestos de esta estimación. Ajustes manuales de ingresos conservados, no aplicados en modo XML. No confirma cobertura, procedencia del coeficiente ni impuesto definitivo.";
 
     /// <summary>
+    /// Sets the month's first ISR mode: XML mode with zeroed adjustments for a new capture, manual
+    /// mode when anything was entered before. A month that already has a mode is left as it is.
+    /// </summary>
+    public static void Initialize(Pre601YearCapture y, int month)
+    {
+        if (month is < 1 or > 12) throw new ArgumentException("Mes inválido.");
+        var p = y.Periods.GetValueOrDefault(month) ?? new Pre601PeriodCapture { Month = month };
+        if (p.IsrXmlMode is not null) return;
+        bool hadPreviousCapture = y.LoadedFileSha256.Length > 0 || p.IncomeFingerprint.Length > 0 || p.IsrReviewed || p.IncomeConfirmed ||
+            Precarga601Workflow.ActiveAdjustments(y, month).Count > 0 || CaptureKeys.Any(k => !string.IsNullOrWhiteSpace(p.Fields.GetValueOrDefault(k))) || p.NoApply.Any(k => AdjustmentKeys.Contains(k));
+        // Room for one entry per zeroed field plus the mode entry, or the mode entry alone.
+        Precarga601Workflow.EnsureHistorySpace(y, hadPreviousCapture ? 1 : AdjustmentKeys.Length + 1); if (!y.Periods.ContainsKey(month)) y.Periods.Add(month, p);
+        p.IsrXmlMode = !hadPreviousCapture;
+        p.IsrModeOrigin = hadPreviousCapture ? "Capturas previas conservadas; modo manual" : "Predeterminado del nuevo expediente; estimación con supuestos";
+        if (!hadPreviousCapture) foreach (var k in AdjustmentKeys)
+        { p.Fields[k] = "0"; p.IsrDefaultFields.Add(k); Precarga601Workflow.Log(y, month, k, "0", "Predeterminado del modo XML", "Supuesto de estimación sin ajustes adicionales; no revisión fiscal del usuario."); }
+        Precarga601Workflow.Log(y, month, "Modo ISR", p.IsrXmlMode == true ? "XML sin ajustes adicionales" : "Manual", p.IsrModeOrigin, Assumptions);
+    }
+
+    /// <summary>
     /// True when the month holds anything XML mode would set aside: review or income flags, active
     /// adjustments, evidence text, or a nonzero or unparseable adjustment.
     /// </summary>

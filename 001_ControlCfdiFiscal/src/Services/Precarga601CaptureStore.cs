@@ -28,7 +28,7 @@ public sealed class Precarga601CaptureStore
     {
         // Only a valid moral-person profile gets a path, so the other methods call this first as a
         // guard.
-        if (p.Validate() is not null || p.Kind != TaxpayerKind.MoralPersonPF)
+        if (p.Validate() is not null || p.Kind != TaxpayerKind.PersonaMoral)
             throw new ArgumentException(p.Validate() ?? "Solo persona moral.");
         return Path.Combine(root, p.Rfc, $"{p.Year}.cfprecarga601");
     }

@@ -27,7 +27,7 @@ public sealed class PreloadProfileCaptureStore
     /// <summary>
     /// Profile 601 keeps its own file, so every public path goes through this check to reject it.
     /// </summary>
-    public string FilePath(PreloadContext c) { c.Validate(); if (c.Profile == PreloadProfile.Pf601) throw new ArgumentException("601 conserva su expediente existente."); return Path.Combine(root, c.Key, c.Taxpayer.Rfc, c.Taxpayer.Year + ".cfprecargaperfil"); }
+    public string FilePath(PreloadContext c) { c.Validate(); if (c.Profile == PreloadProfile.Pm601) throw new ArgumentException("601 conserva su expediente existente."); return Path.Combine(root, c.Key, c.Taxpayer.Rfc, c.Taxpayer.Year + ".cfprecargaperfil"); }
     public PreloadYearCapture Load(PreloadContext c) => !File.Exists(FilePath(c)) ? new() { Rfc = c.Taxpayer.Rfc, Year = c.Taxpayer.Year, Profile = c.Profile, VatOwnerKey = ReadVatOwner(c) } : LoadFrom(c, FilePath(c));
     public PreloadYearCapture LoadFrom(PreloadContext c, string selectedPath)
     {
@@ -106,11 +106,11 @@ public sealed class PreloadProfileCaptureStore
     private VatOwner? ReadOwner(PreloadContext c) { string path = OwnerPath(c); if (!File.Exists(path)) return null; if (new FileInfo(path).Length > 512 * 1024) throw new ArgumentException("Registro de responsable IVA inválido: " + path);
         // The record must match this RFC and year, name a non-601 profile key, carry support and
         // hold at most 100 changes; otherwise it is rejected.
-        var b = ProtectedData.Unprotect(File.ReadAllBytes(path), OwnerPurpose(c), DataProtectionScope.CurrentUser); try { var o = JsonSerializer.Deserialize<VatOwner>(b, Json) ?? throw new ArgumentException("Registro IVA vacío."); if (o.Rfc != c.Taxpayer.Rfc || o.Year != c.Taxpayer.Year || !Enum.GetValues<PreloadProfile>().Where(p => p != PreloadProfile.Pf601).Any(p => new PreloadContext(c.Taxpayer, p).Key == o.Key) || string.IsNullOrWhiteSpace(o.Support) || (o.Changes?.Count ?? 0) > 100) throw new ArgumentException("Registro de responsable IVA no corresponde."); return o; }
+        var b = ProtectedData.Unprotect(File.ReadAllBytes(path), OwnerPurpose(c), DataProtectionScope.CurrentUser); try { var o = JsonSerializer.Deserialize<VatOwner>(b, Json) ?? throw new ArgumentException("Registro IVA vacío."); if (o.Rfc != c.Taxpayer.Rfc || o.Year != c.Taxpayer.Year || !Enum.GetValues<PreloadProfile>().Where(p => p != PreloadProfile.Pm601).Any(p => new PreloadContext(c.Taxpayer, p).Key == o.Key) || string.IsNullOrWhiteSpace(o.Support) || (o.Changes?.Count ?? 0) > 100) throw new ArgumentException("Registro de responsable IVA no corresponde."); return o; }
         finally { CryptographicOperations.ZeroMemory(b); } }
     private IDisposable OwnerGate(PreloadContext c)
     {
-        c.Validate(); if (c.Profile == PreloadProfile.Pf601) throw new ArgumentException("601 no participa de este registro.");
+        c.Validate(); if (c.Profile == PreloadProfile.Pm601) throw new ArgumentException("601 no participa de este registro.");
         string scope = Path.GetFullPath(root) + "|" + c.Taxpayer.Rfc + "|" + c.Taxpayer.Year;
         // The mutex name is a hash of the root, RFC and year, which gives a fixed-length name
         // without path characters, scoped to the session.
@@ -171,7 +171,7 @@ public sealed class PreloadProfileCaptureStore
                 foreach (var use in credit.Applications.Where(a => a.Amount > 0)) blocks.Add(new(candidate.Key, file, credit.OriginPeriod, $"{y.Year}-{use.Month:00}", use.Amount));
             }
         }
-        foreach (PreloadProfile profile in Enum.GetValues<PreloadProfile>().Where(p => p != PreloadProfile.Pf601))
+        foreach (PreloadProfile profile in Enum.GetValues<PreloadProfile>().Where(p => p != PreloadProfile.Pm601))
         {
             var candidate = new PreloadContext(new(c.Taxpayer.Rfc, PreloadContext.Kind(profile), c.Taxpayer.Year, c.Taxpayer.Month), profile);
             string file = Path.Combine(root, candidate.Key, c.Taxpayer.Rfc, c.Taxpayer.Year + ".cfprecargaperfil");
@@ -184,7 +184,7 @@ public sealed class PreloadProfileCaptureStore
             }
         }
         foreach (var current in opened ?? [])
-            if (current.Context.Taxpayer.Rfc == c.Taxpayer.Rfc && current.Context.Taxpayer.Year == c.Taxpayer.Year && current.Context.Profile != PreloadProfile.Pf601)
+            if (current.Context.Taxpayer.Rfc == c.Taxpayer.Rfc && current.Context.Taxpayer.Year == c.Taxpayer.Year && current.Context.Profile != PreloadProfile.Pm601)
                 Inspect(current.Context, current.Capture, FilePath(current.Context) + " (abierto; incluye cambios sin guardar)");
         return new(ReadVatOwner(c), c.Key, [.. affected.Distinct()], [.. blocks.Distinct()]);
     }
