@@ -51,7 +51,7 @@ public sealed partial class PrecargaFiscalView : UserControl
                 VerticalAlignment = VerticalAlignment.Center,
                 ToolTip = $"{uuidCount} CFDI cargados, {detailRows.Count} filas; " +
                           $"{detailRows.Count(x => x.Sentido == "Manual")} capturas manuales" };
-            Grid.SetColumn(button, 1);
+            System.Windows.Controls.Grid.SetColumn(button, 1);
             button.Click += (_, _) =>
             {
                 // A custom action replaces the document viewer entirely; the return keeps both
@@ -72,7 +72,7 @@ public sealed partial class PrecargaFiscalView : UserControl
                 Margin = new(3, 5, 0, 5)
             }
             : EffectiveControl601(editKey, original, amount);
-        Grid.SetColumn(value, 2);
+        System.Windows.Controls.Grid.SetColumn(value, 2);
         row.Children.Add(value);
         panel.Children.Add(new Border { BorderBrush = new SolidColorBrush(Color.FromRgb(224, 232, 240)), BorderThickness = new(0, 0, 0, 1), Child = row });
     }

@@ -76,7 +76,7 @@ public sealed partial class PrecargaFiscalView : UserControl
     { var selected = ids.ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Concept ids are compared ignoring case. With no result, an empty list is shown instead
         // of failing.
-        Button(p, label, () => ShowDocuments(result?.Documentos.Where(doc => doc.Conceptos.Any(selected.Contains)) ?? [])); }
+        Button(p, label, () => ShowDocuments((result is null ? null : data?.Documentos.Where(doc => selected.Contains(doc.Uuid))) ?? [])); }
     private void Metric(Panel p, string label, decimal? amount, string origin, IEnumerable<string> ids)
     { var row = new WrapPanel { Margin = new Thickness(0,3,0,3) };
         // El resultado conserva su direccionalidad original: negativo siempre
@@ -105,7 +105,7 @@ public sealed partial class PrecargaFiscalView : UserControl
             // The first child built by PayrollPresenceUi is the guard. It is moved above the
             // amount, and the remaining panel is placed after the note.
             var panel = (StackPanel)PayrollPresenceUi.Build(payrollPresence, data is not null && ContextMatches(), PayrollHasEvidence601(),
-                enabled => ChangePayrollPresence601(enabled), () => ChangePayrollPresence601(false, true), OpenPayrollPending601);
+                enabled => ChangePayrollPresence601(enabled, false), () => ChangePayrollPresence601(false, true), OpenPayrollPending601);
             var guard = (UIElement)panel.Children[0];
             panel.Children.RemoveAt(0);
             body.Children.Add(guard);

@@ -55,9 +55,9 @@ public sealed partial class PrecargaFiscalView
                 this.month.Text = (monthChoice.SelectedIndex + 1).ToString();
             }
         };
-        this.month.TextChanged += (_, _) => SyncMonthChoice601();
+        this.month.TextChanged += (_, _) => SyncMonthChoice();
         // Runs once here so the list matches whatever month text is already present.
-        SyncMonthChoice601();
+        SyncMonthChoice();
         // Set last, so Begin601PresentationRefresh does nothing until setup has finished.
         presentationReady = true;
     }

@@ -167,7 +167,7 @@ public sealed partial class PrecargaFiscalView : UserControl
                 }
                 // Currency is compared with non-word characters removed and case ignored, so
                 // variants of MXN with punctuation still count.
-                foreach (var payment in data.Pagos.Where(x => selected.Contains(x.Uuid) && x.FormaPago == "01" && Regex601.NonWord().Replace(x.MonedaPago.ToUpperInvariant(), "") == "MXN"))
+                foreach (var payment in data.Pagos.Where(x => selected.Contains(x.Uuid) && x.Forma == "01" && Regex601.NonWord().Replace(x.MonedaP.ToUpperInvariant(), "") == "MXN"))
                 {
                     if (!byId.TryGetValue(payment.Uuid, out var document))
                     {

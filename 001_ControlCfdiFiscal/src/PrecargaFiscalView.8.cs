@@ -167,7 +167,7 @@ public sealed partial class PrecargaFiscalView : UserControl
             // InvoiceTax601 is re-run for each of the five rows, so the invoice set is rebuilt
             // each time.
             var matches = InvoiceTax601(side).Where(x => x.Factor == factor && (factor != "Tasa" || x.Tasa == rate)).ToArray();
-            var value = matches.Length == 0 ? null : Precarga601Data.Suma(matches.Select(x => x.Base));
+            var value = matches.Length == 0 ? null : Precarga601Data.Suma(matches.Select(x => x.BaseMxn));
             PresentationRow(rows, BasisKey601(side, factor, rate), (side == "Emitido" ? "Base facturada de ingresos " : "Base facturada de gastos ") + label, value, matches.Select(x => x.Uuid), "Base del CFDI de factura; no equivale a cobro o pago. Tasa separada.", null, null);
         }
     }
