@@ -59,7 +59,7 @@ public sealed partial class PreloadAdditionalView : UserControl
       /// </summary>
       private IEnumerable<FrameworkElement> RentalSharedControls()
          {
-         foreach(FrameworkElement item in new[]
+         foreach(FrameworkElement item in new FrameworkElement[]
             {contextRow,actionRow,reportOptions,cancelPanel,status,tabs,xmlMode,ivaXmlMode,payrollXmlMode,essentialExpander,manualExpander})
             yield return item;
          yield return choices["RentalMethod"];

@@ -267,7 +267,7 @@ public sealed partial class PreloadAdditionalView:UserControl
     string AllDetails()
     {
         var baseText=result is null?status.Text:string.Join("\n\n",result.Concepts.Select(c=>c.Name+"\n"+c.Formula+"\nPendientes: "+string.Join("; ",c.Pending)+"\nSupuestos: "+string.Join("; ",c.Assumptions)))+"\n\n"+string.Join("\n",result.Warnings)+"\nReglas: "+result.Rules;
-        var issues=paper?.Issues.Select(i=>i.Key+" | "+i.Detail)??[];
+        var issues=paper?.Issues.Select(i=>i.Uuid+" | "+i.Detail)??[];
         // Imported and duplicate files are normal outcomes. Only other statuses are listed as
         // notices.
         var import=data?.Dossier.Outcomes.Where(o=>o.Status is not("Importado"or"Duplicado")).Select(o=>"Importación | "+o.FileName+" | "+o.Status+" | "+o.Detail)??[];

@@ -98,14 +98,14 @@ public sealed partial class PreloadAdditionalView : UserControl
             decimal? value = cash.LinkValid
                 ? key switch
                 {
-                    "IsrIncome" or "IsrHeld" => cash.Isr,
+                    "IsrIncome" or "IsrHeld" => new MetricContext { key = key }.Amount(cash),
                     "IvaEstimated" => CashVatAmount([cash]),
-                    "VatBasis16" or "VatOutput" => cash.VatBasis ?? (cash.VatComplete ? (decimal?)0 : null),
+                    "VatBasis16" or "VatOutput" => PreloadPaper.Sum(cash.Taxes.Where(PreloadFilters.IsVat16Transfer).Select(PreloadFilters.Basis), false) ?? (cash.VatComplete ? (decimal?)0 : null),
                     "VatEstimated" => CashVatAmount([cash]),
-                    "VatPaidBasis16" or "VatInput" => cash.VatBasis,
-                    "VatTransferred" => cash.VatAmount,
-                    "CashVat" => cash.VatAmount,
-                    _ => cash.Total
+                    "VatPaidBasis16" or "VatInput" => PreloadPaper.Sum(cash.Taxes.Where(PreloadFilters.IsVat16Transfer).Select(PreloadFilters.Basis), false),
+                    "VatTransferred" => CashVatAmount([cash]),
+                    "CashVat" => CashVatAmount([cash]),
+                    _ => cash.PaidMxn
                 }
                 : null;
             rows.Add(new(name, rfc, cash.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "", cash.Direction,
@@ -158,7 +158,7 @@ public sealed partial class PreloadAdditionalView : UserControl
         {
             var r = item.Document;
             // A retention matches on its own UUID or on the client invoice UUID in its detail.
-            if (ids != null && !ids.Contains(r.Uuid) && !ids.Contains(r.Detail.ClientUuid) && !ids.Contains(r.Uuid)) continue;
+            if (ids != null && !ids.Contains(r.Uuid) && !item.Relations.Any(x => x.Uuid != null && ids.Contains(x.Uuid)) && !ids.Contains(r.Uuid)) continue;
             // Unfiltered retentions need a period longer than two characters before the year-month
             // prefix check below.
             if (ids == null && r.Period.Length <= 2) continue;

@@ -79,6 +79,7 @@ public sealed partial class PreloadAdditionalView : UserControl
         DockPanel.SetDock(footer, Dock.Bottom);
         panel.Children.Add(footer);
         panel.Children.Add(grid);
+        var rows = new ConceptRowsContext { all = all, search = search, sense = sense, type = type, from = from, to = to, footer = footer, grid = grid, view = this, window = window, caption = caption };
         search.TextChanged += (_, _) => RefreshSourceRows();
         from.SelectedDateChanged += (_, _) => RefreshSourceRows();
         to.SelectedDateChanged += (_, _) => RefreshSourceRows();
@@ -96,7 +97,28 @@ public sealed partial class PreloadAdditionalView : UserControl
         Button(actions, "Excel seleccionadas", () => GridExcel(false));
         Button(actions, "Excel filtradas", () => GridExcel(true));
         // A double click opens the XML of the first selected row only.
-        grid.MouseDoubleClick += (_, _) => { if (grid.SelectedItem is PreloadSourceRow row) OpenXml(row.Row.SourcePath); };
+        grid.MouseDoubleClick += (_, _) => { if (grid.SelectedItem is ConceptExcel601.Row row) OpenXml(row.UUID); };
+        // The rows are replaced only when the filters give another set, so a selection change
+        // keeps the selection and only refreshes the footer.
+        void RefreshSourceRows()
+        {
+            var filtered = rows.Filtered();
+            if (grid.ItemsSource is not ConceptExcel601.Row[] shown || !shown.SequenceEqual(filtered))
+            {
+                var selected = grid.SelectedItems.Cast<ConceptExcel601.Row>().ToHashSet();
+                grid.ItemsSource = filtered;
+                foreach (var row in filtered) if (selected.Contains(row)) grid.SelectedItems.Add(row);
+            }
+            rows.UpdateFooter();
+        }
+        void GridText(bool filtered) => rows.Copy(!filtered);
+        void GridExcel(bool filtered) => rows.Export(!filtered);
+        void OpenXml(string uuid)
+        {
+            // Manual rows carry no UUID and open nothing.
+            var document = uuid.Length == 0 ? null : data.Dossier.Documents.FirstOrDefault(x => x.Document.Uuid.Equals(uuid, StringComparison.OrdinalIgnoreCase));
+            if (document is not null) CfdiSourcePreviewWindow.Show(window, document);
+        }
         RefreshSourceRows();
         LocalQaSession.Position(window);
         window.ShowDialog();

@@ -21,12 +21,12 @@ public sealed partial class PreloadAdditionalView : System.Windows.Controls.User
         var activeXml = ActiveXml;
         var uuids = paper?.Cash.Where(c => c.Direction == (activeXml ? "Recibido" : "Emitido") && (!activeXml || c.VatCandidate == true)).SelectMany(c => new[] { c.SourceUuid, c.InvoiceUuid }).Distinct().ToArray() ?? [];
         var inputIds = paper?.Cash.Where(c => c.Direction == "Recibido" && c.VatCandidate == true).SelectMany(c => new[] { c.SourceUuid, c.InvoiceUuid }).Distinct().ToArray() ?? [];
-        var cash = paper?.Cash.Where(c => c.PaymentMethod == "PUE" && c.CashTransfer > 0).ToArray() ?? [];
-        var payroll = paper?.Payroll.Where(r => r.Period == context!.Taxpayer.Period).ToArray() ?? [];
+        var cash = paper?.Cash.Where(c => c.Source.StartsWith("PUE", StringComparison.Ordinal) && PreloadFilters.IsCashPayment(c) && CashVatAmount([c]) > 0).ToArray() ?? [];
+        var payroll = paper?.Payroll.Where(InMonth).ToArray() ?? [];
         foreach (var (key, row) in profileRows)
         {
             var metric = result?.Metrics.LastOrDefault(m => m.Code == key);
-            var amount = Amount(key);
+            var amount = RentalMetric(key);
             // Only the "ISR" concept's caused amount replaces the metric value here; Single throws
             // if the result carries no "ISR" concept or more than one.
             if (key == "IsrCaused") amount = result?.Concepts.Single(c => c.Code == "ISR").Caused;
@@ -44,10 +44,10 @@ public sealed partial class PreloadAdditionalView : System.Windows.Controls.User
                     : null;
             }
             if (key == "IsrIncome" && profile == ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.Platform625)
-                amount = Amount("PlatformIncome");
+                amount = RentalMetric("PlatformIncome");
             if (key == "IsrHeld" && profile == ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.Platform625)
-                amount = Amount("PlatformActualHeld");
-            if (key is "Ptu" or "Losses") amount = Amount(key);
+                amount = RentalMetric("PlatformActualHeld");
+            if (key is "Ptu" or "Losses") amount = RentalMetric(key);
             if (key is "VatBasis16" or "VatPaidBasis16") amount = ProfileVatBasis(key == "VatPaidBasis16");
             if (key == "CashVat") amount = CashVatAmount(cash);
             // Payroll keys take their ids from the payroll rows of the current period; other keys
@@ -101,7 +101,7 @@ public sealed partial class PreloadAdditionalView : System.Windows.Controls.User
             var concept = result?.Concepts.Single(x => x.Code == code);
             foot.Text = concept is null ? "Carga XML para obtener una precarga revisable." :
                 $"{concept.State}\n{string.Join("\n", concept.Pending.Concat(concept.Assumptions.Where(s => s.StartsWith("SUPUESTO SIN FUENTES:"))))}";
-            if (code == "NOMINA") foot.Text += "\nISR de empleados separado del ISR propio. RFC observados; sin XML no confirma ausencia de trabajadores." + (Amount("PayrollCurpConflicts") > 0 ? "\nCURP distintas entre CFDI del mismo RFC: revisar originales." : "");
+            if (code == "NOMINA") foot.Text += "\nISR de empleados separado del ISR propio. RFC observados; sin XML no confirma ausencia de trabajadores." + (RentalMetric("PayrollCurpConflicts") > 0 ? "\nCURP distintas entre CFDI del mismo RFC: revisar originales." : "");
             if (code == "IVA") foot.Text += "\nIVA candidato sujeto a procedencia; saldo a favor separado. Retenciones a proveedores son otra obligación.";
             if (activeXml && concept is not null && code == "IVA") foot.Text += "\nAjustes, otros cargos y saldo anterior aplicados: 0 SUPUESTO; antecedentes conservados sin aplicar.";
             if (activeXml && concept is not null && code == "ISR") foot.Text += "\n" + (profile is ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.ResicoPm or ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.Pf612 ? "PTU, pérdidas, pagos anteriores y ajustes adicionales: 0 SUPUESTO; antecedentes reales desconocidos." : "Ingresos y retenciones adicionales: 0 SUPUESTO; se conservan las retenciones documentadas.");

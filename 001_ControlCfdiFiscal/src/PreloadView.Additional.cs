@@ -26,7 +26,7 @@ public sealed partial class PreloadAdditionalView : UserControl
             dirty = true;
             Sync();
         }
-        Calculate(silent: true);
+        Calculate(rebuild: true);
     }
     private Window? Owner => Window.GetWindow(this);
     public bool IsBusy => cancellation is not null;
@@ -142,7 +142,7 @@ public sealed partial class PreloadAdditionalView : UserControl
             // Ordinal comparison of "yyyy-MM" strings matches date order, so the origin must be
             // strictly earlier than the taxpayer's current month. The format itself is not parsed
             // here, unlike in RentalExcess.
-            if (string.CompareOrdinal(origin, context.Taxpayer.Month) >= 0) throw new ArgumentException("Origen anterior al periodo actual.");
+            if (string.CompareOrdinal(origin, context.Taxpayer.Period) >= 0) throw new ArgumentException("Origen anterior al periodo actual.");
             var amount = Number(v["Amount"]);
             if (amount <= 0) throw new ArgumentException("Saldo inválido.");
             var lot = capture.VatCreditLots.FirstOrDefault(x => x.Origin == origin);
@@ -159,7 +159,7 @@ public sealed partial class PreloadAdditionalView : UserControl
             lot.Support = Support(v["Support"], "Soporte de saldo"); NormalizeVat(capture);
             if (v["Current"].Length != 0)
             {
-                if (v["Current"] != context.Taxpayer.Month) throw new ArgumentException("Solo se captura el periodo actual.");
+                if (v["Current"] != context.Taxpayer.Period) throw new ArgumentException("Solo se captura el periodo actual.");
                 // This check reads the status that NormalizeVat left on the lot, before any
                 // reallocation happens.
                 if (lot.Status == "19 deducible por PUE") throw new ArgumentException("Periodo sin decisión manual por ingreso PUE.");
@@ -186,6 +186,7 @@ public sealed partial class PreloadAdditionalView : UserControl
                 if (left == 0) lot.RefundRequested = false;
                 lot.Support = Support(v["Support"], "Soporte de aplicación");
             }
+            NormalizeVat(capture);
             PreloadCaptureWorkflow.Log(capture, context.Taxpayer.Month, "172-180 saldo", origin, lot.Status, lot.Support);
         });
     }
@@ -206,19 +207,20 @@ public sealed partial class PreloadAdditionalView : UserControl
             // The origin must parse as "yyyy-MM", fall in the taxpayer's own fiscal year, and
             // precede the current month. Substring is only reached after a successful parse, so it
             // always has four characters to read.
-            if (!DateTime.TryParseExact(origin, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var at) || origin.Substring(0,4) != context.Taxpayer.Ejercicio || string.CompareOrdinal(origin, context.Taxpayer.Month) >= 0) throw new ArgumentException("Origen del mismo ejercicio anterior.");
+            if (!DateTime.TryParseExact(origin, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var at) || origin.Substring(0,4) != context.Taxpayer.Year.ToString(CultureInfo.InvariantCulture) || string.CompareOrdinal(origin, context.Taxpayer.Period) >= 0) throw new ArgumentException("Origen del mismo ejercicio anterior.");
             var amount = Number(v["Amount"]); if (amount <= 0) throw new ArgumentException("Exceso inválido.");
             var lot = capture.RentalCarryforwards.FirstOrDefault(x => x.Origin == origin);
             if (lot == null) { lot = new PreloadRentalCarryforward { Origin = origin }; capture.RentalCarryforwards.Add(lot); }
             lot.Amount = amount; lot.Support = Support(v["Support"], "Soporte de exceso");
             if (v["Current"].Length != 0)
             {
-                if (v["Current"] != context.Taxpayer.Month) throw new ArgumentException("Solo se captura el periodo actual.");
+                if (v["Current"] != context.Taxpayer.Period) throw new ArgumentException("Solo se captura el periodo actual.");
                 // The excess can be assigned only when the current period exists and its annual
                 // rental income is positive. A missing period counts as zero.
-                if ((capture.Periods.TryGetValue(v["Current"], out var p) ? PreloadCaptureWorkflow.Annual(p, "Arrendamiento") : 0m) <= 0) throw new ArgumentException("Falta ingreso arrendamiento actual.");
+                if ((capture.Periods.ContainsKey(context.Taxpayer.Month) ? RentalMetric("IsrIncome") ?? 0m : 0m) <= 0) throw new ArgumentException("Falta ingreso arrendamiento actual.");
                 lot.Current = v["Current"]; lot.Status = "Aplicable"; lot.Support = Support(v["Support"], "Soporte de exceso");
             }
+            NormalizeVat(capture);
             PreloadCaptureWorkflow.Log(capture, context.Taxpayer.Month, "Exceso 606", origin, lot.Status, lot.Support);
         });
     }

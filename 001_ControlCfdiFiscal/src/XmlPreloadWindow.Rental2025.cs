@@ -53,6 +53,7 @@ public sealed partial class PreloadAdditionalView
         choices["RentalMethod"].ItemTemplate = methodTemplate;
         right.Children.Add(rentalResidence);
         right.Children.Add(rentalAutoHint);
+        top.Children.Add(right);
         choices["RentalPropertyType"].SelectionChanged += (_, _) =>
         {
             // The handler skips programmatic selection changes (setting or rentalUiSetting) and

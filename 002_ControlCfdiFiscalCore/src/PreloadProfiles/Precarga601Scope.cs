@@ -8,6 +8,69 @@ public sealed record PreloadFolderData(Dossier Dossier, IReadOnlyList<PreloadRet
 public static class PreloadFolderReader
 {
     private static XElement Normalize(XElement e) => new(e.Name, e.Attributes().Where(a => !a.IsNamespaceDeclaration).OrderBy(a => a.Name.ToString(), StringComparer.Ordinal).Select(a => new XAttribute(a.Name, a.Value)), e.Nodes().Select(n => n is XElement child ? Normalize(child) : n));
+
+    /// <summary>
+    /// Reads every XML under the folder for one preload context: CFDI go into the dossier through
+    /// the import service and platform retention documents (Retenciones 1.0/2.0) into their own
+    /// list. Each file leaves an outcome; nothing is read from the SAT.
+    /// </summary>
+    public static PreloadFolderData Read(string folder, PreloadContext context, CancellationToken token)
+    {
+        context.Validate();
+        var dossier = new Dossier { Profile = context.Taxpayer };
+        var import = new ImportService();
+        var retentions = new List<PreloadRetention>();
+        void Record(string name, string status, string detail, string hash = "") => ImportService.Record(dossier, new(name, status, detail, hash), "Precarga");
+        // An explicit stack instead of recursion, so deep folder trees cannot overflow the call
+        // stack; entries are sorted so every run imports in the same order.
+        var pending = new Stack<string>(); pending.Push(folder); var seen = 0;
+        while (pending.Count > 0)
+        {
+            token.ThrowIfCancellationRequested(); var current = pending.Pop();
+            try
+            {
+                foreach (var entry in Directory.EnumerateFileSystemEntries(current).OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
+                {
+                    token.ThrowIfCancellationRequested();
+                    if (++seen > 12000) { Record("Carpeta", "Límite de recorrido", "Se detuvo en 12,000 entradas; cobertura incompleta."); return new(dossier, retentions); }
+                    var attributes = File.GetAttributes(entry);
+                    // Linked folders are never descended into, which also keeps the walk from looping.
+                    if ((attributes & FileAttributes.ReparsePoint) != 0) { Record(Path.GetFileName(entry), "Omitido", "Enlace o punto de reanálisis: revisar por separado."); continue; }
+                    if ((attributes & FileAttributes.Directory) != 0) { pending.Push(entry); continue; }
+                    if (!Path.GetExtension(entry).Equals(".xml", StringComparison.OrdinalIgnoreCase)) continue;
+                    try
+                    {
+                        if (new FileInfo(entry).Length > 10485760L) { Record(Path.GetFileName(entry), "No importado", "XML supera 10 MB."); continue; }
+                        var bytes = File.ReadAllBytes(entry);
+                        if (!IsRetention(bytes)) { import.Import(dossier, entry, bytes, "Precarga"); continue; }
+                        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
+                        var retention = PreloadRetentionReader.Read(entry, bytes);
+                        var document = retention.Document;
+                        if (document.IssuerRfc != context.Taxpayer.Rfc && document.ReceiverRfc != context.Taxpayer.Rfc)
+                        { Record(document.FileName, "No importado", "Retenciones de otro RFC; no se integran.", hash); continue; }
+                        // The same UUID is kept once: equal content (attribute order and prefixes
+                        // aside) is a duplicate, other content a conflict that keeps the first file.
+                        var existing = retentions.FirstOrDefault(r => r.Document.Uuid == document.Uuid);
+                        if (existing is null) { retentions.Add(retention); Record(document.FileName, "Importado", document.Uuid + " · retenciones plataformas · " + document.BlockingIssues.Count + " incidencia(s)", hash); }
+                        else if (XNode.DeepEquals(Normalize(PreloadRetentionReader.Xml(existing.Document.OriginalXml)), Normalize(PreloadRetentionReader.Xml(bytes))))
+                            Record(document.FileName, "Duplicado", "Mismas retenciones ya leídas; no se agregó otro registro.", hash);
+                        else Record(document.FileName, "Conflicto UUID", "UUID de retenciones existente con contenido diferente: se conserva el primero.", hash);
+                    }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Record(Path.GetFileName(entry), "No importado", "No se pudo leer; cobertura incompleta."); }
+                    catch (Exception ex) when (ex is System.Xml.XmlException or FormatException) { Record(Path.GetFileName(entry), "No importado", ex is FormatException ? ex.Message : "XML ilegible o inseguro (DTD y entidades externas no permitidos)."); }
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Record(Path.GetFileName(current), "Carpeta no leída", "Revisar acceso; cobertura incompleta."); }
+        }
+        return new(dossier, retentions);
+    }
+
+    /// <summary>A retention document is told apart by its root element, before either reader parses it.</summary>
+    private static bool IsRetention(byte[] bytes)
+    {
+        try { return PreloadRetentionReader.Xml(bytes).Name.LocalName == "Retenciones"; }
+        catch (Exception ex) when (ex is System.Xml.XmlException or FormatException) { return false; }
+    }
 }
 
 internal sealed class PreloadIssueScope

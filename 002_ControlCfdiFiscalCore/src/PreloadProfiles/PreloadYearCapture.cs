@@ -27,6 +27,8 @@ public sealed class PreloadYearCapture
     public List<PreloadAdjustmentVoid> Voids { get; set; } = new();
     public List<PreloadVatCredit> VatCredits { get; set; } = new();
     public List<PreloadRentalExcess> RentalExcess { get; set; } = new();
+    public List<PreloadVatCreditLot> VatCreditLots { get; set; } = new();
+    public List<PreloadRentalCarryforward> RentalCarryforwards { get; set; } = new();
     public List<PreloadSourceDecision> SourceDecisions { get; set; } = new();
     public List<PreloadCaptureEvent> History { get; set; } = new();
     // No se serializa: hash SHA-256 del archivo del que se cargó esta captura.
