@@ -95,6 +95,7 @@ public sealed class ImporterWindow : Window, IUserDialogs
         // One line per first-level screen.
         Hub("Conciliación documental de pagos", () => new PaymentReconciliationWindow(model.PaymentReconciliation(), true, false) { Owner = this }.ShowDialog());
         Hub("Revisión local de cobertura", () => new CoverageReviewWindow(model) { Owner = this }.ShowDialog());
+        Hub("Precarga fiscal por perfil", () => { var view = new PrecargaProfilesView(); var window = new Window { Title = "Precarga fiscal", Content = view, Owner = this, Width = 1200, Height = 820 }; window.Closing += (_, e) => e.Cancel = !view.CanClose(); window.ShowDialog(); });
         Hub("Guía visual", () => VisualGuide.Open(this));
         Hub("Demo y licencia", () => LicensingAccess.ShowStatus(this));
 
