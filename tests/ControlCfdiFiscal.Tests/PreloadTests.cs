@@ -1,0 +1,119 @@
+using ControlCfdiFiscal.Core;
+using ControlCfdiFiscal.Core.Diot;
+using ControlCfdiFiscal.Core.PreloadProfiles;
+using ControlCfdiFiscal.Core.StateTaxes;
+
+namespace ControlCfdiFiscal.Tests;
+
+public class PreloadTests
+{
+    const string Company = "AAA010101AAA", Person = "AAAA010101AAA", Client = "CCC010101CCC", Supplier = "BBB010101BBB";
+
+    static string Folder(params (string Name, byte[] Xml)[] files)
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        foreach (var (name, xml) in files) File.WriteAllBytes(Path.Combine(folder, name), xml);
+        return folder;
+    }
+
+    [Fact]
+    public void Preload601FromAFolderGivesTheIsrAndIvaOfTheMonth()
+    {
+        // January: 100,000 invoiced and collected (PUE), 20,000 of expenses paid by transfer.
+        string folder = Folder(
+            ("ingreso.xml", CfdiSamples.Invoice("11111111-1111-1111-1111-111111111111", Company, Client, 100_000m, "2025-01-15T10:00:00")),
+            ("gasto.xml", CfdiSamples.Invoice("22222222-2222-2222-2222-222222222222", Supplier, Company, 20_000m, "2025-01-20T10:00:00")));
+        var dossier = Precarga601Folder.Read(folder, new TaxpayerProfile(Company, TaxpayerKind.PersonaMoral, 2025, 1), CancellationToken.None);
+        var data = Precarga601Extraction.Build(dossier);
+        var inputs = new Precarga601Inputs(Precarga601Workflow.XmlIncome(data), 0.2m, 2024, "Declaración anual 2024", 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, "", true, true)
+        { UsarIsrXmlSinAjustes = true, UsarIvaXmlSinAjustes = true };
+
+        var result = Precarga601Rules.Calculate(data, inputs);
+
+        // ISR: 100,000 × 0.20 coefficient = 20,000 profit × 30 % = 6,000.
+        Assert.Equal(100_000m, inputs.NominalAcumulado);
+        Assert.Equal(6_000m, result.IsrPm);
+        // IVA: 16,000 transferred − 3,200 paid to the supplier = 12,800.
+        Assert.Equal(12_800m, result.Iva);
+        Assert.Equal(18_800m, result.Total);
+    }
+
+    [Fact]
+    public void ResicoPfPreloadTaxesTheMonthsCollectedIncome()
+    {
+        // 40,000 collected in March: RESICO PF rate 1.10 % for monthly income up to 50,000.
+        string folder = Folder(
+            ("ingreso.xml", CfdiSamples.Invoice("33333333-3333-3333-3333-333333333333", Person, Client, 40_000m, "2025-03-05T10:00:00", issuerRegime: "626")),
+            ("gasto.xml", CfdiSamples.Invoice("44444444-4444-4444-4444-444444444444", Supplier, Person, 5_000m, "2025-03-06T10:00:00", recipientRegime: "626")));
+        var context = new PreloadContext(new TaxpayerProfile(Person, TaxpayerKind.PersonaFisica, 2025, 3), PreloadProfile.ResicoPf);
+        var data = PreloadFolderReader.Read(folder, context, CancellationToken.None);
+        var capture = new PreloadYearCapture { Profile = PreloadProfile.ResicoPf, Rfc = Person, Year = 2025 };
+
+        var paper = PreloadPaperBuilder.Build(context, data.Dossier, capture, data.Retentions);
+        var result = PreloadProfileRules.Calculate(paper, capture);
+
+        Assert.Equal(2, data.Dossier.Documents.Count);
+        Assert.Equal(40_000m, result.Metrics.Last(m => m.Code == "IsrIncome").Value);
+        Assert.Equal(440m, result.Concepts.Single(c => c.Code == "ISR").Caused);
+        // The expense does not reduce RESICO PF income; its VAT is creditable: 6,400 − 800.
+        Assert.Equal(5_600m, PreloadBookPresentation.ConceptValue(result, result.Concepts.Single(c => c.Code == "IVA")));
+    }
+
+    [Fact]
+    public void IsnOfASiteIsTheStateRateOnItsPayrollLessWhatWasPaid()
+    {
+        var site = new StateTaxSite { Name = "Oficina", State = "Ciudad de México" };
+        var year = new StateTaxYearCapture { Rfc = Company, Year = 2026, Sites = [site] };
+        var period = year.Period(2);
+        period.IsnSelected = true;
+        period.Allocations.Add(new StateTaxAllocation { SourceKey = "manual:isn:febrero", SiteId = site.Id, Amount = 150_000m, Treatment = StateTaxTreatment.Include });
+        period.IsnPayments[site.Id] = 1_000m;
+
+        var line = Assert.Single(StateTaxCalculator.Calculate(year, 2, []));
+
+        // 150,000 × 4 % (Ciudad de México, 2026) = 6,000; 6,000 − 1,000 paid = 5,000.
+        Assert.Equal(StateTaxKind.Isn, line.Kind);
+        Assert.Empty(line.Pending);
+        Assert.Equal(6_000m, line.Principal);
+        Assert.Equal(5_000m, line.Payable);
+    }
+
+    [Fact]
+    public void DiotLineOfASupplierAt16PercentFollowsTheLayout()
+    {
+        var dossier = new Dossier { Profile = new TaxpayerProfile(Company, TaxpayerKind.PersonaMoral, 2025, 3) };
+        new ImportService().Import(dossier, "gasto.xml", CfdiSamples.Invoice("55555555-5555-5555-5555-555555555555", Supplier, Company, 1_000m), "prueba");
+        var year = new DiotYearCapture { Rfc = Company, Year = 2025 };
+        var source = Assert.Single(DiotExtraction.Build(dossier));
+        year.Period(3).Decisions[source.Key] = new DiotDecision
+        {
+            SourceKey = source.Key, SourceHash = source.SourceHash, ThirdParty = "04", Operation = "03", BaseField = 12,
+            VatUse = "Exclusivo", PaymentConfirmed = true, FiscalEffectsConfirmed = true, Reviewed = true
+        };
+
+        var projection = DiotPreparation.Build(dossier, year);
+        var fields = DiotTxt.Line(Assert.Single(projection.Records), year.Period(3)).Split('|');
+
+        Assert.True(projection.CanExportTxt, string.Join(" ", projection.Issues.Select(i => i.Message)));
+        Assert.Equal(54, fields.Length);
+        Assert.Equal(["04", "03", Supplier], fields[..3]);
+        Assert.StartsWith("Valor total de los actos o actividades pagados a la tasa del 16 %", DiotTxt.FieldNames[11]);
+        Assert.Equal("1000", fields[11]);
+        Assert.StartsWith("IVA acreditable de actos pagados a la tasa del 16 %, atribuible exclusivamente", DiotTxt.FieldNames[21]);
+        Assert.Equal("160", fields[21]);
+        Assert.Equal("01", fields[53]);
+        Assert.All(fields.Where((_, i) => i is not (0 or 1 or 2 or 11 or 21 or 53)), Assert.Empty);
+    }
+
+    [Theory]
+    [InlineData("", 3, "El RFC no corresponde al tipo seleccionado")]
+    [InlineData(Person, 0, "Selecciona un mes válido")]
+    public void ProfileFolderReadRefusesABlankRfcOrMonth(string rfc, int month, string message)
+    {
+        var context = new PreloadContext(new TaxpayerProfile(rfc, TaxpayerKind.PersonaFisica, 2025, month), PreloadProfile.ResicoPf);
+
+        var error = Assert.Throws<ArgumentException>(() => PreloadFolderReader.Read(Folder(), context, CancellationToken.None));
+
+        Assert.StartsWith(message, error.Message);
+    }
+}
