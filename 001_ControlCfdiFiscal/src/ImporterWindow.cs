@@ -101,6 +101,7 @@ public sealed class ImporterWindow : Window, IUserDialogs
         Hub("Calculadoras manuales", OpenCalculators);
         Hub("Comprobar el programa en esta PC", () => new LocalDiagnosticWindow { Owner = this }.ShowDialog());
         Hub("Marca del despacho en reportes", () => new OfficeBrandingWindow { Owner = this }.ShowDialog());
+        Hub("Precarga fiscal por perfil", () => { var view = new PrecargaProfilesView(); var window = new Window { Title = "Precarga fiscal", Content = view, Owner = this, Width = 1200, Height = 820 }; window.Closing += (_, e) => e.Cancel = !view.CanClose(); window.ShowDialog(); });
         Hub("Guía visual", () => VisualGuide.Open(this));
         Hub("Demo y licencia", () => LicensingAccess.ShowStatus(this));
 

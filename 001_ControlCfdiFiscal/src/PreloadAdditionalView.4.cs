@@ -42,9 +42,9 @@ public sealed partial class PreloadAdditionalView : UserControl
         {
             if (ids != null && key.Length > 0)
             {
-                var monthlyIso = (profile is PreloadProfile.Iva or PreloadProfile.Isr) && key is "IsrIncome" or "IsrDeductions";
+                var monthlyIso = (profile is PreloadProfile.ResicoPm or PreloadProfile.Pf612) && key is "IsrIncome" or "IsrDeductions";
                 var vatKey = key.StartsWith("Vat", StringComparison.Ordinal) || key == "CashVat";
-                var quarterlyIso = profile == PreloadProfile.Arrendamiento && capture?.Period(displayMonth).Choices
+                var quarterlyIso = profile == PreloadProfile.Rental606 && capture?.Period(displayMonth).Choices
                     .GetValueOrDefault(vatKey ? "VatFrequency" : "RentalFrequency") == "Trimestral";
                 // Start month of the window. The ISR income and deduction keys under Iva or Isr
                 // accumulate from January. A quarterly Arrendamiento takes the quarter start, e.g.
@@ -75,7 +75,7 @@ public sealed partial class PreloadAdditionalView : UserControl
             // cash with payment form "01" passes.
             if (key == "CashVat")
             {
-                var first = profile == PreloadProfile.Arrendamiento && capture?.Period(displayMonth).Choices
+                var first = profile == PreloadProfile.Rental606 && capture?.Period(displayMonth).Choices
                     .GetValueOrDefault("VatFrequency") == "Trimestral"
                     ? (displayMonth - 1) / 3 * 3 + 1
                     : displayMonth;
@@ -98,14 +98,14 @@ public sealed partial class PreloadAdditionalView : UserControl
             decimal? value = cash.LinkValid
                 ? key switch
                 {
-                    "IsrIncome" or "IsrHeld" => cash.Isr,
+                    "IsrIncome" or "IsrHeld" => new MetricContext { key = key }.Amount(cash),
                     "IvaEstimated" => CashVatAmount([cash]),
-                    "VatBasis16" or "VatOutput" => cash.VatBasis ?? (cash.VatComplete ? (decimal?)0 : null),
+                    "VatBasis16" or "VatOutput" => PreloadPaper.Sum(cash.Taxes.Where(PreloadFilters.IsVat16Transfer).Select(PreloadFilters.Basis), false) ?? (cash.VatComplete ? (decimal?)0 : null),
                     "VatEstimated" => CashVatAmount([cash]),
-                    "VatPaidBasis16" or "VatInput" => cash.VatBasis,
-                    "VatTransferred" => cash.VatAmount,
-                    "CashVat" => cash.VatAmount,
-                    _ => cash.Total
+                    "VatPaidBasis16" or "VatInput" => PreloadPaper.Sum(cash.Taxes.Where(PreloadFilters.IsVat16Transfer).Select(PreloadFilters.Basis), false),
+                    "VatTransferred" => CashVatAmount([cash]),
+                    "CashVat" => CashVatAmount([cash]),
+                    _ => cash.PaidMxn
                 }
                 : null;
             rows.Add(new(name, rfc, cash.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "", cash.Direction,
@@ -158,7 +158,7 @@ public sealed partial class PreloadAdditionalView : UserControl
         {
             var r = item.Document;
             // A retention matches on its own UUID or on the client invoice UUID in its detail.
-            if (ids != null && !ids.Contains(r.Uuid) && !ids.Contains(r.Detail.ClientUuid) && !ids.Contains(r.Uuid)) continue;
+            if (ids != null && !ids.Contains(r.Uuid) && !item.Relations.Any(x => x.Uuid != null && ids.Contains(x.Uuid)) && !ids.Contains(r.Uuid)) continue;
             // Unfiltered retentions need a period longer than two characters before the year-month
             // prefix check below.
             if (ids == null && r.Period.Length <= 2) continue;

@@ -53,6 +53,7 @@ public sealed partial class PreloadAdditionalView
         choices["RentalMethod"].ItemTemplate = methodTemplate;
         right.Children.Add(rentalResidence);
         right.Children.Add(rentalAutoHint);
+        top.Children.Add(right);
         choices["RentalPropertyType"].SelectionChanged += (_, _) =>
         {
             // The handler skips programmatic selection changes (setting or rentalUiSetting) and
@@ -97,7 +98,7 @@ public sealed partial class PreloadAdditionalView
     {
         // Manual edits are blocked only for the 2025 real-estate profile with loaded capture and
         // context while XML is active. Every other case allows editing.
-        if (profile != PreloadProfile.RealEstateIncome2025 || capture is null || context is null || !ActiveXml) return true;
+        if (profile != PreloadProfile.Rental606 || capture is null || context is null || !ActiveXml) return true;
         status.Text = "Desmarca Usar XML en detalles para editar importes o aplicar ajustes. Las capturas se conservan.";
         return false;
     }
