@@ -33,7 +33,7 @@ internal static class SatJobScopeText
     /// Summarizes a job's XML queries as "direction state/state" groups joined by "; ".
     /// </summary>
     internal static string XmlFilters(GeneralSatSavedJob job) => string.Join("; ", job.Queries
-        .Where(q => q.Content == SatDownloadContent.Xml)
+        .Where(q => q.Content == SatDownloadContent.Cfdi)
         .GroupBy(q => q.Direction)
         .Select(g => $"{g.Key} {string.Join("/", g.Select(q => q.State).Distinct())}"));
 }

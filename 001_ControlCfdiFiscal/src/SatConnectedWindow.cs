@@ -229,10 +229,10 @@ namespace ControlCfdiFiscal
                 lastProgress=progress;
                 // A 305 rejection needs recovery when it is on an XML request, or when it is on a
                 // metadata request and the XML is already finished.
-                recoveryRequired=progress.Requests.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.Rejected305 && (p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml || progress.XmlLocallyFinished));
+                recoveryRequired=progress.Requests.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.Rejected305 && (p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi || progress.XmlLocallyFinished));
                 // Only an XML request with response code 5002 and no tracking can be retried
                 // without the e-signature.
-                confirmedResponseRetryAvailable=progress.Requests.Any(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml&&p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.ResponseWithoutTracking&&p.ResponseCode=="5002");
+                confirmedResponseRetryAvailable=progress.Requests.Any(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi&&p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.ResponseWithoutTracking&&p.ResponseCode=="5002");
                 canSaveAvailable=ControlCfdiFiscal.Services.GeneralSatExcelCoordinator.Availability(progress.Requests,progress.Tracking,progress.Packages).CanExport;
                 missingLegacyMetadata=store.NeedsMetadataExtension(job.Id);
                 // Callers that have already written their own status pass false, so the text they
@@ -302,8 +302,8 @@ namespace ControlCfdiFiscal
             // again on the next refresh.
             lastProgress=observed;localXmlCount=count;noticeStamp=count.Xml==null?null:ControlCfdiFiscal.Services.SatLocalXmlCounter.Stamp(observed);
             canSaveAvailable=ControlCfdiFiscal.Services.GeneralSatExcelCoordinator.Availability(observed.Requests,observed.Tracking,observed.Packages).CanExport;
-            recoveryRequired=observed.Requests.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.Rejected305 && (p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml || observed.XmlLocallyFinished));
-            confirmedResponseRetryAvailable=observed.Requests.Any(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml&&p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.ResponseWithoutTracking&&p.ResponseCode=="5002");
+            recoveryRequired=observed.Requests.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.Rejected305 && (p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi || observed.XmlLocallyFinished));
+            confirmedResponseRetryAvailable=observed.Requests.Any(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi&&p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.ResponseWithoutTracking&&p.ResponseCode=="5002");
             // The receipt is restored only after lastProgress holds the freshly read state,
             // because RestoreDeliveryAsync compares its stamp against lastProgress.
             await RestoreDeliveryAsync(observed);
@@ -747,13 +747,13 @@ namespace ControlCfdiFiscal
             // A finished job without any saved XML package is either zero CFDI (nothing saved at
             // all) or metadata only. Neither case is reported as a finished XML delivery.
             if(r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.LocallyFinished)
-                return !r.Packages.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved&&p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml)
+                return !r.Packages.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved&&p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi)
                     ?!r.Packages.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved)
                         ?"SAT informó cero CFDI en las consultas de este trabajo"
                         :"Sólo hay paquetes de metadata; revisa el inventario antes de concluir sobre XML"
                     :publication is null?"Paquetes descargados; entrega local pendiente"
                     :!publication.NeedsReview?"Descarga terminada; XML y Excel guardados":"Descarga terminada; salida con pendientes de revisión";
-            return r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.Waiting&&r.XmlLocallyFinished?"Consultas XML terminadas; metadata aún pendiente o por revisar":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.Waiting?!r.Packages.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved&&p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml)?"SAT sigue procesando las consultas":"SAT sigue procesando; hay XML parciales disponibles":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.RequiresReview?"El trabajo requiere revisión antes de continuar":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.RequiresAccess?"Acceso al SAT pendiente de revisión":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.InUse?"Otra operación usa este trabajo":"Hay consultas pendientes; el trabajo se conserva";
+            return r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.Waiting&&r.XmlLocallyFinished?"Consultas XML terminadas; metadata aún pendiente o por revisar":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.Waiting?!r.Packages.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved&&p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi)?"SAT sigue procesando las consultas":"SAT sigue procesando; hay XML parciales disponibles":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.RequiresReview?"El trabajo requiere revisión antes de continuar":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.RequiresAccess?"Acceso al SAT pendiente de revisión":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.InUse?"Otra operación usa este trabajo":"Hay consultas pendientes; el trabajo se conserva";
         }
         internal static string Describe(ControlCfdiFiscal.Services.GeneralSatWorkflowResult r)
         {
@@ -762,7 +762,7 @@ namespace ControlCfdiFiscal
                 ControlCfdiFiscal.Services.GeneralSatWorkflowState.LocallyFinished=>
                     !r.Packages.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved)
                     ?"El SAT informó cero CFDI en las consultas de este trabajo. No hay paquetes ni XML descargados; revisa RFC y periodo."
-                    :$"Paquetes XML guardados: {r.Packages.Count(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved && p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml)}; "
+                    :$"Paquetes XML guardados: {r.Packages.Count(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved && p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi)}; "
                     +$"paquetes metadata guardados: {r.Packages.Count(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved && p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Metadata)}. "
                     +"Revisa la publicación XML y cobertura del inventario; esto no acredita integridad fiscal total.",
                 ControlCfdiFiscal.Services.GeneralSatWorkflowState.Waiting=>DescribeWaiting(r),
@@ -794,9 +794,9 @@ namespace ControlCfdiFiscal
         }
         static string DescribeWaiting(ControlCfdiFiscal.Services.GeneralSatWorkflowResult r)
         {
-            int xml=r.Packages.Count(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml&&p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved);
+            int xml=r.Packages.Count(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi&&p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved);
             // Unconfirmed tracking counts as waiting together with pending tracking.
-            int pending=r.Tracking.Count(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml && p.State is ControlCfdiFiscal.Services.GeneralSatTrackingState.Pending or ControlCfdiFiscal.Services.GeneralSatTrackingState.Unconfirmed);
+            int pending=r.Tracking.Count(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi && p.State is ControlCfdiFiscal.Services.GeneralSatTrackingState.Waiting or ControlCfdiFiscal.Services.GeneralSatTrackingState.RetryLater);
             return $"Paquetes XML guardados: {xml}." + $"\nConsultas XML en espera: {pending}." +
                 $"\nPróxima consulta: {r.NextCheckUtc?.ToLocalTime():dd/MM/yyyy HH:mm:ss}. El seguimiento continúa mientras esta sesión esté abierta.\n" +
                 (xml>0?"Puedes guardar los XML locales con Guardar XML disponibles y generar Excel. El botón detiene y espera el seguimiento antes de publicar. Conserva el mismo trabajo para continuar los pendientes.":"Puedes detener y continuar después desde el mismo trabajo; no necesitas crear otra solicitud.");

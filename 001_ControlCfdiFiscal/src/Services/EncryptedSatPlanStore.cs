@@ -199,7 +199,7 @@ public sealed class EncryptedSatPlanStore
 
         var profile = new TaxpayerProfile(
             plan.Rfc,
-            plan.Rfc.Length == 13 ? TaxpayerKind.Natural : TaxpayerKind.Legal,
+            plan.Rfc.Length == 13 ? TaxpayerKind.PersonaFisica : TaxpayerKind.PersonaMoral,
             period.Year,
             period.Month);
         if (profile.Validate() is not null)

@@ -56,7 +56,7 @@ internal sealed class ExperimentalSubmissionSession : IDisposable
             ObjectDisposedException.ThrowIf(closed, this);
             // Consent only moves WriteBlocked to Ready. A repeated call, or a call after an
             // attempt has started, throws.
-            if (state != SubmissionSessionState.WriteBlocked)
+            if (state != SubmissionSessionState.AwaitingConsent)
                 throw new InvalidOperationException("El consentimiento sólo se admite antes del intento.");
             state = SubmissionSessionState.Ready;
         }
@@ -123,10 +123,10 @@ internal sealed class ExperimentalSubmissionSession : IDisposable
                     state = reserved == 0
                         ? SubmissionSessionState.WithoutConfirmation
                         : outcome.Failure is not null || outcome.Value is null
-                        ? SubmissionSessionState.Failed
+                        ? SubmissionSessionState.NotSent
                         : outcome.Value.Verification is not null
-                        ? SubmissionSessionState.Submitted
-                        : SubmissionSessionState.TraceFieldsMissing;
+                        ? SubmissionSessionState.ReceiptAvailable
+                        : SubmissionSessionState.ResponseWithoutTracking;
                     return outcome;
                 }
             }

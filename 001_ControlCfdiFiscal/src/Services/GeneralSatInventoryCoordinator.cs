@@ -41,7 +41,7 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         // inclusive at both ends, contains the metadata issue date. With no metadata, no scope
         // matches.
         var exact = scopes.Where(s =>
-            s.Content == SatDownloadContent.Xml
+            s.Content == SatDownloadContent.Cfdi
             && s.Direction == direction
             && latest is not null
             && latest.Document.IssuedAt >= s.From
@@ -49,18 +49,18 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         // A folio scope is found by UUID alone, whatever its direction or dates, and it takes
         // priority over a chunked scope.
         var folioScope = scopes.FirstOrDefault(s =>
-            s.Content == SatDownloadContent.Xml && s.Folio == match.Uuid);
+            s.Content == SatDownloadContent.Cfdi && s.Folio == match.Uuid);
         var chunked = exact.FirstOrDefault(s => s.Folio is null);
         var scope = folioScope ?? chunked;
         var status = latest?.Document.Status;
         // Cancellation applies only to received documents. A cancellation date alone counts as
         // cancelled even when the status text is something else.
-        var cancelled = direction == SatDownloadDirection.Received
+        var cancelled = direction == SatDownloadDirection.Recibidos
             && (latest?.Document.CancelledAt is not null
                 || status is "0" or "Cancelado");
         // Any received status other than "1" or "Vigente" counts, including a null status when
         // there is no metadata, so an unknown state blocks a folio request.
-        var currentReceived = direction == SatDownloadDirection.Received
+        var currentReceived = direction == SatDownloadDirection.Recibidos
             && status is not ("1" or "Vigente");
         // These branches are exclusive, so each uncovered UUID gets a single explanation of why
         // its XML is absent, checked in priority order.
@@ -160,7 +160,7 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         return batch.ForExcel().Documents
             .SingleOrDefault(x => x.Document.Uuid.Equals(
                     uuid, StringComparison.OrdinalIgnoreCase)
-                && (direction == SatDownloadDirection.Issued
+                && (direction == SatDownloadDirection.Emitidos
                     ? x.Document.IssuerRfc : x.Document.ReceiverRfc) == rfc)
             ?? throw new InvalidOperationException(
                 "No hay XML aceptado de este UUID y sentido.");
@@ -231,7 +231,7 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
                 GeneralSatTrackingState.Waiting or GeneralSatTrackingState.RetryLater => "SAT en proceso",
                 GeneralSatTrackingState.ReadyToCheck => "Folio por verificar",
                 GeneralSatTrackingState.AwaitingReceipt =>
-                    submissions.Read(query).State == SatSubmissionState.Unsent
+                    submissions.Read(query).State == GeneralSatRequestState.NotAttempted
                         ? "Preparada sin enviar" : "Solicitud incierta o sin folio",
                 _ => "Revisión requerida"
             };

@@ -55,8 +55,8 @@ internal sealed class GeneralSatJobStore
         // in one direction, 2 for XML only, 4 for two queries per interval, otherwise 3. Validate
         // relies on this same layout when reading the file back.
         int version = plan.IndividualXmlOnly && plan.Queries.Select(q => q.Direction).Distinct().Count() == 2 ? 6
-            : plan.Queries.All(q => q.Content == SatDownloadContent.Xml) && plan.Queries.All(q => q.Direction == plan.Queries[0].Direction) ? 5
-            : plan.Queries.All(q => q.Content == SatDownloadContent.Xml) ? 2
+            : plan.Queries.All(q => q.Content == SatDownloadContent.Cfdi) && plan.Queries.All(q => q.Direction == plan.Queries[0].Direction) ? 5
+            : plan.Queries.All(q => q.Content == SatDownloadContent.Cfdi) ? 2
             : plan.Queries.Count == plan.Period.Intervals.Count * 2 ? 4 : 3;
         var id = Identity(plan.Queries, version); var path = PathFor(id);
         if (Active is { } active)
@@ -164,7 +164,7 @@ internal sealed class GeneralSatJobStore
                 var query = new SatDownloadQuery(row.Rfc, new(row.Start, row.End), row.Direction, row.Content, row.State, row.Folio);
                 // A query without a folio must be metadata and a query with a folio must be XML,
                 // and the hash rebuilt from the fields must match the stored one.
-                if (query.CriteriaHash != row.Hash || (query.Folio is null ? query.Content != SatDownloadContent.Metadata : query.Content != SatDownloadContent.Xml))
+                if (query.CriteriaHash != row.Hash || (query.Folio is null ? query.Content != SatDownloadContent.Metadata : query.Content != SatDownloadContent.Cfdi))
                     throw new InvalidDataException("La consulta selectiva no corresponde al alcance primario.");
                 result.Add(query);
             }
@@ -184,7 +184,7 @@ internal sealed class GeneralSatJobStore
         if (result.Any(query => !(query.Folio is not null ? primary.Queries.Concat(result.Where(q => q.Content == SatDownloadContent.Metadata))
                 : primary.Queries).Any(q => q.Direction == query.Direction && q.Interval.Start <= query.Interval.Start &&
                     q.Interval.End >= (query.Folio is null ? query.Interval.End : query.Interval.Start) &&
-                    (query.Folio is null ? q.Content == SatDownloadContent.Xml : q.Content == SatDownloadContent.Metadata))))
+                    (query.Folio is null ? q.Content == SatDownloadContent.Cfdi : q.Content == SatDownloadContent.Metadata))))
             throw new InvalidDataException("Consulta selectiva fuera de la cobertura del trabajo.");
         return result.AsReadOnly();
     }
@@ -200,7 +200,7 @@ internal sealed class GeneralSatJobStore
         if (query.RequesterRfc != primary.Queries[0].RequesterRfc ||
             !primary.Queries.Concat(ReadRecoveryQueries(primary).Where(q => q.Content == SatDownloadContent.Metadata)).Any(q => q.Direction == query.Direction &&
                 q.Interval.Start <= query.Interval.Start && q.Interval.End >= (query.Folio is null ? query.Interval.End : query.Interval.Start) &&
-                (query.Folio is null ? q.Content == SatDownloadContent.Xml : q.Content == SatDownloadContent.Metadata)) ||
+                (query.Folio is null ? q.Content == SatDownloadContent.Cfdi : q.Content == SatDownloadContent.Metadata)) ||
             (query.Folio is null && query.Content != SatDownloadContent.Metadata))
             throw new InvalidDataException("La recuperación no pertenece al alcance del trabajo.");
         // A query equal to a primary one is returned as is, without being stored.
@@ -239,8 +239,8 @@ internal sealed class GeneralSatJobStore
         if (primary.StoredVersion is 5 or 6) return false;
         if (primary.Queries.Any(q => q.Content == SatDownloadContent.Metadata)) return false;
         var present = ReadRecoveryQueries(primary).Select(q => q.CriteriaHash).ToHashSet(StringComparer.Ordinal);
-        return primary.Queries.Any(q => q.Content == SatDownloadContent.Xml && !present.Contains(new SatDownloadQuery(q.RequesterRfc, q.Interval, q.Direction,
-            SatDownloadContent.Metadata, SatRequestedDocumentState.Any, null).CriteriaHash));
+        return primary.Queries.Any(q => q.Content == SatDownloadContent.Cfdi && !present.Contains(new SatDownloadQuery(q.RequesterRfc, q.Interval, q.Direction,
+            SatDownloadContent.Metadata, SatRequestedDocumentState.Todos, null).CriteriaHash));
     }
     internal int AddMissingMetadataQueries(string jobId, CancellationToken cancellation = default)
     {
@@ -250,10 +250,10 @@ internal sealed class GeneralSatJobStore
         // job carries the same source.
         var source = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("V68 legacy metadata\n" + jobId)));
         int added = 0;
-        foreach (SatDownloadQuery xml in primary.Queries.Where(q => q.Content == SatDownloadContent.Xml))
+        foreach (SatDownloadQuery xml in primary.Queries.Where(q => q.Content == SatDownloadContent.Cfdi))
         {
             cancellation.ThrowIfCancellationRequested();
-            var metadata = new SatDownloadQuery(xml.RequesterRfc, xml.Interval, xml.Direction, SatDownloadContent.Metadata, SatRequestedDocumentState.Any, null);
+            var metadata = new SatDownloadQuery(xml.RequesterRfc, xml.Interval, xml.Direction, SatDownloadContent.Metadata, SatRequestedDocumentState.Todos, null);
             // Open is read again on each pass so that queries added earlier in this loop, or by
             // another caller, are seen and skipped.
             if (!Open(jobId).Queries.Any(q => q.CriteriaHash == metadata.CriteriaHash))
@@ -282,8 +282,8 @@ internal sealed class GeneralSatJobStore
         var queries = new List<SatDownloadQuery>();
         try { foreach (var saved in row.Queries) { if (saved is null) throw new InvalidDataException("Consulta vacía."); var query = new SatDownloadQuery(saved.Rfc, new(saved.Start, saved.End), saved.Direction, saved.Content, saved.State, null); if (query.CriteriaHash != saved.Hash) throw new InvalidDataException("La consulta no coincide con su huella."); queries.Add(query); } }
         catch (ArgumentException) { throw new InvalidDataException("Criterios del trabajo no válidos."); }
-        var initialMetadataState = queries.FirstOrDefault(q => q.Direction == SatDownloadDirection.Issued && q.Content == SatDownloadContent.Xml)?.State;
-        if (initialMetadataState is not (null or SatRequestedDocumentState.Active or SatRequestedDocumentState.Any))
+        var initialMetadataState = queries.FirstOrDefault(q => q.Direction == SatDownloadDirection.Emitidos && q.Content == SatDownloadContent.Cfdi)?.State;
+        if (initialMetadataState is not (null or SatRequestedDocumentState.Vigente or SatRequestedDocumentState.Todos))
             throw new InvalidDataException("Filtro XML emitido del trabajo incompatible.");
         for (int i = 0; i < queries.Count; i++)
         {
@@ -292,17 +292,17 @@ internal sealed class GeneralSatJobStore
             var query = queries[i]; var firstOfInterval = queries[i - i % perInterval];
             // Versions 4 and 5 keep one direction throughout, taken from the first query; the
             // others alternate issued and received, starting with issued at even positions.
-            var expectedDirection = row.Version is 4 or 5 ? queries[0].Direction : i % 2 == 0 ? SatDownloadDirection.Issued : SatDownloadDirection.Received;
+            var expectedDirection = row.Version is 4 or 5 ? queries[0].Direction : i % 2 == 0 ? SatDownloadDirection.Emitidos : SatDownloadDirection.Recibidos;
             var expectedContent = row.Version == 5
-                ? SatDownloadContent.Xml
+                ? SatDownloadContent.Cfdi
                 : row.Version == 4
-                    ? i % 2 == 0 ? SatDownloadContent.Xml : SatDownloadContent.Metadata
-                    : i % perInterval < 2 ? SatDownloadContent.Xml : SatDownloadContent.Metadata;
+                    ? i % 2 == 0 ? SatDownloadContent.Cfdi : SatDownloadContent.Metadata
+                    : i % perInterval < 2 ? SatDownloadContent.Cfdi : SatDownloadContent.Metadata;
             // Received XML must ask for active documents, issued XML reuses the state of the first
             // issued XML query, and metadata always asks for any state.
-            var expectedState = expectedContent == SatDownloadContent.Xml
-                ? expectedDirection == SatDownloadDirection.Received ? SatRequestedDocumentState.Active : initialMetadataState!.Value
-                : SatRequestedDocumentState.Any;
+            var expectedState = expectedContent == SatDownloadContent.Cfdi
+                ? expectedDirection == SatDownloadDirection.Recibidos ? SatRequestedDocumentState.Vigente : initialMetadataState!.Value
+                : SatRequestedDocumentState.Todos;
             if (query.RequesterRfc != queries[0].RequesterRfc || query.Direction != expectedDirection || query.Content != expectedContent || query.State != expectedState ||
                 query.Interval.Start != firstOfInterval.Interval.Start || query.Interval.End != firstOfInterval.Interval.End ||
                 (i > 0 && i % perInterval == 0 && (query.Interval.Start - queries[i - 1].Interval.End).Ticks != TimeSpan.TicksPerSecond))
@@ -314,7 +314,7 @@ internal sealed class GeneralSatJobStore
             throw new InvalidDataException("El trabajo no corresponde al periodo o identidad guardados.");
         // Versions 1 and 2 return only their XML queries; their stored metadata queries are
         // checked but not handed out.
-        return new(expectedId, row.From, row.Through, row.CapturedUtc, row.Zone, row.Version is 3 or 4 or 5 or 6 ? queries : queries.Where(q => q.Content == SatDownloadContent.Xml), row.Version);
+        return new(expectedId, row.From, row.Through, row.CapturedUtc, row.Zone, row.Version is 3 or 4 or 5 or 6 ? queries : queries.Where(q => q.Content == SatDownloadContent.Cfdi), row.Version);
     }
     public override string ToString() => "Almacén local de trabajos SAT cifrados (ruta omitida)";
     private sealed record QueryRow(string Rfc, DateTime Start, DateTime End, SatDownloadDirection Direction, SatDownloadContent Content, SatRequestedDocumentState State, string Hash);

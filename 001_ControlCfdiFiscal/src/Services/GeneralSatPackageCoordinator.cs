@@ -43,7 +43,7 @@ internal sealed class GeneralSatPackageCoordinator
    string basePath=PackageBase(query,id);string attempt=SubmissionStoragePath.Check(basePath+".attempt");string archive=SubmissionStoragePath.Check(basePath+".zip");string file=SubmissionStoragePath.Check(basePath+".cfpk");
    // With no attempt reservation, any archive or receipt left on disk counts as saved without
    // further checks. Only reserved packages go through binding and receipt verification.
-   if(!Present(attempt))return Row(query,id,Present(archive)||Present(file)?GeneralSatPackageState.Saved:GeneralSatPackageState.Missing);
+   if(!Present(attempt))return Row(query,id,Present(archive)||Present(file)?GeneralSatPackageState.Saved:GeneralSatPackageState.Ready);
    ValidateReservation(attempt,Binding(query,history,id));
    if(!Present(archive))return Row(query,id,GeneralSatPackageState.Unconfirmed);
    if(!Present(file))return Row(query,id,GeneralSatPackageState.Damaged);

@@ -151,10 +151,10 @@ internal sealed partial class GeneralSatSubmissionCoordinator
                 // neither code nor response time is reported. Code "305" is kept apart from other
                 // rejections because it halts submission and has its own recovery path.
                 var state = final.Failure is not null
-                    ? GeneralSatRequestState.ResultDamaged
+                    ? GeneralSatRequestState.Damaged
                     : final.ResponseCode == "305"
                         ? GeneralSatRequestState.Rejected305
-                        : GeneralSatRequestState.Rejected;
+                        : GeneralSatRequestState.ResponseWithoutTracking;
                 return Result(state, responseCode: final.Failure is null ? final.ResponseCode : null,
                     responseUtc: final.Failure is null ? final.CompletedUtc : null);
             }
@@ -367,7 +367,7 @@ internal sealed partial class GeneralSatSubmissionCoordinator
         // accepted-terminal retry path.
         if (memory is null ||
             query.Content != SatDownloadContent.Metadata ||
-            query.State != SatRequestedDocumentState.Any || query.Folio is not null)
+            query.State != SatRequestedDocumentState.Todos || query.Folio is not null)
         {
             return null;
         }

@@ -103,41 +103,41 @@ internal sealed class GeneralSatVerificationCoordinator
                 or "CANCELADO_POR_USUARIO" or "HTTP_429" or "HTTP_503";
             // From 1000 attempts onward, even transient failures stop being retried automatically.
             var fresh = transient && history!.Attempts.Count < 1000;
-            return Report(fresh ? GeneralSatTrackingState.RetryWaiting : GeneralSatTrackingState.ManualAttention,
+            return Report(fresh ? GeneralSatTrackingState.RetryLater : GeneralSatTrackingState.NeedsReview,
                 fresh ? normal : null, null);
         }
         var response = last.Response!;
         // Any top-level code other than 5000 goes to manual attention, before the request state is
         // examined.
-        if (response.Code != "5000") return Report(GeneralSatTrackingState.ManualAttention, null, null);
-        if (response.State == SatDownloadRequestState.Expired)
+        if (response.Code != "5000") return Report(GeneralSatTrackingState.NeedsReview, null, null);
+        if (response.State == SatDownloadRequestState.Vencida)
             return Report(GeneralSatTrackingState.Expired, null, null);
         // A rejection with request code 5004 and no packages is reported as no documents, not as a
         // rejection. It must be checked before the general Rejected branch.
-        if (response.State == SatDownloadRequestState.Rejected && response.Code == "5000"
+        if (response.State == SatDownloadRequestState.Rechazada && response.Code == "5000"
             && response.RequestCode == "5004" && response.PackageIds.Count == 0)
-            return Report(GeneralSatTrackingState.NoDocuments, null, 0);
-        if (response.State == SatDownloadRequestState.Rejected)
+            return Report(GeneralSatTrackingState.Empty, null, 0);
+        if (response.State == SatDownloadRequestState.Rechazada)
             return Report(GeneralSatTrackingState.Rejected, null, null);
-        if (response.State == SatDownloadRequestState.Failure)
-            return Report(GeneralSatTrackingState.Failed, null, null);
+        if (response.State == SatDownloadRequestState.Error)
+            return Report(GeneralSatTrackingState.Error, null, null);
         if (response.RequestCode != "5000")
-            return Report(GeneralSatTrackingState.ManualAttention, null, null);
-        if (response.State == SatDownloadRequestState.Ready)
+            return Report(GeneralSatTrackingState.NeedsReview, null, null);
+        if (response.State == SatDownloadRequestState.Terminada)
         {
             // Ready with zero CFDI and no packages means nothing to download. Inconsistent
             // combinations, such as a count without packages, go to manual attention.
             if (response.CfdiCount == 0 && response.PackageIds.Count == 0)
-                return Report(GeneralSatTrackingState.NoDocuments, null, 0);
+                return Report(GeneralSatTrackingState.Empty, null, 0);
             if (response.CfdiCount > 0 && response.PackageIds.Count > 0)
-                return Report(GeneralSatTrackingState.ReadyToDownload, due: null, response.CfdiCount, response.PackageIds);
-            return Report(GeneralSatTrackingState.ManualAttention, null, null);
+                return Report(GeneralSatTrackingState.PackagesAvailable, due: null, response.CfdiCount, response.PackageIds);
+            return Report(GeneralSatTrackingState.NeedsReview, null, null);
         }
-        if (response.State is SatDownloadRequestState.Accepted or SatDownloadRequestState.InProgress
+        if (response.State is SatDownloadRequestState.Aceptada or SatDownloadRequestState.EnProceso
             && response.PackageIds.Count == 0)
-            return Report(history!.Attempts.Count < 1000 ? GeneralSatTrackingState.Waiting : GeneralSatTrackingState.ManualAttention,
+            return Report(history!.Attempts.Count < 1000 ? GeneralSatTrackingState.Waiting : GeneralSatTrackingState.NeedsReview,
                 history.Attempts.Count < 1000 ? normal : null, null);
-        return Report(GeneralSatTrackingState.ManualAttention, null, null);
+        return Report(GeneralSatTrackingState.NeedsReview, null, null);
 
         // The diagnostic reason is attributed from which source set the due time. A due time equal
         // to the server retry-after is credited to the server.
@@ -146,7 +146,7 @@ internal sealed class GeneralSatVerificationCoordinator
         {
             var reason = state switch {
                 GeneralSatTrackingState.Busy => SatParameterDiagnostics.Reason.SharedBudgetHold,
-                GeneralSatTrackingState.Queued => SatParameterDiagnostics.Reason.Unscheduled,
+                GeneralSatTrackingState.AwaitingReceipt => SatParameterDiagnostics.Reason.Unscheduled,
                 _ when due is null => SatParameterDiagnostics.Reason.None,
                 _ when due == history?.Latest?.RetryNotBeforeUtc => SatParameterDiagnostics.Reason.ServerRetryAfter,
                 _ => history?.Latest?.Failure is null
@@ -154,7 +154,7 @@ internal sealed class GeneralSatVerificationCoordinator
             };
             var explicitResume = SatExplicitResumeContext.Current;
             if (explicitResume is not null &&
-                state is GeneralSatTrackingState.ReadyToCheck or GeneralSatTrackingState.Waiting or GeneralSatTrackingState.RetryWaiting)
+                state is GeneralSatTrackingState.ReadyToCheck or GeneralSatTrackingState.Waiting or GeneralSatTrackingState.RetryLater)
             {
                 // With an explicit resume active, the resume schedule replaces normal backoff. A
                 // failure backoff that ends later still wins, so a resume cannot shorten it.
@@ -173,7 +173,7 @@ internal sealed class GeneralSatVerificationCoordinator
                     state = GeneralSatTrackingState.Waiting;
             }
             if (polling is not null &&
-                state is GeneralSatTrackingState.ReadyToCheck or GeneralSatTrackingState.Waiting or GeneralSatTrackingState.RetryWaiting)
+                state is GeneralSatTrackingState.ReadyToCheck or GeneralSatTrackingState.Waiting or GeneralSatTrackingState.RetryLater)
             {
                 var hold = polling.NotBefore(query.RequesterRfc);
                 // The shared per-requester hold applies only when it is still in the future and
@@ -203,7 +203,7 @@ internal sealed class GeneralSatVerificationCoordinator
         var submission = submissions.Read(query);
         if (submission.State != GeneralSatRequestState.AwaitingVerification || submission.Verification is null)
             return (null, null, Status(query, null, submission.State == GeneralSatRequestState.Damaged
-                ? GeneralSatTrackingState.Damaged : GeneralSatTrackingState.Queued));
+                ? GeneralSatTrackingState.Damaged : GeneralSatTrackingState.AwaitingReceipt));
         try
         {
             var history = Load(query, submission.Verification);
@@ -269,7 +269,7 @@ internal sealed class GeneralSatVerificationCoordinator
             var loaded = Read(query);
             if (loaded.Request is null || loaded.History is null
                 || loaded.Progress.State is not (GeneralSatTrackingState.ReadyToCheck or GeneralSatTrackingState.Waiting
-                    or GeneralSatTrackingState.RetryWaiting)) continue;
+                    or GeneralSatTrackingState.RetryLater)) continue;
             // The send time is taken after the due check but before acquiring budget. The same
             // instant is used both for the gate and as the lower bound for the attempt's interval.
             var queriedFrom = utcNow().ToUniversalTime();

@@ -112,20 +112,20 @@ internal sealed class GeneralSatWorkflow
         bool Counted(string key) => !rejected305 || acceptedFolios.Contains(key);
 
         var hasBlockedWork = rejected305 ||
-            requests.Any(r => r.State is GeneralSatRequestState.Rejected or
-                GeneralSatRequestState.Failed or GeneralSatRequestState.Ambiguous or
-                GeneralSatRequestState.NeedsReview) ||
+            requests.Any(r => r.State is GeneralSatRequestState.ResponseWithoutTracking or
+                GeneralSatRequestState.Damaged or GeneralSatRequestState.Unconfirmed or
+                GeneralSatRequestState.Damaged) ||
             trackingItems.Any(r => r.State is GeneralSatTrackingState.Rejected or
-                GeneralSatTrackingState.Expired or GeneralSatTrackingState.Failed or
-                GeneralSatTrackingState.Ambiguous or GeneralSatTrackingState.NeedsReview) ||
+                GeneralSatTrackingState.Expired or GeneralSatTrackingState.Error or
+                GeneralSatTrackingState.Damaged or GeneralSatTrackingState.NeedsReview) ||
             packageItems.Any(r => r.State is GeneralSatPackageState.NeedsReview or
-                GeneralSatPackageState.Failed or GeneralSatPackageState.Corrupt);
+                GeneralSatPackageState.Unconfirmed or GeneralSatPackageState.Damaged);
         // Completion needs at least one request and one package record; with none of either, an
         // empty job is never reported as Completed.
         var allScopedReady = !rejected305 && requests.Length != 0 &&
                              requests.All(r => r.State == GeneralSatRequestState.AwaitingVerification) &&
-                             trackingItems.All(r => r.State is GeneralSatTrackingState.Ready or
-                                 GeneralSatTrackingState.MissingPackage) &&
+                             trackingItems.All(r => r.State is GeneralSatTrackingState.PackagesAvailable or
+                                 GeneralSatTrackingState.Empty) &&
                              packageItems.Length != 0 &&
                              packageItems.All(r => r.State is GeneralSatPackageState.NoPackages or
                                  GeneralSatPackageState.Saved);
@@ -162,16 +162,16 @@ internal sealed class GeneralSatWorkflow
         // pending check, and resumable work beats blocked work, so a job with both still offers to
         // resume.
         var state = methodCooldown ? GeneralSatWorkflowState.Waiting :
-            beforeSend is not null ? GeneralSatWorkflowState.NeedsReview :
-            allScopedReady ? GeneralSatWorkflowState.Completed :
+            beforeSend is not null ? GeneralSatWorkflowState.RequiresAccess :
+            allScopedReady ? GeneralSatWorkflowState.LocallyFinished :
             nextCheck.HasValue ? GeneralSatWorkflowState.Waiting :
-            hasResumableWork ? GeneralSatWorkflowState.CanResume :
-            hasBlockedWork ? GeneralSatWorkflowState.Blocked :
+            hasResumableWork ? GeneralSatWorkflowState.Pending :
+            hasBlockedWork ? GeneralSatWorkflowState.RequiresReview :
             requests.Any(item => item.State == GeneralSatRequestState.InProgress) ||
             trackingItems.Any(item => item.State == GeneralSatTrackingState.Busy) ||
             packageItems.Any(item => item.State == GeneralSatPackageState.Busy)
-                ? GeneralSatWorkflowState.Running
-                : GeneralSatWorkflowState.CanResume;
+                ? GeneralSatWorkflowState.InUse
+                : GeneralSatWorkflowState.Pending;
         // A next-check time is returned only for the Waiting state. Request, tracking and package
         // progress are returned unfiltered, while the state above uses only items the individual
         // scope allows.

@@ -26,13 +26,13 @@ internal sealed record GeneralSatWorkflowResult(
     /// </summary>
     internal bool HasReview =>
         Requests.Any(r => r.State is GeneralSatRequestState.Rejected305 or
-            GeneralSatRequestState.Rejected5002 or GeneralSatRequestState.InconsistentResponse or
-            GeneralSatRequestState.RevokedSignature)
-        || Tracking.Any(r => r.State is GeneralSatTrackingState.Rejected5004 or
-            GeneralSatTrackingState.Failed ||
-            r.State is >= GeneralSatTrackingState.LimitExceeded5005)
+            GeneralSatRequestState.ResponseWithoutTracking or GeneralSatRequestState.Damaged or
+            GeneralSatRequestState.ResponseWithoutTracking)
+        || Tracking.Any(r => r.State is GeneralSatTrackingState.Rejected or
+            GeneralSatTrackingState.Error ||
+            r.State is >= GeneralSatTrackingState.Rejected)
         || Packages.Any(r => r.State == GeneralSatPackageState.NeedsReview ||
-            r.State is GeneralSatPackageState.InconsistentZip or GeneralSatPackageState.IncompleteResponse);
+            r.State is GeneralSatPackageState.Damaged or GeneralSatPackageState.Unconfirmed);
 
     /// <summary>
     /// The same predicates as HasReview, projected to criteria hashes. Keep both in step, because
@@ -40,15 +40,15 @@ internal sealed record GeneralSatWorkflowResult(
     /// </summary>
     private IEnumerable<string> ReviewKeys =>
         Requests.Where(r => r.State is GeneralSatRequestState.Rejected305 or
-                GeneralSatRequestState.Rejected5002 or GeneralSatRequestState.InconsistentResponse or
-                GeneralSatRequestState.RevokedSignature)
+                GeneralSatRequestState.ResponseWithoutTracking or GeneralSatRequestState.Damaged or
+                GeneralSatRequestState.ResponseWithoutTracking)
             .Select(r => r.CriteriaHash)
-        .Concat(Tracking.Where(r => r.State is GeneralSatTrackingState.Rejected5004 or
-                GeneralSatTrackingState.Failed ||
-            r.State is >= GeneralSatTrackingState.LimitExceeded5005)
+        .Concat(Tracking.Where(r => r.State is GeneralSatTrackingState.Rejected or
+                GeneralSatTrackingState.Error ||
+            r.State is >= GeneralSatTrackingState.Rejected)
             .Select(r => r.CriteriaHash))
         .Concat(Packages.Where(r => r.State == GeneralSatPackageState.NeedsReview ||
-                r.State is GeneralSatPackageState.InconsistentZip or GeneralSatPackageState.IncompleteResponse)
+                r.State is GeneralSatPackageState.Damaged or GeneralSatPackageState.Unconfirmed)
             .Select(r => r.CriteriaHash));
 
     /// <summary>
@@ -63,9 +63,9 @@ internal sealed record GeneralSatWorkflowResult(
     /// one of its rows is still waiting.
     /// </summary>
     internal int PendingQueries =>
-        Tracking.Where(r => r.State is GeneralSatTrackingState.NotAttempted or
-            GeneralSatTrackingState.Accepted or GeneralSatTrackingState.Pending or
-            GeneralSatTrackingState.InProgress)
+        Tracking.Where(r => r.State is GeneralSatTrackingState.ReadyToCheck or
+            GeneralSatTrackingState.Waiting or GeneralSatTrackingState.RetryLater or
+            GeneralSatTrackingState.Busy)
             .Select(r => r.CriteriaHash)
         .Concat(Packages.Where(r => r.State == GeneralSatPackageState.Ready)
             .Select(r => r.CriteriaHash))
@@ -77,11 +77,11 @@ internal sealed record GeneralSatWorkflowResult(
         get
         {
             var xmlRequests = Requests.Where(r =>
-                r.Content == SatDownloadContent.CfdiXml).ToArray();
+                r.Content == SatDownloadContent.Cfdi).ToArray();
             var xmlTracking = Tracking.Where(r =>
-                r.Content == SatDownloadContent.CfdiXml).ToArray();
+                r.Content == SatDownloadContent.Cfdi).ToArray();
             var xmlPackages = Packages.Where(r =>
-                r.Content == SatDownloadContent.CfdiXml).ToArray();
+                r.Content == SatDownloadContent.Cfdi).ToArray();
             var requestCriteria = xmlRequests.Select(r => r.CriteriaHash)
                 .ToHashSet(StringComparer.Ordinal);
             // Every set must be non-empty, so a run with no XML requests is never reported
@@ -91,8 +91,8 @@ internal sealed record GeneralSatWorkflowResult(
                 xmlRequests.All(r => r.State is GeneralSatRequestState.AwaitingVerification) &&
                 xmlTracking.Length > 0 && requestCriteria.SetEquals(
                     xmlTracking.Select(r => r.CriteriaHash)) &&
-                xmlTracking.All(r => r.State is GeneralSatTrackingState.ReadyForDownload or
-                    GeneralSatTrackingState.Completed) && xmlPackages.Length > 0 && requestCriteria.SetEquals(
+                xmlTracking.All(r => r.State is GeneralSatTrackingState.PackagesAvailable or
+                    GeneralSatTrackingState.Empty) && xmlPackages.Length > 0 && requestCriteria.SetEquals(
                     xmlPackages.Select(r => r.CriteriaHash)) && xmlPackages.All(r =>
                     r.State is GeneralSatPackageState.NoPackages or GeneralSatPackageState.Saved);
         }
@@ -103,11 +103,11 @@ internal sealed record GeneralSatWorkflowResult(
     /// content type.
     /// </summary>
     internal int PendingMetadataQueries => Tracking.Where(r =>
-            r.Content == SatDownloadContent.CfdiMetadata && r.State is
-                GeneralSatTrackingState.NotAttempted or GeneralSatTrackingState.Accepted or
-                GeneralSatTrackingState.Pending or GeneralSatTrackingState.InProgress)
+            r.Content == SatDownloadContent.Metadata && r.State is
+                GeneralSatTrackingState.ReadyToCheck or GeneralSatTrackingState.Waiting or
+                GeneralSatTrackingState.RetryLater or GeneralSatTrackingState.Busy)
         .Select(r => r.CriteriaHash)
-        .Concat(Packages.Where(r => r.Content == SatDownloadContent.CfdiMetadata &&
+        .Concat(Packages.Where(r => r.Content == SatDownloadContent.Metadata &&
             r.State == GeneralSatPackageState.Ready).Select(r => r.CriteriaHash))
         .Except(ReviewKeys, StringComparer.Ordinal).Distinct(StringComparer.Ordinal).Count();
 
@@ -116,11 +116,11 @@ internal sealed record GeneralSatWorkflowResult(
     /// distinct elements, so the Distinct that follows changes nothing.
     /// </summary>
     internal int ReviewMetadataQueries => Requests.Where(r =>
-            r.Content == SatDownloadContent.CfdiMetadata)
+            r.Content == SatDownloadContent.Metadata)
         .Select(r => r.CriteriaHash)
-        .Concat(Tracking.Where(r => r.Content == SatDownloadContent.CfdiMetadata)
+        .Concat(Tracking.Where(r => r.Content == SatDownloadContent.Metadata)
             .Select(r => r.CriteriaHash))
-        .Concat(Packages.Where(r => r.Content == SatDownloadContent.CfdiMetadata)
+        .Concat(Packages.Where(r => r.Content == SatDownloadContent.Metadata)
             .Select(r => r.CriteriaHash))
         .Intersect(ReviewKeys, StringComparer.Ordinal).Distinct(StringComparer.Ordinal).Count();
 
@@ -147,8 +147,8 @@ internal sealed record GeneralSatWorkflowResult(
     internal bool CanFollowAcceptedRequests =>
         HasRejectedRequest305 && FailureBeforeSend is null && (Tracking.Any(r =>
             AllowsExistingFolio(r.CriteriaHash) &&
-            r.State is GeneralSatTrackingState.Accepted or GeneralSatTrackingState.Pending or
-            GeneralSatTrackingState.InProgress) || Packages.Any(r =>
+            r.State is GeneralSatTrackingState.Waiting or GeneralSatTrackingState.RetryLater or
+            GeneralSatTrackingState.Busy) || Packages.Any(r =>
             AllowsExistingFolio(r.CriteriaHash) && r.State == GeneralSatPackageState.Ready));
     /// <summary>
     /// New requests count only when there has been no 305 rejection. Unlike CanContinueSafely, this
@@ -159,8 +159,8 @@ internal sealed record GeneralSatWorkflowResult(
         (!HasRejectedRequest305 && Requests.Any(r => Allows(r.CriteriaHash) &&
             r.State == GeneralSatRequestState.NotAttempted)) || Tracking.Any(r =>
             AllowsExistingFolio(r.CriteriaHash) &&
-            r.State is GeneralSatTrackingState.NotAttempted or GeneralSatTrackingState.Accepted or
-                GeneralSatTrackingState.Pending or GeneralSatTrackingState.InProgress) ||
+            r.State is GeneralSatTrackingState.ReadyToCheck or GeneralSatTrackingState.Waiting or
+                GeneralSatTrackingState.RetryLater or GeneralSatTrackingState.Busy) ||
         Packages.Any(r => AllowsExistingFolio(r.CriteriaHash) &&
             r.State == GeneralSatPackageState.Ready);
     /// <summary>

@@ -92,7 +92,7 @@ internal static class GeneralSatWorkspace
             {
                 rows.Add(new GeneralSatWorkspaceRow(
                     query.Direction.ToString(),
-                    query.Content == SatDownloadContent.Xml ? "XML" : "Metadata",
+                    query.Content == SatDownloadContent.Cfdi ? "XML" : "Metadata",
                     $"{query.Interval.Start:dd/MM/yyyy HH:mm:ss} – {query.Interval.End:dd/MM/yyyy HH:mm:ss}",
                     "En uso por otra operación",
                     "",
@@ -204,7 +204,7 @@ internal static class GeneralSatWorkspace
 
             rows.Add(new GeneralSatWorkspaceRow(
                 query.Direction.ToString(),
-                query.Content == SatDownloadContent.Xml ? "XML" : "Metadata",
+                query.Content == SatDownloadContent.Cfdi ? "XML" : "Metadata",
                 $"{query.Interval.Start:dd/MM/yyyy HH:mm:ss} – {query.Interval.End:dd/MM/yyyy HH:mm:ss}",
                 status,
                 next,

@@ -132,10 +132,10 @@ internal static class SatDesktopDownload
         using var submit = new ExperimentalSatSubmissionClient(handlerFactory());
         using var verify = new ExperimentalSatVerificationClient(handlerFactory());
         using var download = new ExperimentalSatPackageClient(handlerFactory());
-        var transport = new GeneralSatAuthenticatedTransport(requester, credential, auth, submit, verify, download, serverMessageRetryDelay: TimeSpan.FromMinutes(1));
+        var transport = new GeneralSatAuthenticatedTransport(requester, credential, auth, submit, verify, download, reuseWindow: TimeSpan.FromMinutes(1));
         // The transport is disposed asynchronously in finally. The clients created above are
         // disposed afterwards, in reverse order.
-        try { return await new GeneralSatWorkflow(store, jobId, polling).RunCycleAsync(transport, continueExisting: true, cancellation, phase).ConfigureAwait(false); }
+        try { return await new GeneralSatWorkflow(store, jobId, polling).RunCycleAsync(transport, consentToUnencryptedArchives: true, cancellation, phase).ConfigureAwait(false); }
         finally { await transport.DisposeAsync(); }
     }
     internal static async Task<SatDesktopDownloadResult> RunAsync(GeneralSatJobStore store, string jobId, LocalRsaCredential credential, bool consent, string? excelPath, GeneralExcelFormat format, Action<GeneralSatWorkflowResult> progress, CancellationToken cancellation, Func<HttpMessageHandler>? handlerFactory = null, bool organizedOutput = false, bool generatePdf = false, Action<string>? diagnosticPath = null, string? diagnosticFolder = null, SemaphoreSlim? localWorkGate = null, bool completeLegacyMetadata = false, Func<CancellationToken, Task>? metadataPreparationForVerification = null)
@@ -165,7 +165,7 @@ internal static class SatDesktopDownload
         using var submit = new ExperimentalSatSubmissionClient(handlerFactory());
         using var verify = new ExperimentalSatVerificationClient(handlerFactory());
         using var download = new ExperimentalSatPackageClient(handlerFactory());
-        var transport = new GeneralSatAuthenticatedTransport(requester, credential, auth, submit, verify, download, serverMessageRetryDelay: TimeSpan.FromMinutes(1));
+        var transport = new GeneralSatAuthenticatedTransport(requester, credential, auth, submit, verify, download, reuseWindow: TimeSpan.FromMinutes(1));
         try
         {
             var workflow = new GeneralSatWorkflow(store, jobId);
@@ -178,14 +178,14 @@ internal static class SatDesktopDownload
                     ? metadataPreparationForVerification ?? (async token => { await Task.Run(() => store.AddMissingMetadataQueries(jobId, token), token).ConfigureAwait(false); })
                     : null;
                 follow = await new SatIndividualDownloadCoordinator(
-                    async token => { using var fiscalScope = new SatIndividualQueryScope(store.Open(jobId).Queries.Where(q => q.Content == SatDownloadContent.Xml).Select(q => q.CriteriaHash));
+                    async token => { using var fiscalScope = new SatIndividualQueryScope(store.Open(jobId).Queries.Where(q => q.Content == SatDownloadContent.Cfdi).Select(q => q.CriteriaHash));
                         // The local work gate, when given, wraps only the XML cycle. The CFDI
                         // cycle always runs without it.
                         return localWorkGate is null ? await workflow.RunCycleAsync(transport, true, token).ConfigureAwait(false) : await SatXmlDeliverySession.GuardCycle(localWorkGate, t => workflow.RunCycleAsync(transport, true, t), token).ConfigureAwait(false); },
-                    async token => { using var fiscalScope = new SatIndividualQueryScope(store.Open(jobId).Queries.Where(q => q.Content == SatDownloadContent.Cfdi).Select(q => q.CriteriaHash));
+                    async token => { using var fiscalScope = new SatIndividualQueryScope(store.Open(jobId).Queries.Where(q => q.Content == SatDownloadContent.Metadata).Select(q => q.CriteriaHash));
                         return await workflow.RunCycleAsync(transport, true, token).ConfigureAwait(false); },
                     () => new GeneralSatWorkflow(store, jobId).ReadLocal(),
-                    metadataPreparationForVerification: metadataAction).RunAsync(60, progress, cancellation).ConfigureAwait(false);
+                    prepareMetadata: metadataAction).RunAsync(60, progress, cancellation).ConfigureAwait(false);
             }
             else follow = await (localWorkGate is null ? new GeneralSatFollowUp(workflow, transport, true)
                 : new GeneralSatFollowUp(token => SatXmlDeliverySession.GuardCycle(localWorkGate, t => workflow.RunCycleAsync(transport, true, t), token),
@@ -197,7 +197,7 @@ internal static class SatDesktopDownload
             OrganizedOutputResult? publication = null;
             // Export happens only when a path was chosen and the last cycle ended Ready. Otherwise
             // the result carries no Excel.
-            if (excelPath != null && follow.Last.State == GeneralSatWorkflowState.Ready)
+            if (excelPath != null && follow.Last.State == GeneralSatWorkflowState.LocallyFinished)
             {
                 var exporter = new GeneralSatExcelCoordinator(store, jobId);
                 if (organizedOutput)
@@ -213,7 +213,7 @@ internal static class SatDesktopDownload
                     // The rejected count here is rejected entries plus entries outside the
                     // selection.
                     excel = new(organized.FirstExcel!, new(0, 0, organized.SelectedDocuments,
-                        organized.RejectedEntries + organized.OutsideSelection), 0);
+                        organized.RejectedEntries + organized.OutsideSelection, false), 0);
                 }
                 else excel = exporter.ExportNew(excelPath, format, cancellation);
             }
@@ -239,7 +239,7 @@ internal static class SatDesktopDownload
         using var submit = new ExperimentalSatSubmissionClient(CreateHandler());
         using var verify = new ExperimentalSatVerificationClient(CreateHandler());
         using var download = new ExperimentalSatPackageClient(CreateHandler());
-        var transport = new GeneralSatAuthenticatedTransport(requester, credential, auth, submit, verify, download, serverMessageRetryDelay: TimeSpan.FromMinutes(1));
+        var transport = new GeneralSatAuthenticatedTransport(requester, credential, auth, submit, verify, download, reuseWindow: TimeSpan.FromMinutes(1));
         // Recovery always uses the default handlers and opens no diagnostic trace. Both true
         // arguments are passed to the recovery call as they stand.
         try { return await new GeneralSatPackageCoordinator(store, jobId).RecoverUnconfirmedAsync(criteria, package, true, transport, true, token).ConfigureAwait(false); }

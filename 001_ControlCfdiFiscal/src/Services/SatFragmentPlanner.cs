@@ -190,7 +190,7 @@ internal static class SatFragmentPlanner
                 : IsRetryArmed() ? Need.Renew : Need.None,
             GeneralSatRequestState.AwaitingVerification => check is null ? Need.None
                 : check.RequestCode == "5003" && check.State is GeneralSatTrackingState.Rejected
-                    or GeneralSatTrackingState.Damaged or GeneralSatTrackingState.NoMatch
+                    or GeneralSatTrackingState.Damaged or GeneralSatTrackingState.NeedsReview
                     ? Need.Smaller
                 : check.State is GeneralSatTrackingState.Expired or GeneralSatTrackingState.Error
                     || check.State == GeneralSatTrackingState.Rejected && !SatBatchPresentation.NoFiles(check)

@@ -94,7 +94,7 @@ internal sealed class SatIndividualDownloadCoordinator
                     WithMetadata(r)), token).ConfigureAwait(false);
             // A rejected prior 305 settlement governs the outer state for the whole mixed workflow.
             bool rejected305 = xml.Last.HasRejectedRequest305 && metadata.Last.State is
-                GeneralSatWorkflowState.Blocked or GeneralSatWorkflowState.Failed;
+                GeneralSatWorkflowState.RequiresReview or GeneralSatWorkflowState.RequiresAccess;
             // The metadata state wins when XML finished, a prior 305 was rejected, or metadata
             // failed before sending; otherwise the XML state (for example RequiresReview) is kept.
             GeneralSatWorkflowState mixedState = xmlFinished || rejected305 ||
@@ -115,11 +115,11 @@ internal sealed class SatIndividualDownloadCoordinator
         // latest read, so later reads cannot alter XML rows.
         GeneralSatWorkflowResult WithMetadata(GeneralSatWorkflowResult latest) => latest with
         {
-            Requests = xml.Last.Requests.Where(r => r.Content == SatDownloadContent.Xml)
+            Requests = xml.Last.Requests.Where(r => r.Content == SatDownloadContent.Cfdi)
                 .Concat(latest.Requests.Where(r => r.Content == SatDownloadContent.Metadata)).ToArray(),
-            Tracking = xml.Last.Tracking.Where(r => r.Content == SatDownloadContent.Xml)
+            Tracking = xml.Last.Tracking.Where(r => r.Content == SatDownloadContent.Cfdi)
                 .Concat(latest.Tracking.Where(r => r.Content == SatDownloadContent.Metadata)).ToArray(),
-            Packages = xml.Last.Packages.Where(r => r.Content == SatDownloadContent.Xml)
+            Packages = xml.Last.Packages.Where(r => r.Content == SatDownloadContent.Cfdi)
                 .Concat(latest.Packages.Where(r => r.Content == SatDownloadContent.Metadata)).ToArray()
         };
     }

@@ -29,7 +29,7 @@ internal sealed record SatInventorySnapshot(
     /// complete, and an empty scope list is partial.
     /// </summary>
     internal bool ScopeComplete => Scopes.Count > 0
-        && Scopes.Any(x => x.Content == ControlCfdiFiscal.Core.SatDownloadContent.XmlOrRows)
+        && Scopes.Any(x => x.Content == ControlCfdiFiscal.Core.SatDownloadContent.Cfdi)
         && Scopes.All(x => x.Complete)
         && Issues.Count == 0;
     internal string Summary => $"XML recuperados: {XmlRecovered}; sólo metadata: {MetadataOnly}; "

@@ -54,9 +54,9 @@ internal sealed class SatXmlDeliverySession
     /// and every XML package reports NoPackages. With no XML entries at all, both checks pass.
     /// </summary>
     internal static bool ConfirmedZero(GeneralSatWorkflowResult state)=>
-        state.XmlLocallyFinished&&state.Tracking.Where(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml)
+        state.XmlLocallyFinished&&state.Tracking.Where(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi)
             .All(p=>p.State==GeneralSatTrackingState.Empty&&p.CfdiCount==0)&&
-        state.Packages.Where(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml)
+        state.Packages.Where(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi)
             .All(p=>p.State==GeneralSatPackageState.NoPackages);
     /// <summary>
     /// An offer needs finished XML, no rejected files and no issue, plus either at least one XML or

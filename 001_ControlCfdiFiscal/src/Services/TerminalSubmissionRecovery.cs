@@ -55,7 +55,7 @@ internal static class TerminalSubmissionRecovery
     {
         // Manual retry is only allowed for a primary query: XML content, active state and no
         // folio.
-        if (query.Content != SatDownloadContent.Xml || query.State != SatRequestedDocumentState.Active
+        if (query.Content != SatDownloadContent.Cfdi || query.State != SatRequestedDocumentState.Vigente
             || query.Folio is not null)
         {
             throw new InvalidOperationException(

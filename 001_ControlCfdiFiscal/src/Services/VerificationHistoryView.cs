@@ -58,8 +58,8 @@ public sealed class VerificationHistoryView
 
     private static string StateLabel(SatDownloadVerification response) => response.State switch
     {
-        SatDownloadRequestState.Unknown => $"Desconocido ({response.RawState})",
-        SatDownloadRequestState.Pending => "En proceso (2)",
+        SatDownloadRequestState.Desconocido => $"Desconocido ({response.RawState})",
+        SatDownloadRequestState.EnProceso => "En proceso (2)",
         _ => $"{response.State} ({response.RawState})",
     };
 }
