@@ -6,19 +6,26 @@ using System.Xml.Linq;
 /// Explicit, unsent-safe bridge between a fresh verification attempt and a
 /// package response. Capturing the context intentionally does not invoke SAT.
 /// </summary>
-public sealed class SatPackageDownloadContext
+public sealed class SatPackageDownloadContext : IDisposable
 {
     private readonly string requestId;
     private readonly string requesterRfc;
     private readonly string packageId;
-    private readonly SatVerificationHistory source;
-    private readonly SatVerificationAttempt verification;
-    private readonly int revision;
+    private readonly Action? reserve;
+    private SatVerificationHistory? source;
+    private SatVerificationAttempt? verification;
+    private int revision;
+    private bool asserted;
+    private bool disposed;
 
     internal string RequestId => requestId;
     internal string RequesterRfc => requesterRfc;
     internal string PackageId => packageId;
-    internal DateTimeOffset VerificationCompletedUtc => verification.CompletedUtc;
+    internal string? CriteriaHash { get; }
+    internal DateTimeOffset VerificationCompletedUtc => verification?.CompletedUtc
+        ?? throw new InvalidOperationException("El contexto todavía no está ligado a una verificación.");
+    /// <summary>True once the transport began the reservation that declares this download.</summary>
+    public bool TransportStarted { get; private set; }
 
     /// <summary>
     /// Keeps the history reference, its latest attempt and its attempt count so EnsureCurrent can
@@ -32,6 +39,54 @@ public sealed class SatPackageDownloadContext
         requestId = history.RequestId;
         requesterRfc = history.RequesterRfc;
         packageId = id;
+    }
+
+    /// <summary>
+    /// A context for one package of a stored query. It binds to the first history EnsureCurrent
+    /// accepts, and the reservation runs only when the transport calls Reserve.
+    /// </summary>
+    public SatPackageDownloadContext(string criteriaHash, string requestId, string requesterRfc, string packageId, Action reserve)
+    {
+        ArgumentNullException.ThrowIfNull(reserve);
+        // Same identifier rules as the verification history; the package id must be a SAT id.
+        _ = new SatVerificationHistory(requestId, requesterRfc);
+        if (string.IsNullOrEmpty(packageId) || packageId.Length > 128 || packageId.Any(c => !char.IsAsciiLetterOrDigit(c) && c != '_' && c != '-'))
+            throw new ArgumentException("Identificador de paquete no admitido.", nameof(packageId));
+        CriteriaHash = criteriaHash;
+        this.requestId = requestId;
+        this.requesterRfc = requesterRfc;
+        this.packageId = packageId;
+        this.reserve = reserve;
+    }
+
+    /// <summary>
+    /// Runs the reservation once; from that moment the download counts as declared
+    /// (TransportStarted) even if the reservation itself fails.
+    /// </summary>
+    public void Reserve()
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        if (asserted || reserve is null || TransportStarted)
+            throw new InvalidOperationException("El paquete no admite otra reserva en este contexto.");
+        TransportStarted = true;
+        reserve();
+    }
+
+    /// <summary>
+    /// Records that the context was refused before any transport was created; no reservation is
+    /// accepted afterwards.
+    /// </summary>
+    public void MarkAssertedBeforeTransportCreation()
+    {
+        if (TransportStarted) throw new InvalidOperationException("La descarga ya se declaró.");
+        asserted = true;
+    }
+
+    public void Dispose()
+    {
+        disposed = true;
+        source = null;
+        verification = null;
     }
 
     /// <summary>Captures a local, validated reference. Redact any displayed copy.</summary>
@@ -52,6 +107,16 @@ public sealed class SatPackageDownloadContext
     public void EnsureCurrent(SatVerificationHistory history)
     {
         ArgumentNullException.ThrowIfNull(history);
+        ObjectDisposedException.ThrowIf(disposed, this);
+        // A context made for a stored query binds to the first history that matches its identity
+        // and still lists the package.
+        if (source is null && history.RequestId == requestId && history.RequesterRfc == requesterRfc
+            && history.CanRequestPackages && history.Latest!.Response!.PackageIds.Contains(packageId, StringComparer.Ordinal))
+        {
+            source = history;
+            verification = history.Latest;
+            revision = history.Attempts.Count;
+        }
         // Any change to the same history object, a different object, or the loss of package
         // permission invalidates the context.
         if (!ReferenceEquals(source, history) || history.RequestId != requestId || history.RequesterRfc != requesterRfc
@@ -71,12 +136,12 @@ public sealed class SatPackageDownloadContext
     {
         // Reception cannot start before the captured verification completed or end before it
         // started; a default start is refused.
-        if (startedUtc == default || startedUtc < verification.CompletedUtc || completedUtc < startedUtc)
+        if (startedUtc == default || startedUtc < VerificationCompletedUtc || completedUtc < startedUtc)
         {
             throw new ArgumentException("Fechas de recepción incompatibles con la verificación capturada.");
         }
 
-        EnsureCurrent(source);
+        EnsureCurrent(source!);
         var response = SatPackageResponseReader.Read(xml);
         return new(this, response, startedUtc, completedUtc);
     }
@@ -92,6 +157,15 @@ public sealed class SatPackageDownloadAttempt : IDisposable
     public bool HasPackage => response?.HasPackage == true;
     internal string ResponseCode => response?.Code ?? throw new ObjectDisposedException(nameof(SatPackageDownloadAttempt));
     private SatPackageResponse? response;
+    private SatPackageArchive? stored;
+
+    /// <summary>
+    /// The package released once for local saving, or null when the answer carries no package. The
+    /// same object comes back on every read, so wiping its Archive wipes the only released copy.
+    /// </summary>
+    public SatPackageArchive? Response => stored ??= HasPackage
+        ? new(response!.CopyPackage(), CompletedUtc, new(Context.VerificationCompletedUtc, StartedUtc))
+        : null;
 
     internal SatPackageDownloadAttempt(SatPackageDownloadContext context, SatPackageResponse response, DateTimeOffset start, DateTimeOffset end) =>
         (Context, this.response, StartedUtc, CompletedUtc) = (context, response, start, end);
@@ -125,6 +199,18 @@ public sealed class SatPackageDownloadAttempt : IDisposable
 
     public override string ToString() => "Recepción local de paquete (contenido omitido; procedencia no verificada)";
 }
+
+/// <summary>Package bytes released for saving, with the time the answer completed.</summary>
+public sealed record SatPackageArchive(byte[] Archive, DateTimeOffset CompletedUtc, SatPackageConsentUsage ConsentUsage)
+{
+    public override string ToString() => "Paquete SAT para guardado local (contenido omitido)";
+}
+
+/// <summary>
+/// The verification whose listing allowed the download and the moment the download began; a
+/// receipt keeps both so a saved archive can be tied back to that verification.
+/// </summary>
+public sealed record SatPackageConsentUsage(DateTimeOffset VerificationCompletedUtc, DateTimeOffset StartedUtc);
 
 /// <summary>Checked package response boundary; never sends, downloads, or verifies.</summary>
 public sealed class SatPackageResponse : IDisposable

@@ -69,6 +69,54 @@ public sealed class EncryptedVerificationHistoryStore
         finally { if (completed && File.Exists(temp)) File.Delete(temp); }
     }
 
+    /// <summary>
+    /// Reads a history written by Save for the expected request and RFC only; every attempt goes
+    /// back through Record, so a file that breaks its rules fails to load. Retry times and HTTP
+    /// statuses come back from the wait side file when it exists.
+    /// </summary>
+    public SatVerificationHistory Load(string path, string expectedRequestId, string expectedRfc)
+    {
+        var source = Path.GetFullPath(path);
+        var history = new SatVerificationHistory(expectedRequestId, expectedRfc);
+        byte[] envelope;
+        using (var stream = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            // Protected data adds its own overhead, so anything past twice the plain cap is refused
+            // before allocating.
+            if (stream.Length is < 5 or > 2L * MaxPlainBytes) throw new InvalidDataException("Historial incompatible o excesivo.");
+            envelope = new byte[(int)stream.Length];
+            stream.ReadExactly(envelope);
+        }
+        if (!envelope.AsSpan(0, 4).SequenceEqual("CFV1"u8)) throw new InvalidDataException("Formato de historial incompatible.");
+        byte[] plain;
+        try { plain = ProtectedData.Unprotect(envelope.AsSpan(4).ToArray(), Purpose, DataProtectionScope.CurrentUser); }
+        catch (CryptographicException) { throw new InvalidDataException("Historial dañado o protegido por otra cuenta Windows."); }
+        try
+        {
+            var snapshot = JsonSerializer.Deserialize<Snapshot>(plain, Options);
+            if (snapshot is null || snapshot.Version != 1 || snapshot.RequestId != expectedRequestId
+                || snapshot.RequesterRfc != expectedRfc || snapshot.Attempts is null || snapshot.Attempts.Length > SatVerificationHistory.MaxAttempts)
+                throw new InvalidDataException("El historial pertenece a otra solicitud o es incompatible.");
+            var waits = LoadWait(source, expectedRequestId, expectedRfc).ToDictionary(r => r.Index);
+            for (var i = 0; i < snapshot.Attempts.Length; i++)
+            {
+                var a = snapshot.Attempts[i] ?? throw new InvalidDataException("Intento de verificación ausente.");
+                var response = a.Response is null ? null : new SatDownloadVerification(a.Response.Code, a.Response.State,
+                    a.Response.RequestCode, a.Response.Count, a.Response.Message, a.Response.Packages ?? []);
+                var wait = waits.GetValueOrDefault(i);
+                // A wait row must describe the same attempt it is attached to.
+                if (wait is not null && (wait.StartedUtc != a.StartedUtc || wait.CompletedUtc != a.CompletedUtc))
+                    throw new InvalidDataException("Metadatos V77 de otro intento; conserva ambos archivos.");
+                history.Record(new SatVerificationAttempt(expectedRequestId, expectedRfc, a.StartedUtc, a.CompletedUtc, response, a.Failure)
+                    { RetryNotBeforeUtc = wait?.RetryNotBeforeUtc, HttpStatus = wait?.HttpStatus });
+            }
+            return history;
+        }
+        catch (Exception exception) when (exception is JsonException or ArgumentException)
+        { throw new InvalidDataException("Historial de verificación dañado."); }
+        finally { CryptographicOperations.ZeroMemory(plain); }
+    }
+
     private static readonly byte[] WaitPurpose = "ControlCfdiFiscal.VerificationWait.v77"u8.ToArray();
 
     private static void SaveWait(string target, SatVerificationHistory history)

@@ -20,6 +20,11 @@ internal sealed record ExperimentalExchangeResult<T>(
 {
     internal DateTimeOffset? RetryNotBeforeUtc { get; init; }
     internal int? HttpStatus { get; init; }
+    /// <summary>
+    /// True once the exchange handed the request to the transport; deferred results and results
+    /// that stopped at authentication stay false.
+    /// </summary>
+    internal bool TransportStarted { get; init; }
 
     /// <summary>
     /// Prints a fixed text so logging or debugging never writes response content.
@@ -120,7 +125,7 @@ internal sealed class ExperimentalSatExchange : IDisposable
             deadline.Token.ThrowIfCancellationRequested();
             authentication.EnsureResponseContext(signed, DateTimeOffset.UtcNow);
             var result = new ExperimentalExchangeResult<T>(started, completed, parsed, null)
-            { RetryNotBeforeUtc = retryNotBefore, HttpStatus = httpStatus };
+            { RetryNotBeforeUtc = retryNotBefore, HttpStatus = httpStatus, TransportStarted = true };
             diagnostic?.Success();
             parameterCompleted = true;
             // Cleared so the finally block does not dispose the value being returned; on every
@@ -159,7 +164,7 @@ internal sealed class ExperimentalSatExchange : IDisposable
     {
         diagnostic?.Failure(code);
         parameterDiagnostic?.Failure(code);
-        return new(started, DateTimeOffset.UtcNow, null, code) { RetryNotBeforeUtc = retryNotBefore, HttpStatus = httpStatus };
+        return new(started, DateTimeOffset.UtcNow, null, code) { RetryNotBeforeUtc = retryNotBefore, HttpStatus = httpStatus, TransportStarted = true };
     }
     public void Dispose() => client.Dispose();
 }

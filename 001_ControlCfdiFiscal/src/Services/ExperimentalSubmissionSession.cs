@@ -116,14 +116,14 @@ internal sealed class ExperimentalSubmissionSession : IDisposable
                 {
                     linked.Token.ThrowIfCancellationRequested();
                     ObjectDisposedException.ThrowIf(closed, this);
-                    // No reservation means the request never left, so the state is
-                    // WithoutConfirmation. Otherwise a failure or missing value gives Failed,
-                    // verification data gives Submitted, and anything else gives
-                    // TraceFieldsMissing.
+                    // No reservation means the request never left, so the state is NotSent.
+                    // Otherwise a failure or missing value gives WithoutConfirmation,
+                    // verification data gives ReceiptAvailable, and anything else gives
+                    // ResponseWithoutTracking.
                     state = reserved == 0
-                        ? SubmissionSessionState.WithoutConfirmation
-                        : outcome.Failure is not null || outcome.Value is null
                         ? SubmissionSessionState.NotSent
+                        : outcome.Failure is not null || outcome.Value is null
+                        ? SubmissionSessionState.WithoutConfirmation
                         : outcome.Value.Verification is not null
                         ? SubmissionSessionState.ReceiptAvailable
                         : SubmissionSessionState.ResponseWithoutTracking;

@@ -206,7 +206,7 @@ internal static class ExplicitSubmissionExecution
         // Stored durably so the new execution stays selected for this basis and ResolveBasis
         // returns it.
         retained.Put(basis + ".active-execution", basis + ".execution-" +
-            Guid.NewGuid().ToString("N"), durable: true);
+            Guid.NewGuid().ToString("N"), replace: true);
         return true;
     }
 
@@ -230,7 +230,7 @@ internal static class ExplicitSubmissionExecution
         if (retained is not null)
         {
             token.ThrowIfCancellationRequested();
-            retained.Put(basis + ".active-execution", basis + ".execution-" + Guid.NewGuid().ToString("N"), durable: true);
+            retained.Put(basis + ".active-execution", basis + ".execution-" + Guid.NewGuid().ToString("N"), replace: true);
             return true;
         }
 

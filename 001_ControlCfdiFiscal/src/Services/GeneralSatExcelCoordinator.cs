@@ -208,7 +208,7 @@ internal sealed class GeneralSatExcelCoordinator(
     }
 
     internal (DocumentaryBatch Batch, GeneralDownloadCoverage Coverage)
-        LoadBatch(CancellationToken cancellation, Action<int>? progress)
+        LoadBatch(CancellationToken cancellation, Action<int>? progress = null)
     {
         var job = store.Open(jobId);
         var rows = new List<GeneralDownloadCoverageRow>();

@@ -356,4 +356,39 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
             requester, item.Uuid, item.MetadataIssuedAt.Value, direction);
         return store.AddRecoveryQuery(jobId, recovery, item.MetadataSha256);
     }
+
+    /// <summary>
+    /// Reads every entry of a saved metadata package into observations dated by the verification
+    /// that listed the package. A package that cannot be read adds a warning and nothing else.
+    /// </summary>
+    private static void ReadMetadataPackage(SatDownloadQuery query, string id, SatVerificationHistory history,
+        GeneralSatPackageCoordinator packages, List<SatMetadataObservation> metadata, List<string> warnings,
+        CancellationToken cancellation)
+    {
+        byte[]? archive = null;
+        try
+        {
+            archive = packages.ReadVerifiedArchive(query, history, id);
+            var verified = history.Attempts.Last(a => a.Response?.PackageIds.Contains(id, StringComparer.Ordinal) == true).CompletedUtc;
+            using var source = new MemoryStream(archive, writable: false);
+            using var zip = new ZipArchive(source, ZipArchiveMode.Read);
+            foreach (var entry in zip.Entries.Where(e => !e.FullName.EndsWith('/')))
+            {
+                cancellation.ThrowIfCancellationRequested();
+                var content = new byte[checked((int)entry.Length)];
+                try
+                {
+                    using (var stream = entry.Open()) stream.ReadExactly(content);
+                    metadata.AddRange(SatMetadataReader.Read(content, query, id + " :: " + entry.FullName, verified, cancellation));
+                }
+                finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(content); }
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
+            or InvalidOperationException or System.Security.Cryptography.CryptographicException)
+        {
+            warnings.Add($"{query.Direction} metadata {query.Interval.Start:yyyy-MM-dd}: paquete no legible; se conserva para revisión.");
+        }
+        finally { if (archive is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(archive); }
+    }
 }

@@ -86,6 +86,7 @@ internal sealed class GeneralSatPackageCoordinator
  internal Task<GeneralSatPackageCycle> DownloadPendingAsync(GeneralSatAuthenticatedTransport transport,bool consentToUnencryptedArchives,CancellationToken cancellation=default){ArgumentNullException.ThrowIfNull(transport);return DownloadCycleAsync(transport.DownloadPreparedAsync,consentToUnencryptedArchives,cancellation);}
  private async Task<GeneralSatPackageCycle> DownloadCycleAsync(Func<SatPackageDownloadContext,SatVerificationHistory,Action,CancellationToken,Task<ExperimentalExchangeResult<SatPackageDownloadAttempt>>>download,bool consentToUnencryptedArchives,CancellationToken cancellation)
  {
+  string? beforeSend=null;
   foreach(var q in store.Open(jobId).Queries)
   {
    using var lease=submissions.TryLease(q);if(lease==null)continue;
@@ -103,7 +104,7 @@ internal sealed class GeneralSatPackageCoordinator
      // Once the reservation has been written, a cancellation or failure is recorded with a fixed
      // outcome and not with the exception text, so the attempt can later be told apart from one
      // that never reached the downloader. Each path rethrows after recording.
-     try{result=await download(context,tracked.History,cancellation).ConfigureAwait(false);if(result.TransportStarted)RecordOutcome(path+".attempt.outcome",q,tracked.History,id,result.Failure?.Code,result.Failure?.Message??"Transporte sin fallo reportado.",start,utcNow());}catch(InvalidOperationException ex)when(ex.GetType()==typeof(InvalidOperationException)&&!reservationStarted){context.MarkAssertedBeforeTransportCreation();continue;}catch(OperationCanceledException)when(cancellation.IsCancellationRequested){RecordOutcome(path+".attempt.outcome",q,tracked.History,id,"OPERATION_CANCELED",reservationCompleted?SatCommandExecutionOutcome.CanceledAfterDeclarationForHistoricalNonRetry:"La operación se canceló antes de la declaración documental del descargador.",start,utcNow());throw;}catch(Exception ex){RecordOutcome(path+".attempt.outcome",q,tracked.History,id,"PACKAGE_ATTEMPT_FAILED",reservationCompleted?SatCommandExecutionOutcome.UnknownAfterDeclaration:ex.Message,start,utcNow());throw;}
+     try{result=await download(context,tracked.History,context.Reserve,cancellation).ConfigureAwait(false);if(result.TransportStarted)RecordOutcome(path+".attempt.outcome",q,tracked.History,id,result.Failure,result.Failure??"Transporte sin fallo reportado.",start,utcNow());}catch(InvalidOperationException ex)when(ex.GetType()==typeof(InvalidOperationException)&&!reservationStarted){context.MarkAssertedBeforeTransportCreation();continue;}catch(OperationCanceledException)when(cancellation.IsCancellationRequested){RecordOutcome(path+".attempt.outcome",q,tracked.History,id,"OPERATION_CANCELED",reservationCompleted?SatCommandExecutionOutcome.CanceledAfterDeclarationForHistoricalNonRetry:"La operación se canceló antes de la declaración documental del descargador.",start,utcNow());throw;}catch(Exception ex){RecordOutcome(path+".attempt.outcome",q,tracked.History,id,"PACKAGE_ATTEMPT_FAILED",reservationCompleted?SatCommandExecutionOutcome.UnknownAfterDeclaration:ex.Message,start,utcNow());throw;}
      if(result.TransportStarted)
      {
       SatPackageDownloadAttempt attempt=result.Value??throw new InvalidOperationException("Transporte sin paquete.");
@@ -116,12 +117,15 @@ internal sealed class GeneralSatPackageCoordinator
       if(!Present(path+".cfpk"))receipts.SaveReceipt(path+".cfpk",q.CriteriaHash,tracked.History.RequestId,tracked.History.RequesterRfc,id,path+".zip",attempt.Response.CompletedUtc,attempt.Response.ConsentUsage);
       CryptographicOperations.ZeroMemory(attempt.Response.Archive);
      }
+     // A transport that never started (no authentication, remote wait) is reported as a failure
+     // before sending instead of being recorded against the package.
+     else beforeSend??=result.Failure;
     }
    }
   }
-  // The cycle flags whether any package is still unconfirmed after this pass, so the caller can
-  // offer a confirmed retry.
-  var progress=ReadProgress();return new GeneralSatPackageCycle(progress,progress.Any(p=>p.State==GeneralSatPackageState.Unconfirmed));
+  // The cycle carries the first failure that stopped a transport before sending; unconfirmed
+  // packages stay visible in the progress, so the caller can offer a confirmed retry.
+  var progress=ReadProgress();return new GeneralSatPackageCycle(progress,beforeSend);
  }
  private static void RecordOutcome(string path,SatDownloadQuery q,SatVerificationHistory h,string id,string? code,string? failure,DateTimeOffset start,DateTimeOffset end)
  {
@@ -153,13 +157,22 @@ internal sealed class GeneralSatPackageCoordinator
   string path=PackageBase(q,packageId);using var context=new SatPackageDownloadContext(criteriaHash,h.RequestId,h.RequesterRfc,packageId,()=>{token.ThrowIfCancellationRequested();if(ReadPackage(q,h,packageId).State!=GeneralSatPackageState.Unconfirmed||!CanRecover(q,h,packageId))throw new InvalidDataException("Cambió la evidencia local.");Reserve(path+".retry",Binding(q,h,packageId));token.ThrowIfCancellationRequested();});
   // Here TransportStarted from the context, not a local flag, decides whether a failure is
   // recorded as after-declaration.
-  var start=utcNow().ToUniversalTime();ExperimentalExchangeResult<SatPackageDownloadAttempt>result;try{result=await download(context,h,token).ConfigureAwait(false);if(result.TransportStarted)RecordOutcome(path+".attempt.outcome",q,h,packageId,result.Failure?.Code,result.Failure?.Message??"Transporte sin fallo reportado.",start,utcNow());}catch(OperationCanceledException)when(token.IsCancellationRequested){RecordOutcome(path+".attempt.outcome",q,h,packageId,"OPERATION_CANCELED",context.TransportStarted?SatCommandExecutionOutcome.CanceledAfterDeclarationForHistoricalNonRetry:"La operación se canceló antes de la declaración documental del descargador.",start,utcNow());throw;}catch(Exception ex){RecordOutcome(path+".attempt.outcome",q,h,packageId,"PACKAGE_RETRY_FAILED",context.TransportStarted?SatCommandExecutionOutcome.UnknownAfterDeclaration:ex.Message,start,utcNow());throw;}
+  var start=utcNow().ToUniversalTime();ExperimentalExchangeResult<SatPackageDownloadAttempt>result;try{result=await download(context,h,context.Reserve,token).ConfigureAwait(false);if(result.TransportStarted)RecordOutcome(path+".attempt.outcome",q,h,packageId,result.Failure,result.Failure??"Transporte sin fallo reportado.",start,utcNow());}catch(OperationCanceledException)when(token.IsCancellationRequested){RecordOutcome(path+".attempt.outcome",q,h,packageId,"OPERATION_CANCELED",context.TransportStarted?SatCommandExecutionOutcome.CanceledAfterDeclarationForHistoricalNonRetry:"La operación se canceló antes de la declaración documental del descargador.",start,utcNow());throw;}catch(Exception ex){RecordOutcome(path+".attempt.outcome",q,h,packageId,"PACKAGE_RETRY_FAILED",context.TransportStarted?SatCommandExecutionOutcome.UnknownAfterDeclaration:ex.Message,start,utcNow());throw;}
   if(result.TransportStarted){var attempt=result.Value!;if(attempt.Response==null)throw new InvalidDataException("Sin paquete.");ValidateReservation(path+".retry",Binding(q,h,packageId));
    string temp=SubmissionStoragePath.Check(path+".tmp");using(var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){await output.WriteAsync(attempt.Response.Archive,token).ConfigureAwait(false);await output.FlushAsync(token).ConfigureAwait(false);output.Flush(true);}
    // Duplicates are checked after the temporary file is written and right before the move,
    // narrowing the window in which another writer could have produced the archive or receipt.
    if(ReadPackage(q,h,packageId).State!=GeneralSatPackageState.Unconfirmed||Present(path+".cfpk")||Present(path+".zip")){CryptographicOperations.ZeroMemory(attempt.Response.Archive);throw new IOException("Paquete duplicado.");}
    File.Move(temp,SubmissionStoragePath.Check(path+".zip"),false);receipts.SaveReceipt(path+".cfpk",q.CriteriaHash,h.RequestId,h.RequesterRfc,packageId,path+".zip",attempt.Response.CompletedUtc,attempt.Response.ConsentUsage);CryptographicOperations.ZeroMemory(attempt.Response.Archive);}
-  var progress=ReadProgress();return new GeneralSatPackageCycle(progress,progress.Any(p=>p.State==GeneralSatPackageState.Unconfirmed));
+  var progress=ReadProgress();return new GeneralSatPackageCycle(progress,result.TransportStarted?null:result.Failure);
  }
+}
+/// <summary>
+/// Fixed outcome texts recorded once a package reservation was declared, so the record never
+/// carries exception text and tells the attempt apart from one that never reached the downloader.
+/// </summary>
+internal static class SatCommandExecutionOutcome
+{
+ internal const string CanceledAfterDeclarationForHistoricalNonRetry="La operación se canceló después de declarar la descarga; se conserva como intento histórico y no se reintenta automáticamente.";
+ internal const string UnknownAfterDeclaration="La descarga falló después de declararse; se desconoce si el SAT entregó el paquete y no se reintenta automáticamente.";
 }

@@ -85,6 +85,17 @@ internal sealed partial class GeneralSatSubmissionCoordinator
     private static bool Present(string path) =>
         SatExecutionMemory.Exists(path) || File.Exists(path) || Directory.Exists(path);
 
+    /// <summary>
+    /// Counts the attempt in the shared send ledger whenever the request may have left; a session
+    /// that never reserved (NotSent) or never started is not counted.
+    /// </summary>
+    private void RecordSend(SatDownloadQuery query, SubmissionSessionState state)
+    {
+        if (state is SubmissionSessionState.NotSent or SubmissionSessionState.AwaitingConsent
+            or SubmissionSessionState.Ready) return;
+        new SatFragmentLedger(store.SharedRoot).RecordSend(query);
+    }
+
     internal GeneralSatRequestProgress Read(SatDownloadQuery query)
     {
         var criteria = SatMassDownloadRequest.FromQuery(query);

@@ -56,7 +56,7 @@ internal sealed class GeneralSatVerificationCoordinator
         var memory = store.Active;
         if (memory is not null)
         {
-            memory.Put(path, history, durable: true);
+            memory.Put(path, history, replace: true);
             return;
         }
         var next = SubmissionStoragePath.Check(path + ".next");
@@ -146,11 +146,11 @@ internal sealed class GeneralSatVerificationCoordinator
         {
             var reason = state switch {
                 GeneralSatTrackingState.Busy => SatParameterDiagnostics.Reason.SharedBudgetHold,
-                GeneralSatTrackingState.AwaitingReceipt => SatParameterDiagnostics.Reason.Unscheduled,
+                GeneralSatTrackingState.AwaitingReceipt => SatParameterDiagnostics.Reason.AwaitingReceipt,
                 _ when due is null => SatParameterDiagnostics.Reason.None,
                 _ when due == history?.Latest?.RetryNotBeforeUtc => SatParameterDiagnostics.Reason.ServerRetryAfter,
                 _ => history?.Latest?.Failure is null
-                    ? SatParameterDiagnostics.Reason.NormalBackoff : SatParameterDiagnostics.Reason.FailureBackoff,
+                    ? SatParameterDiagnostics.Reason.NormalPolling : SatParameterDiagnostics.Reason.FailureBackoff,
             };
             var explicitResume = SatExplicitResumeContext.Current;
             if (explicitResume is not null &&

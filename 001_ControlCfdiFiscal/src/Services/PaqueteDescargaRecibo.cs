@@ -81,13 +81,87 @@ public sealed class EncryptedPackageReceiptStore
             Validate(data);
         }
         finally { CryptographicOperations.ZeroMemory(bytes); }
+        Write(target, data);
+    }
 
+    /// <summary>
+    /// Records a package already moved to its final ZIP: the archive on disk is inspected and
+    /// hashed, and the receipt keeps the verification and exchange times given by the download.
+    /// </summary>
+    internal void SaveReceipt(string receiptPath, string criteriaHash, string requestId, string rfc, string packageId,
+        string archivePath, DateTimeOffset completedUtc, SatPackageConsentUsage consentUsage)
+    {
+        ArgumentException.ThrowIfNullOrEmpty(criteriaHash);
+        ArgumentNullException.ThrowIfNull(consentUsage);
+        string target = Target(receiptPath);
+        if (SatExecutionMemory.Exists(target) || File.Exists(target) || Directory.Exists(target))
+            throw new IOException("El registro ya existe; elige otro nombre.");
+        byte[] bytes = ReadArchive(archivePath);
+        Receipt data;
+        try
+        {
+            PackageArchiveInspector.Inspect(bytes);
+            data = new Receipt(1, requestId, rfc, packageId, consentUsage.VerificationCompletedUtc, consentUsage.StartedUtc,
+                completedUtc, DateTimeOffset.UtcNow, Convert.ToHexString(SHA256.HashData(bytes)), bytes.Length);
+            Validate(data);
+        }
+        finally { CryptographicOperations.ZeroMemory(bytes); }
+        Write(target, data);
+    }
+
+    /// <summary>
+    /// Opens a receipt for the expected request, RFC and package and checks the ZIP against its
+    /// SHA-256; any mismatch throws InvalidDataException.
+    /// </summary>
+    public PackageReceiptView LoadAndVerify(string receiptPath, string requestId, string rfc, string packageId, string archivePath)
+    {
+        string target = Target(receiptPath);
+        Receipt? data;
+        var session = SatExecutionMemory.Find(target);
+        if (session is not null) data = session.Get<Receipt>(target);
+        else
+        {
+            byte[] envelope;
+            using (var stream = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                if (stream.Length is < 6 or > 65536) throw new InvalidDataException("Registro de paquete incompatible.");
+                envelope = new byte[(int)stream.Length];
+                stream.ReadExactly(envelope);
+            }
+            if (!envelope.AsSpan(0, 5).SequenceEqual("CFPK1"u8)) throw new InvalidDataException("Registro de paquete incompatible.");
+            byte[] plain;
+            try { plain = ProtectedData.Unprotect(envelope.AsSpan(5).ToArray(), Purpose, DataProtectionScope.CurrentUser); }
+            catch (CryptographicException) { throw new InvalidDataException("Registro dañado o protegido por otra cuenta Windows."); }
+            try { data = JsonSerializer.Deserialize<Receipt>(plain, Options); }
+            catch (JsonException) { throw new InvalidDataException("Registro de paquete dañado."); }
+            finally { CryptographicOperations.ZeroMemory(plain); }
+        }
+        if (data is null) throw new InvalidDataException("Registro de paquete vacío.");
+        try { Validate(data); }
+        catch (ArgumentException) { throw new InvalidDataException("Registro inconsistente."); }
+        if (data.RequestId != requestId || data.Rfc != rfc || data.PackageId != packageId)
+            throw new InvalidDataException("El registro corresponde a otra solicitud, RFC o paquete.");
+        VerifyArchive(archivePath, data.Bytes, data.Sha256);
+        return new PackageReceiptView(data.VerifiedUtc, data.StartedUtc, data.CompletedUtc, data.RecordedUtc, data.Sha256, data.Bytes);
+    }
+
+    private static byte[] ReadArchive(string path)
+    {
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (stream.Length is <= 0 or > 10 << 20) throw new InvalidDataException("Paquete vacío o mayor a 10 MiB.");
+        var bytes = new byte[(int)stream.Length];
+        stream.ReadExactly(bytes);
+        return bytes;
+    }
+
+    private void Write(string target, Receipt data)
+    {
         // When a session owns the path, the receipt stays in memory and nothing is written to
         // disk.
         var session = SatExecutionMemory.Find(target);
         if (session is not null)
         {
-            session.Put(target, data, overwrite: false);
+            session.Put(target, data, replace: false);
             return;
         }
         byte[] plain = JsonSerializer.SerializeToUtf8Bytes(data, Options);

@@ -66,7 +66,8 @@ internal sealed class SatAuthenticationClient : IDisposable
             var token = SatAuthenticationResponseReader.Read(responseBytes);
             // The token must still fit the envelope's window when it arrives, and its own window
             // must leave room to use it.
-            var failure = envelope.IsWithinSendWindow(received) ? SatAuthenticationWindow.Read(token, started, received, out var window) : "AUTENTICACION_FUERA_DE_VIGENCIA";
+            SatAuthenticationWindow? window = null;
+            var failure = envelope.IsWithinSendWindow(received) ? SatAuthenticationWindow.Read(token, started, received, out window) : "AUTENTICACION_FUERA_DE_VIGENCIA";
             if (failure is not null) { token.Dispose(); return Fail(binding, started, failure, diagnostic); }
             diagnostic?.Success();
             return new(binding, token, window, started, received, null);

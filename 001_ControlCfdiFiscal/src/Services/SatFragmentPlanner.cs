@@ -60,7 +60,7 @@ internal static class SatFragmentPlanner
     {
         var runtime = store.Active;
         if (runtime is null) return false;
-        var primary = store.OpenPrimary(jobId, includeCancelled: false);
+        var primary = store.OpenPrimary(jobId, validateComplementary: false);
         // Only metadata queries without a folio are planned. One query of any other kind leaves
         // the whole job alone.
         if (primary.Queries.Count == 0
@@ -87,7 +87,7 @@ internal static class SatFragmentPlanner
                 // The first read seeds the state from the shared ledger, so splits already made
                 // for the same base under another job apply here too. The state is stored even
                 // when empty so later reads find it.
-                runtime.Put(Key(store, jobId), state, overwrite: true);
+                runtime.Put(Key(store, jobId), state, replace: true);
             }
             var effective = primary.Queries
                 .Where(q => !state.Superseded.Contains(q.CriteriaHash))
@@ -166,7 +166,7 @@ internal static class SatFragmentPlanner
             }
             // The state is written even when nothing changed. The return value tells the caller
             // whether the query set changed.
-            runtime.Put(Key(store, jobId), state, overwrite: true);
+            runtime.Put(Key(store, jobId), state, replace: true);
             return changed;
         }
     }

@@ -213,7 +213,7 @@ internal sealed partial class SatPollingGate
             next = NotBefore(rfc) ?? now;
             if (next > now)
             {
-                SatParameterDiagnostics.Wait(SatParameterDiagnostics.Kind.Capacity, SatParameterDiagnostics.Reason.LeaseWait,
+                SatParameterDiagnostics.Wait(SatParameterDiagnostics.Kind.Admission, SatParameterDiagnostics.Reason.AdmissionHeld,
                     query, rfc, next, null, null, null, null);
                 return false;
             }
@@ -226,7 +226,7 @@ internal sealed partial class SatPollingGate
             {
                 next = now.AddSeconds(2);
                 rfcDeferred[rfc] = next;
-                SatParameterDiagnostics.Wait(SatParameterDiagnostics.Kind.Capacity, SatParameterDiagnostics.Reason.LocalLease,
+                SatParameterDiagnostics.Wait(SatParameterDiagnostics.Kind.Admission, SatParameterDiagnostics.Reason.BudgetLockBusy,
                     query, rfc, next, null, null, null, null);
                 return false;
             }
@@ -257,11 +257,11 @@ internal sealed partial class SatPollingGate
                     if (live.Length >= SatPollingPolicy.GlobalPerMinute)
                         global = next;
                     rfcDeferred[rfc] = next;
-                    SatParameterDiagnostics.Wait(SatParameterDiagnostics.Kind.Capacity,
-                        remote == next ? SatParameterDiagnostics.Reason.SatHold :
+                    SatParameterDiagnostics.Wait(SatParameterDiagnostics.Kind.Admission,
+                        remote == next ? SatParameterDiagnostics.Reason.ServerRetryAfter :
                         live.Length >= SatPollingPolicy.GlobalPerMinute &&
-                        live[0].At.AddMinutes(1) == next ? SatParameterDiagnostics.Reason.GlobalLimit :
-                        SatParameterDiagnostics.Reason.RfcLimit, query, rfc, next, null, remote,
+                        live[0].At.AddMinutes(1) == next ? SatParameterDiagnostics.Reason.GlobalQuota :
+                        SatParameterDiagnostics.Reason.RfcQuota, query, rfc, next, null, remote,
                         null, null);
                     return false;
                 }
@@ -272,7 +272,7 @@ internal sealed partial class SatPollingGate
                 if (visited.Count >= 2048 && !visited.ContainsKey(query))
                     visited.Clear();
                 visited[query] = ++sequence;
-                SatParameterDiagnostics.Wait(SatParameterDiagnostics.Kind.Capacity, SatParameterDiagnostics.Reason.Nominal,
+                SatParameterDiagnostics.Wait(SatParameterDiagnostics.Kind.Admission, SatParameterDiagnostics.Reason.AdmissionAllowed,
                     query, rfc, next, null, null, null, null);
                 return true;
             }
@@ -299,7 +299,7 @@ internal sealed partial class SatPollingGate
             remote = Max(remote ?? due, due);
             try
             {
-                using var _ = RemoteLease();
+                using var _ = Lease();
                 var state = Load();
                 remote = Max(state.RemoteNotBefore ?? remote.Value, remote.Value);
                 Save(state with { RemoteNotBefore = remote });
@@ -371,8 +371,8 @@ internal static class SatPollingContext
         // The reason is fixed before the fallback below, so the 5-minute default is reported as a
         // fallback.
         var retryReason = due is null
-            ? SatParameterDiagnostics.Reason.FallbackBackoff
-            : SatParameterDiagnostics.Reason.RemoteRetryInterval;
+            ? SatParameterDiagnostics.Reason.LocalHttpFallback
+            : SatParameterDiagnostics.Reason.ServerRetryAfter;
         // 429 or 503 without a usable hint still waits 5 minutes. Other statuses without a hint
         // return null.
         if (due is null && (int)response.StatusCode is 429 or 503)
@@ -380,7 +380,7 @@ internal static class SatPollingContext
         if (due is { } retryAt)
             current.Value?.ObserveRemote(retryAt);
         if (due is { } wait)
-            SatParameterDiagnostics.Wait(SatParameterDiagnostics.Kind.Status, retryReason, null, null,
+            SatParameterDiagnostics.Wait(SatParameterDiagnostics.Kind.HttpHold, retryReason, null, null,
                 wait, null, null, null, null);
         return due;
     }

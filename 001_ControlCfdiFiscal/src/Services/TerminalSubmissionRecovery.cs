@@ -245,7 +245,7 @@ internal static class TerminalSubmissionRecovery
         if (memory is not null)
         {
             token.ThrowIfCancellationRequested();
-            memory.Put(basis + ".recovery-" + next.ToString("0000"), marker, overwrite: false);
+            memory.Put(basis + ".recovery-" + next.ToString("0000"), marker, replace: false);
             // The history is resolved again so the new marker is reflected before returning.
             SubmissionAttemptHistory.Resolve(basis, candidate.Query);
             return true;
