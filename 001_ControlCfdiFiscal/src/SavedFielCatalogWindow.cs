@@ -35,6 +35,40 @@ internal sealed class SavedFielCatalogWindow : Window
     private SavedFielCatalog.Item[] items = [];
     internal string[]? SelectedRfcs { get; private set; }
 
+    /// <summary>
+    /// selectionMode true allows up to 10 RFC (batch); false keeps a single choice. The RFC given
+    /// as selected start ticked and are dropped after the read if the catalog no longer holds them.
+    /// </summary>
+    internal SavedFielCatalogWindow(bool selectionMode, IEnumerable<string> selected, SavedFielCatalog? catalogForVerification = null)
+    {
+        batch = selectionMode;
+        catalog = catalogForVerification ?? new SavedFielCatalog();
+        chosen = new(batch ? selected.Take(10) : selected.Take(1), StringComparer.Ordinal);
+        Title = batch ? "RFC guardados para el lote" : "RFC guardado";
+        AdaptiveWindowLayout.Configure(this, 640, 560, 480, 360);
+        var root = new DockPanel { Margin = new(20), Background = Brushes.White };
+        Content = root;
+        var header = new StackPanel();
+        header.Children.Add(new TextBlock { Text = Title, FontSize = 21, Margin = new(0, 0, 0, 6) });
+        header.Children.Add(count);
+        header.Children.Add(status);
+        DockPanel.SetDock(header, Dock.Top);
+        root.Children.Add(header);
+        var footer = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new(0, 10, 0, 0) };
+        var clear = new Button { Content = "Limpiar selección", Width = 150, Height = 32, Margin = new(0, 0, 8, 0) };
+        add.Margin = new(0, 0, 8, 0);
+        footer.Children.Add(add); footer.Children.Add(clear); footer.Children.Add(apply);
+        DockPanel.SetDock(footer, Dock.Bottom);
+        root.Children.Add(footer);
+        root.Children.Add(new ScrollViewer { Content = rows, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        add.IsEnabled = apply.IsEnabled = false;
+        add.Click += Add_Click;
+        clear.Click += Clear_Click;
+        apply.Click += Apply_Click;
+        Closed += Window_Closed;
+        Loaded += async (_, _) => { ImporterWindowAccessibility.NameInputs(root); await RefreshAsync(); };
+    }
+
     private async Task RefreshAsync()
     {
         if (reading || closed) return;
@@ -163,7 +197,7 @@ internal sealed class SavedFielCatalogWindow : Window
     private async Task EditAsync(SavedFielCatalog.Item? item)
     {
         if (reading || closed) return;
-        var dialog = new SavedFielEditorWindow(item, catalog: catalog) { Owner = this };
+        var dialog = new SavedFielEditorWindow(item, catalogForVerification: catalog) { Owner = this };
         if (dialog.ShowDialog() == true) await RefreshAsync();
     }
 

@@ -28,6 +28,35 @@ internal sealed record GeneralSatJobCatalogResult(
 
 internal static class GeneralSatJobCatalog
 {
+    /// <summary>
+    /// Reads at most <paramref name="limit"/> saved jobs (.cgj) of the folder, newest capture
+    /// first. A file that cannot be opened is only counted; it is never changed.
+    /// </summary>
+    internal static GeneralSatJobCatalogResult Read(string folder, CancellationToken cancellation, int limit)
+    {
+        var store = new GeneralSatJobStore(folder);
+        var files = System.IO.Directory.EnumerateFiles(store.Root, "*.cgj", System.IO.SearchOption.TopDirectoryOnly)
+            .Take(limit + 1).ToArray();
+        var rows = new List<GeneralSatJobCatalogRow>();
+        var unreadable = 0;
+        foreach (var path in files.Take(limit))
+        {
+            cancellation.ThrowIfCancellationRequested();
+            try
+            {
+                var job = store.Open(System.IO.Path.GetFileNameWithoutExtension(path));
+                rows.Add(new(path, job.Queries[0].RequesterRfc,
+                    $"{job.RequestedFrom:dd/MM/yyyy} al {job.RequestedThrough:dd/MM/yyyy}",
+                    job.CapturedUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm"), job.Queries.Count, job.CapturedUtc));
+            }
+            catch (Exception exception) when (exception is System.IO.IOException or UnauthorizedAccessException
+                or ArgumentException or InvalidOperationException or System.Security.Cryptography.CryptographicException
+                or System.Text.Json.JsonException)
+            { unreadable++; }
+        }
+        return new(rows.OrderByDescending(r => r.CapturedUtc).ToArray(), unreadable, files.Length > limit);
+    }
+
     /// <summary>Filtra por RFC o período solamente: nunca por UUID ni por datos del paquete.</summary>
     internal static IReadOnlyList<GeneralSatJobCatalogRow> Filter(
         GeneralSatJobCatalogResult result, string text)

@@ -225,6 +225,41 @@ internal sealed partial class SatDiagnosticTrace : IDisposable
         }
     }
 
+    /// <summary>
+    /// Appends one JSON line. Only hashes, codes and times are written; a write that fails marks
+    /// the trace as incomplete instead of breaking the operation, and nothing is written after
+    /// disposal.
+    /// </summary>
+    private void Write(string phase, string outcome, string? operationId, string? authId, DateTimeOffset at, double durationMs,
+        bool sent, int? http, string? failure, string? satCode, string? requestCode, string? requestState,
+        string? satRequestIdHash, string? payloadHash)
+    {
+        var line = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            Version = 1, TraceId, JobId = jobId, CertificateSha256 = certificateSha256, IssuerDerSha256 = issuerDerSha256,
+            IssuerTextSha256 = issuerTextSha256, IssuerHasNonAscii = issuerHasNonAscii,
+            IssuerPrintableHasNonAscii = issuerPrintableHasNonAscii, Phase = phase, Outcome = outcome,
+            OperationId = operationId, AuthenticationId = authId, At = at.ToUniversalTime(),
+            DurationMs = Math.Round(durationMs, 1), Sent = sent, Http = http, Failure = failure, SatCode = satCode,
+            RequestCode = requestCode, RequestState = requestState, SatRequestIdSha256 = satRequestIdHash,
+            PayloadSha256 = payloadHash,
+        });
+        lock (gate)
+        {
+            if (disposed) return;
+            try
+            {
+                stream.Write(line);
+                stream.WriteByte((byte)'\n');
+                stream.Flush();
+            }
+            catch (IOException)
+            {
+                WriteFailed = true;
+            }
+        }
+    }
+
     public void Dispose()
     {
         if (disposed)
