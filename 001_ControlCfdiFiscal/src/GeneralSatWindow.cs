@@ -418,10 +418,10 @@ public sealed partial class GeneralSatWindow : Window
             var opened = await Task.Run(() => runtime.Open(path), token);
             // A saved FIEL for a different RFC does not belong to the opened job, so the
             // certificate and its authorization are dropped.
-            if (savedVaultRfc != opened.Saved.Queries[0].RequesterRfc) ClearCertificate();
+            if (savedVaultRfc != opened.Job.Queries[0].RequesterRfc) ClearCertificate();
             LastExcelPath = LastOutputFolder = LastOutcome = null; recentResult.Text = "";
             // Se libera el estado anterior antes de abrir el elegido.
-            if (store?.Root != opened.Store.Root) store?.Active?.Dispose(); store = opened.Store; job = opened.Saved;
+            if (store?.Root != opened.Store.Root) store?.Active?.Dispose(); store = opened.Store; job = opened.Job;
             await RefreshAsync(token);
             status.Text = "Trabajo abierto. Esta vista muestra registros locales; no consulta al SAT.";
         });

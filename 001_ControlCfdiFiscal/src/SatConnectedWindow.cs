@@ -341,6 +341,57 @@ namespace ControlCfdiFiscal
             if(!automaticReady||closing||locked||stopping||saveRequested||routingStart||(busy&&!networkActive)||lastProgress is null||!ControlCfdiFiscal.Services.SatXmlDeliverySession.CanOffer(lastProgress,localXmlCount)||(deliveryComplete&&deliveredSource==ControlCfdiFiscal.Services.SatLocalXmlCounter.Stamp(lastProgress)))return;
             deliveryTask=SaveAvailableAsync(true);
         }
+        /// <summary>
+        /// Publishes a stable snapshot of the XML already saved into the chosen folder, verifies
+        /// it and remembers it as the delivery of that exact progress stamp. The network follow-up
+        /// may keep running meanwhile; both take the same local work gate.
+        /// </summary>
+        async Task SaveAvailableAsync(bool automatic=false)
+        {
+            if(lastProgress is null||closing||locked||saveRequested)return;
+            var source=ControlCfdiFiscal.Services.SatLocalXmlCounter.Stamp(lastProgress);
+            if(!deliverySession.TryBegin(source,automatic))return;
+            saveRequested=true;Update();
+            var owned=new CancellationTokenSource();deliveryCancellation=owned;
+            try
+            {
+                var selection=localRuntime.ChooseOutput(this,job);
+                if(selection is null){status.Text="Entrega no iniciada; los paquetes y XML se conservan.";return;}
+                using var intent=localRuntime.AcquireIntent(store,job.Id);
+                ControlCfdiFiscal.Services.SatXmlPublicationSnapshot snapshot;ControlCfdiFiscal.Services.OrganizedOutputResult result;
+                await localWorkGate.WaitAsync(owned.Token);
+                try
+                {
+                    snapshot=await Task.Run(()=>localRuntime.Capture(store,job,owned.Token),owned.Token);
+                    result=await Task.Run(()=>localRuntime.PublishSnapshot(store,snapshot,selection,owned.Token),owned.Token);
+                }
+                finally{localWorkGate.Release();}
+                LastPublication=result;LastOutputFolder=result.Root;LastExcelPath=result.FirstExcel;
+                bool verified=await Task.Run(()=>localRuntime.VerifyResult(result,selection));
+                // A delivery counts as complete only when it verifies, the snapshot was complete
+                // and the publication needs no review.
+                var receipt=new ControlCfdiFiscal.Services.SatLocalDeliveryReceipt(snapshot.Source??source,result.Root,result.FirstExcel,
+                    result.RecoveryPath,result.AvailableXml,verified&&snapshot.Complete&&!result.NeedsReview,selection.Pdf);
+                if(verified){deliverySession.Remember(receipt);ApplyReceipt(receipt);}
+                deliveryStatus=verified
+                    ?$"Entrega local comprobada: {result.AvailableXml} XML en {result.Root}."
+                    :"La entrega se guardó, pero no se pudo comprobar; revisa la carpeta antes de usarla.";
+                status.Text=deliveryStatus;outcome.Text=OutcomeTitle(snapshot.State,result);
+                Trace("DELIVERY",verified?null:"UNVERIFIED",result.AvailableXml,receipt.Complete);
+            }
+            catch(OperationCanceledException){if(!closing)status.Text="Entrega detenida; los paquetes y XML se conservan.";}
+            catch(Exception ex) when(ex is IOException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+            {
+                if(!closing)status.Text="No se completó la entrega local: "+ex.Message+" Los paquetes se conservan.";
+                Trace("DELIVERY",ex.GetType().Name);
+            }
+            finally
+            {
+                deliverySession.End();saveRequested=false;
+                if(ReferenceEquals(deliveryCancellation,owned))deliveryCancellation=null;owned.Dispose();
+                if(!closing)Update();
+            }
+        }
         void ObserveWorkflowProgress(ControlCfdiFiscal.Services.GeneralSatWorkflowResult progress)
         {
             // After a stop request only the latest state is kept, so the stop message stays on
