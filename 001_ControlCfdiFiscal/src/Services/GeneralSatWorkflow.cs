@@ -113,8 +113,7 @@ internal sealed class GeneralSatWorkflow
 
         var hasBlockedWork = rejected305 ||
             requests.Any(r => r.State is GeneralSatRequestState.ResponseWithoutTracking or
-                GeneralSatRequestState.Damaged or GeneralSatRequestState.Unconfirmed or
-                GeneralSatRequestState.Damaged) ||
+                GeneralSatRequestState.Damaged or GeneralSatRequestState.Unconfirmed) ||
             trackingItems.Any(r => r.State is GeneralSatTrackingState.Rejected or
                 GeneralSatTrackingState.Expired or GeneralSatTrackingState.Error or
                 GeneralSatTrackingState.Damaged or GeneralSatTrackingState.NeedsReview) ||

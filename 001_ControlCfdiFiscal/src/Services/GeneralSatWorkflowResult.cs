@@ -21,13 +21,12 @@ internal sealed record GeneralSatWorkflowResult(
 {
     /// <summary>
     /// Any one request, tracking row or package in a review state makes the whole result need
-    /// review. Tracking states from LimitExceeded5005 upward are matched by enum order, so a new
+    /// review. Tracking states from Rejected upward are matched by enum order, so a new
     /// state declared after it is counted as review as well.
     /// </summary>
     internal bool HasReview =>
         Requests.Any(r => r.State is GeneralSatRequestState.Rejected305 or
-            GeneralSatRequestState.ResponseWithoutTracking or GeneralSatRequestState.Damaged or
-            GeneralSatRequestState.ResponseWithoutTracking)
+            GeneralSatRequestState.ResponseWithoutTracking or GeneralSatRequestState.Damaged)
         || Tracking.Any(r => r.State is GeneralSatTrackingState.Rejected or
             GeneralSatTrackingState.Error ||
             r.State is >= GeneralSatTrackingState.Rejected)
@@ -40,8 +39,7 @@ internal sealed record GeneralSatWorkflowResult(
     /// </summary>
     private IEnumerable<string> ReviewKeys =>
         Requests.Where(r => r.State is GeneralSatRequestState.Rejected305 or
-                GeneralSatRequestState.ResponseWithoutTracking or GeneralSatRequestState.Damaged or
-                GeneralSatRequestState.ResponseWithoutTracking)
+                GeneralSatRequestState.ResponseWithoutTracking or GeneralSatRequestState.Damaged)
             .Select(r => r.CriteriaHash)
         .Concat(Tracking.Where(r => r.State is GeneralSatTrackingState.Rejected or
                 GeneralSatTrackingState.Error ||
