@@ -229,10 +229,10 @@ namespace ControlCfdiFiscal
                 lastProgress=progress;
                 // A 305 rejection needs recovery when it is on an XML request, or when it is on a
                 // metadata request and the XML is already finished.
-                recoveryRequired=progress.Requests.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.Rejected305 && (p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml || progress.XmlLocallyFinished));
+                recoveryRequired=progress.Requests.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.Rejected305 && (p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi || progress.XmlLocallyFinished));
                 // Only an XML request with response code 5002 and no tracking can be retried
                 // without the e-signature.
-                confirmedResponseRetryAvailable=progress.Requests.Any(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml&&p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.ResponseWithoutTracking&&p.ResponseCode=="5002");
+                confirmedResponseRetryAvailable=progress.Requests.Any(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi&&p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.ResponseWithoutTracking&&p.ResponseCode=="5002");
                 canSaveAvailable=ControlCfdiFiscal.Services.GeneralSatExcelCoordinator.Availability(progress.Requests,progress.Tracking,progress.Packages).CanExport;
                 missingLegacyMetadata=store.NeedsMetadataExtension(job.Id);
                 // Callers that have already written their own status pass false, so the text they
@@ -302,8 +302,8 @@ namespace ControlCfdiFiscal
             // again on the next refresh.
             lastProgress=observed;localXmlCount=count;noticeStamp=count.Xml==null?null:ControlCfdiFiscal.Services.SatLocalXmlCounter.Stamp(observed);
             canSaveAvailable=ControlCfdiFiscal.Services.GeneralSatExcelCoordinator.Availability(observed.Requests,observed.Tracking,observed.Packages).CanExport;
-            recoveryRequired=observed.Requests.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.Rejected305 && (p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml || observed.XmlLocallyFinished));
-            confirmedResponseRetryAvailable=observed.Requests.Any(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml&&p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.ResponseWithoutTracking&&p.ResponseCode=="5002");
+            recoveryRequired=observed.Requests.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.Rejected305 && (p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi || observed.XmlLocallyFinished));
+            confirmedResponseRetryAvailable=observed.Requests.Any(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi&&p.State==ControlCfdiFiscal.Services.GeneralSatRequestState.ResponseWithoutTracking&&p.ResponseCode=="5002");
             // The receipt is restored only after lastProgress holds the freshly read state,
             // because RestoreDeliveryAsync compares its stamp against lastProgress.
             await RestoreDeliveryAsync(observed);
@@ -340,6 +340,57 @@ namespace ControlCfdiFiscal
             // count allows it, and only if the current stamp has no complete delivery yet.
             if(!automaticReady||closing||locked||stopping||saveRequested||routingStart||(busy&&!networkActive)||lastProgress is null||!ControlCfdiFiscal.Services.SatXmlDeliverySession.CanOffer(lastProgress,localXmlCount)||(deliveryComplete&&deliveredSource==ControlCfdiFiscal.Services.SatLocalXmlCounter.Stamp(lastProgress)))return;
             deliveryTask=SaveAvailableAsync(true);
+        }
+        /// <summary>
+        /// Publishes a stable snapshot of the XML already saved into the chosen folder, verifies
+        /// it and remembers it as the delivery of that exact progress stamp. The network follow-up
+        /// may keep running meanwhile; both take the same local work gate.
+        /// </summary>
+        async Task SaveAvailableAsync(bool automatic=false)
+        {
+            if(lastProgress is null||closing||locked||saveRequested)return;
+            var source=ControlCfdiFiscal.Services.SatLocalXmlCounter.Stamp(lastProgress);
+            if(!deliverySession.TryBegin(source,automatic))return;
+            saveRequested=true;Update();
+            var owned=new CancellationTokenSource();deliveryCancellation=owned;
+            try
+            {
+                var selection=localRuntime.ChooseOutput(this,job);
+                if(selection is null){status.Text="Entrega no iniciada; los paquetes y XML se conservan.";return;}
+                using var intent=localRuntime.AcquireIntent(store,job.Id);
+                ControlCfdiFiscal.Services.SatXmlPublicationSnapshot snapshot;ControlCfdiFiscal.Services.OrganizedOutputResult result;
+                await localWorkGate.WaitAsync(owned.Token);
+                try
+                {
+                    snapshot=await Task.Run(()=>localRuntime.Capture(store,job,owned.Token),owned.Token);
+                    result=await Task.Run(()=>localRuntime.PublishSnapshot(store,snapshot,selection,owned.Token),owned.Token);
+                }
+                finally{localWorkGate.Release();}
+                LastPublication=result;LastOutputFolder=result.Root;LastExcelPath=result.FirstExcel;
+                bool verified=await Task.Run(()=>localRuntime.VerifyResult(result,selection));
+                // A delivery counts as complete only when it verifies, the snapshot was complete
+                // and the publication needs no review.
+                var receipt=new ControlCfdiFiscal.Services.SatLocalDeliveryReceipt(snapshot.Source??source,result.Root,result.FirstExcel,
+                    result.RecoveryPath,result.AvailableXml,verified&&snapshot.Complete&&!result.NeedsReview,selection.Pdf);
+                if(verified){deliverySession.Remember(receipt);ApplyReceipt(receipt);}
+                deliveryStatus=verified
+                    ?$"Entrega local comprobada: {result.AvailableXml} XML en {result.Root}."
+                    :"La entrega se guardó, pero no se pudo comprobar; revisa la carpeta antes de usarla.";
+                status.Text=deliveryStatus;outcome.Text=OutcomeTitle(snapshot.State,result);
+                Trace("DELIVERY",verified?null:"UNVERIFIED",result.AvailableXml,receipt.Complete);
+            }
+            catch(OperationCanceledException){if(!closing)status.Text="Entrega detenida; los paquetes y XML se conservan.";}
+            catch(Exception ex) when(ex is IOException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+            {
+                if(!closing)status.Text="No se completó la entrega local: "+ex.Message+" Los paquetes se conservan.";
+                Trace("DELIVERY",ex.GetType().Name);
+            }
+            finally
+            {
+                deliverySession.End();saveRequested=false;
+                if(ReferenceEquals(deliveryCancellation,owned))deliveryCancellation=null;owned.Dispose();
+                if(!closing)Update();
+            }
         }
         void ObserveWorkflowProgress(ControlCfdiFiscal.Services.GeneralSatWorkflowResult progress)
         {
@@ -747,13 +798,13 @@ namespace ControlCfdiFiscal
             // A finished job without any saved XML package is either zero CFDI (nothing saved at
             // all) or metadata only. Neither case is reported as a finished XML delivery.
             if(r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.LocallyFinished)
-                return !r.Packages.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved&&p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml)
+                return !r.Packages.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved&&p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi)
                     ?!r.Packages.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved)
                         ?"SAT informó cero CFDI en las consultas de este trabajo"
                         :"Sólo hay paquetes de metadata; revisa el inventario antes de concluir sobre XML"
                     :publication is null?"Paquetes descargados; entrega local pendiente"
                     :!publication.NeedsReview?"Descarga terminada; XML y Excel guardados":"Descarga terminada; salida con pendientes de revisión";
-            return r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.Waiting&&r.XmlLocallyFinished?"Consultas XML terminadas; metadata aún pendiente o por revisar":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.Waiting?!r.Packages.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved&&p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml)?"SAT sigue procesando las consultas":"SAT sigue procesando; hay XML parciales disponibles":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.RequiresReview?"El trabajo requiere revisión antes de continuar":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.RequiresAccess?"Acceso al SAT pendiente de revisión":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.InUse?"Otra operación usa este trabajo":"Hay consultas pendientes; el trabajo se conserva";
+            return r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.Waiting&&r.XmlLocallyFinished?"Consultas XML terminadas; metadata aún pendiente o por revisar":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.Waiting?!r.Packages.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved&&p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi)?"SAT sigue procesando las consultas":"SAT sigue procesando; hay XML parciales disponibles":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.RequiresReview?"El trabajo requiere revisión antes de continuar":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.RequiresAccess?"Acceso al SAT pendiente de revisión":r.State==ControlCfdiFiscal.Services.GeneralSatWorkflowState.InUse?"Otra operación usa este trabajo":"Hay consultas pendientes; el trabajo se conserva";
         }
         internal static string Describe(ControlCfdiFiscal.Services.GeneralSatWorkflowResult r)
         {
@@ -762,7 +813,7 @@ namespace ControlCfdiFiscal
                 ControlCfdiFiscal.Services.GeneralSatWorkflowState.LocallyFinished=>
                     !r.Packages.Any(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved)
                     ?"El SAT informó cero CFDI en las consultas de este trabajo. No hay paquetes ni XML descargados; revisa RFC y periodo."
-                    :$"Paquetes XML guardados: {r.Packages.Count(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved && p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml)}; "
+                    :$"Paquetes XML guardados: {r.Packages.Count(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved && p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi)}; "
                     +$"paquetes metadata guardados: {r.Packages.Count(p=>p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved && p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Metadata)}. "
                     +"Revisa la publicación XML y cobertura del inventario; esto no acredita integridad fiscal total.",
                 ControlCfdiFiscal.Services.GeneralSatWorkflowState.Waiting=>DescribeWaiting(r),
@@ -794,9 +845,9 @@ namespace ControlCfdiFiscal
         }
         static string DescribeWaiting(ControlCfdiFiscal.Services.GeneralSatWorkflowResult r)
         {
-            int xml=r.Packages.Count(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml&&p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved);
+            int xml=r.Packages.Count(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi&&p.State==ControlCfdiFiscal.Services.GeneralSatPackageState.Saved);
             // Unconfirmed tracking counts as waiting together with pending tracking.
-            int pending=r.Tracking.Count(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Xml && p.State is ControlCfdiFiscal.Services.GeneralSatTrackingState.Pending or ControlCfdiFiscal.Services.GeneralSatTrackingState.Unconfirmed);
+            int pending=r.Tracking.Count(p=>p.Content==ControlCfdiFiscal.Core.SatDownloadContent.Cfdi && p.State is ControlCfdiFiscal.Services.GeneralSatTrackingState.Waiting or ControlCfdiFiscal.Services.GeneralSatTrackingState.RetryLater);
             return $"Paquetes XML guardados: {xml}." + $"\nConsultas XML en espera: {pending}." +
                 $"\nPróxima consulta: {r.NextCheckUtc?.ToLocalTime():dd/MM/yyyy HH:mm:ss}. El seguimiento continúa mientras esta sesión esté abierta.\n" +
                 (xml>0?"Puedes guardar los XML locales con Guardar XML disponibles y generar Excel. El botón detiene y espera el seguimiento antes de publicar. Conserva el mismo trabajo para continuar los pendientes.":"Puedes detener y continuar después desde el mismo trabajo; no necesitas crear otra solicitud.");

@@ -56,7 +56,7 @@ internal sealed class ExperimentalSubmissionSession : IDisposable
             ObjectDisposedException.ThrowIf(closed, this);
             // Consent only moves WriteBlocked to Ready. A repeated call, or a call after an
             // attempt has started, throws.
-            if (state != SubmissionSessionState.WriteBlocked)
+            if (state != SubmissionSessionState.AwaitingConsent)
                 throw new InvalidOperationException("El consentimiento sólo se admite antes del intento.");
             state = SubmissionSessionState.Ready;
         }
@@ -116,17 +116,17 @@ internal sealed class ExperimentalSubmissionSession : IDisposable
                 {
                     linked.Token.ThrowIfCancellationRequested();
                     ObjectDisposedException.ThrowIf(closed, this);
-                    // No reservation means the request never left, so the state is
-                    // WithoutConfirmation. Otherwise a failure or missing value gives Failed,
-                    // verification data gives Submitted, and anything else gives
-                    // TraceFieldsMissing.
+                    // No reservation means the request never left, so the state is NotSent.
+                    // Otherwise a failure or missing value gives WithoutConfirmation,
+                    // verification data gives ReceiptAvailable, and anything else gives
+                    // ResponseWithoutTracking.
                     state = reserved == 0
-                        ? SubmissionSessionState.WithoutConfirmation
+                        ? SubmissionSessionState.NotSent
                         : outcome.Failure is not null || outcome.Value is null
-                        ? SubmissionSessionState.Failed
+                        ? SubmissionSessionState.WithoutConfirmation
                         : outcome.Value.Verification is not null
-                        ? SubmissionSessionState.Submitted
-                        : SubmissionSessionState.TraceFieldsMissing;
+                        ? SubmissionSessionState.ReceiptAvailable
+                        : SubmissionSessionState.ResponseWithoutTracking;
                     return outcome;
                 }
             }

@@ -41,7 +41,7 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         // inclusive at both ends, contains the metadata issue date. With no metadata, no scope
         // matches.
         var exact = scopes.Where(s =>
-            s.Content == SatDownloadContent.Xml
+            s.Content == SatDownloadContent.Cfdi
             && s.Direction == direction
             && latest is not null
             && latest.Document.IssuedAt >= s.From
@@ -49,18 +49,18 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         // A folio scope is found by UUID alone, whatever its direction or dates, and it takes
         // priority over a chunked scope.
         var folioScope = scopes.FirstOrDefault(s =>
-            s.Content == SatDownloadContent.Xml && s.Folio == match.Uuid);
+            s.Content == SatDownloadContent.Cfdi && s.Folio == match.Uuid);
         var chunked = exact.FirstOrDefault(s => s.Folio is null);
         var scope = folioScope ?? chunked;
         var status = latest?.Document.Status;
         // Cancellation applies only to received documents. A cancellation date alone counts as
         // cancelled even when the status text is something else.
-        var cancelled = direction == SatDownloadDirection.Received
+        var cancelled = direction == SatDownloadDirection.Recibidos
             && (latest?.Document.CancelledAt is not null
                 || status is "0" or "Cancelado");
         // Any received status other than "1" or "Vigente" counts, including a null status when
         // there is no metadata, so an unknown state blocks a folio request.
-        var currentReceived = direction == SatDownloadDirection.Received
+        var currentReceived = direction == SatDownloadDirection.Recibidos
             && status is not ("1" or "Vigente");
         // These branches are exclusive, so each uncovered UUID gets a single explanation of why
         // its XML is absent, checked in priority order.
@@ -160,7 +160,7 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         return batch.ForExcel().Documents
             .SingleOrDefault(x => x.Document.Uuid.Equals(
                     uuid, StringComparison.OrdinalIgnoreCase)
-                && (direction == SatDownloadDirection.Issued
+                && (direction == SatDownloadDirection.Emitidos
                     ? x.Document.IssuerRfc : x.Document.ReceiverRfc) == rfc)
             ?? throw new InvalidOperationException(
                 "No hay XML aceptado de este UUID y sentido.");
@@ -231,7 +231,7 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
                 GeneralSatTrackingState.Waiting or GeneralSatTrackingState.RetryLater => "SAT en proceso",
                 GeneralSatTrackingState.ReadyToCheck => "Folio por verificar",
                 GeneralSatTrackingState.AwaitingReceipt =>
-                    submissions.Read(query).State == SatSubmissionState.Unsent
+                    submissions.Read(query).State == GeneralSatRequestState.NotAttempted
                         ? "Preparada sin enviar" : "Solicitud incierta o sin folio",
                 _ => "Revisión requerida"
             };
@@ -355,5 +355,40 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         var recovery = SatDownloadQuery.ForFolio(
             requester, item.Uuid, item.MetadataIssuedAt.Value, direction);
         return store.AddRecoveryQuery(jobId, recovery, item.MetadataSha256);
+    }
+
+    /// <summary>
+    /// Reads every entry of a saved metadata package into observations dated by the verification
+    /// that listed the package. A package that cannot be read adds a warning and nothing else.
+    /// </summary>
+    private static void ReadMetadataPackage(SatDownloadQuery query, string id, SatVerificationHistory history,
+        GeneralSatPackageCoordinator packages, List<SatMetadataObservation> metadata, List<string> warnings,
+        CancellationToken cancellation)
+    {
+        byte[]? archive = null;
+        try
+        {
+            archive = packages.ReadVerifiedArchive(query, history, id);
+            var verified = history.Attempts.Last(a => a.Response?.PackageIds.Contains(id, StringComparer.Ordinal) == true).CompletedUtc;
+            using var source = new MemoryStream(archive, writable: false);
+            using var zip = new ZipArchive(source, ZipArchiveMode.Read);
+            foreach (var entry in zip.Entries.Where(e => !e.FullName.EndsWith('/')))
+            {
+                cancellation.ThrowIfCancellationRequested();
+                var content = new byte[checked((int)entry.Length)];
+                try
+                {
+                    using (var stream = entry.Open()) stream.ReadExactly(content);
+                    metadata.AddRange(SatMetadataReader.Read(content, query, id + " :: " + entry.FullName, verified, cancellation));
+                }
+                finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(content); }
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
+            or InvalidOperationException or System.Security.Cryptography.CryptographicException)
+        {
+            warnings.Add($"{query.Direction} metadata {query.Interval.Start:yyyy-MM-dd}: paquete no legible; se conserva para revisión.");
+        }
+        finally { if (archive is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(archive); }
     }
 }

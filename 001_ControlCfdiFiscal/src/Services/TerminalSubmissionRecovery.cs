@@ -55,7 +55,7 @@ internal static class TerminalSubmissionRecovery
     {
         // Manual retry is only allowed for a primary query: XML content, active state and no
         // folio.
-        if (query.Content != SatDownloadContent.Xml || query.State != SatRequestedDocumentState.Active
+        if (query.Content != SatDownloadContent.Cfdi || query.State != SatRequestedDocumentState.Vigente
             || query.Folio is not null)
         {
             throw new InvalidOperationException(
@@ -245,7 +245,7 @@ internal static class TerminalSubmissionRecovery
         if (memory is not null)
         {
             token.ThrowIfCancellationRequested();
-            memory.Put(basis + ".recovery-" + next.ToString("0000"), marker, overwrite: false);
+            memory.Put(basis + ".recovery-" + next.ToString("0000"), marker, replace: false);
             // The history is resolved again so the new marker is reflected before returning.
             SubmissionAttemptHistory.Resolve(basis, candidate.Query);
             return true;
