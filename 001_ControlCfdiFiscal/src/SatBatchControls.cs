@@ -155,6 +155,8 @@ internal sealed class SatBatchRow : INotifyPropertyChanged, IDisposable
         ? "Detalles del resultado; no necesitas habilitar e.firma para leerlos. " + Progress?.ReviewReason
         : null;
     internal bool PublicationPending => Progress?.PublicationPending == true;
+    /// <summary>Rows that take part in the next Start: ready, with access open now.</summary>
+    internal bool IsRequested => ReadyToRun;
     internal bool LocalComplete => Progress?.LocalComplete == true;
     internal bool Validating => validating;
     internal bool CanEditPassword => editingAllowed && (NetworkEligible || RequiresStartDecision || RecoveryRequired)
@@ -347,8 +349,8 @@ internal sealed class SatBatchRow : INotifyPropertyChanged, IDisposable
             ? "Folios conservados. Seguimiento detenido; habilita e.firma y continúa este lote."
             : SatConnectedWindow.Describe(result);
         Apply(SatBatchPresentation.Observe(new GeneralSatBatchProgress(
-            Rfc, localComplete ? GeneralSatBatchState.XmlFinished
-                : waiting ? GeneralSatBatchState.NeedsAttention : GeneralSatBatchState.Running,
+            Rfc, localComplete ? GeneralSatBatchState.Publishing
+                : waiting ? GeneralSatBatchState.NeedsAttention : GeneralSatBatchState.Waiting,
             result.Tracking.Select(t => t.Checks).DefaultIfEmpty().Max(), result.NextCheckUtc, message)
         {
             Rejected305Count = result.Requests.Count(r => r.State == GeneralSatRequestState.Rejected305),

@@ -82,7 +82,7 @@ sealed partial class SatBatchWindow : Window {
         // execution. Any other credential edit discards the prepared job and resets every row.
         bool recoveryCredential=row.RecoveryRequired&&prepared!=null&&SatExecutionMemory.Find(prepared.JobFolder)!=null;
         if(!recoveryCredential)ReleasePreviousExecution();
-        row.Replace(dialog.Result,keepPassword:false,credentialReentered:dialog.Result.HasPassword);
+        row.Replace(dialog.Result,requireValidation:false,locallyValidated:dialog.Result.HasPassword);
         if(recoveryCredential)RefreshLocal(row);
         InvalidateConsent();
     }

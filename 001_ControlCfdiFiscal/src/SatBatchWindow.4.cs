@@ -241,7 +241,7 @@ internal sealed partial class SatBatchWindow : Window
                     row.Apply(SatBatchPresentation.Observe(current, result) with
                     {
                         State = stillPartial || review
-                            ? GeneralSatBatchState.NeedsReview
+                            ? GeneralSatBatchState.NeedsAttention
                             : GeneralSatBatchState.Finished,
                         Message = review
                             ? "Archivos locales incompletos: " + issue

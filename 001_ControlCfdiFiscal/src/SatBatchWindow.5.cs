@@ -132,8 +132,8 @@ internal sealed partial class SatBatchWindow : Window
                 : blockedByPausedNext ? "Folios conservados. Seguimiento detenido; habilita e.firma y continúa este lote."
                 : SatConnectedWindow.Describe(progress);
             var batch = SatBatchPresentation.Observe(new GeneralSatBatchProgress(rfc,
-                localComplete ? GeneralSatBatchState.LocalComplete
-                : blockedByPausedNext ? GeneralSatBatchState.CredentialMissing
+                localComplete ? GeneralSatBatchState.Publishing
+                : blockedByPausedNext ? GeneralSatBatchState.NeedsAttention
                 : GeneralSatBatchState.NeedsAttention,
                 progress.Tracking.Select(t => t.Checks).DefaultIfEmpty().Max(), progress.NextCheckUtc, text, null)
             {
@@ -281,7 +281,7 @@ internal sealed partial class SatBatchWindow : Window
                 // credentials when idle; consent is revoked in both cases.
                 locked = true;
                 if (busy) RequestStop(e.Reason == SessionSwitchReason.SessionLock
-                    ? SatBatchStopReason.LockStop : SatBatchStopReason.SessionStop);
+                    ? SatBatchStopReason.WindowsLocked : SatBatchStopReason.WindowsLoggedOff);
                 else ClearSessionCredentials();
                 InvalidateConsent();
             });

@@ -27,13 +27,13 @@ sealed partial class SatBatchWindow : Window
     /// While a batch runs, the first close is cancelled and turned into a stop request; the window
     /// closes later, once busy is cleared.
     /// </summary>
-    private void Closing(object? a,CancelEventArgs e)
+    private void WindowClosing(object? a,CancelEventArgs e)
     {
         if(!busy)return;
         e.Cancel=true;closing=true;RequestStop(SatBatchStopReason.WindowClosed);
         status.Text="Deteniendo y conservando el lote…";
     }
-    private void Closed(object? a,EventArgs b)
+    private void WindowClosed(object? a,EventArgs b)
     {
         // Releases the saved execution state for this job folder, only when a batch was prepared.
         if(prepared!=null)SatExecutionMemory.Find(prepared.JobFolder)?.Dispose();

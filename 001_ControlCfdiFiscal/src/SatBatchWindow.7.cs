@@ -11,7 +11,7 @@ namespace ControlCfdiFiscal;
 
 internal sealed partial class SatBatchWindow : Window
 {
-    private async void StartAsync(object? sender, RoutedEventArgs? e)
+    private async Task StartAsync(object? sender = null, RoutedEventArgs? e = null)
     {
         // Re-entry guard: the handler is async void, so a second click during the awaits below
         // would start a parallel run; startingExecution is reset only by the outer finally.
@@ -60,7 +60,7 @@ internal sealed partial class SatBatchWindow : Window
             status.Text = "Preparando y guardando el lote localmente…";
             var rejected = false;
             var phaseMeasurementFailed = false;
-            LedgerSnapshot? phaseLedger = null;
+            IDisposable? phaseLedger = null;
             var terminalReason = SatBatchStopReason.LocalFailure;
             var fase10Trace = new SatBatchSessionTrace(runtime.JobFolder, runtime.UtcNow);
             runtime.Metrics.Clear();
@@ -105,12 +105,12 @@ internal sealed partial class SatBatchWindow : Window
                 var jobStore = new GeneralSatJobStore(snapshot.JobFolder);
                 var resumeCommits = new List<(string JobId, UnconfirmedRetryDecision Decision)>();
                 var uncertain = new List<(string Rfc, UnconfirmedRetryCandidate Candidate)>();
-                // Entries using ServiceFielCredential are skipped when looking for unconfirmed
-                // retries.
-                foreach(var entry in snapshot.Entries.Where(entry => entry.Credential.Auth is not ServiceFielCredential))
+                // Every entry's submissions without receipt are listed before anything is sent, so
+                // the user decides on all of them at once.
+                foreach(var entry in snapshot.Entries)
                 {
-                    var found = await Task.Run(() => UnconfirmedRetryClassifier.Classify(jobStore.Open(entry.JobId), entry.Credential, snapshot.Range, snapshot.ObservedPeriods, snapshot.RequestedType, snapshot.CoverageSplits, snapshot.UserSplitLimits), token);
-                    token.ThrowIfCancellationRequested(); uncertain.AddRange(found.Select(c => (entry.Credential.Rfc, c)));
+                    var found = await Task.Run(() => runtime.UnconfirmedCandidates(jobStore, entry.JobId), token);
+                    token.ThrowIfCancellationRequested(); uncertain.AddRange(found.Select(c => (entry.Rfc, c)));
                 }
                 if(uncertain.Count>0)
                 {
@@ -153,12 +153,87 @@ internal sealed partial class SatBatchWindow : Window
                 status.Text = SatBatchCompletion.Describe(rows.Select(r=>r.Progress).Where(p=>p!=null).Cast<GeneralSatBatchProgress>().ToArray(),rows.Count);
                 // The stop reason is picked by priority: completion, then publication issues,
                 // expiry, remote block, uncertain, and otherwise partial.
-                terminalReason = rows.All(r=>r.Finished)?SatBatchStopReason.Completed:publicationOutcomes.Values.Any(o=>o.Issue!=null)?SatBatchStopReason.PublicationNeedsAttention:rows.Any(r=>r.Progress?.State==GeneralSatBatchState.Expired)?SatBatchStopReason.SatDeadline:rows.Any(r=>r.Progress?.State==GeneralSatBatchState.Blocked)?SatBatchStopReason.RemoteBlock:rows.Any(r=>r.Progress?.State==GeneralSatBatchState.Uncertain)?SatBatchStopReason.Unresolved:SatBatchStopReason.Partial;
+                // Local steps of this Start. They capture its snapshot, store and queue, so a later
+                // Start never receives the reports of an earlier one.
+                async Task<GeneralSatBatchStep> RunNextAsync(string rfc, CancellationToken cycleToken)
+                {
+                    var entry = snapshot.Entries.Single(e => e.Rfc == rfc);
+                    GeneralSatWorkflowResult result;
+                    // The delivery lock keeps the local publication of this job out of the cycle.
+                    using (await SatXmlDeliverySession.For(jobStore.Root, entry.JobId).AcquireWorkAsync(cycleToken))
+                    using (var credential = runtime.OpenCredential(credentialsByRfc[rfc]))
+                    using (runtime.Metrics.Measure("Ciclo SAT"))
+                        result = await runtime.RunCycleAsync(jobStore, entry.JobId, credential, cycleToken);
+                    _ = Dispatcher.BeginInvoke(() => lastOperationUtc = runtime.UtcNow);
+                    var availability = runtime.ReadAvailability(jobStore, entry.JobId);
+                    var queued = false;
+                    if(SatXmlDeliverySession.CanAutoPublishBatch(result, availability))
+                    {
+                        // A stamp already published is refused by the queue; it still counts as
+                        // queued until its outcome has arrived.
+                        var stamp = SatPublicationQueue.Stamp(result, availability);
+                        publicationStamps[entry.JobId] = stamp;
+                        queued = publicationQueue!.Enqueue(new SatPublicationWork(rfc, entry.JobId, stamp, result.XmlLocallyFinished, result.PendingQueries, result.ReviewQueries)
+                            { XmlComplete = result.XmlLocallyFinished, PendingMetadataQueries = result.PendingMetadataQueries, ReviewMetadataQueries = result.ReviewMetadataQueries })
+                            || !publicationOutcomes.TryGetValue(entry.JobId, out var published) || published.Work.Stamp != stamp;
+                    }
+                    return new GeneralSatBatchStep(result) { PublicationQueued = queued, PartialFilesAvailable = availability.CanExport };
+                }
+                async Task<SatPublicationOutcome> PublishAsync(SatPublicationWork work, CancellationToken publishToken)
+                {
+                    using var deliveryLock = await SatXmlDeliverySession.For(jobStore.Root, work.Job).AcquireWorkAsync(publishToken);
+                    try
+                    {
+                        OrganizedOutputResult output;
+                        using (runtime.Metrics.Measure("Publicación local"))
+                            output = runtime.Publish(jobStore, work.Job, snapshot.OutputFolder, publishToken, pdf);
+                        var availability = runtime.ReadAvailability(jobStore, work.Job);
+                        // Same rules as the manual publication: a confirmed zero report is no
+                        // issue, and only a verified recovery with an Excel per delivery counts.
+                        bool review = output.NeedsReview && !GeneralSatBatchOutput.ConfirmedZeroReport(availability, output);
+                        bool verified = output.RecoveryPath is not null && output.Deliveries.Count > 0 &&
+                            output.Deliveries.All(d => d.ExcelPath is not null) &&
+                            runtime.PublicationVerified(new GeneralSatBatchPublication(work.Rfc, output.RecoveryPath), work.Rfc);
+                        return new SatPublicationOutcome(work, output, review ? GeneralSatBatchOutput.Issue(output) : verified ? null : GeneralSatBatchOutput.EvidenceIssue)
+                            { EvidenceVerified = verified };
+                    }
+                    catch(Exception exception) when (exception is InvalidDataException or IOException or UnauthorizedAccessException or InvalidOperationException
+                        or ArgumentException or System.Security.Cryptography.CryptographicException or System.Security.SecurityException)
+                    {
+                        return new SatPublicationOutcome(work, null, ImporterFailure.Describe(exception));
+                    }
+                }
+                Task PublicationReady(SatPublicationOutcome outcome)
+                {
+                    publicationOutcomes[outcome.Work.Job] = outcome;
+                    return Dispatcher.InvokeAsync(() =>
+                    {
+                        if(outcome.Result is not null) PreloadOutputs.Add(outcome.Result);
+                        if(acceptPhaseReports && networkProgress.TryGetValue(outcome.Work.Rfc, out var current))
+                            rows.Single(r => r.Rfc == outcome.Work.Rfc).Apply(PublishProgress(current), true);
+                    }).Task;
+                }
+                void ApplyPublication(GeneralSatBatchProgress progress)
+                {
+                    if(!acceptPhaseReports) return;
+                    networkProgress[progress.Rfc] = progress;
+                    activePhaseText = progress.State == GeneralSatBatchState.Connecting ? "Consultando al SAT" : "Esperando al SAT";
+                    rows.Single(r => r.Rfc == progress.Rfc).Apply(PublishProgress(progress), true);
+                }
+                // A newer stamp than the one published means another publication of the RFC is
+                // still queued.
+                GeneralSatBatchProgress PublishProgress(GeneralSatBatchProgress progress)
+                {
+                    var job = snapshot.Entries.Single(e => e.Rfc == progress.Rfc).JobId;
+                    if(!publicationOutcomes.TryGetValue(job, out var outcome)) return SatXmlDeliverySession.MergeBatch(progress);
+                    return SatXmlDeliverySession.MergeBatch(progress, outcome, publicationStamps.TryGetValue(job, out var stamp) && stamp != outcome.Work.Stamp);
+                }
+                terminalReason = rows.All(r=>r.Finished)?SatBatchStopReason.Completed:publicationOutcomes.Values.Any(o=>o.Issue!=null)?SatBatchStopReason.PublicationFailed:rows.Any(r=>r.Progress?.State==GeneralSatBatchState.Expired)?SatBatchStopReason.AccessExpired:rows.Any(r=>r.Progress?.State==GeneralSatBatchState.Blocked)?SatBatchStopReason.AccessRequired:rows.Any(r=>r.Progress?.State==GeneralSatBatchState.Uncertain)?SatBatchStopReason.PendingReview:SatBatchStopReason.FollowUpLimit;
             }
             catch(SatBatchScopeChangedException ex){rejected=true;phaseMeasurementFailed=true;terminalReason=SatBatchStopReason.ScopeChanged;status.Text="Proceso finalizado\nDetalles por RFC\n"+ex.Message;}
-            catch(OperationCanceledException){rejected=true;terminalReason=requestedStopReason ?? (DateTimeOffset.UtcNow>=soft?SatBatchStopReason.SatDeadline:SatBatchStopReason.UserCancellation);status.Text=SatBatchCompletion.Stopped(terminalReason);}
+            catch(OperationCanceledException){rejected=true;terminalReason=requestedStopReason ?? (DateTimeOffset.UtcNow>=soft?SatBatchStopReason.AccessExpired:SatBatchStopReason.OperationCancelled);status.Text=SatBatchCompletion.Stopped(terminalReason);}
             catch(ArgumentException ex){rejected=true;terminalReason=SatBatchStopReason.PreparationRejected;status.Text="Proceso finalizado\nDetalles por RFC\nNo se pudo iniciar: "+ex.Message;}
-            catch(Exception ex){rejected=true;terminalReason=publicationQueue?.Failure!=null?SatBatchStopReason.PublicationNeedsAttention:SatBatchStopReason.LocalFailure;status.Text="Proceso finalizado\nDetalles por RFC\nNo se pudo completar el proceso: "+ImporterFailure.Describe(ex)+" Los archivos ya guardados se conservan.";}
+            catch(Exception ex){rejected=true;terminalReason=publicationQueue?.Failure!=null?SatBatchStopReason.PublicationFailed:SatBatchStopReason.LocalFailure;status.Text="Proceso finalizado\nDetalles por RFC\nNo se pudo completar el proceso: "+ImporterFailure.Describe(ex)+" Los archivos ya guardados se conservan.";}
             finally
             {
                 // A cancellation may arrive while the exporter is outside the batch phase,
@@ -169,7 +244,7 @@ internal sealed partial class SatBatchWindow : Window
                 }
                 acceptPhaseReports = false;
                 // An entry with no recorded outcome counts as not done and needing attention.
-                var outcomes = (prepared?.Entries??Array.Empty<GeneralSatBatchEntry>()).Select(entry=>{var done=publicationOutcomes.TryGetValue(entry.JobId,out var o);return new SatBatchJobOutcome(entry.JobIdentifier,done,done&&o.Issue==null,done?o.Issue:null,!done||o.Issue!=null);}).ToArray();
+                var outcomes = (prepared?.Entries??Array.Empty<GeneralSatBatchEntry>()).Select(entry=>{var done=publicationOutcomes.TryGetValue(entry.JobId,out var o);var p=rows.FirstOrDefault(r=>r.Rfc==entry.Rfc)?.Progress;return new SatBatchJobOutcome(entry.JobId,p?.State,p?.XmlComplete==true,p?.PendingQueries??0,p?.ReviewQueries??0,p?.PendingMetadataQueries??0,p?.ReviewMetadataQueries??0,done&&o!.Issue==null&&o.EvidenceVerified,!done?p?.StopReason:o!.Issue!=null?SatBatchStopReason.PublicationFailed:null);}).ToArray();
                 // An explicit stop request overrides the reason derived from the results.
                 fase10Trace.Complete(requestedStopReason ?? terminalReason, runtime.UtcNow, outcomes);
                 phaseLedger?.Dispose();
@@ -195,5 +270,73 @@ internal sealed partial class SatBatchWindow : Window
             }
         }
         finally { startingExecution=false;Update(); }
+    }
+
+    /// <summary>
+    /// Applies one decision on a submission without receipt to the job of its RFC; the history is
+    /// kept and nothing is sent here.
+    /// </summary>
+    private bool CommitUnconfirmedResume(GeneralSatBatchSaved batch, GeneralSatJobStore store, UnconfirmedRetryDecision decision) =>
+        runtime.PrepareUnconfirmedRetry(store, batch.Entries.Single(e => e.Rfc == decision.Candidate.Query.RequesterRfc).JobId,
+            decision, cancellation?.Token ?? CancellationToken.None);
+
+    /// <summary>
+    /// Local preparation, after the user's confirmation, of a new attempt for submissions without
+    /// receipt and for confirmed responses that SAT left without a request to follow. Nothing is
+    /// sent; the user authorizes and continues the same prepared batch afterwards.
+    /// </summary>
+    private async Task RecoverTerminalAsync(SatBatchRow row)
+    {
+        if (prepared is null || busy) return;
+        var snapshot = prepared;
+        var entry = snapshot.Entries.Single(e => e.Rfc == row.Rfc);
+        var store = new GeneralSatJobStore(snapshot.JobFolder);
+        bool completed = false;
+        busy = true; networkSession = false; cancellation = new CancellationTokenSource(); Update();
+        status.Text = "Revisando envíos sin acuse y respuestas sin folio de " + row.Rfc + "; sin conexión SAT.";
+        try
+        {
+            var token = cancellation.Token;
+            var unconfirmed = await Task.Run(() => runtime.UnconfirmedCandidates(store, entry.JobId), token);
+            var confirmed = await Task.Run(() => runtime.ConfirmedResponseCandidates(store, entry.JobId), token);
+            var decisions = unconfirmed.Count == 0 ? Array.Empty<UnconfirmedRetryDecision>() : runtime.ConfirmUnconfirmedStart(this, unconfirmed);
+            token.ThrowIfCancellationRequested();
+            // A null answer is Cancel; confirmed responses are prepared only after their own Yes.
+            bool retryConfirmed = confirmed.Count > 0 && decisions is not null && MessageBox.Show(this,
+                "Preparar un nuevo intento para " + confirmed.Count + " respuesta(s) SAT sin folio utilizable de " + row.Rfc + ".\n" +
+                "Los intentos anteriores se conservan. Esta preparación es local; después tendrás que autorizar e iniciar la conexión.",
+                "Nuevo intento explícito", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+            if (decisions is null || decisions.Count == 0 && !retryConfirmed)
+            {
+                status.Text = "Sin cambios: no se preparó ningún intento. El historial se conserva.";
+                return;
+            }
+            foreach (var decision in decisions)
+                await Task.Run(() => runtime.PrepareUnconfirmedRetry(store, entry.JobId, decision, token), token);
+            if (retryConfirmed)
+                foreach (var candidate in confirmed)
+                    await Task.Run(() => runtime.PrepareConfirmedResponseRetry(store, entry.JobId, candidate, token), token);
+            // The next Start keeps this execution instead of preparing a new one.
+            recoveryContinuationRoot = snapshot.JobFolder;
+            completed = true;
+            status.Text = "Nuevo intento preparado localmente para " + row.Rfc + "; todavía no se envió al SAT. Revisa la lista, autoriza y pulsa Continuar.";
+        }
+        catch (OperationCanceledException)
+        {
+            status.Text = "Preparación detenida. Conserva el lote y revisa el estado de la fila antes de continuar.";
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException
+            or System.Security.Cryptography.CryptographicException or ArgumentException or UnauthorizedAccessException)
+        {
+            status.Text = "No se completó la preparación. " + ImporterFailure.Describe(ex) + " El historial se conserva.";
+        }
+        finally
+        {
+            cancellation.Dispose(); cancellation = null; busy = false; RefreshLocal(row);
+            if (!completed || locked || closing) ClearSessionCredentials();
+            else InvalidateConsent();
+            Tick();
+            if (closing) Close();
+        }
     }
 }

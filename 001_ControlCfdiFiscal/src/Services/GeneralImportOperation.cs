@@ -21,7 +21,7 @@ internal static class GeneralImportOperation
             cancellation.ThrowIfCancellationRequested();
             GeneralConversionResult result;
             using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                result = new GeneralExcelConverter().Convert(sources, stream, cancellation, progress, GeneralExcelFormat.Xlsx);
+                result = new GeneralExcelConverter().Convert(sources, stream, cancellation, progress, GeneralExcelFormat.Complete);
             // Checked after the stream is closed, so cancelling at this point still skips the
             // move.
             cancellation.ThrowIfCancellationRequested();

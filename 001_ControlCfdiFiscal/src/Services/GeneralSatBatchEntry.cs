@@ -5,6 +5,8 @@ namespace ControlCfdiFiscal.Services;
 internal sealed record GeneralSatBatchEntry(
     string Rfc, string JobId, string CertificatePath, string KeyPath)
 {
+    /// <summary>How this RFC resumes in the current run; kept for diagnostics, never saved.</summary>
+    internal string? Resume { get; init; }
     /// <summary>
     /// Replaces the record's generated text, which would print the ID, job and both certificate
     /// paths.

@@ -98,7 +98,7 @@ internal static class GeneralSatBatchStore
   foreach(var entry in batch.Entries)
   {
    SatDownloadQuery.ValidateRfc(entry.Rfc);var job=store.OpenPrimary(entry.JobId,true);
-   if(job.Queries[0].RequesterRfc!=entry.Rfc || job.Queries.Any(q=>q.Content!=SatDownloadContent.Metadata || q.Folio!=null))throw new InvalidDataException("Los trabajos del lote no corresponden a sus RFC o XML.");
+   if(job.Queries[0].RequesterRfc!=entry.Rfc || job.Queries.Any(q=>q.Content!=SatDownloadContent.Cfdi || q.Folio!=null))throw new InvalidDataException("Los trabajos del lote no corresponden a sus RFC o XML.");
    // Every job must match the first on requested dates, first-query start, last-query end and
    // calendar zone, so the whole batch covers one common period.
    if(first!=null&&(job.RequestedFrom!=first.RequestedFrom || job.RequestedThrough!=first.RequestedThrough || job.Queries[0].Interval.Start!=first.Queries[0].Interval.Start || job.Queries[^1].Interval.End!=first.Queries[^1].Interval.End || job.CalendarZone!=first.CalendarZone))

@@ -160,18 +160,18 @@ internal sealed class GeneralSatExcelCoordinator(
         // Only XML content enters availability. Metadata requests, checks and files are ignored in
         // every count.
         var requests = allRequests.Where(
-            r => r.Content == SatDownloadContent.Xml).ToArray();
+            r => r.Content == SatDownloadContent.Cfdi).ToArray();
         var checks = allChecks.Where(
-            r => r.Content == SatDownloadContent.Xml).ToArray();
+            r => r.Content == SatDownloadContent.Cfdi).ToArray();
         var files = allFiles.Where(
-            r => r.Content == SatDownloadContent.Xml).ToArray();
+            r => r.Content == SatDownloadContent.Cfdi).ToArray();
         return new SatExportAvailability(
             checks.Length,
             requests.Count(r =>
                 r.State == GeneralSatRequestState.NotAttempted),
-            checks.Count(r => r.State is GeneralSatTrackingState.Created
-                or GeneralSatTrackingState.Accepted
-                or GeneralSatTrackingState.Incomplete),
+            checks.Count(r => r.State is GeneralSatTrackingState.ReadyToCheck
+                or GeneralSatTrackingState.Waiting
+                or GeneralSatTrackingState.RetryLater),
             checks.Count(r =>
                 r.State == GeneralSatTrackingState.Empty),
             files.Count(r =>
@@ -208,7 +208,7 @@ internal sealed class GeneralSatExcelCoordinator(
     }
 
     internal (DocumentaryBatch Batch, GeneralDownloadCoverage Coverage)
-        LoadBatch(CancellationToken cancellation, Action<int>? progress)
+        LoadBatch(CancellationToken cancellation, Action<int>? progress = null)
     {
         var job = store.Open(jobId);
         var rows = new List<GeneralDownloadCoverageRow>();
@@ -225,7 +225,7 @@ internal sealed class GeneralSatExcelCoordinator(
             if (rows.Count >= 5_000)
                 throw new InvalidDataException("La cobertura supera 5,000 filas; reduce el periodo.");
             rows.Add(new(q.CriteriaHash, q.Direction.ToString(),
-                q.Content == SatDownloadContent.Xml ? "XML" : "Metadata",
+                q.Content == SatDownloadContent.Cfdi ? "XML" : "Metadata",
                 q.Interval.Start, q.Interval.End, id, state, detail));
         }
 
@@ -236,7 +236,7 @@ internal sealed class GeneralSatExcelCoordinator(
             // For issued queries the issuer must be the requester, and for received queries the
             // receiver must be. The comparison is ordinal, so the case of the RFC matters.
             if (!string.Equals(
-                q.Direction == SatDownloadDirection.Issued
+                q.Direction == SatDownloadDirection.Emitidos
                     ? d.IssuerRfc : d.ReceiverRfc,
                 q.RequesterRfc, StringComparison.Ordinal))
                 return "El RFC del XML no corresponde al sentido solicitado; " +
@@ -259,7 +259,7 @@ internal sealed class GeneralSatExcelCoordinator(
             foreach (var query in job.Queries)
             {
                 cancellation.ThrowIfCancellationRequested();
-                if (query.Content != SatDownloadContent.Xml) continue;
+                if (query.Content != SatDownloadContent.Cfdi) continue;
                 // If another operation holds the query, it is recorded as in use and skipped
                 // rather than waited on. The lease is released at the end of each loop pass.
                 using var lease = submissions.TryLease(query);
@@ -296,7 +296,7 @@ internal sealed class GeneralSatExcelCoordinator(
                             "no se incluyó.");
                         continue;
                     }
-                    if (query.Content == SatDownloadContent.Xml)
+                    if (query.Content == SatDownloadContent.Cfdi)
                         xmlFiles++;
                     var prefix = query.CriteriaHash + " / " + packageId;
                     byte[]? archive = null;

@@ -41,7 +41,7 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         // inclusive at both ends, contains the metadata issue date. With no metadata, no scope
         // matches.
         var exact = scopes.Where(s =>
-            s.Content == SatDownloadContent.Xml
+            s.Content == SatDownloadContent.Cfdi
             && s.Direction == direction
             && latest is not null
             && latest.Document.IssuedAt >= s.From
@@ -49,18 +49,18 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         // A folio scope is found by UUID alone, whatever its direction or dates, and it takes
         // priority over a chunked scope.
         var folioScope = scopes.FirstOrDefault(s =>
-            s.Content == SatDownloadContent.Xml && s.Folio == match.Uuid);
+            s.Content == SatDownloadContent.Cfdi && s.Folio == match.Uuid);
         var chunked = exact.FirstOrDefault(s => s.Folio is null);
         var scope = folioScope ?? chunked;
         var status = latest?.Document.Status;
         // Cancellation applies only to received documents. A cancellation date alone counts as
         // cancelled even when the status text is something else.
-        var cancelled = direction == SatDownloadDirection.Received
+        var cancelled = direction == SatDownloadDirection.Recibidos
             && (latest?.Document.CancelledAt is not null
                 || status is "0" or "Cancelado");
         // Any received status other than "1" or "Vigente" counts, including a null status when
         // there is no metadata, so an unknown state blocks a folio request.
-        var currentReceived = direction == SatDownloadDirection.Received
+        var currentReceived = direction == SatDownloadDirection.Recibidos
             && status is not ("1" or "Vigente");
         // These branches are exclusive, so each uncovered UUID gets a single explanation of why
         // its XML is absent, checked in priority order.
@@ -160,7 +160,7 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         return batch.ForExcel().Documents
             .SingleOrDefault(x => x.Document.Uuid.Equals(
                     uuid, StringComparison.OrdinalIgnoreCase)
-                && (direction == SatDownloadDirection.Issued
+                && (direction == SatDownloadDirection.Emitidos
                     ? x.Document.IssuerRfc : x.Document.ReceiverRfc) == rfc)
             ?? throw new InvalidOperationException(
                 "No hay XML aceptado de este UUID y sentido.");
@@ -231,7 +231,7 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
                 GeneralSatTrackingState.Waiting or GeneralSatTrackingState.RetryLater => "SAT en proceso",
                 GeneralSatTrackingState.ReadyToCheck => "Folio por verificar",
                 GeneralSatTrackingState.AwaitingReceipt =>
-                    submissions.Read(query).State == SatSubmissionState.Unsent
+                    submissions.Read(query).State == GeneralSatRequestState.NotAttempted
                         ? "Preparada sin enviar" : "Solicitud incierta o sin folio",
                 _ => "Revisión requerida"
             };
@@ -322,6 +322,50 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         return new(saved.Queries[0].RequesterRfc, saved.RequestedFrom,
             saved.RequestedThrough, DateTimeOffset.UtcNow,
             scopes.AsReadOnly(), items.AsReadOnly(), warnings.AsReadOnly());
+    }
+
+    /// <summary>
+    /// Reads the text entries of one verified metadata ZIP into observations. A package that cannot
+    /// be read adds a warning instead of failing the inventory, so the original ZIP stays for review.
+    /// </summary>
+    private static void ReadMetadataPackage(
+        SatDownloadQuery query,
+        string id,
+        SatVerificationHistory history,
+        GeneralSatPackageCoordinator packages,
+        List<SatMetadataObservation> metadata,
+        List<string> warnings,
+        CancellationToken cancellation)
+    {
+        byte[]? archive = null;
+        try
+        {
+            archive = packages.ReadVerifiedArchive(query, history, id);
+            using var zip = new ZipArchive(new MemoryStream(archive, writable: false), ZipArchiveMode.Read);
+            foreach (var entry in zip.Entries.Where(e => !e.FullName.EndsWith('/')))
+            {
+                cancellation.ThrowIfCancellationRequested();
+                if (entry.Length is <= 0 or > 10 * 1024 * 1024)
+                    throw new InvalidDataException("Entrada de metadata vacía o excesiva.");
+                var content = new byte[checked((int)entry.Length)];
+                try
+                {
+                    using (var text = entry.Open()) text.ReadExactly(content);
+                    metadata.AddRange(SatMetadataReader.Read(content, query, id + " :: " + entry.FullName,
+                        history.Latest?.CompletedUtc ?? DateTimeOffset.UtcNow, cancellation));
+                }
+                finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(content); }
+            }
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException
+            or System.Security.Cryptography.CryptographicException)
+        {
+            warnings.Add($"{query.Direction} metadata {query.Interval.Start:yyyy-MM-dd}: paquete no legible; conservar el ZIP original para revisión.");
+        }
+        finally
+        {
+            if (archive is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(archive);
+        }
     }
 
     internal SatDownloadQuery PrepareFolioRecovery(

@@ -8,6 +8,6 @@ enum GeneralSatTrackingState
     Empty, Rejected, Expired, Error, NeedsReview, Damaged
 }
 enum GeneralSatPackageState { AwaitingVerification, NoPackages, NeedsReview, Busy, Ready, Saved, Unconfirmed, Damaged }
-enum GeneralSatBatchState { Connecting, Waiting, Finished, NeedsAttention, CycleLimit, Publishing }
+enum GeneralSatBatchState { Connecting, Waiting, Finished, NeedsAttention, CycleLimit, Publishing, Expired, Blocked, Uncertain }
 enum GeneralSatOperationPhase { Requests, Verification, Packages }
 enum GeneralSatFollowUpStop { StateReached, CycleLimit }

@@ -159,8 +159,8 @@ internal static class OrganizedBatchPublisher
                         // destination folder, and is marked complete and conflict-free for export.
                         var selectedBatch = new DocumentaryBatch(recoveredVariants, batch.Outcomes.ToList(),
                             new XmlBatchResult(batch.Result.SourceFiles, batch.Result.EntriesReviewed, false),
-                            batch.Result.RejectedEntries, Array.Empty<DocumentaryConflict>(), batch.DownloadCoverage, Complete: true);
-                        new GeneralExcelConverter().Export(selectedBatch, stream, GeneralExcelFormat.Xlsx, coverage, closing, classificationRfc);
+                            batch.Result.RejectedEntries, Array.Empty<DocumentaryConflict>(), batch.DownloadCoverage);
+                        new GeneralExcelConverter().Export(selectedBatch, stream, GeneralExcelFormat.Complete, coverage, closing, classificationRfc);
                         stream.Flush(flushToDisk: true);
                     }
                     cancellation.ThrowIfCancellationRequested();
@@ -202,12 +202,11 @@ internal static class OrganizedBatchPublisher
             {
                 var selectedBatch = new DocumentaryBatch(recoveredVariants, batch.Outcomes.ToList(),
                     new XmlBatchResult(batch.Result.SourceFiles, batch.Result.EntriesReviewed, false),
-                    batch.Result.RejectedEntries, Array.Empty<DocumentaryConflict>(), batch.DownloadCoverage,
-                    Complete: true);
+                    batch.Result.RejectedEntries, Array.Empty<DocumentaryConflict>(), batch.DownloadCoverage);
                 result = result with
                 {
                     Pdf = CfdiPdfPublisher.Publish(selectedBatch, selected, classificationRfc, cancellation,
-                        operationId: null, generateZipfaComplement: false, protectedFolder: protectedFolder)
+                        protectedFolder: protectedFolder)
                 };
             }
             catch (OperationCanceledException) { result = result with { WasCancelled = true }; }

@@ -107,12 +107,10 @@ internal static class OrganizedOutputService
                     folder,
                     recoveryFolder,
                     token,
-                    expectedXmlRelativePaths: null,
-                    excludedRelativePaths: null,
-                    populationRfc: plan.Scope.Rfc,
-                    renderPdf: plan.Scope.Pdf,
-                    previousRecovery: previous,
-                    publicationIdentity: PublicationIdentity.Expected(path, plan, i, subset));
+                    referenceRfc: plan.Scope.Rfc,
+                    generatePdf: plan.Scope.Pdf,
+                    previous: previous,
+                    binding: PublicationIdentity.Expected(path, plan, i, subset));
                 published.Add(publication);
                 // Progress is saved before the callback and the stop checks, so a cancelled or
                 // failed part is still recorded for the next resume.

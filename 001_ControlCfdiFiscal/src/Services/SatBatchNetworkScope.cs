@@ -32,9 +32,9 @@ internal sealed class SatBatchNetworkScope : IDisposable
 
     internal static SatBatchNetworkScope PrimaryXml(GeneralSatJobStore store, string job)
     {
-        GeneralSatSavedJob state = store.OpenPrimary(job, retentionIsAuthoritative: true);
+        GeneralSatSavedJob state = store.OpenPrimary(job);
         // An empty plan, any non-XML query or any query with a folio is rejected.
-        if (state.Queries.Count == 0 || state.Queries.Any(q => q.Content != SatDownloadContent.Xml ||
+        if (state.Queries.Count == 0 || state.Queries.Any(q => q.Content != SatDownloadContent.Cfdi ||
                                                                q.Folio is not null))
         {
             throw new InvalidOperationException("Batch network scope requires its original XML plan.");

@@ -25,7 +25,7 @@ internal static bool HasNetworkOperation(GeneralSatWorkflowResult value)
     var accepted = value.Requests.Where(r => r.State == GeneralSatRequestState.AwaitingVerification && Allows(value, r.CriteriaHash)).Select(r => r.CriteriaHash)
         .ToHashSet(StringComparer.Ordinal);
     return value.Requests.Any(r => Allows(value, r.CriteriaHash) && r.State == GeneralSatRequestState.NotAttempted)
-        || value.Tracking.Any(r => accepted.Contains(r.CriteriaHash) && r.State is GeneralSatTrackingState.Requested or GeneralSatTrackingState.Waiting or GeneralSatTrackingState.Busy)
+        || value.Tracking.Any(r => accepted.Contains(r.CriteriaHash) && r.State is GeneralSatTrackingState.ReadyToCheck or GeneralSatTrackingState.Waiting or GeneralSatTrackingState.Busy)
         || value.Packages.Any(r => accepted.Contains(r.CriteriaHash) && r.State == GeneralSatPackageState.Ready);
 }
 
@@ -43,12 +43,12 @@ internal static bool HasNetworkOperation(GeneralSatWorkflowResult value)
     /// </summary>
     internal static string Direction(GeneralSatWorkflowResult value, SatDownloadDirection direction)
     {
-        var requests = value.Requests.Where(r => r.Content == SatDownloadContent.Xml && r.Direction == direction).ToArray();
+        var requests = value.Requests.Where(r => r.Content == SatDownloadContent.Cfdi && r.Direction == direction).ToArray();
         var keys = requests.Select(r => r.CriteriaHash).ToHashSet(StringComparer.Ordinal);
-        var checks = value.Tracking.Where(r => r.Content == SatDownloadContent.Xml && r.Direction == direction && keys.Contains(r.CriteriaHash)).ToArray();
-        var packages = value.Packages.Where(r => r.Content == SatDownloadContent.Xml && r.Direction == direction && keys.Contains(r.CriteriaHash)).ToArray();
-        var side = direction == SatDownloadDirection.Emitted ? "Emitidos" : "Recibidos";
-        var adjective = direction == SatDownloadDirection.Emitted ? "emitidas" : "recibidas";
+        var checks = value.Tracking.Where(r => r.Content == SatDownloadContent.Cfdi && r.Direction == direction && keys.Contains(r.CriteriaHash)).ToArray();
+        var packages = value.Packages.Where(r => r.Content == SatDownloadContent.Cfdi && r.Direction == direction && keys.Contains(r.CriteriaHash)).ToArray();
+        var side = direction == SatDownloadDirection.Emitidos ? "Emitidos" : "Recibidos";
+        var adjective = direction == SatDownloadDirection.Emitidos ? "emitidas" : "recibidas";
         if (requests.Length == 0)
             return $"{side}: no incluidos en esta consulta.";
         // The "no invoices" line needs every request to have exactly one tracking entry, all Empty
@@ -60,7 +60,7 @@ internal static bool HasNetworkOperation(GeneralSatWorkflowResult value)
         var parts = new List<string>();
         // Only Soon or Ready checks with a count add to the total. If some requests are
         // unresolved, the text says the total covers only the resolved queries.
-        var countChecks = checks.Where(t => t.CfdiCount.HasValue && t.State is GeneralSatTrackingState.Soon or GeneralSatTrackingState.Ready).ToArray();
+        var countChecks = checks.Where(t => t.CfdiCount.HasValue && t.State is GeneralSatTrackingState.Waiting or GeneralSatTrackingState.PackagesAvailable).ToArray();
         var known = countChecks.Sum(t => t.CfdiCount!.Value);
         // Cause wording depends on known: with a positive total the cause covers "the rest" of the
         // invoices, otherwise whether any exist at all.
@@ -82,8 +82,8 @@ internal static bool HasNetworkOperation(GeneralSatWorkflowResult value)
         var rejected = checks.Where(t => t.State == GeneralSatTrackingState.Rejected && !NoFiles(t)).ToArray();
         if (rejected.Length > 0) Add("SAT rechazó la solicitud" + Codes(rejected));
         if (checks.Any(t => t.State == GeneralSatTrackingState.Expired)) Add("la solicitud venció en SAT");
-        if (checks.Any(t => t.State is GeneralSatTrackingState.Unexpected or GeneralSatTrackingState.OutOfService))
-            Add("SAT no devolvió un resultado válido" + Codes(checks.Where(t => t.State is GeneralSatTrackingState.Unexpected or GeneralSatTrackingState.OutOfService)));
+        if (checks.Any(t => t.State == GeneralSatTrackingState.Error))
+            Add("SAT no devolvió un resultado válido" + Codes(checks.Where(t => t.State == GeneralSatTrackingState.Error)));
         if (requests.Any(r => r.State == GeneralSatRequestState.Damaged) || checks.Any(t => t.State == GeneralSatTrackingState.Damaged))
             Add("no se pudo leer el resultado guardado");
         if (packages.Any(p => p.State == GeneralSatPackageState.Damaged)) parts.Add("no se pudieron comprobar los archivos descargados");
@@ -91,11 +91,11 @@ internal static bool HasNetworkOperation(GeneralSatWorkflowResult value)
         // A package needing review is reported only when no request or check could still change;
         // while any is in flight or unreadable, this part stays hidden.
         if (packages.Any(p => p.State == GeneralSatPackageState.NeedsReview) &&
-            !requests.Any(r => r.State is GeneralSatRequestState.Sent or GeneralSatRequestState.InProgress or GeneralSatRequestState.NotResolved or GeneralSatRequestState.Damaged) &&
-            !checks.Any(t => t.State is GeneralSatTrackingState.InProgress or GeneralSatTrackingState.NotResolved or GeneralSatTrackingState.Unexpected or GeneralSatTrackingState.OutOfService or GeneralSatTrackingState.Damaged))
+            !requests.Any(r => r.State is GeneralSatRequestState.InProgress or GeneralSatRequestState.Unconfirmed or GeneralSatRequestState.Damaged) &&
+            !checks.Any(t => t.State is GeneralSatTrackingState.Busy or GeneralSatTrackingState.AwaitingReceipt or GeneralSatTrackingState.Error or GeneralSatTrackingState.Damaged))
             parts.Add("no se pudieron preparar los archivos para guardar");
         if (requests.Any(r => r.State == GeneralSatRequestState.NotAttempted)) parts.Add("solicitud aún sin enviar");
-        if (checks.Any(t => t.State is GeneralSatTrackingState.Requested or GeneralSatTrackingState.Waiting or GeneralSatTrackingState.Busy))
+        if (checks.Any(t => t.State is GeneralSatTrackingState.ReadyToCheck or GeneralSatTrackingState.Waiting or GeneralSatTrackingState.Busy))
             parts.Add("descarga pendiente de respuesta de SAT");
         if (packages.Any(p => p.State == GeneralSatPackageState.Ready)) parts.Add("archivos listos en SAT; descarga pendiente");
         if (requests.Any(r => r.State == GeneralSatRequestState.InProgress) || checks.Any(t => t.State == GeneralSatTrackingState.Busy) ||
@@ -121,7 +121,7 @@ internal static bool HasNetworkOperation(GeneralSatWorkflowResult value)
     {
         // Emitted always comes before received; the merged single sentence is used only when both
         // sides are exactly the empty-result text.
-        var lines = new[] { Direction(value, SatDownloadDirection.Emitted), Direction(value, SatDownloadDirection.Received) };
+        var lines = new[] { Direction(value, SatDownloadDirection.Emitidos), Direction(value, SatDownloadDirection.Recibidos) };
         return lines[0] == "Emitidos: sin facturas emitidas para el periodo y los filtros consultados." && lines[1] == "Recibidos: sin facturas recibidas para el periodo y los filtros consultados."
             ? "Sin facturas emitidas ni recibidas en este periodo."
             : string.Join("\n", lines);
@@ -142,10 +142,10 @@ internal static GeneralSatBatchProgress Observe(GeneralSatBatchProgress progress
         XmlSummary = Summary(value),
         TechnicalDetails = Details(value),
         ReviewReason = ReviewReason(value),
-        UnconfirmedQueries = value.Requests.Count(r => r.Content == SatDownloadContent.Xml && r.State == GeneralSatRequestState.Unconfirmed),
-        ConfirmedResponseRetryPossible = value.Requests.Any(r => r.Content == SatDownloadContent.Xml && r.State == GeneralSatRequestState.ResponseWithoutTracking && r.ResponseCode == "5002"),
-        ManualRetryPossible = value.Requests.Any(r => r.Content == SatDownloadContent.Xml && r.State == GeneralSatRequestState.Unconfirmed) ||
-            value.Tracking.Any(t => t.Content == SatDownloadContent.Xml && t.State is GeneralSatTrackingState.InProgress or GeneralSatTrackingState.NotResolved or GeneralSatTrackingState.Unexpected && t.RawState is 4 or 5 or 6 && t.Code == "5000")
+        UnconfirmedQueries = value.Requests.Count(r => r.Content == SatDownloadContent.Cfdi && r.State == GeneralSatRequestState.Unconfirmed),
+        ConfirmedResponseRetryPossible = value.Requests.Any(r => r.Content == SatDownloadContent.Cfdi && r.State == GeneralSatRequestState.ResponseWithoutTracking && r.ResponseCode == "5002"),
+        ManualRetryPossible = value.Requests.Any(r => r.Content == SatDownloadContent.Cfdi && r.State == GeneralSatRequestState.Unconfirmed) ||
+            value.Tracking.Any(t => t.Content == SatDownloadContent.Cfdi && t.State is GeneralSatTrackingState.Busy or GeneralSatTrackingState.AwaitingReceipt or GeneralSatTrackingState.Error && t.RawState is 4 or 5 or 6 && t.Code == "5000")
     };
 
 internal static string Display(GeneralSatBatchProgress value)
@@ -175,7 +175,7 @@ internal static string Display(GeneralSatBatchProgress value)
         lines.Add(publicationDetail is null ? "Falta guardar o comprobar los archivos descargados." :
             "Falta guardar o comprobar los archivos: " + publicationDetail);
     }
-    else if (value.State != GeneralSatWorkflowState.NotStarted) lines.Add("No hay un Excel comprobado para este RFC.");
+    else if (value.State != GeneralSatBatchState.Connecting) lines.Add("No hay un Excel comprobado para este RFC.");
     // A publication issue takes priority over the local-failure and credential lines.
     if (publicationDetail is not null)
     {

@@ -2,6 +2,9 @@ using ControlCfdiFiscal.Core;
 
 namespace ControlCfdiFiscal.Services
 {
+    /// <summary>One batch row as the selection sees it; order as SatBatchWindow builds it.</summary>
+    internal sealed record SatBatchSelectionItem(string Rfc, bool HasPassword, bool Finished, bool LocalComplete, bool PublicationPending, bool NetworkEligible, bool RequiresStartDecision);
+
     /// <summary>Explicit persisted red, missing, finished and local-only RFC selection.</summary>
     internal sealed record SatBatchSelection(
         string[] Ready,

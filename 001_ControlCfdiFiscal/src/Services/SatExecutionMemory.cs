@@ -59,6 +59,17 @@ internal sealed class SatExecutionMemory : IDisposable
 
     internal static bool Exists(string path) => Find(path)?.Contains(path) ?? false;
 
+    /// <summary>
+    /// Claims an output root for the RFCs of one batch run. FileShare.None makes a second run on
+    /// the same root fail at once instead of interleaving its files; disposing releases it.
+    /// </summary>
+    internal static IDisposable Claim(string root, IEnumerable<GeneralSatBatchCredential> credentials)
+    {
+        if (!credentials.Any()) throw new ArgumentException("No hay RFC que reclamen la carpeta.");
+        Directory.CreateDirectory(SubmissionStoragePath.Check(root));
+        return new FileStream(SubmissionStoragePath.Check(Path.Combine(root, "Lote-V80.lock")), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+    }
+
     internal bool Contains(string path)
     {
         lock (sync)

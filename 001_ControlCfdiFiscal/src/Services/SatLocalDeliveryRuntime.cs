@@ -43,7 +43,7 @@ internal class SatLocalDeliveryRuntime
 
     internal virtual IDisposable? AcquireCredentialUse(string? savedRfc) =>
         savedRfc is null ? null :
-            new SavedFielCatalog().AcquireUse(new(savedRfc));
+            new SavedFielCatalog().AcquireUse([savedRfc]);
 
     internal virtual LocalRsaCredential OpenCredential(
             string? cer, string? key, string rfc, string? savedRfc,
@@ -68,14 +68,13 @@ internal class SatLocalDeliveryRuntime
         // flow, which can also produce Excel and metadata.
         return SatSingleBatchDownload.IsPrimaryXmlOnly(store, job)
             ? SatSingleBatchDownload.RunAsync(
-                store, job, credential, progress, token, gate,
-                releaseBeforeOptionalCompletion: null)
+                store, job, credential, progress, token, gate)
             : SatDesktopDownload.RunAsync(
                 store, job, credential, true,
-                downloadXml: null, format, progress,
-                token, releaseBeforeExcel: null,
-                allowAutomaticXmlRetry: true,
-                preferMetadataBatchPackages: false,
+                excelPath: null, format, progress,
+                token, handlerFactory: null,
+                organizedOutput: false,
+                generatePdf: false,
                 diagnostics, DiagnosticFolder, gate,
                 completeLegacyMetadata);
     }

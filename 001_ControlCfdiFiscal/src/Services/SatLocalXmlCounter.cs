@@ -20,13 +20,13 @@ internal sealed class SatLocalXmlCounter
     internal static string Stamp(GeneralSatWorkflowResult progress) =>
         SatPollingPolicy.Hash(
             string.Join("|", progress.Requests
-                .Where(p => p.Content == SatDownloadContent.Xml)
+                .Where(p => p.Content == SatDownloadContent.Cfdi)
                 .Select(p => $"{p.CriteriaHash}:{p.State}").Order()) +
             "|" + string.Join("|", progress.Tracking
-                .Where(p => p.Content == SatDownloadContent.Xml)
+                .Where(p => p.Content == SatDownloadContent.Cfdi)
                 .Select(p => $"{p.CriteriaHash}:{p.State}:{string.Join(',', p.PackageIds ?? [])}").Order()) +
             "|" + string.Join("|", progress.Packages
-                .Where(p => p.Content == SatDownloadContent.Xml)
+                .Where(p => p.Content == SatDownloadContent.Cfdi)
                 .Select(p => $"{p.CriteriaHash}:{p.PackageId}:{p.State}:{p.ArchivePath}").Order()));
 
     internal SatLocalXmlCount Read(
@@ -40,7 +40,7 @@ internal sealed class SatLocalXmlCounter
         var stamp = Stamp(progress);
         // Packages still being written would give an unstable count, so no number is reported and
         // nothing is cached while any XML package is busy.
-        if (progress.Packages.Any(p => p.Content == SatDownloadContent.Xml && p.State == GeneralSatPackageState.Busy))
+        if (progress.Packages.Any(p => p.Content == SatDownloadContent.Cfdi && p.State == GeneralSatPackageState.Busy))
             return new(null, 0, "Comprobando paquetes locales en uso");
         lock (cache)
         {
@@ -124,12 +124,12 @@ internal sealed class SatLocalXmlCounter
         // queries adds nothing.
         foreach (var direction in new[]
                  {
-                     SatDownloadDirection.Issued,
-                     SatDownloadDirection.Received
+                     SatDownloadDirection.Emitidos,
+                     SatDownloadDirection.Recibidos
                  })
         {
             var queries = progress.Requests
-                .Where(p => p.Content == SatDownloadContent.Xml && p.Direction == direction)
+                .Where(p => p.Content == SatDownloadContent.Cfdi && p.Direction == direction)
                 .Select(p => p.CriteriaHash).ToHashSet(StringComparer.Ordinal);
             if (queries.Count == 0) continue;
             var tracking = progress.Tracking.Where(p => queries.Contains(p.CriteriaHash)).ToArray();
@@ -150,16 +150,16 @@ internal sealed class SatLocalXmlCounter
             // non-empty query set.
             bool complete = !rejected &&
                 tracking.Length == queries.Count &&
-                tracking.All(p => p.State is GeneralSatTrackingState.Completed or
-                    GeneralSatTrackingState.NoResults) &&
+                tracking.All(p => p.State is GeneralSatTrackingState.PackagesAvailable or
+                    GeneralSatTrackingState.Empty) &&
                 queries.SetEquals(packages.Select(p => p.CriteriaHash)) &&
                 packages.All(p => p.State is GeneralSatPackageState.NoPackages or
                     GeneralSatPackageState.Saved);
             bool review = tracking.Any(p => p.State is GeneralSatTrackingState.NeedsReview
-                    or GeneralSatTrackingState.RetryLimit
-                    or GeneralSatTrackingState.Lost) ||
+                    or GeneralSatTrackingState.Error
+                    or GeneralSatTrackingState.Damaged) ||
                 packages.Any(p => p.State is GeneralSatPackageState.NeedsReview
-                    or GeneralSatPackageState.RetryLimit);
+                    or GeneralSatPackageState.Damaged);
             // The first matching state wins: a 305 rejection, then a missing acknowledgement, then
             // responses without tracking, ahead of complete and review.
             parts.Add(direction + ": " + (rejected ? "solicitud 305 por revisar"

@@ -310,9 +310,9 @@ internal sealed class SatPublicationQueue : IAsyncDisposable
         // When local work is finished but publication did not fully succeed, the batch is reported
         // as QueryFailed. Otherwise the current state is kept.
         var state = finalComplete
-            ? GeneralSatBatchState.Completed
+            ? GeneralSatBatchState.Finished
             : progress.LocalComplete && !queued
-                ? GeneralSatBatchState.QueryFailed
+                ? GeneralSatBatchState.NeedsAttention
                 : progress.State;
         var message = finalComplete
             ? GeneralSatBatchOutput.Describe(result!)
@@ -351,7 +351,7 @@ internal static class SatSingleBatchDownload
         // be XML content without a folio.
         return (job?.StoredVersion is 5 or 6) &&
                job.Queries.All(q =>
-                   q.Content == SatDownloadContent.Xml && q.Folio is null);
+                   q.Content == SatDownloadContent.Cfdi && q.Folio is null);
     }
 
     internal static async Task<SatDesktopDownloadResult> RunAsync(
@@ -423,7 +423,7 @@ internal static class SatSingleBatchDownload
         // Any stop other than the cycle limit is reported as Follow.
         var stop = progressResult.State == GeneralSatBatchState.CycleLimit
             ? GeneralSatFollowUpStop.CycleLimit
-            : GeneralSatFollowUpStop.Follow;
+            : GeneralSatFollowUpStop.StateReached;
         return new SatDesktopDownloadResult(
             new GeneralSatFollowUpResult(read, progressResult.Cycles, stop), null);
     }

@@ -68,7 +68,7 @@ internal sealed class SatXmlDeliverySession
     internal static bool CanAutoPublishBatch(GeneralSatWorkflowResult state,SatExportAvailability availability)=>
         availability.CanExport;
     internal static GeneralSatBatchProgress MergeBatch(GeneralSatBatchProgress progress,
-        SatPublicationOutcome outcome,bool queued)
+        SatPublicationOutcome? outcome=null,bool queued=false)
     {
         var final=SatPublicationQueue.Merge(progress.XmlComplete?progress with{LocalComplete=true}:progress,outcome,queued);
         // The pending and review metadata counts are added to the message only when either is
