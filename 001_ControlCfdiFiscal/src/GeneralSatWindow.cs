@@ -494,7 +494,7 @@ public sealed partial class GeneralSatWindow : Window
             var plan = new ScheduledSatPlan(1, selection.Rfc, Guid.NewGuid().ToString("N"), (ScheduledFrequency)scheduleFrequency.SelectedIndex,
                 localTime, (DayOfWeek)(((scheduleWeekday.SelectedIndex + 1) % 7)), (int)(scheduleMonthDay.SelectedItem ?? 1),
                 schedulePeriod.SelectedIndex == 1 ? ScheduledPeriod.CurrentMonth : ScheduledPeriod.PreviousMonth,
-                scheduleIssued.IsChecked == true, scheduleReceived.IsChecked == true, scheduleEnabled.IsChecked == true, DateTimeOffset.UtcNow);
+                scheduleIssued.IsChecked == true, scheduleReceived.IsChecked == true, scheduleEnabled.IsChecked == true, DateTimeOffset.UtcNow, null, ScheduledOutcome.Idle, null);
             savedSchedule = ScheduleStore().SaveEdited(plan);
             // A new runner is built after each save so that it starts from the stored plan.
             scheduleRunner = new ScheduledSatRunner(ScheduleStore(), TimeZoneInfo.Local, RunScheduledAsync);

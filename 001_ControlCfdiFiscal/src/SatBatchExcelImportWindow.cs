@@ -21,6 +21,30 @@ sealed class SatBatchExcelImportWindow : Window
     readonly System.Threading.CancellationTokenSource cancellation=new();
     bool busy,closing,closed;
     internal GeneralSatBatchCredential[] Accepted{get;private set;}=[];
+    internal SatBatchExcelImportWindow(string path,string[] existing,bool savedBatch)
+    {
+        this.path=path;this.existing=existing;this.savedBatch=savedBatch;
+        Title="Precargar RFC desde Excel";AdaptiveWindowLayout.Configure(this,900,560,560,380);
+        Grid root=new(){Margin=new Thickness(18)};Content=root;root.RowDefinitions.Add(new(){Height=GridLength.Auto});root.RowDefinitions.Add(new(){Height=new GridLength(1,GridUnitType.Star)});root.RowDefinitions.Add(new(){Height=GridLength.Auto});
+        var top=new StackPanel();root.Children.Add(top);top.Children.Add(Text("RFC desde un Excel local",21));
+        top.Children.Add(Text(savedBatch?"El lote ya está preparado: solo se aceptan filas de sus RFC, para volver a habilitar su e.firma.":"Encabezados: RFC, Certificado, Llave y Contraseña (opcional). Nada se consulta al SAT; la comprobación es local y solo de las filas marcadas."));
+        // Only the tick column is editable; the paths change through the two buttons so each one
+        // is checked again before it is accepted.
+        table.AutoGenerateColumns=false;table.CanUserAddRows=false;table.CanUserDeleteRows=false;table.SelectionMode=DataGridSelectionMode.Single;table.HeadersVisibility=DataGridHeadersVisibility.Column;
+        table.Columns.Add(new DataGridCheckBoxColumn{Header="Usar",Binding=new Binding(nameof(SatBatchExcelRow.Selected)){UpdateSourceTrigger=UpdateSourceTrigger.PropertyChanged},Width=50});
+        Column("Fila",nameof(SatBatchExcelRow.ExcelRow),50);Column("RFC",nameof(SatBatchExcelRow.Rfc),120);Column("Certificado",nameof(SatBatchExcelRow.CertificatePath),200);Column("Llave",nameof(SatBatchExcelRow.KeyPath),200);Column("Contraseña",nameof(SatBatchExcelRow.PasswordStatus),160);Column("Estado",nameof(SatBatchExcelRow.State),220);
+        Grid.SetRow(table,1);root.Children.Add(table);
+        var footer=new StackPanel();Grid.SetRow(footer,2);root.Children.Add(footer);
+        var actions=new WrapPanel{Margin=new Thickness(0,8,0,4)};footer.Children.Add(actions);
+        var cancel=new Button{Content="Cancelar",Padding=new Thickness(12,7,12,7)};
+        foreach(var button in new[]{certificate,key,check,accept,cancel}){button.Margin=new Thickness(0,3,8,3);actions.Children.Add(button);}
+        footer.Children.Add(status);
+        certificate.Click+=CertificateClicked;key.Click+=KeyClicked;check.Click+=CheckClicked;accept.Click+=AcceptClicked;cancel.Click+=CancelClicked;
+        table.SelectionChanged+=TableSelectionChanged;Loaded+=WindowLoaded;Closing+=WindowClosing;Closed+=WindowClosed;
+        // Removed in WindowClosed, or the static event would keep this window alive.
+        Microsoft.Win32.SystemEvents.SessionSwitch+=SessionChanged;
+        Update();
+    }
     static TextBlock Text(string value,double size=13)=>new(){Text=value,FontSize=size,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,2,0,6)};
     void Column(string label,string binding,double width)=>table.Columns.Add(new DataGridTextColumn{Header=label,Binding=new Binding(binding),Width=width,IsReadOnly=true});
     /// <summary>
