@@ -324,50 +324,6 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
             scopes.AsReadOnly(), items.AsReadOnly(), warnings.AsReadOnly());
     }
 
-    /// <summary>
-    /// Reads the text entries of one verified metadata ZIP into observations. A package that cannot
-    /// be read adds a warning instead of failing the inventory, so the original ZIP stays for review.
-    /// </summary>
-    private static void ReadMetadataPackage(
-        SatDownloadQuery query,
-        string id,
-        SatVerificationHistory history,
-        GeneralSatPackageCoordinator packages,
-        List<SatMetadataObservation> metadata,
-        List<string> warnings,
-        CancellationToken cancellation)
-    {
-        byte[]? archive = null;
-        try
-        {
-            archive = packages.ReadVerifiedArchive(query, history, id);
-            using var zip = new ZipArchive(new MemoryStream(archive, writable: false), ZipArchiveMode.Read);
-            foreach (var entry in zip.Entries.Where(e => !e.FullName.EndsWith('/')))
-            {
-                cancellation.ThrowIfCancellationRequested();
-                if (entry.Length is <= 0 or > 10 * 1024 * 1024)
-                    throw new InvalidDataException("Entrada de metadata vacía o excesiva.");
-                var content = new byte[checked((int)entry.Length)];
-                try
-                {
-                    using (var text = entry.Open()) text.ReadExactly(content);
-                    metadata.AddRange(SatMetadataReader.Read(content, query, id + " :: " + entry.FullName,
-                        history.Latest?.CompletedUtc ?? DateTimeOffset.UtcNow, cancellation));
-                }
-                finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(content); }
-            }
-        }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException
-            or System.Security.Cryptography.CryptographicException)
-        {
-            warnings.Add($"{query.Direction} metadata {query.Interval.Start:yyyy-MM-dd}: paquete no legible; conservar el ZIP original para revisión.");
-        }
-        finally
-        {
-            if (archive is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(archive);
-        }
-    }
-
     internal SatDownloadQuery PrepareFolioRecovery(
         string uuid,
         SatDownloadDirection direction,
@@ -399,5 +355,40 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         var recovery = SatDownloadQuery.ForFolio(
             requester, item.Uuid, item.MetadataIssuedAt.Value, direction);
         return store.AddRecoveryQuery(jobId, recovery, item.MetadataSha256);
+    }
+
+    /// <summary>
+    /// Reads every entry of a saved metadata package into observations dated by the verification
+    /// that listed the package. A package that cannot be read adds a warning and nothing else.
+    /// </summary>
+    private static void ReadMetadataPackage(SatDownloadQuery query, string id, SatVerificationHistory history,
+        GeneralSatPackageCoordinator packages, List<SatMetadataObservation> metadata, List<string> warnings,
+        CancellationToken cancellation)
+    {
+        byte[]? archive = null;
+        try
+        {
+            archive = packages.ReadVerifiedArchive(query, history, id);
+            var verified = history.Attempts.Last(a => a.Response?.PackageIds.Contains(id, StringComparer.Ordinal) == true).CompletedUtc;
+            using var source = new MemoryStream(archive, writable: false);
+            using var zip = new ZipArchive(source, ZipArchiveMode.Read);
+            foreach (var entry in zip.Entries.Where(e => !e.FullName.EndsWith('/')))
+            {
+                cancellation.ThrowIfCancellationRequested();
+                var content = new byte[checked((int)entry.Length)];
+                try
+                {
+                    using (var stream = entry.Open()) stream.ReadExactly(content);
+                    metadata.AddRange(SatMetadataReader.Read(content, query, id + " :: " + entry.FullName, verified, cancellation));
+                }
+                finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(content); }
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
+            or InvalidOperationException or System.Security.Cryptography.CryptographicException)
+        {
+            warnings.Add($"{query.Direction} metadata {query.Interval.Start:yyyy-MM-dd}: paquete no legible; se conserva para revisión.");
+        }
+        finally { if (archive is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(archive); }
     }
 }

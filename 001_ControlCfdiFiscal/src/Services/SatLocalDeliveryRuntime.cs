@@ -68,12 +68,13 @@ internal class SatLocalDeliveryRuntime
         // flow, which can also produce Excel and metadata.
         return SatSingleBatchDownload.IsPrimaryXmlOnly(store, job)
             ? SatSingleBatchDownload.RunAsync(
-                store, job, credential, progress, token, gate)
+                store, job, credential, progress, token, gate,
+                runtime: null)
             : SatDesktopDownload.RunAsync(
                 store, job, credential, true,
                 excelPath: null, format, progress,
                 token, handlerFactory: null,
-                organizedOutput: false,
+                organizedOutput: true,
                 generatePdf: false,
                 diagnostics, DiagnosticFolder, gate,
                 completeLegacyMetadata);
