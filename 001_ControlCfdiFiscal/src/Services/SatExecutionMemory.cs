@@ -43,6 +43,38 @@ internal sealed class SatExecutionMemory : IDisposable
         return new GeneralSatJobStore(memory.Root);
     }
 
+    /// <summary>
+    /// Claims the output root for one batch: one exclusive lock file per requested RFC under the
+    /// root, so another window or process cannot drive the same RFC into the same folder. File
+    /// names are SHA-256 hashes, so no RFC appears on disk. The claim ends when the lease is
+    /// disposed; a failed claim leaves no lock behind.
+    /// </summary>
+    internal static IDisposable Claim(string root, IEnumerable<GeneralSatBatchCredential> credentials)
+    {
+        var folder = SubmissionStoragePath.Check(Path.Combine(SubmissionStoragePath.Check(root), "BatchClaims"));
+        Directory.CreateDirectory(folder);
+        var files = new List<FileStream>();
+        try
+        {
+            // Ordinal order makes every batch take its locks in the same sequence.
+            foreach (var rfc in credentials.Select(c => c.Rfc).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal))
+                files.Add(new(SubmissionStoragePath.Check(Path.Combine(folder, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(rfc))) + ".lock")),
+                    FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None));
+            return new ClaimLease(files);
+        }
+        catch (IOException)
+        {
+            foreach (var file in files) file.Dispose();
+            throw new InvalidOperationException("Otro lote usa esta carpeta para alguno de estos RFC. Espera a que termine o elige otra carpeta.");
+        }
+        catch { foreach (var file in files) file.Dispose(); throw; }
+    }
+
+    private sealed class ClaimLease(List<FileStream> files) : IDisposable
+    {
+        public void Dispose() { foreach (var file in files) file.Dispose(); }
+    }
+
     internal static SatExecutionMemory? Find(string path)
     {
         // Walks up from the path through its parents until it reaches a registered run root.
@@ -58,17 +90,6 @@ internal sealed class SatExecutionMemory : IDisposable
     }
 
     internal static bool Exists(string path) => Find(path)?.Contains(path) ?? false;
-
-    /// <summary>
-    /// Claims an output root for the RFCs of one batch run. FileShare.None makes a second run on
-    /// the same root fail at once instead of interleaving its files; disposing releases it.
-    /// </summary>
-    internal static IDisposable Claim(string root, IEnumerable<GeneralSatBatchCredential> credentials)
-    {
-        if (!credentials.Any()) throw new ArgumentException("No hay RFC que reclamen la carpeta.");
-        Directory.CreateDirectory(SubmissionStoragePath.Check(root));
-        return new FileStream(SubmissionStoragePath.Check(Path.Combine(root, "Lote-V80.lock")), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-    }
 
     internal bool Contains(string path)
     {

@@ -156,7 +156,6 @@ internal sealed class SatLocalXmlCounter
                 packages.All(p => p.State is GeneralSatPackageState.NoPackages or
                     GeneralSatPackageState.Saved);
             bool review = tracking.Any(p => p.State is GeneralSatTrackingState.NeedsReview
-                    or GeneralSatTrackingState.Error
                     or GeneralSatTrackingState.Damaged) ||
                 packages.Any(p => p.State is GeneralSatPackageState.NeedsReview
                     or GeneralSatPackageState.Damaged);
