@@ -159,7 +159,7 @@ internal static class OrganizedBatchPublisher
                         // destination folder, and is marked complete and conflict-free for export.
                         var selectedBatch = new DocumentaryBatch(recoveredVariants, batch.Outcomes.ToList(),
                             new XmlBatchResult(batch.Result.SourceFiles, batch.Result.EntriesReviewed, false),
-                            batch.Result.RejectedEntries, Array.Empty<DocumentaryConflict>(), batch.DownloadCoverage, importerIdentity: true);
+                            batch.Result.RejectedEntries, Array.Empty<DocumentaryConflict>(), batch.DownloadCoverage);
                         new GeneralExcelConverter().Export(selectedBatch, stream, GeneralExcelFormat.Complete, coverage, closing, classificationRfc);
                         stream.Flush(flushToDisk: true);
                     }
@@ -202,8 +202,7 @@ internal static class OrganizedBatchPublisher
             {
                 var selectedBatch = new DocumentaryBatch(recoveredVariants, batch.Outcomes.ToList(),
                     new XmlBatchResult(batch.Result.SourceFiles, batch.Result.EntriesReviewed, false),
-                    batch.Result.RejectedEntries, Array.Empty<DocumentaryConflict>(), batch.DownloadCoverage,
-                    importerIdentity: true);
+                    batch.Result.RejectedEntries, Array.Empty<DocumentaryConflict>(), batch.DownloadCoverage);
                 result = result with
                 {
                     Pdf = CfdiPdfPublisher.Publish(selectedBatch, selected, classificationRfc, cancellation,
