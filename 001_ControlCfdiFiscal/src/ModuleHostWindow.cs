@@ -1,6 +1,8 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using ControlCfdiFiscal.Core;
+using ControlCfdiFiscal.Services;
 
 namespace ControlCfdiFiscal;
 
@@ -54,13 +56,13 @@ public sealed class ModuleHostWindow : Window
     };
 
     /// <summary>
-    /// Conversion only (-1) goes back to the importer, which converts XML/ZIP and exports Excel.
+    /// Conversion only (-1) turns chosen XML/ZIP into one workbook, with no profile or dossier.
     /// A module is shown first, so its dialogs have this window as owner; if it refuses the
     /// profile or throws, the start screen comes back and the error reaches StartView's text.
     /// </summary>
     private async Task Navigate(int index, TaxpayerProfile? profile, bool reopen)
     {
-        if (index == ModuleIndex.Importer) { Close(); Owner?.Activate(); return; }
+        if (index == ModuleIndex.Importer) { await Convert(); return; }
         var next = Create(index);
         module = next; current = index; body.Content = next.View; home.Visibility = Visibility.Visible;
         bool accepted;
@@ -68,6 +70,26 @@ public sealed class ModuleHostWindow : Window
         catch { ShowStart(); throw; }
         if (!accepted) { ShowStart(); return; }
         if (reopen) await next.OpenWork();
+    }
+
+    /// <summary>
+    /// Work without a confirmed RFC only records trial use. The window is disabled while the files
+    /// are read off the UI thread; failures reach StartView's error text.
+    /// </summary>
+    private async Task Convert()
+    {
+        var sources = new Microsoft.Win32.OpenFileDialog { Title = "XML o ZIP a convertir", Filter = "XML o ZIP de CFDI (*.xml;*.zip)|*.xml;*.zip", Multiselect = true, CheckFileExists = true };
+        if (sources.ShowDialog(this) != true) return;
+        var target = new Microsoft.Win32.SaveFileDialog { Title = "Guardar Excel", Filter = "Libro de Excel (*.xlsx)|*.xlsx", FileName = "CFDI.xlsx", OverwritePrompt = true };
+        if (target.ShowDialog(this) != true || !LicensingAccess.EnsureWork(this)) return;
+        IsEnabled = false;
+        try
+        {
+            var result = await Task.Run(() => GeneralImportOperation.Convert(sources.FileNames, target.FileName, CancellationToken.None));
+            MessageBox.Show(this, $"Excel generado: {Path.GetFileName(target.FileName)}\nArchivos: {result.SourceFiles} · entradas revisadas: {result.EntriesReviewed} · CFDI únicos: {result.UniqueDocuments} · rechazados: {result.RejectedEntries}.",
+                "Solo convertir XML / ZIP a Excel", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        finally { IsEnabled = true; }
     }
 
     /// <summary>
