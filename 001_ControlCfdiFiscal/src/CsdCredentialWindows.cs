@@ -20,6 +20,7 @@ internal sealed class SavedFielEditorWindow:Window{
     private readonly PasswordBox password=new(){MaxLength=1024};
     private readonly CheckBox permission=new(){IsChecked=false};
     private readonly TextBlock status=new(){TextWrapping=TextWrapping.Wrap,Foreground=Brushes.Firebrick};
+    private readonly TextBlock certificatePreview=new(){TextWrapping=TextWrapping.Wrap,Foreground=Brushes.DimGray,FontSize=12};
     private readonly Button save=new(){Content="Comprobar y guardar"};
     private readonly CancellationTokenSource cancellation=new();
     /// <summary>
@@ -43,7 +44,7 @@ internal sealed class SavedFielEditorWindow:Window{
         // The RFC is fixed when updating an entry or when a caller expects a specific one, so the
         // saved copy cannot switch holder.
         Label(form,"RFC del titular");rfc.Text=current?.Rfc??expectedRfc??"";rfc.IsReadOnly=current!=null||expectedRfc!=null;form.Children.Add(rfc);
-        FileField(form,"Certificado .cer",cert,"*.cer");FileField(form,"Llave cifrada .key",key,"*.key");
+        FileField(form,"Certificado .cer",cert,"*.cer");form.Children.Add(certificatePreview);FileField(form,"Llave cifrada .key",key,"*.key");
         cert.Text=certificatePath??"";key.Text=keyPath??"";
         if(current!=null)form.Children.Add(new TextBlock{Text="Para actualizar solo la contraseña, deja certificado y llave sin seleccionar. Se comprobará con la copia protegida y la anterior se conservará si falla.",TextWrapping=TextWrapping.Wrap,Foreground=Brushes.DimGray});
         Label(form,"Contraseña de la llave privada");form.Children.Add(password);
@@ -65,8 +66,17 @@ internal sealed class SavedFielEditorWindow:Window{
         var choose=new Button{Content="Elegir "+label,Margin=new(0,3,0,3)};
         choose.Click+=(_,_)=>{var dialog=new OpenFileDialog{Filter=label+"|"+pattern};
             // A new file invalidates the password and consent given for the previous selection.
-            if(dialog.ShowDialog(this)==true){ box.Text=dialog.FileName;password.Clear();permission.IsChecked=false; }};
+            if(dialog.ShowDialog(this)==true){ box.Text=dialog.FileName;password.Clear();permission.IsChecked=false;if(box==cert)Preview(dialog.FileName); }};
         panel.Children.Add(choose);
+    }
+    /// <summary>
+    /// Local reading of the chosen public certificate against the RFC typed above; no key is read
+    /// and nothing is sent.
+    /// </summary>
+    private void Preview(string path){
+        try{certificatePreview.Text=PublicCertificatePreview.Describe(File.ReadAllBytes(path),rfc.Text.Trim().ToUpperInvariant(),DateTimeOffset.UtcNow);}
+        catch(ArgumentException){certificatePreview.Text="Captura el RFC del titular y vuelve a elegir el certificado para revisarlo.";}
+        catch(Exception ex) when(ex is InvalidDataException or IOException or UnauthorizedAccessException){certificatePreview.Text=ex.Message;}
     }
     private async Task SaveAsync(){
         // Guards against double clicks while work runs and against late clicks after closing.
