@@ -1,8 +1,11 @@
+using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using ControlCfdiFiscal.Core;
+using ControlCfdiFiscal.Core.PreloadProfiles;
 using ControlCfdiFiscal.Services;
 using ControlCfdiFiscal.ViewModels;
 
@@ -16,6 +19,10 @@ public sealed class ImporterWindow : Window, IUserDialogs
 {
     private readonly MainViewModel model;
     private readonly WrapPanel hub = new();
+    // The CIEC job selected when its window last closed; selected again on the next opening.
+    private string? ciecResume;
+    // Set once the main window closes; the modeless SAT window then closes with it and offers nothing.
+    private bool closing;
 
     public ImporterWindow()
     {
@@ -95,20 +102,21 @@ public sealed class ImporterWindow : Window, IUserDialogs
         // One line per first-level screen.
         Hub("Conciliación documental de pagos", () => new PaymentReconciliationWindow(model.PaymentReconciliation(), true, false) { Owner = this }.ShowDialog());
         Hub("Revisión local de cobertura", () => new CoverageReviewWindow(model) { Owner = this }.ShowDialog());
-        Hub("Descarga SAT con e.firma", () => new GeneralSatWindow { Owner = this }.Show());
-        Hub("Descarga SAT de hasta 10 RFC", () => new SatBatchWindow { Owner = this }.ShowDialog());
-        Hub("Descarga con CIEC", () => new CiecWindow { Owner = this }.ShowDialog());
+        Hub("Descarga SAT con e.firma", OpenGeneralSat);
+        Hub("Descarga SAT de hasta 10 RFC", () => { var batch = new SatBatchWindow { Owner = this }; batch.ShowDialog(); OfferPreload(batch.PreloadOutputs, null); });
+        Hub("Descarga con CIEC", OpenCiec);
         Hub("Trabajo fiscal por régimen", () => new ModuleHostWindow { Owner = this }.Show());
         Hub("Arrendamiento · ISR mensual asistido", () => new RentalIsrCalculatorWindow { Owner = this }.ShowDialog());
         Hub("Calculadoras manuales", OpenCalculators);
         Hub("Comprobar el programa en esta PC", () => new LocalDiagnosticWindow { Owner = this }.ShowDialog());
         Hub("Marca del despacho en reportes", () => new OfficeBrandingWindow { Owner = this }.ShowDialog());
-        Hub("Precarga fiscal por perfil", () => { var view = new PrecargaProfilesView(); var window = new Window { Title = "Precarga fiscal", Content = view, Owner = this, Width = 1200, Height = 820 }; window.Closing += (_, e) => e.Cancel = !view.CanClose(); window.ShowDialog(); });
+        Hub("Precarga fiscal por perfil", () => OpenPreload(null, default));
         Hub("Guía visual", () => VisualGuide.Open(this));
         Hub("Demo y licencia", () => LicensingAccess.ShowStatus(this));
 
         Content = layout;
         ImporterWindowAccessibility.Attach(this, layout);
+        Closing += (_, _) => closing = true;
     }
 
     /// <summary>The calculators are a UserControl; the host window's title follows the calculator and period shown.</summary>
@@ -118,6 +126,86 @@ public sealed class ImporterWindow : Window, IUserDialogs
         var host = new Window { Content = view, Owner = this, Title = view.ContextLabel, Width = 1180, Height = 860, MinWidth = 640, MinHeight = 480 };
         view.ContextChanged += () => host.Title = view.ContextLabel;
         host.ShowDialog();
+    }
+
+    /// <summary>With data, the preload opens with that transfer accepted into the chosen profile.</summary>
+    private void OpenPreload(PreloadFolderData? data, PreloadProfile profile)
+    {
+        var view = new PrecargaProfilesView();
+        var window = new Window { Title = "Precarga fiscal", Content = view, Owner = this, Width = 1200, Height = 820 };
+        window.Closing += (_, e) => e.Cancel = !view.CanClose();
+        if (data is not null)
+            window.Loaded += (_, _) => { if (!view.AcceptTransfer(data, profile)) MessageBox.Show(window, "La precarga no recibió los XML; se conserva la captura abierta.", "Llevar a la precarga", MessageBoxButton.OK, MessageBoxImage.Information); };
+        window.ShowDialog();
+    }
+
+    /// <summary>
+    /// The SAT window clears its job's outputs once closed, so they are taken while it agrees to
+    /// close (its own Closing handlers run first and may refuse) and offered after it closes.
+    /// </summary>
+    private void OpenGeneralSat()
+    {
+        var window = new GeneralSatWindow { Owner = this };
+        OrganizedOutputResult[] outputs = [];
+        string? summary = null;
+        window.Closing += (_, e) =>
+        {
+            if (e.Cancel) return;
+            outputs = [.. window.PreloadOutputs];
+            summary = string.Join("\n", new[] { window.LastOutcome, window.LastOutputFolder is { } folder ? "Resultados: " + folder : null, window.LastExcelPath is { } excel ? "Excel: " + excel : null }.OfType<string>());
+        };
+        window.Closed += (_, _) => OfferPreload(outputs, summary);
+        window.Show();
+    }
+
+    private void OpenCiec()
+    {
+        var window = new CiecWindow { Owner = this };
+        if (ciecResume is not null)
+            try { window.SelectInventory(ciecResume); }
+            catch (Exception) { ciecResume = null; } // A moved or finished job is chosen again from "Continuar descarga pendiente".
+        window.ShowDialog();
+        ciecResume = window.SelectedResumeReport;
+        OfferPreload(window.PreloadOutputs, null);
+    }
+
+    /// <summary>
+    /// After a SAT, batch or CIEC window closes with published months, offers "Llevar a la precarga":
+    /// one RFC and issue month, read with its earlier months of the same year, into the chosen profile.
+    /// </summary>
+    private async void OfferPreload(IReadOnlyList<OrganizedOutputResult> published, string? summary)
+    {
+        if (published.Count == 0 || closing) return;
+        try
+        {
+            var options = PreloadTransfer.Options(published);
+            if (options.Count == 0) return;
+            var items = new ComboBox { ItemsSource = options, SelectedIndex = options.Count - 1, Margin = new Thickness(0, 4, 0, 8) };
+            var profiles = new ComboBox { ItemsSource = Enum.GetValues<PreloadProfile>().Select(p => new FiscalUi.Option(p, PreloadContext.Label(p))).ToArray(), SelectedIndex = 0, Margin = new Thickness(0, 4, 0, 8) };
+            var notice = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = System.Windows.Media.Brushes.DimGray, Text = options[^1].Notice };
+            items.SelectionChanged += (_, _) => notice.Text = (items.SelectedItem as PreloadTransferItem)?.Notice ?? "";
+            var panel = new StackPanel { Margin = new Thickness(16) };
+            if (!string.IsNullOrEmpty(summary)) panel.Children.Add(new TextBlock { Text = summary, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) });
+            panel.Children.Add(new TextBlock { Text = "RFC y mes de emisión publicados" }); panel.Children.Add(items);
+            panel.Children.Add(new TextBlock { Text = "Perfil de precarga" }); panel.Children.Add(profiles);
+            panel.Children.Add(notice);
+            var dialog = new Window { Title = "Llevar a la precarga", Owner = this, Width = 620, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = panel };
+            var buttons = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
+            Button("Llevar a la precarga", buttons, () => dialog.DialogResult = true);
+            Button("Ahora no", buttons, dialog.Close);
+            panel.Children.Add(buttons);
+            if (dialog.ShowDialog() != true || items.SelectedItem is not PreloadTransferItem selected || profiles.SelectedItem is not FiscalUi.Option { Value: PreloadProfile profile }) return;
+            var sources = options.Where(x => x.Rfc == selected.Rfc && x.Year == selected.Year && x.Month <= selected.Month).ToArray();
+            IsEnabled = false;
+            PreloadFolderData data;
+            try { data = await Task.Run(() => PreloadTransfer.Read(selected, profile, sources)); }
+            finally { IsEnabled = true; }
+            OpenPreload(data, profile);
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or CryptographicException or ArgumentException or InvalidOperationException)
+        {
+            MessageBox.Show(this, FiscalUi.Error(ex), "Llevar a la precarga", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void Hub(string caption, Action open) => Button(caption, hub, () =>
