@@ -95,6 +95,15 @@ public sealed class ImporterWindow : Window, IUserDialogs
         sat.Children.Add(Bound(new DataGrid { IsReadOnly = true, MaxHeight = 160 }, ItemsControl.ItemsSourceProperty, nameof(MainViewModel.SatAttempts)));
         Row(sat);
 
+        // Organized output of the imported XML for the dossier's RFC and month.
+        var output = new WrapPanel();
+        var destination = Bound(new TextBox { Name = "SatLiveDestination", MinWidth = 320 }, TextBox.TextProperty, nameof(MainViewModel.OutputFolder));
+        Field(output, "Carpeta base de resultados", destination);
+        Button("Elegir carpeta…", output, () => { var folder = SelectFolder("Carpeta base para RFC / año / mes"); if (folder.Length > 0) model.OutputFolder = folder; });
+        Command(output, "Publicar XML y Excel por RFC y mes…", model.PublishCommand);
+        Button("Continuar publicación interrumpida (.cfoperacion)…", output, async () => await model.ResumePublicationAsync(Pick("Operación local (*.cfoperacion)|*.cfoperacion", false).FirstOrDefault() ?? ""));
+        Row(output);
+
         Row(Bound(new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 12), Foreground = System.Windows.Media.Brushes.DarkSlateBlue }, TextBlock.TextProperty, nameof(MainViewModel.Status)));
 
         Row(new TextBlock { Text = "Pantallas", FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 12, 0, 6) });

@@ -33,7 +33,8 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
     private bool busy;
     private string status = "Indica RFC y periodo, importa XML/ZIP o abre un expediente (.cff).";
     private DocumentRow? selected;
-    private ICommand? open, save, openPortable, exportPortable, newDossier, importFiles, importFolder, exportExcel, querySat, reread;
+    private string outputFolder = "";
+    private ICommand? open, save, openPortable, exportPortable, newDossier, importFiles, importFolder, exportExcel, querySat, reread, publish;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -52,6 +53,7 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
     public ICommand ExportExcelCommand => exportExcel ??= new AsyncUiCommand(ExportExcelAsync, HasDossier, Fail);
     public ICommand QuerySatCommand => querySat ??= new AsyncUiCommand(QuerySatAsync, () => !IsBusy && Selected is not null, Fail);
     public ICommand RereadCommand => reread ??= new UiCommand(() => Guard(Reread), HasDossier);
+    public ICommand PublishCommand => publish ??= new AsyncUiCommand(PublishAsync, HasDossier, Fail);
 
     public bool IsBusy { get => busy; private set => Set(ref busy, value); }
     public string Status { get => status; private set => Set(ref status, value); }
@@ -72,6 +74,8 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
     public string SatSummary => Selected is null ? "Selecciona un CFDI para ver su historial SAT." : SatHistoryPresentation.Summary(Selected.Entry.SatHistory);
     public IReadOnlyList<SatAttemptRow> SatAttempts => SatHistoryPresentation.Rows(Selected?.Entry.SatHistory);
     public IReadOnlyList<ImportOutcome> Outcomes => dossier?.Outcomes.ToArray() ?? [];
+    /// <summary>Base folder of the organized output: RFC\año\mes with XML and Excel.</summary>
+    public string OutputFolder { get => outputFolder; set => Set(ref outputFolder, value?.Trim() ?? ""); }
 
     public Task ImportFilesAsync() => ImportAsync(dialogs.SelectXmlFiles());
 
@@ -217,6 +221,37 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
                 : "Respuesta SAT registrada en el expediente. Guarda el expediente.";
         }
         finally { IsBusy = false; RefreshRows(); }
+    }
+
+    /// <summary>
+    /// Publishes the chosen XML/ZIP of the dossier's RFC and month into OutputFolder; documents of
+    /// other RFCs or months are counted, not published. A stopped publication leaves a
+    /// .cfoperacion, named in the status, to resume.
+    /// </summary>
+    public Task PublishAsync()
+    {
+        if (dossier is not { } current || IsBusy) return Task.CompletedTask;
+        var paths = dialogs.SelectXmlFiles();
+        if (paths.Length == 0) return Task.CompletedTask;
+        var first = new DateTime(current.Profile.Year, current.Profile.Month, 1);
+        var scope = new OutputScope(current.Profile.Rfc, first, first.AddMonths(1).AddDays(-1), OutputFolder);
+        return Publish(() => OrganizedOutputService.PublishLocal(paths, scope));
+    }
+
+    /// <summary>Continues an interrupted publication from its .cfoperacion; failures end in the status line.</summary>
+    public async Task ResumePublicationAsync(string path)
+    {
+        if (IsBusy || string.IsNullOrEmpty(path)) return;
+        try { await Publish(() => OrganizedOutputService.Resume(path)); }
+        catch (Exception ex) { Fail(ex); }
+    }
+
+    private async Task Publish(Func<OrganizedOutputResult> publication)
+    {
+        IsBusy = true;
+        Status = "Publicando XML y Excel por RFC, año y mes…";
+        try { Status = (await Task.Run(publication)).Summary; }
+        finally { IsBusy = false; }
     }
 
     public void SetReview(ReviewState state, string reason)
