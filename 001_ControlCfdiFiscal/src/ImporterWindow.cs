@@ -144,7 +144,7 @@ public sealed class ImporterWindow : Window, IUserDialogs
         var window = new Window { Title = "Precarga fiscal", Content = view, Owner = this, Width = 1200, Height = 820 };
         window.Closing += (_, e) => e.Cancel = !view.CanClose();
         if (data is not null)
-            window.Loaded += (_, _) => { if (!view.AcceptTransfer(data, profile)) MessageBox.Show(window, "La precarga no recibió los XML; se conserva la captura abierta.", "Llevar a la precarga", MessageBoxButton.OK, MessageBoxImage.Information); };
+            window.Loaded += (_, _) => { if (!view.AcceptTransfer(data, profile)) MessageBox.Show(window, "La precarga no recibió los XML; se conserva la captura abierta.", "Abrir en precarga", MessageBoxButton.OK, MessageBoxImage.Information); };
         window.ShowDialog();
     }
 
@@ -179,7 +179,7 @@ public sealed class ImporterWindow : Window, IUserDialogs
     }
 
     /// <summary>
-    /// After a SAT, batch or CIEC window closes with published months, offers "Llevar a la precarga":
+    /// After a SAT, batch or CIEC window closes with published months, offers "Abrir en precarga":
     /// one RFC and issue month, read with its earlier months of the same year, into the chosen profile.
     /// </summary>
     private async void OfferPreload(IReadOnlyList<OrganizedOutputResult> published, string? summary)
@@ -198,9 +198,9 @@ public sealed class ImporterWindow : Window, IUserDialogs
             panel.Children.Add(new TextBlock { Text = "RFC y mes de emisión publicados" }); panel.Children.Add(items);
             panel.Children.Add(new TextBlock { Text = "Perfil de precarga" }); panel.Children.Add(profiles);
             panel.Children.Add(notice);
-            var dialog = new Window { Title = "Llevar a la precarga", Owner = this, Width = 620, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = panel };
+            var dialog = new Window { Title = "Abrir en precarga", Owner = this, Width = 620, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = panel };
             var buttons = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
-            Button("Llevar a la precarga", buttons, () => dialog.DialogResult = true);
+            Button("Abrir en precarga", buttons, () => dialog.DialogResult = true);
             Button("Ahora no", buttons, dialog.Close);
             panel.Children.Add(buttons);
             if (dialog.ShowDialog() != true || items.SelectedItem is not PreloadTransferItem selected || profiles.SelectedItem is not FiscalUi.Option { Value: PreloadProfile profile }) return;
@@ -213,7 +213,7 @@ public sealed class ImporterWindow : Window, IUserDialogs
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or CryptographicException or ArgumentException or InvalidOperationException)
         {
-            MessageBox.Show(this, FiscalUi.Error(ex), "Llevar a la precarga", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(this, FiscalUi.Error(ex), "Abrir en precarga", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
