@@ -67,7 +67,7 @@ public static class CertificateRfcIdentity
     }
     private static CertificateRfcMatch Compare(CertificateRfcPreview preview, string expectedRfc) => preview.Shape switch
     {
-        CertificateRfcShape.Simple => preview.SimpleRfc == expectedRfc ? CertificateRfcMatch.Coincide : CertificateRfcMatch.NoCompatible,
+        CertificateRfcShape.Simple => preview.SimpleRfc == expectedRfc ? CertificateRfcMatch.Coincide : CertificateRfcMatch.Distinto,
         CertificateRfcShape.Compound => CertificateRfcMatch.CompuestoRequiereValidacion,
         CertificateRfcShape.Absent => CertificateRfcMatch.Ausente,
         CertificateRfcShape.Ambiguous => CertificateRfcMatch.Ambiguo,

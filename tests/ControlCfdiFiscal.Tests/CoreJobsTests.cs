@@ -59,3 +59,17 @@ public class CoreJobsTests
         Assert.Equal(TrialResult.Expired, TrialPolicy.Check(state, start.AddDays(7)).Result);
     }
 }
+
+public class CertificateRfcTests
+{
+    [Fact]
+    public void ASimpleCertificateRfcIsComparedWithTheCapturedOne()
+    {
+        var builder = new System.Security.Cryptography.X509Certificates.X500DistinguishedNameBuilder();
+        builder.Add("2.5.4.45", "AAA010101AAA", System.Formats.Asn1.UniversalTagNumber.UTF8String);
+        byte[] subject = builder.Build().RawData;
+
+        Assert.Equal(CertificateRfcMatch.Coincide, CertificateRfcIdentity.CompareSubject(subject, "AAA010101AAA"));
+        Assert.Equal(CertificateRfcMatch.Distinto, CertificateRfcIdentity.CompareSubject(subject, "BBB010101BBB"));
+    }
+}
