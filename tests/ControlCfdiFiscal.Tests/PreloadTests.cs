@@ -105,6 +105,16 @@ public class PreloadTests
         Assert.All(fields.Where((_, i) => i is not (0 or 1 or 2 or 11 or 21 or 53)), Assert.Empty);
     }
 
+    [Fact]
+    public void VatBalanceLiabilityTakesTheAdjustmentAsTheRulesDo()
+    {
+        // The rules add the signed VAT adjustment to the creditable VAT: 1,000 − (400 + 100) = 500.
+        var capture = new PreloadYearCapture { Profile = PreloadProfile.Pf612, Rfc = Person, Year = 2025 };
+        foreach (var (key, value) in new[] { ("VatOutputOverride", "1000"), ("VatInputOverride", "400"), ("VatAdjustment", "100") }) capture.Period(3).Fields[key] = value;
+
+        Assert.Equal(500m, PreloadVatComputation.EffectiveLiability(capture, "2025-03"));
+    }
+
     [Theory]
     [InlineData("", 3, "El RFC no corresponde al tipo seleccionado")]
     [InlineData(Person, 0, "Selecciona un mes válido")]

@@ -39,7 +39,7 @@ public static class PreloadVatComputation
 {
     /// <summary>
     /// VAT payable of one month (yyyy-MM) from its captured figures, before earlier balances:
-    /// transferred, less creditable net of the signed adjustment, less client withholdings, plus
+    /// transferred, less creditable plus its signed adjustment, less client withholdings, plus
     /// other charges. Blank, unparseable or "No aplica" figures count as zero and a negative result
     /// is no liability.
     /// </summary>
@@ -49,6 +49,6 @@ public static class PreloadVatComputation
             throw new ArgumentException("Periodo inválido para el saldo IVA.");
         var p = y.Period(at.Month);
         decimal F(string key) => !p.NoApply.Contains(key) && decimal.TryParse(p.Fields.GetValueOrDefault(key), NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var v) ? v : 0m;
-        return Math.Max(0m, F("VatOutputOverride") - (F("VatInputOverride") - F("VatAdjustment")) - F("VatWithheldOverride") + F("VatCharges"));
+        return Math.Max(0m, F("VatOutputOverride") - (F("VatInputOverride") + F("VatAdjustment")) - F("VatWithheldOverride") + F("VatCharges"));
     }
 }
