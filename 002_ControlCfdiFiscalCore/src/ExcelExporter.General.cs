@@ -69,7 +69,7 @@ public static partial class ExcelExporter
         {
             var e = docs[i]; var d = e.Document;
             importer.Add(Fiscal601RowKind.Normal, i + 1, d.IssuedAt, d.Type, d.TypeLabel, d.IssuerRfc, d.IssuerName, d.ReceiverRfc, d.ReceiverName, d.Subtotal, d.Discount,
-                Sum(d.Taxes, "Traslado"), d.Total, Sum(d.Taxes, "Retención"), d.Currency, d.ExchangeRate, d.Currency == "MXN" ? d.Total : d.ExchangeRate is > 0 ? Math.Round(d.Total * d.ExchangeRate.Value, 2) : null,
+                Sum(d.Taxes, "Traslado"), d.Total, Sum(d.Taxes, "Retención"), d.Currency, d.ExchangeRate, d.Currency == "MXN" ? d.Total : d.ExchangeRate is > 0 ? Math.Round(d.Total * d.ExchangeRate.Value, 2, MidpointRounding.AwayFromZero) : null,
                 d.PaymentMethod, d.PaymentForm, d.Usage, d.Concepts.Count, d.Relations.Count, d.Payments.Count, string.Join(", ", d.Complements),
                 string.Join("; ", e.Findings.Select(f => f.Code)), e.BlocksReview, e.Review.ToString(), e.ReviewReason, e.FileName, e.Sha256, d.Uuid);
         }
