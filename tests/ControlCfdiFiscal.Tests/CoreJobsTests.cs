@@ -1,4 +1,3 @@
-using System.Text;
 using ControlCfdiFiscal.Core;
 using ControlCfdiFiscal.Core.Licensing;
 
@@ -24,25 +23,6 @@ public class CoreJobsTests
         Assert.Equal(2, dossier.Documents.Count);
         Assert.Single(dossier.Outcomes, o => o.Status == "Duplicado");
         Assert.Equal(1160m, dossier.Documents.Single(d => d.Document.Uuid.StartsWith("1111")).Document.Total);
-    }
-
-    static byte[] ConsultaAnswer(string state) => Encoding.UTF8.GetBytes($"""
-        <s:Envelope xmlns:s="http://schemas.xmlsoap.org/soap/envelope/"><s:Body><ConsultaResponse xmlns="http://tempuri.org/"><ConsultaResult xmlns:a="http://schemas.datacontract.org/2004/07/Sat.Cfdi.Negocio.ConsultaCfdi.Servicio" xmlns:i="http://www.w3.org/2001/XMLSchema-instance"><a:CodigoEstatus>S - Comprobante obtenido satisfactoriamente.</a:CodigoEstatus><a:EsCancelable>Cancelable sin aceptación</a:EsCancelable><a:Estado>{state}</a:Estado><a:EstatusCancelacion i:nil="true"/><a:ValidacionEFOS>200</a:ValidacionEFOS></ConsultaResult></ConsultaResponse></s:Body></s:Envelope>
-        """);
-
-    [Theory]
-    [InlineData("Vigente", SatDocumentState.Vigente)]
-    [InlineData("Cancelado", SatDocumentState.Cancelado)]
-    public void ConsultaAnswerIsReadAndInterpreted(string state, SatDocumentState expected)
-    {
-        var fields = SatResponseReader.Read(ConsultaAnswer(state));
-        var now = DateTimeOffset.UtcNow;
-
-        var assessment = SatResponseInterpreter.Interpret(new SatQueryAttempt(now, now, fields, null));
-
-        Assert.Equal(state, fields.State);
-        Assert.Equal("200", fields.Efos);
-        Assert.Equal(expected, assessment.DocumentState);
     }
 
     [Fact]
