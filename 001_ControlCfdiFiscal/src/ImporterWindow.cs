@@ -111,6 +111,7 @@ public sealed class ImporterWindow : Window, IUserDialogs
         // One line per first-level screen.
         Hub("Conciliación documental de pagos", () => new PaymentReconciliationWindow(model.PaymentReconciliation(), true, false) { Owner = this }.ShowDialog());
         Hub("Revisión local de cobertura", () => new CoverageReviewWindow(model) { Owner = this }.ShowDialog());
+        Hub("Comparación papel de trabajo y declaración", () => new DocumentaryComparisonWindow(new TaxpayerProfile(model.Rfc, model.Kind, model.Year, model.Month), RequestPortablePassword) { Owner = this }.ShowDialog());
         Hub("Descarga SAT con e.firma", OpenGeneralSat);
         Hub("Descarga SAT de hasta 10 RFC", () => { var batch = new SatBatchWindow { Owner = this }; batch.ShowDialog(); OfferPreload(batch.PreloadOutputs, null); });
         Hub("Descarga con CIEC", OpenCiec);
