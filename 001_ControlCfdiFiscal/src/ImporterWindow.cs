@@ -118,6 +118,7 @@ public sealed class ImporterWindow : Window, IUserDialogs
         Hub("Trabajo fiscal por régimen", () => new ModuleHostWindow { Owner = this }.Show());
         Hub("Arrendamiento · ISR mensual asistido", () => new RentalIsrCalculatorWindow { Owner = this }.ShowDialog());
         Hub("Calculadoras manuales", OpenCalculators);
+        Hub("Cálculo mensual asistido y RESICO experimental", () => new AssistedCalculationWindow(model.Year, model.Month) { Owner = this }.ShowDialog());
         Hub("Comprobar el programa en esta PC", () => new LocalDiagnosticWindow { Owner = this }.ShowDialog());
         Hub("Marca del despacho en reportes", () => new OfficeBrandingWindow { Owner = this }.ShowDialog());
         Hub("Precarga fiscal por perfil", () => OpenPreload(null, default));
