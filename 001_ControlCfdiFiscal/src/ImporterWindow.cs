@@ -117,6 +117,7 @@ public sealed class ImporterWindow : Window, IUserDialogs
         Hub("Descarga con CIEC", OpenCiec);
         Hub("Trabajo fiscal por régimen", () => new ModuleHostWindow { Owner = this }.Show());
         Hub("Arrendamiento · ISR mensual asistido", () => new RentalIsrCalculatorWindow { Owner = this }.ShowDialog());
+        Hub("Arrendamiento · ingreso de fuentes seleccionadas y soporte PUE", () => new RentalLinkedIncomeWindow(model.Current, RequestPortablePassword) { Owner = this }.ShowDialog());
         Hub("Calculadoras manuales", OpenCalculators);
         Hub("Cálculo mensual asistido y RESICO experimental", () => new AssistedCalculationWindow(model.Year, model.Month) { Owner = this }.ShowDialog());
         Hub("Comprobar el programa en esta PC", () => new LocalDiagnosticWindow { Owner = this }.ShowDialog());

@@ -347,7 +347,7 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
         Status = "Revisión de cobertura anulada; se conserva el historial. Guarda el expediente.";
     }
 
-    private Dossier Current => dossier ?? throw new ArgumentException("Abre un expediente o importa XML primero.");
+    public Dossier Current => dossier ?? throw new ArgumentException("Abre un expediente o importa XML primero.");
     private bool Idle() => !IsBusy;
     private bool HasDossier() => !IsBusy && dossier is not null;
 
