@@ -111,12 +111,15 @@ public sealed class ImporterWindow : Window, IUserDialogs
         // One line per first-level screen.
         Hub("Conciliación documental de pagos", () => new PaymentReconciliationWindow(model.PaymentReconciliation(), true, false) { Owner = this }.ShowDialog());
         Hub("Revisión local de cobertura", () => new CoverageReviewWindow(model) { Owner = this }.ShowDialog());
+        Hub("Comparación papel de trabajo y declaración", () => new DocumentaryComparisonWindow(new TaxpayerProfile(model.Rfc, model.Kind, model.Year, model.Month), RequestPortablePassword) { Owner = this }.ShowDialog());
         Hub("Descarga SAT con e.firma", OpenGeneralSat);
         Hub("Descarga SAT de hasta 10 RFC", () => { var batch = new SatBatchWindow { Owner = this }; batch.ShowDialog(); OfferPreload(batch.PreloadOutputs, null); });
         Hub("Descarga con CIEC", OpenCiec);
         Hub("Trabajo fiscal por régimen", () => new ModuleHostWindow { Owner = this }.Show());
         Hub("Arrendamiento · ISR mensual asistido", () => new RentalIsrCalculatorWindow { Owner = this }.ShowDialog());
+        Hub("Arrendamiento · ingreso de fuentes seleccionadas y soporte PUE", () => new RentalLinkedIncomeWindow(model.Current, RequestPortablePassword) { Owner = this }.ShowDialog());
         Hub("Calculadoras manuales", OpenCalculators);
+        Hub("Cálculo mensual asistido y RESICO experimental", () => new AssistedCalculationWindow(model.Year, model.Month) { Owner = this }.ShowDialog());
         Hub("Comprobar el programa en esta PC", () => new LocalDiagnosticWindow { Owner = this }.ShowDialog());
         Hub("Marca del despacho en reportes", () => new OfficeBrandingWindow { Owner = this }.ShowDialog());
         Hub("Precarga fiscal por perfil", () => OpenPreload(null, default));
