@@ -220,7 +220,7 @@ namespace ControlCfdiFiscal.ManualCalculators
             decimal Tariff(decimal basis, int months)
             {
                 if (basis <= 0) { isrRows.Add(new("Base gravable", 0m)); return 0m; }
-                var table = c.Year == 2026 ? Isr2026Tariffs.ForMonth(2026, months) : MonthlyBrackets(c.Year).Select(b => new IsrBracket(Cent((b.Lower - 0.01m) * months + 0.01m), b.Upper is null ? null : Cent(b.Upper.Value * months), Cent(b.Fixed * months), b.Percent)).ToArray();
+                var table = c.Year == 2026 ? Isr2026Tariffs.ForMonth(2026, months) : SalaryFiscalEngine.MonthlyBrackets2025().Select(b => new IsrBracket(Cent((b.Lower - 0.01m) * months + 0.01m), b.Upper is null ? null : Cent(b.Upper.Value * months), Cent(b.Fixed * months), b.Percent)).ToArray();
                 var row = table.Last(b => basis >= b.Lower);
                 isrRows.Add(new("Base gravable", Cent(basis)));
                 isrRows.Add(new("Límite inferior", row.Lower));
@@ -354,11 +354,6 @@ namespace ControlCfdiFiscal.ManualCalculators
                 "LISR, LIVA y " + Rmf(c.Year) + " · " + Version)
             { VatPeriod = vatPeriod };
         }
-
-        /// <summary>
-        /// Monthly art. 96 tariff of the year: 2026 from the Core table, 2025 from the salary engine's.
-        /// </summary>
-        private static IReadOnlyList<IsrBracket> MonthlyBrackets(int year) => year == 2026 ? Isr2026Tariffs.ForMonth(2026, 1) : SalaryFiscalEngine.MonthlyBrackets2025();
 
         private sealed record PlatformAmount(PlatformActivity Activity, string Label, decimal Platform, decimal Direct);
         /// <summary>
