@@ -24,8 +24,6 @@ public sealed class BanxicoSidofStandIn : IDisposable
     private readonly string csv;
     private readonly IReadOnlyList<SidofNote> notes;
     public int Port { get; }
-    /// <summary>Paths requested so far, in order, for assertions.</summary>
-    public List<string> Requests { get; } = new();
 
     /// <param name="csv">Body served as the Banxico SIE CSV (lines such as "2026-08,145.462").</param>
     /// <param name="notes">Notes served by the SIDOF search, newest first; null serves none.</param>
@@ -37,11 +35,6 @@ public sealed class BanxicoSidofStandIn : IDisposable
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         _ = Task.Run(AcceptLoop);
     }
-
-    /// <summary>Reads a "yyyy-MM,value" file and serves it under a Banxico-like heading.</summary>
-    public static BanxicoSidofStandIn FromFiles(string csvPath, string? notesPath = null) =>
-        new("Banco de México\r\nFecha,SP1\r\n" + File.ReadAllText(csvPath),
-            notesPath is null ? null : JsonSerializer.Deserialize<List<SidofNote>>(File.ReadAllText(notesPath)));
 
     public HttpClient CreateClient() => new(new Redirect(Port)) { Timeout = TimeSpan.FromSeconds(20) };
 
@@ -92,7 +85,6 @@ public sealed class BanxicoSidofStandIn : IDisposable
                 read += n;
             }
             var path = target.Split('?')[0];
-            lock (Requests) Requests.Add(method + " " + path);
             var (status, type, text) = Answer(method, path, Encoding.UTF8.GetString(body));
             var payload = Encoding.UTF8.GetBytes(text);
             var header = $"HTTP/1.1 {status} {(status == 200 ? "OK" : "Not Found")}\r\nContent-Type: {type}; charset=utf-8\r\nContent-Length: {payload.Length}\r\nConnection: close\r\n\r\n";
