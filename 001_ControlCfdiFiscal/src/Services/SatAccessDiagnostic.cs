@@ -23,7 +23,7 @@ internal static class SatAccessDiagnostic
         "MENSAJE_FUERA_DE_VIGENCIA" or "AUTENTICACION_FUERA_DE_VIGENCIA" or "AUTENTICACION_RESPUESTA_ADELANTADA"
             or "AUTENTICACION_RESPUESTA_EXPIRADA" or "AUTENTICACION_VIGENCIA_INSUFICIENTE"
             => "La vigencia de la autenticación no es utilizable; revisa la fecha y hora de este equipo y vuelve a intentar.",
-        "ERROR_RED" or "ERROR_DNS" or "ERROR_TLS" or "ERROR_CONEXION" => "No se pudo conectar con el SAT. Revisa la conexión a internet.",
+        "ERROR_RED" or "ERROR_DNS" or "ERROR_TLS" or "ERROR_CONEXION" or "ERROR_LECTURA" => "No se pudo conectar con el SAT. Revisa la conexión a internet.",
         "TIEMPO_AGOTADO" => "El SAT no respondió a tiempo; el trabajo se conserva para continuar después.",
         "HTTP_429" or "HTTP_503" or "ESPERA_REMOTA" => "El SAT pidió esperar antes de volver a consultar; el trabajo se conserva.",
         "HTTP_NO_EXITOSO" => "El SAT respondió con un error HTTP; el trabajo se conserva.",
