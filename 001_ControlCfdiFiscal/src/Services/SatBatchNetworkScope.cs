@@ -32,7 +32,7 @@ internal sealed class SatBatchNetworkScope : IDisposable
 
     internal static SatBatchNetworkScope PrimaryXml(GeneralSatJobStore store, string job)
     {
-        GeneralSatSavedJob state = store.OpenPrimary(job);
+        GeneralSatSavedJob state = store.OpenPrimary(job, validateComplementary: true);
         // An empty plan, any non-XML query or any query with a folio is rejected.
         if (state.Queries.Count == 0 || state.Queries.Any(q => q.Content != SatDownloadContent.Cfdi ||
                                                                q.Folio is not null))
