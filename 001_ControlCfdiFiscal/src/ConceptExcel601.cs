@@ -19,28 +19,9 @@ internal static class ConceptExcel601
     /// </summary>
     internal static string SaveNewCopy(string path, string caption, string rfc, string period, string scope, Row[] rows, string company, string regime)
     {
-        var destination = Path.GetFullPath(path);
-        var folder = Path.GetDirectoryName(destination)!;
-        Directory.CreateDirectory(folder);
         var table = new Pm601ReportTable(caption, new[] { new object[] { "Nombre contraparte", "RFC", "Fecha", "Sentido", "Tipo", "Concepto", "Moneda", "Original", "Diferencia manual", "Efectivo", "Método", "Forma", "Fuente", "Archivo", "UUID" } }
             .Concat(rows.Select(r => new object[] { r.Nombre, r.RFC, r.Fecha, r.Sentido, r.Tipo, r.Concepto, r.Moneda, r.Original!, r.DiferenciaManual!, r.Efectivo!, r.Metodo, r.Forma, r.Fuente, r.Archivo, r.UUID })));
         var sheets = ExcelExporter.Sheets([], [table], "Precarga · " + regime, rfc, company, period, scope + ": " + rows.Length + " fila(s)", "Partidas del concepto; revisables", DateTimeOffset.UtcNow);
-        // The temporary file sits in the destination folder, so the move is a rename within one volume.
-        var temp = Path.Combine(folder, ".precarga-concepto-" + Guid.NewGuid().ToString("N") + ".tmp");
-        try
-        {
-            using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                Fiscal601ReportWorkbook.Write(stream, sheets, caption + " · " + rfc + " · " + period);
-            var stem = Path.GetFileNameWithoutExtension(destination);
-            var extension = Path.GetExtension(destination);
-            for (var i = 0; i < 1000; i++)
-            {
-                var target = i == 0 ? destination : Path.Combine(folder, $"{stem}-copia-{i}{extension}");
-                try { File.Move(temp, target); return target; }
-                catch (IOException) when (File.Exists(target)) { }
-            }
-            throw new IOException("No hay un nombre libre para guardar otra copia del Excel.");
-        }
-        finally { if (File.Exists(temp)) File.Delete(temp); }
+        return Fiscal601ReportWorkbook.SaveNewCopy(path, ".precarga-concepto-", stream => Fiscal601ReportWorkbook.Write(stream, sheets, caption + " · " + rfc + " · " + period));
     }
 }

@@ -29,6 +29,34 @@ internal static class Fiscal601ReportWorkbook
         return text;
     }
 
+    /// <summary>
+    /// Writes a workbook through a temporary file in the destination folder and moves it to the
+    /// chosen name, or "-copia-N" beside it when that name is taken, so no file is replaced; returns
+    /// the path used.
+    /// </summary>
+    internal static string SaveNewCopy(string path, string temporaryPrefix, Action<Stream> write)
+    {
+        var destination = Path.GetFullPath(path);
+        var folder = Path.GetDirectoryName(destination)!;
+        Directory.CreateDirectory(folder);
+        var temp = Path.Combine(folder, temporaryPrefix + Guid.NewGuid().ToString("N") + ".tmp");
+        try
+        {
+            using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                write(stream);
+            var stem = Path.GetFileNameWithoutExtension(destination);
+            var extension = Path.GetExtension(destination);
+            for (var i = 0; i < 1000; i++)
+            {
+                var target = i == 0 ? destination : Path.Combine(folder, $"{stem}-copia-{i}{extension}");
+                try { File.Move(temp, target); return target; }
+                catch (IOException) when (File.Exists(target)) { }
+            }
+            throw new IOException("No hay un nombre libre para guardar otra copia del Excel.");
+        }
+        finally { if (File.Exists(temp)) File.Delete(temp); }
+    }
+
     internal static void Write(Stream stream, IReadOnlyList<Fiscal601Sheet> sheets, int month, string key)
         => Write(stream, sheets, $"Precarga {key} · mes {month:00}");
 
