@@ -175,7 +175,7 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
         Status = "Respaldo portable guardado con contraseña: " + Path.GetFileName(path);
     }
 
-    /// <summary>Writes a temporary file beside the destination and moves it into place, as the other Excel exports do.</summary>
+    /// <summary>Writes through FiscalUi.ExportFile: a temporary file beside the destination, moved into place once complete.</summary>
     public async Task ExportExcelAsync()
     {
         if (dossier is not { } current || IsBusy) return;
@@ -185,17 +185,7 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
         Status = "Generando Excel…";
         try
         {
-            await Task.Run(() =>
-            {
-                var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-                try
-                {
-                    using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                        ExcelExporter.ExportGeneral(stream, current, GeneralExcelFormat.Complete);
-                    File.Move(temporary, path, overwrite: true);
-                }
-                finally { if (File.Exists(temporary)) File.Delete(temporary); }
-            });
+            await Task.Run(() => FiscalUi.ExportFile(path, ".xlsx", stream => ExcelExporter.ExportGeneral(stream, current, GeneralExcelFormat.Complete)));
             Status = "Excel generado: " + Path.GetFileName(path);
         }
         finally { IsBusy = false; }
