@@ -181,6 +181,8 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
         if (dossier is not { } current || IsBusy) return;
         var path = dialogs.SaveExcel($"Expediente-{current.Profile.Rfc}-{current.Profile.Period}.xlsx");
         if (string.IsNullOrEmpty(path)) return;
+        // The licence check the published Excel passes in OrganizedOutputService, before anything is written.
+        LicensingAccess.RequireWork(current.Profile.Rfc);
         IsBusy = true;
         Status = "Generando Excel…";
         try
