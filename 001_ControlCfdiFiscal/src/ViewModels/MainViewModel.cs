@@ -73,7 +73,6 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
     }
     public string SatSummary => Selected is null ? "Selecciona un CFDI para ver su historial SAT." : SatHistoryPresentation.Summary(Selected.Entry.SatHistory);
     public IReadOnlyList<SatAttemptRow> SatAttempts => SatHistoryPresentation.Rows(Selected?.Entry.SatHistory);
-    public IReadOnlyList<ImportOutcome> Outcomes => dossier?.Outcomes.ToArray() ?? [];
     /// <summary>Base folder of the organized output: RFC\año\mes with XML and Excel.</summary>
     public string OutputFolder { get => outputFolder; set => Set(ref outputFolder, value?.Trim() ?? ""); }
 
@@ -365,7 +364,7 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
         if (dossier is not null)
             foreach (var entry in dossier.Documents) Rows.Add(new DocumentRow(entry, dossier.Profile));
         Selected = Rows.FirstOrDefault(x => x.Uuid == uuid);
-        Changed(nameof(SatSummary)); Changed(nameof(SatAttempts)); Changed(nameof(Outcomes)); Changed(nameof(DossierName));
+        Changed(nameof(SatSummary)); Changed(nameof(SatAttempts)); Changed(nameof(DossierName));
     }
 
     /// <summary>Expected failures of the synchronous commands end in the status line instead of the dispatcher.</summary>
