@@ -52,7 +52,7 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
     public ICommand ImportFolderCommand => importFolder ??= new AsyncUiCommand(ImportFolderAsync, Idle, Fail);
     public ICommand ExportExcelCommand => exportExcel ??= new AsyncUiCommand(ExportExcelAsync, HasDossier, Fail);
     public ICommand QuerySatCommand => querySat ??= new AsyncUiCommand(QuerySatAsync, () => !IsBusy && Selected is not null, Fail);
-    public ICommand RereadCommand => reread ??= new UiCommand(() => Guard(Reread), HasDossier);
+    public ICommand RereadCommand => reread ??= new AsyncUiCommand(RereadAsync, HasDossier, Fail);
     public ICommand PublishCommand => publish ??= new AsyncUiCommand(PublishAsync, HasDossier, Fail);
 
     public bool IsBusy { get => busy; private set => Set(ref busy, value); }
@@ -253,10 +253,18 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
         Status = $"Revisión de {row.Uuid}: {state}. Guarda el expediente.";
     }
 
-    /// <summary>Re-reads every stored XML with the current reader; nothing changes if any XML fails its checks.</summary>
-    private void Reread()
+    /// <summary>
+    /// Re-reads every stored XML with the current reader, off the UI thread as the import reads them;
+    /// nothing changes if any XML fails its checks.
+    /// </summary>
+    private async Task RereadAsync()
     {
-        var count = DossierReaderRefresh.Refresh(Current, Actor);
+        if (dossier is not { } current || IsBusy) return;
+        IsBusy = true;
+        Status = "Releyendo XML con el lector actual…";
+        int count;
+        try { count = await Task.Run(() => DossierReaderRefresh.Refresh(current, Actor)); }
+        finally { IsBusy = false; }
         RefreshRows();
         Status = count == 0 ? "Las lecturas del expediente ya están al día." : $"{count} CFDI releídos con el lector actual. Guarda el expediente.";
     }
