@@ -170,13 +170,7 @@ internal sealed class DocumentaryComparisonWindow : Window
             var capture = Capture();
             var path = SavePath("Respaldo documental (*.cfcompb)|*.cfcompb", ".cfcompb");
             if (path.Length == 0) return;
-            var secret = password(true);
-            try
-            {
-                if (secret.Length == 0) return;
-                new PortableDocumentaryComparisonStore().SaveNew(path, capture, secret);
-            }
-            finally { Array.Clear(secret); }
+            if (!PortablePassword.Use(password, true, secret => new PortableDocumentaryComparisonStore().SaveNew(path, capture, secret))) return;
             result.Text = "Respaldo portable guardado con contraseña: " + path;
         }
         catch (Exception ex) when (Expected(ex)) { result.Text = "No se exportó: " + FiscalUi.Error(ex); }
@@ -189,18 +183,8 @@ internal sealed class DocumentaryComparisonWindow : Window
         if (dialog.ShowDialog(this) != true) return;
         try
         {
-            SavedDocumentaryComparison saved;
-            if (portable)
-            {
-                var secret = password(false);
-                try
-                {
-                    if (secret.Length == 0) return;
-                    saved = new PortableDocumentaryComparisonStore().Load(dialog.FileName, secret);
-                }
-                finally { Array.Clear(secret); }
-            }
-            else saved = new EncryptedDocumentaryComparisonStore().Load(dialog.FileName);
+            SavedDocumentaryComparison saved = portable ? null! : new EncryptedDocumentaryComparisonStore().Load(dialog.FileName);
+            if (portable && !PortablePassword.Use(password, false, secret => saved = new PortableDocumentaryComparisonStore().Load(dialog.FileName, secret))) return;
             profile = saved.Scope.Profile; ShowProfile(saved.Scope.StartMonth);
             obligation.Text = saved.Scope.Obligation; measure.Text = saved.Scope.Measure; currency.SelectedItem = saved.Scope.Currency;
             foreach (var (side, captured) in new[] { (paper, saved.WorkingPaper), (declaration, saved.Declaration) })

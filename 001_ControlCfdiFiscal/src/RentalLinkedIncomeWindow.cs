@@ -205,13 +205,7 @@ internal sealed class RentalLinkedIncomeWindow : Window
             var capture = Capture();
             var path = SavePath("Respaldo de fuentes seleccionadas (*.cfrentaselb)|*.cfrentaselb", PortableRentalLinkedIncomeStore.Extension);
             if (path.Length == 0) return;
-            var secret = password(true);
-            try
-            {
-                if (secret.Length == 0) return;
-                new PortableRentalLinkedIncomeStore().SaveNew(path, capture, secret);
-            }
-            finally { Array.Clear(secret); }
+            if (!PortablePassword.Use(password, true, secret => new PortableRentalLinkedIncomeStore().SaveNew(path, capture, secret))) return;
             status.Text = "Respaldo portable guardado con contraseña: " + path;
         }
         catch (Exception ex) when (Expected(ex)) { status.Text = "No se exportó: " + FiscalUi.Error(ex); }
@@ -227,18 +221,8 @@ internal sealed class RentalLinkedIncomeWindow : Window
         if (dialog.ShowDialog(this) != true) return;
         try
         {
-            SavedRentalLinkedIncomeCapture saved;
-            if (portable)
-            {
-                var secret = password(false);
-                try
-                {
-                    if (secret.Length == 0) return;
-                    saved = new PortableRentalLinkedIncomeStore().Load(dialog.FileName, secret);
-                }
-                finally { Array.Clear(secret); }
-            }
-            else saved = new EncryptedRentalLinkedIncomeStore().Load(dialog.FileName);
+            SavedRentalLinkedIncomeCapture saved = portable ? null! : new EncryptedRentalLinkedIncomeStore().Load(dialog.FileName);
+            if (portable && !PortablePassword.Use(password, false, secret => saved = new PortableRentalLinkedIncomeStore().Load(dialog.FileName, secret))) return;
             EncryptedRentalLinkedIncomeStore.ValidateAgainstSelection(saved, selection);
             rows.Clear(); rows.AddRange(saved.Rows);
             predial.Text = saved.ReviewedPredial.ToString("0.00", CultureInfo.InvariantCulture); actor.Text = saved.Actor; reason.Text = saved.Reason;

@@ -149,28 +149,16 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
         if (dossier is not null && !dialogs.ConfirmReplaceSession()) return;
         var path = dialogs.SelectPortablePath(false);
         if (string.IsNullOrEmpty(path)) return;
-        var password = dialogs.RequestPortablePassword(false);
-        try
-        {
-            if (password.Length == 0) return;
-            Replace(portable.Load(path, password), null);
-        }
-        finally { Array.Clear(password); }
+        if (!PortablePassword.Use(dialogs.RequestPortablePassword, false, password => Replace(portable.Load(path, password), null))) return;
         Status = "Respaldo portable abierto. Guárdalo como expediente .cff para seguir trabajando en este equipo.";
     }
 
     private void ExportPortable()
     {
-        if (dossier is null) return;
+        if (dossier is not { } current) return;
         var path = dialogs.SelectPortablePath(true);
         if (string.IsNullOrEmpty(path)) return;
-        var password = dialogs.RequestPortablePassword(true);
-        try
-        {
-            if (password.Length == 0) return;
-            portable.SaveNew(path, dossier, password);
-        }
-        finally { Array.Clear(password); }
+        if (!PortablePassword.Use(dialogs.RequestPortablePassword, true, password => portable.SaveNew(path, current, password))) return;
         Status = "Respaldo portable guardado con contraseña: " + Path.GetFileName(path);
     }
 
