@@ -106,13 +106,12 @@ internal sealed class AssistedCalculationWindow : Window
 
     private void Save()
     {
-        var dialog = new SaveFileDialog { Title = "Captura cifrada: nombre nuevo, mismo perfil Windows", Filter = "Captura de cálculo asistido (*.cfcalc)|*.cfcalc", DefaultExt = ".cfcalc", OverwritePrompt = false,
-            FileName = $"Calculo_asistido_{input.Year}_{input.Month:00}_{DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture)}.cfcalc" };
-        if (dialog.ShowDialog(this) != true) return;
+        var path = FiscalUi.NewCapturePath(this, "Captura cifrada: nombre nuevo, mismo perfil Windows", "Captura de cálculo asistido (*.cfcalc)|*.cfcalc", ".cfcalc", $"Calculo_asistido_{input.Year}_{input.Month:00}");
+        if (path.Length == 0) return;
         try
         {
-            new EncryptedCalculationInputStore().SaveNew(dialog.FileName, input);
-            result.Text = "Captura cifrada guardada: " + dialog.FileName + "\nSólo se abre con esta cuenta de Windows; no guarda resultados ni confirmaciones.";
+            new EncryptedCalculationInputStore().SaveNew(path, input);
+            result.Text = "Captura cifrada guardada: " + path + "\nSólo se abre con esta cuenta de Windows; no guarda resultados ni confirmaciones.";
         }
         catch (Exception ex) when (Expected(ex)) { result.Text = "No se guardó: " + FiscalUi.Error(ex); }
     }

@@ -143,12 +143,8 @@ internal sealed class DocumentaryComparisonWindow : Window
         return new SavedDocumentaryComparison(1, Scope(), Captured(paper), Captured(declaration), DateTimeOffset.UtcNow);
     }
 
-    private string SavePath(string filter, string extension)
-    {
-        var dialog = new SaveFileDialog { Title = "Nombre nuevo: no se sobrescriben capturas", Filter = filter, DefaultExt = extension, OverwritePrompt = false,
-            FileName = "Comparacion_" + profile.Rfc + "_" + profile.Period + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + extension };
-        return dialog.ShowDialog(this) == true ? dialog.FileName : "";
-    }
+    private string SavePath(string filter, string extension) =>
+        FiscalUi.NewCapturePath(this, "Nombre nuevo: no se sobrescriben capturas", filter, extension, "Comparacion_" + profile.Rfc + "_" + profile.Period);
 
     private void SaveLocal()
     {

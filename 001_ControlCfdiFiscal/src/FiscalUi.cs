@@ -229,6 +229,17 @@ internal static class FiscalUi
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
 
+    /// <summary>
+    /// Asks for a new capture file, suggested as stem_yyyyMMdd_HHmmss plus the extension, without
+    /// an overwrite prompt (the capture stores write new files); "" when cancelled.
+    /// </summary>
+    internal static string NewCapturePath(Window owner, string title, string filter, string extension, string stem)
+    {
+        var dialog = new Microsoft.Win32.SaveFileDialog { Title = title, Filter = filter, DefaultExt = extension, OverwritePrompt = false,
+            FileName = stem + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + extension };
+        return dialog.ShowDialog(owner) == true ? dialog.FileName : "";
+    }
+
     internal static void OpenFolder(string? path)
     {
         var folder = string.IsNullOrEmpty(path) ? null : Path.GetDirectoryName(path);

@@ -178,12 +178,8 @@ internal sealed class RentalLinkedIncomeWindow : Window
         return EncryptedRentalLinkedIncomeStore.Capture(result, actor.Text, reason.Text);
     }
 
-    private string SavePath(string filter, string extension)
-    {
-        var dialog = new SaveFileDialog { Title = "Nombre nuevo: no se sobrescriben capturas", Filter = filter, DefaultExt = extension, OverwritePrompt = false,
-            FileName = "Arrendamiento_fuentes_" + dossier.Profile.Rfc + "_" + dossier.Profile.Period + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + extension };
-        return dialog.ShowDialog(this) == true ? dialog.FileName : "";
-    }
+    private string SavePath(string filter, string extension) =>
+        FiscalUi.NewCapturePath(this, "Nombre nuevo: no se sobrescriben capturas", filter, extension, "Arrendamiento_fuentes_" + dossier.Profile.Rfc + "_" + dossier.Profile.Period);
 
     private void SaveLocal()
     {
