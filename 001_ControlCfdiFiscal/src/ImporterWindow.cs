@@ -307,10 +307,13 @@ public sealed class ImporterWindow : Window, IUserDialogs
             MessageBox.Show(this, "Las contraseñas no coinciden.", "Respaldo portable", MessageBoxButton.OK, MessageBoxImage.Warning);
             return [];
         }
-        var pointer = Marshal.SecureStringToGlobalAllocUnicode(first.SecurePassword);
+        // SecurePassword returns a copy, disposed when the method ends; the boxes are cleared at once.
+        using var secure = first.SecurePassword;
+        first.Clear(); second.Clear();
+        var pointer = Marshal.SecureStringToGlobalAllocUnicode(secure);
         try
         {
-            var password = new char[first.SecurePassword.Length];
+            var password = new char[secure.Length];
             Marshal.Copy(pointer, password, 0, password.Length);
             return password;
         }
