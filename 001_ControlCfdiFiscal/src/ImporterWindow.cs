@@ -92,7 +92,13 @@ public sealed class ImporterWindow : Window, IUserDialogs
 
         var sat = new StackPanel { Margin = new Thickness(0, 8, 0, 8) };
         sat.Children.Add(Bound(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, nameof(MainViewModel.SatSummary)));
-        sat.Children.Add(Bound(new DataGrid { IsReadOnly = true, MaxHeight = 160 }, ItemsControl.ItemsSourceProperty, nameof(MainViewModel.SatAttempts)));
+        // Spanish headers instead of the row's property names, which the grid would otherwise show.
+        var attempts = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true, MaxHeight = 160 };
+        foreach (var (header, path) in new[] { ("Inicio", nameof(SatAttemptRow.Started)), ("Fin", nameof(SatAttemptRow.Completed)), ("Resultado", nameof(SatAttemptRow.Outcome)),
+            ("Estado", nameof(SatAttemptRow.State)), ("Código", nameof(SatAttemptRow.Code)), ("Es cancelable", nameof(SatAttemptRow.Cancelability)),
+            ("Estatus de cancelación", nameof(SatAttemptRow.Cancellation)), ("Validación EFOS", nameof(SatAttemptRow.Efos)) })
+            attempts.Columns.Add(new DataGridTextColumn { Header = header, Binding = new Binding(path) });
+        sat.Children.Add(Bound(attempts, ItemsControl.ItemsSourceProperty, nameof(MainViewModel.SatAttempts)));
         Row(sat);
 
         // Organized output of the imported XML for the dossier's RFC and month.
