@@ -229,7 +229,8 @@ public sealed class ImporterWindow : Window, IUserDialogs
     private void Hub(string caption, Action open) => Button(caption, hub, () =>
     {
         try { open(); }
-        catch (ArgumentException ex) { MessageBox.Show(this, ex.Message, caption, MessageBoxButton.OK, MessageBoxImage.Information); }
+        catch (Exception ex) when (ex is ArgumentException or IOException or InvalidDataException or UnauthorizedAccessException or CryptographicException or InvalidOperationException)
+        { MessageBox.Show(this, FiscalUi.Error(ex), caption, MessageBoxButton.OK, MessageBoxImage.Information); }
     });
 
     private static void Field(Panel panel, string caption, Control input)
