@@ -91,17 +91,7 @@ public sealed partial class PreloadAdditionalView : UserControl
             // Restablecer buttons sit beside it in column 2.
             grid.Children.Remove(last.Editor!);
             tools.Children.Add(last.Editor!);
-            // Only fields listed in NoApplyKeys get a No aplica button; every editable field gets
-            // Restablecer.
-            if (PreloadCaptureWorkflow.NoApplyKeys.Contains(field))
-            {
-                var noApply = Button(tools, "No aplica", () => DeclareNoApply(field), false);
-                PreloadViewport.Name(noApply, $"No aplica: {label}");
-                noApply.FontSize = 12;
-            }
-            var reset = Button(tools, "Restablecer", () => ResetField(field), false);
-            PreloadViewport.Name(reset, $"Restablecer: {label}");
-            reset.FontSize = 12;
+            FieldTools(tools, field, label);
             Grid.SetColumn(tools, 2);
             grid.Children.Add(tools);
         }
@@ -111,6 +101,23 @@ public sealed partial class PreloadAdditionalView : UserControl
             BorderThickness = new Thickness(0, 0, 0, 1), Child = grid,
         });
         profileRows[key] = last;
+    }
+
+    /// <summary>
+    /// The buttons beside a field's editor: only fields listed in NoApplyKeys get a No aplica
+    /// button; every editable field gets Restablecer.
+    /// </summary>
+    private void FieldTools(Panel tools, string field, string label)
+    {
+        if (PreloadCaptureWorkflow.NoApplyKeys.Contains(field))
+        {
+            var noApply = Button(tools, "No aplica", () => DeclareNoApply(field), false);
+            PreloadViewport.Name(noApply, $"No aplica: {label}");
+            noApply.FontSize = 12;
+        }
+        var reset = Button(tools, "Restablecer", () => ResetField(field), false);
+        PreloadViewport.Name(reset, $"Restablecer: {label}");
+        reset.FontSize = 12;
     }
 
     private void RefreshProfileAuto()
