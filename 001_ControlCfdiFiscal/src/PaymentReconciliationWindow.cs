@@ -26,7 +26,11 @@ public sealed class PaymentReconciliationWindow : Window
         root.Children.Add(status);
         root.Children.Add(new TextBox { Text = report, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, FontFamily = new System.Windows.Media.FontFamily("Consolas"), VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         var copy = new Button { Content = "Copiar texto", Padding = new Thickness(10, 5, 10, 5), Margin = new Thickness(0, 0, 8, 0) };
-        copy.Click += (_, _) => { Clipboard.SetText(report); status.Text = "Texto copiado. Contiene datos fiscales sin cifrar."; };
+        copy.Click += (_, _) =>
+        {
+            try { Clipboard.SetText(report); status.Text = "Texto copiado. Contiene datos fiscales sin cifrar."; }
+            catch (System.Runtime.InteropServices.ExternalException ex) { status.Text = "No se pudo copiar: " + ex.Message; }
+        };
         actions.Children.Add(copy);
         if (canSave)
         {
