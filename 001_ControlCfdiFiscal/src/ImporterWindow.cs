@@ -29,7 +29,7 @@ public sealed class ImporterWindow : Window, IUserDialogs
         model = new MainViewModel(this);
         DataContext = model;
         Title = "Importador CFDI · Control CFDI Fiscal";
-        Width = 1180; Height = 860; MinWidth = 640; MinHeight = 480;
+        AdaptiveWindowLayout.Configure(this, 1180, 860, 640, 480);
         MainWindowShortcuts.Attach(this, model);
 
         var layout = new Grid { Margin = new Thickness(16) };
@@ -141,7 +141,8 @@ public sealed class ImporterWindow : Window, IUserDialogs
     private void OpenCalculators()
     {
         var view = new ManualFiscalCalculatorsView();
-        var host = new Window { Content = view, Owner = this, Title = view.ContextLabel, Width = 1180, Height = 860, MinWidth = 640, MinHeight = 480 };
+        var host = new Window { Content = view, Owner = this, Title = view.ContextLabel };
+        AdaptiveWindowLayout.Configure(host, 1180, 860, 640, 480);
         view.ContextChanged += () => host.Title = view.ContextLabel;
         host.ShowDialog();
     }

@@ -26,7 +26,7 @@ public sealed class ModuleHostWindow : Window
     public ModuleHostWindow()
     {
         Title = "Trabajo fiscal por régimen · Control CFDI Fiscal";
-        Width = 1180; Height = 860; MinWidth = 640; MinHeight = 480;
+        AdaptiveWindowLayout.Configure(this, 1180, 860, 640, 480);
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var root = new DockPanel { Margin = new Thickness(8) };
         DockPanel.SetDock(home, Dock.Top);

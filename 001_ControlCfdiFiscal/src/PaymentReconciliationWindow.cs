@@ -16,7 +16,7 @@ public sealed class PaymentReconciliationWindow : Window
         // The snapshot time is taken when the text was handed over, not when it is saved.
         var snapshotUtc = DateTimeOffset.UtcNow;
         Title = temporary ? "Borrador temporal · no guardado en el expediente" : "Conciliación documental de pagos · no es cálculo de impuestos";
-        Width = 900; Height = 720; MinWidth = 520; MinHeight = 360;
+        AdaptiveWindowLayout.Configure(this, 900, 720, 520, 360);
         var root = new DockPanel { Margin = new Thickness(16) };
         var actions = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
         DockPanel.SetDock(actions, Dock.Bottom);
