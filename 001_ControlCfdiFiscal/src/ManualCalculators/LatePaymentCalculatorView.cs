@@ -15,7 +15,8 @@ public sealed class LatePaymentCalculatorView:UserControl
 {
     private const string HtmlResource="ControlCfdiFiscal.ManualCalculators.ReportAssets.ApprovedLatePayment.html";
     private readonly WebView2 browser=new();
-    private readonly LatePaymentCatalog catalog=new(null);
+    // Loaded by InitializeAsync, so a refused evidence file shows on this pane alone.
+    private LatePaymentCatalog catalog=null!;
     /// <summary>
     /// A fresh GUID folder per instance keeps the generated page and the browser profile of two
     /// views apart.
@@ -94,6 +95,7 @@ public sealed class LatePaymentCalculatorView:UserControl
         initialized=true;
         try
         {
+            catalog=new(null);
             Directory.CreateDirectory(directory);
             string path;
             await using(var source=typeof(LatePaymentCalculatorView).Assembly.GetManifestResourceStream(HtmlResource)
