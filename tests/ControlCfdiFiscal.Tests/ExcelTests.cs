@@ -54,6 +54,27 @@ public class ExcelTests
     }
 
     [Fact]
+    public void ImporterExportListsTheDossierRfcsIssuedAndReceivedInvoices()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllBytes(Path.Combine(folder, "a.xml"), CfdiSamples.Invoice("11111111-2222-3333-4444-555555555555", Rfc, "XAXX010101000", 100m));
+        File.WriteAllBytes(Path.Combine(folder, "b.xml"), CfdiSamples.Invoice("66666666-7777-8888-9999-000000000000", "XEXX010101000", Rfc, 250m));
+        File.WriteAllBytes(Path.Combine(folder, "c.xml"), CfdiSamples.Invoice("77777777-8888-9999-0000-111111111111", "XEXX010101000", "XAXX010101000", 50m));
+        var dossier = new Dossier { Profile = new TaxpayerProfile(Rfc, TaxpayerKind.PersonaMoral, 2025, 3) };
+        new XmlBatchImporter().Import(dossier, [folder], "prueba");
+        using var output = new MemoryStream();
+
+        // The call MainViewModel.ExportExcelAsync makes after its licence check (DPAPI, so not run here).
+        ApprovedExcelExporter.Export(output, dossier, null, dossier.Profile.Rfc);
+
+        var (_, cells) = Open(output.ToArray());
+        Assert.Equal(Rfc, Value(cells["Importador CFDI"]["D2"]));
+        string[] Listed(string sheet) => cells[sheet].Values.Where(c => ((string)c.Attribute("r")!).StartsWith('I') && RowOf(c) > 1).Select(Value).Where(x => x != "").ToArray();
+        Assert.Equal(["11111111-2222-3333-4444-555555555555"], Listed("Emitidos"));
+        Assert.Equal(["66666666-7777-8888-9999-000000000000"], Listed("Recibidos"));
+    }
+
+    [Fact]
     public void Report601SummaryReadsTheVatSheetThroughACrossSheetFormula()
     {
         string folder = Directory.CreateTempSubdirectory().FullName;

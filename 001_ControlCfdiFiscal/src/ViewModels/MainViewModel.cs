@@ -168,13 +168,14 @@ public sealed class MainViewModel(IUserDialogs dialogs) : INotifyPropertyChanged
         if (dossier is not { } current || IsBusy) return;
         var path = dialogs.SaveExcel($"Expediente-{current.Profile.Rfc}-{current.Profile.Period}.xlsx");
         if (string.IsNullOrEmpty(path)) return;
-        // The licence check the published Excel passes in OrganizedOutputService, before anything is written.
+        // The licence check the published Excel passes in OrganizedOutputService, before anything is written;
+        // the dossier's RFC is the workbook's reference RFC, as in the published Excel.
         LicensingAccess.RequireWork(current.Profile.Rfc);
         IsBusy = true;
         Status = "Generando Excel…";
         try
         {
-            await Task.Run(() => FiscalUi.ExportFile(path, ".xlsx", stream => ExcelExporter.ExportGeneral(stream, current, GeneralExcelFormat.Complete)));
+            await Task.Run(() => FiscalUi.ExportFile(path, ".xlsx", stream => ApprovedExcelExporter.Export(stream, current, null, current.Profile.Rfc)));
             Status = "Excel generado: " + Path.GetFileName(path);
         }
         finally { IsBusy = false; }
