@@ -78,11 +78,13 @@ public class PreloadTests
         Assert.Equal(5_000m, line.Payable);
     }
 
-    [Fact]
-    public void DiotLineOfASupplierAt16PercentFollowsTheLayout()
+    [Theory]
+    [InlineData(0, "")]
+    [InlineData(40, "40")]
+    public void DiotLineOfASupplierAt16PercentFollowsTheLayout(int withheldVat, string position48)
     {
         var dossier = new Dossier { Profile = new TaxpayerProfile(Company, TaxpayerKind.PersonaMoral, 2025, 3) };
-        new ImportService().Import(dossier, "gasto.xml", CfdiSamples.Invoice("55555555-5555-5555-5555-555555555555", Supplier, Company, 1_000m), "prueba");
+        new ImportService().Import(dossier, "gasto.xml", CfdiSamples.Invoice("55555555-5555-5555-5555-555555555555", Supplier, Company, 1_000m, withheldVat: withheldVat), "prueba");
         var year = new DiotYearCapture { Rfc = Company, Year = 2025 };
         var source = Assert.Single(DiotExtraction.Build(dossier));
         year.Period(3).Decisions[source.Key] = new DiotDecision
@@ -101,8 +103,11 @@ public class PreloadTests
         Assert.Equal("1000", fields[11]);
         Assert.StartsWith("IVA acreditable de actos pagados a la tasa del 16 %, atribuible exclusivamente", DiotTxt.FieldNames[21]);
         Assert.Equal("160", fields[21]);
+        // Position 48: the IVA withheld on the PUE invoice, empty without one.
+        Assert.Equal("IVA retenido por el contribuyente", DiotTxt.FieldNames[47]);
+        Assert.Equal(position48, fields[47]);
         Assert.Equal("01", fields[53]);
-        Assert.All(fields.Where((_, i) => i is not (0 or 1 or 2 or 11 or 21 or 53)), Assert.Empty);
+        Assert.All(fields.Where((_, i) => i is not (0 or 1 or 2 or 11 or 21 or 47 or 53)), Assert.Empty);
     }
 
     [Fact]

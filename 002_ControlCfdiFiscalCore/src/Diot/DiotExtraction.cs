@@ -71,7 +71,9 @@ public static class DiotExtraction
                     // lines.
                     var t=ivaLines[i]; var ConceptNumber=t.ConceptNumber;
                     var concept=ConceptNumber is int number ? d.Concepts.FirstOrDefault(x=>x.Number==number) : null;
-                    rows.Add(new(d.Uuid+":C:"+t.ConceptNumber+":"+i,d.Uuid,d.Uuid,Hash(group[0]),d.IssuerRfc,d.IssuerName,d.IssuedAt,"PUE documental",d.Currency,t.Base*fx,t.Factor=="Exento"?0:t.Amount*fx,null,t.Rate,t.Factor,concept?.TaxObject??"",group.Length>1?"UUID duplicado/conflictivo.":"PUE es indicio documental; confirmar pago efectivo y procedencia."));
+                    // The concept's IVA withholding goes on its first IVA line only, so it is not repeated.
+                    var withheld=Array.FindIndex(ivaLines,x=>x.ConceptNumber==ConceptNumber)==i?d.Taxes.Where(x=>x.Level=="Concepto" && x.Kind=="Retención" && x.Tax=="002" && x.ConceptNumber==ConceptNumber).Sum(x=>x.Amount)*fx:null;
+                    rows.Add(new(d.Uuid+":C:"+t.ConceptNumber+":"+i,d.Uuid,d.Uuid,Hash(group[0]),d.IssuerRfc,d.IssuerName,d.IssuedAt,"PUE documental",d.Currency,t.Base*fx,t.Factor=="Exento"?0:t.Amount*fx,withheld,t.Rate,t.Factor,concept?.TaxObject??"",group.Length>1?"UUID duplicado/conflictivo.":"PUE es indicio documental; confirmar pago efectivo y procedencia."));
                 }
                 foreach(var c in d.Concepts.Where(c=>!taxedConcepts.Contains(c.Number)))
                 {
