@@ -282,8 +282,9 @@ internal sealed partial class SatBatchWindow : Window
 
     /// <summary>
     /// Local preparation, after the user's confirmation, of a new attempt for submissions without
-    /// receipt and for confirmed responses that SAT left without a request to follow. Nothing is
-    /// sent; the user authorizes and continues the same prepared batch afterwards.
+    /// receipt, for confirmed responses that SAT left without a request to follow and for requests
+    /// that SAT closed without packages. Nothing is sent; the user authorizes and continues the
+    /// same prepared batch afterwards.
     /// </summary>
     private async Task RecoverTerminalAsync(SatBatchRow row)
     {
@@ -299,6 +300,8 @@ internal sealed partial class SatBatchWindow : Window
             var token = cancellation.Token;
             var unconfirmed = await Task.Run(() => runtime.UnconfirmedCandidates(store, entry.JobId), token);
             var confirmed = await Task.Run(() => runtime.ConfirmedResponseCandidates(store, entry.JobId), token);
+            var coordinator = new GeneralSatSubmissionCoordinator(store, entry.JobId);
+            var terminal = await Task.Run(() => coordinator.ReadTerminalRetryCandidates(), token);
             var decisions = unconfirmed.Count == 0 ? Array.Empty<UnconfirmedRetryDecision>() : runtime.ConfirmUnconfirmedStart(this, unconfirmed);
             token.ThrowIfCancellationRequested();
             // A null answer is Cancel; confirmed responses are prepared only after their own Yes.
@@ -306,7 +309,12 @@ internal sealed partial class SatBatchWindow : Window
                 "Preparar un nuevo intento para " + confirmed.Count + " respuesta(s) SAT sin folio utilizable de " + row.Rfc + ".\n" +
                 "Los intentos anteriores se conservan. Esta preparación es local; después tendrás que autorizar e iniciar la conexión.",
                 "Nuevo intento explícito", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
-            if (decisions is null || decisions.Count == 0 && !retryConfirmed)
+            // Requests that SAT closed in a terminal state (code 5000) without packages, likewise after their own Yes.
+            bool terminalConfirmed = terminal.Count > 0 && decisions is not null && MessageBox.Show(this,
+                "Preparar un nuevo intento para " + terminal.Count + " solicitud(es) que el SAT cerró sin paquetes (código 5000) de " + row.Rfc + ".\n" +
+                "Los intentos anteriores se conservan. Esta preparación es local; después tendrás que autorizar e iniciar la conexión.",
+                "Nuevo intento explícito", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+            if (decisions is null || decisions.Count == 0 && !retryConfirmed && !terminalConfirmed)
             {
                 status.Text = "Sin cambios: no se preparó ningún intento. El historial se conserva.";
                 return;
@@ -316,6 +324,9 @@ internal sealed partial class SatBatchWindow : Window
             if (retryConfirmed)
                 foreach (var candidate in confirmed)
                     await Task.Run(() => runtime.PrepareConfirmedResponseRetry(store, entry.JobId, candidate, token), token);
+            if (terminalConfirmed)
+                foreach (var candidate in terminal)
+                    await Task.Run(() => coordinator.PrepareTerminalRetry(candidate, "El usuario autorizó un nuevo intento de la solicitud que el SAT cerró sin paquetes, con los mismos criterios y conservando la evidencia anterior.", token), token);
             // The next Start keeps this execution instead of preparing a new one.
             recoveryContinuationRoot = snapshot.JobFolder;
             completed = true;
