@@ -101,17 +101,19 @@ internal sealed partial class SatBatchWindow : Window
             status.Text = "No se completó la preparación. Solo admite 305 confirmado sin seguimiento ni paquetes. " +
                           "Revisa la e.firma local y conserva el historial.";
         }
-        finally
-        {
-            cancellation.Dispose(); cancellation = null; busy = false; RefreshLocal(row);
-            // Credentials are kept only after a completed preparation while the session is
-            // unlocked and the window stays open; otherwise they are wiped. On success consent is
-            // still invalidated, so the user must authorize again before any connection.
-            if (!completed || locked || closing) ClearSessionCredentials();
-            else InvalidateConsent();
-            Tick();
-            if (closing) Close();
-        }
+        finally { EndPreparation(row, completed); }
+    }
+    /// <summary>Closes a local retry preparation (305 or terminal) of one row.</summary>
+    private void EndPreparation(SatBatchRow row, bool completed)
+    {
+        cancellation!.Dispose(); cancellation = null; busy = false; RefreshLocal(row);
+        // Credentials are kept only after a completed preparation while the session is
+        // unlocked and the window stays open; otherwise they are wiped. On success consent is
+        // still invalidated, so the user must authorize again before any connection.
+        if (!completed || locked || closing) ClearSessionCredentials();
+        else InvalidateConsent();
+        Tick();
+        if (closing) Close();
     }
     private void CancelLocalProof() => localProofCancellation?.Cancel();
     private LocalProofResult ReadLocalProof(GeneralSatBatchSaved snapshot, string rfc,

@@ -304,16 +304,14 @@ internal sealed partial class SatBatchWindow : Window
             var terminal = await Task.Run(() => coordinator.ReadTerminalRetryCandidates(), token);
             var decisions = unconfirmed.Count == 0 ? Array.Empty<UnconfirmedRetryDecision>() : runtime.ConfirmUnconfirmedStart(this, unconfirmed);
             token.ThrowIfCancellationRequested();
-            // A null answer is Cancel; confirmed responses are prepared only after their own Yes.
-            bool retryConfirmed = confirmed.Count > 0 && decisions is not null && MessageBox.Show(this,
-                "Preparar un nuevo intento para " + confirmed.Count + " respuesta(s) SAT sin folio utilizable de " + row.Rfc + ".\n" +
+            // A null answer is Cancel; confirmed responses, and requests that SAT closed in a terminal
+            // state (code 5000) without packages, are prepared only after their own Yes.
+            bool Approved(int count, string what) => count > 0 && decisions is not null && MessageBox.Show(this,
+                "Preparar un nuevo intento para " + count + " " + what + " de " + row.Rfc + ".\n" +
                 "Los intentos anteriores se conservan. Esta preparación es local; después tendrás que autorizar e iniciar la conexión.",
                 "Nuevo intento explícito", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
-            // Requests that SAT closed in a terminal state (code 5000) without packages, likewise after their own Yes.
-            bool terminalConfirmed = terminal.Count > 0 && decisions is not null && MessageBox.Show(this,
-                "Preparar un nuevo intento para " + terminal.Count + " solicitud(es) que el SAT cerró sin paquetes (código 5000) de " + row.Rfc + ".\n" +
-                "Los intentos anteriores se conservan. Esta preparación es local; después tendrás que autorizar e iniciar la conexión.",
-                "Nuevo intento explícito", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+            bool retryConfirmed = Approved(confirmed.Count, "respuesta(s) SAT sin folio utilizable");
+            bool terminalConfirmed = Approved(terminal.Count, "solicitud(es) que el SAT cerró sin paquetes (código 5000)");
             if (decisions is null || decisions.Count == 0 && !retryConfirmed && !terminalConfirmed)
             {
                 status.Text = "Sin cambios: no se preparó ningún intento. El historial se conserva.";
@@ -341,13 +339,6 @@ internal sealed partial class SatBatchWindow : Window
         {
             status.Text = "No se completó la preparación. " + ImporterFailure.Describe(ex) + " El historial se conserva.";
         }
-        finally
-        {
-            cancellation.Dispose(); cancellation = null; busy = false; RefreshLocal(row);
-            if (!completed || locked || closing) ClearSessionCredentials();
-            else InvalidateConsent();
-            Tick();
-            if (closing) Close();
-        }
+        finally { EndPreparation(row, completed); }
     }
 }
