@@ -366,8 +366,8 @@ namespace ControlCfdiFiscal
                     result=await Task.Run(()=>localRuntime.PublishSnapshot(store,snapshot,selection,owned.Token),owned.Token);
                     // The inventory summary goes beside the delivery: the one on screen, or read afresh.
                     var inventory=lastInventory??await Task.Run(()=>new ControlCfdiFiscal.Services.GeneralSatInventoryCoordinator(store,job.Id).Read(owned.Token),owned.Token);
-                    var published=result;
-                    result=result with{InventoryReportPath=await Task.Run(()=>ControlCfdiFiscal.Services.SatInventoryReportWriter.Write(published.Root,inventory,published),owned.Token)};
+                    var report=await Task.Run(()=>ControlCfdiFiscal.Services.SatInventoryReportWriter.Write(result.Root,inventory,result),owned.Token);
+                    result=result with{InventoryReportPath=report};
                 }
                 finally{localWorkGate.Release();}
                 LastPublication=result;LastOutputFolder=result.Root;LastExcelPath=result.FirstExcel;
