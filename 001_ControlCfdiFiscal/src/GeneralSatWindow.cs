@@ -282,9 +282,15 @@ public sealed partial class GeneralSatWindow : Window
             if (job is not null)
             {
                 var previous = store;
-                var primary = store!.OpenPrimary(job.Id, false);
-                var execution = GeneralSatJobStore.BeginExecution(this.runtime.JobFolder);
-                job = execution.CopyPrimary(primary);
+                GeneralSatJobStore execution;
+                try
+                {
+                    var primary = store!.OpenPrimary(job.Id, false);
+                    execution = GeneralSatJobStore.BeginExecution(this.runtime.JobFolder);
+                    job = execution.CopyPrimary(primary);
+                }
+                catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
+                { status.Text = "No se pudo abrir el trabajo guardado. Conserva los archivos para revisión; no se inició conexión al SAT."; return; }
                 store = execution;
                 previous?.Active?.Dispose();
                 LastOutcome = null; LastOutputFolder = null; LastExcelPath = null; recentResult.Text = ""; PreloadOutputs.Clear();
