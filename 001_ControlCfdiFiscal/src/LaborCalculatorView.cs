@@ -391,7 +391,7 @@ extraGrid.MaxHeight=240;extraGrid.MinHeight=100;
   // The engine's Missing is copied rather than edited in place, so the result it returned is never
   // mutated.
   if(invalid.Length>0){var missing=new Dictionary<string,string>(Result.Missing);foreach(var k in invalid)missing[k]="Revisa importe.";
-   Result=Result with{Gross=null,Exempt=null,Taxable=null,CashGross=null,Isr=null,Net=null,Missing=missing};}
+   Result=Result with{Gross=null,Exempt=null,Taxable=null,Integrable=null,CashGross=null,InKindGross=null,Isr=null,Net=null,Missing=missing};}
   // The contribution grid is highlighted only when IMSS is missing for a reason other than a
   // missing SBC. A missing SBC is already shown on its own field.
   cotisationGrid.Background=Result.Missing.ContainsKey("IMSS")&&!Result.Missing.ContainsKey("sbc")?CalculatorTheme.Missing:Brushes.White;
@@ -473,7 +473,7 @@ extraGrid.MaxHeight=240;extraGrid.MinHeight=100;
   // hours are three consecutive days of 4 hours from the first Monday on or after the start date,
   // which total the 12 set in he_h.
   if(settlement){draft.Dates["ingreso"]=new(2021,2,1);draft.Dates["baja"]=new(year,month,Math.Min(20,DateTime.DaysInMonth(year,month)));draft.Dates["pago"]=new(year,month,DateTime.DaysInMonth(year,month));draft.Choices["mot"]="Despido injustificado";draft.Choices["v20"]="No incluido";draft.Values["sd"]="450";draft.Values["sdi"]="475.27";draft.Values["ultimo"]="13500";draft.Values["dp"]="9";}
-  else{draft.Values["sd"]="450";draft.Values["sbc"]="475.27";draft.Values["riesgo"]="1.13065";draft.Values["he_h"]="12";draft.Values["de_d"]="0";draft.Values["bon_m"]="1500";draft.Values["ali_v"]="1200";draft.Choices["ali_s"]="Comedor art94";draft.Extra.Clear();var d=DateOnly.FromDateTime(draft.Dates["inicio"]!.Value);while(d.DayOfWeek!=DayOfWeek.Monday)d=d.AddDays(1);for(int i=0;i<3;i++)draft.Extra.Add(new(){Fecha=d.AddDays(i).ToString("yyyy-MM-dd"),Horas="4"});}draft.Example=true;Build();AutoParameters();Recalculate();Responsive();
+  else{draft.Values["sd"]="450";draft.Values["sbc"]="475.27";draft.Values["riesgo"]="1.13065";draft.Values["he_h"]="12";draft.Values["de_d"]="0";draft.Values["bon_m"]="1500";draft.Values["ali_v"]="1200";draft.Choices["ali_s"]="Comedor art94";draft.Extra.Clear();var d=draft.Dates.GetValueOrDefault("inicio") is DateTime s?DateOnly.FromDateTime(s):new DateOnly(year,month,1);while(d.DayOfWeek!=DayOfWeek.Monday)d=d.AddDays(1);for(int i=0;i<3;i++)draft.Extra.Add(new(){Fecha=d.AddDays(i).ToString("yyyy-MM-dd"),Horas="4"});}draft.Example=true;Build();AutoParameters();Recalculate();Responsive();
  }
  /// <summary>
  /// Dropping the entry makes SetContext rebuild the month from defaults.
