@@ -94,8 +94,9 @@ public sealed class CalculatorReportWindow : Window
                 browser.CoreWebView2.NavigationCompleted += (_, e) =>
                 {
                     // A failed load faults Ready, so a pending ExportPdfAsync throws instead of
-                    // waiting out its timeout.
-                    if (!e.IsSuccess) ready.TrySetException(new IOException("No se pudo abrir la vista previa del reporte: " + e.WebErrorStatus));
+                    // waiting out its timeout. A cancelled or superseded navigation leaves Ready alone.
+                    if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
+                        ready.TrySetException(new IOException("No se pudo abrir la vista previa del reporte: " + e.WebErrorStatus));
                 };
                 browser.CoreWebView2.NewWindowRequested += (_, e) => e.Handled = true;
                 browser.CoreWebView2.WebMessageReceived += Message;
