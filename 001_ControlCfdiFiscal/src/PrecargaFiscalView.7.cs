@@ -108,7 +108,7 @@ public sealed partial class PrecargaFiscalView : UserControl
             {
                 // Flow rows sharing document, source, payment and line collapse into one candidate
                 // row, so a split payment is not listed twice.
-                foreach (var group in data.Flujo.Where(x => selected.Contains(x.Uuid)).GroupBy(x => (x.Uuid, x.IdDocumento, x.Fuente, x.Pago, x.Renglon)))
+                foreach (var group in data.Flujo.Where(x => selected.Contains(x.Uuid) && x.Sentido == "Recibido" && x.Tipo == "Traslado" && x.Factor != "Exento" && x.CandidatoBancario == true).GroupBy(x => (x.Uuid, x.IdDocumento, x.Fuente, x.Pago, x.Renglon)))
                 {
                     var tax = group.First();
                     if (!byId.TryGetValue(tax.Uuid, out var document) && !byId.TryGetValue(tax.IdDocumento, out document))
