@@ -66,7 +66,7 @@ public sealed class SalaryFiscalView : UserControl
         // A period change also resets "dias" to that period's default day count. Set runs under
         // syncing, so the editor change does not recalculate a second time before the call below.
         period.SelectionChanged += (_,_) => { if (syncing) return; draft.Period = (SalaryPeriod)Math.Max(0, period.SelectedIndex); Set("dias", DefaultDays().ToString()); Recalculate(); };
-        paymentMonth.SelectionChanged += (_,_) => { if (!syncing) { draft.PayMonth = paymentMonth.SelectedIndex; Recalculate(); } };
+        paymentMonth.SelectionChanged += (_,_) => { if (!syncing) { draft.PayMonth = paymentMonth.SelectedIndex; Build(); Recalculate(); Responsive(); } };
         cross.Checked += (_,_) => CrossChange(true); cross.Unchecked += (_,_) => CrossChange(false);
         minimum.Checked += (_,_) => MinimumChange(); minimum.Unchecked += (_,_) => MinimumChange(); onlyMinimum.Checked += (_,_) => MinimumChange(); onlyMinimum.Unchecked += (_,_) => MinimumChange(); SizeChanged += (_, _) => Responsive();
         SetContext(2026, 2);
@@ -264,7 +264,8 @@ public sealed class SalaryFiscalView : UserControl
         panel.Children.Add(signatures);
         // Report identification. The label and the period callback read the current Result through
         // ReportSnapshot, so the values are taken when they are used, not when the card is built.
-        panel.Children.Add(CalculatorReportControls.Identification(draft.Report, $"{SalaryFiscalEngine.PeriodName(draft.Period)} · pago {year}-{(draft.PayMonth >= 0 ? draft.PayMonth + 1 : month):00}", true, draft.Values.GetValueOrDefault("trab", ""), false, () => ReportSnapshot().Period));
+        DateTime pay = new DateTime(Math.Clamp(year, 1, 9998), month, 1).AddMonths(draft.Cross && draft.PayMonth == 1 ? 1 : 0);
+        panel.Children.Add(CalculatorReportControls.Identification(draft.Report, $"{SalaryFiscalEngine.PeriodName(draft.Period)} · pago {pay.Year}-{pay.Month:00}", true, draft.Values.GetValueOrDefault("trab", ""), false, () => ReportSnapshot().Period));
         panel.Children.Add(CalculatorReportControls.Actions(ReportSnapshot, () => Window.GetWindow(this)));
         Border result = new() { BorderBrush = Line, BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(14), Padding = new Thickness(22), Margin = new Thickness(0, 22, 0, 0), Child = panel };
         AutomationProperties.SetAutomationId(result, "recibo");
