@@ -646,7 +646,7 @@ internal static class CfdiInvoicePdfRenderer
                 N + "Deducciones", N + "Deduccion", N + "OtrosPagos", N + "OtroPago", N + "SubsidioAlEmpleo" };
             // Nodes under a represented payroll element are skipped; Nomina itself is excluded
             // from the ancestor test.
-            foreach (var node in payroll.Descendants().Where(x => !represented.Contains(x.Name) &&
+            foreach (var node in payroll.Descendants().Where(x => x.Parent == payroll && !represented.Contains(x.Name) &&
                          !x.Ancestors().Any(a => a != payroll && represented.Contains(a.Name))))
                 Unexpected(node);
         }
