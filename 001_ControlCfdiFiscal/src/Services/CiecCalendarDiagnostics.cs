@@ -136,7 +136,7 @@ internal static class CiecCalendarDiagnostics
     internal static CiecCalendarInspectionResult Save(string output, string host, string code, Snapshot? snapshot = null)
     {
         if (snapshot is not null)
-            snapshot = Parse(JsonSerializer.Serialize(snapshot, Options));
+            snapshot = Parse(JsonSerializer.Serialize(snapshot, new JsonSerializerOptions(Options) { WriteIndented = false }));
         var path = SubmissionStoragePath.Check(Path.Combine(output, "Calendario-Portal-" + Guid.NewGuid().ToString("N") + ".json"));
         // CreateNew throws instead of overwriting if the file already exists.
         using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
