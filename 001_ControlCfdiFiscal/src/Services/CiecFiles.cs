@@ -179,10 +179,10 @@ internal sealed class CiecFiles
         {
             // Metadata se valida como texto y se publica sin XML ni UUID.
             if (bytes.Length == 0 || bytes.AsSpan().Contains((byte)0) || bytes[0] == (byte)'<' || bytes.Length > 1 && bytes[0] == (byte)'P' && bytes[1] == (byte)'K') { Reject("TXT incompatible con metadata de texto"); return; }
-            // Written as a subtraction so the check cannot overflow. For example, with 200 MB
-            // already saved, only 9,715,200 more bytes fit. Metadata is checked against 200 MB
-            // while XML uses 64 MB, both on the same savedBytes total.
-            if (bytes.Length > 209_715_200 - savedBytes) { Reject("Límite de almacenamiento local"); return; }
+            // Written as a subtraction so the check cannot overflow. For example, with 60 MB
+            // already saved, only 4,194,304 more bytes fit. Metadata is checked against the same
+            // 64 MB savedBytes total as XML, matching the limit applied on reopen.
+            if (bytes.Length > 67_108_864 - savedBytes) { Reject("Límite de almacenamiento local"); return; }
             var txt = Publish(bytes, "Metadata", ".txt", cancellation); savedBytes += bytes.Length; metadata++; validated++; receipts.Add(new(txt, "Metadata guardada; no importada como CFDI", null, Convert.ToHexString(SHA256.HashData(bytes)))); return;
         }
         CfdiDocument d;
