@@ -201,7 +201,7 @@ internal sealed class GeneralSatJobStore
             !primary.Queries.Concat(ReadRecoveryQueries(primary).Where(q => q.Content == SatDownloadContent.Metadata)).Any(q => q.Direction == query.Direction &&
                 q.Interval.Start <= query.Interval.Start && q.Interval.End >= (query.Folio is null ? query.Interval.End : query.Interval.Start) &&
                 (query.Folio is null ? q.Content == SatDownloadContent.Cfdi : q.Content == SatDownloadContent.Metadata)) ||
-            (query.Folio is null && query.Content != SatDownloadContent.Metadata))
+            (query.Folio is null ? query.Content != SatDownloadContent.Metadata : query.Content != SatDownloadContent.Cfdi))
             throw new InvalidDataException("La recuperación no pertenece al alcance del trabajo.");
         // A query equal to a primary one is returned as is, without being stored.
         if (primary.Queries.Any(q => q.CriteriaHash == query.CriteriaHash)) return query;
