@@ -93,6 +93,7 @@ internal sealed class GeneralSatPackageCoordinator
    var tracked=tracking.Read(q);if(tracked.Progress.State!=GeneralSatTrackingState.PackagesAvailable||tracked.History==null)continue;
    foreach(var id in tracked.Progress.PackageIds)
    {
+    if(ReadPackage(q,tracked.History,id).State!=GeneralSatPackageState.Ready)continue;
     SatPackageDownloadContext? context=null;bool reservationStarted=false;string? path=null;
     bool reservationCompleted=false;
     // The reserve callback allows exactly one reservation per context; a second call throws before
@@ -110,10 +111,11 @@ internal sealed class GeneralSatPackageCoordinator
       SatPackageDownloadAttempt attempt=result.Value??throw new InvalidOperationException("Transporte sin paquete.");
       if(attempt.Response==null)throw new InvalidDataException("Sin paquete.");
       ValidateReservation(path+".attempt",Binding(q,tracked.History,id));
-      string temp=SubmissionStoragePath.Check(path+".tmp");using(var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){await output.WriteAsync(attempt.Response.Archive,cancellation).ConfigureAwait(false);await output.FlushAsync(cancellation).ConfigureAwait(false);output.Flush(true);}
+      string temp=SubmissionStoragePath.Check(path+".tmp");try{using(var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){await output.WriteAsync(attempt.Response.Archive,cancellation).ConfigureAwait(false);await output.FlushAsync(cancellation).ConfigureAwait(false);output.Flush(true);}
       // The move does not overwrite. An existing archive makes this attempt fail as a duplicate
       // instead of replacing stored data.
       if(!Present(path+".zip"))File.Move(temp,SubmissionStoragePath.Check(path+".zip"),false);else{CryptographicOperations.ZeroMemory(attempt.Response.Archive);throw new IOException("Paquete duplicado.");}
+      }finally{if(File.Exists(temp))File.Delete(temp);}
       if(!Present(path+".cfpk"))receipts.SaveReceipt(path+".cfpk",q.CriteriaHash,tracked.History.RequestId,tracked.History.RequesterRfc,id,path+".zip",attempt.Response.CompletedUtc,attempt.Response.ConsentUsage);
       CryptographicOperations.ZeroMemory(attempt.Response.Archive);
      }
@@ -159,11 +161,11 @@ internal sealed class GeneralSatPackageCoordinator
   // recorded as after-declaration.
   var start=utcNow().ToUniversalTime();ExperimentalExchangeResult<SatPackageDownloadAttempt>result;try{result=await download(context,h,context.Reserve,token).ConfigureAwait(false);if(result.TransportStarted)RecordOutcome(path+".attempt.outcome",q,h,packageId,result.Failure,result.Failure??"Transporte sin fallo reportado.",start,utcNow());}catch(OperationCanceledException)when(token.IsCancellationRequested){RecordOutcome(path+".attempt.outcome",q,h,packageId,"OPERATION_CANCELED",context.TransportStarted?SatCommandExecutionOutcome.CanceledAfterDeclarationForHistoricalNonRetry:"La operación se canceló antes de la declaración documental del descargador.",start,utcNow());throw;}catch(Exception ex){RecordOutcome(path+".attempt.outcome",q,h,packageId,"PACKAGE_RETRY_FAILED",context.TransportStarted?SatCommandExecutionOutcome.UnknownAfterDeclaration:ex.Message,start,utcNow());throw;}
   if(result.TransportStarted){var attempt=result.Value!;if(attempt.Response==null)throw new InvalidDataException("Sin paquete.");ValidateReservation(path+".retry",Binding(q,h,packageId));
-   string temp=SubmissionStoragePath.Check(path+".tmp");using(var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){await output.WriteAsync(attempt.Response.Archive,token).ConfigureAwait(false);await output.FlushAsync(token).ConfigureAwait(false);output.Flush(true);}
+   string temp=SubmissionStoragePath.Check(path+".tmp");try{using(var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){await output.WriteAsync(attempt.Response.Archive,token).ConfigureAwait(false);await output.FlushAsync(token).ConfigureAwait(false);output.Flush(true);}
    // Duplicates are checked after the temporary file is written and right before the move,
    // narrowing the window in which another writer could have produced the archive or receipt.
    if(ReadPackage(q,h,packageId).State!=GeneralSatPackageState.Unconfirmed||Present(path+".cfpk")||Present(path+".zip")){CryptographicOperations.ZeroMemory(attempt.Response.Archive);throw new IOException("Paquete duplicado.");}
-   File.Move(temp,SubmissionStoragePath.Check(path+".zip"),false);receipts.SaveReceipt(path+".cfpk",q.CriteriaHash,h.RequestId,h.RequesterRfc,packageId,path+".zip",attempt.Response.CompletedUtc,attempt.Response.ConsentUsage);CryptographicOperations.ZeroMemory(attempt.Response.Archive);}
+   File.Move(temp,SubmissionStoragePath.Check(path+".zip"),false);}finally{if(File.Exists(temp))File.Delete(temp);}receipts.SaveReceipt(path+".cfpk",q.CriteriaHash,h.RequestId,h.RequesterRfc,packageId,path+".zip",attempt.Response.CompletedUtc,attempt.Response.ConsentUsage);CryptographicOperations.ZeroMemory(attempt.Response.Archive);}
   var progress=ReadProgress();return new GeneralSatPackageCycle(progress,result.TransportStarted?null:result.Failure);
  }
 }
