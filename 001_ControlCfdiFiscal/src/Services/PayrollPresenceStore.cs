@@ -101,7 +101,7 @@ public sealed class PayrollPresenceStore
         // Enabled and ConfirmedAbsent are mutually exclusive, and period keys are months 1 to 12.
         if (value.FormatVersion != 1 || value.Rfc != p.Rfc || value.Year != p.Year ||
             value.Periods.Count > 12 || value.Periods.Any(x => x.Key is < 1 or > 12 || x.Value == null ||
-            x.Value.EvidenceKey.Length > 256 || (x.Value.ConfirmedAbsent && x.Value.Enabled)))
+            x.Value.EvidenceKey?.Length > 256 || (x.Value.ConfirmedAbsent && x.Value.Enabled)))
             throw new ArgumentException("Selección de nómina de otro RFC, ejercicio o formato.");
     }
 
