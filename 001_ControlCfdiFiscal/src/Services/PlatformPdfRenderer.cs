@@ -23,10 +23,10 @@ public static class PlatformPdfRenderer
         heading.Font.Color = new MigraDocCore.DocumentObjectModel.Color(16,59,82);
         heading.ParagraphFormat.KeepWithNext = true;
         heading.ParagraphFormat.SpaceAfter = 8;
-        // Wide tables are split first, then the local history and import tables are dropped, then
-        // sections are sorted by their fixed order.
-        var tables = Expand(snapshot.Tables).Where(t => t.Name is not "Historial local" and not "Importaciones")
-            .OrderBy(t => Order(t.Name)).ToArray();
+        // The local history and import tables are dropped first, then sections are sorted by their
+        // fixed order, then wide tables are split.
+        var tables = Expand(snapshot.Tables.Where(t => t.Name is not "Historial local" and not "Importaciones")
+            .OrderBy(t => Order(t.Name))).ToArray();
         var PdfBranding = ControlCfdiFiscal.Core.OfficeReportBrand.Current();
         foreach (var table in tables)
         {

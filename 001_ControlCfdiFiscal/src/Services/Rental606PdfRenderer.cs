@@ -26,9 +26,9 @@ public static class Rental606PdfRenderer
         heading.Font.Size = Unit.FromPoint(15); heading.Font.Color = new Color(16, 59, 82);
         heading.ParagraphFormat.KeepWithNext = true;
         heading.ParagraphFormat.SpaceAfter = Unit.FromPoint(8);
-        // Sections are filtered and ordered by their exact names after splitting. The local
+        // Sections are filtered and ordered by their exact names before splitting. The local
         // history and import tables are never printed.
-        var sections = Expand(snapshot.Tables).Where(t => t.Name is not ("Historial local" or "Importaciones")).OrderBy(t => Order(t.Name)).ToArray();
+        var sections = Expand(snapshot.Tables.Where(t => t.Name is not ("Historial local" or "Importaciones")).OrderBy(t => Order(t.Name))).ToArray();
         var letterhead = OfficeReportBrand.Current();
         foreach (var table in sections)
         {
