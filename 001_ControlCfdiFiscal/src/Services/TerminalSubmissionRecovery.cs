@@ -192,7 +192,7 @@ internal static class TerminalSubmissionRecovery
     internal static bool Prepare(string basis, TerminalRetryCandidate candidate, string reason,
         DateTimeOffset now, CancellationToken token)
     {
-        if (!ValidReason(reason))
+        if (!ValidReason(reason?.Trim()))
         {
             throw new ArgumentException(
                 "Escribe un motivo de revisión de 12 a 500 caracteres, sin saltos de línea.");
