@@ -115,7 +115,9 @@ internal sealed class StateTaxWidget {
         // the editor.
         setting = true;
         enabled.IsEnabled = true;
-        enabled.IsChecked = capture.Period(current.Month).Included;
+        enabled.IsChecked = capture.Period(current.Month).Included
+            && (capture.Period(current.Month).OwnerProfile.Length == 0
+                || capture.Period(current.Month).OwnerProfile == ownerKey);
         setting = false;
         configure.IsEnabled = enabled.IsChecked == true;
         Refresh();
