@@ -111,6 +111,30 @@ public class PreloadTests
     }
 
     [Fact]
+    public void DiotCreditNoteOfTheGlobalSupplierJoinsTheGenericRfcRecord()
+    {
+        const string Invoice = "55555555-5555-5555-5555-555555555555", Note = "66666666-6666-6666-6666-666666666666";
+        var dossier = new Dossier { Profile = new TaxpayerProfile(Company, TaxpayerKind.PersonaMoral, 2025, 3) };
+        new ImportService().Import(dossier, "gasto.xml", CfdiSamples.Invoice(Invoice, Supplier, Company, 1_000m), "prueba");
+        var note = System.Text.Encoding.UTF8.GetString(CfdiSamples.Invoice(Note, Supplier, Company, 200m, "2025-03-15T10:00:00")).Replace("TipoDeComprobante=\"I\"", "TipoDeComprobante=\"E\"")
+            .Replace("<cfdi:Emisor", $"<cfdi:CfdiRelacionados TipoRelacion=\"01\"><cfdi:CfdiRelacionado UUID=\"{Invoice}\"/></cfdi:CfdiRelacionados><cfdi:Emisor");
+        new ImportService().Import(dossier, "nota.xml", System.Text.Encoding.UTF8.GetBytes(note), "prueba");
+        var year = new DiotYearCapture { Rfc = Company, Year = 2025 };
+        foreach (var source in DiotExtraction.Build(dossier))
+            year.Period(3).Decisions[source.Key] = new DiotDecision
+            {
+                SourceKey = source.Key, SourceHash = source.SourceHash, ThirdParty = "15", Operation = "87", BaseField = 12, VatUse = "Exclusivo",
+                ManualPaidDate = new DateTime(2025, 3, 15), PaymentReference = "Nota", PaymentConfirmed = true, FiscalEffectsConfirmed = true, Reviewed = true
+            };
+
+        // The credit note nets into the global supplier's record under the generic RFC.
+        var record = Assert.Single(DiotPreparation.Build(dossier, year).Records);
+
+        Assert.Equal("XAXX010101000", record.Rfc);
+        Assert.Equal(2, record.SourceKeys.Count);
+    }
+
+    [Fact]
     public void VatBalanceLiabilityTakesTheAdjustmentAsTheRulesDo()
     {
         // The rules add the signed VAT adjustment to the creditable VAT: 1,000 − (400 + 100) = 500.

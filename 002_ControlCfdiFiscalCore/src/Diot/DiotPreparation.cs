@@ -198,7 +198,7 @@ public static class DiotPreparation
         if (d.VatUse == "Proporcional") { if (d.CreditVat is null || d.CreditVat < 0 || d.CreditVat > row.VatMxn) { issues.Add(new DiotIssue(row.Key, row.SupplierName + ": IVA proporcional de nota requiere importe revisado.")); return; } amounts[import + 1] = -d.CreditVat.Value; amounts[def] = -(row.VatMxn!.Value - d.CreditVat.Value); }
         else if (d.VatUse == "Exclusivo") amounts[import] = -row.VatMxn!.Value;
         else amounts[def + (d.VatUse == "Sin requisitos" ? 1 : d.VatUse == "Exento" ? 2 : 3)] = -row.VatMxn!.Value;
-        output.Add(new DiotContribution(row.Key, row.SourceHash, row.SupplierName, d.ThirdParty, d.Operation, row.SupplierRfc, d.ThirdParty == "05" ? d.ForeignTaxId : "", d.ThirdParty == "05" ? d.ForeignName : "", d.ThirdParty == "05" ? d.Country : "", d.ThirdParty == "05" ? d.ForeignJurisdiction : "", d.FiscalEffectsConfirmed!.Value, amounts, "Nota relacionada; devolución/bonificación revisada."));
+        output.Add(new DiotContribution(row.Key, row.SourceHash, row.SupplierName, d.ThirdParty, d.Operation, d.ThirdParty == "15" ? "XAXX010101000" : row.SupplierRfc, d.ThirdParty == "05" ? d.ForeignTaxId : "", d.ThirdParty == "05" ? d.ForeignName : "", d.ThirdParty == "05" ? d.Country : "", d.ThirdParty == "05" ? d.ForeignJurisdiction : "", d.FiscalEffectsConfirmed!.Value, amounts, "Nota relacionada; devolución/bonificación revisada."));
     }
 
     private static void CheckGlobal(DiotPeriodCapture period, IReadOnlyList<DiotSource> sources, IReadOnlyList<DiotContribution> included, List<DiotIssue> issues)
