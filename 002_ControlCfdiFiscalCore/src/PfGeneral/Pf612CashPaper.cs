@@ -86,7 +86,7 @@ public static class Pf612CashPaper
                     bool onlyInitialBalance = inst == "1" && balances.Notes && balances.Applied && saldoAnt == balances.Gross;
                     // The balances must reconcile. For example, 1000 previous balance = 600 paid +
                     // 400 remaining.
-                    var adjustedInitial = invoice is { } inv && inv.Document.Type == "I" && inv.Document.IssuerRfc == payment.Document.IssuerRfc && inv.Document.ReceiverRfc == payment.Document.ReceiverRfc && inv.Document.Currency == docCurrency && Regime(inv) && Regime(payment) && !Blocked(inv) && !Blocked(payment, onlyInitialBalance) && !Rejected(id) && eq > 0 && rate > 0 && amount > 0 && saldoAnt == amount + saldoIns && saldoIns >= 0;
+                    var adjustedInitial = invoice is { } inv && inv.Document.Type == "I" && inv.Document.IssuerRfc == payment.Document.IssuerRfc && inv.Document.ReceiverRfc == payment.Document.ReceiverRfc && inv.Document.Currency == docCurrency && Regime(inv) && Regime(payment) && !Blocked(inv) && !Blocked(payment, onlyInitialBalance) && !Rejected(inv.Document.Uuid) && eq > 0 && rate > 0 && amount > 0 && saldoAnt == amount + saldoIns && saldoIns >= 0;
                     // When the payment currency and the document currency match, the equivalence
                     // must be exactly 1.
                     if (moneyP==docCurrency && eq!=1m) adjustedInitial = false;
@@ -130,6 +130,7 @@ public static class Pf612CashPaper
             // recognized income, in the same currency as that invoice.
             bool direct = byId.TryGetValue(n.InvoiceUuid, out var inv) && d.Document.Relations.Any(r=>r.Uuid == n.InvoiceUuid) && n.Reviewed && n.PriorIncomeRecognized && n.NotAlreadyNetted && n.Reason.Length>0 && !Blocked(d) && d.Document.Currency == inv!.Document.Currency;
             var fx = InvoiceFx(d.Document);
+            direct &= fx is not null;
             // Signs are flipped so the refund reduces the bases and amounts. A null fx makes these
             // values null.
             var ids = d.Document.Taxes.Where(t=>t.Level=="Concepto").Select(t=>new Pf612CashTax(t.Kind,t.Tax,t.Factor,t.Rate,(-t.Base)*fx,(-t.Amount)*fx)).ToArray();
