@@ -142,9 +142,10 @@ public static class Precarga601Extraction
             }
             if (d.Type == "N" && direction == "Emitido")
             {
-                // SingleOrDefault throws if a receipt holds more than one payroll complement. The
+                // A receipt with more than one payroll complement is reported and skipped. The
                 // continue skips only this document.
-                var n = x.Descendants(N + "Nomina").SingleOrDefault(); var pf = Date(n, "FechaPago"); if (pf is null) { issues.Add(new PreIssue(d.Uuid, item.FileName, "Nómina sin FechaPago: periodo e ISR pendientes.")); continue; }
+                var ns = x.Descendants(N + "Nomina").ToArray(); if (ns.Length > 1) { issues.Add(new PreIssue(d.Uuid, item.FileName, "Nómina con más de un complemento: revisar e integrar manualmente.")); continue; }
+                var n = ns.SingleOrDefault(); var pf = Date(n, "FechaPago"); if (pf is null) { issues.Add(new PreIssue(d.Uuid, item.FileName, "Nómina sin FechaPago: periodo e ISR pendientes.")); continue; }
                 if (!profile.Contains(pf.Value)) { issues.Add(new PreIssue(d.Uuid, item.FileName, $"Nómina: FechaPago {pf:yyyy-MM} fuera del mes; se conserva sin sumarla.")); continue; }
                 var rec = n?.Element(N + "Receptor"); var per = n?.Element(N + "Percepciones"); var ded = n?.Element(N + "Deducciones"); var regime = A(rec, "TipoRegimen");
                 // Regime 02 is salaries, 05 through 11 are assimilated, and anything else is

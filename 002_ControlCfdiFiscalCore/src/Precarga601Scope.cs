@@ -159,12 +159,14 @@ public static class Precarga601Scope
         var p = d.Dossier.Profile; var blocks = new List<PreScopeBlock>();
         foreach (var e in d.Dossier.Documents.Where(x => x.Document.Type == "N" && x.Document.IssuerRfc == p.Rfc))
         {
-            // SingleOrDefault throws if a receipt holds more than one Nomina node; a missing node
-            // yields no date.
-            var paid = Precarga601Extraction.Date(Precarga601Extraction.Xml(e).Descendants(N + "Nomina").SingleOrDefault(), "FechaPago");
+            // A receipt with more than one Nomina node is dated by the first and blocks, as the
+            // extraction skips it; a missing node yields no date.
+            var nominas = Precarga601Extraction.Xml(e).Descendants(N + "Nomina").ToArray();
+            var paid = Precarga601Extraction.Date(nominas.FirstOrDefault(), "FechaPago");
             // Payroll paid in another month is skipped; a missing pay date still blocks, since its
             // period cannot be known.
             if (paid is not null && !p.Contains(paid.Value)) continue;
+            if (nominas.Length > 1) blocks.Add(new(e.Document.Uuid, p.Period, "ISR nómina", "Nómina con más de un complemento: revisar e integrar manualmente."));
             if (paid is null) blocks.Add(new(e.Document.Uuid, p.Period, "ISR nómina", "FechaPago faltante: periodo laboral pendiente."));
             foreach (var f in e.Findings.Where(x => x.BlocksReview))
                 blocks.Add(new(e.Document.Uuid, p.Period, "ISR nómina", $"{f.Code}: {f.Message}"));

@@ -16,13 +16,37 @@ public class PreloadTests
         return folder;
     }
 
+    static byte[] PayrollWithTwoComplements(string uuid, string issuer) => System.Text.Encoding.UTF8.GetBytes($"""
+        <?xml version="1.0" encoding="utf-8"?>
+        <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" xmlns:nomina12="http://www.sat.gob.mx/nomina12" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="4.0" Fecha="2025-01-31T10:00:00" SubTotal="15000.00" Descuento="1500.00" Moneda="MXN" Total="13500.00" TipoDeComprobante="N" Exportacion="01" MetodoPago="PUE" LugarExpedicion="64000" NoCertificado="00001000000500000000" Certificado="x" Sello="x">
+          <cfdi:Emisor Rfc="{issuer}" Nombre="EMISOR" RegimenFiscal="601"/>
+          <cfdi:Receptor Rfc="AAAA010101AAA" Nombre="TRABAJADOR" DomicilioFiscalReceptor="64000" RegimenFiscalReceptor="605" UsoCFDI="CN01"/>
+          <cfdi:Conceptos><cfdi:Concepto ClaveProdServ="84111505" Cantidad="1" ClaveUnidad="ACT" Descripcion="Pago de nómina" ValorUnitario="15000.00" Importe="15000.00" Descuento="1500.00" ObjetoImp="01"/></cfdi:Conceptos>
+          <cfdi:Complemento>
+            <nomina12:Nomina Version="1.2" TipoNomina="O" FechaPago="2025-01-31" FechaInicialPago="2025-01-01" FechaFinalPago="2025-01-31" NumDiasPagados="31" TotalPercepciones="10000.00" TotalDeducciones="1000.00">
+              <nomina12:Receptor NumEmpleado="1" TipoRegimen="02"/>
+              <nomina12:Percepciones TotalSueldos="10000.00" TotalGravado="10000.00" TotalExento="0.00"><nomina12:Percepcion TipoPercepcion="001" Clave="001" Concepto="Sueldo" ImporteGravado="10000.00" ImporteExento="0.00"/></nomina12:Percepciones>
+              <nomina12:Deducciones TotalImpuestosRetenidos="1000.00"><nomina12:Deduccion TipoDeduccion="002" Clave="002" Concepto="ISR" Importe="1000.00"/></nomina12:Deducciones>
+            </nomina12:Nomina>
+            <nomina12:Nomina Version="1.2" TipoNomina="E" FechaPago="2025-01-31" FechaInicialPago="2025-01-31" FechaFinalPago="2025-01-31" NumDiasPagados="1" TotalPercepciones="5000.00" TotalDeducciones="500.00">
+              <nomina12:Receptor NumEmpleado="1" TipoRegimen="02"/>
+              <nomina12:Percepciones TotalSueldos="5000.00" TotalGravado="5000.00" TotalExento="0.00"><nomina12:Percepcion TipoPercepcion="038" Clave="038" Concepto="Bono" ImporteGravado="5000.00" ImporteExento="0.00"/></nomina12:Percepciones>
+              <nomina12:Deducciones TotalImpuestosRetenidos="500.00"><nomina12:Deduccion TipoDeduccion="002" Clave="002" Concepto="ISR" Importe="500.00"/></nomina12:Deducciones>
+            </nomina12:Nomina>
+            <tfd:TimbreFiscalDigital Version="1.1" UUID="{uuid}" FechaTimbrado="2025-01-31T10:00:00" RfcProvCertif="SAT970701NN3" SelloCFD="x" NoCertificadoSAT="00001000000500000000" SelloSAT="y"/>
+          </cfdi:Complemento>
+        </cfdi:Comprobante>
+        """);
+
     [Fact]
     public void Preload601FromAFolderGivesTheIsrAndIvaOfTheMonth()
     {
-        // January: 100,000 invoiced and collected (PUE), 20,000 of expenses paid by transfer.
+        // January: 100,000 invoiced and collected (PUE), 20,000 of expenses paid by transfer, and a
+        // payroll receipt with two complements, left out of the sums and blocked for review.
         string folder = Folder(
             ("ingreso.xml", CfdiSamples.Invoice("11111111-1111-1111-1111-111111111111", Company, Client, 100_000m, "2025-01-15T10:00:00")),
-            ("gasto.xml", CfdiSamples.Invoice("22222222-2222-2222-2222-222222222222", Supplier, Company, 20_000m, "2025-01-20T10:00:00")));
+            ("gasto.xml", CfdiSamples.Invoice("22222222-2222-2222-2222-222222222222", Supplier, Company, 20_000m, "2025-01-20T10:00:00")),
+            ("nomina.xml", PayrollWithTwoComplements("99999999-9999-9999-9999-999999999999", Company)));
         var dossier = Precarga601Folder.Read(folder, new TaxpayerProfile(Company, TaxpayerKind.PersonaMoral, 2025, 1), CancellationToken.None);
         var data = Precarga601Extraction.Build(dossier);
         var inputs = new Precarga601Inputs(Precarga601Workflow.XmlIncome(data), 0.2m, 2024, "Declaración anual 2024", 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, "", true, true)
@@ -36,6 +60,7 @@ public class PreloadTests
         // IVA: 16,000 transferred − 3,200 paid to the supplier = 12,800.
         Assert.Equal(12_800m, result.Iva);
         Assert.Equal(18_800m, result.Total);
+        Assert.Equal(1, result.BloqueosNomina);
     }
 
     [Fact]

@@ -114,7 +114,7 @@ internal sealed class PreloadIssueScope
         var first = First(concept);
         // Payroll receipts count only when this taxpayer issued them. They feed payroll, or income
         // tax when payroll is deducted, and their payment date must fall in the window.
-        if (d.Type == "N") return d.IssuerRfc == C.Taxpayer.Rfc && (concept == "NOMINA" || concept == "ISR" && PayrollDeducted) && Within(Precarga601Extraction.Date(Root(e).Descendants(N + "Nomina").SingleOrDefault(), "FechaPago"), first);
+        if (d.Type == "N") return d.IssuerRfc == C.Taxpayer.Rfc && (concept == "NOMINA" || concept == "ISR" && PayrollDeducted) && Within(Precarga601Extraction.Date(Root(e).Descendants(N + "Nomina").FirstOrDefault(), "FechaPago"), first);
         // For payroll, and for income tax on received invoices under the cash-basis profiles or
         // the 35% rental method, other documents never matter.
         if (concept == "NOMINA" || concept == "ISR" && d.ReceiverRfc == C.Taxpayer.Rfc && (C.Profile is PreloadProfile.ResicoPf or PreloadProfile.Platform625 || C.Profile == PreloadProfile.Rental606 && Capture.Choices.GetValueOrDefault("RentalMethod") == "35%")) return false;
@@ -141,7 +141,7 @@ internal sealed class PreloadIssueScope
         // Issues with no document and no parseable "yyyy-MM" period are treated as relevant.
         return !DateTime.TryParseExact(issue.Period, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var celda) || Within(celda, First(concept));
     }
-    public bool HasExcludedPayroll => documents.Values.Any(e => e.Document.Type == "N" && e.Document.IssuerRfc == C.Taxpayer.Rfc && Excluded(e.Document.Uuid) && Within(Precarga601Extraction.Date(Root(e).Descendants(N + "Nomina").SingleOrDefault(), "FechaPago"), C.Taxpayer.Month));
+    public bool HasExcludedPayroll => documents.Values.Any(e => e.Document.Type == "N" && e.Document.IssuerRfc == C.Taxpayer.Rfc && Excluded(e.Document.Uuid) && Within(Precarga601Extraction.Date(Root(e).Descendants(N + "Nomina").FirstOrDefault(), "FechaPago"), C.Taxpayer.Month));
     /// <summary>
     /// Any import outcome other than imported or duplicate blocks the concept if its file cannot be
     /// matched to a document. It matched by hash when present, otherwise by file name. It also

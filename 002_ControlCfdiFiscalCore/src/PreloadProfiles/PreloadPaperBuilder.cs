@@ -64,7 +64,8 @@ public static class PreloadPaperBuilder
             foreach (var finding in Precarga601Scope.FindingsForPeriod(document, i).Where(f => f.Code != "FUERA_PERIODO")) issues.Add(new(doc.Uuid, "Fuentes", period, finding.Code + ": " + finding.Message, finding.BlocksReview));
             // Only payroll that the taxpayer issued goes on to the payroll section.
             if (doc.Type != "N" || doc.IssuerRfc != dossier.Profile.Rfc) continue;
-            var p = roots[doc.Uuid]; var n = p.Descendants(N + "Nomina").SingleOrDefault();
+            var p = roots[doc.Uuid]; var ns = p.Descendants(N + "Nomina").ToArray(); if (ns.Length > 1) { issues.Add(new(doc.Uuid, "Nómina", period, "Nómina con más de un complemento: revisar e integrar manualmente.", true)); continue; }
+            var n = ns.SingleOrDefault();
             var payDate = DateTime.TryParse(Text(n, "FechaPago"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsedPayDate) ? parsedPayDate : (DateTime?)null;
             // This keeps payroll paid in the context year up to the context month. Payroll with an
             // unparsable FechaPago is kept but marked unknown below.

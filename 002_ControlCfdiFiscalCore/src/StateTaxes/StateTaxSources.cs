@@ -31,13 +31,14 @@ public static class StateTaxSources
    if((direction!="Emitido"&&direction!="Recibido")) continue;
    if(d.Type=="N"&&direction=="Emitido")
    {
-    var root=Precarga601Extraction.Xml(imported).Root!.Descendants(N+"Nomina").SingleOrDefault();
+    var nominas=Precarga601Extraction.Xml(imported).Root!.Descendants(N+"Nomina").ToArray();var root=nominas.FirstOrDefault();
     var issued=Date(root,"FechaPago");
     // Payroll is placed by its XML payment date, not issue date; a missing or unparsable date
     // skips the receipt.
     if(issued?.Year!=profile.Year||issued?.Month!=month) continue;
     var territory=A(root?.Element(N+"Receptor"),"ClaveEntFed");
     var warning=$"FechaPago XML; {(territory.Length>0?$"ClaveEntFed {territory} es sólo indicio territorial. ":"")}Revisar erogación, naturaleza, territorio y sustituciones.";
+    if(nominas.Length>1){rows.Add(new(Id(d.Uuid,"N-SIN-DESGLOSE",1),d.Uuid,StateTaxKind.Isn,"Sin desglose","Nómina con más de un complemento",issued,direction,d.Currency,null,null,null,null,null,"","Revisar e integrar manualmente; no se desglosa.",true));continue;}
     var perceptions=root?.Element(N+"Percepciones")?.Elements(N+"Percepcion").ToArray()??[];
     for(var i=0;i<perceptions.Length;i++)
     {
