@@ -64,6 +64,19 @@ public class PreloadTests
     }
 
     [Fact]
+    public void GuidedIncomeTakesAPriorMonthConfirmedWithoutIncomeAfterAMonthWithXml()
+    {
+        // January 100,000 by XML; February has no XML and was confirmed at 100,000 accumulated.
+        string folder = Folder(("ingreso.xml", CfdiSamples.Invoice("11111111-1111-1111-1111-111111111111", Company, Client, 100_000m, "2025-01-15T10:00:00")));
+        var data = Precarga601Extraction.Build(Precarga601Folder.Read(folder, new TaxpayerProfile(Company, TaxpayerKind.PersonaMoral, 2025, 3), CancellationToken.None));
+        var year = new Pre601YearCapture { Rfc = Company, Year = 2025 };
+        year.Period(2).IncomeConfirmed = true;
+        year.Period(2).ConfirmedAccumulatedIncome = 100_000m;
+
+        Assert.Equal(100_000m, Precarga601GuidedIncome.Build(data, year).PriorXml);
+    }
+
+    [Fact]
     public void ResicoPfPreloadTaxesTheMonthsCollectedIncome()
     {
         // 40,000 collected in March: RESICO PF rate 1.10 % for monthly income up to 50,000.
