@@ -18,7 +18,7 @@ public sealed record PreloadPaper(PreloadContext Context, Dossier Dossier,
     /// Reads the month from offset 5 of Period. Periods too short or non-numeric there are silently
     /// excluded.
     /// </summary>
-    public IEnumerable<PreloadCash> Span(string side,int first,int last)=>Cash.Where(r=>r.Direction==side && int.TryParse(r.Period.AsSpan(5),out var m) && m>=first && m<=last);
+    public IEnumerable<PreloadCash> Span(string side,int first,int last)=>Cash.Where(r=>r.Direction==side && r.Period.Length>=5 && int.TryParse(r.Period.AsSpan(5),out var m) && m>=first && m<=last);
     public decimal? Income(int first,int last)=>Sum(Span("Emitido",first,last).Select(r=>r.LinkValid?r.NetBasis:null));
     /// <summary>
     /// Any row with an invalid link or an undecided candidate flag makes the whole total unknown.
