@@ -109,10 +109,11 @@ public static class PreloadV58Report
         summary.Text(Fiscal601RowKind.Section, "OTRAS OBLIGACIONES INFORMATIVAS - FUERA DEL TOTAL");
         if (includeSupplierVat)
             summary.Add(Fiscal601RowKind.Normal, new object?[] { "IVA retenido a proveedores por enterar" }.Concat(Enumerable.Range(1, 12).Select(m => (object?)book.Paper.Tax("Recibido", "Retención", "002", m, m, false, false))).Append(null).ToArray());
-        // First throws when no binding has the key "PayrollAssimilatedIsr", so the whole report
-        // fails in that case.
-        var assimilatedRow = book.Layout.First(x => x.Value.Key == "PayrollAssimilatedIsr").Key;
-        summary.Add(Fiscal601RowKind.Normal, new object?[] { "ISR de asimilados considerado · separado del total" }
+        // The row is added only when requested and a binding has the key "PayrollAssimilatedIsr".
+        var assimilated = book.Layout.FirstOrDefault(x => x.Value.Key == "PayrollAssimilatedIsr");
+        var assimilatedRow = assimilated.Key;
+        if (includeAssimilated && assimilated.Value is not null)
+            summary.Add(Fiscal601RowKind.Normal, new object?[] { "ISR de asimilados considerado · separado del total" }
             .Concat(Enumerable.Range(1, 12).Select(m => book.Cells.FirstOrDefault(c => c.Row == assimilatedRow && c.Month == m)?.Value)).Append(null).ToArray());
         summary.Text(Fiscal601RowKind.Note, "La cantidad calculada no prueba declaracion ni entero; saldos a favor y retenciones a terceros permanecen separados.");
 
