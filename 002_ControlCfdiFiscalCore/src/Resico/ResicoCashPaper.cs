@@ -162,7 +162,7 @@ public static class ResicoCashPaper
           bool initial = parcial == "1" && adjusted.Adjusted && adjusted.Closed && before == adjusted.TotalMxn;
           bool eligible = invoice is not null && invoice.Document.Type == "I" && invoice.Document.IssuerRfc == e.Document.IssuerRfc &&
             invoice.Document.ReceiverRfc == e.Document.ReceiverRfc && invoice.Document.Currency == moneyD && CashPayer(invoice) && CashPayer(e) &&
-            Blocked(invoice) is false && Blocked(e, initial) is false && !Excluded(id) && eq is > 0m && paymentRate is > 0m && paid > 0m &&
+            Blocked(invoice) is false && Blocked(e, initial) is false && !Excluded(invoice.Document.Uuid) && eq is > 0m && paymentRate is > 0m && paid > 0m &&
             before == paid + after && after >= 0;
           // When payment and document currencies match, EquivalenciaDR must be exactly 1; any
           // other value makes the conversion paymentRate / eq inconsistent, so the row is not
@@ -247,6 +247,7 @@ public static class ResicoCashPaper
       bool match = byId.TryGetValue(n.InvoiceUuid, out var invoice) && note.Document.Relations.Any(r => r.Uuid == n.InvoiceUuid) &&
         n.Reviewed && n.PriorIncomeRecognized && n.NotAlreadyNetted && n.Reason.Length > 0 && Blocked(note) is false && note.Document.Currency == invoice!.Document.Currency;
       decimal? fx = InvoiceFx(note.Document);
+      match &= fx is not null;
       // Refund taxes and amounts are negated so they reduce the month's totals.
       var taxes = note.Document.Taxes.Where(t => t.Level == "Concepto")
         .Select(t => new ResicoCashTax(t.Kind, t.Tax, t.Factor, t.Rate, -t.Base * fx, -t.Amount * fx)).ToArray();
