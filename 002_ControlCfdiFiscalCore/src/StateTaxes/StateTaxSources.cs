@@ -62,7 +62,7 @@ public static class StateTaxSources
    if(d.Type is not("I"or"E")) continue;
    var lines=d.Taxes.Where(t=>t.Level=="Complemento local"&&t.Kind=="Traslado"&&IsLodgingName(t.Tax)).ToArray();
    var sameMonth=d.IssuedAt.Year==profile.Year&&d.IssuedAt.Month==month;
-   if(direction=="Recibido"&&lines.Length==0) continue;
+   if(direction=="Recibido"&&(lines.Length==0||!sameMonth)) continue;
    // An issued invoice from another month is kept only when a payment receipt in this month points
    // to it.
    if(direction=="Emitido"&&!sameMonth&&!repMonth.Contains(d.Uuid)) continue;
