@@ -85,7 +85,9 @@ namespace ControlCfdiFiscal.Core
                 {
                     // An exempt tax has no amount, so a base alone is enough for it to count as
                     // complete.
-                    var solid = g.Where(t => t.BaseMxn.HasValue && (t.AmountMxn.HasValue || t.Factor == "Exento")).ToArray();
+                    var solid = g.Where(t => t.BaseMxn.HasValue && (t.AmountMxn.HasValue || t.Factor == "Exento") &&
+                        !paper.Excluded.Contains(t.InvoiceUuid) &&
+                        !paper.Excluded.Contains(t.Uuid)).ToArray();
                     return new Pm601PaymentTaxCross(
                         g.Key.Item1,
                         g.Key.Direction,
