@@ -162,7 +162,7 @@ public sealed partial class PreloadAdditionalView : UserControl
             // Unfiltered retentions need a period longer than two characters before the year-month
             // prefix check below.
             if (ids == null && r.Period.Length <= 2) continue;
-            if (ids == null && !r.Period.StartsWith($"{context.Taxpayer.Year}-{displayMonth:00}-", StringComparison.Ordinal)) continue;
+            if (ids == null && !r.Period.StartsWith($"{context.Taxpayer.Year}-{displayMonth:00}", StringComparison.Ordinal)) continue;
             var value = key switch
             {
                 "IsrHeld" or "PlatformActualHeld" => r.WithheldIsr,
