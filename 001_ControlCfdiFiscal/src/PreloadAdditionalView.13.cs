@@ -1,7 +1,0 @@
-using System.Windows.Controls;
-
-namespace ControlCfdiFiscal;
-
-public sealed partial class PreloadAdditionalView : UserControl
-{
-}
