@@ -1,4 +1,0 @@
-using System.Security.Cryptography;
-using ControlCfdiFiscal.Core;
-
-namespace ControlCfdiFiscal.Core;
