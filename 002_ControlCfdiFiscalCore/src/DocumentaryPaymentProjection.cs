@@ -1,49 +1,141 @@
-namespace ControlCfdiFiscal.Core;
-using System.Globalization;
+using System.Xml;
+using System.Xml.Linq;
+using System.Security.Cryptography;
+using ControlCfdiFiscal.Core;
 
-// Literal del XML abierto y valor fuerte derivado de ese mismo literal: nunca se
-// reinterpreta cultura, fecha local ni redondeo del XML sellado. Si el formato no
-// corresponde, el valor tipado queda ausente y la celda conserva el texto original.
-public sealed record ObservedPaymentValue(string? Literal)
-{
-    public bool IsPresent => Literal is not null;
-    public decimal? DecimalValue => Literal is not null
-        && decimal.TryParse(Literal, NumberStyles.AllowLeadingSign|NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var v)
-        && Normalize(Literal)==Normalize(v.ToString("0.############################", CultureInfo.InvariantCulture))
-            ? v : null;
+namespace ControlCfdiFiscal.Core;
+
+public sealed record ObservedPayment(
+    string RepUuid, string XmlSha256, int PaymentNumber, string Path,
+    IReadOnlyList<ObservedXmlField> Fields, IReadOnlyList<ObservedTaxDetail> Taxes,
+    IReadOnlyList<ObservedPaymentApplication> Applications) {
+    public ObservedPaymentValue Field(string name) => DocumentaryPaymentProjection.Field(Fields, name);
+    public DateTime? PaymentDate => Field("FechaPago").DateValue;
+    public string? PaymentForm => Field("FormaDePagoP").Literal;
+    public string? Currency => Field("MonedaP").Literal;
+    public decimal? Amount => Field("Monto").DecimalValue;
+    public decimal? ExchangeRate => Field("TipoCambioP").DecimalValue;
+}
+public sealed record DocumentaryPaymentSnapshot(
+    string Uuid, string XmlSha256, string? Version, bool HasTotals,
+    IReadOnlyList<ObservedXmlField> Totals, IReadOnlyList<ObservedPayment> Payments) {
     /// <summary>
-    /// No offset or time-zone suffix is accepted, so no local-time conversion happens.
+    /// Both flags are fixed at false; a snapshot never marks itself ready or verified.
     /// </summary>
-    public DateTime? DateValue => Literal is not null
-        && DateTime.TryParseExact(Literal, ["yyyy-MM-dd","yyyy-MM-dd'T'HH:mm:ss"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var v) ? v : null;
-    public object? NumericCell => DecimalValue ?? (object?)Literal;
-    public object? DateCell => DateValue ?? (object?)Literal;
-    private static string Normalize(string text)
-    {
-        // Negative zero normalizes to "0", so "-0.00" matches the parsed 0.
-        var neg = text.StartsWith('-');
-        if (text.StartsWith('-') || text.StartsWith('+')) text = text[1..];
-        // An empty whole part becomes "0", so ".5" and "0.5" compare equal.
-        var parts=text.Split('.'); var whole=parts[0].TrimStart('0'); if(whole.Length==0) whole="0"; var frac=parts.Length==2?parts[1].TrimEnd('0'):"";
-        return (neg&&(whole!="0"||frac.Length>0)?"-":"")+whole+(frac.Length>0?"."+frac:"");
-    }
+    public bool ReadyForTaxCalculation => false;
+    public bool PaymentVerified => false;
 }
 
-// Valor observado en o bajo DoctoRelacionado; Paid, PreviousBalance y
-// Remaining representan las magnitudes de la aplicación mientras todos los
-// campos literales permanecen para reconstruir documento/impuesto sin crear
-// efectivo paralelo. No calcula deltas ni autoriza flujo documental.
-public sealed record ObservedPaymentApplication(string RepUuid,string XmlSha256,int PaymentNumber,int DocumentNumber,string Path,IReadOnlyList<ObservedXmlField> Fields,IReadOnlyList<ObservedTaxDetail> Taxes)
-{
-    public ObservedPaymentValue Field(string name)=>DocumentaryPaymentProjection.Field(Fields,name);
-    public string? InvoiceUuid=>Field("IdDocumento").Literal;
-    public string? Currency=>Field("MonedaDR").Literal;
-    public string? Installment=>Field("NumParcialidad").Literal;
+public static class DocumentaryPaymentProjection {
+    static readonly XNamespace C = "http://www.sat.gob.mx/cfd/4";
+    static readonly XNamespace P = "http://www.sat.gob.mx/Pagos20";
     /// <summary>
-    /// Absent or non-round-tripping amounts are null, never zero.
+    /// A missing attribute yields a value with a null literal rather than an exception.
     /// </summary>
-    public decimal? Paid=>Field("ImpPagado").DecimalValue;
-    public decimal? PreviousBalance=>Field("ImpSaldoAnt").DecimalValue;
-    public decimal? Remaining=>Field("ImpSaldoInsoluto").DecimalValue;
-    public decimal? Equivalence=>Field("EquivalenciaDR").DecimalValue;
+    public static ObservedPaymentValue Field(IReadOnlyList<ObservedXmlField> fields, string name) => new(fields.SingleOrDefault(f => f.Name == name)?.Literal);
+    public static DocumentaryPaymentSnapshot Build(ImportedDocument entry) {
+        ArgumentNullException.ThrowIfNull(entry);
+        // Rejects before any parsing: empty input, anything over 10 MiB, or bytes whose SHA-256
+        // differs from the stored fingerprint. The hex comparison ignores case, so a lowercase
+        // stored hash still matches.
+        if (entry.OriginalXml is null || entry.OriginalXml.Length == 0 || entry.OriginalXml.Length > 10 * 1024 * 1024 ||
+            !string.Equals(Convert.ToHexString(SHA256.HashData(entry.OriginalXml)), entry.Sha256, StringComparison.OrdinalIgnoreCase))
+            throw new ArgumentException("La huella del XML no coincide; no se proyectan pagos.");
+        var expected = new CfdiReader().Read(entry.OriginalXml);
+        // The saved reading must match a fresh read of the same bytes, compared as serialized
+        // JSON. Any drift between the stored reading and the XML stops the projection.
+        if (System.Text.Json.JsonSerializer.Serialize(expected) != System.Text.Json.JsonSerializer.Serialize(entry.Document))
+            throw new ArgumentException("La lectura guardada difiere del XML. Reabre el expediente antes de proyectar pagos.");
+        using var stream = new MemoryStream(entry.OriginalXml, writable:false);
+        // DTDs are prohibited and no resolver is set, so no external content is fetched. The
+        // character cap mirrors the 10 MiB byte limit above.
+        using var reader = XmlReader.Create(stream, new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=10*1024*1024,IgnoreComments=true});
+        return ReadVerified(Cfdi33View.For40Projection(XDocument.Load(reader).Root!), expected.Uuid, entry.Sha256);
+    }
+    internal static DocumentaryPaymentSnapshot ReadVerified(XElement root, string uuid, string hash) {
+        // A 1.0 Pagos node is looked for first; when present, the 2.0 path is never read for that
+        // document.
+        var version101 = One(One(root, C + "Complemento"), Cfdi33View.Pagos10 + "Pagos");
+        if (version101 is not null)
+            return ReadVersion10(version101, uuid, hash);
+        var pagos = One(One(root, C + "Complemento"), P + "Pagos");
+        var totals = One(pagos, P + "Totales");
+        var payments = new List<ObservedPayment>();
+        int paymentsSeen = 0, taxesSeen = 0;
+        foreach (var p in pagos?.Elements(P + "Pago") ?? []) {
+            int paymentNumber = payments.Count + 1;
+            // Paths are 1-based and positional, matching the payment's order among its siblings.
+            string paymentPath = $"pago20:Pagos/Pago[{paymentNumber}]";
+            var apps = new List<ObservedPaymentApplication>();
+            var paymentTaxes = Taxes(One(p, P + "ImpuestosP"), "P", paymentPath + "/ImpuestosP");
+            taxesSeen += paymentTaxes.Count;
+            foreach (var d in p.Elements(P + "DoctoRelacionado")) {
+                int appNumber = apps.Count + 1;
+                string appPath = paymentPath + $"/DoctoRelacionado[{appNumber}]";
+                var appTaxes = Taxes(One(d, P + "ImpuestosDR"), "DR", appPath + "/ImpuestosDR");
+                taxesSeen += appTaxes.Count;
+                apps.Add(new ObservedPaymentApplication(uuid, hash, paymentNumber, appNumber, appPath, Fields(d), appTaxes));
+                paymentsSeen++;
+                // The limit counts applications plus the current payment number. For example,
+                // 9,990 applications within payment 11 reach 10,001 and fail. Throwing here means
+                // no partial result is ever returned.
+                if (paymentsSeen + paymentNumber > 10_000 || taxesSeen > 50_000) throw TooLarge();
+            }
+            payments.Add(new ObservedPayment(uuid, hash, paymentNumber, paymentPath, Fields(p), paymentTaxes, apps.AsReadOnly()));
+            // This repeats the check after the inner loop so that payments without any
+            // DoctoRelacionado still count toward the limit.
+            if (paymentsSeen + paymentNumber > 10_000 || taxesSeen > 50_000) throw TooLarge();
+        }
+        return new DocumentaryPaymentSnapshot(uuid, hash, pagos?.Attribute("Version")?.Value, totals is not null, Fields(totals), payments.AsReadOnly());
+    }
+    static DocumentaryPaymentSnapshot ReadVersion10(XElement pagos, string uuid, string hash) {
+        var ns = Cfdi33View.Pagos10; var payments = new List<ObservedPayment>(); int applications = 0, taxes = 0;
+        foreach (var p in pagos.Elements(ns + "Pago")) {
+            int number = payments.Count + 1; var path = $"pago10:Pagos/Pago[{number}]"; var paymentTaxes = new List<ObservedTaxDetail>(); int taxWrapper = 0;
+            foreach (var wrapper in p.Elements(ns + "Impuestos")) { taxWrapper++;
+                foreach (var (side, leaf, label) in new[]{("Traslados","Traslado","Traslado"),("Retenciones","Retencion","Retención")}) { int i=0;
+                    foreach (var tax in wrapper.Elements(ns + side).Elements(ns + leaf)) { i++;
+                        // Version 1.0 attributes have no suffix in the XML, but they are stored
+                        // with "P" appended ("ImpuestoP" and so on) so field names line up with
+                        // the 2.0 payment-level taxes.
+                        paymentTaxes.Add(new(path+$"/Impuestos[{taxWrapper}]/{side}/{leaf}[{i}]",label,Array.AsReadOnly(new[]{"Impuesto","TipoFactor","Base","TasaOCuota","Importe"}.Select(n=>new ObservedXmlField(n+"P",tax.Attribute(n)?.Value)).ToArray())));
+                    }
+                }
+            }
+            taxes += paymentTaxes.Count; var apps = new List<ObservedPaymentApplication>();
+            foreach (var d in p.Elements(ns + "DoctoRelacionado")) { int appNumber = apps.Count + 1;
+                apps.Add(new(uuid,hash,number,appNumber,path+$"/DoctoRelacionado[{appNumber}]",Fields(d),Array.AsReadOnly(Array.Empty<ObservedTaxDetail>())));
+                applications++; if (applications + number > 10_000 || taxes > 50_000) throw TooLarge(); }
+            payments.Add(new(uuid,hash,number,path,Fields(p),paymentTaxes.AsReadOnly(),apps.AsReadOnly()));
+            if (applications + number > 10_000 || taxes > 50_000) throw TooLarge();
+        }
+        // Version 1.0 has no Totales node, so HasTotals is false and the totals list is empty.
+        return new(uuid,hash,pagos.Attribute("Version")?.Value,false,Fields(null),payments.AsReadOnly());
+    }
+    static ArgumentException TooLarge() => new("Proyección de pagos demasiado extensa; no se devuelve un resultado parcial.");
+
+    static XElement? One(XElement? parent, XName name) {
+        // Taking two children is enough to detect a duplicate without enumerating them all. A null
+        // parent yields null, so missing levels chain through safely.
+        var children = parent?.Elements(name).Take(2).ToArray() ?? [];
+        if (children.Length > 1) throw new ArgumentException("Nodo de pagos duplicado; no se proyecta información ambigua.");
+        return children.SingleOrDefault();
+    }
+    /// <summary>
+    /// Only unqualified attributes are kept. Namespace declarations and prefixed attributes are
+    /// dropped.
+    /// </summary>
+    static IReadOnlyList<ObservedXmlField> Fields(XElement? element) => Array.AsReadOnly((element?.Attributes().Where(a=>!a.IsNamespaceDeclaration&&a.Name.NamespaceName.Length==0).Select(a=>new ObservedXmlField(a.Name.LocalName,a.Value)) ?? []).ToArray());
+    static IReadOnlyList<ObservedTaxDetail> Taxes(XElement? node, string suffix, string path) {
+        var result=new List<ObservedTaxDetail>();
+        foreach(var (side,tax,label) in new[]{("Traslados","Traslado","Traslado"),("Retenciones","Retencion","Retención")}) {
+            // The suffix builds the 2.0 names: "P" gives TrasladosP/TrasladoP with attribute
+            // ImpuestoP, while "DR" gives TrasladosDR and so on. A duplicated wrapper throws.
+            var wrapper=One(node,P+side+suffix); int i=0;
+            foreach(var t in wrapper?.Elements(P+tax+suffix) ?? []) { i++;
+                result.Add(new(path+$"/{side}{suffix}/{tax}{suffix}[{i}]",label,Array.AsReadOnly(new[]{"Impuesto","TipoFactor","Base","TasaOCuota","Importe"}.Select(n=>new ObservedXmlField(n+suffix,t.Attribute(n+suffix)?.Value)).ToArray())));
+            }
+        }
+        return result.AsReadOnly();
+    }
 }
