@@ -58,7 +58,7 @@ public class CalculatorTests
         "Banco de México\r\nFecha,SP1\r\n" + string.Join("\r\n", values.OrderBy(x => x.Key, StringComparer.Ordinal)
             .Select(x => x.Key + "," + x.Value.ToString(CultureInfo.InvariantCulture)));
 
-    [Fact(Skip = "Needs the bundled DOF monthly INPC publications (InpcDofPublications.json), which are not at hand; see issue 11.")]
+    [Fact(Skip = "Needs the bundled DOF monthly INPC publications (InpcDofPublications.json), which are not at hand.")]
     public async Task Refresh_AcceptsConsistentSeries_RefusesContradiction()
     {
         var cache = Path.Combine(Path.GetTempPath(), "ccf-tests", Guid.NewGuid().ToString("N"), "catalog.json");

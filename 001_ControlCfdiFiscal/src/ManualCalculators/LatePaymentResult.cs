@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ControlCfdiFiscal.ManualCalculators;
 
-/// <summary>CCF-4: resultado completo del cálculo para que la vista lo muestre y lo exporte.</summary>
+/// <summary>Resultado completo del cálculo para que la vista lo muestre y lo exporte.</summary>
 public sealed record LatePaymentResult(
     decimal Original,
     DateOnly Due,

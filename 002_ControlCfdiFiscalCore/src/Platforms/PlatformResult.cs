@@ -3,7 +3,7 @@ using ControlCfdiFiscal.Core.PfGeneral;
 
 namespace ControlCfdiFiscal.Core.Platforms;
 
-// Contrato común de plataforma (P-03). Modelo neutro: NUNCA referencia a ningún motor real
+// Contrato común de plataforma. Modelo neutro: NUNCA referencia a ningún motor real
 public sealed record PlatformResult(
     string Rfc,
     string Period,
@@ -19,7 +19,7 @@ public sealed record PlatformResult(
             ? Obligations.Sum(o => o.ReviewedPayable!.Value)
             : null;
 
-    // Fase 2: SIEMPRE false. Marca exclusiva del publicador interno del Coordinador;
+    // SIEMPRE false. Marca exclusiva del publicador interno del Coordinador;
     // los elementos de UI y los adaptadores nunca se "declaran ready".
     public bool ReadyForDeclaration => false;
 }

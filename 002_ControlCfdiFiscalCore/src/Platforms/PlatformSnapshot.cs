@@ -1,6 +1,6 @@
 namespace ControlCfdiFiscal.Core.Platforms;
 
-// Coordinador → adaptador (P-04): snapshot neutro y de solo lectura. No publica ningún motor real
+// Coordinador → adaptador: snapshot neutro y de solo lectura. No publica ningún motor real
 public sealed record PlatformSnapshot(
     string Rfc, string Company, string Period, string ModuleLabel, string Rules,
     DateTimeOffset GeneratedUtc, string State, string InputFingerprint,
