@@ -768,14 +768,14 @@ internal static class CfdiInvoicePdfRenderer
             var nodeList = nodes.ToArray(); if (nodeList.Length == 0) return;
             Title(title);
             var table = section.AddTable();
-            var gample = separated ? .24 : 0;
+            var spacerWidth = separated ? .24 : 0;
             for (var i = 0; i < attrs.Length; i++)
             {
                 // With separated on, a 0.24 cm spacer column sits between each pair of data
                 // columns, and the data columns share what is left. Example with 5 columns: (20.83
                 // − 0.24 × 4) / 5 = 3.974 cm each.
-                table.AddColumn(Unit.FromCentimeter((20.83 - gample * (attrs.Length - 1)) / attrs.Length));
-                if (separated && i < attrs.Length - 1) table.AddColumn(Unit.FromCentimeter(gample));
+                table.AddColumn(Unit.FromCentimeter((20.83 - spacerWidth * (attrs.Length - 1)) / attrs.Length));
+                if (separated && i < attrs.Length - 1) table.AddColumn(Unit.FromCentimeter(spacerWidth));
             }
             if (!separated) table.Borders.Width = 0.3;
             var r = table.AddRow(); r.HeadingFormat = true; r.Shading.Color = Colors.LightGray;
