@@ -144,14 +144,14 @@ internal static class CfdiInvoicePdfRenderer
         using var stream = typeof(CfdiReader).Assembly.GetManifestResourceStream("ImportadorCfdi.xlsx");
         if (stream == null) return result;
         using var zip = new ZipArchive(stream, ZipArchiveMode.Read);
-        const string relns = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        const string officeRelationshipsUri = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         XNamespace s = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
-        var relationns = (XNamespace)relns;
+        var officeRelationships = (XNamespace)officeRelationshipsUri;
         var package = (XNamespace)"http://schemas.openxmlformats.org/package/2006/relationships";
         var workbook = ZipXml(zip, "xl/workbook.xml");
         var rels = ZipXml(zip, "xl/_rels/workbook.xml.rels");
         var id = (string?)workbook?.Descendants(s + "sheet").FirstOrDefault(x =>
-            (string?)x.Attribute("name") == "Catálogos SAT")?.Attribute(relationns + "id");
+            (string?)x.Attribute("name") == "Catálogos SAT")?.Attribute(officeRelationships + "id");
         var target = (string?)rels?.Elements(package + "Relationship")
             .FirstOrDefault(x => (string?)x.Attribute("Id") == id)?.Attribute("Target");
         if (target == null) return result;
