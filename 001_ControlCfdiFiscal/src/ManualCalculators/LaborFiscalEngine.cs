@@ -109,7 +109,7 @@ public static class LaborFiscalEngine
         decimal daily=a.Daily!.Value, days=a.Days!.Value, uma=a.Uma!.Value, h=a.HoursPerDay!.Value;
         // This error is recorded but the calculation continues. The minimum-wage exemption further
         // down checks the same equality again.
-        bool itsmg = a.MinimumWorker; if (itsmg && daily!=a.Minimum!.Value) errors["smg"]="Salario mínimo exige cuota diaria igual al mínimo de la zona.";
+        bool minimumWageWorker = a.MinimumWorker; if (minimumWageWorker && daily!=a.Minimum!.Value) errors["smg"]="Salario mínimo exige cuota diaria igual al mínimo de la zona.";
         // An additional payment does not add the salary again.
         decimal salary = a.AdditionalPayment ? 0 : C(daily * days);
         rows.Add(new("Sueldo","Sueldo incluido en este pago", salary,0,salary,0,0,a.AdditionalPayment?"Pago adicional: no se vuelve a sumar el sueldo ya pagado.":"Base fija; no se suma otra vez al SBC."));
@@ -152,7 +152,7 @@ public static class LaborFiscalEngine
                 // A minimum-wage worker gets the full eligible amount exempt. Otherwise the
                 // exemption is 50% of eligible, capped at 5 UMA per week. For example, eligible
                 // 1000 with UMA 117.31 gives 500.
-                decimal weekExempt=itsmg && daily==a.Minimum!.Value ? eligible : Math.Min(0.5m*eligible, 5*uma);
+                decimal weekExempt=minimumWageWorker && daily==a.Minimum!.Value ? eligible : Math.Min(0.5m*eligible, 5*uma);
                 // The weekly exemption is split in proportion between overtime and rest days. A
                 // week with nothing eligible gets 0.
                 decimal extraExempt=eligible==0?0:weekExempt*restT/eligible;
