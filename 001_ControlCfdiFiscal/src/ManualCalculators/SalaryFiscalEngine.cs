@@ -149,9 +149,9 @@ public static class SalaryFiscalEngine
                 // 2.
                 var i = (int)input.Period;
                 var limits = input.Year == 2025 ? Low2025[i] : Low[i];
-                var fixeds = input.Year == 2025 ? Fixed2025[i] : SalaryFiscalEngine.Fixed[i];
+                var fixedAmounts = input.Year == 2025 ? Fixed2025[i] : SalaryFiscalEngine.Fixed[i];
                 var idx = 0; for (int t = 0; t < limits.Length; t++) if (income >= limits[t]) idx = t;
-                Limit = limits[idx]; Fixed = fixeds[idx]; P = Rates[idx];
+                Limit = limits[idx]; Fixed = fixedAmounts[idx]; P = Rates[idx];
             }
             // A monthly period counts 30.4 days. Other periods count their default days, whatever
             // PeriodDays says.
