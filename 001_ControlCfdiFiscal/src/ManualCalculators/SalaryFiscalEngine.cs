@@ -235,35 +235,35 @@ public static class SalaryFiscalEngine
         if (pending.Count == 0 && days.Count == input.Segments.Count)
         {
             var raw = new List<SalaryQuota>();
-            static void eco(string name, decimal ep, decimal ew, decimal basis, decimal count, bool rcv, string? employerRate, ref SalaryInput input, ref List<SalaryQuota> raw)
+            static void AddQuota(string name, decimal employerRate, decimal workerRate, decimal basis, decimal count, bool rcv, string? employerRateLabel, ref SalaryInput input, ref List<SalaryQuota> raw)
             {
                 // The employer and worker shares are rounded separately for each segment and each
                 // concept, then added up below.
-                var e = Cent(basis * count * ep); var w = Cent(basis * count * ew);
+                var e = Cent(basis * count * employerRate); var w = Cent(basis * count * workerRate);
                 // When the minimum daily quota applies, the worker share moves to the employer.
                 // The receipt deducts zero and the amount is reported as absorbed.
                 var abs = input.DailyMinimum ? w : 0m;
-                raw.Add(new(name, employerRate ?? Pct(ep), ew == 0m ? "—" : Pct(ew), Cent(e + abs), w - abs, abs, rcv));
+                raw.Add(new(name, employerRateLabel ?? Pct(employerRate), workerRate == 0m ? "—" : Pct(workerRate), Cent(e + abs), w - abs, abs, rcv));
             }
             foreach (var d in days)
             {
-                eco("Cuota fija enfermedad y maternidad", .204m, 0, d.Uma, d.EmDays, false, "20.40% UMA", ref input, ref raw);
+                AddQuota("Cuota fija enfermedad y maternidad", .204m, 0, d.Uma, d.EmDays, false, "20.40% UMA", ref input, ref raw);
                 // This applies only to the part of the SBC above 3 UMA. At or below 3 UMA the
                 // basis is 0.
-                eco("Excedente de 3 UMA", .011m, .004m, Math.Max(0, d.AppliedSbc - 3 * d.Uma), d.EmDays, false, null, ref input, ref raw);
-                eco("Prestaciones en dinero", .007m, .0025m, d.AppliedSbc, d.EmDays, false, null, ref input, ref raw);
-                eco("Gastos médicos de pensionados", .0105m, .00375m, d.AppliedSbc, d.EmDays, false, null, ref input, ref raw);
+                AddQuota("Excedente de 3 UMA", .011m, .004m, Math.Max(0, d.AppliedSbc - 3 * d.Uma), d.EmDays, false, null, ref input, ref raw);
+                AddQuota("Prestaciones en dinero", .007m, .0025m, d.AppliedSbc, d.EmDays, false, null, ref input, ref raw);
+                AddQuota("Gastos médicos de pensionados", .0105m, .00375m, d.AppliedSbc, d.EmDays, false, null, ref input, ref raw);
                 // The risk premium is entered as a percentage, and the check above limits it to 0
                 // to 100.
-                eco("Riesgo de trabajo", input.RiskPercent!.Value / 100m, 0, d.AppliedSbc, d.OtherDays, false, null, ref input, ref raw);
-                eco("Invalidez y vida", .0175m, .00625m, d.AppliedSbc, d.OtherDays, false, null, ref input, ref raw);
-                eco("Guarderías y prestaciones sociales", .01m, 0, d.AppliedSbc, d.OtherDays, false, null, ref input, ref raw);
-                eco("Retiro", .02m, 0, d.AppliedSbc, d.RetirementDays, true, null, ref input, ref raw);
-                eco("Cesantía y vejez", CeavRate(d.Year, d.AppliedSbc, d.Uma, d.Minimum),
+                AddQuota("Riesgo de trabajo", input.RiskPercent!.Value / 100m, 0, d.AppliedSbc, d.OtherDays, false, null, ref input, ref raw);
+                AddQuota("Invalidez y vida", .0175m, .00625m, d.AppliedSbc, d.OtherDays, false, null, ref input, ref raw);
+                AddQuota("Guarderías y prestaciones sociales", .01m, 0, d.AppliedSbc, d.OtherDays, false, null, ref input, ref raw);
+                AddQuota("Retiro", .02m, 0, d.AppliedSbc, d.RetirementDays, true, null, ref input, ref raw);
+                AddQuota("Cesantía y vejez", CeavRate(d.Year, d.AppliedSbc, d.Uma, d.Minimum),
                     .01125m, d.AppliedSbc, d.OtherDays, true, null, ref input, ref raw);
                 // This uses retirement days, so incapacity does not cut the Infonavit
                 // contribution, as the later note says.
-                eco("Infonavit · aportación patronal", .05m, 0, d.AppliedSbc, d.RetirementDays, true, null, ref input, ref raw);
+                AddQuota("Infonavit · aportación patronal", .05m, 0, d.AppliedSbc, d.RetirementDays, true, null, ref input, ref raw);
             }
             // Rows are merged by label across the two months. Employer rates that differ are
             // joined with "/", and the worker rate is taken from the first row.
