@@ -296,7 +296,7 @@ public sealed partial class Pm601View : UserControl
             await System.Threading.Tasks.Task.Run(()=>{var temporary=save.FileName+"."+Guid.NewGuid().ToString("N")+".tmp";try{using(var stream=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None)){if(pdf){if(annexes)Pm601PdfRenderer.Export(stream,report);else FiscalSummaryPdf.Export(stream,report.Tables,report.Rfc,report.Period,"PM general601",report.State,report.Rules,report.GeneratedUtc,FiscalUi.ReportFingerprint(report.Tables));}else ExcelExporter.ExportPm601Report(stream,report);}File.Move(temporary,save.FileName,true);}finally{if(File.Exists(temporary))File.Delete(temporary);}});
             // The session is recalculated on the UI thread after export, so the Summary tab
             // matches the model that was just written.
-            fiscalResult = Pm601Determination.Calculate(session); DisplayReview(Pm601Determination.DocumentaryPaper(session));obligationResults.ItemsSource=fiscalResult.Obligations;fiscalStatus.Text=fiscalResult.TotalPayable is decimal tam?"Total revisable: "+tam+" MXN":"Total pendiente; el reporte conserva los bloqueos.";
+            fiscalResult = Pm601Determination.Calculate(session); DisplayReview(Pm601Determination.DocumentaryPaper(session));obligationResults.ItemsSource=fiscalResult.Obligations;fiscalStatus.Text=fiscalResult.TotalPayable is decimal totalPayable?"Total revisable: "+totalPayable+" MXN":"Total pendiente; el reporte conserva los bloqueos.";
             status.Text=(pdf?"PDF":"Excel")+" del mismo modelo de determinación guardado en: "+save.FileName; dirty=true;
         }catch(Exception exception)when(Expected(exception)){status.Text="No se generó el reporte. "+exception.Message;}finally{SetBusy(false);}
     }
