@@ -90,9 +90,9 @@ public sealed class Rental606SessionStore
   // disagree.
   var p=s.Profile.Taxpayer;Rental606Workflow.Create(p);if(s.FormatVersion!=1||s.ModuleKey!="PF-RENTAL-606"||s.RuleVersion!="PF606-ART116-BVI-2025-2026-v1"||s.Ledger.Dossier.Profile!=p)throw new InvalidDataException("Contexto/esquema606 distinto.");
   var docs=s.Ledger.Dossier.Documents;if(docs.Count>2000||docs.Sum(d=>(long)d.OriginalXml.Length)>64*1024*1024||s.History.Count>10000||s.CashDecisions.Count>100000)throw new InvalidDataException("Límites expediente.");
-  var uu=new HashSet<string>();
+  var seenUuids=new HashSet<string>();
   // A duplicate UUID, a hash mismatch or a reparse giving another UUID all reject the whole file.
-  foreach(var d in docs){if(!uu.Add(d.Document.Uuid)||Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(d.OriginalXml))!=d.Sha256||new CfdiReader().Read(d.OriginalXml).Uuid!=d.Document.Uuid)throw new InvalidDataException("Integridad CFDI.");}
+  foreach(var d in docs){if(!seenUuids.Add(d.Document.Uuid)||Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(d.OriginalXml))!=d.Sha256||new CfdiReader().Read(d.OriginalXml).Uuid!=d.Document.Uuid)throw new InvalidDataException("Integridad CFDI.");}
   var seed=Rental606Workflow.Create(p);
   // Capture and obligation codes must equal a fresh workflow's set regardless of order; every key
   // collection must be duplicate-free.
