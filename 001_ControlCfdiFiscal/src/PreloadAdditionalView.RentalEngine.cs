@@ -17,10 +17,10 @@ public sealed partial class PreloadAdditionalView
         // With no context or capture loaded, the value is treated as derived from XML, which makes
         // the editor read-only.
         var derives = sourceField is null ? context is null || capture is null || capture.Period(context.Taxpayer.Month).IsXml(key.StartsWith("Vat", StringComparison.Ordinal) ? "IVA" : key.StartsWith("Payroll", StringComparison.Ordinal) ? "NOMINA" : "ISR") : FieldIsXml(sourceField);
-        var METRICA = key switch { "IsrIncome" => "IsrIncomeXmlKnown", "IsrHeld" => "IsrHeldXmlKnown", "VatOutput" => "VatOutputXmlKnown", "VatInput" => "VatInputXmlKnown", "VatClientRetention" => "VatHeldXmlKnown", _ => "" };
+        var xmlKnownMetric = key switch { "IsrIncome" => "IsrIncomeXmlKnown", "IsrHeld" => "IsrHeldXmlKnown", "VatOutput" => "VatOutputXmlKnown", "VatInput" => "VatInputXmlKnown", "VatClientRetention" => "VatHeldXmlKnown", _ => "" };
         // A derived zero is marked assumed when its "XmlKnown" metric is missing or the last
         // matching metric's origin contains "SUPUESTO".
-        var supuesto = derives && data is not null && amount == 0 && ((METRICA.Length > 0 && RentalMetric(METRICA) is null) || result?.Metrics.LastOrDefault(m => m.Code == key)?.Origin.Contains("SUPUESTO") == true);
+        var supuesto = derives && data is not null && amount == 0 && ((xmlKnownMetric.Length > 0 && RentalMetric(xmlKnownMetric) is null) || result?.Metrics.LastOrDefault(m => m.Code == key)?.Origin.Contains("SUPUESTO") == true);
         if (supuesto)
             row.Value.Text += " · supuesto";
         else if (derives && amount is not null && key is "IsrPay" or "VatPay" or "PayrollPay")
