@@ -12,13 +12,13 @@ void BuildProfileSummaryQuick(Panel top){
 essentialExpander.IsExpanded=false;
 // The combo box goes into the same parent as the hidden month text box, so it takes that box's
 // place in the layout.
-var montHost=(Panel)month.Parent;
+var monthHost=(Panel)month.Parent;
 month.Visibility=Visibility.Collapsed;
 profileMonth=new ComboBox{MinWidth=105,FontSize=13,MinHeight=25,Margin=new Thickness(5,0,0,0)};
 // MonthNames has 13 entries, and the last one is empty in a 12-month calendar, so only 12 are
 // taken. ToTitleCase turns "enero" into "Enero".
 foreach(var name in System.Globalization.CultureInfo.GetCultureInfo("es-MX").DateTimeFormat.MonthNames.Take(12))profileMonth.Items.Add(System.Globalization.CultureInfo.GetCultureInfo("es-MX").TextInfo.ToTitleCase(name));
-PreloadViewport.Name(profileMonth,"Mes","Month");montHost.Children.Add(profileMonth);
+PreloadViewport.Name(profileMonth,"Mes","Month");monthHost.Children.Add(profileMonth);
 // SelectionChanged also fires when SyncProfileMonth sets SelectedIndex. The profileSyncing guard
 // stops that from writing month.Text back and looping. Index 0 writes "1".
 profileMonth.SelectionChanged+=(_,_)=>{if(!profileSyncing&&profileMonth.SelectedIndex>=0)month.Text=(profileMonth.SelectedIndex+1).ToString();};
