@@ -128,7 +128,7 @@ internal static class CfdiPdfRenderer
         void H(string text) => section.AddParagraph(text, "Heading1");
         // Paragraph helper. It inserts a newline after every 65 non-whitespace characters in a
         // row. Whitespace resets the count, so a 130-character token becomes two lines of 65.
-        void T2(string text)
+        void WrappedParagraph(string text)
         {
             // MigraDoc cannot reliably split long unbreakable technical tokens across table cells or paragraphs.
             // Insert deterministic soft line breaks; the original string remains available in the exact XML.
@@ -147,24 +147,24 @@ internal static class CfdiPdfRenderer
             // Only unqualified attributes are printed, three to a line. Certificado is skipped
             // because of its size.
             foreach (var chunk in node.Attributes().Where(a => !a.IsNamespaceDeclaration && a.Name.Namespace == XNamespace.None && a.Name.LocalName != "Certificado").ToArray().Chunk(3))
-                T2(string.Join("  |  ", chunk.Select(a => a.Name.LocalName + ": " + a.Value)));
+                WrappedParagraph(string.Join("  |  ", chunk.Select(a => a.Name.LocalName + ": " + a.Value)));
         }
 
         H(document.TypeLabel + " | " + (limited ? "LECTURA INFORMATIVA LIMITADA" : "Representación del CFDI"));
         if (limited)
         {
-            T2("LECTURA LIMITADA: existen avisos bloqueantes, traslado o complementos no interpretados: " + string.Join(", ", unknownComplements) + ". Revisa el XML y los avisos; no usar como representación completa ni para acreditar traslado de mercancías.");
+            WrappedParagraph("LECTURA LIMITADA: existen avisos bloqueantes, traslado o complementos no interpretados: " + string.Join(", ", unknownComplements) + ". Revisa el XML y los avisos; no usar como representación completa ni para acreditar traslado de mercancías.");
         }
         else
         {
-            T2("Este documento es una representación impresa de un CFDI");
+            WrappedParagraph("Este documento es una representación impresa de un CFDI");
         }
-        T2("No certifica autenticidad, vigencia, pago ni deducibilidad. Conserva el XML original.");
+        WrappedParagraph("No certifica autenticidad, vigencia, pago ni deducibilidad. Conserva el XML original.");
         H("Emisor"); Pairs(issuer);
         H("Receptor"); Pairs(recipient);
         // The voucher's Sello and Certificado are left out here. The seal is printed once, in the
         // certification section.
-        H("Datos del comprobante"); foreach (var group in root.Attributes().Where(a => !a.IsNamespaceDeclaration && a.Name.Namespace == XNamespace.None && a.Name.LocalName is not ("Sello" or "Certificado")).Chunk(3)) T2(string.Join("  |  ", group.Select(a => a.Name.LocalName + ": " + a.Value)));
+        H("Datos del comprobante"); foreach (var group in root.Attributes().Where(a => !a.IsNamespaceDeclaration && a.Name.Namespace == XNamespace.None && a.Name.LocalName is not ("Sello" or "Certificado")).Chunk(3)) WrappedParagraph(string.Join("  |  ", group.Select(a => a.Name.LocalName + ": " + a.Value)));
         H("Conceptos");
         int conceptIndex = 0;
         foreach (var concept in root.Elements(C + "Conceptos").Elements(C + "Concepto"))
@@ -172,14 +172,14 @@ internal static class CfdiPdfRenderer
             token.ThrowIfCancellationRequested();
             H("Concepto " + (++conceptIndex));
             Pairs(concept);
-            foreach (var node in concept.Descendants()) { T2(node.Name.LocalName); Pairs(node); }
+            foreach (var node in concept.Descendants()) { WrappedParagraph(node.Name.LocalName); Pairs(node); }
         }
         // Prints every other top-level node generically, so unexpected elements are not lost.
         // Addenda is excluded on purpose.
         foreach (var node in root.Elements().Where(n => n.Name != C + "Emisor" && n.Name != C + "Receptor" && n.Name != C + "Conceptos" && n.Name != C + "Complemento" && n.Name != C + "Addenda"))
         {
             H(node.Name.LocalName); Pairs(node);
-            foreach (var child in node.Descendants()) { T2(child.Name.LocalName); Pairs(child); }
+            foreach (var child in node.Descendants()) { WrappedParagraph(child.Name.LocalName); Pairs(child); }
         }
         foreach (var complement in root.Elements(C + "Complemento").Elements().Where(n => n.Name != T + "TimbreFiscalDigital"))
         {
@@ -191,30 +191,30 @@ internal static class CfdiPdfRenderer
                 _ => "Complemento no interpretado: " + complement.Name.LocalName
             };
             H(label);
-            T2("Espacio de nombres: " + complement.Name.NamespaceName);
+            WrappedParagraph("Espacio de nombres: " + complement.Name.NamespaceName);
             Pairs(complement);
             foreach (var child in complement.Descendants())
             {
                 token.ThrowIfCancellationRequested();
                 // Each child gets a heading showing its path relative to the complement, for
                 // example "Pago / DoctoRelacionado".
-                T2(string.Join(" / ", child.AncestorsAndSelf().TakeWhile(n => n != complement).Reverse().Select(n => n.Name.LocalName)));
+                WrappedParagraph(string.Join(" / ", child.AncestorsAndSelf().TakeWhile(n => n != complement).Reverse().Select(n => n.Name.LocalName)));
                 Pairs(child);
                 // Text content is printed only for leaf elements, because a parent's Value would
                 // repeat all of its descendants' text.
-                if (!child.HasElements && !string.IsNullOrWhiteSpace(child.Value)) T2(child.Value);
+                if (!child.HasElements && !string.IsNullOrWhiteSpace(child.Value)) WrappedParagraph(child.Value);
             }
         }
         H("Importes del XML (sin redondear a enteros)");
-        T2("Subtotal: " + Required(root, "SubTotal") + " | Descuento: " + ((string?)root.Attribute("Descuento") ?? "No registrado"));
-        T2("Total: " + Required(root, "Total") + " | Moneda: " + Required(root, "Moneda"));
+        WrappedParagraph("Subtotal: " + Required(root, "SubTotal") + " | Descuento: " + ((string?)root.Attribute("Descuento") ?? "No registrado"));
+        WrappedParagraph("Total: " + Required(root, "Total") + " | Moneda: " + Required(root, "Moneda"));
         // Type "P" payment vouchers carry a nominal total, so readers are warned not to treat it
         // as the amount paid.
-        if (document.Type == "P") T2("El total del CFDI de pago no es el monto cobrado: consulta Monto y Totales del complemento. No sumes pagos y documentos relacionados entre sí.");
+        if (document.Type == "P") WrappedParagraph("El total del CFDI de pago no es el monto cobrado: consulta Monto y Totales del complemento. No sumes pagos y documentos relacionados entre sí.");
 
         H("Certificación y consulta"); Pairs(stamp);
-        T2("Sello digital del emisor: " + Required(root, "Sello"));
-        T2("Cadena original del complemento de certificación digital del SAT: " + chain);
+        WrappedParagraph("Sello digital del emisor: " + Required(root, "Sello"));
+        WrappedParagraph("Cadena original del complemento de certificación digital del SAT: " + chain);
         // The QR holds only the verification URI. Nothing is sent while rendering.
         var query = SatQueryExpression.FromXml(xml).VerificationUri.AbsoluteUri;
         using var qr = QRCodeGenerator.GenerateQrCode(query, QRCodeGenerator.ECCLevel.M, false);
@@ -222,14 +222,14 @@ internal static class CfdiPdfRenderer
         var imageBytes = png.GetGraphic(5);
         ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
         var image = section.AddImage(ImageSource.FromBinary("qr-" + Convert.ToHexString(SHA256.HashData(imageBytes)) + ".png", () => imageBytes)); image.Width = Unit.FromCentimeter(3.5); image.Height = Unit.FromCentimeter(3.5);
-        T2("QR para consultar el comprobante en el SAT. Escanearlo envía sus datos de consulta al SAT; generar este PDF no realiza esa consulta.");
-        if (root.Element(C + "Addenda") is not null) T2("Addenda comercial presente; no incluida en esta representación. Consúltala en el XML.");
+        WrappedParagraph("QR para consultar el comprobante en el SAT. Escanearlo envía sus datos de consulta al SAT; generar este PDF no realiza esa consulta.");
+        if (root.Element(C + "Addenda") is not null) WrappedParagraph("Addenda comercial presente; no incluida en esta representación. Consúltala en el XML.");
         if (document.Findings.Count > 0)
         {
             H("Avisos del lector");
-            foreach (var f in document.Findings) T2(f.Code + ": " + f.Message);
+            foreach (var f in document.Findings) WrappedParagraph(f.Code + ": " + f.Message);
         }
-        T2("XML SHA-256: " + variant.Sha256 + " | Plantilla: CFDI-PDF-1");
+        WrappedParagraph("XML SHA-256: " + variant.Sha256 + " | Plantilla: CFDI-PDF-1");
         token.ThrowIfCancellationRequested();
         var renderer = new PdfDocumentRenderer(true) { Document = pdf };
         renderer.RenderDocument();
