@@ -11,29 +11,29 @@ using Shapes = System.Windows.Shapes;
 namespace ControlCfdiFiscal;
 sealed partial class SatBatchWindow : Window
 {
-    private void ScopeChanged(object a,RoutedEventArgs b)=>Update();
-    private void OptionsChanged(object a,RoutedEventArgs b)=>Update();
+    private void ScopeChanged(object sender,RoutedEventArgs e)=>Update();
+    private void OptionsChanged(object sender,RoutedEventArgs e)=>Update();
     /// <summary>
     /// Editing the range, period or output invalidates earlier consent instead of only refreshing
     /// the view.
     /// </summary>
-    private void RangeEdited(object a,TextChangedEventArgs b)=>InvalidateConsent();
-    private void PeriodChanged(object a,RoutedEventArgs b)=>InvalidateConsent();
-    private void OutputChanged(object a,RoutedEventArgs b)=>InvalidateConsent();
-    private void AdvancedStateChanged(object a,RoutedEventArgs b)=>Update();
-    private void TouchAdvanced(object a,RoutedEventArgs b)=>Update();
-    private void Tick(object? a,EventArgs b)=>Tick();
+    private void RangeEdited(object sender,TextChangedEventArgs e)=>InvalidateConsent();
+    private void PeriodChanged(object sender,RoutedEventArgs e)=>InvalidateConsent();
+    private void OutputChanged(object sender,RoutedEventArgs e)=>InvalidateConsent();
+    private void AdvancedStateChanged(object sender,RoutedEventArgs e)=>Update();
+    private void TouchAdvanced(object sender,RoutedEventArgs e)=>Update();
+    private void Tick(object? sender,EventArgs e)=>Tick();
     /// <summary>
     /// While a batch runs, the first close is cancelled and turned into a stop request; the window
     /// closes later, once busy is cleared.
     /// </summary>
-    private void WindowClosing(object? a,CancelEventArgs e)
+    private void WindowClosing(object? sender,CancelEventArgs e)
     {
         if(!busy)return;
         e.Cancel=true;closing=true;RequestStop(SatBatchStopReason.WindowClosed);
         status.Text="Deteniendo y conservando el lote…";
     }
-    private void WindowClosed(object? a,EventArgs b)
+    private void WindowClosed(object? sender,EventArgs e)
     {
         // Releases the saved execution state for this job folder, only when a batch was prepared.
         if(prepared!=null)SatExecutionMemory.Find(prepared.JobFolder)?.Dispose();
