@@ -67,18 +67,18 @@ internal static class Fiscal601ReportTables
         MatrixRow(isr, s, "Ajuste manual del mes", m => m.Inputs is null ? "" : Value(m.Inputs.MonthIncomeAdjustment), Fiscal601Total.Sum, link: "Ajustes y capturas");
         MatrixRow(isr, s, "Ingresos del mes aplicados", m => m.Inputs is null ? "" : Value(m.Inputs.MonthIncomeEffective), Fiscal601Total.Sum, link: "Ajustes y capturas");
         MatrixRow(isr, s, "Ingresos acumulados aplicados", m => m.Inputs is null ? "" : Value(m.Inputs.NominalAcumulado), Fiscal601Total.Selected);
-        FauRow("Coeficiente de utilidad capturado", i => i.Coeficiente, true);
-        FavRow("Utilidad acumulada", r => r.Utilidad);
-        FauRow("PTU pagada capturada", i => i.PtuPagada);
-        FavRow("PTU aplicada por el motor", r => r.PtuAplicada);
-        FauRow("Anticipos a socios acumulados", i => i.AnticiposSocios);
-        FauRow("Pérdidas actualizadas aplicadas", i => i.Perdidas);
-        FavRow("Base gravable acumulada", r => r.BaseIsr);
-        FavRow("ISR causado acumulado", r => r.IsrAcumulado);
-        FauRow("Pagos provisionales anteriores considerados", i => i.PagosAnteriores);
-        FauRow("ISR propio art.54 considerado", i => i.IsrArt54);
-        FauRow("Otros créditos ISR", i => i.OtrosCreditos);
-        FavRow("Cantidad a pagar ISR PM", r => r.IsrPm, Fiscal601RowKind.Quantity);
+        IsrInputRow("Coeficiente de utilidad capturado", i => i.Coeficiente, true);
+        IsrResultRow("Utilidad acumulada", r => r.Utilidad);
+        IsrInputRow("PTU pagada capturada", i => i.PtuPagada);
+        IsrResultRow("PTU aplicada por el motor", r => r.PtuAplicada);
+        IsrInputRow("Anticipos a socios acumulados", i => i.AnticiposSocios);
+        IsrInputRow("Pérdidas actualizadas aplicadas", i => i.Perdidas);
+        IsrResultRow("Base gravable acumulada", r => r.BaseIsr);
+        IsrResultRow("ISR causado acumulado", r => r.IsrAcumulado);
+        IsrInputRow("Pagos provisionales anteriores considerados", i => i.PagosAnteriores);
+        IsrInputRow("ISR propio art.54 considerado", i => i.IsrArt54);
+        IsrInputRow("Otros créditos ISR", i => i.OtrosCreditos);
+        IsrResultRow("Cantidad a pagar ISR PM", r => r.IsrPm, Fiscal601RowKind.Quantity);
         isr.Text(Fiscal601RowKind.Note, "ISR por ingresos nominales según el motor 601; no por mes de cobro REP. Ajustes conservados no se aplican en modo XML. Los pagos anteriores en modo XML son 0 supuestos; no acreditan pagos realizados.");
         result.Add(isr);
         iva = Matrix(s, "IVA", "IVA · BASES, CANDIDATOS Y RETENCIONES");
@@ -150,13 +150,13 @@ internal static class Fiscal601ReportTables
         MatrixRow(annual, s, "Pago efectivamente realizado", _ => "", Fiscal601Total.None);
         annual.Text(Fiscal601RowKind.Note, "No es declaración anual ni determina impuestos anuales, coeficiente siguiente, ajuste por inflación, CUFIN o inversiones. Los cálculos estatales opcionales ISN/ISH se muestran por separado, sujetos a sus pendientes. Las estimaciones mensuales no acreditan pagos efectivos; no se usan como pagos provisionales anteriores.");
         annual.Text(Fiscal601RowKind.Section, "RESUMEN DEL EJERCICIO - DATOS DISPONIBLES");
-        FawRow("Ingresos del mes aplicados - revisables", m => m.Inputs is null ? "" : Value(m.Inputs.MonthIncomeEffective), isr, "Ingresos del mes aplicados");
-        FawRow("Diferencia manual de ingresos aplicada", m => m.Inputs is null ? "" : Value(m.Inputs.MonthIncomeAdjustment), isr, "Ajuste manual del mes");
-        FawRow("Percepciones de nomina XML", m => PayrollSum(m, x => x.Sueldos), payroll, "Percepciones de n");
-        FawRow("ISR salarios retenido XML", m => m.Data.Nomina.Count > 0 ? Value(Precarga601Data.Suma(m.Data.Nomina.Where(x => x.Grupo == "Salarios").Select(x => x.Isr))) : m.Inputs?.SinNomina == true ? 0 : "", payroll, "salarios");
-        FawRow("ISR asimilados retenido XML", m => m.Data.Nomina.Count > 0 ? Value(Precarga601Data.Suma(m.Data.Nomina.Where(x => x.Grupo == "Asimilados").Select(x => x.Isr))) : m.Inputs?.SinNomina == true ? 0 : "", payroll, "asimilados");
-        FawRow("IVA retenido por clientes - documental", m => Retained(m, "Emitido", m.Inputs?.SinRetencionIvaClientes ?? false), iva, "IVA retenido por clientes");
-        FawRow("IVA retenido a proveedores - documental", m => Retained(m, "Recibido", m.Inputs?.SinRetencionIvaProveedores ?? false), iva, "IVA retenido a proveedores");
+        DetailLinkedRow("Ingresos del mes aplicados - revisables", m => m.Inputs is null ? "" : Value(m.Inputs.MonthIncomeEffective), isr, "Ingresos del mes aplicados");
+        DetailLinkedRow("Diferencia manual de ingresos aplicada", m => m.Inputs is null ? "" : Value(m.Inputs.MonthIncomeAdjustment), isr, "Ajuste manual del mes");
+        DetailLinkedRow("Percepciones de nomina XML", m => PayrollSum(m, x => x.Sueldos), payroll, "Percepciones de n");
+        DetailLinkedRow("ISR salarios retenido XML", m => m.Data.Nomina.Count > 0 ? Value(Precarga601Data.Suma(m.Data.Nomina.Where(x => x.Grupo == "Salarios").Select(x => x.Isr))) : m.Inputs?.SinNomina == true ? 0 : "", payroll, "salarios");
+        DetailLinkedRow("ISR asimilados retenido XML", m => m.Data.Nomina.Count > 0 ? Value(Precarga601Data.Suma(m.Data.Nomina.Where(x => x.Grupo == "Asimilados").Select(x => x.Isr))) : m.Inputs?.SinNomina == true ? 0 : "", payroll, "asimilados");
+        DetailLinkedRow("IVA retenido por clientes - documental", m => Retained(m, "Emitido", m.Inputs?.SinRetencionIvaClientes ?? false), iva, "IVA retenido por clientes");
+        DetailLinkedRow("IVA retenido a proveedores - documental", m => Retained(m, "Recibido", m.Inputs?.SinRetencionIvaProveedores ?? false), iva, "IVA retenido a proveedores");
         // This is the 1-based row the manual row will occupy, because it is appended next. The
         // total formula must point at its own row.
         int cumulativeRow = annual.Rows.Count + 1;
@@ -250,13 +250,13 @@ internal static class Fiscal601ReportTables
             main.Text(Fiscal601RowKind.Note, note);
         }
 
-        void FauRow(string name, Func<Precarga601Inputs, decimal?> value, bool coef = false)
+        void IsrInputRow(string name, Func<Precarga601Inputs, decimal?> value, bool coef = false)
             => MatrixRow(isr, s, name, m => m.Inputs is null ? "" : Value(value(m.Inputs)), Fiscal601Total.Selected, link: "Ajustes y capturas", coefficient: coef);
 
-        void FavRow(string name, Func<PreResult, decimal?> value, Fiscal601RowKind kind = Fiscal601RowKind.Normal)
+        void IsrResultRow(string name, Func<PreResult, decimal?> value, Fiscal601RowKind kind = Fiscal601RowKind.Normal)
             => MatrixRow(isr, s, name, m => m.Result is null ? "" : Value(value(m.Result)), Fiscal601Total.Selected, kind);
 
-        void FawRow(string label, Func<Fiscal601Month, object> get, Fiscal601Sheet detail, string detailLabel)
+        void DetailLinkedRow(string label, Func<Fiscal601Month, object> get, Fiscal601Sheet detail, string detailLabel)
         {
             // FindIndex returns -1 when no row's first cell contains detailLabel, so detailRow
             // becomes 0. That 0 suppresses the per-month links below. The match is an ordinal
