@@ -249,10 +249,10 @@ public static class ResicoDetermination
             throw new ArgumentException("Versión de reglas incompatible; no se reasigna régimen/ejercicio.");
         var warnings = new List<string>();
         var results = new List<ResicoObligationResult>();
-        var montre = Field(s, "OTHER_LIMIT_INCOME").Considered;
+        var otherLimitIncome = Field(s, "OTHER_LIMIT_INCOME").Considered;
         // Lifted arithmetic on decimal? makes the projection null if either operand is null, and
         // then no limit warning is added.
-        var rollProjection = Field(s, "INCOME_YTD").Considered + montre;
+        var rollProjection = Field(s, "INCOME_YTD").Considered + otherLimitIncome;
         int? pfCross = null;
         if (s.Flavor == ResicoFlavor.PersonaFisica)
         {
@@ -260,7 +260,7 @@ public static class ResicoDetermination
             // means no crossing.
             if (Field(s, "PF_CROSS_MONTH").Considered is { } cross && cross >= 1 && cross <= 12 && decimal.Truncate(cross) == cross)
                 pfCross = (int)cross;
-            else if (rollProjection > 3_500_000m && montre == 0)
+            else if (rollProjection > 3_500_000m && otherLimitIncome == 0)
                 pfCross = ResicoRules.FirstPfCrossing(paper.Cash.Where(r => r.Direction == "Emitido" && MovementFor(r).Nature == "Actividad RESICO" && r.NetBasisMxn is not null)
                     .GroupBy(r => r.Period).Select(g => (int.Parse(g.Key[5..]), g.Sum(r => MovementFor(r).NetBasisOverride ?? r.NetBasisMxn!.Value))));
         }
