@@ -145,7 +145,7 @@ public static class Pf612Determination
         // Months compare as year*12+month; e.g. 2024-03 gives 24291. An empty end period means the
         // regime is still open.
         List<string> Confirm() { var errors = new List<string>(); if (!s.ProfileConfirmed || s.Responsible.Length == 0 || s.ReviewEvidence.Length == 0) errors.Add("Confirmar RFC/tipo/régimen612 y vigencia con responsable/soporte"); if (!s.CoverageReviewed) errors.Add("Revisar cobertura; ausencia XML no demuestra cero"); if (!DateTime.TryParseExact(s.RegimeFromPeriod, "yyyy-MM", null, System.Globalization.DateTimeStyles.None, out var start) || p.Year * 12 + p.Month < start.Year * 12 + start.Month) errors.Add("Capturar inicio vigente612, mes respaldado"); if (s.RegimeToPeriod.Length > 0 && (!DateTime.TryParseExact(s.RegimeToPeriod, "yyyy-MM", null, System.Globalization.DateTimeStyles.None, out var end) || p.Year * 12 + p.Month > end.Year * 12 + end.Month)) errors.Add("Periodo fuera de vigencia612 revisada"); return errors; }
-        bool Obli(string code, List<string> errors)
+        bool ObligationApplies(string code, List<string> errors)
         {
             var o = s.Obligations.Single(x => x.Code == code);
             // Unanswered applicability still runs the determination but leaves an error, so the
@@ -167,7 +167,7 @@ public static class Pf612Determination
         bool Offsets(Pf612CashRow row) => row.Direction == "Recibido" && s.Movements.Single(m => m.Key == row.Key).Nature == "Gasto autorizado" && s.Dossier.Documents.Any(e => e.Document.Uuid == row.InvoiceUuid && (e.Document.Usage.StartsWith("I") || e.Document.Usage.StartsWith("D")));
 
         var isrErrors = Confirm();
-        if (Obli("ISR", isrErrors))
+        if (ObligationApplies("ISR", isrErrors))
         {
             foreach (var question in s.Questions) if (question.Confirmed != true || string.IsNullOrWhiteSpace(question.Evidence)) isrErrors.Add("Revisar " + question.Question);
             var isrCodes = new[] { "INCOME_YTD", "INCOME_ADDITIONAL", "INCOME_DECREASE", "DEDUCT_EXP_YTD", "PAYROLL_DEDUCT_YTD", "INVEST_DEDUCT_YTD", "PTU_PAID_YTD", "LOSS_UPDATED", "PREVIOUS_ACTUAL", "WITHHELD_YTD" };
@@ -190,7 +190,7 @@ public static class Pf612Determination
             Determine("ISR", isrErrors, "ISR612 art106 acumulado: tarifa oficial año/mes sobre max0(I-D-PTU-pérdida limitada a utilidad positiva), menos ISR sufrido acumulado y provisionales anteriores REALES. Base agregada se expresa a centavos para buscar tramo; original/base previa y causado decimal conservados. Exceso de créditos informativo, sin saldo mensual/devolución ni pérdida creada. Diciembre provisional, no anual.", isr?.Caused, isr?.Payable, isr?.ExcessCredits, isrRows.SelectMany(r => new[] { r.SourceUuid, r.InvoiceUuid }.Concat(r.RelatedSourceUuids ?? Array.Empty<string>())).Concat(s.Captures.Where(f => f.Obligation == "ISR").SelectMany(f => f.SourceUuids)));
         }
         var vatErrors = Confirm();
-        if (Obli("IVA", vatErrors))
+        if (ObligationApplies("IVA", vatErrors))
         {
             if (Has()) vatErrors.Add("Composición IVA con otras actividades pendiente; revisión fiscal antes de confirmar.");
             Reviewed(vatErrors, "VAT_OUT", "VAT_CREDIT", "VAT_SUFFERED", "VAT_CREDIT_PRIOR_RETAINED", "VAT_ADJUST_OUT", "VAT_ADJUST_CREDIT", "VAT_PRIOR_AVAILABLE"); Rows(vatErrors, b.Cash.Where(r => r.Period == p.Period), false); if (!s.CreditabilityReviewed) vatErrors.Add("Revisar acreditamiento art5/RMF3.13.18; pago, deducibilidad y retenciones previas"); if (U("VAT_BASE8") > 0 && !s.BorderStimulusReviewed) vatErrors.Add("IVA8%: confirmar estímulo y requisitos");
@@ -206,7 +206,7 @@ public static class Pf612Determination
         foreach (var (obligation, code) in new[] { ("IVA_RET", "VAT_RETAIN_OTHERS"), ("ISR_RET", "ISR_RETAIN_OTHERS"), ("SAL", "PAYROLL_SAL"), ("ASIM", "PAYROLL_ASIM") })
         {
             var errors = Confirm();
-            if (!Obli(obligation, errors)) continue; Reviewed(errors, code); var capture = Field(s, code);
+            if (!ObligationApplies(obligation, errors)) continue; Reviewed(errors, code); var capture = Field(s, code);
             if (obligation is "IVA_RET" or "ISR_RET") Rows(errors, b.Cash.Where(r => r.Period == p.Period && r.Direction == "Recibido"), false, obligation == "ISR_RET");
             else
             {
