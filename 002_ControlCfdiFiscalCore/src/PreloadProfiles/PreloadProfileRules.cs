@@ -272,12 +272,12 @@ public static class PreloadProfileRules
             }
             total=Add(total,Extra("DeductionAdjustment",missing,assumptions,true));if(total is not null)total+=Adjustment(Contract("Deducción"),first,last);if(total is < 0m)missing.Add("Deducción neta negativa requiere revisión.");return total;
         }
-        private PreloadConcept Cumulative(bool ae)
+        private PreloadConcept Cumulative(bool businessActivity)
         {
-            List<string>b=[];List<string>m=new(1){ae?"Actividad empresarial/profesional: flujo enero al mes y tarifa acumulada publicada art.106; sin coeficiente.":"RESICO PM: flujo enero al mes, deducciones, PTU y pérdida actualizada; 30%, sin coeficiente. Retenciones de trabajadores no son crédito propio."};
-            // When ae is false, Held takes the art.54 path, so only the manual OwnWithholding
+            List<string>b=[];List<string>m=new(1){businessActivity?"Actividad empresarial/profesional: flujo enero al mes y tarifa acumulada publicada art.106; sin coeficiente.":"RESICO PM: flujo enero al mes, deducciones, PTU y pérdida actualizada; 30%, sin coeficiente. Retenciones de trabajadores no son crédito propio."};
+            // When businessActivity is false, Held takes the art.54 path, so only the manual OwnWithholding
             // field counts and XML ISR retention is not used.
-            var income=Income(1,M,b,m);var deductions=Deductions(1,M,b,m);var ptu=Extra("Ptu",b,m);var losses=Extra("Losses",b,m);var previous=Extra("Previous",b,m);var held=Held(1,M,b,m,!ae);decimal? caused=null,payable=null;
+            var income=Income(1,M,b,m);var deductions=Deductions(1,M,b,m);var ptu=Extra("Ptu",b,m);var losses=Extra("Losses",b,m);var previous=Extra("Previous",b,m);var held=Held(1,M,b,m,!businessActivity);decimal? caused=null,payable=null;
             if(M>1)
             {
                 // For months before M, every month must have at least one cash row on each side.
@@ -295,17 +295,17 @@ public static class PreloadProfileRules
             if(M==1&&previous!=0m)b.Add("Enero no admite pagos provisionales anteriores del mismo ejercicio.");
             if(income is not null&&deductions is not null&&ptu is not null&&losses is not null&&held is not null&&previous is not null&&new[] {income,deductions,ptu,losses,held,previous}.All(v=>v>=0m))
             {
-                decimal basis;if(ae){var r=Pf612Rules.Calculate(C.Taxpayer.Year,M,income.Value,deductions.Value,ptu.Value,losses.Value,held.Value,previous.Value);basis=r.TariffBasis;caused=Cent(r.Caused);Metric("TariffLower","Límite inferior de tarifa publicada",r.Bracket?.Lower,"Anexo8 literal",Pf612Rules.Source(C.Taxpayer.Year));Metric("TariffFixed","Cuota fija publicada",r.Bracket?.Fixed,"Anexo8 literal");Metric("TariffPercent","Porcentaje excedente",r.Bracket?.Percent,"Anexo8 literal");}
+                decimal basis;if(businessActivity){var r=Pf612Rules.Calculate(C.Taxpayer.Year,M,income.Value,deductions.Value,ptu.Value,losses.Value,held.Value,previous.Value);basis=r.TariffBasis;caused=Cent(r.Caused);Metric("TariffLower","Límite inferior de tarifa publicada",r.Bracket?.Lower,"Anexo8 literal",Pf612Rules.Source(C.Taxpayer.Year));Metric("TariffFixed","Cuota fija publicada",r.Bracket?.Fixed,"Anexo8 literal");Metric("TariffPercent","Porcentaje excedente",r.Bracket?.Percent,"Anexo8 literal");}
                 else{var r=ResicoRules.Pm(income.Value,deductions.Value,ptu.Value,losses.Value,previous.Value,held.Value);basis=r.TaxBasis;caused=Cent(r.Caused);}
                 // payable is floored at 0. Any excess of withholdings plus previous payments is
                 // not reported as favor, because the concept is built with favor 0.
                 payable=Math.Max(0m,caused.Value-held.Value-previous.Value);Metric("IsrBasis","Base gravable acumulada",basis,"Ingreso − deducciones − PTU − pérdida aplicada");
             }
             Metric("Ptu","PTU pagada acumulada considerada",ptu,FieldOrigin("Ptu"));Metric("Losses","Pérdida actualizada considerada",losses,FieldOrigin("Losses"));Metric("IsrIncome","Ingreso acumulado considerado",income,"Flujo XML / reemplazo manual",CashIds("Emitido",1,M));Metric("IsrDeductions","Deducciones acumuladas consideradas",deductions,"Candidatas / total manual; procedencia por revisar",CashIds("Recibido",1,M));
-            Metric("Previous","Pagos provisionales anteriores reales",previous,Auto||P.DefaultFields.Contains("Previous")?"0 supuesto; no acredita pago":"Captura de pagos efectivamente enterados. Soporte: "+P.Fields.GetValueOrDefault("Evidence"));Metric("IsrHeld","Retención propia aplicada",held,ae?"XML/captura; nunca ISR de empleados":"Art.54 manual; no ISR de empleados");
-            if(!ae&&paper.Income(1,M)>35_000_000m)m.Add("Ingresos XML superan 35 millones: revisar elegibilidad y salida en ejercicio siguiente; no cambia automáticamente el régimen.");
-            return Concept("ISR",ae?"ISR actividad empresarial/profesional":"ISR RESICO persona moral",caused,payable,0m,
-                ae?"Base acumulada × tarifa publicada del mes − retenciones propias acumuladas − pagos anteriores reales.":"Max(ingresos cobrados − deducciones pagadas − PTU − pérdida aplicada,0) × 30% − pagos anteriores reales − art.54. Exceso provisional no es saldo a favor definitivo.",b,m,
+            Metric("Previous","Pagos provisionales anteriores reales",previous,Auto||P.DefaultFields.Contains("Previous")?"0 supuesto; no acredita pago":"Captura de pagos efectivamente enterados. Soporte: "+P.Fields.GetValueOrDefault("Evidence"));Metric("IsrHeld","Retención propia aplicada",held,businessActivity?"XML/captura; nunca ISR de empleados":"Art.54 manual; no ISR de empleados");
+            if(!businessActivity&&paper.Income(1,M)>35_000_000m)m.Add("Ingresos XML superan 35 millones: revisar elegibilidad y salida en ejercicio siguiente; no cambia automáticamente el régimen.");
+            return Concept("ISR",businessActivity?"ISR actividad empresarial/profesional":"ISR RESICO persona moral",caused,payable,0m,
+                businessActivity?"Base acumulada × tarifa publicada del mes − retenciones propias acumuladas − pagos anteriores reales.":"Max(ingresos cobrados − deducciones pagadas − PTU − pérdida aplicada,0) × 30% − pagos anteriores reales − art.54. Exceso provisional no es saldo a favor definitivo.",b,m,
                 paper.Cash.SelectMany(r=>new[]{r.SourceUuid,r.InvoiceUuid}).Concat(paper.Payroll.Select(p=>p.Uuid)));
         }
         private PreloadConcept Payroll()
