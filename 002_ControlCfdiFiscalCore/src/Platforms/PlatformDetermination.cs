@@ -44,7 +44,7 @@ public static class PlatformDetermination
                 // general and platform amounts are added before the call. An ArgumentException
                 // from the calculator becomes a pending item instead of aborting the whole
                 // determination.
-                if(new[]{"GENERAL_INCOME_YTD","PLATFORM_INCOME_YTD","GENERAL_DEDUCT_YTD","PLATFORM_DEDUCT_YTD","PTU_PAID_YTD","LOSS_UPDATED","PREVIOUS_ACTUAL","GENERAL_ISR_RET_YTD","PLATFORM_ISR_RET_YTD"}.All(c=>Dm(c) is not null)) try { mixedResult=ControlCfdiFiscal.Core.PfGeneral.Pf612Rules.Calculate(p.Year,p.Month,(Dm("GENERAL_INCOME_YTD")+Dm("PLATFORM_INCOME_YTD")).Value,(Dm("GENERAL_DEDUCT_YTD")+Dm("PLATFORM_DEDUCT_YTD")).Value,Dm("PTU_PAID_YTD")!.Value,Dm("LOSS_UPDATED")!.Value,(Dm("GENERAL_ISR_RET_YTD")+Dm("PLATFORM_ISR_RET_YTD")).Value,Dm("PREVIOUS_ACTUAL")!.Value); caused=mixedResult.Caused; payable=mixedResult.Payable; excess=mixedResult.ExcessCredits;} catch(ArgumentException ex){isrErrors.Add(ex.Message);}
+                if(new[]{"GENERAL_INCOME_YTD","PLATFORM_INCOME_YTD","GENERAL_DEDUCT_YTD","PLATFORM_DEDUCT_YTD","PTU_PAID_YTD","LOSS_UPDATED","PREVIOUS_ACTUAL","GENERAL_ISR_RET_YTD","PLATFORM_ISR_RET_YTD"}.All(c=>Considered(c) is not null)) try { mixedResult=ControlCfdiFiscal.Core.PfGeneral.Pf612Rules.Calculate(p.Year,p.Month,(Considered("GENERAL_INCOME_YTD")+Considered("PLATFORM_INCOME_YTD")).Value,(Considered("GENERAL_DEDUCT_YTD")+Considered("PLATFORM_DEDUCT_YTD")).Value,Considered("PTU_PAID_YTD")!.Value,Considered("LOSS_UPDATED")!.Value,(Considered("GENERAL_ISR_RET_YTD")+Considered("PLATFORM_ISR_RET_YTD")).Value,Considered("PREVIOUS_ACTUAL")!.Value); caused=mixedResult.Caused; payable=mixedResult.Payable; excess=mixedResult.ExcessCredits;} catch(ArgumentException ex){isrErrors.Add(ex.Message);}
             }
             else
             {
@@ -63,7 +63,7 @@ public static class PlatformDetermination
                 // When the definitive option is fully covered by platform withholding, nothing
                 // more is payable once the real monthly retention is captured; a gap over one cent
                 // is flagged rather than turned into an extra payment.
-                if(definitive && activeDirect) { routeISR = "Definitiva íntegramente intermediario: satisfecha por retención real"; payable=Dm("ISR_RET_MONTH") is null?null:0m; retained=Dm("ISR_RET_MONTH"); if(caused is {} exp && retained is {} ret && Math.Abs(exp-ret)>0.01m) isrErrors.Add("Esperado vs retención definitiva discrepante: revisar, no fabricar pago propio adicional."); }
+                if(definitive && activeDirect) { routeISR = "Definitiva íntegramente intermediario: satisfecha por retención real"; payable=Considered("ISR_RET_MONTH") is null?null:0m; retained=Considered("ISR_RET_MONTH"); if(caused is {} exp && retained is {} ret && Math.Abs(exp-ret)>0.01m) isrErrors.Add("Esperado vs retención definitiva discrepante: revisar, no fabricar pago propio adicional."); }
                 else
                 {
                     routeISR = definitive?"Definitiva con directos: tasas113A menos retención real mensual":"Provisional exclusivo625: tasas actividad mensuales, sin deducciones/art106";
@@ -71,7 +71,7 @@ public static class PlatformDetermination
                     // Worked example: caused 1,000, retained 700, already paid 400 gives a diff of
                     // -100, so payable 0 and excess 100. Payable and excess are never both
                     // positive.
-                    if(caused is {} netBase && Dm("ISR_RET_MONTH") is {} retainedBase && Dm("SAME_MONTH_ISR_PAID") is {} paidBase)
+                    if(caused is {} netBase && Considered("ISR_RET_MONTH") is {} retainedBase && Considered("SAME_MONTH_ISR_PAID") is {} paidBase)
                     { var diff=netBase-retainedBase-paidBase; payable=Math.Max(0,diff); excess=Math.Max(0,-diff); }
                 }
                 foreach(var c in activeIsr.Where(c=>c.Channel==CollectionChannel.Platform && Net(c) is not null && c.Activity!=PlatformActivity.Unknown))
@@ -95,7 +95,7 @@ public static class PlatformDetermination
                 // Direct collections must have a 16% base equal to their net amount before the 8%
                 // own VAT is computed; with no direct rows the amount due is zero.
                 var direct=activeIsr.Where(c=>c.Channel==CollectionChannel.DirectCustomer).ToArray(); if(direct.Any(c=>Net(c) is null || c.VatBase16!=Net(c))) vatErrors.Add("Directos definitivos: contraprestación comprendida/opción16% necesita soporte, no8% universal ni neto/1.08."); else { due=direct.Length==0?0:PlatformRules.DefinitiveDirectVat(direct.Sum(c=>Net(c)!.Value)); pay=due; }
-                Mapped(vatErrors,"VAT_SUFFERED"); sat=Dm("VAT_SUFFERED");
+                Mapped(vatErrors,"VAT_SUFFERED"); sat=Considered("VAT_SUFFERED");
             }
             else
             {
@@ -103,12 +103,12 @@ public static class PlatformDetermination
                 Mapped(vatErrors,"VAT_OUT","VAT_CREDIT","VAT_SUFFERED","VAT_PRIOR_AVAILABLE","VAT_ADJUST_OUT","VAT_ADJUST_CREDIT","VAT_CREDIT_PRIOR_RETAINED");
                 if(profile.VatCreditabilityReviewed!=true) vatErrors.Add("Acreditamiento/pago/uso/proporción/timing/saldosIVA pendiente.");
                 foreach(var e in s.Expenses.Where(e=>e.Period==p.Period)) if(e.FiscalTreatmentReviewed!=true || string.IsNullOrWhiteSpace(e.Evidence)) vatErrors.Add("Revisar gasto/IVA/comisión sin duplicar:"+e.Key);
-                if(new[]{"VAT_OUT","VAT_CREDIT","VAT_SUFFERED","VAT_PRIOR_AVAILABLE","VAT_ADJUST_OUT","VAT_ADJUST_CREDIT","VAT_CREDIT_PRIOR_RETAINED"}.All(c=>Dm(c) is not null))
+                if(new[]{"VAT_OUT","VAT_CREDIT","VAT_SUFFERED","VAT_PRIOR_AVAILABLE","VAT_ADJUST_OUT","VAT_ADJUST_CREDIT","VAT_CREDIT_PRIOR_RETAINED"}.All(c=>Considered(c) is not null))
                 {
                     // Worked example: out 1,000 + adj 0 - credit 300 - adj 0 - prior retained 0 -
                     // suffered 500 = 200; with a prior balance of 150, pay is 50. Any negative net
                     // becomes the favorable balance.
-                    decimal? net=Dm("VAT_OUT")+Dm("VAT_ADJUST_OUT")-Dm("VAT_CREDIT")-Dm("VAT_ADJUST_CREDIT")-Dm("VAT_CREDIT_PRIOR_RETAINED")-Dm("VAT_SUFFERED");due=net;pay=Math.Max(0,net!.Value-Dm("VAT_PRIOR_AVAILABLE").GetValueOrDefault());fav=Math.Max(0,-net.Value);
+                    decimal? net=Considered("VAT_OUT")+Considered("VAT_ADJUST_OUT")-Considered("VAT_CREDIT")-Considered("VAT_ADJUST_CREDIT")-Considered("VAT_CREDIT_PRIOR_RETAINED")-Considered("VAT_SUFFERED");due=net;pay=Math.Max(0,net!.Value-Considered("VAT_PRIOR_AVAILABLE").GetValueOrDefault());fav=Math.Max(0,-net.Value);
                 }
             }
             // Expected VAT withholding is 100% of output VAT when the RFC was not communicated, or
@@ -120,7 +120,7 @@ public static class PlatformDetermination
         foreach(var (code,capture) in new[]{("IVA_RET","IVA_RETAIN_OTHERS"),("ISR_RET","ISR_RETAIN_OTHERS"),("SAL","PAYROLL_SAL"),("ASIM","PAYROLL_ASIM")})
         {
             var otherErrors=Errors();
-            if(IsIncluded(code,otherErrors)) { Mapped(otherErrors,capture); Emit(code,"Entero separado, no crédito propio",otherErrors,Dm(capture),Dm(capture),null,null,Field(s,capture).SourceUuids); }
+            if(IsIncluded(code,otherErrors)) { Mapped(otherErrors,capture); Emit(code,"Entero separado, no crédito propio",otherErrors,Considered(capture),Considered(capture),null,null,Field(s,capture).SourceUuids); }
         }
         if(ControlCfdiFiscal.Core.Rental606.Rental606VatOwnership.Owns(p))
         {
@@ -251,7 +251,7 @@ public static class PlatformDetermination
             // deduplicated.
             output.Add(new(code,s.Obligations.Single(o=>o.Code==code).Name,route,causedN,payN,errors.Count==0?payN:null,satN,favN,errors.Distinct().ToArray(),ids.Where(i=>i.Length>0).Distinct().ToArray()));
         }
-        decimal? Dm(string code)=>Field(s,code).Considered;
+        decimal? Considered(string code)=>Field(s,code).Considered;
     }
 
     public static ControlCfdiFiscal.Core.PfGeneral.Pf612Capture Field(PlatformWorkingSession s,string code)=>s.Captures.Single(c=>c.Code==code);
