@@ -133,7 +133,7 @@ public static class Rental606Determination
         // The deduction stays null, meaning pending, while any expense in the period lacks a
         // reviewed amount. It is not summed as a partial total.
         var costs=s.Expenses.Where(e=>In(s,e.Period,false)).ToArray(); S("ACTUAL_D",costs.Length==0||costs.Any(e=>e.ReviewedActualDeduction==null)?null:costs.Sum(e=>e.ReviewedActualDeduction),costs.Select(e=>e.InvoiceUuid),"Deducciones propuestas; opción real y requisitos requieren revisión");
-        var ivac=s.Expenses.Where(e=>In(s,e.Period,true)).ToArray(); S("VAT_CREDIT",ivac.Length==0||ivac.Any(e=>e.ReviewedVatCredit==null)?null:ivac.Sum(e=>e.ReviewedVatCredit),ivac.Select(e=>e.InvoiceUuid),"IVA revisado por uso legal: no35% ni proporción automática por metros");
+        var vatCreditExpenses=s.Expenses.Where(e=>In(s,e.Period,true)).ToArray(); S("VAT_CREDIT",vatCreditExpenses.Length==0||vatCreditExpenses.Any(e=>e.ReviewedVatCredit==null)?null:vatCreditExpenses.Sum(e=>e.ReviewedVatCredit),vatCreditExpenses.Select(e=>e.InvoiceUuid),"IVA revisado por uso legal: no35% ni proporción automática por metros");
         // Predial applications are matched by ISR period string, for example "2024-Q2" in
         // quarterly mode.
         var pay=s.PredialApplications.Where(a=>a.IsrPeriod==IsrPeriod(s)).ToArray(); S("PREDIAL",pay.Length==0||pay.Any(a=>a.AppliedAmount==null)?null:pay.Sum(a=>a.AppliedAmount),pay.Select(a=>a.PaymentKey),"Aplicaciones predial identificadas, no repetir pago anual");
