@@ -71,9 +71,9 @@ public static class PreloadPaperBuilder
             // unparsable FechaPago is kept but marked unknown below.
             if (payDate.HasValue && (payDate.Value.Year != context.Taxpayer.Year || payDate.Value.Month > context.Taxpayer.Month)) continue;
             var perceptions = n?.Element(N + "Percepciones"); var deductions = n?.Element(N + "Deducciones");
-            // Deduction type 002 is summed as subsidy. The subsidy total is reported only when the
+            // Deduction type 002 is the withheld income tax. Its total is reported only when the
             // payroll is not flagged unknown.
-            var subsidy = deductions?.Elements(N + "Deduccion").Where(n => Text(n, "TipoDeduccion") == "002").ToArray(); var subsidyTotal = subsidy is null ? null : PreloadPaper.Sum(subsidy.Select(n => Num(n, "Importe")), true);
+            var withheldIsr = deductions?.Elements(N + "Deduccion").Where(n => Text(n, "TipoDeduccion") == "002").ToArray(); var withheldIsrTotal = withheldIsr is null ? null : PreloadPaper.Sum(withheldIsr.Select(n => Num(n, "Importe")), true);
             var regime = Text(n?.Element(N + "Receptor"), "TipoRegimen"); var rule = PayrollGroup(regime);
             // Perception types 003 and 050 are left out of the recomputed taxed and exempt totals,
             // while the XML header totals in g and ex keep them.
@@ -86,7 +86,7 @@ public static class PreloadPaperBuilder
             // unconverted figure is summed.
             if (foreignPayroll) { issues.Add(new(doc.Uuid, "Nómina", payDate?.ToString("yyyy-MM") ?? "Desconocido", "Nómina en " + doc.Currency + ": fuera del alcance MXN; importes originales conservados en XML, sin conversión automática.", true)); g = null; ex = null; gravado = null; exento = null; }
             if (unknown) issues.Add(new(doc.Uuid, "Nómina", payDate?.ToString("yyyy-MM") ?? "Desconocido", "FechaPago, régimen/clasificación o fuente de nómina pendiente.", true));
-            pay.Add(new(doc.Uuid, doc.ReceiverRfc, doc.ReceiverName, Text(n?.Element(N + "Receptor"), "NumEmpleado"), payDate, regime, rule, g, ex, unknown ? null : subsidyTotal, gravado, exento, "Gravado/exento XML; PTU y viáticos excluidos del gasto candidato; factor 47/53% y procedencia externos. ISR empleado no es crédito propio."));
+            pay.Add(new(doc.Uuid, doc.ReceiverRfc, doc.ReceiverName, Text(n?.Element(N + "Receptor"), "NumEmpleado"), payDate, regime, rule, g, ex, unknown ? null : withheldIsrTotal, gravado, exento, "Gravado/exento XML; PTU y viáticos excluidos del gasto candidato; factor 47/53% y procedencia externos. ISR empleado no es crédito propio."));
         }
         foreach (var o in dossier.Outcomes.Where(o => o.Status is not "Importado" and not "Duplicado")) issues.Add(new(string.Empty, "Cobertura", "Desconocido", o.FileName + ": " + o.Status + "; " + o.Detail));
         var retList = retentions ?? Array.Empty<PreloadRetention>();
