@@ -266,17 +266,17 @@ public static class PreloadBookReport
     /// </summary>
     private static Datum Value(string key, PreloadPaper p, PreloadPeriodCapture period, PreloadResult r, int month)
     {
-        PreloadCash[] i = p.Span("Emitido", month, month).ToArray();
-        PreloadCash[] o = p.Span("Recibido", month, month).ToArray();
-        string ii = Ids(i.SelectMany(c => new[] { c.SourceUuid, c.InvoiceUuid }));
-        string oo = Ids(o.SelectMany(c => new[] { c.SourceUuid, c.InvoiceUuid }));
+        PreloadCash[] issuedCash = p.Span("Emitido", month, month).ToArray();
+        PreloadCash[] receivedCash = p.Span("Recibido", month, month).ToArray();
+        string issuedIds = Ids(issuedCash.SelectMany(c => new[] { c.SourceUuid, c.InvoiceUuid }));
+        string receivedIds = Ids(receivedCash.SelectMany(c => new[] { c.SourceUuid, c.InvoiceUuid }));
 
         // Returns null when the month has no cash on that side at all. On the received side only
         // expense candidates are counted. An event with an invalid link gives a null element
         // rather than its basis.
         decimal? Flow(bool received, bool rep)
         {
-            PreloadCash[] b = received ? o : i;
+            PreloadCash[] b = received ? receivedCash : issuedCash;
             if (b.Length == 0)
             {
                 return null;
@@ -288,7 +288,7 @@ public static class PreloadBookReport
         }
         decimal? Vat(bool received, string factor = "Tasa")
         {
-            PreloadCash[] b = received ? o : i;
+            PreloadCash[] b = received ? receivedCash : issuedCash;
             PreloadCash[] a = received ? b.Where(c => c.VatCandidate == true).ToArray() : b;
             // The base is left unknown if there is no cash, if any received event has no
             // VAT-candidate decision yet, or if any counted event has an invalid link or
@@ -393,16 +393,16 @@ public static class PreloadBookReport
         }
         return key switch
         {
-            "IncomePue" => new(Flow(false, false), "PUE: fecha real capturada o supuesto de emisión; MXN", ii),
-            "IncomeRep" => new(Flow(false, true), "REP: FechaPago / DR; la factura no se suma otra vez", ii),
-            "ExpensePue" => new(Flow(true, false), "Gasto pagado candidato PUE; no autorización fiscal", oo),
-            "ExpenseRep" => new(Flow(true, true), "Gasto pagado candidato REP; conserva retenciones DR", oo),
-            "OutputBasis16" => new(Vat(false), "Bases trasladadas IVA 16% por flujo; no incluye 0%/exento", ii),
-            "OutputExempt" => new(Vat(false, "Exento"), "Bases exentas observadas; exento distinto de tasa 0", ii),
-            "InputBasis16" => new(Vat(true), "Bases candidatas pagadas IVA 16%; procedencia pendiente", oo),
-            "OutputCount" => new(i.Length == 0 ? null : i.Select(c => c.InvoiceUuid).Distinct().Count(), "UUID con flujo emitido en el mes", ii),
-            "InputCount" => new(o.Length == 0 ? null : o.Select(c => c.InvoiceUuid).Distinct().Count(), "UUID con flujo recibido en el mes", oo),
-            "OwnHeldMonth" => new(p.Tax("Emitido", "Retención", "001", month, month, false, false), "ISR propio retenido en flujo XML; incluye DR", ii),
+            "IncomePue" => new(Flow(false, false), "PUE: fecha real capturada o supuesto de emisión; MXN", issuedIds),
+            "IncomeRep" => new(Flow(false, true), "REP: FechaPago / DR; la factura no se suma otra vez", issuedIds),
+            "ExpensePue" => new(Flow(true, false), "Gasto pagado candidato PUE; no autorización fiscal", receivedIds),
+            "ExpenseRep" => new(Flow(true, true), "Gasto pagado candidato REP; conserva retenciones DR", receivedIds),
+            "OutputBasis16" => new(Vat(false), "Bases trasladadas IVA 16% por flujo; no incluye 0%/exento", issuedIds),
+            "OutputExempt" => new(Vat(false, "Exento"), "Bases exentas observadas; exento distinto de tasa 0", issuedIds),
+            "InputBasis16" => new(Vat(true), "Bases candidatas pagadas IVA 16%; procedencia pendiente", receivedIds),
+            "OutputCount" => new(issuedCash.Length == 0 ? null : issuedCash.Select(c => c.InvoiceUuid).Distinct().Count(), "UUID con flujo emitido en el mes", issuedIds),
+            "InputCount" => new(receivedCash.Length == 0 ? null : receivedCash.Select(c => c.InvoiceUuid).Distinct().Count(), "UUID con flujo recibido en el mes", receivedIds),
+            "OwnHeldMonth" => new(p.Tax("Emitido", "Retención", "001", month, month, false, false), "ISR propio retenido en flujo XML; incluye DR", issuedIds),
             "PayrollWorkers" => Workers(),
             "PpdPending" => Pending(),
             "Notes" => Notes(),
