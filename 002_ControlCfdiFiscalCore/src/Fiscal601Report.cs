@@ -30,13 +30,13 @@ public sealed record Fiscal601ReportSnapshot(TaxpayerProfile Profile, Fiscal601M
             // profile, or any payment or payroll entry. This flag is kept even when no inputs or
             // result are rebuilt.
             var has = scope.Documentos.Any(x => x.Tipo is "I" or "E" && scope.Dossier.Profile.Contains(x.Fecha)) || scope.Pagos.Count > 0 || scope.Nomina.Count > 0;
-            Precarga601Inputs? mi = null; PreResult? mr = null;
+            Precarga601Inputs? monthInputs = null; PreResult? monthResult = null;
             // The selected month always uses the caller's live inputs and result, never the saved
             // capture, so unsaved edits show up in the report.
-            if (m == d.Dossier.Profile.Month) { mi = i; mr = r; }
+            if (m == d.Dossier.Profile.Month) { monthInputs = i; monthResult = r; }
             else if (safeYear.Periods.TryGetValue(m, out var pp) && pp.IncomeFingerprint == Precarga601Workflow.IncomeHash(scope) && pp.VatFingerprint == Precarga601Workflow.VatHash(scope) && pp.PayrollFingerprint == Precarga601Workflow.PayrollHash(scope))
-            { mi = FromCapture(scope, safeYear, pp); mr = Precarga601Rules.Calculate(scope, mi); }
-            months.Add(new Fiscal601Month(m, scope, mi, mr, has));
+            { monthInputs = FromCapture(scope, safeYear, pp); monthResult = Precarga601Rules.Calculate(scope, monthInputs); }
+            months.Add(new Fiscal601Month(m, scope, monthInputs, monthResult, has));
         }
         // Months is filled in order 1 to 12, so index Month - 1 is the selected month. This
         // assumes the profile month is in that range.
