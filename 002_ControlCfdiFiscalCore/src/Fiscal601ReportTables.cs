@@ -21,20 +21,20 @@ internal static class Fiscal601ReportTables
         var sourceRows = documentsById.Keys
             .Select((id, index) => (Id: id, Row: index + 6))
             .ToDictionary(x => x.Id, x => x.Row, StringComparer.OrdinalIgnoreCase);
-        // FatRow writes into main, so main must be assigned before the first FatRow call.
+        // ObligationSection writes into main, so main must be assigned before the first ObligationSection call.
         Fiscal601Sheet main, isr, iva, payroll, annual;
         main = Matrix(s, "Resumen fiscal", "PRECARGA FISCAL 601 · CANTIDAD A PAGAR");
-        FatRow("ISR PERSONAS MORALES · RÉGIMEN GENERAL 601", "ISR PM", r => r.IsrPm,
+        ObligationSection("ISR PERSONAS MORALES · RÉGIMEN GENERAL 601", "ISR PM", r => r.IsrPm,
             "Ingresos nominales acumulados; coeficiente y antecedentes del snapshot. Calculado no equivale a pagado.");
-        FatRow("ISR RETENCIONES POR SALARIOS", "Nomina", r => r.IsrSalarios,
+        ObligationSection("ISR RETENCIONES POR SALARIOS", "Nomina", r => r.IsrSalarios,
             "ISR retenido en CFDI N por FechaPago; separado del ISR propio y de su entero.");
-        FatRow("IVA PROPIO", "IVA", r => r.Iva,
+        ObligationSection("IVA PROPIO", "IVA", r => r.Iva,
             "Estimación del motor actual; IVA documental/candidato sujeto a procedencia. Saldo a favor separado.");
         if (s.Options.IncludeSupplierVat)
-            FatRow("OPCIONAL · IVA RETENIDO A PROVEEDORES POR ENTERAR", "IVA", r => r.IvaRetProveedores,
+            ObligationSection("OPCIONAL · IVA RETENIDO A PROVEEDORES POR ENTERAR", "IVA", r => r.IvaRetProveedores,
                 "Importe documental retenido, por revisar. Fecha/confirmación de entero pendiente; no compensar con saldo a favor IVA.");
         if (s.Options.IncludeAssimilated)
-            FatRow("OPCIONAL · ISR RETENCIONES POR ASIMILADOS", "Nomina", r => r.IsrAsimilados,
+            ObligationSection("OPCIONAL · ISR RETENCIONES POR ASIMILADOS", "Nomina", r => r.IsrAsimilados,
                 "Clasificación de nómina revisable. Sin CFDI de asimilados no se inventa una obligación ni su pago.");
         main.Text(Fiscal601RowKind.Section, "TOTAL DEL SNAPSHOT FISCAL");
         MatrixRow(main, s, "Suma de tres conceptos visibles - estimacion", m => m.Result is null ? "" : Value(m.Result.Total),
@@ -242,7 +242,7 @@ internal static class Fiscal601ReportTables
         ResolveSummary(main, result);
         return result;
 
-        void FatRow(string title, string detail, Func<PreResult, decimal?> amount, string note)
+        void ObligationSection(string title, string detail, Func<PreResult, decimal?> amount, string note)
         {
             main.Text(Fiscal601RowKind.Section, title);
             MatrixRow(main, s, "Cantidad a pagar · estimación revisable", m => m.Result is null ? "" : Value(amount(m.Result)), Fiscal601Total.Sum, Fiscal601RowKind.Quantity, detail);
