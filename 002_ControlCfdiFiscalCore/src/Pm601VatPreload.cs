@@ -52,7 +52,7 @@ public static class Pm601VatPreload
         // Each total is null when any input is unknown, and also when the input is empty, so an
         // empty selection reads as missing rather than as zero. The creditable VAT is taken only
         // when the IVA obligation is in the "Determinado revisable" state.
-        var execTaxes=taxes.Length>0&&!taxes.Any(t=>t.AmountMxn is null)?taxes.Sum(t=>t.AmountMxn):null; var documentaryTotal=execTaxes; var eligible=rows.Where(d=>d.ElegiblePrecarga==true).ToArray(); var preloadOrNull=rows.Count>0&&!rows.Any(d=>d.ElegiblePrecarga is null)?eligible.Sum(d=>d.IvaMxn):null; var preload=preloadOrNull; var ivaRow=s.Fields.Single(f=>f.Codigo=="VAT_CREDITABLE"); var ivaCreditable=determination?.Obligations.Single(o=>o.Codigo=="IVA").Estado=="Determinado revisable"?ivaRow.Considerado:null; static string Ids(IEnumerable<Pm601VatPreloadDetail> rows)=>string.Join(" ",rows.SelectMany(d=>new[]{d.Uuid,d.IdDocumento}).Where(id=>id.Length>0).Distinct());
+        var documentaryTotal=taxes.Length>0&&!taxes.Any(t=>t.AmountMxn is null)?taxes.Sum(t=>t.AmountMxn):null; var eligible=rows.Where(d=>d.ElegiblePrecarga==true).ToArray(); var preload=rows.Count>0&&!rows.Any(d=>d.ElegiblePrecarga is null)?eligible.Sum(d=>d.IvaMxn):null; var ivaRow=s.Fields.Single(f=>f.Codigo=="VAT_CREDITABLE"); var ivaCreditable=determination?.Obligations.Single(o=>o.Codigo=="IVA").Estado=="Determinado revisable"?ivaRow.Considerado:null; static string Ids(IEnumerable<Pm601VatPreloadDetail> rows)=>string.Join(" ",rows.SelectMany(d=>new[]{d.Uuid,d.IdDocumento}).Where(id=>id.Length>0).Distinct());
         var listedIds=Ids(rows);
         // The difference is null unless both totals are known. Its IDs cover rows whose
         // eligibility is false or null.
