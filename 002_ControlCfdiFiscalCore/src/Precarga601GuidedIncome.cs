@@ -56,7 +56,8 @@ public static class Precarga601GuidedIncome
         var priorXml = p.Month == 1 ? 0m : priorDocs.Length == 0 ? 0m : Precarga601Data.Suma(priorDocs.Select(x => x.NetoMxn));
         if (p.Month > 1)
         {
-            // Each earlier month needs either an income XML or a saved confirmation of zero; any
+            // Each earlier month needs either an income XML or a saved confirmation of zero income,
+            // whose accumulated total then equals the XML income of the months before it; any
             // other gap makes prior XML income unknown (null), never a partial sum.
             for (var q = 1; q < p.Month; q++)
             {
