@@ -8,8 +8,8 @@ using System; using System.IO; using System.Linq; using System.Security.Cryptogr
  private static string HashJournal(SubmissionAttemptJournal journal,SatMassDownloadRequest context)=>journal.ReadValidatedHash(context);
  internal void Save(SubmissionAttemptJournal journal,SatMassDownloadRequest context,ExperimentalExchangeResult<ExperimentalSubmission> result)
  {
-  ArgumentNullException.ThrowIfNull(result); var receipt=result.Value?.Receipt; if(result.Failure!=null||result.Value?.Verification==null||receipt?.Code!="5000") throw new InvalidDataException("No hay acuse aceptado utilizable para recuperar seguimiento."); var request=context.CreateUnsignedBody().Elements().Single().Attribute("RfcSolicitante")?.Value;
-  if(receipt.RequesterRfc!=request||receipt.RequestId==null) throw new InvalidDataException("Acuse ajeno o incompleto.");
+  ArgumentNullException.ThrowIfNull(result); var receipt=result.Value?.Receipt; if(result.Failure!=null||result.Value?.Verification==null||receipt?.Code!="5000") throw new InvalidDataException("No hay acuse aceptado utilizable para recuperar seguimiento."); var requester=context.CreateUnsignedBody().Elements().Single().Attribute("RfcSolicitante")?.Value;
+  if(receipt.RequesterRfc!=requester||receipt.RequestId==null) throw new InvalidDataException("Acuse ajeno o incompleto.");
   // The verification request must be exactly what this receipt's RequestId and RFC would produce,
   // so a later resume rebuilds the same query.
   if(!XNode.DeepEquals(new SatVerificationRequest(receipt.RequestId,receipt.RequesterRfc).CreateUnsignedBody(),result.Value.Verification.CreateUnsignedBody())) throw new InvalidDataException("Seguimiento incompatible con el acuse.");
@@ -24,9 +24,9 @@ using System; using System.IO; using System.Linq; using System.Security.Cryptogr
   // overwriting, so a crash never leaves a half-written receipt at the final path. The flag is
   // raised as soon as the partial file exists and cleared only after the move, so any failure in
   // between deletes the partial file.
-  if(encrypted.Length>32*1024-4) throw new InvalidDataException("Acuse excesivo.");var path=journal.PathForReceipt+".receipt";SubmissionStoragePath.Check(path);var partial=path+"."+Guid.NewGuid().ToString("N")+".partial";var complete=false;try
-  {using(var stream=new FileStream(partial,FileMode.CreateNew,FileAccess.Write,FileShare.None)){complete=true;stream.Write("CFR1"u8);stream.Write(encrypted);stream.Flush(true);}File.Move(partial,path,false);complete=false;}
-  finally{if(complete) File.Delete(partial);}
+  if(encrypted.Length>Limit-4) throw new InvalidDataException("Acuse excesivo.");var path=journal.PathForReceipt+".receipt";SubmissionStoragePath.Check(path);var partial=path+"."+Guid.NewGuid().ToString("N")+".partial";var partialExists=false;try
+  {using(var stream=new FileStream(partial,FileMode.CreateNew,FileAccess.Write,FileShare.None)){partialExists=true;stream.Write("CFR1"u8);stream.Write(encrypted);stream.Flush(true);}File.Move(partial,path,false);partialExists=false;}
+  finally{if(partialExists) File.Delete(partial);}
  }
  internal SatVerificationRequest Load(SubmissionAttemptJournal journal,SatMassDownloadRequest context)
  {
