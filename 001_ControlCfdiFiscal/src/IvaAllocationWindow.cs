@@ -73,7 +73,7 @@ public sealed class IvaAllocationWindow : Window
         {
             // Base must be a positive amount, but tax only has to parse, so a zero tax is accepted
             // for zero-rate lines.
-            add.IsEnabled = !model.IsBusy && context is not null && candidates.SelectedItem is IvaAllocationCandidate && IvaAllocationPreparation.TryAmount(basis.Text, out var banked) && banked > 0m && IvaAllocationPreparation.TryAmount(tax.Text, out _) && !string.IsNullOrWhiteSpace(criterion.Text) && !string.IsNullOrWhiteSpace(foundation.Text) && consent.IsChecked == true;
+            add.IsEnabled = !model.IsBusy && context is not null && candidates.SelectedItem is IvaAllocationCandidate && IvaAllocationPreparation.TryAmount(basis.Text, out var baseAmount) && baseAmount > 0m && IvaAllocationPreparation.TryAmount(tax.Text, out _) && !string.IsNullOrWhiteSpace(criterion.Text) && !string.IsNullOrWhiteSpace(foundation.Text) && consent.IsChecked == true;
             preview.IsEnabled = !model.IsBusy && context is not null && lines.Count > 0;
             register.IsEnabled = preview.IsEnabled;
             remove.IsEnabled = rows.SelectedItem is not null;
@@ -121,10 +121,10 @@ public sealed class IvaAllocationWindow : Window
         rows.SelectionChanged += (_, _) => Update();
         add.Click += (_, _) =>
         {
-            if (context is null || consent.IsChecked != true || candidates.SelectedItem is not IvaAllocationCandidate candidate || !IvaAllocationPreparation.TryAmount(basis.Text, out var banked) || !IvaAllocationPreparation.TryAmount(tax.Text, out var bankedTax)) return;
+            if (context is null || consent.IsChecked != true || candidates.SelectedItem is not IvaAllocationCandidate candidate || !IvaAllocationPreparation.TryAmount(basis.Text, out var baseAmount) || !IvaAllocationPreparation.TryAmount(tax.Text, out var taxAmount)) return;
             try
             {
-                var line = new IvaAllocationLine(candidate.Key, banked, bankedTax, criterion.Text, foundation.Text);
+                var line = new IvaAllocationLine(candidate.Key, baseAmount, taxAmount, criterion.Text, foundation.Text);
                 var checkedPreview = model.PreviewIvaAllocation(context, lines.Select(x => x.Line).Append(line));
                 // The whole set, new line included, is checked together, and the stored line is
                 // the one the preview returns as its last entry, not the raw input. This relies on
