@@ -55,8 +55,8 @@ internal static class LatePaymentDofData
             var source = item.GetProperty("sourceUrl").GetString() ?? "";
             if (!LatePaymentCatalog.IsOfficialDofUrl(source))
                 throw new InvalidDataException("Fuente DOF no oficial en " + month);
-            DateOnly? inheritedUntil = null;
-            string? correctedSource = null;
+            DateOnly? originalDate = null;
+            string? originalSource = null;
             // Ordinal comparison is enough because every month has the fixed "yyyy-MM" shape;
             // months before the 2018 rebase must state the December 2010 base.
             if (string.CompareOrdinal(month, "2018-08") < 0)
@@ -88,8 +88,8 @@ internal static class LatePaymentDofData
                         "La aclaración DOF no coincide con SP1.");
                 // The first note stays recorded as the source in force until its own date, while
                 // the clarification becomes the main date and source.
-                inheritedUntil = primaryDate;
-                correctedSource = source;
+                originalDate = primaryDate;
+                originalSource = source;
                 var correctedDate = DateOnly.ParseExact(
                     correction.GetProperty("publicationDate").GetString() ?? "",
                     "yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -105,7 +105,7 @@ internal static class LatePaymentDofData
                 throw new InvalidDataException(
                     "La publicación DOF no coincide con SP1 en " + month);
             if (!result.TryAdd(month, new DofPublication(
-                    primaryDate, source, inheritedUntil, correctedSource)))
+                    primaryDate, source, originalDate, originalSource)))
                 throw new InvalidDataException("Mes DOF duplicado: " + month);
         }
         // After 176 months starting in January 2012, expected ends at September 2026; this also
