@@ -57,22 +57,22 @@ public static class LaborPayrollCalculator
         // The engine ran with a risk premium of zero; restoring null keeps the report showing it
         // as pending.
         if (a.RiskPercent is null) res = res with { Input = res.Input with { RiskPercent = null } };
-        if (res.Isr is { } isrBase)
+        if (res.Isr is { } periodIsr)
         {
             var priorSub = a.AdditionalPayment ? a.PriorSubsidy : 0;
             // Subsidy already granted this month, earlier in the period or from other payments, is
             // taken off the monthly subsidy, never below zero.
-            var available = Math.Max(0, isrBase.MonthlySubsidy - priorSub - a.OtherMonthSubsidy);
-            var max = Math.Min(isrBase.MaximumSubsidy, Math.Min(isrBase.MonthlySubsidy, priorSub + available));
+            var available = Math.Max(0, periodIsr.MonthlySubsidy - priorSub - a.OtherMonthSubsidy);
+            var max = Math.Min(periodIsr.MaximumSubsidy, Math.Min(periodIsr.MonthlySubsidy, priorSub + available));
             // Subsidy applies only to a positive base within the income limit and never exceeds
             // the tax before subsidy.
-            var application = isrBase.MinimumException ? 0 : isrBase.Base > 0 && isrBase.Base <= isrBase.IncomeLimit ? Math.Min(max, isrBase.Gross) : 0;
-            var withheld = isrBase.MinimumException ? 0 : LaborFiscalEngine.C(isrBase.Gross - application);
+            var application = periodIsr.MinimumException ? 0 : periodIsr.Base > 0 && periodIsr.Base <= periodIsr.IncomeLimit ? Math.Min(max, periodIsr.Gross) : 0;
+            var withheld = periodIsr.MinimumException ? 0 : LaborFiscalEngine.C(periodIsr.Gross - application);
             // For an additional payment only the difference from prior withholding is kept; a
             // negative difference becomes zero, with no refund.
             var adjusted = Math.Max(0, LaborFiscalEngine.C(withheld - (a.AdditionalPayment ? a.PriorIsr : 0)));
-            isrBase = isrBase with { MaximumSubsidy = max, AppliedSubsidy = application, Withheld = adjusted };
-            res = res with { Isr = isrBase };
+            periodIsr = periodIsr with { MaximumSubsidy = max, AppliedSubsidy = application, Withheld = adjusted };
+            res = res with { Isr = periodIsr };
             if (a.AdditionalPayment) notes.Add($"Pago adicional del mismo periodo: gravado previo {LaborFiscalEngine.Money(a.PriorTaxable)}, ISR previo {LaborFiscalEngine.Money(a.PriorIsr)}, subsidio previo {LaborFiscalEngine.Money(a.PriorSubsidy)}. Tarifa y subsidio acumulados una sola vez; se retiene solo la diferencia. Si resulta saldo a favor, el auxiliar no genera devolución automática.");
         }
         decimal? isr = res.Isr?.Withheld, worker = null, employer = null; string origin = "Motor de Sueldos: tarifa del periodo y mes de pago", quotaOrigin = "Motor de Sueldos: SBC vigente y días de afiliación por mes";
