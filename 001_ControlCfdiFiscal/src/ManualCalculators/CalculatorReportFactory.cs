@@ -12,8 +12,7 @@ public static class CalculatorReportFactory
 
     private static string Month(int year, int month)
     {
-        var months = CultureInfo.GetCultureInfo("es-MX").DateTimeFormat.GetMonthName(month);
-        return $"{months} de {year}";
+        return $"{CultureInfo.GetCultureInfo("es-MX").DateTimeFormat.GetMonthName(month)} de {year}";
     }
 
     private static string Date(DateOnly d)
@@ -50,7 +49,7 @@ public static class CalculatorReportFactory
         if (r.Vat.PriorRemaining > 0) result.Add(M("Remanente IVA anterior", r.Vat.PriorRemaining));
 
         var pending = r.Isr.Pending.Concat(r.Vat.Pending).Distinct().ToArray();
-        var timeline = r.Context.Regime switch
+        var title = r.Context.Regime switch
         {
             ManualRegime.Platform625 => "Plataformas tecnológicas",
             ManualRegime.Rental606 => "Arrendamiento de inmuebles",
@@ -62,7 +61,7 @@ public static class CalculatorReportFactory
             : $"ISR: {r.IsrPeriod} · IVA: {r.VatPeriod}";
 
         return new CalculatorReportSnapshot(
-            timeline,
+            title,
             periodText,
             identity.Copy(),
             r.Example,
@@ -102,7 +101,7 @@ public static class CalculatorReportFactory
             new("Prima de riesgo", r.Input.RiskPercent, "percent")
         };
 
-        var isrRows = new List<ReportLine>
+        var resultRows = new List<ReportLine>
         {
             M("ISR antes del subsidio", r.Isr?.Gross),
             M("Subsidio aplicado", r.Isr?.AppliedSubsidy),
@@ -119,7 +118,7 @@ public static class CalculatorReportFactory
         var sections = new List<ReportSection>
         {
             new("Datos capturados", data),
-            new("Resultado", isrRows)
+            new("Resultado", resultRows)
         };
 
         var pending = r.IsrPending.Concat(r.ImssPending).ToList();
