@@ -132,7 +132,7 @@ public sealed partial class PrecargaFiscalView : UserControl
     {
         foreach (var side in new[] { "Emitido", "Recibido" })
         {
-            var base0 = side == "Emitido" ? "ingresos" : "gastos";
+            var subject = side == "Emitido" ? "ingresos" : "gastos";
             // Only the 16%, 8% and 0% rates, exempt and non-object transfers are listed; groups at
             // any other rate have no row here.
             var rates = new[] { ("Tasa", (decimal?)(decimal)0.16, "16%"), ("Tasa", (decimal?)(decimal)0.08, "8%"), ("Tasa", (decimal?)0, "0%"), ("Exento", (decimal?)null, "exenta"), ("NoObjeto", (decimal?)null, "no objeto") };
@@ -147,7 +147,7 @@ public sealed partial class PrecargaFiscalView : UserControl
                 // Each group stores its UUIDs space-separated; empty entries from repeated spaces
                 // are dropped.
                 var ids = matches.SelectMany(x => x.Uuids.Split(' ', StringSplitOptions.RemoveEmptyEntries));
-                PresentationRow(rows, BasisKey601(side, factor, rate), "Base de " + base0 + " " + label, value, ids,
+                PresentationRow(rows, BasisKey601(side, factor, rate), "Base de " + subject + " " + label, value, ids,
                     factor == "NoObjeto" ? "Sin clasificación XML disponible: captura opcional, sin inferir cobro o pago" : "Base documental por tasa; no acredita cobro, pago ni procedencia fiscal", null, null);
             }
         }
