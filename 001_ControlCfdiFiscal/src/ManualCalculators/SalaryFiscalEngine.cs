@@ -137,9 +137,9 @@ public static class SalaryFiscalEngine
                 }
                 else
                 {
-                    var due = Isr2026Tariffs.ForMonth(2026, 1).LastOrDefault(t => income >= t.Lower)
+                    var bracket = Isr2026Tariffs.ForMonth(2026, 1).LastOrDefault(t => income >= t.Lower)
                         ?? Isr2026Tariffs.ForMonth(2026, 1)[0];
-                    Limit = due.Lower; Fixed = due.Fixed; P = due.Percent / 100m;
+                    Limit = bracket.Lower; Fixed = bracket.Fixed; P = bracket.Percent / 100m;
                 }
             }
             else
@@ -155,28 +155,28 @@ public static class SalaryFiscalEngine
             }
             // A monthly period counts 30.4 days. Other periods count their default days, whatever
             // PeriodDays says.
-            var monthDays = input.Period == SalaryPeriod.Monthly ? 30.4m : DefaultDays(input.Period);
-            var margin = Math.Max(0m, Cent(income - Limit));
-            var excess = Cent(margin * P);
+            var periodDays = input.Period == SalaryPeriod.Monthly ? 30.4m : DefaultDays(input.Period);
+            var excess = Math.Max(0m, Cent(income - Limit));
+            var marginal = Cent(excess * P);
             // Zero income is reported as zero tax, even though the first bracket's fixed fee is 0
             // anyway.
-            var occupationFee = income == 0m ? 0m : Cent(Fixed + excess);
-            var annualSubsidy = Subsidy(input.Year, input.PaymentMonth);
+            var grossIsr = income == 0m ? 0m : Cent(Fixed + marginal);
+            var monthlySubsidy = Subsidy(input.Year, input.PaymentMonth);
             // The subsidy is scaled to the period. Example: 535.65 / 30.4 * 15 = 264.30.
-            var subsidyMax = Cent(annualSubsidy / 30.4m * monthDays);
+            var subsidyMax = Cent(monthlySubsidy / 30.4m * periodDays);
             // The credit is the smaller of the period cap and the monthly remainder still unused,
             // and it is never negative.
-            var credit = Math.Min(subsidyMax, Math.Max(0m, annualSubsidy - input.SubsidyAlreadyApplied!.Value));
-            var minimumMax = Cent((input.Year == 2025 ? 10171m : 11492.66m) / 30.4m * monthDays);
+            var credit = Math.Min(subsidyMax, Math.Max(0m, monthlySubsidy - input.SubsidyAlreadyApplied!.Value));
+            var incomeLimit = Cent((input.Year == 2025 ? 10171m : 11492.66m) / 30.4m * periodDays);
             var exempt = input.DailyMinimum && input.OnlyMinimumInMonth;
             // The subsidy applies only when income is at or below the period's scaled income
-            // ceiling. The amount shown as withheld is the subsidy credited, capped at the tax
-            // itself.
-            var withheld = exempt ? 0m : income > 0m && income <= minimumMax ? Math.Min(credit, occupationFee) : 0m;
-            isr = new SalaryIsr(income, Limit, Fixed, P, margin, excess, occupationFee,
-                annualSubsidy, credit, minimumMax, withheld, exempt ? 0m : Cent(occupationFee - withheld), exempt);
+            // ceiling. The applied subsidy is the credit, capped at the tax itself; the ISR withheld
+            // is the tax minus it (zero under the art. 96 exemption).
+            var appliedSubsidy = exempt ? 0m : income > 0m && income <= incomeLimit ? Math.Min(credit, grossIsr) : 0m;
+            isr = new SalaryIsr(income, Limit, Fixed, P, excess, marginal, grossIsr,
+                monthlySubsidy, credit, incomeLimit, appliedSubsidy, exempt ? 0m : Cent(grossIsr - appliedSubsidy), exempt);
             if (exempt) notes.Add("Art. 96 LISR: confirmado que en el mes únicamente se percibió salario mínimo. No se infiere por un promedio ni por el SBC.");
-            if (input.SubsidyAlreadyApplied > annualSubsidy) notes.Add("El subsidio previo capturado supera el máximo mensual; no se aplica subsidio adicional. Revisa los pagos del mes.");
+            if (input.SubsidyAlreadyApplied > monthlySubsidy) notes.Add("El subsidio previo capturado supera el máximo mensual; no se aplica subsidio adicional. Revisa los pagos del mes.");
             notes.Add("Subsidio estimado por tarifa periódica y mes de pago. Revisa ingresos de todo el mes, otros pagos y máximo mensual; el excedente de subsidio no se entrega.");
         }
 
