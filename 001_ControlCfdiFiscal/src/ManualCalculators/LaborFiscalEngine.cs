@@ -92,8 +92,8 @@ public static class LaborFiscalEngine
         var rows = new List<LaborRow>(); var errors = new Dictionary<string, string>(); var notes = new List<string>();
         // The daily salary must be positive whenever any item in this payment is priced from it.
         // It may be 0 only for an additional payment that uses no such item.
-        bool social = !a.AdditionalPayment || a.ExtraDays.Count>0 || a.Sundays>0 || a.VacationDays>0 || a.AguinaldoDays>0 || a.Benefits.Any(b=>b.Value>0 && b.Kind is "Habitación" or "Alimentación");
-        if (!Valid(a.Daily, social)) errors["sd"] = "Captura salario diario; 0 solo si este pago no lo usa.";
+        bool dailyRequired = !a.AdditionalPayment || a.ExtraDays.Count>0 || a.Sundays>0 || a.VacationDays>0 || a.AguinaldoDays>0 || a.Benefits.Any(b=>b.Value>0 && b.Kind is "Habitación" or "Alimentación");
+        if (!Valid(a.Daily, dailyRequired)) errors["sd"] = "Captura salario diario; 0 solo si este pago no lo usa.";
         // Zero days is accepted only for an additional payment. The period may not be longer than
         // 366 days.
         if (Valid(a.Days, !a.AdditionalPayment) && a.Days <= Days) {} else errors["dias"] = "Revisa días pagados.";
@@ -118,20 +118,20 @@ public static class LaborFiscalEngine
         if (extras.Any(InvalidExtra) || extras.GroupBy(x=>x.Date).Any(g=>g.Count()>1)) { errors["extras"]="Revisa fechas, horas y duplicados por día."; rows.Add(new("Percepciones","Horas extra y descansos",null,null,null,0,null,"")); }
         else
         {
-            decimal simpleTax=0, tripleTax=0, restAdj=0, restTotal=0, restExempt=0, extraInt=0;
+            decimal doublePay=0, tripleTax=0, overtimeIntegrable=0, restTotal=0, restExempt=0, overtimeExempt=0;
             // The grouping key is the Monday of each week. Sunday (0) moves back 6 days and Monday
             // moves back 0, so each weekly limit starts again on Monday.
             foreach(var week in extras.GroupBy(x=>x.Date.AddDays(-((int)x.Date.DayOfWeek+6)%7)))
             {
                 // Each week has 9 double-rate hours. remainingDouble tracks how many of those
                 // hours can still count toward the exemption.
-                decimal simple = 9, remainingDouble = 9, doubleTax=0, tripleT=0, restT=0, totalWeek=0, totalWeekExempt=0; int restCount=0;
+                decimal doubleHoursLeft = 9, remainingDouble = 9, doubleTax=0, tripleT=0, restT=0, totalWeek=0, totalWeekExempt=0; int restCount=0;
                 foreach(var x in week.OrderBy(e=>e.Date))
                 {
                     // Hours fill the weekly double-rate limit first and the rest are paid triple.
                     // For example, 5 hours and then 6 hours in one week give 5 double, then 4
                     // double plus 2 triple.
-                    decimal d=Math.Min(x.Hours, simple); simple-=d; var t=x.Hours-d;
+                    decimal d=Math.Min(x.Hours, doubleHoursLeft); doubleHoursLeft-=d; var t=x.Hours-d;
                     doubleTax += d*daily/h*2; tripleT += t*daily/h*3;
                     bool may2026=x.Date>=new DateOnly(2026,5,1);
                     // From 2026-05-01, up to 4 days per week count, with a daily margin of min(4,
@@ -146,7 +146,7 @@ public static class LaborFiscalEngine
                     }
                     // The integrable part is the double-rate hours that are not eligible plus all
                     // triple-rate hours.
-                    restAdj+= (d-rd)*daily/h*2+t*daily/h*3;
+                    overtimeIntegrable+= (d-rd)*daily/h*2+t*daily/h*3;
                 }
                 decimal eligible=restT+totalWeekExempt;
                 // A minimum-wage worker gets the full eligible amount exempt. Otherwise the
@@ -158,9 +158,9 @@ public static class LaborFiscalEngine
                 decimal extraExempt=eligible==0?0:weekExempt*restT/eligible;
                 // Each week is rounded before it is added, so totals match the week-by-week
                 // figures.
-                extraInt += C(extraExempt); restExempt += C(weekExempt-extraExempt); simpleTax+=C(doubleTax); tripleTax+=C(tripleT); restTotal+=C(totalWeek);
+                overtimeExempt += C(extraExempt); restExempt += C(weekExempt-extraExempt); doublePay+=C(doubleTax); tripleTax+=C(tripleT); restTotal+=C(totalWeek);
             }
-            AddRow("Horas extra", simpleTax+tripleTax, extraInt, restAdj, "9 horas dobles por semana en 2025/2026; márgenes diarios según fecha. Resto triple/gravado; no se trasladan cupos entre semanas.",0);
+            AddRow("Horas extra", doublePay+tripleTax, overtimeExempt, overtimeIntegrable, "9 horas dobles por semana en 2025/2026; márgenes diarios según fecha. Resto triple/gravado; no se trasladan cupos entre semanas.",0);
             AddRow("Descansos trabajados · adicional", restTotal, restExempt, restTotal, "La cuota ordinaria ya está en sueldo. Exención conjunta con extras, semana a semana; sustitución no exenta.",0);
         }
         // Counts Sundays in the period with both end dates included.
@@ -174,13 +174,13 @@ public static class LaborFiscalEngine
         AddRow("Prima vacacional",prima,a.GeneralBenefits?AnnualAvailable(prima,15m*uma,a.UsedVacationExempt):0,a.FactorIncludesBenefits?0:prima,a.FactorIncludesBenefits?"Ya considerada en factor confirmado.":"Prestación adicional: revisar salario fijo/variable.");
         AddRow("Aguinaldo",ag,a.GeneralBenefits?AnnualAvailable(ag,30m*uma,a.UsedAguinaldoExempt):0,a.FactorIncludesBenefits?0:ag,a.FactorIncludesBenefits?"Ya considerado en factor confirmado.":"Revisar salario fijo/variable.");
         AddRow("PTU",a.Ptu,AnnualAvailable(a.Ptu,15m*uma,a.UsedPtuExempt),0,"No integra SBC.");
-        foreach((string label,decimal to) in new[]{("Premio de puntualidad",a.Punctuality),("Premio de asistencia",a.Attendance)})
+        foreach((string label,decimal award) in new[]{("Premio de puntualidad",a.Punctuality),("Premio de asistencia",a.Attendance)})
         {
             // Only the part above 10% of the current SBC × days is integrable. For example, SBC
             // 500, 15 days and a premium of 1000 give 250. A premium of 0 needs no SBC.
-            decimal? val = to==0?0m : !Valid(a.ActualSbc,true)?(decimal?)null : Math.Max(0,to-a.ActualSbc!.Value*days*.1m);
+            decimal? val = award==0?0m : !Valid(a.ActualSbc,true)?(decimal?)null : Math.Max(0,award-a.ActualSbc!.Value*days*.1m);
             if(val is null) errors["sbc"]="SBC vigente para cuantificar premios.";
-            AddRow(label,to,0,val,"Excedente de 10% por premio sobre SBC vigente; clasificación distinta de ISR.");
+            AddRow(label,award,0,val,"Excedente de 10% por premio sobre SBC vigente; clasificación distinta de ISR.");
         }
         AddRow("Bonos, comisiones y gratificaciones",a.Bonus,0,a.Bonus);
         decimal? socialRemaining=null;
@@ -196,25 +196,25 @@ public static class LaborFiscalEngine
         decimal? isrSaving=a.Saving==0?0:a.SavingIsr=="Cumple requisitos"?a.Saving:a.SavingIsr=="No cumple"?0:(decimal?)null, imssSaving=a.Saving==0?0:a.SavingImss=="Cumple requisitos"?0:a.SavingImss=="No cumple"?a.Saving:(decimal?)null;
         if(isrSaving is null) errors["ahorroISR"]="Confirma requisitos ISR del ahorro."; if(imssSaving is null) errors["ahorroIMSS"]="Confirma depósitos/retiros del ahorro.";
         AddRow("Fondo de ahorro · aportación patrón",a.Saving,isrSaving,imssSaving,"ISR: generalidad, igualdad, permanencia y límites anuales13%/1.3UMA anual. IMSS: igualdad y hasta2 retiros/año, separados. Fuera del tope general de previsión social si cumple.");
-        foreach(var cap in a.Benefits)
+        foreach(var benefit in a.Benefits)
         {
             // An invalid benefit gets a placeholder row and the loop moves on.
-            if(!Valid(cap.Value)||!Valid(cap.WorkerPaid)) { errors[cap.Kind]="Revisa valor y pago del trabajador."; rows.Add(new("Especie", cap.Kind,null,null,null,0,null,"")); continue; }
+            if(!Valid(benefit.Value)||!Valid(benefit.WorkerPaid)) { errors[benefit.Kind]="Revisa valor y pago del trabajador."; rows.Add(new("Especie", benefit.Kind,null,null,null,0,null,"")); continue; }
             // Benefits fully paid by the worker are skipped.
-            decimal taxable=Math.Max(0,cap.Value!.Value-cap.WorkerPaid!.Value); if(taxable==0) continue;
+            decimal taxable=Math.Max(0,benefit.Value!.Value-benefit.WorkerPaid!.Value); if(taxable==0) continue;
             // When this flag is set, the whole amount goes to the no-income column and is neither
             // exempt nor integrable.
-            bool lodging = cap.InKind && (cap.Kind=="Alimentación" && cap.TaxTreatment=="Comedor art94" || cap.Kind=="Otras prestaciones" && cap.TaxTreatment=="Herramienta laboral art94");
-            decimal? ex1 = lodging ? 0 : cap.TaxTreatment=="Gravado"?0:cap.TaxTreatment=="Habitación art93X"&&cap.Requirements?(decimal?)taxable:cap.TaxTreatment=="Previsión social"&&cap.Requirements?SocialExempt(taxable):null;
+            bool notIncome = benefit.InKind && (benefit.Kind=="Alimentación" && benefit.TaxTreatment=="Comedor art94" || benefit.Kind=="Otras prestaciones" && benefit.TaxTreatment=="Herramienta laboral art94");
+            decimal? ex1 = notIncome ? 0 : benefit.TaxTreatment=="Gravado"?0:benefit.TaxTreatment=="Habitación art93X"&&benefit.Requirements?(decimal?)taxable:benefit.TaxTreatment=="Previsión social"&&benefit.Requirements?SocialExempt(taxable):null;
             // An unknown treatment leaves the exemption pending.
-            if(ex1 is null) errors[cap.Kind]="Naturaleza/requisitos ISR pendientes.";
-            decimal? integration; string dir;
+            if(ex1 is null) errors[benefit.Kind]="Naturaleza/requisitos ISR pendientes.";
+            decimal? integration; string rowNote;
             // Cash benefits are always fully integrable.
-            if(!cap.InKind){ integration=taxable; dir="Efectivo: no aplicar exclusión por especie."; }
-            else if(cap.Kind is "Habitación" or "Alimentación") { decimal min=Minimum(a.PaymentDate,false)*.2m*days; bool due=cap.WorkerPaid>=min; integration=due?0:daily*days*(cap.Kind=="Habitación"?.25m:cap.Meals==3?.25m:.0833m*Math.Clamp(cap.Meals,1,2)); dir=due?"Onerosa: criterio literal IMSS02/2024, 20%SMG-CDMX por concepto; supuesto visible, no UMA ni frontera.":"Adición legal LSS32:25% habitación/3 comidas;8.33% por comida. No usar valor comercial como SBC."; }
-            else { integration=lodging?0:taxable; dir=lodging?"Herramienta de trabajo: no ingresoISR, clasificación IMSS separada.":"Prestación personal integrable; revisar fijo/variable."; }
-            // The note text comes from dir.
-            AddRow(cap.Kind,taxable,ex1,integration,dir,lodging?taxable:0);
+            if(!benefit.InKind){ integration=taxable; rowNote="Efectivo: no aplicar exclusión por especie."; }
+            else if(benefit.Kind is "Habitación" or "Alimentación") { decimal min=Minimum(a.PaymentDate,false)*.2m*days; bool due=benefit.WorkerPaid>=min; integration=due?0:daily*days*(benefit.Kind=="Habitación"?.25m:benefit.Meals==3?.25m:.0833m*Math.Clamp(benefit.Meals,1,2)); rowNote=due?"Onerosa: criterio literal IMSS02/2024, 20%SMG-CDMX por concepto; supuesto visible, no UMA ni frontera.":"Adición legal LSS32:25% habitación/3 comidas;8.33% por comida. No usar valor comercial como SBC."; }
+            else { integration=notIncome?0:taxable; rowNote=notIncome?"Herramienta de trabajo: no ingresoISR, clasificación IMSS separada.":"Prestación personal integrable; revisar fijo/variable."; }
+            // The note text comes from rowNote.
+            AddRow(benefit.Kind,taxable,ex1,integration,rowNote,notIncome?taxable:0);
         }
         notes.Add("Previos de exención en0 son supuesto visible y editable. Aguinaldo/PV/PTU tienen límites independientes; generalidad cuando procede.");
         notes.Add("Importe integrable es clasificación; no equivale a SBC diario ni se divide por días. Las cuotas usan el SBC vigente capturado. Variables: bimestre previo y días devengados, LSS30.");
@@ -319,10 +319,10 @@ public static class LaborFiscalEngine
             {
                 // Prior taxable amount, ISR and subsidy are included only when other payments in
                 // the same month are flagged.
-                decimal previous=a.OtherPayments ? a.PriorTaxable : 0m,prevIsr=a.OtherPayments ? a.PriorIsr : 0m,prevSub=a.OtherPayments ? a.PriorSubsidy : 0m,month=g.Value+previous;
-                decimal monthlyTax=MonthlyTax(a.PaymentDate.Year,month),day=0;
+                decimal previous=a.OtherPayments ? a.PriorTaxable : 0m,prevIsr=a.OtherPayments ? a.PriorIsr : 0m,prevSub=a.OtherPayments ? a.PriorSubsidy : 0m,monthBase=g.Value+previous;
+                decimal monthlyTax=MonthlyTax(a.PaymentDate.Year,monthBase),appliedSubsidy=0;
                 // Subsidy applies only when the monthly base is at or below the year's threshold.
-                if(month>0 && month<=(a.PaymentDate.Year==2025?10171m:11492.66m))
+                if(monthBase>0 && monthBase<=(a.PaymentDate.Year==2025?10171m:11492.66m))
                 {
                     if(a.SubsidyDays<=0 || a.SubsidyDays>31) errors["subdias"]="Días cubiertos para subsidio (hasta31).";
                     else
@@ -330,12 +330,12 @@ public static class LaborFiscalEngine
                         // The subsidy is prorated by days/30.4 and limited to what remains for the
                         // month and to the tax itself.
                         decimal s=SalaryFiscalEngine.Subsidy(a.PaymentDate.Year,a.PaymentDate.Month), part=Math.Min(s,s/30.4m*a.SubsidyDays);
-                        day=Math.Min(monthlyTax,Math.Min(s,prevSub+Math.Min(part,Math.Max(0,s-prevSub))));
+                        appliedSubsidy=Math.Min(monthlyTax,Math.Min(s,prevSub+Math.Min(part,Math.Max(0,s-prevSub))));
                     }
                 }
                 // A zero taxable base gives 0. A missing days value leaves ordinary ISR pending.
-                if(!errors.ContainsKey("subdias")) ordinaryIsr=g==0?0:Math.Max(0,C(monthlyTax-day-prevIsr));
-                notes.Add($"Finiquito: art96, base del mes {Money(month)}, ISR previo {Money(prevIsr)}, subsidio del mes considerado {Money(day)}. Previos en0 son supuesto editable; no se usa alternativa art174.");
+                if(!errors.ContainsKey("subdias")) ordinaryIsr=g==0?0:Math.Max(0,C(monthlyTax-appliedSubsidy-prevIsr));
+                notes.Add($"Finiquito: art96, base del mes {Money(monthBase)}, ISR previo {Money(prevIsr)}, subsidio del mes considerado {Money(appliedSubsidy)}. Previos en0 son supuesto editable; no se usa alternativa art174.");
             }
             decimal? all=!errors.ContainsKey("baseVencidos") && !errors.ContainsKey("vencidos") ? Sum(rows.Where(r=>r.Group=="Separación"||r.Group=="Vencidos").Select(r=>r.Taxable)) : null;
             if(all is not null && all==0) specialIsr=0;
