@@ -112,9 +112,8 @@ public sealed class PlatformView : UserControl
         Button(advanced, "Incorporar expediente612", Import612);
         Button(advanced, "Agregar cobro manual", () =>
         {
-            int secuencia = 1;
             var work = Require(); work.Collections.Add(new()
-            { CashEventKey = "MAN:" + Guid.NewGuid(), ConfirmedPeriod = work.Profile.Taxpayer.Period, Currency = "MXN", ExchangeRate = secuencia });
+            { CashEventKey = "MAN:" + Guid.NewGuid(), ConfirmedPeriod = work.Profile.Taxpayer.Period, Currency = "MXN", ExchangeRate = 1 });
             Changed(); Refresh();
         });
         Button(advanced, "Agregar operador", () => { Require().Operators.Add(new() { Key = "OP:" + Guid.NewGuid() }); Changed(); Refresh(); });
@@ -498,7 +497,7 @@ public sealed class PlatformView : UserControl
     }
 
     /// <summary>
-    /// True only when this view holds the same taxpayer with the General612 ISR option and either
+    /// True only when this view holds the same taxpayer with the Provisional ISR option and either
     /// has 612 activities or a first 612 month no later than the profile's month. For example, a
     /// FirstOtherIsrMonth of 3 qualifies months 3 through 12.
     /// </summary>
