@@ -226,8 +226,8 @@ public sealed partial class GeneralSatWindow : Window
                 var plan = new SatGeneralDownloadPlan(selection.Rfc, ResolvePeriod(DateTimeOffset.UtcNow), true, true, false, true);
                 // Opening the store and saving the plan run off the UI thread. The token is
                 // checked first so that a cancel pressed before the work starts touches no files.
-                var activated = await Task.Run(() => { token.ThrowIfCancellationRequested(); var opened = GeneralSatJobStore.BeginExecution(this.runtime.JobFolder); var savedJob = opened.SaveOrOpen(plan); return (Job: opened, Saved: savedJob); }, token);
-                store = activated.Job; job = activated.Saved; await RefreshAsync(token); status.Text = "Preparación guardada para esta cuenta de Windows. No se envió ninguna solicitud. Llave y contraseña no se guardan en el trabajo.";
+                var activated = await Task.Run(() => { token.ThrowIfCancellationRequested(); var opened = GeneralSatJobStore.BeginExecution(this.runtime.JobFolder); return (Store: opened, Job: opened.SaveOrOpen(plan)); }, token);
+                store = activated.Store; job = activated.Job; await RefreshAsync(token); status.Text = "Preparación guardada para esta cuenta de Windows. No se envió ninguna solicitud. Llave y contraseña no se guardan en el trabajo.";
             });
         };
         check.Click += (_, _) => { if (selection is not null && savedVaultRfc is null && !busy) new EfirmaLocalCheckWindow(selection.Rfc, certificate.Text) { Owner = this }.ShowDialog(); };
@@ -299,8 +299,8 @@ public sealed partial class GeneralSatWindow : Window
                 await Run(async token =>
                 {
                     var plan = new SatGeneralDownloadPlan(selection.Rfc, ResolvePeriod(DateTimeOffset.UtcNow), true, true, false, true);
-                    var activated = await Task.Run(() => { token.ThrowIfCancellationRequested(); var opened = GeneralSatJobStore.BeginExecution(this.runtime.JobFolder); return (Job: opened, Saved: opened.SaveOrOpen(plan)); }, token);
-                    store = activated.Job; job = activated.Saved; await RefreshAsync(token);
+                    var activated = await Task.Run(() => { token.ThrowIfCancellationRequested(); var opened = GeneralSatJobStore.BeginExecution(this.runtime.JobFolder); return (Store: opened, Job: opened.SaveOrOpen(plan)); }, token);
+                    store = activated.Store; job = activated.Job; await RefreshAsync(token);
                 });
             // The plan creation above can fail or be cancelled inside Run, which leaves job null.
             // A window close may also have been requested meanwhile. In all these cases nothing is
@@ -348,8 +348,7 @@ public sealed partial class GeneralSatWindow : Window
             {
                 var published = await Task.Run(() =>
                 {
-                    var coordinator = new GeneralSatExcelCoordinator(capturedStore, capturedJob.Id);
-                    return coordinator.ExportOrganized(scope.BaseFolder, token, scope.Pdf);
+                    return new GeneralSatExcelCoordinator(capturedStore, capturedJob.Id).ExportOrganized(scope.BaseFolder, token, scope.Pdf);
                 }, token);
                 PreloadOutputs.Add(published);
                 status.Text = published.Summary; LastOutcome = published.Summary; recentResult.Text = "Última operación local: " + FirstLine(published.Summary);
@@ -526,8 +525,8 @@ public sealed partial class GeneralSatWindow : Window
         // The order of these checks sets which state is shown. Paused beats running, and running
         // beats the last recorded outcome. A Running outcome while nothing is busy means an
         // earlier attempt was interrupted.
-        var auth = !plan.Enabled ? "Pausada" : scheduleBusy ? "Ejecutando" : plan.LastOutcome == ScheduledOutcome.Running ? "Pendiente de revisión: intento interrumpido" : plan.LastOutcome == ScheduledOutcome.WaitingSat ? "Espera SAT" : plan.LastOutcome == ScheduledOutcome.Review ? "Pendiente de revisión" : scheduledCredential is null ? "Falta autorización de esta sesión" : plan.LastOutcome == ScheduledOutcome.Finished ? "Último horario atendido; esperando el siguiente" : "Activa";
-        scheduleSummary.Text = $"{auth}. {when} · {plan.LocalTime:HH:mm} · " + (plan.Period == ScheduledPeriod.PreviousMonth ? "Mes anterior" : "Mes actual") + " · " + (plan.Emitidos && plan.Recibidos ? "Emitidos y recibidos" : plan.Emitidos ? "Emitidos" : "Recibidos") + ". " + (!plan.LastClaimedLocalDate.HasValue ? "Sin ejecuciones." : $"Último horario atendido: {plan.LastClaimedLocalDate:dd/MM/yyyy}.");
+        var state = !plan.Enabled ? "Pausada" : scheduleBusy ? "Ejecutando" : plan.LastOutcome == ScheduledOutcome.Running ? "Pendiente de revisión: intento interrumpido" : plan.LastOutcome == ScheduledOutcome.WaitingSat ? "Espera SAT" : plan.LastOutcome == ScheduledOutcome.Review ? "Pendiente de revisión" : scheduledCredential is null ? "Falta autorización de esta sesión" : plan.LastOutcome == ScheduledOutcome.Finished ? "Último horario atendido; esperando el siguiente" : "Activa";
+        scheduleSummary.Text = $"{state}. {when} · {plan.LocalTime:HH:mm} · " + (plan.Period == ScheduledPeriod.PreviousMonth ? "Mes anterior" : "Mes actual") + " · " + (plan.Emitidos && plan.Recibidos ? "Emitidos y recibidos" : plan.Emitidos ? "Emitidos" : "Recibidos") + ". " + (!plan.LastClaimedLocalDate.HasValue ? "Sin ejecuciones." : $"Último horario atendido: {plan.LastClaimedLocalDate:dd/MM/yyyy}.");
     }
 
     private void RevokeSchedule()
@@ -611,9 +610,9 @@ public sealed partial class GeneralSatWindow : Window
         var result = await Task.Run(async () =>
         {
             var now = DateTimeOffset.UtcNow;
-            var emittedDate = plan.Period == ScheduledPeriod.CurrentMonth ? SatPeriodResolver.CurrentMonth(now, TimeZoneInfo.Local) : SatPeriodResolver.PreviousMonth(now, TimeZoneInfo.Local);
+            var downloadPeriod = plan.Period == ScheduledPeriod.CurrentMonth ? SatPeriodResolver.CurrentMonth(now, TimeZoneInfo.Local) : SatPeriodResolver.PreviousMonth(now, TimeZoneInfo.Local);
             var scheduledStore = new GeneralSatJobStore(GeneralSatWorkspace.DefaultFolder);
-            var saved = scheduledStore.SaveOrOpen(new SatGeneralDownloadPlan(plan.Rfc, emittedDate, plan.Emitidos, plan.Recibidos, false, true));
+            var saved = scheduledStore.SaveOrOpen(new SatGeneralDownloadPlan(plan.Rfc, downloadPeriod, plan.Emitidos, plan.Recibidos, false, true));
             // The report callback runs on a worker thread, so the UI text is marshalled through
             // the Dispatcher.
             Action<GeneralSatWorkflowResult> report = value => Dispatcher.BeginInvoke(() =>
