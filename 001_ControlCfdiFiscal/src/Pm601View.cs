@@ -500,20 +500,20 @@ public sealed partial class Pm601View : UserControl
     }
     void DisplayReview(Pm601Paper? paper=null)
     {
-        var session=paper??loaded;if(session==null)return;
+        var current=paper??loaded;if(current==null)return;
         DisplayVatPreload();
-        totals.ItemsSource=Pm601Workflow.Preview(session);
+        totals.ItemsSource=Pm601Workflow.Preview(current);
         documents.ItemsSource=DocumentRows();
-        paymentCross.ItemsSource=Pm601PaymentCrossSummary.Payments(session);paymentTaxCross.ItemsSource=Pm601PaymentCrossSummary.Taxes(session);
-        payments.ItemsSource=session.Payments.Select(p=>new{p.Uuid,p.InvoiceUuid,p.Date,p.Paid,p.InvoiceCurrency,p.PaymentCurrency,p.ExchangeRate,p.Equivalence,p.Installment,p.Previous,p.Remaining,p.PaidMxn,p.Status}).ToArray();
-        taxes.ItemsSource=session.Taxes.Select(t=>new{t.Source,t.Uuid,t.InvoiceUuid,t.Direction,Fecha=t.PeriodOnly.Length==0?(DateTime?)t.Date:null,Periodo=t.PeriodOnly,t.Tax,t.Kind,t.Factor,t.Rate,t.BaseMxn,t.AmountMxn,t.Status}).ToArray();
-        payroll.ItemsSource=session.Payroll.Select(n=>new{n.Uuid,RfcTrabajador=n.WorkerRfc,Trabajador=n.WorkerName,n.Date,TotalGravable=n.Taxable,Exento=n.Exempt,ISR=n.WithheldIsr}).ToArray();
+        paymentCross.ItemsSource=Pm601PaymentCrossSummary.Payments(current);paymentTaxCross.ItemsSource=Pm601PaymentCrossSummary.Taxes(current);
+        payments.ItemsSource=current.Payments.Select(p=>new{p.Uuid,p.InvoiceUuid,p.Date,p.Paid,p.InvoiceCurrency,p.PaymentCurrency,p.ExchangeRate,p.Equivalence,p.Installment,p.Previous,p.Remaining,p.PaidMxn,p.Status}).ToArray();
+        taxes.ItemsSource=current.Taxes.Select(t=>new{t.Source,t.Uuid,t.InvoiceUuid,t.Direction,Fecha=t.PeriodOnly.Length==0?(DateTime?)t.Date:null,Periodo=t.PeriodOnly,t.Tax,t.Kind,t.Factor,t.Rate,t.BaseMxn,t.AmountMxn,t.Status}).ToArray();
+        payroll.ItemsSource=current.Payroll.Select(n=>new{n.Uuid,RfcTrabajador=n.WorkerRfc,Trabajador=n.WorkerName,n.Date,TotalGravable=n.Taxable,Exento=n.Exempt,ISR=n.WithheldIsr}).ToArray();
         // Issues is read as a list of object arrays holding UUID, file and message. Warnings from
         // the document findings and from every outcome other than "Importado" are added to those
         // rows.
-        var rows=((List<object[]>)session.Issues).Select(i=>new{UUID=i[0]?.ToString(),Archivo=i[1]?.ToString(),Advertencia=i[2]?.ToString()}).Concat(session.Dossier.Documents.SelectMany(e=>e.Findings.Select(f=>new{UUID=(string?)e.Document.Uuid,Archivo=(string?)e.FileName,Advertencia=(string?)(f.Code+": "+f.Message)}))).Concat(session.Dossier.Outcomes.Where(o=>o.Status!="Importado").Select(o=>new{UUID=(string?)null,Archivo=(string?)o.FileName,Advertencia=(string?)(o.Status+": "+o.Detail)})).ToArray();
+        var rows=current.Issues.Select(i=>new{UUID=i[0]?.ToString(),Archivo=i[1]?.ToString(),Advertencia=i[2]?.ToString()}).Concat(current.Dossier.Documents.SelectMany(e=>e.Findings.Select(f=>new{UUID=(string?)e.Document.Uuid,Archivo=(string?)e.FileName,Advertencia=(string?)(f.Code+": "+f.Message)}))).Concat(current.Dossier.Outcomes.Where(o=>o.Status!="Importado").Select(o=>new{UUID=(string?)null,Archivo=(string?)o.FileName,Advertencia=(string?)(o.Status+": "+o.Detail)})).ToArray();
         // Export is enabled only when at least one document was loaded.
-        warnings.ItemsSource=rows;generate.IsEnabled=session.Dossier.Documents.Count>0;generatePdf.IsEnabled=generate.IsEnabled;status.Text=$"Cargados {session.Dossier.Documents.Count} CFDI únicos · {session.Payments.Count} relaciones de pago del periodo · {rows.Length} advertencias/entradas para revisar. No se ha generado un Excel. ISR: {Pm601Rules.Calculate(session.Dossier.Profile.Year,session.Inputs).Status}";
+        warnings.ItemsSource=rows;generate.IsEnabled=current.Dossier.Documents.Count>0;generatePdf.IsEnabled=generate.IsEnabled;status.Text=$"Cargados {current.Dossier.Documents.Count} CFDI únicos · {current.Payments.Count} relaciones de pago del periodo · {rows.Length} advertencias/entradas para revisar. No se ha generado un Excel. ISR: {Pm601Rules.Calculate(current.Dossier.Profile.Year,current.Inputs).Status}";
     }
     async System.Threading.Tasks.Task ExportReviewed()=>await ExportFiscalSession();
     /// <summary>
