@@ -145,7 +145,7 @@ public sealed class LaborCalculatorView : UserControl
  {syncing=true;try{body.Children.Clear();capture.Children.Clear();results.Children.Clear();columns.Children.Clear();editors.Clear();messages.Clear();choices.Clear();dates.Clear();conditional.Clear();
  // The title is shown only when the view is not yet hosted inside another element.
  if(Parent is null)body.Children.Add(Label(settlement?"Calculadora finiquito e indemnización":"Calculadora percepciones laborales",28,true));
- var top=new WrapPanel{Margin=new(0,12,0,12)};var started=Date("pago","Fecha de pago · impuestos");started.Width=190;started.Margin=new(0,0,12,0);top.Children.Add(started);
+ var top=new WrapPanel{Margin=new(0,12,0,12)};var payment=Date("pago","Fecha de pago · impuestos");payment.Width=190;payment.Margin=new(0,0,12,0);top.Children.Add(payment);
  var zone=Choice("zona","Zona de salario mínimo",["General","Frontera norte"]);zone.Width=190;top.Children.Add(zone);body.Children.Add(top);
  var tools=new WrapPanel();tools.Children.Add(CalculatorTheme.Button("Ver ejemplo",Example,false));tools.Children.Add(CalculatorTheme.Button("Limpiar",Clear,false));capture.Children.Add(tools);
  capture.Children.Add(Label(settlement?"Datos de la baja":"Percepciones del periodo",17,true));
