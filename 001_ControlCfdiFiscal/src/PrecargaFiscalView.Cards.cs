@@ -106,7 +106,7 @@ public sealed partial class PrecargaFiscalView : UserControl
             // amount, and the remaining panel is placed after the note.
             var panel = (StackPanel)PayrollPresenceUi.Build(payrollPresence, data is not null && ContextMatches(), PayrollHasEvidence601(),
                 enabled => ChangePayrollPresence601(enabled, false), () => ChangePayrollPresence601(false, true), OpenPayrollPending601);
-            var guard = (UIElement)panel.Children[0];
+            var guard = panel.Children[0];
             panel.Children.RemoveAt(0);
             body.Children.Add(guard);
             payrollEditor = panel;
@@ -139,7 +139,7 @@ public sealed partial class PrecargaFiscalView : UserControl
         if (invalid) parts.Add("Corregir coeficiente.");
         else if (pending.Count > 0) parts.Add("Falta: " + string.Join(", ", pending) + ".");
         if (errors.Count > 0) parts.Add(string.Join(" ", errors));
-        // La revisión del paso 1 es la fuente numérica anterior reutilizable del
+        // La revisión guiada de ingresos es la fuente numérica anterior reutilizable del
         // ISR; no se añade un campo duplicado de capital en la vista compacta.
         if (isr)
         { var guided = data is not null && yearCapture is not null ? Precarga601GuidedIncome.Build(data, yearCapture) : null;
