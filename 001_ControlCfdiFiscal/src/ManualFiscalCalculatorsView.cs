@@ -251,7 +251,7 @@ public sealed class ManualFiscalCalculatorsView : UserControl
       var prompt=new TextBlock {Text=choice.Label,FontSize=15,Margin=new(0,0,0,2)};captures.Children.Add(prompt);
       // Item 0 is the placeholder. An unanswered choice gives IndexOf −1, plus 1 gives 0, which
       // selects the placeholder. Choosing the placeholder stores an empty string.
-      var combo=new ComboBox{ItemsSource=new[]{"Seleccionar…"}.Concat(choice.Options).ToArray(),MinHeight=34,FontSize=14,Margin=new(0,0,0,9)};var selected=Array.IndexOf(choice.Options,draft.Choice(choice.Key))+1;combo.SelectedIndex=selected;AutomationProperties.SetName(combo,choice.Label);choiceEditors[choice.Key]=combo;combo.SelectionChanged+=(_,_)=>{if(!syncing)ChangeChoice(choice.Key,combo.SelectedIndex>0?choice.Options[combo.SelectedIndex-1]:"") ;};captures.Children.Add(combo);
+      var combo=new ComboBox{ItemsSource=new[]{"Seleccionar…"}.Concat(choice.Options).ToArray(),MinHeight=34,FontSize=14,Margin=new(0,0,0,9)};combo.SelectedIndex=Array.IndexOf(choice.Options,draft.Choice(choice.Key))+1;AutomationProperties.SetName(combo,choice.Label);choiceEditors[choice.Key]=combo;combo.SelectionChanged+=(_,_)=>{if(!syncing)ChangeChoice(choice.Key,combo.SelectedIndex>0?choice.Options[combo.SelectedIndex-1]:"") ;};captures.Children.Add(combo);
     }
     var fieldsForContext=ManualFiscalEngine.Fields(context,draft);var other=context.Regime==ManualRegime.Platform625&&ManualFiscalEngine.OtherBusiness(draft);
     // The year-to-date fields are pulled out of the main list and shown in their own box below it.
@@ -402,8 +402,7 @@ public sealed class ManualFiscalCalculatorsView : UserControl
       // 1,600.00. On platforms it adds platform and direct income. Setting the text marks the
       // value as typed by the user.
       var copyIva=CalculatorTheme.TextButton("Usar referencia de IVA16%",()=>{var nominal=decimal.Zero;foreach(var key in context.Regime==ManualRegime.Platform625?new[]{"PlatformIncome","DirectIncome"}:new[]{ "Income"}){if(editors.TryGetValue(key,out var editor)&&ManualFiscalEngine.Parse(editor.Text,false,out var v))nominal+=v;}if(nominal>0)input.Text=ManualFiscalEngine.Cent(nominal*.16m).ToString("N2",System.Globalization.CultureInfo.GetCultureInfo("es-MX"));});
-      var iva=new Expander{Header="Referencia opcional de IVA",Content=copyIva,FontSize=10,Foreground=Quiet,Margin=new(0,3,0,0)};
-      vatReference=iva;
+      vatReference=new Expander{Header="Referencia opcional de IVA",Content=copyIva,FontSize=10,Foreground=Quiet,Margin=new(0,3,0,0)};
     }
     editors[f.Key]=input;origins[f.Key]=origin;
     return panel;
