@@ -23,12 +23,12 @@ public sealed record LatePaymentResult(
     string CatalogMonth,
     string CatalogSource)
 {
-    /// <summary>Estado de publicación, para la pestaña Fuentes (§7 del diseño).</summary>
+    /// <summary>Estado de publicación, para la pestaña Fuentes.</summary>
     public DofPublication? PaymentIndexPublication { get; init; }
 }
 
 /// <summary>
-/// Resultado de evaluar un borrador (§9 del diseño). no ser un número es un estado del producto, no una excepción
+/// Resultado de evaluar un borrador. no ser un número es un estado del producto, no una excepción
 /// (invariante del proyecto): Pendiente lleva el campo del faltante y por qué no se calcula.
 /// </summary>
 public sealed record LatePaymentEvaluation(
