@@ -20,13 +20,13 @@ public sealed partial class PrecargaFiscalView : UserControl
         // Called from handlers that may fire before the shared elements exist; until
         // presentationReady is set nothing is touched.
         if(!presentationReady) return;
-        // concept is true only when the visible concept changes. Then the whole body is rebuilt;
+        // conceptChanged is true only when the visible concept changes. Then the whole body is rebuilt;
         // otherwise only the row containers are refilled, so expanders and scroll position survive
         // a data refresh.
-        var concept=displayedConcept!=openedConcept;
+        var conceptChanged=displayedConcept!=openedConcept;
         // Every shared element must leave its previous host before it is added again, or
         // Children.Add throws because it already has a parent.
-        if(concept)foreach(var element in new FrameworkElement[] {summary,income,vat,payments,isr,payroll,isrXmlMode,vatXmlMode,payrollXmlMode,vatExtraRows,isrExtraRows})Detach601(element);
+        if(conceptChanged)foreach(var element in new FrameworkElement[] {summary,income,vat,payments,isr,payroll,isrXmlMode,vatXmlMode,payrollXmlMode,vatExtraRows,isrExtraRows})Detach601(element);
         returnSummary.Visibility=openedConcept==null?Visibility.Collapsed:Visibility.Visible;
         coefficientGroup.Visibility=coefficientOrigin.Visibility=openedConcept switch{null or "ISR"=>Visibility.Visible,_=>Visibility.Collapsed};
         // Input stays enabled with no data loaded, but is locked when loaded data belongs to
@@ -36,12 +36,12 @@ public sealed partial class PrecargaFiscalView : UserControl
         {
             // Summary path: displayedConcept is cleared so that reopening any concept counts as a
             // change and rebuilds its body.
-            if(concept)conceptHost.Content=new ScrollViewer{Content=summary,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};
+            if(conceptChanged)conceptHost.Content=new ScrollViewer{Content=summary,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};
             displayedConcept=null;
             RefreshRequired601();
             return;
         }
-        if(concept)
+        if(conceptChanged)
         {
             conceptBody.Children.Clear();
             conceptPanels.Clear();
@@ -62,8 +62,8 @@ public sealed partial class PrecargaFiscalView : UserControl
         };
         // Order matters: returnSummary takes index 0, so the XML-mode toggle inserted at index 1
         // sits directly under it, ahead of the title.
-        if(concept)conceptBody.Children.Add(returnSummary);
-        if(concept)conceptBody.Children.Add(conceptTitle);
+        if(conceptChanged)conceptBody.Children.Add(returnSummary);
+        if(conceptChanged)conceptBody.Children.Add(conceptTitle);
         // The toggle is moved only when not already here, so a same-concept refresh keeps it in
         // place instead of re-inserting it.
         if(openedConcept=="ISR"&&isrXmlMode.Parent!=conceptBody){Detach601(isrXmlMode);conceptBody.Children.Insert(1,isrXmlMode);}
@@ -71,7 +71,7 @@ public sealed partial class PrecargaFiscalView : UserControl
         if(openedConcept=="NOMINA"&&payrollXmlMode.Parent!=conceptBody){Detach601(payrollXmlMode);conceptBody.Children.Insert(1,payrollXmlMode);}
         conceptDiagnostic.Text=openedConcept=="NOMINA"?PayrollDiagnostic():DiagnosticText(openedConcept=="ISR");
         var compact=compactRows;
-        if(concept)
+        if(conceptChanged)
         {
             conceptBody.Children.Add(conceptDiagnostic);
             if(openedConcept=="ISR")
@@ -155,8 +155,8 @@ public sealed partial class PrecargaFiscalView : UserControl
             var cashValue=cash.Length>0?Precarga601Data.Suma(cash.Select(x=>x.ImporteMxn)):null;
             // Cash (forma 01) purchase sources: PUE received invoices dated inside the profile
             // period plus received payments in cash. Distinct removes an invoice cited by both.
-            var cashRepayment=data?.Documentos.Where(d=>d.Sentido=="Recibido"&&d.Tipo=="I"&&d.Metodo=="PUE"&&d.Forma=="01"&&data.Dossier.Profile.Contains(d.Fecha)).Select(d=>d.Uuid).Concat(data.Pagos.Where(p=>p.Sentido=="Recibido"&&p.Forma=="01").Select(p=>p.Uuid)).Distinct().ToArray()??Array.Empty<string>();
-            PresentationRow(vatExtraRows,"CashReceived","IVA de gastos pagados en efectivo (informativo)",cashValue,cashRepayment,"Forma 01 separada del IVA acreditable automático; los XML permanecen visibles y la captura manual existente puede modificar el total.");
+            var cashIds=data?.Documentos.Where(d=>d.Sentido=="Recibido"&&d.Tipo=="I"&&d.Metodo=="PUE"&&d.Forma=="01"&&data.Dossier.Profile.Contains(d.Fecha)).Select(d=>d.Uuid).Concat(data.Pagos.Where(p=>p.Sentido=="Recibido"&&p.Forma=="01").Select(p=>p.Uuid)).Distinct().ToArray()??Array.Empty<string>();
+            PresentationRow(vatExtraRows,"CashReceived","IVA de gastos pagados en efectivo (informativo)",cashValue,cashIds,"Forma 01 separada del IVA acreditable automático; los XML permanecen visibles y la captura manual existente puede modificar el total.");
             PresentationRow(vatExtraRows,"Client","(-) IVA retenido por clientes",data?.Iva("Emitido","Retención"),taxes.Where(x=>x.Sentido=="Emitido"&&x.Tipo=="Retención").SelectMany(x=>new[]{x.Uuid,x.IdDocumento}));
             PresentationRow(vatExtraRows,"VatAdjustment","Ajuste al IVA acreditable",inputs?.AjusteIvaAcreditable,null,"Captura opcional sin CFDI atribuido");
             PresentationRow(vatExtraRows,"VatCharges","Otros cargos IVA",inputs?.OtrosCargosIva,null,"Captura opcional sin CFDI atribuido");
@@ -184,7 +184,7 @@ public sealed partial class PrecargaFiscalView : UserControl
         RefreshRequired601();
         // The remaining layout (tools, advanced details, closing note) is built once per concept;
         // a same-concept refresh stops here to keep the existing expander and its state.
-        if(!concept)return;
+        if(!conceptChanged)return;
         // Set only after a full build, so a failure above leaves the next call to rebuild again.
         displayedConcept=openedConcept;
         var tools=new WrapPanel();Button(tools,"Ver más detalles",()=>advancedConcept.IsExpanded=!advancedConcept.IsExpanded);Button(tools,"Actualizar estimación",Recalculate);
