@@ -18,7 +18,7 @@ public sealed partial class PreloadAdditionalView : UserControl
     {
         // Builds one row of a profile panel and registers it under key; a later call with the same
         // key replaces the earlier entry in profileRows.
-        var last = new ProfileRow { Field = field };
+        var row = new ProfileRow { Field = field };
         var grid = new Grid { Margin = new Thickness(0, total ? 7 : 1, 0, 0) };
         grid.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
@@ -32,25 +32,25 @@ public sealed partial class PreloadAdditionalView : UserControl
         });
         if (source)
         {
-            // The lambda captures last, so Ver CFDI reads the row's Ids at click time rather than
+            // The lambda captures row, so Ver CFDI reads the row's Ids at click time rather than
             // when the row is built.
-            last.Source = Button(grid, "Ver CFDI", () => Documents(last.Ids, key, label, field), false);
-            last.Source.FontSize = 12;
-            last.Source.MinHeight = 24;
-            last.Source.VerticalAlignment = VerticalAlignment.Center;
-            Grid.SetColumn(last.Source, 1);
+            row.Source = Button(grid, "Ver CFDI", () => Documents(row.Ids, key, label, field), false);
+            row.Source.FontSize = 12;
+            row.Source.MinHeight = 24;
+            row.Source.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(row.Source, 1);
         }
         if (field is not null)
         {
-            last.Editor = new TextBox
+            row.Editor = new TextBox
             {
                 Width = 112, MinHeight = 26, FontSize = 13,
                 TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             };
-            PreloadViewport.Name(last.Editor, label, field);
-            Grid.SetColumn(last.Editor, 2);
-            grid.Children.Add(last.Editor);
-            last.Editor.TextChanged += (_, _) =>
+            PreloadViewport.Name(row.Editor, label, field);
+            Grid.SetColumn(row.Editor, 2);
+            grid.Children.Add(row.Editor);
+            row.Editor.TextChanged += (_, _) =>
             {
                 // Ignore edits while the view is pushing values into the editors or before a
                 // capture and context exist, so programmatic updates are not copied back into
@@ -60,21 +60,21 @@ public sealed partial class PreloadAdditionalView : UserControl
                 // running, the typed text is not kept: refreshing the details restores the shown
                 // values.
                 if (FieldIsXml(field) || !Matches() || IsBusy) { RefreshProfileDetails(); return; }
-                fields[field].Text = last.Editor.Text;
+                fields[field].Text = row.Editor.Text;
             };
         }
         else
         {
             // Rows without a field show the read-only Value element in the same column the editor
             // would use.
-            Grid.SetColumn(last.Value, 2);
-            grid.Children.Add(last.Value);
+            Grid.SetColumn(row.Value, 2);
+            grid.Children.Add(row.Value);
         }
         if (total)
         {
             grid.Background = new SolidColorBrush(Color.FromRgb(245, 249, 253));
-            last.Value.FontSize = 23;
-            last.Value.FontWeight = FontWeights.Normal;
+            row.Value.FontSize = 23;
+            row.Value.FontWeight = FontWeights.Normal;
             Button(grid, "Ver cálculo", () =>
             {
                 if (result is not null)
@@ -89,8 +89,8 @@ public sealed partial class PreloadAdditionalView : UserControl
             var tools = new StackPanel { Orientation = Orientation.Horizontal };
             // The editor is moved out of the grid into a horizontal panel so the No aplica and
             // Restablecer buttons sit beside it in column 2.
-            grid.Children.Remove(last.Editor!);
-            tools.Children.Add(last.Editor!);
+            grid.Children.Remove(row.Editor!);
+            tools.Children.Add(row.Editor!);
             FieldTools(tools, field, label);
             Grid.SetColumn(tools, 2);
             grid.Children.Add(tools);
@@ -100,7 +100,7 @@ public sealed partial class PreloadAdditionalView : UserControl
             BorderBrush = new SolidColorBrush(Color.FromRgb(228, 233, 238)),
             BorderThickness = new Thickness(0, 0, 0, 1), Child = grid,
         });
-        profileRows[key] = last;
+        profileRows[key] = row;
     }
 
     /// <summary>
