@@ -31,7 +31,7 @@ public sealed partial class PreloadAdditionalView : UserControl
     /// </summary>
     private Row[] ProfileSourceRows(IEnumerable<string>? selected, string key, string? field)
     {
-        const int workers = 1;
+        const int cfdiPerRow = 1;
         if (data == null || context == null) return [];
         var ids = selected?.Where(x => !string.IsNullOrWhiteSpace(x)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var docs = data.Dossier.Documents.ToDictionary(x => x.Document.Uuid, StringComparer.OrdinalIgnoreCase);
@@ -42,19 +42,19 @@ public sealed partial class PreloadAdditionalView : UserControl
         {
             if (ids != null && key.Length > 0)
             {
-                var monthlyIso = (profile is PreloadProfile.ResicoPm or PreloadProfile.Pf612) && key is "IsrIncome" or "IsrDeductions";
+                var fromJanuary = (profile is PreloadProfile.ResicoPm or PreloadProfile.Pf612) && key is "IsrIncome" or "IsrDeductions";
                 var vatKey = key.StartsWith("Vat", StringComparison.Ordinal) || key == "CashVat";
-                var quarterlyIso = profile == PreloadProfile.Rental606 && capture?.Period(displayMonth).Choices
+                var quarterly = profile == PreloadProfile.Rental606 && capture?.Period(displayMonth).Choices
                     .GetValueOrDefault(vatKey ? "VatFrequency" : "RentalFrequency") == "Trimestral";
-                // Start month of the window. The ISR income and deduction keys under Iva or Isr
+                // Start month of the window. The ISR income and deduction keys under RESICO P.M. or 612
                 // accumulate from January. A quarterly Arrendamiento takes the quarter start, e.g.
                 // month 8 gives (7 / 3) * 3 + 1 = 7. Otherwise only the display month is used.
-                var first = monthlyIso ? 1 : quarterlyIso ? (displayMonth - 1) / 3 * 3 + 1 : displayMonth;
+                var first = fromJanuary ? 1 : quarterly ? (displayMonth - 1) / 3 * 3 + 1 : displayMonth;
                 // Period is expected as "yyyy-MM". Parsing from index 5 reads the month, and a
                 // period that does not parse is skipped instead of throwing.
-                if (!int.TryParse(cash.Period.AsSpan(5), out var iso)
-                    || iso < first
-                    || iso > displayMonth)
+                if (!int.TryParse(cash.Period.AsSpan(5), out var periodMonth)
+                    || periodMonth < first
+                    || periodMonth > displayMonth)
                     continue;
                 // The month window only compares months, so this keeps a matching month from
                 // another year out of the rows.
@@ -80,9 +80,9 @@ public sealed partial class PreloadAdditionalView : UserControl
                     ? (displayMonth - 1) / 3 * 3 + 1
                     : displayMonth;
                 if (cash.Direction != "Recibido" || cash.PaymentForm != "01"
-                    || !int.TryParse(cash.Period.AsSpan(5), out var iso)
-                    || iso < first
-                    || iso > displayMonth)
+                    || !int.TryParse(cash.Period.AsSpan(5), out var periodMonth)
+                    || periodMonth < first
+                    || periodMonth > displayMonth)
                     continue;
             }
             if (ids != null && !ids.Contains(cash.SourceUuid) && !ids.Contains(cash.InvoiceUuid)) continue;
@@ -127,7 +127,7 @@ public sealed partial class PreloadAdditionalView : UserControl
             if (!docs.TryGetValue(e.Uuid, out var n)) continue;
             var value = key switch
             {
-                "PayrollCfdiCount" => (decimal?)workers,
+                "PayrollCfdiCount" => (decimal?)cfdiPerRow,
                 "PayrollWorkers" => null,
                 "PayrollGross" => e.Taxed + e.Exempt,
                 "PayrollExemptConsidered" => e.Exempt,
