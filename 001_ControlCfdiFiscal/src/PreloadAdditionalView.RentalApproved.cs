@@ -37,36 +37,36 @@ public sealed partial class PreloadAdditionalView : UserControl
             // the controls are written.
             rentalSyncing = true;
             // With no loaded context the period defaults to month 1.
-            var vatAccumulated = context?.Taxpayer.Month ?? 1;
+            var currentMonth = context?.Taxpayer.Month ?? 1;
             // Quarterly VAT starts at the first month of the quarter containing the current month:
             // month 8 gives (8 - 1) / 3 * 3 + 1 = 7, so months 7 to 8 are covered.
-            var vatFirst = (month?.Choices.GetValueOrDefault("VatFrequency", "Mensual") == "Trimestral" ? (vatAccumulated - 1) / 3 * 3 + 1 : vatAccumulated);
+            var vatFirst = (month?.Choices.GetValueOrDefault("VatFrequency", "Mensual") == "Trimestral" ? (currentMonth - 1) / 3 * 3 + 1 : currentMonth);
             var quarterly = month?.Choices.GetValueOrDefault("RentalFrequency", "Mensual") == "Trimestral";
             var longProcedure = month?.Choices.GetValueOrDefault("RentalLastAnnual") == "Sí";
             // The annualized last payment always starts at January; otherwise income tax uses its
             // own monthly or quarterly frequency, which may differ from the VAT span.
-            var isrFirst = longProcedure ? 1 : quarterly ? (vatAccumulated - 1) / 3 * 3 + 1 : vatAccumulated;
-            var emittedIds = RentalIds("Emitido", vatFirst, vatAccumulated);
-            var receivedIds = RentalIds("Recibido", vatFirst, vatAccumulated);
-            var isrEmittedIds = RentalIds("Emitido", isrFirst, vatAccumulated);
-            var emitted = paper?.Span("Emitido", vatFirst, vatAccumulated).ToArray() ?? [];
+            var isrFirst = longProcedure ? 1 : quarterly ? (currentMonth - 1) / 3 * 3 + 1 : currentMonth;
+            var emittedIds = RentalIds("Emitido", vatFirst, currentMonth);
+            var receivedIds = RentalIds("Recibido", vatFirst, currentMonth);
+            var isrEmittedIds = RentalIds("Emitido", isrFirst, currentMonth);
+            var emitted = paper?.Span("Emitido", vatFirst, currentMonth).ToArray() ?? [];
             // The 16% basis is shown only when every emitted invoice in the span has a valid link
             // and complete VAT; one incomplete document, or an empty span, yields null rather than
             // a partial sum.
             var taxable = emitted.Length == 0 || emitted.Any(c => !c.LinkValid || !c.VatComplete) ? null : PreloadPaper.Sum(emitted.SelectMany(c => c.Taxes).Where(t => t.Kind == "Traslado" && t.Code == "002" && t.Factor == "Tasa" && t.Rate == .16m).Select(t => t.Basis), true);
             // The manual adjustment counts only outside the XML-only mode; unparsable text counts
             // as 0, and captured adjustments within the VAT span are added.
-            var vatAdjustment = month is not null && !ActiveXml ? (decimal.TryParse(month.Fields.GetValueOrDefault("VatAdjustment", "0"), System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var parsedVatAdjustment) ? parsedVatAdjustment : 0m) + PreloadCaptureWorkflow.Adjustment(capture, vatFirst, vatAccumulated, "IVA") : 0m;
+            var vatAdjustment = month is not null && !ActiveXml ? (decimal.TryParse(month.Fields.GetValueOrDefault("VatAdjustment", "0"), System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var parsedVatAdjustment) ? parsedVatAdjustment : 0m) + PreloadCaptureWorkflow.Adjustment(capture, vatFirst, currentMonth, "IVA") : 0m;
             RentalValue("VatBasis16", taxable, emittedIds);
             RentalValue("VatOutput", RentalMetric("VatOutput"), emittedIds);
             // The displayed input VAT has the adjustment subtracted; the unadjusted figure goes to
             // the final row below.
             RentalValue("VatInput", RentalMetric("VatInput") is decimal baseInput ? baseInput - vatAdjustment : null, receivedIds, "VatInputOverride");
             // Only received invoices with payment form "01" feed the cash VAT row.
-            var paymentDay = paper?.Span("Recibido", vatFirst, vatAccumulated).Where(c => c.PaymentForm == "01").ToArray() ?? [];
+            var cashPaid = paper?.Span("Recibido", vatFirst, currentMonth).Where(c => c.PaymentForm == "01").ToArray() ?? [];
             // Both source and invoice identifiers are listed as support, dropping empty ones and
             // duplicates.
-            RentalValue("CashVat", CashVatAmount(paymentDay), paymentDay.SelectMany(c => new[] { c.SourceUuid, c.InvoiceUuid }).Where(id => id.Length > 0).Distinct().ToArray());
+            RentalValue("CashVat", CashVatAmount(cashPaid), cashPaid.SelectMany(c => new[] { c.SourceUuid, c.InvoiceUuid }).Where(id => id.Length > 0).Distinct().ToArray());
             RentalValue("VatInputFinal", RentalMetric("VatInput"));
             ((FrameworkElement)rentalRows["VatInputFinal"].Grid.Parent).Visibility = vatAdjustment == 0 ? Visibility.Collapsed : Visibility.Visible;
             RentalValue("VatClientRetention", RentalMetric("VatClientRetention"), emittedIds);
@@ -87,12 +87,10 @@ public sealed partial class PreloadAdditionalView : UserControl
             // to match.
             RentalValue("VatPay", vat is null || result is null ? null : PreloadBookPresentation.ConceptValue(result, vat) is decimal value ? vat.Favor > 0 ? vat.Favor : value : null);
             rentalRows["VatPay"].Label.Text = vat is not null && vat.Favor > 0 ? "IVA a favor" : "IVA a cargo";
-            // Despite its name, this flag marks the real-deductions method, not a monthly
-            // frequency.
-            var monthly = month?.Choices.GetValueOrDefault("RentalMethod") == "Reales";
-            ((FrameworkElement)rentalRows["RentalPredial"].Grid.Parent).Visibility = monthly || longProcedure ? Visibility.Collapsed : Visibility.Visible;
-            ((FrameworkElement)rentalRows["RentalReal"].Grid.Parent).Visibility = monthly && !longProcedure ? Visibility.Visible : Visibility.Collapsed;
-            rentalRows["IsrDeductions"].Label.Text = longProcedure ? "(−) Deducción anual considerada" : monthly ? "(−) Deducciones reales consideradas" : "(−) Deducción del 35% + predial";
+            var realDeductions = month?.Choices.GetValueOrDefault("RentalMethod") == "Reales";
+            ((FrameworkElement)rentalRows["RentalPredial"].Grid.Parent).Visibility = realDeductions || longProcedure ? Visibility.Collapsed : Visibility.Visible;
+            ((FrameworkElement)rentalRows["RentalReal"].Grid.Parent).Visibility = realDeductions && !longProcedure ? Visibility.Visible : Visibility.Collapsed;
+            rentalRows["IsrDeductions"].Label.Text = longProcedure ? "(−) Deducción anual considerada" : realDeductions ? "(−) Deducciones reales consideradas" : "(−) Deducción del 35% + predial";
             rentalRows["IsrIncome"].Label.Text = longProcedure ? "Rentas anuales consideradas, sin IVA" : quarterly ? "Rentas cobradas del trimestre, sin IVA" : "Rentas cobradas del mes, sin IVA";
             rentalRows["IsrCaused"].Label.Text = longProcedure ? "ISR según tarifa anual" : quarterly ? "ISR según tarifa trimestral" : "ISR según tarifa mensual";
             // Any manual income override, nonzero extra income or captured income adjustment
@@ -100,22 +98,22 @@ public sealed partial class PreloadAdditionalView : UserControl
             if (month is not null && !ActiveXml
                 && (month.Fields.GetValueOrDefault("IncomeOverride", "").Length > 0
                     || decimal.TryParse(month.Fields.GetValueOrDefault("ExtraIncome", "0"), System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var extraIsr) && extraIsr != 0
-                    || PreloadCaptureWorkflow.Adjustment(capture, isrFirst, vatAccumulated, "Ingreso") != 0)) rentalRows["IsrIncome"].Label.Text = "Rentas consideradas del periodo, sin IVA";
+                    || PreloadCaptureWorkflow.Adjustment(capture, isrFirst, currentMonth, "Ingreso") != 0)) rentalRows["IsrIncome"].Label.Text = "Rentas consideradas del periodo, sin IVA";
             rentalRows["VatOutput"].Label.Text = month is not null && !ActiveXml && month.Fields.GetValueOrDefault("VatOutputOverride", "").Length > 0 ? "IVA trasladado considerado" : "IVA trasladado";
             rentalRows["VatBasis16"].Label.Text = "Valor de los actos gravados al 16% (XML)";
             // Captured withholding adjustments count only when inside the income-tax span and not
             // listed among the voids.
-            var ownWithholding = month is not null && !ActiveXml && (month.Fields.GetValueOrDefault("WithholdingOverride", "").Length > 0 || (decimal.TryParse(month.Fields.GetValueOrDefault("OwnWithholding", "0"), out var ownAmount) && ownAmount != 0) || capture!.Adjustments.Any(a => a.Concept == "Retención ISR" && a.Month >= isrFirst && a.Month <= vatAccumulated && !capture.Voids.Any(b => b.Id == a.Id)));
+            var ownWithholding = month is not null && !ActiveXml && (month.Fields.GetValueOrDefault("WithholdingOverride", "").Length > 0 || (decimal.TryParse(month.Fields.GetValueOrDefault("OwnWithholding", "0"), out var ownAmount) && ownAmount != 0) || capture!.Adjustments.Any(a => a.Concept == "Retención ISR" && a.Month >= isrFirst && a.Month <= currentMonth && !capture.Voids.Any(b => b.Id == a.Id)));
             rentalRows["IsrHeld"].Label.Text = longProcedure || ownWithholding ? "(−) ISR retenido considerado" : "(−) ISR retenido documentado";
             rentalRows["VatClientRetention"].Label.Text = month is not null && !ActiveXml && month.Fields.GetValueOrDefault("VatWithheldOverride", "").Length > 0 ? "(−) IVA retenido considerado" : "(−) IVA retenido documentado";
             // A span longer than one month is titled as a quarter.
-            rentalVatTitle!.Text = vatFirst == vatAccumulated ? "IVA del mes" : "IVA del trimestre";
+            rentalVatTitle!.Text = vatFirst == currentMonth ? "IVA del mes" : "IVA del trimestre";
             rentalIsrSubtitle!.Text = (longProcedure ? "Último pago anualizado" : quarterly ? "Cálculo trimestral" : "Cálculo mensual") + " · Tarifa " + (context?.Taxpayer.Year.ToString() ?? "del ejercicio");
             var propertyType = month?.Choices.GetValueOrDefault("RentalPropertyType", "");
-            rentalNote!.Text = "Retenciones según CFDI; marcar persona moral no genera importes. " + (propertyType == "Casa habitación" ? "Exención solo con uso exclusivo habitacional sin muebles y condiciones confirmadas en opciones." : monthly ? "Deducciones reales: total manual autorizado y límites revisados en opciones." : "");
+            rentalNote!.Text = "Retenciones según CFDI; marcar persona moral no genera importes. " + (propertyType == "Casa habitación" ? "Exención solo con uso exclusivo habitacional sin muebles y condiciones confirmadas en opciones." : realDeductions ? "Deducciones reales: total manual autorizado y límites revisados en opciones." : "");
             // The context is dereferenced only when data is present.
             rentalSources!.Text = data is null ? "Carga XML para mostrar importes y documentos del periodo." : $"{context!.Taxpayer.Period} · {data.Dossier.Documents.Count} CFDI cargados · Importes en pesos mexicanos" + (LocalQaSession.Current is null ? "" : " · QA: XML ficticios");
-            var received = paper?.Span("Recibido", vatFirst, vatAccumulated).ToArray() ?? [];
+            var received = paper?.Span("Recibido", vatFirst, currentMonth).ToArray() ?? [];
             // The candidate text is optional; if the first card does not hold it, that summary is
             // skipped.
             TextBlock? candidateText = FindRentalCandidateText();
