@@ -96,7 +96,7 @@ public sealed partial class PreloadAdditionalView
 
     private bool RentalManualAllowed()
     {
-        // Manual edits are blocked only for the 2025 real-estate profile with loaded capture and
+        // Manual edits are blocked only for the rental (606) profile with loaded capture and
         // context while XML is active. Every other case allows editing.
         if (profile != PreloadProfile.Rental606 || capture is null || context is null || !ActiveXml) return true;
         status.Text = "Desmarca Usar XML en detalles para editar importes o aplicar ajustes. Las capturas se conservan.";
@@ -107,12 +107,12 @@ public sealed partial class PreloadAdditionalView
     {
         var entry = context is null ? null : capture?.Period(context.Taxpayer.Month);
         bool xml = ActiveXml;
-        foreach (var job in fields)
+        foreach (var pair in fields)
         {
-            string name = job.Key;
+            string name = pair.Key;
             // Read-only state is recomputed for every field on each refresh, so switching XML mode
             // off re-enables manual edits.
-            job.Value.IsReadOnly = FieldIsXml(name);
+            pair.Value.IsReadOnly = FieldIsXml(name);
         }
         xmlMode.IsEnabled = rentalDetailsOpen && rentalConcept == "ISR" && (context is null || Matches()) && !IsBusy;
         ivaXmlMode.IsEnabled = rentalDetailsOpen && rentalConcept == "IVA" && (context is null || Matches()) && !IsBusy;
@@ -146,25 +146,25 @@ public sealed partial class PreloadAdditionalView
         rentalAutoHint.Text = data is null ? "Carga XML y elige inmueble y deducción. Modo XML inicial; importes aún pendientes."
             : xml ? "XML: precarga revisable; faltantes se indican como Sin datos."
             : "Manual: edita los importes; XML y capturas se conservan por separado.";
-        foreach (var job in fields)
+        foreach (var pair in fields)
         {
-            string name = job.Key;
-            FrameworkElement? parent = job.Value.Parent as FrameworkElement;
+            string name = pair.Key;
+            FrameworkElement? parent = pair.Value.Parent as FrameworkElement;
             if (parent is null) continue;
             // Both payroll ISR amounts are always hidden in this section regardless of concept or
             // details state.
-            bool activePayrollAmount = name is "PayrollSalaryIsr" or "PayrollAssimilatedIsr";
+            bool payrollIsrField = name is "PayrollSalaryIsr" or "PayrollAssimilatedIsr";
             // With details closed every other field is hidden. When open, "Evidence" stays hidden,
             // IVA shows only "Vat" fields and ISR shows only the non-"Vat" ones.
-            parent.Visibility = activePayrollAmount ? Visibility.Collapsed : rentalDetailsOpen && name != "Evidence"
+            parent.Visibility = payrollIsrField ? Visibility.Collapsed : rentalDetailsOpen && name != "Evidence"
                 && (rentalConcept == "IVA" && name.StartsWith("Vat", StringComparison.Ordinal)
                     || rentalConcept == "ISR" && !name.StartsWith("Vat", StringComparison.Ordinal))
                 ? Visibility.Visible : Visibility.Collapsed;
         }
-        foreach (var job in choices)
+        foreach (var pair in choices)
         {
-            string name = job.Key;
-            ComboBox box = job.Value;
+            string name = pair.Key;
+            ComboBox box = pair.Value;
             // The property type and deduction method combos are skipped here because their enabled
             // state and placement are managed above.
             if (name is "RentalMethod" or "RentalPropertyType") continue;
@@ -187,21 +187,21 @@ public sealed partial class PreloadAdditionalView
 
         manualExpander.Visibility = rentalDetailsOpen && rentalConcept == "NOMINA"
             ? Visibility.Collapsed : Visibility.Visible;
-        foreach (var job in rentalPanels) job.Value.Visibility = job.Key == rentalConcept ? Visibility.Visible : Visibility.Collapsed;
-        // Tab 0 always stays visible; tabs 1 to 4 are post, withholdings, payments and mapped.
+        foreach (var pair in rentalPanels) pair.Value.Visibility = pair.Key == rentalConcept ? Visibility.Visible : Visibility.Collapsed;
+        // Tab 0 always stays visible; tabs 1 to 4 are income and expenses, VAT, payments and payroll.
         // With details closed every tab shows, otherwise each tab shows only for its concept, so
         // adding or reordering tabs shifts these index checks.
         for (int index = 1; index < tabs.Items.Count; index++)
         {
-            bool post = index == 1;
-            bool withholdings = index == 2;
-            bool payments = index == 3;
-            bool mapped = index == 4;
+            bool incomeTab = index == 1;
+            bool vatTab = index == 2;
+            bool paymentsTab = index == 3;
+            bool payrollTab = index == 4;
             ((TabItem)tabs.Items[index]).Visibility = !rentalDetailsOpen
-                || post && rentalConcept != "NOMINA"
-                || withholdings && rentalConcept == "IVA"
-                || payments && rentalConcept != "NOMINA"
-                || mapped && rentalConcept == "NOMINA"
+                || incomeTab && rentalConcept != "NOMINA"
+                || vatTab && rentalConcept == "IVA"
+                || paymentsTab && rentalConcept != "NOMINA"
+                || payrollTab && rentalConcept == "NOMINA"
                 ? Visibility.Visible : Visibility.Collapsed;
         }
         if (rentalControls is not null)
@@ -234,8 +234,8 @@ public sealed partial class PreloadAdditionalView
             if (paper is null) return;
             // Rows without a date are kept in the period. Dated rows are matched by month alone,
             // so the year is not compared.
-            var period = paper.Payroll.Where(row => !row.Date.HasValue || row.Date.Value.Month == context!.Taxpayer.Month);
-            Table("Nómina emitida por FechaPago", period, period.Select(row => row.Uuid));
+            var rows = paper.Payroll.Where(row => !row.Date.HasValue || row.Date.Value.Month == context!.Taxpayer.Month);
+            Table("Nómina emitida por FechaPago", rows, rows.Select(row => row.Uuid));
         });
         Button(panel, "Ver identidad / CURP en XML", () =>
         {
