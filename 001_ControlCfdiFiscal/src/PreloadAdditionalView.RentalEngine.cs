@@ -28,9 +28,9 @@ public sealed partial class PreloadAdditionalView
         if (row.Source is not null)
         {
             var citations = ProfileSourceRows(row.Ids, key, sourceField);
-            var uuids = citations.Select(x => x.UUID).Where(x => x.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).Count();
-            row.Source.Content = $"Ver CFDI ({uuids} UUID, {citations.Length} filas)";
-            row.Source.ToolTip = $"{uuids} CFDI cargados, {citations.Length} filas; {citations.Count(x => x.Sentido == "Manual")} capturas manuales";
+            var uuidCount = citations.Select(x => x.UUID).Where(x => x.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+            row.Source.Content = $"Ver CFDI ({uuidCount} UUID, {citations.Length} filas)";
+            row.Source.ToolTip = $"{uuidCount} CFDI cargados, {citations.Length} filas; {citations.Count(x => x.Sentido == "Manual")} capturas manuales";
             row.Source.IsEnabled = citations.Length > 0;
         }
         if (row.Editor is not null)
