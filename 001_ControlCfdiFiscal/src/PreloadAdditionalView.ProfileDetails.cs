@@ -26,7 +26,7 @@ public sealed partial class PreloadAdditionalView : System.Windows.Controls.User
         foreach (var (key, row) in profileRows)
         {
             var metric = result?.Metrics.LastOrDefault(m => m.Code == key);
-            var amount = RentalMetric(key);
+            var amount = ResultMetric(key);
             // Only the "ISR" concept's caused amount replaces the metric value here; Single throws
             // if the result carries no "ISR" concept or more than one.
             if (key == "IsrCaused") amount = result?.Concepts.Single(c => c.Code == "ISR").Caused;
@@ -44,10 +44,10 @@ public sealed partial class PreloadAdditionalView : System.Windows.Controls.User
                     : null;
             }
             if (key == "IsrIncome" && profile == ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.Platform625)
-                amount = RentalMetric("PlatformIncome");
+                amount = ResultMetric("PlatformIncome");
             if (key == "IsrHeld" && profile == ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.Platform625)
-                amount = RentalMetric("PlatformActualHeld");
-            if (key is "Ptu" or "Losses") amount = RentalMetric(key);
+                amount = ResultMetric("PlatformActualHeld");
+            if (key is "Ptu" or "Losses") amount = ResultMetric(key);
             if (key is "VatBasis16" or "VatPaidBasis16") amount = ProfileVatBasis(key == "VatPaidBasis16");
             if (key == "CashVat") amount = CashVatAmount(cash);
             // Payroll keys take their ids from the payroll rows of the current period; other keys
@@ -101,7 +101,7 @@ public sealed partial class PreloadAdditionalView : System.Windows.Controls.User
             var concept = result?.Concepts.Single(x => x.Code == code);
             foot.Text = concept is null ? "Carga XML para obtener una precarga revisable." :
                 $"{concept.State}\n{string.Join("\n", concept.Pending.Concat(concept.Assumptions.Where(s => s.StartsWith("SUPUESTO SIN FUENTES:"))))}";
-            if (code == "NOMINA") foot.Text += "\nISR de empleados separado del ISR propio. RFC observados; sin XML no confirma ausencia de trabajadores." + (RentalMetric("PayrollCurpConflicts") > 0 ? "\nCURP distintas entre CFDI del mismo RFC: revisar originales." : "");
+            if (code == "NOMINA") foot.Text += "\nISR de empleados separado del ISR propio. RFC observados; sin XML no confirma ausencia de trabajadores." + (ResultMetric("PayrollCurpConflicts") > 0 ? "\nCURP distintas entre CFDI del mismo RFC: revisar originales." : "");
             if (code == "IVA") foot.Text += "\nIVA candidato sujeto a procedencia; saldo a favor separado. Retenciones a proveedores son otra obligación.";
             if (activeXml && concept is not null && code == "IVA") foot.Text += "\nAjustes, otros cargos y saldo anterior aplicados: 0 SUPUESTO; antecedentes conservados sin aplicar.";
             if (activeXml && concept is not null && code == "ISR") foot.Text += "\n" + (profile is ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.ResicoPm or ControlCfdiFiscal.Core.PreloadProfiles.PreloadProfile.Pf612 ? "PTU, pérdidas, pagos anteriores y ajustes adicionales: 0 SUPUESTO; antecedentes reales desconocidos." : "Ingresos y retenciones adicionales: 0 SUPUESTO; se conservan las retenciones documentadas.");

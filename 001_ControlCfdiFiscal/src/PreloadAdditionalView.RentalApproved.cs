@@ -58,26 +58,26 @@ public sealed partial class PreloadAdditionalView : UserControl
             // as 0, and captured adjustments within the VAT span are added.
             var vatAdjustment = month is not null && !ActiveXml ? (decimal.TryParse(month.Fields.GetValueOrDefault("VatAdjustment", "0"), System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var parsedVatAdjustment) ? parsedVatAdjustment : 0m) + PreloadCaptureWorkflow.Adjustment(capture, vatFirst, currentMonth, "IVA") : 0m;
             RentalValue("VatBasis16", taxable, emittedIds);
-            RentalValue("VatOutput", RentalMetric("VatOutput"), emittedIds);
+            RentalValue("VatOutput", ResultMetric("VatOutput"), emittedIds);
             // The displayed input VAT has the adjustment subtracted; the unadjusted figure goes to
             // the final row below.
-            RentalValue("VatInput", RentalMetric("VatInput") is decimal baseInput ? baseInput - vatAdjustment : null, receivedIds, "VatInputOverride");
+            RentalValue("VatInput", ResultMetric("VatInput") is decimal baseInput ? baseInput - vatAdjustment : null, receivedIds, "VatInputOverride");
             // Only received invoices with payment form "01" feed the cash VAT row.
             var cashPaid = paper?.Span("Recibido", vatFirst, currentMonth).Where(c => c.PaymentForm == "01").ToArray() ?? [];
             // Both source and invoice identifiers are listed as support, dropping empty ones and
             // duplicates.
             RentalValue("CashVat", CashVatAmount(cashPaid), cashPaid.SelectMany(c => new[] { c.SourceUuid, c.InvoiceUuid }).Where(id => id.Length > 0).Distinct().ToArray());
-            RentalValue("VatInputFinal", RentalMetric("VatInput"));
+            RentalValue("VatInputFinal", ResultMetric("VatInput"));
             ((FrameworkElement)rentalRows["VatInputFinal"].Grid.Parent).Visibility = vatAdjustment == 0 ? Visibility.Collapsed : Visibility.Visible;
-            RentalValue("VatClientRetention", RentalMetric("VatClientRetention"), emittedIds);
-            RentalValue("IsrIncome", RentalMetric(longProcedure ? "RentalAnnualIncome" : "IsrIncome"), isrEmittedIds, longProcedure ? "AnnualIncome" : "IncomeOverride");
-            RentalValue("RentalPredial", RentalMetric("RentalPredial"), null, "Predial");
-            RentalValue("RentalReal", RentalMetric("IsrDeductions"), null, "RentalRealDeduction");
-            RentalValue("IsrDeductions", RentalMetric(longProcedure ? "RentalAnnualDeductions" : "IsrDeductions"));
-            RentalValue("IsrBasis", RentalMetric("IsrBasis"));
-            RentalValue("IsrHeld", RentalMetric("IsrHeld"), isrEmittedIds);
-            RentalValue("RentalCarryUsed", RentalMetric("RentalCarryUsed"));
-            ((FrameworkElement)rentalRows["RentalCarryUsed"].Grid.Parent).Visibility = RentalMetric("RentalCarryUsed") is > 0 ? Visibility.Visible : Visibility.Collapsed;
+            RentalValue("VatClientRetention", ResultMetric("VatClientRetention"), emittedIds);
+            RentalValue("IsrIncome", ResultMetric(longProcedure ? "RentalAnnualIncome" : "IsrIncome"), isrEmittedIds, longProcedure ? "AnnualIncome" : "IncomeOverride");
+            RentalValue("RentalPredial", ResultMetric("RentalPredial"), null, "Predial");
+            RentalValue("RentalReal", ResultMetric("IsrDeductions"), null, "RentalRealDeduction");
+            RentalValue("IsrDeductions", ResultMetric(longProcedure ? "RentalAnnualDeductions" : "IsrDeductions"));
+            RentalValue("IsrBasis", ResultMetric("IsrBasis"));
+            RentalValue("IsrHeld", ResultMetric("IsrHeld"), isrEmittedIds);
+            RentalValue("RentalCarryUsed", ResultMetric("RentalCarryUsed"));
+            ((FrameworkElement)rentalRows["RentalCarryUsed"].Grid.Parent).Visibility = ResultMetric("RentalCarryUsed") is > 0 ? Visibility.Visible : Visibility.Collapsed;
             // Single throws unless exactly one concept of each code exists in a non-null result.
             var isr = result?.Concepts.Single(c => c.Code == "ISR");
             var vat = result?.Concepts.Single(c => c.Code == "IVA");
@@ -122,14 +122,14 @@ public sealed partial class PreloadAdditionalView : UserControl
                     ? "Sin recibidos cargados: faltante no es cero."
                     : $"{received.Count(c => c.VatCandidate == true)} candidatos · {received.Count(c => c.VatCandidate != true)} movimientos por revisar. El medio de pago no determina por sí solo el acreditamiento.";
             rentalVatFoot!.Text = RentalFoot(vat) + "\nRetenciones de documentos / capturas sustentadas. Ver detalles para proveedores y saldos.";
-            rentalIsrFoot!.Text = RentalFoot(isr) + (RentalMetric("RentalRetentionExcess") is > 0 ? "\nRetención excedente informativa: " + Money(RentalMetric("RentalRetentionExcess")) : null);
+            rentalIsrFoot!.Text = RentalFoot(isr) + (ResultMetric("RentalRetentionExcess") is > 0 ? "\nRetención excedente informativa: " + Money(ResultMetric("RentalRetentionExcess")) : null);
             // Pending items turn the footnote dark red.
             rentalVatFoot.Foreground = (vat?.Pending.Count > 0) ? Brushes.DarkRed : Brushes.DimGray;
             rentalIsrFoot.Foreground = (isr?.Pending.Count > 0) ? Brushes.DarkRed : Brushes.DimGray;
             if (month is not null && !ActiveXml && decimal.TryParse(month.Fields.GetValueOrDefault("VatCharges", "0"), System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var charges) && charges != 0)
                 rentalVatFoot.Text += "\nOtros cargos considerados: " + Money(charges);
-            if (RentalMetric("VatCreditApplied") is > 0)
-                rentalVatFoot.Text += "\nSaldo anterior declarado aplicado: " + Money(RentalMetric("VatCreditApplied"));
+            if (ResultMetric("VatCreditApplied") is > 0)
+                rentalVatFoot.Text += "\nSaldo anterior declarado aplicado: " + Money(ResultMetric("VatCreditApplied"));
             RefreshRentalPayroll();
             RefreshRentalDetails();
         }

@@ -26,20 +26,20 @@ public sealed partial class PreloadAdditionalView : UserControl
             "PayrollWorkers", "PayrollCfdiCount", "PayrollGross",
             "PayrollExemptConsidered"
             })
-            RentalValue(key, RentalMetric(key),
+            RentalValue(key, ResultMetric(key),
                PreloadPayrollSources.Ids(payroll, key));
-         RentalValue("PayrollSalaryIsr", RentalMetric("PayrollSalaryIsr"),
+         RentalValue("PayrollSalaryIsr", ResultMetric("PayrollSalaryIsr"),
             PreloadPayrollSources.Ids(payroll, "PayrollSalaryIsr"),
             "PayrollSalaryIsr");
          RentalValue("PayrollAssimilatedIsr",
-            RentalMetric("PayrollAssimilatedIsr"),
+            ResultMetric("PayrollAssimilatedIsr"),
             PreloadPayrollSources.Ids(payroll, "PayrollAssimilatedIsr"),
             "PayrollAssimilatedIsr");
          // Worker and CFDI counts are rewritten as whole numbers with the invariant culture,
          // replacing the text RentalValue wrote. A missing metric shows "Sin datos", not 0.
          foreach(var key in new[] { "PayrollWorkers", "PayrollCfdiCount" })
             rentalRows[key].Value.Text =
-               RentalMetric(key)?.ToString("0", System.Globalization.CultureInfo.InvariantCulture)
+               ResultMetric(key)?.ToString("0", System.Globalization.CultureInfo.InvariantCulture)
                ?? "Sin datos";
          // Single throws if the result has no NOMINA concept or has more than one. The null check
          // on the next line covers only a missing result.
@@ -49,7 +49,7 @@ public sealed partial class PreloadAdditionalView : UserControl
             PreloadPayrollSources.Ids(payroll, "PayrollPay"));
          rentalPayrollFoot.Text = RentalFoot(pay) +
             "\nISR de empleados separado del propio. Trabajadores son RFC observados; sin XML no se afirma que no existan trabajadores." +
-            (RentalMetric("PayrollCurpConflicts") is > 0m and var conflicts ?
+            (ResultMetric("PayrollCurpConflicts") is > 0m and var conflicts ?
                "\n" + conflicts + " RFC presentan CURP distintas entre sus CFDI; revisar originales." : "");
          }
       /// <summary>

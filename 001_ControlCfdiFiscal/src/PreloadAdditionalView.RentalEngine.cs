@@ -20,7 +20,7 @@ public sealed partial class PreloadAdditionalView
         var xmlKnownMetric = key switch { "IsrIncome" => "IsrIncomeXmlKnown", "IsrHeld" => "IsrHeldXmlKnown", "VatOutput" => "VatOutputXmlKnown", "VatInput" => "VatInputXmlKnown", "VatClientRetention" => "VatHeldXmlKnown", _ => "" };
         // A derived zero is marked assumed when its "XmlKnown" metric is missing or the last
         // matching metric's origin contains "SUPUESTO".
-        var supuesto = derives && data is not null && amount == 0 && ((xmlKnownMetric.Length > 0 && RentalMetric(xmlKnownMetric) is null) || result?.Metrics.LastOrDefault(m => m.Code == key)?.Origin.Contains("SUPUESTO") == true);
+        var supuesto = derives && data is not null && amount == 0 && ((xmlKnownMetric.Length > 0 && ResultMetric(xmlKnownMetric) is null) || result?.Metrics.LastOrDefault(m => m.Code == key)?.Origin.Contains("SUPUESTO") == true);
         if (supuesto)
             row.Value.Text += " · supuesto";
         else if (derives && amount is not null && key is "IsrPay" or "VatPay" or "PayrollPay")

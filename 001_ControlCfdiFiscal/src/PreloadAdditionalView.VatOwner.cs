@@ -217,7 +217,7 @@ public sealed partial class PreloadAdditionalView : UserControl
                 if (v["Current"] != context.Taxpayer.Period) throw new ArgumentException("Solo se captura el periodo actual.");
                 // The excess can be assigned only when the current period exists and its annual
                 // rental income is positive. A missing period counts as zero.
-                if ((capture.Periods.ContainsKey(context.Taxpayer.Month) ? RentalMetric("IsrIncome") ?? 0m : 0m) <= 0) throw new ArgumentException("Falta ingreso arrendamiento actual.");
+                if ((capture.Periods.ContainsKey(context.Taxpayer.Month) ? ResultMetric("IsrIncome") ?? 0m : 0m) <= 0) throw new ArgumentException("Falta ingreso arrendamiento actual.");
                 lot.Current = v["Current"]; lot.Status = "Aplicable"; lot.Support = Support(v["Support"], "Soporte de exceso");
             }
             NormalizeVat(capture);
