@@ -95,7 +95,7 @@ foreach(var item in new FrameworkElement[]{xmlMode,ivaXmlMode,payrollXmlMode,pro
 var rows=new StackPanel();profileDetailBody=rows;left.Children.Add(rows);
 // RESICO P.M. and Actividad compute income as accumulated for the year; the other profiles use the
 // month alone.
-foreach(var code in new[]{"ISR","IVA","NOMINA"}){var title=code=="ISR"?profile switch{PreloadProfile.ResicoPf=>"ISR pago mensual · RESICO P.F.",PreloadProfile.ResicoPm=>"ISR pago provisional · RESICO P.M.",PreloadProfile.Pf612=>"ISR pago provisional · Actividad empresarial y profesional",_=>"ISR mensual · Plataformas tecnológicas"}:code=="IVA"?"IVA del mes":"ISR retenido por salarios";var card=RentalCard(title,out _);profilePanels[code]=card.Board;rows.Children.Add(card.Board);if(code=="ISR"){var panel=card.Panel;ProfileAddRow(panel,"IsrIncome",profile is PreloadProfile.ResicoPm or PreloadProfile.Pf612?"Ingresos cobrados acumulados, sin IVA":"Ingresos cobrados del mes, sin IVA",true,"IncomeOverride");
+foreach(var code in new[]{"ISR","IVA","NOMINA"}){var title=code=="ISR"?profile switch{PreloadProfile.ResicoPf=>"ISR pago mensual · RESICO P.F.",PreloadProfile.ResicoPm=>"ISR pago provisional · RESICO P.M.",PreloadProfile.Pf612=>"ISR pago provisional · Actividad empresarial y profesional",_=>"ISR mensual · Plataformas tecnológicas"}:code=="IVA"?"IVA del mes":"ISR retenido por salarios";var card=RentalCard(title,out _);profilePanels[code]=card.Board;rows.Children.Add(card.Board);if(code=="ISR"){ProfileAddRow(card.Panel,"IsrIncome",profile is PreloadProfile.ResicoPm or PreloadProfile.Pf612?"Ingresos cobrados acumulados, sin IVA":"Ingresos cobrados del mes, sin IVA",true,"IncomeOverride");
 // Only the accumulated profiles subtract deductions, PTU and losses before reaching the taxable
 // base.
 if(profile is PreloadProfile.ResicoPm or PreloadProfile.Pf612){ProfileAddRow(card.Panel,"IsrDeductions","(-) Deducciones acumuladas candidatas / total revisado",true,"DeductionOverride");ProfileAddRow(card.Panel,"PayrollDeduction","Nómina candidata incluida en deducciones",true);ProfileAddRow(card.Panel,"Ptu","(-) PTU pagada acumulada",false,"Ptu");ProfileAddRow(card.Panel,"Losses","(-) Pérdida actualizada aplicada",false,"Losses");
@@ -116,7 +116,7 @@ else{ProfileAddRow(card.Panel,"PayrollWorkers","Trabajadores distintos en CFDI c
 // Identity rows are limited to the UUIDs of this month's payroll, including undated ones.
 Button(card.Panel,"Ver identidad / CURP en XML",()=>{if(paper is not null){var ids=paper.Payroll.Where(r=>r.Date is null||r.Date.Value.Month==context!.Taxpayer.Month).Select(r=>r.Uuid).ToHashSet();Table("Identidad de trabajadores en XML",paper.PayrollIdentities().Where(r=>ids.Contains(r.Uuid)),ids);}});}
 // Each card keeps one footer text, stored by its code.
-var feet=Text("");profileFeet[code]=feet;card.Panel.Children.Add(feet);}
+var foot=Text("");profileFeet[code]=foot;card.Panel.Children.Add(foot);}
 // The tabs move into an Expander below the cards, so they are detached from their current parent
 // first. The first tab becomes the capture and options panel.
 RentalDetach(essentialExpander);RentalDetach(manualExpander);var right=new StackPanel();right.Children.Add(essentialExpander);right.Children.Add(manualExpander);essentialExpander.IsExpanded=false;((TabItem)tabs.Items[0]).Header="Capturas y opciones";((TabItem)tabs.Items[0]).Content=new ScrollViewer{Content=right,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};RentalDetach(tabs);
