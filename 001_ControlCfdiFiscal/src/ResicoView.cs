@@ -27,8 +27,8 @@ Button B(string text,Func<Task>callback,bool needsSession=false){var b=new Butto
     if(needsSession)sessionButtons.Add(b);
     return b;}
 B("Cargar XML/ZIP",ChooseFiles);B("Cargar carpeta",ChooseFolder);B("Actualizar determinación",Calculate,true);B("Guardar versión local",Save,true);B("Reabrir trabajo",Open);
-var isr=B("Exportar Excel revisable",()=>Export(false),true);var iva=B("PDF resumen",()=>Export(true),true);var annexPdf=B("PDF con anexos",()=>Export(true,true),true);
-AutomationProperties.SetAutomationId(isr,name+"ExportExcel");AutomationProperties.SetAutomationId(iva,name+"ExportPdf");
+var exportExcel=B("Exportar Excel revisable",()=>Export(false),true);var exportPdf=B("PDF resumen",()=>Export(true),true);var annexPdf=B("PDF con anexos",()=>Export(true,true),true);
+AutomationProperties.SetAutomationId(exportExcel,name+"ExportExcel");AutomationProperties.SetAutomationId(exportPdf,name+"ExportPdf");
 all.Children.Add(status);all.Children.Add(path);all.Children.Add(tabs);
 void Tab(string name,UIElement body)=>tabs.Items.Add(new TabItem{Header=name,Content=body});
 
