@@ -273,9 +273,9 @@ public sealed class Rental606View : UserControl
         };
         // The set holds "InvoiceUuid" only for cash rows whose key lacks the "MAN:" prefix, that
         // is, rows not added through Agregar. Manual rows pass null.
-        var manual = value is Rental606CashDecision manualRow && !manualRow.CashEventKey.StartsWith("MAN:", StringComparison.Ordinal) ? new HashSet<string> { "InvoiceUuid" } : null;
+        var readOnly = value is Rental606CashDecision cashRow && !cashRow.CashEventKey.StartsWith("MAN:", StringComparison.Ordinal) ? new HashSet<string> { "InvoiceUuid" } : null;
         // Changed runs only when the editor reports an accepted edit.
-        if (FiscalUi.Edit(Window.GetWindow(this), "Captura de arrendamiento", value, fields, options, manual)) Changed();
+        if (FiscalUi.Edit(Window.GetWindow(this), "Captura de arrendamiento", value, fields, options, readOnly)) Changed();
     }
 
     private void Refresh(string? select = null)
@@ -348,7 +348,7 @@ public sealed class Rental606View : UserControl
         // With no row selected, the first obligation is shown. Nothing happens when there is no
         // snapshot or no obligations.
         if (snapshot is null) return; var value = obligation ?? snapshot.Result.Obligations.FirstOrDefault(); if (value is null) return;
-        var s = (Rental606Preparation)Require();
+        var s = Require();
         // Source ids are matched to document UUIDs without regard to case.
         var ids = value.SourceIds.ToHashSet(StringComparer.OrdinalIgnoreCase);
         var sources = s.Ledger.Dossier.Documents.Where(d => ids.Contains(d.Document.Uuid)).Select(d => d.Document.Uuid + " · " + d.Document.IssuedAt.ToString("yyyy-MM-dd") + " · " + d.FileName);
