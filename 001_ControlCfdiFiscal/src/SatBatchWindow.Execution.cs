@@ -53,16 +53,16 @@ internal sealed partial class SatBatchWindow : Window
             // The token is cancelled at the latest access deadline; an already past deadline gives
             // a zero delay, which cancels almost at once. Example: deadlines at 10:00 and 10:20,
             // now 10:05, gives a 15-minute timeout.
-            var soft = deadlines.Values.Max();
-            var time = soft - DateTimeOffset.UtcNow;
+            var latestDeadline = deadlines.Values.Max();
+            var time = latestDeadline - DateTimeOffset.UtcNow;
             requestedStopReason = null; busy = true; networkSession = true; cancellation = new(time>TimeSpan.Zero?time:TimeSpan.Zero); Update();
             var token = cancellation.Token;
             status.Text = "Preparando y guardando el lote localmente…";
             var rejected = false;
-            var phaseMeasurementFailed = false;
+            var scopeChanged = false;
             IDisposable? phaseLedger = null;
             var terminalReason = SatBatchStopReason.LocalFailure;
-            var fase10Trace = new SatBatchSessionTrace(runtime.JobFolder, runtime.UtcNow);
+            var sessionTrace = new SatBatchSessionTrace(runtime.JobFolder, runtime.UtcNow);
             runtime.Metrics.Clear();
             SatPublicationQueue? publicationQueue = null;
             var publicationOutcomes = new ConcurrentDictionary<string, SatPublicationOutcome>();
@@ -230,8 +230,8 @@ internal sealed partial class SatBatchWindow : Window
                 }
                 terminalReason = rows.All(r=>r.Finished)?SatBatchStopReason.Completed:publicationOutcomes.Values.Any(o=>o.Issue!=null)?SatBatchStopReason.PublicationFailed:rows.Any(r=>r.Progress?.State==GeneralSatBatchState.Expired)?SatBatchStopReason.AccessExpired:rows.Any(r=>r.Progress?.State==GeneralSatBatchState.Blocked)?SatBatchStopReason.AccessRequired:rows.Any(r=>r.Progress?.State==GeneralSatBatchState.Uncertain)?SatBatchStopReason.PendingReview:SatBatchStopReason.FollowUpLimit;
             }
-            catch(SatBatchScopeChangedException ex){rejected=true;phaseMeasurementFailed=true;terminalReason=SatBatchStopReason.ScopeChanged;status.Text="Proceso finalizado\nDetalles por RFC\n"+ex.Message;}
-            catch(OperationCanceledException){rejected=true;terminalReason=requestedStopReason ?? (DateTimeOffset.UtcNow>=soft?SatBatchStopReason.AccessExpired:SatBatchStopReason.OperationCancelled);status.Text=SatBatchCompletion.Stopped(terminalReason);}
+            catch(SatBatchScopeChangedException ex){rejected=true;scopeChanged=true;terminalReason=SatBatchStopReason.ScopeChanged;status.Text="Proceso finalizado\nDetalles por RFC\n"+ex.Message;}
+            catch(OperationCanceledException){rejected=true;terminalReason=requestedStopReason ?? (DateTimeOffset.UtcNow>=latestDeadline?SatBatchStopReason.AccessExpired:SatBatchStopReason.OperationCancelled);status.Text=SatBatchCompletion.Stopped(terminalReason);}
             catch(ArgumentException ex){rejected=true;terminalReason=SatBatchStopReason.PreparationRejected;status.Text="Proceso finalizado\nDetalles por RFC\nNo se pudo iniciar: "+ex.Message;}
             catch(Exception ex){rejected=true;terminalReason=publicationQueue?.Failure!=null?SatBatchStopReason.PublicationFailed:SatBatchStopReason.LocalFailure;status.Text="Proceso finalizado\nDetalles por RFC\nNo se pudo completar el proceso: "+ImporterFailure.Describe(ex)+" Los archivos ya guardados se conservan.";}
             finally
@@ -246,7 +246,7 @@ internal sealed partial class SatBatchWindow : Window
                 // An entry with no recorded outcome counts as not done and needing attention.
                 var outcomes = (prepared?.Entries??Array.Empty<GeneralSatBatchEntry>()).Select(entry=>{var done=publicationOutcomes.TryGetValue(entry.JobId,out var o);var p=rows.FirstOrDefault(r=>r.Rfc==entry.Rfc)?.Progress;return new SatBatchJobOutcome(entry.JobId,p?.State,p?.XmlComplete==true,p?.PendingQueries??0,p?.ReviewQueries??0,p?.PendingMetadataQueries??0,p?.ReviewMetadataQueries??0,done&&o!.Issue==null&&o.EvidenceVerified,!done?p?.StopReason:o!.Issue!=null?SatBatchStopReason.PublicationFailed:null);}).ToArray();
                 // An explicit stop request overrides the reason derived from the results.
-                fase10Trace.Complete(requestedStopReason ?? terminalReason, runtime.UtcNow, outcomes);
+                sessionTrace.Complete(requestedStopReason ?? terminalReason, runtime.UtcNow, outcomes);
                 phaseLedger?.Dispose();
                 if(!await Task.Run(()=>runtime.Metrics.Save(runtime.MetricsFolder)) && !closing)
                     status.Text += " No se guardó la medición de fases; las salidas publicadas se conservan.";
@@ -255,7 +255,7 @@ internal sealed partial class SatBatchWindow : Window
                 // Credentials are cleared after a rejected run, a cancellation, a lock or a close.
                 // A scope change sets both flags, so it falls to the else branch, which keeps
                 // credentials but expires access and consent.
-                if(rejected && !phaseMeasurementFailed || token.IsCancellationRequested || locked || closing) ClearSessionCredentials();
+                if(rejected && !scopeChanged || token.IsCancellationRequested || locked || closing) ClearSessionCredentials();
                 else
                 {
                     foreach(var row in rows) row.ExpireAccess(DateTimeOffset.UtcNow);
