@@ -73,7 +73,7 @@ sealed class SatBatchCredentialWindow : Window
                 // only the certificate is checked and the key file size is bounded to 1..32768
                 // bytes.
                 if(secret.Length>0)using(SatDesktopDownload.OpenCredential(cer,keyPath,selection.Rfc,secret,DateTimeOffset.UtcNow)){}
-                else{var certificateBytes=File.ReadAllBytes(cer);try{int certificateLength=certificateBytes.Length; if(certificateLength is <=0 or>32768)throw new InvalidDataException("Certificado fuera del límite local."); SatDesktopDownload.CheckCandidate(certificateBytes);}finally{CryptographicOperations.ZeroMemory(certificateBytes);}long pem=new FileInfo(keyPath).Length;if(pem is <=0 or>32768)throw new InvalidDataException("Llave vacía o superior al límite local de 32 KiB.");}
+                else{var certificateBytes=File.ReadAllBytes(cer);try{if(certificateBytes.Length is <=0 or>32768)throw new InvalidDataException("Certificado fuera del límite local."); SatDesktopDownload.CheckCandidate(certificateBytes);}finally{CryptographicOperations.ZeroMemory(certificateBytes);}long keyLength=new FileInfo(keyPath).Length;if(keyLength is <=0 or>32768)throw new InvalidDataException("Llave vacía o superior al límite local de 32 KiB.");}
                 return selection.Rfc;
             });
             // No Result is built when a close arrived during the check, so a closing window never
