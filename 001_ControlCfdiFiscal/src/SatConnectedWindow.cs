@@ -453,7 +453,7 @@ namespace ControlCfdiFiscal
                 // ends as InvalidOperationException.
                 if(store.Active is null)throw new InvalidOperationException();
                 catalogUse=localRuntime.AcquireCredentialUse(savedVaultRfc);
-                var methods=await Task.Run(()=>
+                var directions=await Task.Run(()=>
                 {
                     cancellation.Token.ThrowIfCancellationRequested();
                     using var credential=OpenChosen(cer,keyPath,secret,DateTimeOffset.UtcNow);
@@ -461,7 +461,7 @@ namespace ControlCfdiFiscal
                         cancellation.Token);
                 },cancellation.Token);
                 recoveryContinuation=true;RefreshLocal();
-                status.Text="Preparación local terminada para "+string.Join(", ",methods)+
+                status.Text="Preparación local terminada para "+string.Join(", ",directions)+
                     ". Ingresa nuevamente la contraseña, autoriza y pulsa Descargar. El historial anterior se conserva.";
             }
             catch(OperationCanceledException){RefreshLocal();status.Text="Preparación detenida. Revisa el estado guardado antes de continuar.";}
@@ -671,7 +671,7 @@ namespace ControlCfdiFiscal
                 LastExcelPath=result.Publication?.Deliveries.FirstOrDefault(p=>p.ExcelPath!=null)?.ExcelPath??
                     result.Excel?.Path??LastExcelPath;
                 // Excel counts as verified only when a publication reported an Excel path.
-                if(result.Publication is { } verified){excelVerified=LastExcelPath!=null;publishedXml=verified.AvailableXml;}
+                if(result.Publication is { } publication){excelVerified=LastExcelPath!=null;publishedXml=publication.AvailableXml;}
             }
             catch(OperationCanceledException)
             {
@@ -834,12 +834,12 @@ namespace ControlCfdiFiscal
             // least one.
             var text=rejected.Length==0?"":string.Join("\n",rejected.Select(p=>$"{p.Direction}: SAT 305 — Certificado inválido; no hay seguimiento recuperable guardado."))
                 +"\nRevisa la e.firma y usa Preparar nuevo intento 305 en esta ventana o en la fila seleccionada del lote. Se conserva cada intento anterior. El código no determina una contraseña incorrecta ni la causa exacta.\n";
-            string[] metadataCycleLimits=r.Tracking.Where(p=>
+            string[] noInformationNotices=r.Tracking.Where(p=>
                 p.RequestCode=="5004")
                 .Select(p=>$"{p.Direction}: SAT no generó paquetes por falta de información para esta consulta (5004).")
                 .ToArray();
-            if(metadataCycleLimits.Length>0)
-                text+=string.Join("\n",metadataCycleLimits)
+            if(noInformationNotices.Length>0)
+                text+=string.Join("\n",noInformationNotices)
                     +"\nRevisa RFC, periodo y filtros. Se conservan los folios; no se confirma ausencia global de CFDI.\n";
             // 5005 and 5012 are described without any automatic resend.
             foreach(var restriction in r.Requests.Where(p=>p.ResponseCode is "5005" or "5012"))
