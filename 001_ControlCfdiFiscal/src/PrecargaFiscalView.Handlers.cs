@@ -45,8 +45,7 @@ public sealed partial class PrecargaFiscalView : UserControl
                 : new List<ConceptRow601>();
             int uuidCount = detailRows.Select(x => x.UUID).Where(x => x.Length > 0).Distinct(
                 StringComparer.OrdinalIgnoreCase).Count();
-            string label0 = actionLabel ?? $"Ver CFDI ({uuidCount} UUID, {detailRows.Count} filas)";
-            var button = new Button { Content = label0, FontSize = 12,
+            var button = new Button { Content = actionLabel ?? $"Ver CFDI ({uuidCount} UUID, {detailRows.Count} filas)", FontSize = 12,
                 Padding = new(5, 2, 5, 2), Margin = new(0, 1, 5, 1), MinHeight = 25,
                 VerticalAlignment = VerticalAlignment.Center,
                 ToolTip = $"{uuidCount} CFDI cargados, {detailRows.Count} filas; " +
@@ -165,7 +164,7 @@ public sealed partial class PrecargaFiscalView : UserControl
             Detach601(box);
             manualIsrQuick.Children.Add(box);
         }
-        ((TextBlock)((Panel)fields["Ptu"].Parent!).Children.OfType<TextBlock>().First()).Text = "PTU pagada capturada en el ejercicio";
+        ((Panel)fields["Ptu"].Parent!).Children.OfType<TextBlock>().First().Text = "PTU pagada capturada en el ejercicio";
     }
 
     private void Complete601(string key, string concept)
