@@ -105,7 +105,7 @@ public sealed partial class PrecargaFiscalView
         if (manualChanged && MessageBox.Show(Owner, "Recuperar reemplaza las capturas no guardadas de esta vista. ¿Continuar?", "Recuperar expediente", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         // A recovered capture is applied with markChanged false, so it starts clean unless
         // normalization alters it.
-        try { var loaded = store.LoadFrom(p, path); ApplyData(data, false, loaded, false); }
+        try { ApplyData(data, false, store.LoadFrom(p, path), false); }
         catch (Exception ex) when (ex is IOException or ArgumentException or JsonException or System.Security.Cryptography.CryptographicException) { status.Text = ex.Message; }
     }
 
@@ -231,7 +231,7 @@ public sealed partial class PrecargaFiscalView
             using var stream = new MemoryStream(data!.Dossier.Documents.First(x => x.Document.Uuid == doc.Uuid).OriginalXml);
             // DTDs are prohibited, no external resolver is used and size is capped at 10 MiB
             // characters while the stored XML is parsed again.
-            using var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 10 * 1024 * 1024 });
+            using var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = CfdiReader.MaxFileBytes });
             var xml = XDocument.Load(reader);
             // For issued documents the counterparty is the receiver; for received ones it is the
             // issuer.
@@ -253,7 +253,7 @@ public sealed partial class PrecargaFiscalView
         try
         {
             using var stream = new MemoryStream(data.Dossier.Documents.First(x => x.Document.Uuid == doc.Uuid).OriginalXml);
-            using var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 10 * 1024 * 1024 });
+            using var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = CfdiReader.MaxFileBytes });
             var xml = XDocument.Load(reader);
             var local = doc.Sentido == "Emitido" ? "Emisor" : "Receptor";
             return (string?)xml.Descendants().FirstOrDefault(x => x.Name.LocalName == local)?.Attribute("Nombre") ?? missing;
