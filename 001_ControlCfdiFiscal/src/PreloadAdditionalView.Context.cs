@@ -20,7 +20,7 @@ public sealed partial class PreloadAdditionalView:UserControl
             Field(manual,"PayrollSalaryIsr","ISR salarios (fila de nómina)","");Field(manual,"PayrollAssimilatedIsr","ISR asimilados (fila de nómina)","");
         if(profile==PreloadProfile.Rental606)
         {
-            ((Panel)essential).Children.Add(Text("Opciones globales para todas las rentas del ejercicio. El uso IVA se declara aquí; no hay catálogo por inmueble. Reales requiere total manual revisado, sin sumar automáticamente todos los gastos XML.",12));
+            essential.Children.Add(Text("Opciones globales para todas las rentas del ejercicio. El uso IVA se declara aquí; no hay catálogo por inmueble. Reales requiere total manual revisado, sin sumar automáticamente todos los gastos XML.",12));
             Choice(essential,"RentalMethod","Deducción ISR global del ejercicio",["35%","Reales"]);Choice(essential,"RentalVatType","Uso global para IVA de las rentas",["Gravada","Habitación exenta","Mixta"]);
             Choice(manual,"RentalFrequency","Frecuencia ISR",["Mensual","Trimestral"]);Choice(manual,"VatFrequency","Frecuencia IVA (independiente ISR)",["Mensual","Trimestral"]);Field(manual,"Predial","Predial pagado deducible del periodo","");Field(manual,"RentalRealDeduction","Total real MANUAL revisado: reemplaza XML","");
             Field(manual,"VatDirectTaxed","IVA directo a actividad gravada (neto elegible)","");Field(manual,"VatCommon","IVA común procedente antes de proporción","");
@@ -29,7 +29,7 @@ public sealed partial class PreloadAdditionalView:UserControl
         }
         if(profile==PreloadProfile.Platform625)
         {
-            ((Panel)essential).Children.Add(Text("Mixto AE queda PENDIENTE: requiere clasificación e integración externa confiable. Este corte no calcula esa modalidad.",12));
+            essential.Children.Add(Text("Mixto AE queda PENDIENTE: requiere clasificación e integración externa confiable. Este corte no calcula esa modalidad.",12));
             Choice(essential,"PlatformMode","Modalidad ISR plataformas",["Provisional exclusivo","Definitivo","Mixto AE"]);Choice(essential,"PlatformVatMode","Modalidad IVA plataformas",["Ordinario","Definitivo"]);Choice(essential,"PlatformDeposit","Depósito 2026: país de cuenta",["México","Extranjero"]);
             Choice(manual,"PlatformActivity","Actividad sin detalles / adicionales",["01","04","05"]);
             manual.Children.Add(Text("01 transporte/entregas · 04 hospedaje · 05 bienes/otros. El lector distingue los seis tipos XML.",13));
@@ -45,7 +45,7 @@ public sealed partial class PreloadAdditionalView:UserControl
             Choice(manual,"PayrollExemptFactor","Factor deducible exento nómina externo",["47%","53%"]);
             Field(manual,"Ptu","PTU pagada acumulada, una vez","");Field(manual,"Losses","Pérdida anterior actualizada disponible","");Field(manual,"Previous","Pagos provisionales anteriores ENTERADOS","");
         }
-        // The salary profile has no total withholding replacement. Its own-withholding field below
+        // RESICO P.M. has no total withholding replacement. Its own-withholding field below
         // is relabelled instead.
         if(profile!=PreloadProfile.ResicoPm)Field(manual,"WithholdingOverride","ISR retenido propio total (reemplazo)","");
         Field(manual,"OwnWithholding",profile==PreloadProfile.ResicoPm?"ISR propio art.54 efectivo capturado":"ISR retenido adicional sustentado","");
