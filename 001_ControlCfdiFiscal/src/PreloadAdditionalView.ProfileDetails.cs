@@ -13,7 +13,7 @@ public sealed partial class PreloadAdditionalView : System.Windows.Controls.User
         if (profileRows.Count == 0) { return; }
         foreach (var row in profileRows.Values)
         {
-            if (((FrameworkElement)row.Editor)?.Parent is Panel p)
+            if (row.Editor?.Parent is Panel p)
                 foreach (var b in p.Children.OfType<Button>())
                     b.IsEnabled = Matches() && !IsBusy && row.Field is not null && !FieldIsXml(row.Field);
         }
@@ -91,9 +91,8 @@ public sealed partial class PreloadAdditionalView : System.Windows.Controls.User
             }
             else
             {
-                var label = row.Value;
                 // The "estimado" suffix is added only for the three pay keys while XML is active.
-                label.Text = text + (activeXml && key is "IsrPay" or "VatPay" or "PayrollPay" ? " · estimado" : "");
+                row.Value.Text = text + (activeXml && key is "IsrPay" or "VatPay" or "PayrollPay" ? " · estimado" : "");
             }
         }
         foreach (var (code, foot) in profileFeet)
