@@ -377,8 +377,8 @@ public sealed class SalaryFiscalView : UserControl
     }
     (decimal factor,decimal sbc)? Helper()
     {
-        decimal? d = N("sd"), a = N("agu"), v = N("vac"), p = N("pv"); if (d is null || a is null || v is null || p is null) { factor.Text = "Captura salario diario y prestaciones del SBC fijo."; ((ContentControl)buttons["b-sbc"]).Content = "Usar este SBC"; return null; }
-        try { (decimal factor, decimal sbc) item = SalaryFiscalEngine.Integrate(d.Value, a.Value, v.Value, p.Value); factor.Text = "Factor de integración: " + item.factor.ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture); ((ContentControl)buttons["b-sbc"]).Content = "Usar SBC: " + SalaryFiscalEngine.Money(item.sbc); return item; }
+        decimal? d = N("sd"), a = N("agu"), v = N("vac"), p = N("pv"); if (d is null || a is null || v is null || p is null) { factor.Text = "Captura salario diario y prestaciones del SBC fijo."; buttons["b-sbc"].Content = "Usar este SBC"; return null; }
+        try { (decimal factor, decimal sbc) item = SalaryFiscalEngine.Integrate(d.Value, a.Value, v.Value, p.Value); factor.Text = "Factor de integración: " + item.factor.ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture); buttons["b-sbc"].Content = "Usar SBC: " + SalaryFiscalEngine.Money(item.sbc); return item; }
         catch (ArgumentException error) { factor.Text = error.Message; return null; }
     }
     /// <summary>
