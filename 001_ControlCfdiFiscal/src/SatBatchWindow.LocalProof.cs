@@ -146,7 +146,7 @@ internal sealed partial class SatBatchWindow : Window
                 XmlComplete = progress.XmlLocallyFinished,
                 PendingMetadataQueries = progress.PendingMetadataQueries, ReviewMetadataQueries = progress.ReviewMetadataQueries,
                 LastCheckUtc = progress.Tracking.Select(t => t.LastCheckUtc)
-                    .Concat(progress.Requests.Select(r => (DateTimeOffset?)r.LastResponseUtc)).Max()
+                    .Concat(progress.Requests.Select(r => r.LastResponseUtc)).Max()
             }, progress);
             var availability = runtime.ReadAvailability(store, entry.JobId);
             token.ThrowIfCancellationRequested();
