@@ -268,8 +268,7 @@ public sealed partial class PrecargaFiscalView
             link.Click += (_, _) => t.Do();
             panel.Children.Add(link);
         }
-        // Math.Min keeps the insert index valid when summary has fewer than two children, as in
-        // January, where it holds only a label and the 0.00 text.
+        // Math.Min keeps the insert index valid if summary has fewer than two children.
         summary.Children.Insert(Math.Min(2, summary.Children.Count),
             new Border
             {
