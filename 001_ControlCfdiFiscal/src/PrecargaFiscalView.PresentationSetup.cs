@@ -46,7 +46,7 @@ public sealed partial class PrecargaFiscalView
         }
         monthChoice.SelectionChanged += (_, _) =>
         {
-            // monthSync stops the write-back to the month text while SyncMonthChoice601 is
+            // monthSync stops the write-back to the month text while SyncMonthChoice is
             // updating the selection, so the two controls don't keep re-triggering each other.
             if (!monthSync && monthChoice.SelectedIndex >= 0)
             {
