@@ -124,7 +124,7 @@ public sealed partial class PreloadAdditionalView : UserControl
 
     private void VatCredit()
     {
-        // Rental profile 6067 uses its own manual-capture permission check; every other profile
+        // Rental profile 606 uses its own manual-capture permission check; every other profile
         // uses the general one.
         if (!(profile == PreloadProfile.Rental606 ? RentalManualAllowed() : ProfileManualAllowed())) return;
         if (capture is null || context is null) return;
@@ -215,8 +215,8 @@ public sealed partial class PreloadAdditionalView : UserControl
             if (v["Current"].Length != 0)
             {
                 if (v["Current"] != context.Taxpayer.Period) throw new ArgumentException("Solo se captura el periodo actual.");
-                // The excess can be assigned only when the current period exists and its annual
-                // rental income is positive. A missing period counts as zero.
+                // The excess can be assigned only when the current period exists and its
+                // rental income (IsrIncome) is positive. A missing period counts as zero.
                 if ((capture.Periods.ContainsKey(context.Taxpayer.Month) ? ResultMetric("IsrIncome") ?? 0m : 0m) <= 0) throw new ArgumentException("Falta ingreso arrendamiento actual.");
                 lot.Current = v["Current"]; lot.Status = "Aplicable"; lot.Support = Support(v["Support"], "Soporte de exceso");
             }
