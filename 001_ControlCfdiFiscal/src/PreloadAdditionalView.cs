@@ -55,7 +55,7 @@ public sealed partial class PreloadAdditionalView : UserControl
         if (result != null)
         {
             // Metric filter per concept. ISR shows non-Vat metrics and leaves out Payroll ones,
-            // except PayrollDeduction, unless the profile is RentProperty. IVA shows Vat and
+            // except PayrollDeduction, unless the profile is Rental606. IVA shows Vat and
             // Platform metrics. Any other concept shows only Payroll metrics.
             foreach (var metric in result.Metrics.Where(m => concept.Code == "ISR"
                 ? !m.Code.StartsWith("Vat") && (profile == PreloadProfile.Rental606
