@@ -15,11 +15,11 @@ internal static class CiecOrigins
             return false;
         // Requires HTTPS on port 443 with no user info, so credentials or a nonstandard port never
         // pass.
-        bool siTiene = uri.Scheme == Uri.UriSchemeHttps && uri.Port == 443 && uri.UserInfo.Length == 0;
+        bool secureOrigin = uri.Scheme == Uri.UriSchemeHttps && uri.Port == 443 && uri.UserInfo.Length == 0;
         // IdnHost yields the punycode form, so Unicode lookalike hosts do not compare equal to the
         // allowed names.
         var host = uri.IdnHost;
-        return siTiene && (host.Equals("portalcfdi.facturaelectronica.sat.gob.mx", StringComparison.OrdinalIgnoreCase)
+        return secureOrigin && (host.Equals("portalcfdi.facturaelectronica.sat.gob.mx", StringComparison.OrdinalIgnoreCase)
             || host.Equals("cfdiau.sat.gob.mx", StringComparison.OrdinalIgnoreCase));
     }
 
@@ -32,11 +32,11 @@ internal sealed record CiecContext(string Rfc, DateTime From, DateTime To, bool 
     internal string DirectionLabel => Both ? "Ambos" : Issued ? "Emitidos" : "Recibidos";
     internal CiecContext Checked()
     {
-        var authenticatedRfc = Rfc.Trim().ToUpperInvariant();
+        var normalizedRfc = Rfc.Trim().ToUpperInvariant();
         // A 12-character RFC is treated as a legal entity; any other length is validated as an
         // individual.
-        var kind = authenticatedRfc.Length == 12 ? TaxpayerKind.PersonaMoral : TaxpayerKind.PersonaFisica;
-        if (new TaxpayerProfile(authenticatedRfc, kind, 2022, 1).Validate() is { } rfcProblem) throw new ArgumentException(rfcProblem);
+        var kind = normalizedRfc.Length == 12 ? TaxpayerKind.PersonaMoral : TaxpayerKind.PersonaFisica;
+        if (new TaxpayerProfile(normalizedRfc, kind, 2022, 1).Validate() is { } rfcProblem) throw new ArgumentException(rfcProblem);
         if (From.Date > To.Date || To.Year > 2100) throw new ArgumentException("Revisa el periodo de emisión, desde y hasta.");
         // Only the start date is checked against the batch period notice.
         if (SatBatchPeriodNotice.Check(DateOnly.FromDateTime(From)) is { } periodProblem) throw new ArgumentException(periodProblem);
@@ -49,7 +49,7 @@ internal sealed record CiecContext(string Rfc, DateTime From, DateTime To, bool 
             throw new ArgumentException("Elige una carpeta de resultados fuera de las sesiones temporales CIEC.");
         if (CiecWorkspace.IsInside(path)) throw new ArgumentException("Elige una carpeta de resultados propia, no la carpeta técnica del programa.");
         // Returns a normalised copy: uppercase RFC, dates without time, checked path.
-        return this with { Rfc = authenticatedRfc, From = From.Date, To = To.Date, Destination = path };
+        return this with { Rfc = normalizedRfc, From = From.Date, To = To.Date, Destination = path };
     }
 
     /// <summary>
