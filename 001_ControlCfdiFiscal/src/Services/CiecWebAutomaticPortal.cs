@@ -273,16 +273,16 @@ internal sealed partial class CiecWebAutomaticPortal : ICiecAutoPortal
         var rows = new List<CiecAutoRecovery>();
         foreach (var row in result.GetProperty("Rows").EnumerateArray())
         {
-            DateTime? issued = null;
+            DateTime? requestedAt = null;
             // Request dates are parsed with Mexican Spanish culture. Dates that fail to parse or
             // fall outside 2022–2100 are kept as a null date, and the row is still added.
             if (DateTime.TryParse(row.GetProperty("DateText").GetString(), CultureInfo.GetCultureInfo("es-MX"),
                     DateTimeStyles.AllowWhiteSpaces, out var parsed) && parsed.Year is >= 2022 and <= 2100)
-                issued = DateTime.SpecifyKind(parsed, DateTimeKind.Unspecified);
+                requestedAt = DateTime.SpecifyKind(parsed, DateTimeKind.Unspecified);
             rows.Add(new(row.GetProperty("Folio").GetString(),
                 row.GetProperty("Rfc").GetString(),
                 row.GetProperty("Count").ValueKind is JsonValueKind.Number ? row.GetProperty("Count").GetInt32() : null,
-                row.GetProperty("Xml").GetBoolean(), row.GetProperty("Ready").GetBoolean(), issued));
+                row.GetProperty("Xml").GetBoolean(), row.GetProperty("Ready").GetBoolean(), requestedAt));
         }
         return rows;
     }
