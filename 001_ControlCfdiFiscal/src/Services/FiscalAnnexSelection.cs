@@ -45,7 +45,7 @@ internal static class FiscalAnnexSelection
     {
         // History and import tables are never offered as annexes. The intro text sends the user to
         // Excel for them.
-        var fields = tables.Where(t => t.Name is not "Historial local" and not "Importaciones").ToArray();
+        var offered = tables.Where(t => t.Name is not "Historial local" and not "Importaciones").ToArray();
         Pm601ReportTable[]? result = null;
         var window = new Window { Owner = owner, Title = "Seleccionar anexos del mismo resultado", Width = 720, Height = 580, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         AdaptiveWindowLayout.Configure(window, 720, 580, 480, 360);
@@ -57,7 +57,7 @@ internal static class FiscalAnnexSelection
         var form = new StackPanel(); form.Children.Add(new TextBlock { Text = "El resumen es la salida breve. Aquí eliges secciones del resultado congelado para anexar. La estimación es aproximada; los registros completos permanecen en Excel. Historial e importaciones se consultan allí.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) });
         // Tables with data rows start checked. The identity table can't be toggled, so its initial
         // state is kept.
-        var selectable = fields.Select(t => (Table: t, Box: new CheckBox { Content = t.Name + " · " + (t.CopyRows().Length - 1) + " renglones", IsChecked = t.CopyRows().Length > 1, IsEnabled = t.Name != "Identidad del reporte", Margin = new Thickness(0, 5, 0, 5) })).ToArray();
+        var selectable = offered.Select(t => (Table: t, Box: new CheckBox { Content = t.Name + " · " + (t.CopyRows().Length - 1) + " renglones", IsChecked = t.CopyRows().Length > 1, IsEnabled = t.Name != "Identidad del reporte", Margin = new Thickness(0, 5, 0, 5) })).ToArray();
         foreach (var item in selectable) { form.Children.Add(item.Box); item.Box.Checked += (_, _) => Estimate(); item.Box.Unchecked += (_, _) => Estimate(); }
         Pm601ReportTable[] Selected() => selectable.Where(x => x.Box.IsChecked == true).Select(x => x.Table).ToArray();
         void Estimate() => estimate.Text = "Extensión estimada: " + EstimatePages(Selected()) + " páginas. Si supera 200, divide las secciones en varios archivos.";
