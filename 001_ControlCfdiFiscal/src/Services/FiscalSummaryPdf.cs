@@ -65,9 +65,9 @@ public static class FiscalSummaryPdf
             foreach (var row in rows.Skip(1))
             {
                 string obligation = Field(row, "Obligación", "Nombre", "Concepto");
-                string location = Field(row, "Periodo");
+                string rowPeriod = Field(row, "Periodo");
                 // A row without a Periodo column falls back to the report period.
-                var heading_row = section.AddParagraph(obligation + " · " + (location == "Sin dato" ? period : location));
+                var heading_row = section.AddParagraph(obligation + " · " + (rowPeriod == "Sin dato" ? period : rowPeriod));
                 // KeepWithNext keeps the obligation heading on the same page as its amounts.
                 heading_row.Format.Font.Bold = true; heading_row.Format.KeepWithNext = true;
                 section.AddParagraph("Causado: " + Field(row, "Causado", "Impuesto causado") + " · Propuesta: " + Field(row, "Propuesta", "Pago preliminar", "Propuesta no aprobada", "Pago propuesto") + " · Revisable: " + Field(row, "Pago revisable", "Revisado", "Importe revisado", "Pago confirmado"));
