@@ -196,8 +196,8 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
             }
             var (_, history, state) = verification.Read(query);
             var ids = state.PackageIds ?? [];
-            var ready = 0;
-            var saving = 0;
+            var savedPackages = 0;
+            var readyPackages = 0;
             var uncertain = 0;
             // Packages are read only when tracking reports them available and verification history
             // exists. Otherwise every count stays zero.
@@ -209,7 +209,7 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
                     var package = packages.ReadPackage(query, history, id);
                     if (package.State == GeneralSatPackageState.Saved)
                     {
-                        ready++;
+                        savedPackages++;
                         // Only packages already saved are parsed for metadata. Ready and uncertain
                         // packages add nothing to the reconciliation.
                         if (query.Content == SatDownloadContent.Metadata)
@@ -218,14 +218,14 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
                                 query, id, history, packages, metadata, warnings, cancellation);
                         }
                     }
-                    else if (package.State == GeneralSatPackageState.Ready) saving++;
+                    else if (package.State == GeneralSatPackageState.Ready) readyPackages++;
                     else uncertain++;
                 }
             }
             var stateText = state.State switch
             {
                 GeneralSatTrackingState.Empty => "Sin información",
-                GeneralSatTrackingState.PackagesAvailable when ids.Count > 0 && ready == ids.Count =>
+                GeneralSatTrackingState.PackagesAvailable when ids.Count > 0 && savedPackages == ids.Count =>
                     "Paquetes completos",
                 GeneralSatTrackingState.PackagesAvailable => "Paquetes pendientes o inciertos",
                 GeneralSatTrackingState.Waiting or GeneralSatTrackingState.RetryLater => "SAT en proceso",
@@ -238,7 +238,7 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
             scopes.Add(new(
                 query.CriteriaHash, query.Direction, query.Content, query.State,
                 query.Interval.Start, query.Interval.End, stateText, ids.Count,
-                ready, saving, uncertain, history?.Latest?.CompletedUtc, query.Folio,
+                savedPackages, readyPackages, uncertain, history?.Latest?.CompletedUtc, query.Folio,
                 submissions.Read(query).ResponseCode));
         }
 
@@ -268,8 +268,8 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
         {
             cancellation.ThrowIfCancellationRequested();
             var direction = Enum.Parse<SatDownloadDirection>(match.Direction);
-            observationIndex.TryGetValue((direction, match.Uuid), out var documentAvailable);
-            var latest = documentAvailable?.FirstOrDefault();
+            observationIndex.TryGetValue((direction, match.Uuid), out var metadataObservations);
+            var latest = metadataObservations?.FirstOrDefault();
             var statuses = observations.Where(x => x.Uuid.Equals(match.Uuid, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(x => x.CompletedUtc).ToArray();
             var liveStatus = statuses.FirstOrDefault();
@@ -295,18 +295,18 @@ internal sealed partial class GeneralSatInventoryCoordinator(GeneralSatJobStore 
                 cause += " Cambio observado entre consultas de estado con fechas distintas; conservar ambas observaciones.";
             }
             items.Add(new SatInventoryItem(
-                match.Uuid, direction, match.Result, coveredXml, documentAvailable?.Length > 0,
+                match.Uuid, direction, match.Result, coveredXml, metadataObservations?.Length > 0,
                 match.LiteralStatus, latest?.Document.CancelledAt, latest?.PackageVerificationUtc,
                 cause, decision.CanContinue, match.References, match.XmlHash,
                 liveStatus?.Successful == true ? liveStatus.Response?.State : null,
                 liveStatus?.Successful == true ? liveStatus.CompletedUtc : null, liveStatus?.Failure,
                 previousSuccess?.Response?.State, previousSuccess?.CompletedUtc,
                 latest?.Source,
-                documentAvailable is null ? "Sin observaciones de metadata." :
-                string.Join("; ", documentAvailable.Take(100).Select(x =>
+                metadataObservations is null ? "Sin observaciones de metadata." :
+                string.Join("; ", metadataObservations.Take(100).Select(x =>
                     $"{x.PackageVerificationUtc:yyyy-MM-dd HH:mm:ss} UTC: {x.Document.Status}, " +
                     $"cancelación {x.Document.CancelledAt?.ToString("yyyy-MM-dd HH:mm:ss") ?? "sin fecha"} [{x.Source}]")) +
-                (documentAvailable.Length > 100 ? $"; {documentAvailable.Length - 100} observaciones adicionales en ZIP originales." : ""))
+                (metadataObservations.Length > 100 ? $"; {metadataObservations.Length - 100} observaciones adicionales en ZIP originales." : ""))
                 {
                     MetadataIssuedAt = latest?.Document.IssuedAt,
                     MetadataSha256 = latest?.Sha256,
