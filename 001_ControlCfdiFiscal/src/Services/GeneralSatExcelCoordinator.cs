@@ -253,8 +253,8 @@ internal sealed class GeneralSatExcelCoordinator(
         }
         var batch = new DocumentaryBatchLoader().LoadCaptured((accept, report) =>
         {
-            var xmlFiles = 0;
-            var otherFiles = 0;
+            var sourceFiles = 0;
+            var entriesReviewed = 0;
             var expandedBytes = 0L;
             foreach (var query in job.Queries)
             {
@@ -297,7 +297,7 @@ internal sealed class GeneralSatExcelCoordinator(
                         continue;
                     }
                     if (query.Content == SatDownloadContent.Cfdi)
-                        xmlFiles++;
+                        sourceFiles++;
                     var prefix = query.CriteriaHash + " / " + packageId;
                     byte[]? archive = null;
                     try
@@ -312,7 +312,7 @@ internal sealed class GeneralSatExcelCoordinator(
                         // For example, with 19,990 entries already read, a package with 15 entries
                         // is skipped because 15 > 20,000 - 19,990 = 10.
                         if (summary.XmlFiles + summary.OtherFiles >
-                                20_000 - otherFiles
+                                20_000 - entriesReviewed
                             || summary.ExpandedBytes >
                                 536_870_912L - expandedBytes)
                         {
@@ -375,8 +375,8 @@ internal sealed class GeneralSatExcelCoordinator(
                             // Every non-directory entry counts here, whether it is XML or not.
                             // This same counter feeds the 20,000-entry limit and the progress
                             // callback.
-                            otherFiles++;
-                            progress?.Invoke(otherFiles);
+                            entriesReviewed++;
+                            progress?.Invoke(entriesReviewed);
                         }
                         Coverage(query, packageId, "Paquete procesado",
                             "Ver Instrucciones: puede incluir duplicados, " +
@@ -405,7 +405,7 @@ internal sealed class GeneralSatExcelCoordinator(
                 }
             }
             cancellation.ThrowIfCancellationRequested();
-            return new XmlBatchResult(xmlFiles, otherFiles, false);
+            return new XmlBatchResult(sourceFiles, entriesReviewed, false);
         }, AuthorityProblem, true);
         return (batch.WithCoverage(coverage), coverage);
     }
