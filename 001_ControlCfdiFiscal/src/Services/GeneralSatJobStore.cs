@@ -282,8 +282,8 @@ internal sealed class GeneralSatJobStore
         var queries = new List<SatDownloadQuery>();
         try { foreach (var saved in row.Queries) { if (saved is null) throw new InvalidDataException("Consulta vacía."); var query = new SatDownloadQuery(saved.Rfc, new(saved.Start, saved.End), saved.Direction, saved.Content, saved.State, null); if (query.CriteriaHash != saved.Hash) throw new InvalidDataException("La consulta no coincide con su huella."); queries.Add(query); } }
         catch (ArgumentException) { throw new InvalidDataException("Criterios del trabajo no válidos."); }
-        var initialMetadataState = queries.FirstOrDefault(q => q.Direction == SatDownloadDirection.Emitidos && q.Content == SatDownloadContent.Cfdi)?.State;
-        if (initialMetadataState is not (null or SatRequestedDocumentState.Vigente or SatRequestedDocumentState.Todos))
+        var issuedXmlState = queries.FirstOrDefault(q => q.Direction == SatDownloadDirection.Emitidos && q.Content == SatDownloadContent.Cfdi)?.State;
+        if (issuedXmlState is not (null or SatRequestedDocumentState.Vigente or SatRequestedDocumentState.Todos))
             throw new InvalidDataException("Filtro XML emitido del trabajo incompatible.");
         for (int i = 0; i < queries.Count; i++)
         {
@@ -301,7 +301,7 @@ internal sealed class GeneralSatJobStore
             // Received XML must ask for active documents, issued XML reuses the state of the first
             // issued XML query, and metadata always asks for any state.
             var expectedState = expectedContent == SatDownloadContent.Cfdi
-                ? expectedDirection == SatDownloadDirection.Recibidos ? SatRequestedDocumentState.Vigente : initialMetadataState!.Value
+                ? expectedDirection == SatDownloadDirection.Recibidos ? SatRequestedDocumentState.Vigente : issuedXmlState!.Value
                 : SatRequestedDocumentState.Todos;
             if (query.RequesterRfc != queries[0].RequesterRfc || query.Direction != expectedDirection || query.Content != expectedContent || query.State != expectedState ||
                 query.Interval.Start != firstOfInterval.Interval.Start || query.Interval.End != firstOfInterval.Interval.End ||
