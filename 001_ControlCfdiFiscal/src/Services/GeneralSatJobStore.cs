@@ -271,13 +271,13 @@ internal sealed class GeneralSatJobStore
         // most 288 queries (72 intervals times 4).
         if (row is null || row.Version is not (1 or 2 or 3 or 4 or 5 or 6) || row.Contract != "CFDI-1.5" || row.Id != expectedId ||
             row.From > row.Through || row.CapturedUtc == default || row.CapturedUtc.Offset != TimeSpan.Zero || string.IsNullOrWhiteSpace(row.Zone) ||
-            row.Zone.Length > 128 || row.Queries is null || row.Queries.Length is < 1 or > 72 * 4)
+            row.Zone.Length > 128 || row.Queries is null || row.Queries.Length is < 1 or > SatPeriodResolver.MaxCalendarMonths * 4)
             throw new InvalidDataException("Datos del trabajo inconsistentes.");
         // Queries per interval by version: 1 and 3 store four (issued and received XML, then
         // issued and received metadata), 5 stores one, and 2, 4 and 6 store two. With 72 intervals
         // that caps version 5 at 72 queries and version 2 at 144.
         int perInterval = row.Version is 1 or 3 ? 4 : row.Version == 5 ? 1 : 2;
-        if (row.Queries.Length % perInterval != 0 || row.Queries.Length > 72 * perInterval)
+        if (row.Queries.Length % perInterval != 0 || row.Queries.Length > SatPeriodResolver.MaxCalendarMonths * perInterval)
             throw new InvalidDataException("Número de consultas del trabajo incompatible.");
         var queries = new List<SatDownloadQuery>();
         try { foreach (var saved in row.Queries) { if (saved is null) throw new InvalidDataException("Consulta vacía."); var query = new SatDownloadQuery(saved.Rfc, new(saved.Start, saved.End), saved.Direction, saved.Content, saved.State, null); if (query.CriteriaHash != saved.Hash) throw new InvalidDataException("La consulta no coincide con su huella."); queries.Add(query); } }
