@@ -84,14 +84,14 @@ internal static class CfdiPdfPublisher
                     // same-volume rename; CreateNew with a random name never reuses a leftover
                     // file.
                     var temp = SubmissionStoragePath.Check(Path.Combine(dir, ".pdf-" + Guid.NewGuid().ToString("N") + ".tmp"));
-                    var committed = false;
-                    // committed is set as soon as the temp exists and cleared only after the move,
+                    var ownsTemp = false;
+                    // ownsTemp is set as soon as the temp exists and cleared only after the move,
                     // so a failed write, a cancellation or a failed move deletes the temp, while a
                     // published PDF is kept. The proof is written only after the PDF is in place,
                     // so a proof always describes a file that exists.
                     try
-                    { using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { committed = true; stream.Write(pdf); stream.Flush(true); } token.ThrowIfCancellationRequested(); SubmissionStoragePath.Check(target); File.Move(temp, target, false); committed = false; created.Add(target); WriteProof(target, new(variant.Sha256, hash, limited, ApprovedLayout), protectedFolder); }
-                    finally { if (committed) File.Delete(temp); }
+                    { using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { ownsTemp = true; stream.Write(pdf); stream.Flush(true); } token.ThrowIfCancellationRequested(); SubmissionStoragePath.Check(target); File.Move(temp, target, false); ownsTemp = false; created.Add(target); WriteProof(target, new(variant.Sha256, hash, limited, ApprovedLayout), protectedFolder); }
+                    finally { if (ownsTemp) File.Delete(temp); }
                 }
                 items.Add(new(variant.Uuid, limited ? "Limitado" : "Generado", "XML SHA-256: " + variant.Sha256 + (documentApprovedCopy ? "; PDF previo conservado, formato Documentos guardado con nombre distinto." : "")) { Paths = created.ToArray(), PdfHash = OrganizedBatchPublisher.FileHash(created[0]), PathHashes = created.ToDictionary(p => p, OrganizedBatchPublisher.FileHash) });
             }
@@ -177,7 +177,7 @@ internal static class CfdiPdfPublisher
             // The bookmark points at the first page added for this item, which lets the viewer
             // navigate by UUID.
             if (output.PageCount + one.PageCount > 500) throw new InvalidOperationException("El combinado supera 500 páginas; selecciona un lote menor."); var first = output.PageCount; foreach (PdfSharp.Pdf.PdfPage page in one.Pages) output.AddPage(page); output.Outlines.Add(item.Uuid+" | "+item.Status, output.Pages[first]); }
-            var path = SubmissionStoragePath.Check(Path.Combine(folder, "Comprobantes-" + Guid.NewGuid().ToString("N") + ".pdf")); var committed=false; var temp=path+".tmp"; try{ using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){ committed=true; output.Save(stream,false); stream.Flush(true);} token.ThrowIfCancellationRequested(); SubmissionStoragePath.Check(path); File.Move(temp,path,false); committed=false; return path; } finally{ if(committed)File.Delete(temp);} }
+            var path = SubmissionStoragePath.Check(Path.Combine(folder, "Comprobantes-" + Guid.NewGuid().ToString("N") + ".pdf")); var ownsTemp=false; var temp=path+".tmp"; try{ using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){ ownsTemp=true; output.Save(stream,false); stream.Flush(true);} token.ThrowIfCancellationRequested(); SubmissionStoragePath.Check(path); File.Move(temp,path,false); ownsTemp=false; return path; } finally{ if(ownsTemp)File.Delete(temp);} }
         finally { foreach (var one in opened) one.Dispose(); output.Dispose(); }
     }
 }

@@ -68,7 +68,7 @@ public sealed class EncryptedSatPlanStore
         // The partial file is placed in the target folder so the move stays on the same volume.
         string partial = Path.Combine(
             directory, ".plan-" + Guid.NewGuid().ToString("N") + ".partial");
-        bool committed = false;
+        bool ownsTemp = false;
         try
         {
             using (var output = new FileStream(
@@ -76,7 +76,7 @@ public sealed class EncryptedSatPlanStore
             {
                 // Set right after the partial file is created and cleared after a successful move,
                 // so only this call's leftover file is deleted.
-                committed = true;
+                ownsTemp = true;
                 output.Write("CFP1"u8);
                 output.Write(encrypted);
                 afterEncryptedWrite?.Invoke();
@@ -86,9 +86,9 @@ public sealed class EncryptedSatPlanStore
             // Move without overwrite fails if the destination appeared after the earlier existence
             // check.
             File.Move(partial, final);
-            committed = false;
+            ownsTemp = false;
         }
-        finally { if (committed) File.Delete(partial); }
+        finally { if (ownsTemp) File.Delete(partial); }
     }
 
     /// <summary>Reads an encrypted plan and revalidates RFC, period and fixed request pair.</summary>

@@ -43,17 +43,17 @@ internal static class GeneralSatBatchStore
   // The file holds a 4-byte "CGB1" header plus the ciphertext, so the ciphertext may use at most
   // Limit-4 bytes; Open rejects any file larger than Limit.
   if(protected_.Length>Limit-4)throw new InvalidDataException("Lote cifrado demasiado grande.");
-  var temp=target+".partial";bool committed=false;
+  var temp=target+".partial";bool ownsTemp=false;
   try
   {
-   // committed is set as soon as CreateNew succeeds, so a failed write deletes only the partial
+   // ownsTemp is set as soon as CreateNew succeeds, so a failed write deletes only the partial
    // file this call created. CreateNew never reuses an existing partial file.
-   using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){committed=true;stream.Write("CGB1"u8);stream.Write(protected_);stream.Flush(true);}
+   using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){ownsTemp=true;stream.Write("CGB1"u8);stream.Write(protected_);stream.Flush(true);}
    // The move does not overwrite, so a name collision throws instead of replacing a saved batch.
-   // Clearing committed after the move keeps the finally block from deleting the published file.
-   SubmissionStoragePath.Check(target);File.Move(temp,target,false);committed=false;return target;
+   // Clearing ownsTemp after the move keeps the finally block from deleting the published file.
+   SubmissionStoragePath.Check(target);File.Move(temp,target,false);ownsTemp=false;return target;
   }
-  finally{if(committed)File.Delete(temp);}
+  finally{if(ownsTemp)File.Delete(temp);}
  }
  internal static GeneralSatBatchSaved Open(string path)
  {

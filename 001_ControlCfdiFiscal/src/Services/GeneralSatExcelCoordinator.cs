@@ -62,7 +62,7 @@ internal sealed class GeneralSatExcelCoordinator(
         // below fails rather than reusing a leftover partial file.
         var temporary = destinationPath + "." +
             Guid.NewGuid().ToString("N") + ".partial";
-        var published = false;
+        var ownsTemp = false;
         try
         {
             GeneralConversionResult exported;
@@ -73,7 +73,7 @@ internal sealed class GeneralSatExcelCoordinator(
                 // The flag goes up as soon as the temporary file exists, so any failure during
                 // export or flush makes the finally block delete the partial file. It goes back
                 // down only after the move, so a published Excel is never deleted.
-                published = true;
+                ownsTemp = true;
                 new GeneralExcelConverter().Export(
                     batch, stream, format, coverage, null, null);
                 exported = batch.Result;
@@ -88,13 +88,13 @@ internal sealed class GeneralSatExcelCoordinator(
             // name in the meantime.
             SubmissionStoragePath.Check(destinationPath);
             File.Move(temporary, destinationPath, overwrite: false);
-            published = false;
+            ownsTemp = false;
             return new GeneralSatExcelResult(
                 destinationPath, exported, coverage.Rows.Count);
         }
         finally
         {
-            if (published && File.Exists(temporary)) File.Delete(temporary);
+            if (ownsTemp && File.Exists(temporary)) File.Delete(temporary);
         }
     }
 

@@ -79,20 +79,20 @@ internal sealed class GeneralSatJobStore
         // Four bytes are kept for the CGJ1 header so the finished file stays within the limit that
         // OpenBase enforces.
         if (protectedBytes.Length > Limit - 4) throw new InvalidDataException("Trabajo cifrado demasiado grande.");
-        var temporal = path + "." + Guid.NewGuid().ToString("N") + ".partial"; var moved = false;
+        var temporal = path + "." + Guid.NewGuid().ToString("N") + ".partial"; var ownsTemp = false;
         try
         {
             SubmissionStoragePath.Check(path);
             // The flag is set as soon as the temporary file exists, so a failed write still
             // deletes it.
-            using (var stream = new FileStream(temporal, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { moved = true; stream.Write("CGJ1"u8); stream.Write(protectedBytes); stream.Flush(true); }
+            using (var stream = new FileStream(temporal, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { ownsTemp = true; stream.Write("CGJ1"u8); stream.Write(protectedBytes); stream.Flush(true); }
             SubmissionStoragePath.Check(path);
             // Moving without overwrite lets a concurrent writer win; when the target already
             // exists, the reopen below reads that writer's file instead.
-            try { File.Move(temporal, path, false); moved = false; } catch (IOException) when (File.Exists(path)) { }
+            try { File.Move(temporal, path, false); ownsTemp = false; } catch (IOException) when (File.Exists(path)) { }
             return Open(id);
         }
-        finally { if (moved) File.Delete(temporal); }
+        finally { if (ownsTemp) File.Delete(temporal); }
     }
     internal GeneralSatSavedJob Open(string id)
     {
@@ -221,16 +221,16 @@ internal sealed class GeneralSatJobStore
         var json = JsonSerializer.SerializeToUtf8Bytes(new RecoveryRow(1, jobId, query.RequesterRfc, query.Interval.Start, query.Interval.End, query.Direction, query.Content,
             query.State, query.Folio, query.CriteriaHash, sourceHash, DateTimeOffset.UtcNow));
         byte[] protectedBytes; try { protectedBytes = ProtectedData.Protect(json, RecoveryPurpose, DataProtectionScope.CurrentUser); } finally { CryptographicOperations.ZeroMemory(json); }
-        var temporary = SubmissionStoragePath.Check(path + "." + Guid.NewGuid().ToString("N") + ".partial"); var moved = false;
+        var temporary = SubmissionStoragePath.Check(path + "." + Guid.NewGuid().ToString("N") + ".partial"); var ownsTemp = false;
         try
         {
-            using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { moved = true; stream.Write("CGR1"u8); stream.Write(protectedBytes); stream.Flush(true); }
-            try { File.Move(temporary, path, false); moved = false; } catch (IOException) when (File.Exists(path)) { }
+            using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { ownsTemp = true; stream.Write("CGR1"u8); stream.Write(protectedBytes); stream.Flush(true); }
+            try { File.Move(temporary, path, false); ownsTemp = false; } catch (IOException) when (File.Exists(path)) { }
             // Rereading after the move validates the new file together with the others already in
             // the folder.
             ReadRecoveryQueries(primary); return query;
         }
-        finally { if (moved && File.Exists(temporary)) File.Delete(temporary); }
+        finally { if (ownsTemp && File.Exists(temporary)) File.Delete(temporary); }
     }
     internal bool NeedsMetadataExtension(string jobId)
     {
