@@ -204,7 +204,7 @@ public sealed partial class EncryptedRentalWorkingPaperStore
         // The random temporary name next to the target keeps concurrent saves from colliding, and
         // the final Move stays on the same volume.
         string temp = absolute + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        bool completed = false;
+        bool created = false;
         try
         {
             using (var out_ = new FileStream(
@@ -212,7 +212,7 @@ public sealed partial class EncryptedRentalWorkingPaperStore
             {
                 // Set only after CreateNew succeeds, so cleanup never deletes a file this call did
                 // not create.
-                completed = true;
+                created = true;
                 out_.Write(Magic);
                 out_.Write(encrypted);
                 out_.Flush(flushToDisk: true);
@@ -229,7 +229,7 @@ public sealed partial class EncryptedRentalWorkingPaperStore
         {
             // After a successful move the temporary file no longer exists, so only a failed
             // attempt leaves something to delete.
-            if (completed && File.Exists(temp))
+            if (created && File.Exists(temp))
             {
                 File.Delete(temp);
             }

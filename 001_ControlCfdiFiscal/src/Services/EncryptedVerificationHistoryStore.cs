@@ -47,14 +47,14 @@ public sealed class EncryptedVerificationHistoryStore
         if (File.Exists(target)) throw new IOException("El historial ya existe; elige otro nombre. No se sobrescribió.");
         // A random suffix keeps concurrent saves from sharing a temp name.
         var temp = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        var completed = false;
+        var created = false;
         try
         {
             using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 // Set only after CreateNew succeeds, so the cleanup never deletes a file this call
                 // did not create.
-                completed = true;
+                created = true;
                 stream.Write("CFV1"u8);
                 stream.Write(protectedBytes);
                 stream.Flush(true);
@@ -66,7 +66,7 @@ public sealed class EncryptedVerificationHistoryStore
             // main history saved.
             SaveWait(target, history);
         }
-        finally { if (completed && File.Exists(temp)) File.Delete(temp); }
+        finally { if (created && File.Exists(temp)) File.Delete(temp); }
     }
 
     /// <summary>
