@@ -155,8 +155,8 @@ public sealed class EncryptedVerificationHistoryStore
             // Rows must belong to the same request and RFC, with unique indices from 0 to 999,
             // valid HTTP codes and ordered times.
             if (snapshot is null || snapshot.Version != 1 || snapshot.RequestId != request
-                || snapshot.RequesterRfc != rfc || snapshot.Rows is null || snapshot.Rows.Length > 1000
-                || snapshot.Rows.Any(r => r is null || r.Index is < 0 or >= 1000 || r.CompletedUtc < r.StartedUtc
+                || snapshot.RequesterRfc != rfc || snapshot.Rows is null || snapshot.Rows.Length > SatVerificationHistory.MaxAttempts
+                || snapshot.Rows.Any(r => r is null || r.Index is < 0 or >= SatVerificationHistory.MaxAttempts || r.CompletedUtc < r.StartedUtc
                     || r.HttpStatus is < 100 or > 599 || r.RetryNotBeforeUtc == default(DateTimeOffset))
                 || snapshot.Rows.Select(r => r.Index).Distinct().Count() != snapshot.Rows.Length)
                 throw new InvalidDataException("Metadatos V77 de otra solicitud o incompatibles.");
