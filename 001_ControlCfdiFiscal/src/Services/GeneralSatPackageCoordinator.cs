@@ -59,7 +59,7 @@ internal sealed class GeneralSatPackageCoordinator
  {
   // Archives of zero bytes or over 10 MiB are rejected. The state is re-checked after opening, so
   // the bytes returned come from a file still open while its receipt was verified.
-  using var stream=new FileStream(SubmissionStoragePath.Check(PackageBase(query,id)+".zip"),FileMode.Open,FileAccess.Read,FileShare.Read);if(stream.Length<=0||stream.Length>10*1024*1024||ReadPackage(query,history,id).State!=GeneralSatPackageState.Saved)throw new InvalidDataException("El paquete ya no coincide con su registro.");byte[] archive=new byte[(int)stream.Length];stream.ReadExactly(archive);
+  using var stream=new FileStream(SubmissionStoragePath.Check(PackageBase(query,id)+".zip"),FileMode.Open,FileAccess.Read,FileShare.Read);if(stream.Length<=0||stream.Length>SatPackageResponseReader.MaxPackageBytes||ReadPackage(query,history,id).State!=GeneralSatPackageState.Saved)throw new InvalidDataException("El paquete ya no coincide con su registro.");byte[] archive=new byte[(int)stream.Length];stream.ReadExactly(archive);
   return archive;
  }
  internal IReadOnlyList<GeneralSatPackageProgress> ReadProgress()
