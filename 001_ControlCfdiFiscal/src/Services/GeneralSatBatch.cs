@@ -210,7 +210,7 @@ internal sealed partial class GeneralSatBatch
                 : step.AccessExpired ? SatBatchStopReason.AccessExpired
                 : next is GeneralSatBatchState.NeedsAttention or GeneralSatBatchState.Uncertain ? SatBatchStopReason.PendingReview : null,
             LastCheckUtc = value.Tracking.Select(t => t.LastCheckUtc)
-                .Concat(value.Requests.Select(r => (DateTimeOffset?)r.LastResponseUtc)).Max() ?? state.LastCheckUtc
+                .Concat(value.Requests.Select(r => r.LastResponseUtc)).Max() ?? state.LastCheckUtc
         }, value);
     }
 }
