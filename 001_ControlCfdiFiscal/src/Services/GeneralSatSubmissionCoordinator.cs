@@ -516,7 +516,6 @@ internal sealed partial class GeneralSatSubmissionCoordinator
             var requestId = accepted.Read(current)?.CreateHistory().RequestId
                 ?? throw new InvalidDataException("Falta el folio aceptado.");
 
-            var prior = requestId;
             var memory = store.Active;
             if (memory is not null)
             {
@@ -527,7 +526,7 @@ internal sealed partial class GeneralSatSubmissionCoordinator
                 // The link is written before PrepareRetry arms the shared record, so JournalPath
                 // can already select the new journal once the phase becomes Armed.
                 memory.Put(RetryJournalKey(current),
-                    new AcceptedRetryJournal(freshPath, prior), true);
+                    new AcceptedRetryJournal(freshPath, requestId), true);
             }
 
             return accepted.PrepareRetry(current, requestId);
