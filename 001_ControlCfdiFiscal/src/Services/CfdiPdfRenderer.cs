@@ -70,11 +70,10 @@ internal static class CfdiPdfRenderer
         token.ThrowIfCancellationRequested();
         var xml = variant.CopyXml();
         var document = new CfdiReader().Read(xml);
-        string fileHash = Convert.ToHexString(SHA256.HashData(xml));
         // The hash is compared against the bytes that were actually parsed, so a copy that changed
         // after hashing is rejected. The comparison is ordinal on the uppercase hex from
         // Convert.ToHexString.
-        if (fileHash != variant.Sha256) throw new InvalidDataException("XML alterado.");
+        if (Convert.ToHexString(SHA256.HashData(xml)) != variant.Sha256) throw new InvalidDataException("XML alterado.");
         using var xmlStream = new MemoryStream(xml, false);
         // DTDs are prohibited and external resolution is off. Input is capped at 10,485,760
         // characters, which is 10 × 1024 × 1024.
