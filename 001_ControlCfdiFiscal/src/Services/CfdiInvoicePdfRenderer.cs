@@ -232,7 +232,7 @@ internal static class CfdiInvoicePdfRenderer
         // characters (10 × 1024 × 1024).
         using var reader = XmlReader.Create(content, new XmlReaderSettings
         {
-            DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 10_485_760
+            DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = CfdiReader.MaxFileBytes
         });
         var rootElement = Cfdi33View.For40Projection(XDocument.Load(reader).Root ?? throw new FormatException("XML sin comprobante."));
         // Only a Comprobante in the version 4 namespace passes this check, whatever the projection

@@ -77,7 +77,7 @@ internal static class CfdiPdfRenderer
         using var xmlStream = new MemoryStream(xml, false);
         // DTDs are prohibited and external resolution is off. Input is capped at 10,485,760
         // characters, which is 10 × 1024 × 1024.
-        using var xmlReader = XmlReader.Create(xmlStream, new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 10_485_760 });
+        using var xmlReader = XmlReader.Create(xmlStream, new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = CfdiReader.MaxFileBytes });
         var root = XDocument.Load(xmlReader).Root!;
         var issuer = root.Element(C + "Emisor")!;
         var recipient = root.Element(C + "Receptor")!;

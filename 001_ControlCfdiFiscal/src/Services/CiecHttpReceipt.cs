@@ -50,7 +50,7 @@ namespace ControlCfdiFiscal.Services
                     // fails.
                     if (!expected.Contains(id) || !seen.Add(id) || name != id + ".xml") throw Invalid();
                     var xmlPath = SubmissionStoragePath.Check(Path.Combine(folderPath, name)); long bytes = new FileInfo(xmlPath).Length;
-                    if (bytes is < 1 or > 10 * 1024 * 1024 || bytes != item.GetProperty("Bytes").GetInt64()) throw Invalid();
+                    if (bytes is < 1 or > CfdiReader.MaxFileBytes || bytes != item.GetProperty("Bytes").GetInt64()) throw Invalid();
                     byte[] content = File.ReadAllBytes(xmlPath); total += content.Length;
                     // The running total caps the whole receipt at 64 MB, checked after each file
                     // is added. The hash is compared as hex with case ignored, so uppercase or

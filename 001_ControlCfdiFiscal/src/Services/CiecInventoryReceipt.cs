@@ -51,7 +51,7 @@ internal static class CiecInventoryReceipt
     {
         var path = SubmissionStoragePath.Check(o.Path);
         var length = new FileInfo(path).Length;
-        if (length is < 1 or > 10 * 1024 * 1024 || length != o.Bytes) throw Invalid();
+        if (length is < 1 or > CfdiReader.MaxFileBytes || length != o.Bytes) throw Invalid();
         var bytes = File.ReadAllBytes(path);
         // Each file is hashed again from the bytes actually read, so a file swapped after the
         // report was written fails here instead of being published.
