@@ -410,9 +410,9 @@ internal sealed partial class CiecBrowserSession
                 "text/plain" => ".txt",
                 _ => "",
             };
-            // 10 * 1024 * 1024 = 10,485,760 bytes. An unknown total size (null) passes this check
-            // and is limited instead by the byte-count handler.
-            if (extension.Length == 0 || operation.TotalBytesToReceive is > 10 * 1024 * 1024UL) { e.Cancel = true; status("Descarga rechazada: solo XML, ZIP o metadata TXT de hasta 10 MB."); TrackFailure(); return; }
+            // CiecFiles.MaxDownloadBytes is 10,485,760 bytes. An unknown total size (null) passes
+            // this check and is limited instead by the byte-count handler.
+            if (extension.Length == 0 || operation.TotalBytesToReceive is > CiecFiles.MaxDownloadBytes) { e.Cancel = true; status("Descarga rechazada: solo XML, ZIP o metadata TXT de hasta 10 MB."); TrackFailure(); return; }
             // Each download goes to a fresh GUID-named file under the scratch downloads folder,
             // never to the name the site suggests.
             var path = SubmissionStoragePath.Check(Path.Combine(scratch.DownloadsPath, Guid.NewGuid().ToString("N") + extension));
@@ -431,7 +431,7 @@ internal sealed partial class CiecBrowserSession
             {
                 // The running byte count enforces the same 10 MB limit when the size was not known
                 // up front.
-                if (operation.BytesReceived > 10 * 1024 * 1024L) { operation.Cancel(); status("Descarga detenida por el límite local de 10 MB."); return; }
+                if (operation.BytesReceived > CiecFiles.MaxDownloadBytes) { operation.Cancel(); status("Descarga detenida por el límite local de 10 MB."); return; }
                 if (!closing) status($"Descarga SAT en curso: {operation.BytesReceived:N0} bytes. Puedes detenerla; los archivos completos se validan antes de importar.");
             };
             operation.StateChanged += download.StateHandler;

@@ -256,7 +256,7 @@ internal sealed class CiecFiles
                         try
                         {
                             SubmissionStoragePath.Check(source);
-                            if (new FileInfo(source).Length > 10_485_760) throw new InvalidDataException();
+                            if (new FileInfo(source).Length > MaxDownloadBytes) throw new InvalidDataException();
                             var bytes = File.ReadAllBytes(source);
                             // Each original is re-hashed against the hash recorded at receipt
                             // time, so the report only includes bytes identical to what was
