@@ -90,8 +90,8 @@ public sealed class EncryptedDossierStore
         // totals at most 64 MiB.
         if (dossier.FormatVersion is (< 1 or > 7) || dossier.Profile is null || dossier.Profile.Validate() is not null ||
             dossier.Documents is null || dossier.Audit is null || dossier.Outcomes is null ||
-            dossier.Documents.Any(x => x is null || x.OriginalXml is null) || dossier.Documents.Count > 2000 ||
-            dossier.Documents.Sum(x => (long)x.OriginalXml.Length) > 64L << 20)
+            dossier.Documents.Any(x => x is null || x.OriginalXml is null) || dossier.Documents.Count > ImportService.MaxDocuments ||
+            dossier.Documents.Sum(x => (long)x.OriginalXml.Length) > ImportService.MaxXmlBytes)
             throw new InvalidDataException("Expediente incompatible o inconsistente.");
         var uuids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var item in dossier.Documents)
