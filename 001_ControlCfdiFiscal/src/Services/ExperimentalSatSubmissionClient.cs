@@ -70,7 +70,7 @@ internal sealed class ExperimentalSatPackageClient : IDisposable
         ArgumentNullException.ThrowIfNull(authentication);
         cancellation.ThrowIfCancellationRequested();
         using var signed = ExperimentalVerificationSignature.CreatePackage(context, history, credential, DateTimeOffset.UtcNow);
-        return await exchange.ReadAsync(signed, authentication, 16 * 1024 * 1024, (bytes, start, end)
+        return await exchange.ReadAsync(signed, authentication, SatPackageResponseReader.MaxResponseBytes, (bytes, start, end)
             => context.ReadResponse(bytes, start, end), cancellation).ConfigureAwait(false);
     }
     public void Dispose() => exchange.Dispose();

@@ -26,7 +26,7 @@ internal sealed class ExperimentalSatVerificationClient : IDisposable
         ArgumentNullException.ThrowIfNull(authentication);
         cancellation.ThrowIfCancellationRequested();
         using var signed = ExperimentalVerificationSignature.Create(context, credential, DateTimeOffset.UtcNow);
-        var exchangeResult = await exchange.ReadAsync(signed, authentication, 1024 * 1024, (bytes, _, _)
+        var exchangeResult = await exchange.ReadAsync(signed, authentication, SatDownloadVerificationReader.MaxBytes, (bytes, _, _)
             => SatDownloadVerificationReader.Read(bytes), cancellation).ConfigureAwait(false);
         // Failed exchanges are bound too, with a null value and their failure code, so every
         // attempt comes back with timestamps, status and retry time instead of an exception; only
