@@ -87,7 +87,7 @@ internal sealed class GeneralSatVerificationCoordinator
         var delay = polling is null
             ? history!.Attempts.Count switch {1 => 30, 2 => 60, 3 => 120, _ => 300}
             : last.Failure is null
-                ? SatPollingPolicy.NormalSeconds(history!.Attempts.Count, 180)
+                ? SatPollingPolicy.NormalSeconds(history!.Attempts.Count, SatPollingPolicy.NormalCapSeconds)
                 : SatPollingPolicy.ErrorSeconds(Enumerable.Reverse(history!.Attempts)
                     .TakeWhile(a => a.Failure is not null).Count());
         // Clamps the due time so that adding the delay cannot overflow past
@@ -102,7 +102,7 @@ internal sealed class GeneralSatVerificationCoordinator
             var transient = last.Failure is "ERROR_RED" or "ERROR_LECTURA" or "TIEMPO_AGOTADO"
                 or "CANCELADO_POR_USUARIO" or "HTTP_429" or "HTTP_503";
             // From 1000 attempts onward, even transient failures stop being retried automatically.
-            var fresh = transient && history!.Attempts.Count < 1000;
+            var fresh = transient && history!.Attempts.Count < SatVerificationHistory.MaxAttempts;
             return Report(fresh ? GeneralSatTrackingState.RetryLater : GeneralSatTrackingState.NeedsReview,
                 fresh ? normal : null, null);
         }
@@ -135,8 +135,8 @@ internal sealed class GeneralSatVerificationCoordinator
         }
         if (response.State is SatDownloadRequestState.Aceptada or SatDownloadRequestState.EnProceso
             && response.PackageIds.Count == 0)
-            return Report(history!.Attempts.Count < 1000 ? GeneralSatTrackingState.Waiting : GeneralSatTrackingState.NeedsReview,
-                history.Attempts.Count < 1000 ? normal : null, null);
+            return Report(history!.Attempts.Count < SatVerificationHistory.MaxAttempts ? GeneralSatTrackingState.Waiting : GeneralSatTrackingState.NeedsReview,
+                history.Attempts.Count < SatVerificationHistory.MaxAttempts ? normal : null, null);
         return Report(GeneralSatTrackingState.NeedsReview, null, null);
 
         // The diagnostic reason is attributed from which source set the due time. A due time equal
@@ -338,7 +338,7 @@ internal sealed class GeneralSatVerificationCoordinator
             cancellation.ThrowIfCancellationRequested();
             // With a polling gate, two verified queries close this requester's slice and end the
             // pass. This holds even if other queries are still due.
-            if (polling is not null && ++verifiedQueries >= 2)
+            if (polling is not null && ++verifiedQueries >= SatPollingPolicy.ChecksPerCycle)
             {
                 polling.EndSlice(query.RequesterRfc, utcNow());
                 break;
