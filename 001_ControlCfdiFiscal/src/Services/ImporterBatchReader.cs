@@ -70,7 +70,7 @@ internal static class ImporterBatchReader
                     // Counts every accepted XML and every recorded outcome across all files. The
                     // stop flag is set before throwing, so the outer loop also ends even if the
                     // importer catches the exception.
-                    if (reviewed >= 20_000)
+                    if (reviewed >= ImporterXmlIdentity.MaxEntries)
                     {
                         stop = true;
                         throw new ImporterCapacityException();
@@ -82,7 +82,7 @@ internal static class ImporterBatchReader
                 {
                     // Written as a subtraction so the check cannot overflow; `bytes` stays at or
                     // below 512 MiB. With 500 MiB used, an XML of 13 MiB is refused.
-                    if (xml.Length > 512L * 1024 * 1024 - bytes)
+                    if (xml.Length > ImporterXmlIdentity.MaxBytes - bytes)
                     {
                         stop = true;
                         throw new ImporterCapacityException();
