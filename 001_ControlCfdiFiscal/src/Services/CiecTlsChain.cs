@@ -192,7 +192,7 @@ static partial class CiecTlsChain
         // New certificates go first, so when the cap of 10 is hit the oldest learned ones are
         // dropped.
         X509Certificate2[] kept = [.. fresh.Concat(current).Take(MaxLearned)];
-        string body = "# 3D Fiscal (P-CIEC-TLS2): certificados intermedios publicos que Windows completo para el SAT.\n"
+        string body = "# 3D Fiscal: certificados intermedios publicos que Windows completo para el SAT.\n"
             + "# Solo intermedios que llegan a las raices de Mozilla del programa; el programa los vuelve a revisar en cada uso.\n"
             + string.Concat(kept.Select(c => c.ExportCertificatePem() + "\n"));
         Directory.CreateDirectory(SubmissionStoragePath.Check(Folder));
