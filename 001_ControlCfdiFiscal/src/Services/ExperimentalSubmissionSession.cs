@@ -3,7 +3,7 @@ using ControlCfdiFiscal.Core;
 namespace ControlCfdiFiscal.Services;
 
 /// <summary>
-/// Drives one submission attempt through the states WriteBlocked, Ready, InProgress and then a
+/// Drives one submission attempt through the states AwaitingConsent, Ready, InProgress and then a
 /// final state. A session never submits twice; a second SubmitAsync finds a state other than Ready
 /// and throws.
 /// </summary>
@@ -54,7 +54,7 @@ internal sealed class ExperimentalSubmissionSession : IDisposable
         lock (sync)
         {
             ObjectDisposedException.ThrowIf(closed, this);
-            // Consent only moves WriteBlocked to Ready. A repeated call, or a call after an
+            // Consent only moves AwaitingConsent to Ready. A repeated call, or a call after an
             // attempt has started, throws.
             if (state != SubmissionSessionState.AwaitingConsent)
                 throw new InvalidOperationException("El consentimiento sólo se admite antes del intento.");
