@@ -203,8 +203,8 @@ internal static class ExplicitSubmissionExecution
             revalidated.ResponseCode != candidate.ResponseCode)
             throw new InvalidOperationException("La respuesta SAT cambió; vuelve a revisar el resultado.");
         token.ThrowIfCancellationRequested();
-        // Stored durably so the new execution stays selected for this basis and ResolveBasis
-        // returns it.
+        // Kept in the run's execution memory so the new execution stays selected for this basis
+        // and ResolveBasis returns it.
         retained.Put(basis + ".active-execution", basis + ".execution-" +
             Guid.NewGuid().ToString("N"), replace: true);
         return true;
