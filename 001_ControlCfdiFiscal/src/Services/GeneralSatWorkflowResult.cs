@@ -150,8 +150,8 @@ internal sealed record GeneralSatWorkflowResult(
             AllowsExistingFolio(r.CriteriaHash) && r.State == GeneralSatPackageState.Ready));
     /// <summary>
     /// New requests count only when there has been no 305 rejection. Unlike CanContinueSafely, this
-    /// ignores State and FailureBeforeSend, and it treats NotAttempted tracking as pending rather
-    /// than ReadyToCheck.
+    /// ignores State and FailureBeforeSend, and it also counts Waiting, RetryLater and Busy
+    /// tracking as pending, not only ReadyToCheck.
     /// </summary>
     internal bool AuthorizedNetworkPending =>
         (!HasRejectedRequest305 && Requests.Any(r => Allows(r.CriteriaHash) &&
