@@ -100,11 +100,11 @@ internal static class OfficePdfLetterhead
         // Without a name, the contact line takes the name's larger size and ink color.
         if (office.ContactLine.Length > 0)
         {
-            var rfc = row.Cells[c].AddParagraph(office.ContactLine);
-            rfc.Format.Font.Size = office.HasName ? 7.5 : 9;
-            rfc.Format.Font.Color = office.HasName ? Colors.Gray : Ink;
-            rfc.Format.SpaceBefore = office.HasName ? 1 : 0;
-            rfc.Format.SpaceAfter = 0;
+            var contact = row.Cells[c].AddParagraph(office.ContactLine);
+            contact.Format.Font.Size = office.HasName ? 7.5 : 9;
+            contact.Format.Font.Color = office.HasName ? Colors.Gray : Ink;
+            contact.Format.SpaceBefore = office.HasName ? 1 : 0;
+            contact.Format.SpaceAfter = 0;
         }
         // The index moves past the text cell even when it is empty, so the program text always
         // lands in the last column.
@@ -141,21 +141,21 @@ internal static class OfficePdfLetterhead
         // The text always gets at least 40 points, even if the logo uses up the available width.
         double width = Math.Max(40, left + maxWidth - x);
         var nameFont = new XFont(family, 10, XFontStyleEx.Bold);
-        var rfcFont = new XFont(family, 7.5);
-        string rfc = office.ContactLine;
+        var contactFont = new XFont(family, 7.5);
+        string contact = office.ContactLine;
         if (!office.HasName)
         {
-            if (rfc.Length > 0)
-                gfx.DrawString(Fit(gfx, rfc, new XFont(family, 9), width), new XFont(family, 9), new XSolidBrush(nameColor),
+            if (contact.Length > 0)
+                gfx.DrawString(Fit(gfx, contact, new XFont(family, 9), width), new XFont(family, 9), new XSolidBrush(nameColor),
                     new XPoint(x, top + height / 2 + 3));
             return;
         }
         // With a contact line, the name sits slightly above center so both lines fit. Alone, the
         // name is centered on its baseline.
-        double baseline = rfc.Length > 0 ? top + height / 2 - 1 : top + height / 2 + 3.5;
+        double baseline = contact.Length > 0 ? top + height / 2 - 1 : top + height / 2 + 3.5;
         gfx.DrawString(Fit(gfx, office.Name!, nameFont, width), nameFont, new XSolidBrush(nameColor), new XPoint(x, baseline));
-        if (rfc.Length > 0)
-            gfx.DrawString(Fit(gfx, rfc, rfcFont, width), rfcFont, new XSolidBrush(mutedColor),
+        if (contact.Length > 0)
+            gfx.DrawString(Fit(gfx, contact, contactFont, width), contactFont, new XSolidBrush(mutedColor),
                 new XPoint(x, baseline + 10));
     }
 
@@ -182,12 +182,12 @@ internal static class OfficePdfLetterhead
         string logo = office.HasLogo
             ? $"<img class='office-logo' alt='' src='data:image/png;base64,{Convert.ToBase64String(office.LogoPng!)}'>"
             : "";
-        string rfc = office.ContactLine;
+        string contact = office.ContactLine;
         // The name and contact line are HTML-encoded before insertion into the markup.
         return $"<div class='office-brand'>{logo}<div class='office-text'>" +
                (office.HasName ? $"<b>{System.Net.WebUtility.HtmlEncode(office.Name!)}</b>" : "") +
-               (rfc.Length > 0
-                   ? $"<span{(office.HasName ? "" : " class='alone'")}>{System.Net.WebUtility.HtmlEncode(rfc)}</span>"
+               (contact.Length > 0
+                   ? $"<span{(office.HasName ? "" : " class='alone'")}>{System.Net.WebUtility.HtmlEncode(contact)}</span>"
                    : "") +
                "</div></div>";
     }
