@@ -34,7 +34,7 @@ public static class PackageArchiveStore
         // stops the save.
         if (File.Exists(full) || Directory.Exists(full)) throw new IOException("El destino ya existe; elige otro nombre.");
         byte[] bytes = response.CopyPackage();
-        string? temporary = null; bool completed = false;
+        string? temporary = null; bool ownsTemp = false;
         try
         {
             // The package is inspected and hashed before any file is created, so a rejected
@@ -50,7 +50,7 @@ public static class PackageArchiveStore
             {
                 // This flag marks the temporary file for deletion. It is set as soon as the file
                 // exists and cleared only after the move succeeds.
-                completed = true;
+                ownsTemp = true;
                 // Data is written in 81920-byte chunks so cancellation can stop a large write; for
                 // example, 200000 bytes take three writes.
                 for (int offset = 0; offset < bytes.Length; offset += 81920)
@@ -70,14 +70,14 @@ public static class PackageArchiveStore
             CheckFolder(folder);
             // overwrite is false, so a file created at the destination in the meantime makes the
             // move fail instead of being replaced.
-            File.Move(temporary, full, overwrite: false); completed = false;
+            File.Move(temporary, full, overwrite: false); ownsTemp = false;
             return new SavedPackageArchive(full, Convert.ToHexString(expected), bytes.Length, contents);
         }
         finally
         {
             // The package copy is cleared on every exit path, including failures.
             CryptographicOperations.ZeroMemory(bytes);
-            if (completed && temporary is not null) File.Delete(temporary);
+            if (ownsTemp && temporary is not null) File.Delete(temporary);
         }
     }
 
