@@ -33,39 +33,39 @@ public sealed class PortableDocumentaryComparisonStore
         // Un respaldo documental nunca se sobreescribe silenciosamente.
         var destination = CheckedPath(path, false);
         if (File.Exists(destination)) throw new IOException("El respaldo ya existe; elige otro nombre.");
-        // ms starts null so the finally can tell whether the buffer was allocated before it zeroes
+        // plain starts null so the finally can tell whether the buffer was allocated before it zeroes
         // it.
-        byte[] json = JsonSerializer.SerializeToUtf8Bytes(capture), ms = null!;
+        byte[] json = JsonSerializer.SerializeToUtf8Bytes(capture), plain = null!;
         byte[] encrypted;
         try
         {
             // Deserializing the freshly serialized JSON makes Save reject anything that Load would
             // later refuse, before any file is written.
             EncryptedDocumentaryComparisonStore.DeserializeValidated(json);
-            ms = new byte[Purpose.Length + json.Length];
-            Purpose.CopyTo(ms, 0); json.CopyTo(ms, Purpose.Length);
+            plain = new byte[Purpose.Length + json.Length];
+            Purpose.CopyTo(plain, 0); json.CopyTo(plain, Purpose.Length);
             cancellationToken.ThrowIfCancellationRequested();
-            encrypted = PortableBackupCipher.Encrypt(ms, password);
+            encrypted = PortableBackupCipher.Encrypt(plain, password);
         }
         finally
         {
             CryptographicOperations.ZeroMemory(json);
-            if (ms is not null) CryptographicOperations.ZeroMemory(ms);
+            if (plain is not null) CryptographicOperations.ZeroMemory(plain);
         }
         cancellationToken.ThrowIfCancellationRequested();
         var temporary = destination + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        var moved = false;
+        var ownsTemp = false;
         try
         {
             using (var file = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            { moved = true; file.Write(encrypted); file.Flush(true); }
+            { ownsTemp = true; file.Write(encrypted); file.Flush(true); }
             // Ancestors are checked again just before the Move, because the folder chain may have
             // changed while the temporary file was being written.
             AccountingSourceInspector.RequirePlainAncestors(destination, false);
             cancellationToken.ThrowIfCancellationRequested();
             File.Move(temporary, destination, overwrite: false);
         }
-        finally { if (moved && File.Exists(temporary)) File.Delete(temporary); }
+        finally { if (ownsTemp && File.Exists(temporary)) File.Delete(temporary); }
     }
 
     public SavedDocumentaryComparison Load(string path, ReadOnlySpan<char> password, CancellationToken cancellationToken = default)
