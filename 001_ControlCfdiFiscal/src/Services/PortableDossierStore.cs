@@ -32,14 +32,14 @@ public sealed class PortableDossierStore
         }
         finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(json); if (package is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(package); }
         var temporary = path + "." + System.Guid.NewGuid().ToString("N") + ".tmp";
-        var moved = false;
+        var ownsTemp = false;
         try
         {
             using (var file = new System.IO.FileStream(temporary, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None))
-            { moved = true; file.Write(encrypted); file.Flush(true); }
+            { ownsTemp = true; file.Write(encrypted); file.Flush(true); }
             System.IO.File.Move(temporary, path, overwrite: false);
         }
-        finally { if (moved && System.IO.File.Exists(temporary)) System.IO.File.Delete(temporary); }
+        finally { if (ownsTemp && System.IO.File.Exists(temporary)) System.IO.File.Delete(temporary); }
     }
 
     public ControlCfdiFiscal.Core.Dossier Load(string path, ReadOnlySpan<char> password)
