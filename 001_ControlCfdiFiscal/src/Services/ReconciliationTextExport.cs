@@ -21,14 +21,14 @@ public static class ReconciliationTextExport
         // A unique temp name beside the target keeps writes on one volume and avoids clashing with
         // parallel exports.
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        var published = false;
+        var ownsTemp = false;
         try
         {
             // CreateNew fails on an existing temp file; the flag is set only after creation, so
             // cleanup never deletes a file this call did not make.
             using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                published = true;
+                ownsTemp = true;
                 // The encoder omits the BOM and throws on invalid UTF-16 rather than writing
                 // replacement characters.
                 using (var writer = new StreamWriter(stream, new UTF8Encoding(false, true), -1, leaveOpen: true))
@@ -42,7 +42,7 @@ public static class ReconciliationTextExport
         }
         finally
         {
-            if (published && File.Exists(temporary))
+            if (ownsTemp && File.Exists(temporary))
                 File.Delete(temporary);
         }
     }
