@@ -271,7 +271,7 @@ internal static class TerminalSubmissionRecovery
         var destination = SubmissionStoragePath.Check(basis + ".recovery-" + next.ToString("0000"));
         var temporary = SubmissionStoragePath.Check(
             basis + ".new-recovery-" + Guid.NewGuid().ToString("N") + ".tmp");
-        var published = false;
+        var ownsTemp = false;
         try
         {
             // CreateNew on a random temporary name keeps partial writes from ever appearing under
@@ -281,7 +281,7 @@ internal static class TerminalSubmissionRecovery
             {
                 // This flag marks that the temporary file exists and must be deleted unless the
                 // move succeeds.
-                published = true;
+                ownsTemp = true;
                 file.Write("CFT3"u8);
                 file.Write(sealedContent);
                 // Flush(true) forces the data to disk before the rename publishes it.
@@ -292,13 +292,13 @@ internal static class TerminalSubmissionRecovery
             // File.Move without overwrite fails if a marker for this attempt already exists, so a
             // second preparation cannot replace the first.
             File.Move(temporary, destination);
-            published = false;
+            ownsTemp = false;
             SubmissionAttemptHistory.Resolve(basis, candidate.Query);
             return true;
         }
         finally
         {
-            if (published && File.Exists(temporary))
+            if (ownsTemp && File.Exists(temporary))
             {
                 File.Delete(temporary);
             }
