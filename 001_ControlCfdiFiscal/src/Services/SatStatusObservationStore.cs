@@ -39,14 +39,14 @@ internal sealed class SatStatusObservationStore
         if(bytes.Length>8192)throw new InvalidDataException("Observación de estado excesiva.");
         // True only while the temp file exists and has not been moved, so finally deletes a
         // partial file left by a failed write or move.
-        bool committed=false;
+        bool ownsTemp=false;
         // CreateNew fails if the temp name already exists, and Flush(true) pushes the bytes to
         // disk before the move.
         try{using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None))
-            {committed=true;stream.Write(bytes);stream.Flush(true);}
+            {ownsTemp=true;stream.Write(bytes);stream.Flush(true);}
             // The move never overwrites, so a stored observation is never replaced.
-            File.Move(temp,final,overwrite:false);committed=false;return final;}
-        finally{if(committed&&File.Exists(temp))File.Delete(temp);}
+            File.Move(temp,final,overwrite:false);ownsTemp=false;return final;}
+        finally{if(ownsTemp&&File.Exists(temp))File.Delete(temp);}
     }
     internal IReadOnlyList<SatStatusObservation> Read()
     {
