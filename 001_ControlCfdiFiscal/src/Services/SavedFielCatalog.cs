@@ -78,9 +78,9 @@ internal sealed class SavedFielCatalog
              protectedBytes=protector.Protect(entryBytes);if(protectedBytes.Length>Limit-4)throw new InvalidDataException("Entrada protegida demasiado grande.");
              // The entry is written to a uniquely named .partial file, flushed to disk, then moved
              // over the target, so a reader sees either the old entry or the whole new one.
-             // promised is true only while the temp file exists and has not been moved, so a
+             // ownsTemp is true only while the temp file exists and has not been moved, so a
              // failure or late cancellation deletes only that file. The old entry stays as it was.
-             Directory.CreateDirectory(folder);string temp=Path.Combine(folder,".rfc-"+Guid.NewGuid().ToString("N")+".partial");bool promised=false;try{using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){promised=true;stream.Write("RFV1"u8);stream.Write(protectedBytes);stream.Flush(true);}cancellation.ThrowIfCancellationRequested();File.Move(temp,path,true);promised=false;}finally{if(promised)File.Delete(temp);}}
+             Directory.CreateDirectory(folder);string temp=Path.Combine(folder,".rfc-"+Guid.NewGuid().ToString("N")+".partial");bool ownsTemp=false;try{using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){ownsTemp=true;stream.Write("RFV1"u8);stream.Write(protectedBytes);stream.Flush(true);}cancellation.ThrowIfCancellationRequested();File.Move(temp,path,true);ownsTemp=false;}finally{if(ownsTemp)File.Delete(temp);}}
             return new Item(rfc,name.Trim(),expiresUtc,true);
         }finally{CryptographicOperations.ZeroMemory(cert);CryptographicOperations.ZeroMemory(key);if(pass!=null)CryptographicOperations.ZeroMemory(pass);if(entryBytes!=null)CryptographicOperations.ZeroMemory(entryBytes);if(protectedBytes!=null)CryptographicOperations.ZeroMemory(protectedBytes);}
     }
@@ -100,7 +100,7 @@ internal sealed class SavedFielCatalog
         using var certificate=X509CertificateLoader.LoadCertificate(existing.Certificate);var expiresUtc=new DateTimeOffset(certificate.NotAfter.ToUniversalTime());
         using var ms=new MemoryStream();using(var w=new BinaryWriter(ms,Encoding.UTF8,true)){w.Write(1);w.Write(rfc);w.Write(name.Trim());w.Write(existing.Certificate.Length);w.Write(existing.Certificate);w.Write(existing.Key.Length);w.Write(existing.Key);w.Write(pass!.Length);w.Write(pass);}entryBytes=ms.ToArray();if(ms.TryGetBuffer(out var entrySegment))CryptographicOperations.ZeroMemory(entrySegment);
         protectedBytes=protector.Protect(entryBytes);if(protectedBytes.Length>Limit-4)throw new InvalidDataException("Entrada protegida demasiado grande.");
-        string temp=Path.Combine(folder,".rfc-"+Guid.NewGuid().ToString("N")+".partial");bool promised=false;try{using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){promised=true;stream.Write("RFV1"u8);stream.Write(protectedBytes);stream.Flush(true);}cancellation.ThrowIfCancellationRequested();File.Move(temp,path,true);promised=false;}finally{if(promised)File.Delete(temp);}
+        string temp=Path.Combine(folder,".rfc-"+Guid.NewGuid().ToString("N")+".partial");bool ownsTemp=false;try{using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){ownsTemp=true;stream.Write("RFV1"u8);stream.Write(protectedBytes);stream.Flush(true);}cancellation.ThrowIfCancellationRequested();File.Move(temp,path,true);ownsTemp=false;}finally{if(ownsTemp)File.Delete(temp);}
         return new Item(rfc,name.Trim(),expiresUtc,true);
         }finally{if(pass!=null)CryptographicOperations.ZeroMemory(pass);if(entryBytes!=null)CryptographicOperations.ZeroMemory(entryBytes);if(protectedBytes!=null)CryptographicOperations.ZeroMemory(protectedBytes);}
     }
@@ -169,11 +169,11 @@ internal sealed class SavedFielCatalog
         // Files shorter than 16 bytes or larger than Limit are rejected before anything is
         // allocated.
         using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);long length=stream.Length;if(length is<16 or>Limit)throw new InvalidDataException("Entrada protegida incompleta o demasiado grande.");
-        byte[] entry=new byte[(int)stream.Length];stream.ReadExactly(entry);byte[]? plain=null;
-        try{if(!entry.AsSpan(0,4).SequenceEqual("RFV1"u8))throw new InvalidDataException("Formato de catálogo incompatible.");
+        byte[] raw=new byte[(int)stream.Length];stream.ReadExactly(raw);byte[]? plain=null;
+        try{if(!raw.AsSpan(0,4).SequenceEqual("RFV1"u8))throw new InvalidDataException("Formato de catálogo incompatible.");
             // A file protected under another Windows account fails here with a
             // CryptographicException, reported as unreadable.
-            try{plain=protector.Unprotect(entry.AsSpan(4).ToArray());}catch(CryptographicException){throw new InvalidDataException("No se pudo abrir la entrada protegida de esta cuenta Windows.");}
+            try{plain=protector.Unprotect(raw.AsSpan(4).ToArray());}catch(CryptographicException){throw new InvalidDataException("No se pudo abrir la entrada protegida de esta cuenta Windows.");}
             // Each blob must be between 1 byte and 32 KiB and fully present. A zero-length
             // password or key is therefore unreadable.
             using var ms=new MemoryStream(plain,false);using var reader=new BinaryReader(ms,Encoding.UTF8,true);byte[] blob(){int n=reader.ReadInt32();if(n is<1 or>32*1024)throw new InvalidDataException("Tamaño de credencial inválido.");byte[] value=reader.ReadBytes(n);if(value.Length!=n)throw new InvalidDataException("Credencial incompleta.");return value;}
@@ -182,7 +182,7 @@ internal sealed class SavedFielCatalog
             // finally wipes only blobs read before a failure.
             byte[]? c=null,k=null,p=null;try{c=blob();k=blob();p=blob();if(ms.Position!=ms.Length)throw new InvalidDataException("Entrada protegida con datos adicionales.");var result=new Entry(rfc,name,c,k,p);p=null;k=null;c=null;return result;}finally{if(c!=null)CryptographicOperations.ZeroMemory(c);if(k!=null)CryptographicOperations.ZeroMemory(k);if(p!=null)CryptographicOperations.ZeroMemory(p);}
         }catch(EndOfStreamException){throw new InvalidDataException("Entrada protegida truncada.");}
-        finally{CryptographicOperations.ZeroMemory(entry);if(plain!=null)CryptographicOperations.ZeroMemory(plain);}
+        finally{CryptographicOperations.ZeroMemory(raw);if(plain!=null)CryptographicOperations.ZeroMemory(plain);}
     }
     /// <summary>
     /// Certificate and key files must hold between 1 byte and 32 KiB, the same bound Read applies
