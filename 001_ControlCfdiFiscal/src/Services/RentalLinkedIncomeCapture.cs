@@ -149,7 +149,7 @@ public sealed partial class EncryptedRentalLinkedIncomeStore
 
     public SavedRentalLinkedIncomeCapture Load(string path)
     {
-        var file = PathFor(path, true); byte[] input; byte[] protectedData;
+        var file = PathFor(path, true); byte[] input; byte[] plain;
         // Reading at most MaxFileBytes keeps the cast to int safe, and the file must hold more
         // than the magic header.
         try { using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read)) { if (stream.Length <= Magic.Length || stream.Length > MaxFileBytes) throw new InvalidDataException("Tamaño de captura de fuentes seleccionadas incompatible."); input = new byte[(int)stream.Length]; stream.ReadExactly(input); } }
@@ -157,9 +157,9 @@ public sealed partial class EncryptedRentalLinkedIncomeStore
         if (!input.AsSpan(0, Magic.Length).SequenceEqual(Magic)) throw new InvalidDataException("No es una captura .cfrentasel compatible.");
         // Any other user, machine profile or altered byte fails here and is reported as
         // incompatible instead of raising a cryptographic error.
-        try { protectedData = ProtectedData.Unprotect(input.AsSpan(Magic.Length).ToArray(), Purpose, DataProtectionScope.CurrentUser); } catch (CryptographicException) { throw new InvalidDataException("No se pudo descifrar: requiere el mismo perfil Windows y una captura íntegra. No es un archivo portable."); }
+        try { plain = ProtectedData.Unprotect(input.AsSpan(Magic.Length).ToArray(), Purpose, DataProtectionScope.CurrentUser); } catch (CryptographicException) { throw new InvalidDataException("No se pudo descifrar: requiere el mismo perfil Windows y una captura íntegra. No es un archivo portable."); }
         // The decrypted JSON is zeroed even when deserialization or validation throws.
-        try { return DeserializeValidated(protectedData); } finally { CryptographicOperations.ZeroMemory(protectedData); }
+        try { return DeserializeValidated(plain); } finally { CryptographicOperations.ZeroMemory(plain); }
     }
 
     private static string PathFor(string path, bool exists)
