@@ -72,13 +72,13 @@ public sealed class Pm601SessionStore
             if (envelope.FormatVersion != 1 || envelope.SavedUtc == default) throw new InvalidDataException("Versión de sesión incompatible.");
             var session = envelope.Session; Validate(session);
             // Contenido crudo recobrado/validado primero. Los resultados y la revisión se reconstruyen desde ese propio contenido.
-            var documents = session.Dossier;
+            var savedDossier = session.Dossier;
             var dossier = new Dossier
             {
-                Profile = documents.Profile, Outcomes = documents.Outcomes, Audit = documents.Audit
+                Profile = savedDossier.Profile, Outcomes = savedDossier.Outcomes, Audit = savedDossier.Audit
             };
             var reader = new CfdiReader();
-            foreach (var imported in documents.Documents)
+            foreach (var imported in savedDossier.Documents)
             {
                 // Documents are reparsed from their raw XML so that a deserialized Document object
                 // is never trusted over its own source.
@@ -88,17 +88,17 @@ public sealed class Pm601SessionStore
                     Sha256 = imported.Sha256, FileName = imported.FileName, Findings = imported.Findings });
             }
             session.Dossier = dossier;
-            var reviewed = Pm601Determination.Create(dossier);
-            foreach (var saved in reviewed.Fields)
+            var recalculated = Pm601Determination.Create(dossier);
+            foreach (var fresh in recalculated.Fields)
             {
                 // Single is safe here because Validate already required unique codes matching the
                 // template, so each recalculated field has exactly one saved counterpart.
-                var old = session.Fields.Single(f => f.Codigo == saved.Codigo);
+                var old = session.Fields.Single(f => f.Codigo == fresh.Codigo);
                 // Only the user's entries are carried over; computed values come from the
                 // recalculated template.
-                saved.Captura = old.Captura; saved.Ajuste = old.Ajuste; saved.Motivo = old.Motivo;
+                fresh.Captura = old.Captura; fresh.Ajuste = old.Ajuste; fresh.Motivo = old.Motivo;
             }
-            session.Fields = reviewed.Fields;
+            session.Fields = recalculated.Fields;
             // Una captura/revisión podía serializarse mientras se editaba: al reabrir nunca se conserva una revisión sin recalcular.
             Pm601Determination.InvalidateReview(session);
             Pm601Determination.Rebase(session);
