@@ -70,11 +70,11 @@ public static class Pm601PdfRenderer
             {
                 var table=section.AddTable();table.Borders.Color=new Color(212,224,230);table.Borders.Width=0.35;table.Format.Font.Size=Unit.FromPoint(selected.Length>8?7.5:8.2);table.Format.SpaceAfter=Unit.FromPoint(2);table.Format.SpaceBefore=Unit.FromPoint(1);table.Rows.LeftIndent=Unit.Zero;table.TopPadding=Unit.FromMillimeter(1);table.BottomPadding=Unit.FromMillimeter(1);
                 // Peso por tipo: los importes y la revisión necesitan espacio legible.
-                var weights=selected.Select(i=>Weight(headings[i])).ToArray();var columns=weights.Select(w=>273.0*w/weights.Sum()).ToArray();foreach(var width in columns)table.AddColumn(Unit.FromMillimeter(width));
+                var weights=selected.Select(i=>Weight(headings[i])).ToArray();var widths=weights.Select(w=>273.0*w/weights.Sum()).ToArray();foreach(var width in widths)table.AddColumn(Unit.FromMillimeter(width));
                 var heads=table.AddRow();heads.HeadingFormat=true;heads.Shading.Color=new Color(16,59,82);heads.Format.Font.Color=Colors.White;heads.Format.Font.Bold=true;
                 // Roughly 0.7 characters per millimetre of column width sets the longest unbroken
                 // token. The floor is 16, so narrow columns do not break every few letters.
-                for(int i=0;i<selected.Length;i++)heads[i].AddParagraph(BreakTokens(headings[selected[i]],Math.Max(16,(int)(columns[i]*.7))));
+                for(int i=0;i<selected.Length;i++)heads[i].AddParagraph(BreakTokens(headings[selected[i]],Math.Max(16,(int)(widths[i]*.7))));
                 foreach(var source in rows.Skip(1))
                 {
                     // Rows.Count already includes the heading row, so the first data row gets
@@ -88,7 +88,7 @@ public static class Pm601PdfRenderer
                         int original=selected[i];var value=source.ElementAtOrDefault(original);var text=Format(value,headings[original],source);if(text.Length>450){notes.Add(headings[original]+" / "+source.ElementAtOrDefault(0)+": "+text);text="Nota "+(notes.Count)+"; texto íntegro al final de esta sección.";}
                         // Only numeric cell values are right-aligned. A null value is shown grey
                         // and italic, next to the "Pendiente / sin dato" text from Format.
-                        var paragraph=row[i].AddParagraph(BreakTokens(text,Math.Max(16,(int)(columns[i]*.72))));if(value is decimal or int or long)paragraph.Format.Alignment=ParagraphAlignment.Right;if(value==null){paragraph.Format.Font.Color=Colors.Gray;paragraph.Format.Font.Italic=true;}
+                        var paragraph=row[i].AddParagraph(BreakTokens(text,Math.Max(16,(int)(widths[i]*.72))));if(value is decimal or int or long)paragraph.Format.Alignment=ParagraphAlignment.Right;if(value==null){paragraph.Format.Font.Color=Colors.Gray;paragraph.Format.Font.Italic=true;}
                     }
                 }
                 if(headings.Any(h=>h is "UUIDs"or "UUID facturas"or "UUID complementos"))section.AddParagraph("Detalle de UUID en Trazabilidad importes, Documentos, Pagos FechaPago y Excel; los totales no sustituyen los originales.");
