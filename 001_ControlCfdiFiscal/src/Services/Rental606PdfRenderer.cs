@@ -162,10 +162,10 @@ public static class Rental606PdfRenderer
             // The other columns are taken eight at a time. For example, 20 columns leave 19 after
             // column 0, which gives parts of 8, 8 and 3 columns named "— 1/3" to "3/3".
             var groups = Enumerable.Range(1, rows[0].Length - 1).Chunk(8).ToArray();
-            foreach (var (columnsInGroup, group) in groups.Select((g, i) => (g, i)))
+            foreach (var (columnsInGroup, index) in groups.Select((g, i) => (g, i)))
             {
                 var columns = new[] { 0 }.Concat(columnsInGroup).ToArray();
-                yield return new Pm601ReportTable($"{table.Name} — {group + 1}/{groups.Length}", rows.Select(r => columns.Select(c => r[c]).ToArray()));
+                yield return new Pm601ReportTable($"{table.Name} — {index + 1}/{groups.Length}", rows.Select(r => columns.Select(c => r[c]).ToArray()));
             }
         }
     }
