@@ -104,19 +104,19 @@ public static class RentalPredialMonthlyBridge
         // combined.
         if (book.Identity != identity || book.Year != profile.Year)
             throw new ArgumentException("Plan de otro RFC/ejercicio: no se mezclan importes.");
-        var rows = new RentalPredialMonthlySnapshot(profile, file, book);
+        var snapshot = new RentalPredialMonthlySnapshot(profile, file, book);
         // Any drift from the stored link is rejected here rather than silently adopting the newer
         // plan. Allocation ids are compared as sorted sets, so order in the link does not matter,
         // but a missing, extra or duplicate id, or any change in the monthly total, fails.
         if (expected is not null && (expected.PlanPath != local || !string.Equals(expected.PlanSha256, file.Sha256,
             StringComparison.OrdinalIgnoreCase) || expected.PlanLength != file.Length || expected.BookId != book.Id
             || expected.Year != profile.Year || expected.Month != profile.Month
-            || expected.AssignedAmount != rows.Amount ||
-            !expected.AllocationIds.Order().SequenceEqual(rows.Rows.Select(x => x.Id).Order())))
+            || expected.AssignedAmount != snapshot.Amount ||
+            !expected.AllocationIds.Order().SequenceEqual(snapshot.Rows.Select(x => x.Id).Order())))
             throw new IOException("El plan ya no coincide con el vínculo guardado. No se sustituyó por otra versión: selecciona expresamente un nuevo plan y revisa sus asignaciones.");
         // Sources are leased once more before returning, which also confirms the receipt PDFs for
         // the selected month.
-        return WithSources(rows, token, () => rows);
+        return WithSources(snapshot, token, () => snapshot);
     }, token);
 
     static T WithSources<T>(RentalPredialMonthlySnapshot snapshot, CancellationToken token,
@@ -167,7 +167,7 @@ public static class RentalPredialMonthlyBridge
             // The new link passes the same checks as a stored one, so an actor, reason or amount
             // that could not be reloaded is never saved.
             ValidateLink(link);
-            // The deduction method is always Method1ActualExpenses, with the plan's monthly total
+            // The deduction method is always Optional35Percent, with the plan's monthly total
             // supplied as the property-tax amount.
             var input = new RentalIsrWorkingPaperInput(new AssistedRentalIsrInput(snapshot.Profile.Year,
                 snapshot.Profile.Month, "MXN", income, 0, withheld, scopeReviewed, false),
