@@ -175,8 +175,8 @@ internal sealed class SatAuthenticationWindow
         // Moves the server expiry onto the local clock. Example: issued 10 s after receipt,
         // expiring 300 s after issue, with a 2 s round trip, gives a usable end 288 s after
         // receipt.
-        if (token.ExpiresUtc is { } validUntil && token.CreatedUtc is { } valid && valid > received)
-            expires = validUntil - (valid - received) - (received - started);
+        if (token.ExpiresUtc is { } validUntil && token.CreatedUtc is { } issuedUtc && issuedUtc > received)
+            expires = validUntil - (issuedUtc - received) - (received - started);
         // A window with 5 seconds or less remaining fails; a token with no expiry is accepted and
         // never expires locally.
         if (expires is { } usable && usable - received <= MinimumRemaining)
