@@ -181,13 +181,13 @@ internal static class SubmissionAttemptHistory
             // Strips the basis name plus ".attempt-"; example "x.attempt-0002.receipt" leaves
             // "0002.receipt".
             var suffix = Path.GetFileName(path)[(name.Length + ".attempt-".Length)..];
-            var digits = suffix.Length < 4
+            var invalidNumber = suffix.Length < 4
                 || !int.TryParse(
                     suffix.AsSpan(0, 4),
                     out var number)
                 || number < 1
                 || number > markers.Length;
-            if (digits)
+            if (invalidNumber)
                 throw new InvalidDataException(
                     "Hay evidencia de intento sin recuperación íntegra; no reenviar.");
             suffix = suffix[4..];
