@@ -75,7 +75,7 @@ internal sealed class EncryptedSubmissionOutcomeStore
                 "El resultado contiene seguimiento o es contradictorio.");
         }
 
-        string outcomeContext = journal.PathForReceipt + ".outcome";
+        string outcomePath = journal.PathForReceipt + ".outcome";
         string hash = JournalHash(journal, context);
         var outcome = new SubmissionOutcome(
             1,
@@ -89,7 +89,7 @@ internal sealed class EncryptedSubmissionOutcomeStore
         // disk.
         if (SatExecutionMemory.Find(journal.PathForReceipt) is { } execution)
         {
-            execution.Put(outcomeContext, outcome);
+            execution.Put(outcomePath, outcome);
             // A 5002 response without a request id releases the confirmed 5002 entry held for this
             // query.
             if (outcome.Failure is null && outcome.ResponseCode == "5002" &&
@@ -114,11 +114,11 @@ internal sealed class EncryptedSubmissionOutcomeStore
         {
             throw new InvalidDataException("Resultado excesivo.");
         }
-        SubmissionStoragePath.Check(outcomeContext);
+        SubmissionStoragePath.Check(outcomePath);
         // CreateNew means a second Save for the same journal fails instead of replacing the first
         // outcome.
         using var output = new FileStream(
-            outcomeContext, FileMode.CreateNew, FileAccess.Write,
+            outcomePath, FileMode.CreateNew, FileAccess.Write,
             FileShare.None);
         output.Write("CFO1"u8);
         output.Write(ciphertext);
@@ -129,14 +129,14 @@ internal sealed class EncryptedSubmissionOutcomeStore
         SubmissionAttemptJournal journal,
         SatMassDownloadRequest context)
     {
-        string outcomeContext = journal.PathForReceipt + ".outcome";
-        SubmissionStoragePath.Check(outcomeContext);
+        string outcomePath = journal.PathForReceipt + ".outcome";
+        SubmissionStoragePath.Check(outcomePath);
         // Computed before reading, so an outcome whose stored hash differs from the current
         // journal is rejected.
         string hash = JournalHash(journal, context);
         if (SatExecutionMemory.Find(journal.PathForReceipt) is { } execution)
         {
-            var outcome = execution.Get<SubmissionOutcome>(outcomeContext);
+            var outcome = execution.Get<SubmissionOutcome>(outcomePath);
             Validate(outcome, hash);
             return outcome;
         }
