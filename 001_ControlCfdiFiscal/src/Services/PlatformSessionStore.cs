@@ -77,7 +77,7 @@ public sealed class PlatformSessionStore
    // Earlier determinations are reset on every reopen, so reviews must be renewed.
    PlatformDetermination.Invalidate(session);
    PlatformDetermination.Rebase(session);
-   ((Platform625Preparation)session).History.Add(DateTimeOffset.UtcNow.ToString("O")+" Reabierto: histórico conservado; renovar revisiones.");
+   session.History.Add(DateTimeOffset.UtcNow.ToString("O")+" Reabierto: histórico conservado; renovar revisiones.");
    return session;
   }
   finally{CryptographicOperations.ZeroMemory(json);}
@@ -85,7 +85,7 @@ public sealed class PlatformSessionStore
 
  private static void Validate(PlatformWorkingSession s)
  {
-  var preparation=(Platform625Preparation)s;
+  var preparation=s;
   new Platform625Context(preparation.Profile.Taxpayer).Validate();
   if(s.RuleVersion!=PlatformRules.Version(preparation.Profile.Taxpayer.Year)||s.CashLedger.Dossier.Profile!=preparation.Profile.Taxpayer)throw new InvalidDataException("Perfil/reglas distintos.");
   var documents=s.CashLedger.Dossier.Documents;
