@@ -34,7 +34,7 @@ public sealed class Rental606SessionStore
   // invalidates it.
   if(snap.InputFingerprint!=Rental606Determination.Fingerprint(s))throw new InvalidDataException("Captura cambió; vuelva a calcular.");
   // El snapshot debe reflejar el mismo estado aceptado: revisión/cálculo previo de esta captura.
-  s.HistoricalSnapshotJson=JsonSerializer.Serialize(new{snap.Rfc,snap.Period,snap.Rules,snap.State,snap.GeneratedUtc,snap.Result,snap.InputsJson,snap.InputFingerprint,Tables=snap.Tables.Select(t=>new{t.Name,Rows=(object[][])t.CopyRows()})});
+  s.HistoricalSnapshotJson=JsonSerializer.Serialize(new{snap.Rfc,snap.Period,snap.Rules,snap.State,snap.GeneratedUtc,snap.Result,snap.InputsJson,snap.InputFingerprint,Tables=snap.Tables.Select(t=>new{t.Name,Rows=t.CopyRows()})});
   var payload=JsonSerializer.SerializeToUtf8Bytes(new Envelope(1,s),Options);
   byte[] ct;try{
    // Tope de 128 MiB para el expediente serializado.
