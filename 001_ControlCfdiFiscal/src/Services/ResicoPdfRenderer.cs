@@ -82,7 +82,7 @@ public static class ResicoPdfRenderer
                 double[] weights = cols.Select(i => Weight(heads[i])).ToArray();
                 // Column widths share the 273 mm of usable landscape A4 width (297 minus two 12 mm
                 // margins) in proportion to their weights. For example, weights 2.6, 1.5 and 1.5
-                // give about 119.6, 69.0 and 69.0 mm.
+                // give about 126.8, 73.1 and 73.1 mm.
                 double[] widths = weights.Select(w => 273 * w / weights.Sum()).ToArray();
                 foreach (double width in widths) pdfTable.AddColumn(Unit.FromMillimeter(width));
                 Row headerRow = pdfTable.AddRow(); headerRow.HeadingFormat = true; headerRow.Shading.Color = new Color(16, 59, 82);
@@ -95,7 +95,7 @@ public static class ResicoPdfRenderer
                 {
                     Row row = pdfTable.AddRow(); row.VerticalAlignment = VerticalAlignment.Top;
                     // The header row is counted in Rows, so the check runs after AddRow and shades
-                    // every other data row, starting with the second.
+                    // every other data row, starting with the first.
                     if (pdfTable.Rows.Count % 2 == 0) row.Shading.Color = new Color(243, 247, 249);
                     for (int c = 0; c < cols.Length; c++)
                     {
@@ -155,7 +155,7 @@ public static class ResicoPdfRenderer
         var grouped = rows.Skip(1).GroupBy(r => System.Text.Json.JsonSerializer.Serialize(key.Select(i => r[i]).ToArray()));
         // The heading row gains a "Renglones XML" column, and each grouped row gets its count of
         // source lines, so heads stays aligned with the data.
-        object?[] first = rows[0]; List<object?[]> output = [[.. first, "Renglones XML"]];
+        List<object?[]> output = [[.. rows[0], "Renglones XML"]];
         foreach (var group in grouped)
         {
             object?[] row = [.. group.First()]; int[] sums = [basis, amount];
