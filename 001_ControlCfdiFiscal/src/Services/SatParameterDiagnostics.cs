@@ -167,8 +167,7 @@ internal static class SatParameterDiagnostics
             try { if(!sent) return; sent=false;
                 // Status codes outside 100–599 are dropped. Duration is in milliseconds, rounded
                 // to three decimals.
-                var resultEntry=entry with { Kind=completed?Kind.Response:Kind.Failure,TimestampUtc=DateTimeOffset.UtcNow,Response=response is null?null:ProjectResponse(response),HttpStatus=status is >=100 and <=599?status:null,DurationMs=Math.Round(Stopwatch.GetElapsedTime(started).TotalMilliseconds,3),Completed=completed };
-                Emit(resultEntry);
+                Emit(entry with { Kind=completed?Kind.Response:Kind.Failure,TimestampUtc=DateTimeOffset.UtcNow,Response=response is null?null:ProjectResponse(response),HttpStatus=status is >=100 and <=599?status:null,DurationMs=Math.Round(Stopwatch.GetElapsedTime(started).TotalMilliseconds,3),Completed=completed });
             }
             catch(Exception) { }
         }
@@ -192,8 +191,7 @@ internal static class SatParameterDiagnostics
                 if(snapshots.Count>=2048) snapshots.Clear();
                 snapshots[entryKey]=timing;
             }
-            var enrichedEntry=entry with { Timing=timing,Response=new ResponseData(Number(progress.Code),Number(progress.RequestCode),progress.RawState?.ToString(System.Globalization.CultureInfo.InvariantCulture),Ref("request",history?.RequestId),[],false) };
-            Emit(enrichedEntry);
+            Emit(entry with { Timing=timing,Response=new ResponseData(Number(progress.Code),Number(progress.RequestCode),progress.RawState?.ToString(System.Globalization.CultureInfo.InvariantCulture),Ref("request",history?.RequestId),[],false) });
         }
         catch(Exception) { }
     }
