@@ -289,7 +289,7 @@ internal static class OrganizedBatchPublisher
                 FileShare.Read);
             // Existing files over 10 MiB (10,485,760 bytes) are reported as conflicts without
             // being read. This also keeps the (int) cast below within range.
-            if (read.Length > 10_485_760)
+            if (read.Length > CfdiReader.MaxFileBytes)
                 return new PublishedXml(variant.Uuid, "",
                     "Conflicto en destino; archivo fuera de límite conservado")
                 { Path = target, SourceHash = variant.Sha256 };

@@ -146,7 +146,7 @@ internal static class PreloadTransfer
             var info = new FileInfo(file.Path);
             // Per-file limit of 10 MiB, 10,485,760 bytes, checked from the file size before
             // reading.
-            if (info.Length > 10 * 1024 * 1024)
+            if (info.Length > Core.CfdiReader.MaxFileBytes)
                 throw new ArgumentException($"El XML {info.Name} supera10MiB. No se cambió la precarga anterior.");
             if ((info.Attributes & FileAttributes.ReparsePoint) != 0)
                 throw new IOException($"El XML es un enlace: {file.Path}. Selecciona el archivo local original.");

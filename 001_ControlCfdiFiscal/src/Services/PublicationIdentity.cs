@@ -118,7 +118,7 @@ internal static class PublicationIdentity
             try
             {
                 using var f = new FileStream(SubmissionStoragePath.Check(x.Path), FileMode.Open, FileAccess.Read, FileShare.Read);
-                if (f.Length is < 1 or > 10485760)
+                if (f.Length is < 1 or > CfdiReader.MaxFileBytes)
                     return false;
                 var bytes = new byte[(int)f.Length];
                 f.ReadExactly(bytes);
