@@ -148,7 +148,7 @@ public sealed class EncryptedPackageReceiptStore
     private static byte[] ReadArchive(string path)
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        if (stream.Length is <= 0 or > 10 << 20) throw new InvalidDataException("Paquete vacío o mayor a 10 MiB.");
+        if (stream.Length is <= 0 or > SatPackageResponseReader.MaxPackageBytes) throw new InvalidDataException("Paquete vacío o mayor a 10 MiB.");
         var bytes = new byte[(int)stream.Length];
         stream.ReadExactly(bytes);
         return bytes;
@@ -194,7 +194,7 @@ public sealed class EncryptedPackageReceiptStore
         // Timestamps must run in order: verified, then started, completed, recorded. Size must be
         // from 1 byte to 10 MiB, and the hash must be 64 hex characters.
         if (data.Version != 1 || data.VerifiedUtc == default || data.StartedUtc < data.VerifiedUtc ||
-            data.CompletedUtc < data.StartedUtc || data.RecordedUtc < data.CompletedUtc || data.Bytes is <= 0 or > 10 << 20 ||
+            data.CompletedUtc < data.StartedUtc || data.RecordedUtc < data.CompletedUtc || data.Bytes is <= 0 or > SatPackageResponseReader.MaxPackageBytes ||
             data.Sha256 is null || data.Sha256.Length != 64 || data.Sha256.Any(c => !char.IsAsciiHexDigit(c)))
             throw new InvalidDataException("Registro inconsistente.");
     }
