@@ -16,7 +16,7 @@ public static class RentalPredialFiles
         if (!full.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("Selecciona el PDF individual del recibo. No se extrae ni verifica su contenido.");
         AccountingSourceInspector.RequirePlainAncestors(full);
         using FileStream source = new(full, FileMode.Open, FileAccess.Read, FileShare.Read);
-        if (source.Length is < 1 or > 8 * 1024 * 1024) throw new IOException("PDF vacío o mayor de 8 MiB.");
+        if (source.Length is < 1 or > RentalPredialLedger.MaxPdfBytes) throw new IOException("PDF vacío o mayor de 8 MiB.");
         token.ThrowIfCancellationRequested();
         string sha = Convert.ToHexString(SHA256.HashData(source));
         token.ThrowIfCancellationRequested();
@@ -56,7 +56,7 @@ public static class RentalPredialFiles
             RentalPredialLedger.Validate(book);
             AccountingSourceInspector.ValidateReference(source, AccountingEvidenceRole.ProofPdf);
             // Repeats the PDF and size rule for sources that did not come from ObserveAsync.
-            if (!source.Path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) || source.Length > 8 * 1024 * 1024) throw new ArgumentException("PDF individual de hasta 8 MiB requerido.");
+            if (!source.Path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) || source.Length > RentalPredialLedger.MaxPdfBytes) throw new ArgumentException("PDF individual de hasta 8 MiB requerido.");
             using FileStream lease = Lease(source, token);
             return RentalPredialLedger.AddReceipt(book, authority, property, folio, paid, amount, source, note, actor);
         }, token);
