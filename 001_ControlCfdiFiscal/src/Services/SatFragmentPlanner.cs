@@ -139,7 +139,7 @@ internal static class SatFragmentPlanner
                     var split = Split(query.Interval, parts, counter);
                     // One base query may never hold more than 64 segments. A split that would go
                     // past that leaves the record as it was.
-                    if (split is null || segments.Count - 1 + split.Count > 64)
+                    if (split is null || segments.Count - 1 + split.Count > SatFragmentLedger.MaxSegments)
                         return previous ?? new SatFragmentLedger.BaseRecord(
                             1, key,
                             segments.ToArray(), counter, nowUtc);
