@@ -129,7 +129,7 @@ internal sealed partial class SatPollingGate
         if (stream.Length > 65_536)
             throw new InvalidDataException("Presupuesto de consultas excesivo.");
         var state = JsonSerializer.Deserialize<State>(stream);
-        return state is null || state.Version != 1 || state.Tickets is null || state.Tickets.Length > 20 ||
+        return state is null || state.Version != 1 || state.Tickets is null || state.Tickets.Length > SatPollingPolicy.GlobalPerMinute ||
                state.Tickets.Any(t => t is null || t.At == default || t.RfcHash.Length != 64 ||
                                       t.RfcHash.Any(c => !char.IsAsciiHexDigit(c)))
             ? throw new InvalidDataException("Presupuesto de consultas incompatible; no se reinició.")
