@@ -58,7 +58,7 @@ internal static bool HasNetworkOperation(GeneralSatWorkflowResult value)
             checks.All(t => t.State == GeneralSatTrackingState.Empty && t.CfdiCount == 0))
             return $"{side}: sin facturas {adjective} para el periodo y los filtros consultados.";
         var parts = new List<string>();
-        // Only Soon or Ready checks with a count add to the total. If some requests are
+        // Only Waiting or PackagesAvailable checks with a count add to the total. If some requests are
         // unresolved, the text says the total covers only the resolved queries.
         var countChecks = checks.Where(t => t.CfdiCount.HasValue && t.State is GeneralSatTrackingState.Waiting or GeneralSatTrackingState.PackagesAvailable).ToArray();
         var known = countChecks.Sum(t => t.CfdiCount!.Value);
