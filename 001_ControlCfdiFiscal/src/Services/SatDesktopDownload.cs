@@ -170,7 +170,7 @@ internal static class SatDesktopDownload
         {
             var workflow = new GeneralSatWorkflow(store, jobId);
             GeneralSatFollowUpResult follow;
-            // On an explicit resume, XML queries and CFDI queries run as separate cycles, each
+            // On an explicit resume, XML (CFDI) queries and metadata queries run as separate cycles, each
             // limited to its own criteria hashes.
             if (SatExplicitResumeContext.Current is not null)
             {
@@ -179,7 +179,7 @@ internal static class SatDesktopDownload
                     : null;
                 follow = await new SatIndividualDownloadCoordinator(
                     async token => { using var fiscalScope = new SatIndividualQueryScope(store.Open(jobId).Queries.Where(q => q.Content == SatDownloadContent.Cfdi).Select(q => q.CriteriaHash));
-                        // The local work gate, when given, wraps only the XML cycle. The CFDI
+                        // The local work gate, when given, wraps only the XML cycle. The metadata
                         // cycle always runs without it.
                         return localWorkGate is null ? await workflow.RunCycleAsync(transport, true, token).ConfigureAwait(false) : await SatXmlDeliverySession.GuardCycle(localWorkGate, t => workflow.RunCycleAsync(transport, true, t), token).ConfigureAwait(false); },
                     async token => { using var fiscalScope = new SatIndividualQueryScope(store.Open(jobId).Queries.Where(q => q.Content == SatDownloadContent.Metadata).Select(q => q.CriteriaHash));
@@ -195,7 +195,7 @@ internal static class SatDesktopDownload
             cancellation.ThrowIfCancellationRequested();
             GeneralSatExcelResult? excel = null;
             OrganizedOutputResult? publication = null;
-            // Export happens only when a path was chosen and the last cycle ended Ready. Otherwise
+            // Export happens only when a path was chosen and the last cycle ended LocallyFinished. Otherwise
             // the result carries no Excel.
             if (excelPath != null && follow.Last.State == GeneralSatWorkflowState.LocallyFinished)
             {
