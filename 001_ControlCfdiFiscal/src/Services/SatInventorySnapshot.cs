@@ -25,7 +25,7 @@ internal sealed record SatInventorySnapshot(
     /// </summary>
     internal int WithoutCurrentStatus => Items.Where(x => x.StatusCheckedUtc is null || x.LatestStatusFailure is not null).Select(x => x.Uuid).Distinct(StringComparer.OrdinalIgnoreCase).Count();
     /// <summary>
-    /// Requires at least one XmlOrRows scope; metadata-only scopes alone never make coverage
+    /// Requires at least one Cfdi scope; metadata-only scopes alone never make coverage
     /// complete, and an empty scope list is partial.
     /// </summary>
     internal bool ScopeComplete => Scopes.Count > 0
