@@ -308,7 +308,7 @@ internal sealed class SatPublicationQueue : IAsyncDisposable
             progress.XmlComplete && outcome.Work.XmlComplete &&
             outcome.Work.Complete && !queued;
         // When local work is finished but publication did not fully succeed, the batch is reported
-        // as QueryFailed. Otherwise the current state is kept.
+        // as NeedsAttention. Otherwise the current state is kept.
         var state = finalComplete
             ? GeneralSatBatchState.Finished
             : progress.LocalComplete && !queued
@@ -420,7 +420,7 @@ internal static class SatSingleBatchDownload
                 "El ciclo XML requiere revisión local; el trabajo y sus paquetes se conservan.");
         }
         var read = runtime.ReadLocal(store, jobId);
-        // Any stop other than the cycle limit is reported as Follow.
+        // Any stop other than the cycle limit is reported as StateReached.
         var stop = progressResult.State == GeneralSatBatchState.CycleLimit
             ? GeneralSatFollowUpStop.CycleLimit
             : GeneralSatFollowUpStop.StateReached;
