@@ -11,8 +11,8 @@ public static class Precarga601Rules
         TaxpayerProfile profile = d.Dossier.Profile;
 
         var errors = new List<string>();
-        decimal? adjustments = null, profitOpen = null, available = null, generated = null;
-        decimal? remaining = null, credit = null, remainingIva = null, payment = null;
+        decimal? utility = null, ptuApplied = null, available = null, generated = null;
+        decimal? remaining = null, vatPayable = null, remainingIva = null, payment = null;
 
         // A per-tax review flag, when set, overrides the general Revisado flag.
         bool isrReviewed = i.RevisadoIsr ?? i.Revisado;
@@ -23,17 +23,17 @@ public static class Precarga601Rules
 
         // XML mode forces every manual ISR adjustment to 0, so none of them can be reported as
         // missing.
-        var revenue = i.UsarIsrXmlSinAjustes ? 0m : i.PtuPagada;
-        var ptu = i.UsarIsrXmlSinAjustes ? 0m : i.AnticiposSocios;
-        var socios = i.UsarIsrXmlSinAjustes ? 0m : i.Perdidas;
-        var perdidas = i.UsarIsrXmlSinAjustes ? 0m : i.PagosAnteriores;
-        var pagosPrevios = i.UsarIsrXmlSinAjustes ? 0m : i.IsrArt54;
-        var art54 = i.UsarIsrXmlSinAjustes ? 0m : i.OtrosCreditos;
+        var ptuPaid = i.UsarIsrXmlSinAjustes ? 0m : i.PtuPagada;
+        var memberAdvances = i.UsarIsrXmlSinAjustes ? 0m : i.AnticiposSocios;
+        var losses = i.UsarIsrXmlSinAjustes ? 0m : i.Perdidas;
+        var previousPayments = i.UsarIsrXmlSinAjustes ? 0m : i.PagosAnteriores;
+        var isrArt54 = i.UsarIsrXmlSinAjustes ? 0m : i.IsrArt54;
+        var otherIsrCredits = i.UsarIsrXmlSinAjustes ? 0m : i.OtrosCreditos;
 
         var incomeCoverage = Precarga601IsrMode.Coverage(d);
         var uncovered = incomeCoverage.Where(x => x.CfdiIngresos == 0).Select(x => x.Periodo).ToArray();
 
-        var ivaRevenue = i.UsarIvaXmlSinAjustes ? 0m : i.AjusteIvaAcreditable;
+        var vatCreditAdjustment = i.UsarIvaXmlSinAjustes ? 0m : i.AjusteIvaAcreditable;
         var extraPayable = i.UsarIvaXmlSinAjustes ? 0m : i.OtrosCargosIva;
         var extraCredit = i.UsarIvaXmlSinAjustes ? 0m : i.OtrosCreditosIva;
 
@@ -41,9 +41,9 @@ public static class Precarga601Rules
         // A null value means not captured and is listed as pending. It is never treated as zero.
         foreach ((string name, decimal? value) in new[]
         {
-            (i.UsarIsrXmlSinAjustes ? "Ingresos XML acumulados" : "Ingresos confirmados", i.NominalAcumulado), ("Coeficiente", i.Coeficiente), ("PTU", revenue),
-            ("Anticipos", ptu), ("Pérdidas", socios), ("Pagos anteriores", perdidas),
-            ("ISR art.54", pagosPrevios), ("Otros créditos ISR", art54)
+            (i.UsarIsrXmlSinAjustes ? "Ingresos XML acumulados" : "Ingresos confirmados", i.NominalAcumulado), ("Coeficiente", i.Coeficiente), ("PTU", ptuPaid),
+            ("Anticipos", memberAdvances), ("Pérdidas", losses), ("Pagos anteriores", previousPayments),
+            ("ISR art.54", isrArt54), ("Otros créditos ISR", otherIsrCredits)
         })
         {
             if (value is null) pendingIsr.Add(name);
@@ -55,7 +55,7 @@ public static class Precarga601Rules
         var coefficientNotices = new List<string>();
 
         int isrYear = profile.Year;
-        var mandatoryValues = new[] { i.NominalAcumulado, i.Coeficiente, revenue, ptu, socios, perdidas, pagosPrevios, art54 };
+        var mandatoryValues = new[] { i.NominalAcumulado, i.Coeficiente, ptuPaid, memberAdvances, losses, previousPayments, isrArt54, otherIsrCredits };
         // Only 2025 and 2026 are accepted. Any other fiscal year blocks the ISR arithmetic.
         if (!(isrYear is 2025 or 2026)) errorsIsr.Add(FiscalYearTables.PendingMessage(profile.Year));
 
@@ -68,17 +68,17 @@ public static class Precarga601Rules
 
         foreach ((string name, decimal? value) in new[]
         {
-            (i.UsarIsrXmlSinAjustes ? "Ingresos XML acumulados" : "Ingresos confirmados", i.NominalAcumulado), ("Coeficiente", i.Coeficiente), ("PTU", revenue),
-            ("Anticipos", ptu), ("Pérdidas", socios), ("Pagos anteriores", perdidas),
-            ("ISR art.54", pagosPrevios), ("Otros créditos ISR", art54)
+            (i.UsarIsrXmlSinAjustes ? "Ingresos XML acumulados" : "Ingresos confirmados", i.NominalAcumulado), ("Coeficiente", i.Coeficiente), ("PTU", ptuPaid),
+            ("Anticipos", memberAdvances), ("Pérdidas", losses), ("Pagos anteriores", previousPayments),
+            ("ISR art.54", isrArt54), ("Otros créditos ISR", otherIsrCredits)
         })
         {
             if (value.HasValue && value < 0) errorsIsr.Add($"{name}: no admite importe negativo.");
         }
         // The coefficient may have at most four decimals, e.g. 0.1234 passes and 0.12345 fails.
         if (i.Coeficiente is { } rawCoefficient && decimal.Round(rawCoefficient, 4) != rawCoefficient) errorsIsr.Add("Coeficiente: admite hasta cuatro decimales como proporción.");
-        // In January the prior-payments field (perdidas) must be exactly 0.
-        if (profile.Month == 1 && perdidas is { } opening && opening != 0m) errorsIsr.Add("Pagos anteriores de enero: deben ser 0; revisa la captura y su soporte.");
+        // In January the prior-payments field (previousPayments) must be exactly 0.
+        if (profile.Month == 1 && previousPayments is { } opening && opening != 0m) errorsIsr.Add("Pagos anteriores de enero: deben ser 0; revisa la captura y su soporte.");
 
         if (!mandatoryValues.Any(x => x is null))
         {
@@ -88,32 +88,32 @@ public static class Precarga601Rules
                 isrYear is 2025 or 2026 &&
                 !mandatoryValues.Any(x => x < 0m) &&
                 decimal.Round(i.Coeficiente!.Value, 4) == i.Coeficiente &&
-                (profile.Month != 1 || perdidas == 0m)
+                (profile.Month != 1 || previousPayments == 0m)
             )
             {
                 // Example: 1,000,000 accumulated times coefficient 0.2000 gives 200,000.
-                adjustments = i.NominalAcumulado!.Value * i.Coeficiente.Value;
-                // Deducts one eighth of revenue for each month after April, and nothing through
-                // April. Example: month 6 with revenue 80,000 gives 80,000 / 8 * 2 = 20,000,
+                utility = i.NominalAcumulado!.Value * i.Coeficiente.Value;
+                // Deducts one eighth of the PTU paid for each month after April, and nothing through
+                // April. Example: month 6 with PTU paid 80,000 gives 80,000 / 8 * 2 = 20,000,
                 // capped at the adjusted amount.
-                profitOpen = Math.Min(adjustments.Value, revenue!.Value / 8m * Math.Max(0, profile.Month - 4));
+                ptuApplied = Math.Min(utility.Value, ptuPaid!.Value / 8m * Math.Max(0, profile.Month - 4));
                 // The base is clamped at zero so that large deductions cannot make it negative.
-                decimal profitBase = Math.Max(0m, adjustments.Value - profitOpen.Value - ptu!.Value);
+                decimal profitBase = Math.Max(0m, utility.Value - ptuApplied.Value - memberAdvances!.Value);
                 // Losses above the base are an error. They are not clamped.
-                if (socios!.Value > profitBase)
+                if (losses!.Value > profitBase)
                 {
                     errorsIsr.Add("Pérdidas aplicadas superiores a utilidad disponible.");
                     errors.Add("Pérdidas aplicadas superiores a utilidad disponible.");
                 }
                 else
                 {
-                    available = profitBase - socios.Value;
+                    available = profitBase - losses.Value;
                     // The 30% rate is rounded to cents, with halves rounded away from zero.
                     // Example: 10,000.05 * 0.30 = 3,000.015, which becomes 3,000.02.
                     generated = decimal.Round(
                         available.Value * 0.30m, 2, MidpointRounding.AwayFromZero);
                     // Credits larger than the tax give 0, not a negative balance.
-                    if (reviewed) remaining = Math.Max(0m, generated.Value - perdidas!.Value - pagosPrevios!.Value - art54!.Value);
+                    if (reviewed) remaining = Math.Max(0m, generated.Value - previousPayments!.Value - isrArt54!.Value - otherIsrCredits!.Value);
                 }
             }
             else
@@ -145,24 +145,24 @@ public static class Precarga601Rules
         if (d.Nomina.Count == 0 && !i.SinNomina && !i.ConceptEdits.ContainsKey("NOMINA.Salary")) errors.Add("ISR nómina: 0 documental provisional sin CFDI emitidos; confirmar ausencia de pagos del periodo. No acredita cobertura SAT ni declaración.");
 
         var output = d.Iva("Emitido", "Traslado");
-        var zeroRateSuppliers = d.PotencialBancario();
+        var creditableCandidate = d.PotencialBancario();
         var clientWithholding = d.Iva("Emitido", "Retención");
         var supplierWithholding = d.Iva("Recibido", "Retención");
         output = Pre601ConceptAmounts.Effective(i.ConceptEdits, "IVA.Output", output, !i.UsarIvaXmlSinAjustes);
-        zeroRateSuppliers = Pre601ConceptAmounts.Effective(i.ConceptEdits, "IVA.Candidate", zeroRateSuppliers, !i.UsarIvaXmlSinAjustes);
+        creditableCandidate = Pre601ConceptAmounts.Effective(i.ConceptEdits, "IVA.Candidate", creditableCandidate, !i.UsarIvaXmlSinAjustes);
         clientWithholding = Pre601ConceptAmounts.Effective(i.ConceptEdits, "IVA.Client", clientWithholding, !i.UsarIvaXmlSinAjustes);
         supplierWithholding = Pre601ConceptAmounts.Effective(i.ConceptEdits, "IVA.Supplier", supplierWithholding, !i.UsarIvaXmlSinAjustes);
         // A "sin" flag forces 0 only when no non-exempt XML transfer backs the concept. REP P
         // reconciliation rows are ignored for this test.
         if (i.SinIvaTrasladado && !d.Impuestos.Any(x => x.Fuente != "REP P (conciliación)" && x.Sentido == "Emitido" && x.Tipo == "Traslado" && x.Factor != "Exento")) output = 0m;
-        if (i.SinIvaAcreditable && !d.Impuestos.Any(x => x.Fuente != "REP P (conciliación)" && x.Sentido == "Recibido" && x.Tipo == "Traslado" && x.Factor != "Exento")) zeroRateSuppliers = 0m;
+        if (i.SinIvaAcreditable && !d.Impuestos.Any(x => x.Fuente != "REP P (conciliación)" && x.Sentido == "Recibido" && x.Tipo == "Traslado" && x.Factor != "Exento")) creditableCandidate = 0m;
         if (i.SinRetencionIvaClientes && !d.Impuestos.Any(x => x.Fuente != "REP P (conciliación)" && x.Sentido == "Emitido" && x.Tipo == "Retención")) clientWithholding = 0m;
         if (i.SinRetencionIvaProveedores && !d.Impuestos.Any(x => x.Fuente != "REP P (conciliación)" && x.Sentido == "Recibido" && x.Tipo == "Retención")) supplierWithholding = 0m;
 
         foreach ((string name, decimal? value) in new[]
         {
-            ("IVA trasladado", output), ("IVA acreditable candidato", zeroRateSuppliers), ("Retenciones IVA clientes", clientWithholding),
-            ("Ajuste acreditable (No aplica si 0)", ivaRevenue), ("Otros cargos IVA", extraPayable), ("Otros créditos IVA", extraCredit)
+            ("IVA trasladado", output), ("IVA acreditable candidato", creditableCandidate), ("Retenciones IVA clientes", clientWithholding),
+            ("Ajuste acreditable (No aplica si 0)", vatCreditAdjustment), ("Otros cargos IVA", extraPayable), ("Otros créditos IVA", extraCredit)
         })
         {
             if (value is null) pendingIva.Add(name);
@@ -172,20 +172,20 @@ public static class Precarga601Rules
         if (extraCredit < 0m) errorsIva.Add("Otros créditos IVA: no admite importe negativo.");
         // If either operand is null, the sum is null and the comparison is false. A missing value
         // is therefore caught by requiredComplete, not here.
-        if (zeroRateSuppliers + ivaRevenue < 0m) errorsIva.Add("IVA acreditable: el candidato más su ajuste resulta negativo.");
+        if (creditableCandidate + vatCreditAdjustment < 0m) errorsIva.Add("IVA acreditable: el candidato más su ajuste resulta negativo.");
 
         // Supplier withholding is not required. It is not part of the movement below.
         bool requiredComplete =
-            output.HasValue && zeroRateSuppliers.HasValue && clientWithholding.HasValue && ivaRevenue.HasValue &&
+            output.HasValue && creditableCandidate.HasValue && clientWithholding.HasValue && vatCreditAdjustment.HasValue &&
             extraPayable is not null && extraPayable.Value >= 0m && extraCredit is not null && extraCredit.Value >= 0m;
-        if (requiredComplete && zeroRateSuppliers + ivaRevenue >= 0m)
+        if (requiredComplete && creditableCandidate + vatCreditAdjustment >= 0m)
         {
             // Example: 16,000 output − 10,000 creditable − 0 adjustment − 1,000 client withholding
-            // + 0 − 0 = 5,000. That gives credit 5,000 and remainingIva 0. A negative movement
+            // + 0 − 0 = 5,000. That gives vatPayable 5,000 and remainingIva 0. A negative movement
             // goes to remainingIva instead.
-            decimal movement = output!.Value - zeroRateSuppliers!.Value - ivaRevenue!.Value -
+            decimal movement = output!.Value - creditableCandidate!.Value - vatCreditAdjustment!.Value -
                 clientWithholding!.Value + extraPayable!.Value - extraCredit!.Value;
-            credit = Math.Max(0m, movement);
+            vatPayable = Math.Max(0m, movement);
             remainingIva = Math.Max(0m, -movement);
         }
         else errors.Add(
@@ -204,11 +204,11 @@ public static class Precarga601Rules
         if (incomeIssue) errors.Add("Incidencias de ingresos visibles en el detalle; no sustituyen datos numéricos faltantes.");
         // The total needs all three figures. It excludes assimilated ISR and supplier VAT
         // withholding, which the next message points out.
-        if (remaining.HasValue && credit.HasValue && salaryIsr.HasValue) payment = remaining.Value + credit.Value + salaryIsr.Value;
+        if (remaining.HasValue && vatPayable.HasValue && salaryIsr.HasValue) payment = remaining.Value + vatPayable.Value + salaryIsr.Value;
         if (assimilatedRows.Length != 0 || d.Flujo.Any(x => x.Sentido == "Recibido" && x.Tipo == "Retención")) errors.Add("El total de las tres tarjetas no incluye ISR de asimilados ni IVA retenido a proveedores; revisar esas obligaciones por separado si aplican.");
         // If there are no errors, a generic review message is used. Coefficient notices are always
         // appended after it.
-        var result = new PreResult(adjustments, profitOpen, available, generated, remaining, credit, remainingIva, salaryIsr, assimilatedIsr, supplierWithholding, payment, string.Join(" ", errors.Count == 0 ? new[] { "Estimación revisable: verificar declaración y excepciones; no impuesto definitivo ni coincidencia SAT garantizada." } : errors.ToArray()) + (coefficientNotices.Count > 0 ? $" Avisos de procedencia: {string.Join(" ", coefficientNotices)}" : ""))
+        var result = new PreResult(utility, ptuApplied, available, generated, remaining, vatPayable, remainingIva, salaryIsr, assimilatedIsr, supplierWithholding, payment, string.Join(" ", errors.Count == 0 ? new[] { "Estimación revisable: verificar declaración y excepciones; no impuesto definitivo ni coincidencia SAT garantizada." } : errors.ToArray()) + (coefficientNotices.Count > 0 ? $" Avisos de procedencia: {string.Join(" ", coefficientNotices)}" : ""))
         {
             PendientesIsr = pendingIsr,
             PendientesIva = pendingIva,
