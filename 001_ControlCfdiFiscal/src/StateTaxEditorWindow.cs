@@ -61,8 +61,7 @@ internal sealed class StateTaxEditorWindow : Window
         var top=new Border{Background=new SolidColorBrush(Color.FromRgb(27,66,91)),Padding=new(9),Child=new TextBlock{Text="Impuestos estatales · "+profile.Period+" · "+profile.Rfc,Foreground=Brushes.White,FontSize=16}};DockPanel.SetDock(top,Dock.Top);root.Children.Add(top);
         var footerButtons=new WrapPanel();Button(footerButtons,"Guardar y calcular",Save);Button(footerButtons,"Cerrar",Close);
         var footer=new StackPanel();DockPanel.SetDock(footer,Dock.Bottom);root.Children.Add(footer);footer.Children.Add(message);footer.Children.Add(footerButtons);
-        var withInternalScroll=new ScrollViewer(){Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Margin=new(5,8,5,3)};
-        root.Children.Add(withInternalScroll);
+        root.Children.Add(new ScrollViewer(){Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Margin=new(5,8,5,3)});
         panel.Children.Add(sitesBody);
 
         panel.Children.Add(new Border{Background=new SolidColorBrush(Color.FromRgb(232,243,251)),BorderBrush=new SolidColorBrush(Color.FromRgb(172,207,244)),BorderThickness=new(1),Padding=new(8),Margin=new(0,8,0,4),Child=resultsBody});
@@ -212,11 +211,10 @@ internal sealed class StateTaxEditorWindow : Window
     }
 
     /// <summary>
-    /// The lodging row is shown only for ISH sources, even though the local flag is named
-    /// isnSource. The platform row also needs the Plataforma channel or an amount already typed, so
-    /// a typed withholding value stays visible.
+    /// The lodging row is shown only for ISH sources. The platform row also needs the Plataforma
+    /// channel or an amount already typed, so a typed withholding value stays visible.
     /// </summary>
-    private void UpdateAllocationFields(){var source=sourceList.SelectedItem as StateTaxSource;bool isnSource=source?.Kind==StateTaxKind.Ish;lodgingRow.Visibility=isnSource?Visibility.Visible:Visibility.Collapsed;platformRow.Visibility=isnSource && (channel.SelectedItem?.ToString()=="Plataforma" || platformAmount.Text.Length>0)?Visibility.Visible:Visibility.Collapsed;}
+    private void UpdateAllocationFields(){var source=sourceList.SelectedItem as StateTaxSource;bool ishSource=source?.Kind==StateTaxKind.Ish;lodgingRow.Visibility=ishSource?Visibility.Visible:Visibility.Collapsed;platformRow.Visibility=ishSource && (channel.SelectedItem?.ToString()=="Plataforma" || platformAmount.Text.Length>0)?Visibility.Visible:Visibility.Collapsed;}
 
     private static string SourceHelp(StateTaxSource source)
     {
@@ -239,11 +237,11 @@ internal sealed class StateTaxEditorWindow : Window
         return "Ayuda: este ingreso XML es candidato, no una base de hospedaje confirmada. Ejemplo: si 1,000 MXN corresponden a alojamiento, elige Include, establecimiento, modalidad y base local; si no corresponden, elige Exclude.";
     }
 
-    private void SelectSource(){object? selected=sourceList.SelectedItem;if(selected is not StateTaxSource source)return;message.Text=source.Kind+" · "+source.Description+" · "+source.Uuid+" · XML "+StateTaxAmount.Display(source.Amount)+". "+source.Evidence;RefreshAllocationChoices(period.Allocations.FirstOrDefault(a=>a.SourceKey==source.Key));conceptHelp.Text=SourceHelp(source);UpdateAllocationFields();}
+    private void SelectSource(){if(sourceList.SelectedItem is not StateTaxSource source)return;message.Text=source.Kind+" · "+source.Description+" · "+source.Uuid+" · XML "+StateTaxAmount.Display(source.Amount)+". "+source.Evidence;RefreshAllocationChoices(period.Allocations.FirstOrDefault(a=>a.SourceKey==source.Key));conceptHelp.Text=SourceHelp(source);UpdateAllocationFields();}
 
     private void RefreshAllocationChoices(StateTaxAllocation? selected)
     {
-        allocationChoice.Items.Clear();object? selected2=sourceList.SelectedItem;var source=selected2 as StateTaxSource;if(source is null)return;
+        allocationChoice.Items.Clear();var source=sourceList.SelectedItem as StateTaxSource;if(source is null)return;
         foreach(var a in period.Allocations.Where(a=>a.SourceKey==source.Key)){string name=year.Sites.FirstOrDefault(s=>s.Id==a.SiteId)?.Name??"Establecimiento";allocationChoice.Items.Add(new ComboBoxItem{Content=name+" · "+a.Treatment+" · "+StateTaxAmount.Display(a.Amount),Tag=a});}
         // The "+ Nueva asignación" entry is always last and is selected when no existing
         // allocation matches. Selecting it clears current, so the next Apply adds a new allocation
