@@ -25,10 +25,10 @@ public static class DiotExtraction
     static string Hash(params ImportedDocument[] documents)=>Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("|", documents.Select(d=>d.Sha256)))));
     static DiotOriginalCfdi Original(CfdiDocument document)
     {
-        var conceptVat=document.Taxes.Where(t=>t.Level=="Comprobante" && t.Kind=="Traslado" && t.Tax=="002").ToArray();
+        var documentVat=document.Taxes.Where(t=>t.Level=="Comprobante" && t.Kind=="Traslado" && t.Tax=="002").ToArray();
         // Document-level IVA transfers take precedence; concept-level transfers are used only when
         // none exist, so the same tax is never counted at both levels.
-        var source=conceptVat.Length>0?conceptVat:document.Taxes.Where(t=>t.Level=="Concepto" && t.Kind=="Traslado" && t.Tax=="002").ToArray();
+        var source=documentVat.Length>0?documentVat:document.Taxes.Where(t=>t.Level=="Concepto" && t.Kind=="Traslado" && t.Tax=="002").ToArray();
         var taxedAmounts=source.Where(t=>t.Factor!="Exento").ToArray();
         // VAT stays null rather than partial when any taxed line lacks an amount, or when every
         // line is exempt.
