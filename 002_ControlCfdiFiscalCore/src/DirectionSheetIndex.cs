@@ -53,8 +53,8 @@ internal static class DirectionSheetIndex
     {
         var lastRow = Math.Max(5, sourceCount + 4);
         var sourceRange = $"'Importador CFDI'!${sourceColumn}$5:${sourceColumn}${lastRow}";
-        var indaxed = $"INDEX({sourceRange},${helperColumn}{outputRow})";
+        var indexed = $"INDEX({sourceRange},${helperColumn}{outputRow})";
         // Blank helper cells stay blank, and COUNTA keeps empty source cells from showing as 0.
-        return $"IF(${helperColumn}{outputRow}=\"\",\"\",IF(COUNTA({indaxed})=0,\"\",{indaxed}))";
+        return $"IF(${helperColumn}{outputRow}=\"\",\"\",IF(COUNTA({indexed})=0,\"\",{indexed}))";
     }
 }
