@@ -55,13 +55,13 @@ public static class DocumentaryPaymentProjection {
     internal static DocumentaryPaymentSnapshot ReadVerified(XElement root, string uuid, string hash) {
         // A 1.0 Pagos node is looked for first; when present, the 2.0 path is never read for that
         // document.
-        var version101 = One(One(root, C + "Complemento"), Cfdi33View.Pagos10 + "Pagos");
-        if (version101 is not null)
-            return ReadVersion10(version101, uuid, hash);
+        var pagos10 = One(One(root, C + "Complemento"), Cfdi33View.Pagos10 + "Pagos");
+        if (pagos10 is not null)
+            return ReadVersion10(pagos10, uuid, hash);
         var pagos = One(One(root, C + "Complemento"), P + "Pagos");
         var totals = One(pagos, P + "Totales");
         var payments = new List<ObservedPayment>();
-        int paymentsSeen = 0, taxesSeen = 0;
+        int applicationsSeen = 0, taxesSeen = 0;
         foreach (var p in pagos?.Elements(P + "Pago") ?? []) {
             int paymentNumber = payments.Count + 1;
             // Paths are 1-based and positional, matching the payment's order among its siblings.
@@ -75,16 +75,16 @@ public static class DocumentaryPaymentProjection {
                 var appTaxes = Taxes(One(d, P + "ImpuestosDR"), "DR", appPath + "/ImpuestosDR");
                 taxesSeen += appTaxes.Count;
                 apps.Add(new ObservedPaymentApplication(uuid, hash, paymentNumber, appNumber, appPath, Fields(d), appTaxes));
-                paymentsSeen++;
+                applicationsSeen++;
                 // The limit counts applications plus the current payment number. For example,
                 // 9,990 applications within payment 11 reach 10,001 and fail. Throwing here means
                 // no partial result is ever returned.
-                if (paymentsSeen + paymentNumber > 10_000 || taxesSeen > 50_000) throw TooLarge();
+                if (applicationsSeen + paymentNumber > 10_000 || taxesSeen > 50_000) throw TooLarge();
             }
             payments.Add(new ObservedPayment(uuid, hash, paymentNumber, paymentPath, Fields(p), paymentTaxes, apps.AsReadOnly()));
             // This repeats the check after the inner loop so that payments without any
             // DoctoRelacionado still count toward the limit.
-            if (paymentsSeen + paymentNumber > 10_000 || taxesSeen > 50_000) throw TooLarge();
+            if (applicationsSeen + paymentNumber > 10_000 || taxesSeen > 50_000) throw TooLarge();
         }
         return new DocumentaryPaymentSnapshot(uuid, hash, pagos?.Attribute("Version")?.Value, totals is not null, Fields(totals), payments.AsReadOnly());
     }
