@@ -74,8 +74,8 @@ public static class DocumentaryTaxBreakdown
  static IReadOnlyList<ObservedTaxDetail>Taxes(XElement? node,XNamespace ns,string suffix,string path)
  {var details=new List<ObservedTaxDetail>();
   foreach(var (container,element,kind) in new[]{("Traslados","Traslado","Traslado"),("Retenciones","Retencion","Retención")})
-  {var endpoint=Optional(node,ns+container+suffix);var index=0;
-   foreach(var item in endpoint?.Elements(ns+element+suffix)??[])
+  {var wrapper=Optional(node,ns+container+suffix);var index=0;
+   foreach(var item in wrapper?.Elements(ns+element+suffix)??[])
    {index++;details.Add(new(path+$"/{container}{suffix}/{element}{suffix}[{index}]",kind,Fields(item,"Impuesto"+suffix,"TipoFactor"+suffix,"Base"+suffix,"TasaOCuota"+suffix,"Importe"+suffix)));}}
   return details.AsReadOnly();}
  static bool Same(string a,string b)=>string.Equals(a,b,StringComparison.OrdinalIgnoreCase);
