@@ -146,7 +146,7 @@ namespace ControlCfdiFiscal.Core
             // "Conflicto UUID" is also the status of retained conflicting variants, so those add
             // to the rejected count too.
             void Record(ImportOutcome outcome) { outcomes.Add(outcome); if (outcome.Status is "No importado" or "Conflicto UUID" or "Límite") rejected++; }
-            var importer = visit((label, bytes) =>
+            var batchResult = visit((label, bytes) =>
             {
                 var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
                 try
@@ -193,7 +193,7 @@ namespace ControlCfdiFiscal.Core
                     Record(new(label, "No importado", "XML ilegible, inseguro o fuera del alcance CFDI 4.0 y 3.3.", hash));
                 }
             }, Record);
-            return new DocumentaryBatch(variants, outcomes, importer, rejected, conflicts, importerIdentity: importerIdentity);
+            return new DocumentaryBatch(variants, outcomes, batchResult, rejected, conflicts, importerIdentity: importerIdentity);
         }
     }
 
