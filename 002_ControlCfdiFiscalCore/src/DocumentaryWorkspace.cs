@@ -165,13 +165,13 @@ namespace ControlCfdiFiscal.Core
                     bool identityNoop = importerIdentity && hashes is not null && variants.Where(v => v.Uuid.Equals(document.Uuid, System.StringComparison.OrdinalIgnoreCase))
                         .Any(v => ImporterXmlIdentity.Equivalent(v.CopyXml(), bytes));
                     bool contentConflict = hashes is not null && !identityNoop;
-                    const int maximumVariants = 20_000;
-                    long byteLimit = importerIdentity ? 512L * 1024 * 1024 : 64L * 1024 * 1024;
+                    const int maximumVariants = ImporterXmlIdentity.MaxEntries;
+                    long byteLimit = importerIdentity ? ImporterXmlIdentity.MaxBytes : ImportService.MaxXmlBytes;
                     // Limits differ by mode: 20,000 variants and 512 MiB of XML when
                     // importerIdentity is set, otherwise 2,000 variants and 64 MiB. The check is
                     // "bytes.Length > byteLimit - totalBytes" rather than a sum, so adding the
                     // entry size to the running total cannot overflow.
-                    if (variants.Count >= (importerIdentity ? maximumVariants : 2_000) || bytes.Length > byteLimit - totalBytes)
+                    if (variants.Count >= (importerIdentity ? maximumVariants : ImportService.MaxDocuments) || bytes.Length > byteLimit - totalBytes)
                     {
                         // A conflicting variant that hits a limit is still listed as a conflict,
                         // with OriginalRetained false, so IsConflicted reports its UUID even
