@@ -17,7 +17,7 @@ public static class DocumentaryCashFlowSummary
         // maps to one decision.
         var decisions = ManualRepDecisionLedger.Views(dossier).Where(x => x.State == ManualRepDecisionState.ConfirmadaDocumentalmente).ToDictionary(x => x.Decision.EvidenceId, x => x.Decision);
         var voided = dossier.ManualPaymentVoids.Select(x => x.EvidenceId).ToHashSet();
-        var paymentDocuments = dossier.Documents.Where(x => x.Document.Type == "P").SelectMany(x => x.Document.Payments).ToArray();
+        var repLinks = dossier.Documents.Where(x => x.Document.Type == "P").SelectMany(x => x.Document.Payments).ToArray();
         var excluded = 0;
         var unsafeValues = 0;
         var outside = 0;
@@ -44,10 +44,10 @@ public static class DocumentaryCashFlowSummary
         // tie-break.
         var itemArray = items.OrderBy(x => x.PaymentDate).ThenBy(x => x.InvoiceUuid, StringComparer.OrdinalIgnoreCase).ThenBy(x => x.RepUuid, StringComparer.OrdinalIgnoreCase).ThenBy(x => x.PaymentNumber).ThenBy(x => x.EvidenceId).ToArray();
         var buckets = itemArray.GroupBy(x => (x.Direction, x.Currency)).OrderBy(x => x.Key.Direction, StringComparer.Ordinal).ThenBy(x => x.Key.Currency, StringComparer.Ordinal).Select(x => new DocumentaryCashFlowBucket(x.Key.Direction, x.Key.Currency, x.Count(), x.Sum(y => y.Amount), x.Count(y => y.PendingSatReview))).ToArray();
-        var captured = paymentDocuments.Count(x => dossier.Profile.Contains(x.Date));
+        var repRelationsInPeriod = repLinks.Count(x => dossier.Profile.Contains(x.Date));
         // Payment nodes in the period minus items; with 5 nodes and 3 items this is 2, and it can
         // go negative.
-        return new(dossier.Profile.Period, captured, paymentDocuments.Length - captured, captured - itemArray.Length, unsafeValues, excluded, outside, Array.AsReadOnly(itemArray), Array.AsReadOnly(buckets));
+        return new(dossier.Profile.Period, repRelationsInPeriod, repLinks.Length - repRelationsInPeriod, repRelationsInPeriod - itemArray.Length, unsafeValues, excluded, outside, Array.AsReadOnly(itemArray), Array.AsReadOnly(buckets));
     }
     private static bool NeedsSatReview(ImportedDocument entry) => entry.SatHistory is null || !Same(entry.SatHistory.Uuid, entry.Document.Uuid) || !Same(entry.SatHistory.XmlSha256, entry.Sha256) || SatCalculationPolicy.Evaluate(entry.SatHistory.CurrentAssessment, false).BlockAutomaticUse;
     private static bool HasAdverseSat(ImportedDocument entry)
