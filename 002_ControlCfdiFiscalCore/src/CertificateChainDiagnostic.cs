@@ -74,12 +74,12 @@ public static class CertificateChainDiagnostic
         if (bytes == null || bytes.Length is 0 or > 32_768) throw new FormatException("Tamaño de certificado no admitido.");
         // The input is copied, so changes the caller makes to the array afterward cannot affect
         // the byte comparison below.
-        var owned_materialized = bytes.ToArray();
-        var certificate = X509CertificateLoader.LoadCertificate(owned_materialized);
+        var copy = bytes.ToArray();
+        var certificate = X509CertificateLoader.LoadCertificate(copy);
         owned.Add(certificate);
         // The loader also accepts PEM and trailing bytes; requiring RawData to equal the input
         // means only one exact DER certificate passes.
-        if (!owned_materialized.AsSpan().SequenceEqual(certificate.RawData)) throw new FormatException("Se requiere un certificado DER sin contenido adicional.");
+        if (!copy.AsSpan().SequenceEqual(certificate.RawData)) throw new FormatException("Se requiere un certificado DER sin contenido adicional.");
         return certificate;
     }
 }
