@@ -113,11 +113,11 @@ public static class IvaAllocationPreparation
     {
         basis = amount = rate = 0;
         // SingleOrDefault throws if a field name repeats, rejecting ambiguous tax details.
-        string? fin(string name) => tax.Fields.SingleOrDefault(x => x.Name == name + suffix)?.Literal;
-        return tax.Kind == "Traslado" && fin("Impuesto") == "002" && fin("TipoFactor") == "Tasa"
-            && decimal.TryParse(fin("Base"), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out basis) && basis > 0 && basis <= MaxAmount
-            && decimal.TryParse(fin("Importe"), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out amount) && amount >= 0 && amount <= MaxAmount
-            && decimal.TryParse(fin("TasaOCuota"), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out rate) && rate >= 0 && rate <= 1;
+        string? Field(string name) => tax.Fields.SingleOrDefault(x => x.Name == name + suffix)?.Literal;
+        return tax.Kind == "Traslado" && Field("Impuesto") == "002" && Field("TipoFactor") == "Tasa"
+            && decimal.TryParse(Field("Base"), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out basis) && basis > 0 && basis <= MaxAmount
+            && decimal.TryParse(Field("Importe"), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out amount) && amount >= 0 && amount <= MaxAmount
+            && decimal.TryParse(Field("TasaOCuota"), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out rate) && rate >= 0 && rate <= 1;
     }
 
     private static void Text(string? value)
