@@ -187,9 +187,9 @@ public static class ManualRepComparison
             {
                 // A REP without SAT history is evaluated against an empty assessment rather than
                 // skipped.
-                var invoiceBlocks = SatCalculationPolicy.Evaluate(x.Rep.SatHistory?.CurrentAssessment ?? new SatAssessment(), false).BlockAutomaticUse;
+                var repSatBlocks = SatCalculationPolicy.Evaluate(x.Rep.SatHistory?.CurrentAssessment ?? new SatAssessment(), false).BlockAutomaticUse;
                 message += $" REP {x.Rep.Document.Uuid}, pago {x.Link.PaymentNumber}, parcialidad {x.Link.Installment}: "
-                    + ((x.Rep.Review == ReviewState.Excluido || x.Rep.BlocksReview || invoiceBlocks)
+                    + ((x.Rep.Review == ReviewState.Excluido || x.Rep.BlocksReview || repSatBlocks)
                         ? "con exclusión, incidencias o estatus SAT pendiente; requiere resolverlas." : "requiere confirmación documental y fiscal.");
             }
             result.Add(item.Id, message);
