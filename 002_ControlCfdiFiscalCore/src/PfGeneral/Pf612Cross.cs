@@ -49,7 +49,7 @@ public static class Pf612Cross
             {
                 // Rows kept here are the ones counted as linked and summed. Every other row in the
                 // group is counted as pending.
-                var pending = g.Where(r => r.LinkValid
+                var complete = g.Where(r => r.LinkValid
                     && r.PaidDr.HasValue
                     && r.PaidMxn.HasValue).ToArray();
 
@@ -66,14 +66,14 @@ public static class Pf612Cross
                     g.Key.Direction,
                     g.Key.CurrencyDr,
                     g.Key.CurrencyP,
-                    pending.Length,
-                    g.Count() - pending.Length,
-                    pending.Length == 0
+                    complete.Length,
+                    g.Count() - complete.Length,
+                    complete.Length == 0
                         ? (decimal?)null
-                        : pending.Sum(r => r.PaidDr),
-                    pending.Length == 0
+                        : complete.Sum(r => r.PaidDr),
+                    complete.Length == 0
                         ? (decimal?)null
-                        : pending.Sum(r => r.PaidMxn),
+                        : complete.Sum(r => r.PaidMxn),
                     uuids);
             })
             .ToArray();
@@ -105,7 +105,7 @@ public static class Pf612Cross
             {
                 // Rows kept here are the complete ones that get summed. An exempt tax needs only a
                 // base, because it carries no amount.
-                var pending = g.Where(r => r.LinkValid
+                var complete = g.Where(r => r.LinkValid
                     && r.Tax.BaseMxn.HasValue
                     && (r.Tax.AmountMxn.HasValue
                         || r.Tax.Factor == "Exento")).ToArray();
@@ -117,11 +117,11 @@ public static class Pf612Cross
                     g.Key.Kind,
                     g.Key.Factor,
                     g.Key.Rate,
-                    pending.Length == 0 ? null : pending.Sum(r => r.Tax.BaseMxn),
-                    pending.Length == 0 || g.Key.Factor == "Exento"
+                    complete.Length == 0 ? null : complete.Sum(r => r.Tax.BaseMxn),
+                    complete.Length == 0 || g.Key.Factor == "Exento"
                         ? null
-                        : pending.Sum(r => r.Tax.AmountMxn),
-                    g.Count() - pending.Length,
+                        : complete.Sum(r => r.Tax.AmountMxn),
+                    g.Count() - complete.Length,
                     string.Join(" ", g.SelectMany(
                         r => new[] { r.SourceUuid, r.InvoiceUuid }).Distinct()));
             })
