@@ -69,10 +69,10 @@ public static class Pf612Cross
                     complete.Length,
                     g.Count() - complete.Length,
                     complete.Length == 0
-                        ? (decimal?)null
+                        ? null
                         : complete.Sum(r => r.PaidDr),
                     complete.Length == 0
-                        ? (decimal?)null
+                        ? null
                         : complete.Sum(r => r.PaidMxn),
                     uuids);
             })
