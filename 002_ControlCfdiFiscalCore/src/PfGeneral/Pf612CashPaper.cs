@@ -71,54 +71,54 @@ public static class Pf612CashPaper
             bool PeriodOk = source.PuePaymentDate is { } prior && source.PuePaymentPeriod.Length > 0 ? prior.ToString("yyyy-MM") == source.PuePaymentPeriod : true;
             // A foreign currency uses the manual PUE rate when it is positive, otherwise the
             // invoice rate. It stays null when neither is positive, which blocks the proposal.
-            var doc2 = NoteDocuments(doc, when); var fx = d.Currency != "MXN" ? source.PueExchangeRate > 0 ? source.PueExchangeRate : InvoiceFx(d) : 1m;
-            bool compareProposal = Regime(doc) && !Blocked(doc) && PeriodOk && doc2.Applied && fx is not null;
-            rows.Add(new Pf612CashRow($"PUE:{d.Uuid}", d.Uuid, d.Uuid, "PUE propuesta", d.Direction(p), when, source.PuePaymentDate, d.Currency, d.Currency, doc2.Gross, doc2.Gross*fx, compareProposal ? doc2.Net*fx : null, "", null, null, fx, 1m, d.Taxes.Where(t=>t.Level=="Concepto").Select(t=>new Pf612CashTax(t.Kind,t.Tax,t.Factor,t.Rate,t.Base*fx,t.Amount*fx)).ToArray(), compareProposal, true, compareProposal && !doc2.Notes, !compareProposal ? "Datos/moneda/régimen/nota o fecha contradictorios; revisar" : doc2.Notes ? "Nota en PUE: IVA requiere revisión específica; neto propuesto, no resta automática de impuesto" : "Confirmar pago PUE completo y fecha/mes respaldado; emisión no prueba pago", null));
+            var balances = NoteDocuments(doc, when); var fx = d.Currency != "MXN" ? source.PueExchangeRate > 0 ? source.PueExchangeRate : InvoiceFx(d) : 1m;
+            bool compareProposal = Regime(doc) && !Blocked(doc) && PeriodOk && balances.Applied && fx is not null;
+            rows.Add(new Pf612CashRow($"PUE:{d.Uuid}", d.Uuid, d.Uuid, "PUE propuesta", d.Direction(p), when, source.PuePaymentDate, d.Currency, d.Currency, balances.Gross, balances.Gross*fx, compareProposal ? balances.Net*fx : null, "", null, null, fx, 1m, d.Taxes.Where(t=>t.Level=="Concepto").Select(t=>new Pf612CashTax(t.Kind,t.Tax,t.Factor,t.Rate,t.Base*fx,t.Amount*fx)).ToArray(), compareProposal, true, compareProposal && !balances.Notes, !compareProposal ? "Datos/moneda/régimen/nota o fecha contradictorios; revisar" : balances.Notes ? "Nota en PUE: IVA requiere revisión específica; neto propuesto, no resta automática de impuesto" : "Confirmar pago PUE completo y fecha/mes respaldado; emisión no prueba pago", null));
         }
         foreach (var payment in s.Dossier.Documents.Where(e=>e.Document.Type == "P" && !Rejected(e.Document.Uuid))) {
-            // com counts every Pago, including skipped ones, so row keys stay stable. A FechaPago
+            // paymentIndex counts every Pago, including skipped ones, so row keys stay stable. A FechaPago
             // that does not parse skips that Pago with no warning.
-            int com = 0; foreach (var ppd in roots[payment.Document.Uuid].Descendants(P + "Pago")) { com++; if (!DateTime.TryParse(Txt(ppd, "FechaPago"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var paidAt)) continue; if (paidAt.Year != p.Year || paidAt.Month > p.Month) continue; var moneyP = Txt(ppd, "MonedaP"); var rate = moneyP == "MXN" ? 1m : Num(ppd, "TipoCambioP");
-                int line = 0; foreach (var r in ppd.Elements(P + "DoctoRelacionado")) { line++; var id = Txt(r, "IdDocumento").ToUpperInvariant(); var docCurrency = Txt(r, "MonedaDR"); var eq = Num(r, "EquivalenciaDR"); var amount = Num(r, "ImpPagado"); var saldoAnt = Num(r, "ImpSaldoAnt"); var saldoIns = Num(r, "ImpSaldoInsoluto"); var inst = Txt(r, "NumParcialidad");
+            int paymentIndex = 0; foreach (var pago in roots[payment.Document.Uuid].Descendants(P + "Pago")) { paymentIndex++; if (!DateTime.TryParse(Txt(pago, "FechaPago"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var paidAt)) continue; if (paidAt.Year != p.Year || paidAt.Month > p.Month) continue; var moneyP = Txt(pago, "MonedaP"); var rate = moneyP == "MXN" ? 1m : Num(pago, "TipoCambioP");
+                int line = 0; foreach (var r in pago.Elements(P + "DoctoRelacionado")) { line++; var id = Txt(r, "IdDocumento").ToUpperInvariant(); var docCurrency = Txt(r, "MonedaDR"); var eq = Num(r, "EquivalenciaDR"); var amount = Num(r, "ImpPagado"); var saldoAnt = Num(r, "ImpSaldoAnt"); var saldoIns = Num(r, "ImpSaldoInsoluto"); var inst = Txt(r, "NumParcialidad");
                     byId.TryGetValue(id, out var invoice); var balances = invoice is null ? (Net: null as decimal?, Gross: null as decimal?, Notes: false, Applied: false, Taxes: false) : NoteDocuments(invoice, paidAt.ToString("yyyy-MM"));
                     // A first installment whose previous balance equals the note-reduced gross may
                     // pass despite the initial-history finding.
                     bool onlyInitialBalance = inst == "1" && balances.Notes && balances.Applied && saldoAnt == balances.Gross;
                     // The balances must reconcile. For example, 1000 previous balance = 600 paid +
                     // 400 remaining.
-                    var adjustedInitial = invoice is { } inv && inv.Document.Type == "I" && inv.Document.IssuerRfc == payment.Document.IssuerRfc && inv.Document.ReceiverRfc == payment.Document.ReceiverRfc && inv.Document.Currency == docCurrency && Regime(inv) && Regime(payment) && !Blocked(inv) && !Blocked(payment, onlyInitialBalance) && !Rejected(inv.Document.Uuid) && eq > 0 && rate > 0 && amount > 0 && saldoAnt == amount + saldoIns && saldoIns >= 0;
+                    var linkValid = invoice is { } inv && inv.Document.Type == "I" && inv.Document.IssuerRfc == payment.Document.IssuerRfc && inv.Document.ReceiverRfc == payment.Document.ReceiverRfc && inv.Document.Currency == docCurrency && Regime(inv) && Regime(payment) && !Blocked(inv) && !Blocked(payment, onlyInitialBalance) && !Rejected(inv.Document.Uuid) && eq > 0 && rate > 0 && amount > 0 && saldoAnt == amount + saldoIns && saldoIns >= 0;
                     // When the payment currency and the document currency match, the equivalence
                     // must be exactly 1.
-                    if (moneyP==docCurrency && eq!=1m) adjustedInitial = false;
+                    if (moneyP==docCurrency && eq!=1m) linkValid = false;
                     // Converts document-currency amounts to pesos. For example, a rate of 17.5
                     // with an equivalence of 1 gives 17.5. A null result makes all tax amounts
                     // null.
-                    var convert = !adjustedInitial ? null : rate/eq;
-                    var ids = r.Descendants().Where(t => t.Name == P + "TrasladoDR" || t.Name == P + "RetencionDR").Select(t => new Pf612CashTax(t.Name == P + "TrasladoDR" ? "Traslado" : "Retencion", Txt(t, "ImpuestoDR"), Txt(t, "TipoFactorDR"), Num(t, "TasaOCuotaDR"), Num(t, "BaseDR") * convert, Num(t, "ImporteDR") * convert)).ToArray();
-                    decimal? factor = null; bool isr = false; var issue = "Vínculo/saldos/monedas/factura/régimen pendientes; no agregar";
-                    var vat = ids.Where(t=>t.Kind=="Traslado"&&t.Tax=="002").ToArray();
-                    var vatQuantified = ids.All(t=>t.BaseMxn is not null && (t.AmountMxn is not null || t.Factor=="Exento"));
+                    var convert = !linkValid ? null : rate/eq;
+                    var taxes = r.Descendants().Where(t => t.Name == P + "TrasladoDR" || t.Name == P + "RetencionDR").Select(t => new Pf612CashTax(t.Name == P + "TrasladoDR" ? "Traslado" : "Retencion", Txt(t, "ImpuestoDR"), Txt(t, "TipoFactorDR"), Num(t, "TasaOCuotaDR"), Num(t, "BaseDR") * convert, Num(t, "ImporteDR") * convert)).ToArray();
+                    decimal? netBasis = null; bool isr = false; var issue = "Vínculo/saldos/monedas/factura/régimen pendientes; no agregar";
+                    var vat = taxes.Where(t=>t.Kind=="Traslado"&&t.Tax=="002").ToArray();
+                    var vatQuantified = taxes.All(t=>t.BaseMxn is not null && (t.AmountMxn is not null || t.Factor=="Exento"));
                     var vatRates = vat.GroupBy(t=>(t.Factor,t.Rate)).All(g=>g.Count()==1);
-                    if (adjustedInitial && balances.Applied) {
+                    if (linkValid && balances.Applied) {
                         // The base is accepted only if base + transferred taxes - withholdings
                         // matches the converted payment within 0.01. For example, 1000 + 160 - 100
                         // = 1060.
-                        bool vatRecord = vat.Length>0&&vatRates&&vatQuantified; if (vatRecord) { var sumBase = vat.Sum(t=>t.BaseMxn); decimal sumImp = ids.Where(t=>t.Kind=="Traslado").Sum(t=>t.AmountMxn??0), sumRet = ids.Where(t=>t.Kind=="Retencion").Sum(t=>t.AmountMxn??0); if (sumBase is {} saleBase) { var expected = saleBase + sumImp - sumRet; if (Math.Abs((expected - amount * convert)!.Value) <= .01m) { factor = saleBase; issue = "Contraprestación propuesta reconstruida con IVA DR y retenciones; revisar naturaleza/cobertura"; } } }
+                        bool vatRecord = vat.Length>0&&vatRates&&vatQuantified; if (vatRecord) { var sumBase = vat.Sum(t=>t.BaseMxn); decimal sumImp = taxes.Where(t=>t.Kind=="Traslado").Sum(t=>t.AmountMxn??0), sumRet = taxes.Where(t=>t.Kind=="Retencion").Sum(t=>t.AmountMxn??0); if (sumBase is {} saleBase) { var expected = saleBase + sumImp - sumRet; if (Math.Abs((expected - amount * convert)!.Value) <= .01m) { netBasis = saleBase; issue = "Contraprestación propuesta reconstruida con IVA DR y retenciones; revisar naturaleza/cobertura"; } } }
                         bool sameCurrency = moneyP == docCurrency && docCurrency == invoice!.Document.Currency && eq == 1m;
                         bool simpleTaxes = !invoice!.Document.Taxes.Any(t=>t.Level=="Complemento local"||t.Tax is not ("001" or "002")) && invoice.Document.Taxes.Where(t=>t.Kind=="Traslado"&&t.Level=="Concepto").Select(t=>(t.Factor,t.Rate)).Distinct().Count() <= 1;
-                        if (!factor.HasValue && sameCurrency && simpleTaxes && balances.Net.HasValue && balances.Gross.HasValue && amount <= balances.Gross) {
+                        if (!netBasis.HasValue && sameCurrency && simpleTaxes && balances.Net.HasValue && balances.Gross.HasValue && amount <= balances.Gross) {
                             // Uses a simple proportion. For example, net 1000, gross 1160 and
                             // payment 580 give 500.
-                            if (!balances.Notes) { factor = balances.Net * amount / balances.Gross * convert; isr = true; issue = "Proporción documental simple: solo propuesta; confirmar composición neta, pago y retenciones"; }
-                            else if (amount == balances.Gross) { factor = balances.Net * convert; isr = true; issue = "Saldo íntegro ajustado por nota revisada nunca cobrada; no ingreso negativo adicional"; }
+                            if (!balances.Notes) { netBasis = balances.Net * amount / balances.Gross * convert; isr = true; issue = "Proporción documental simple: solo propuesta; confirmar composición neta, pago y retenciones"; }
+                            else if (amount == balances.Gross) { netBasis = balances.Net * convert; isr = true; issue = "Saldo íntegro ajustado por nota revisada nunca cobrada; no ingreso negativo adicional"; }
                         }
                     }
                     // VAT counts as complete either with quantified DR taxes, or with none when
                     // every concept is tax object 01.
-                    bool vatComplete = adjustedInitial && vatQuantified && (ids.Length > 0 || invoice is not null && invoice.Document.Concepts.All(c=>c.TaxObject=="01")) && balances.Applied && !balances.Taxes;
+                    bool vatComplete = linkValid && vatQuantified && (taxes.Length > 0 || invoice is not null && invoice.Document.Concepts.All(c=>c.TaxObject=="01")) && balances.Applied && !balances.Taxes;
                     if (!balances.Applied) issue = "Notas pendientes: no prorratear ni restar otra vez; revisar cuenta/cobros";
                     if (balances.Taxes) issue += "; artículo7 IVA con retención/entero: revisión/complementaria específica, no cierre IVA automático";
-                    rows.Add(new Pf612CashRow($"REP:{payment.Document.Uuid}:{com}:{id}:{line}", payment.Document.Uuid, id, "REP por FechaPago", payment.Document.Direction(p), paidAt.ToString("yyyy-MM"), paidAt, moneyP, docCurrency, amount, amount*convert, factor, inst, saldoAnt, saldoIns, rate, eq, ids, adjustedInitial && balances.Applied, isr, vatComplete, issue, null));
+                    rows.Add(new Pf612CashRow($"REP:{payment.Document.Uuid}:{paymentIndex}:{id}:{line}", payment.Document.Uuid, id, "REP por FechaPago", payment.Document.Direction(p), paidAt.ToString("yyyy-MM"), paidAt, moneyP, docCurrency, amount, amount*convert, netBasis, inst, saldoAnt, saldoIns, rate, eq, taxes, linkValid && balances.Applied, isr, vatComplete, issue, null));
                 }
             }
         }
@@ -133,9 +133,9 @@ public static class Pf612CashPaper
             direct &= fx is not null;
             // Signs are flipped so the refund reduces the bases and amounts. A null fx makes these
             // values null.
-            var ids = d.Document.Taxes.Where(t=>t.Level=="Concepto").Select(t=>new Pf612CashTax(t.Kind,t.Tax,t.Factor,t.Rate,(-t.Base)*fx,(-t.Amount)*fx)).ToArray();
+            var taxes = d.Document.Taxes.Where(t=>t.Level=="Concepto").Select(t=>new Pf612CashTax(t.Kind,t.Tax,t.Factor,t.Rate,(-t.Base)*fx,(-t.Amount)*fx)).ToArray();
             bool retentions = d.Document.Taxes.Any(t=>t.Kind.StartsWith("Reten"))||(inv?.Document.Taxes.Any(t=>t.Kind.StartsWith("Reten"))??false);
-            rows.Add(new Pf612CashRow($"NOTA:{n.Uuid}", n.Uuid, n.InvoiceUuid, "Devolución reconocida una vez", d.Document.Direction(p), n.Period, null, d.Document.Currency, d.Document.Currency, -d.Document.Total, -d.Document.Total*fx, direct && fx is { } rate ? -(d.Document.Subtotal-d.Document.Discount)*rate : null, "", null, null, fx, 1m, ids, direct, true, direct && !retentions, "Devolución con fecha mensual y reconocimiento previo confirmados; IVAretención/entero requiere revisión específica", null));
+            rows.Add(new Pf612CashRow($"NOTA:{n.Uuid}", n.Uuid, n.InvoiceUuid, "Devolución reconocida una vez", d.Document.Direction(p), n.Period, null, d.Document.Currency, d.Document.Currency, -d.Document.Total, -d.Document.Total*fx, direct && fx is { } rate ? -(d.Document.Subtotal-d.Document.Discount)*rate : null, "", null, null, fx, 1m, taxes, direct, true, direct && !retentions, "Devolución con fecha mensual y reconocimiento previo confirmados; IVAretención/entero requiere revisión específica", null));
         }
         // Links only reviewed, unrejected never-collected notes issued up to the row's month.
         for(int i=0;i<rows.Count;i++){ var uuid=rows[i].InvoiceUuid; rows[i]=rows[i] with{RelatedSourceUuids=s.Notes.Where(n=>n.InvoiceUuid==uuid && n.Treatment == "Saldo nunca cobrado" && n.Reviewed && byId.TryGetValue(n.Uuid,out var nd)&&string.CompareOrdinal(nd.Document.IssuedAt.ToString("yyyy-MM"),rows[i].Period)<=0 && !Rejected(n.Uuid)).Select(n=>n.Uuid).ToArray()}; }
