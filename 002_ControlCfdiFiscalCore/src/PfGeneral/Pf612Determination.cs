@@ -15,17 +15,17 @@ public static class Pf612Determination
     {
         new Pf612ModuleContext(dossier.Profile, flavor).Validate();
         var s = new Pf612WorkingSession { Dossier = dossier, Flavor = flavor, RuleVersion = Pf612Rules.Version(dossier.Profile.Year, flavor) };
-        void det(string code, string concept, string obligation = "ISR") => s.Captures.Add(new() { Code = code, Concept = concept, Obligation = obligation });
-        det("INCOME_MONTH", "Cobros de actividad empresarial/profesional sinIVA del mes"); det("INCOME_YTD", "Cobros actividad empresarial/profesional acumulados enero–mes; confirmar historia/apertura"); det("INCOME_ADDITIONAL", "Ingresos adicionales autorizados acumulados; incluir apertura solo si no incluida");
-        det("INCOME_DECREASE", "Disminuciones acumuladas NO neteadas ya en flujo/notas"); det("DEDUCT_EXP_YTD", "Gastos/compras pagados autorizados acumulados; sin activos/nómina/IVA acreditable/personales");
-        det("PAYROLL_DEDUCT_YTD", "Nómina fiscal deducible acumulada validada, límites/requisitos"); det("INVEST_DEDUCT_YTD", "Deducción fiscal acumulada de inversiones calendario validado arts104/31"); det("PTU_PAID_YTD", "PTU efectivamente pagada acumulada, fecha/fuente en soporte; no incluida en deducciones");
-        det("LOSS_UPDATED", "Saldo inicial pérdidas previas SecciónI actualizado: año origen, aplicaciones/expiración y papel en soporte; no consumo mensual");
-        det("PREVIOUS_ACTUAL", "Provisionales anteriores realmente pagados/acreditados del ejercicio; fechas/folios soporte, NO propuestas ni retenciones");
-        det("WITHHELD_YTD", "ISR sufrido documental de recibos empresariales/profesionales acumulados; sin nómina/otros regímenes");
-        foreach (var d in new[] { "16", "8", "0", "EX", "NOOBJ" }) det("VAT_BASE" + d, "Base IVA " + d + " mes", "IVA");
-        foreach (var (r, m) in new[] { ("VAT_OUT", "IVA trasladado cobrado mes"), ("VAT_CREDIT", "IVA potencial acreditable pagado mes, uso empresarial/proporción validada"), ("VAT_SUFFERED", "IVA retenido por clientes mes"), ("VAT_CREDIT_PRIOR_RETAINED", "IVA retenido/enterado previamente legalmente acreditable mes"), ("VAT_ADJUST_OUT", "Ajuste manual IVA cargo, sin duplicar notas"), ("VAT_ADJUST_CREDIT", "Ajuste manual IVA acreditable, soporte"), ("VAT_PRIOR_AVAILABLE", "Saldo IVA anterior disponible, excluir solicitado devolución") }) det(r, m, "IVA");
-        det("VAT_RETAIN_OTHERS", "IVA retenido a terceros mes, entero separado", "IVA_RET"); det("ISR_RETAIN_OTHERS", "ISR retenido a terceros mes, no crédito propio", "ISR_RET");
-        det("PAYROLL_SAL", "ISR salarios emitidos porFechaPago", "SAL"); det("PAYROLL_ASIM", "ISR asimilados emitidos porFechaPago", "ASIM");
+        void AddCapture(string code, string concept, string obligation = "ISR") => s.Captures.Add(new() { Code = code, Concept = concept, Obligation = obligation });
+        AddCapture("INCOME_MONTH", "Cobros de actividad empresarial/profesional sinIVA del mes"); AddCapture("INCOME_YTD", "Cobros actividad empresarial/profesional acumulados enero–mes; confirmar historia/apertura"); AddCapture("INCOME_ADDITIONAL", "Ingresos adicionales autorizados acumulados; incluir apertura solo si no incluida");
+        AddCapture("INCOME_DECREASE", "Disminuciones acumuladas NO neteadas ya en flujo/notas"); AddCapture("DEDUCT_EXP_YTD", "Gastos/compras pagados autorizados acumulados; sin activos/nómina/IVA acreditable/personales");
+        AddCapture("PAYROLL_DEDUCT_YTD", "Nómina fiscal deducible acumulada validada, límites/requisitos"); AddCapture("INVEST_DEDUCT_YTD", "Deducción fiscal acumulada de inversiones calendario validado arts104/31"); AddCapture("PTU_PAID_YTD", "PTU efectivamente pagada acumulada, fecha/fuente en soporte; no incluida en deducciones");
+        AddCapture("LOSS_UPDATED", "Saldo inicial pérdidas previas SecciónI actualizado: año origen, aplicaciones/expiración y papel en soporte; no consumo mensual");
+        AddCapture("PREVIOUS_ACTUAL", "Provisionales anteriores realmente pagados/acreditados del ejercicio; fechas/folios soporte, NO propuestas ni retenciones");
+        AddCapture("WITHHELD_YTD", "ISR sufrido documental de recibos empresariales/profesionales acumulados; sin nómina/otros regímenes");
+        foreach (var d in new[] { "16", "8", "0", "EX", "NOOBJ" }) AddCapture("VAT_BASE" + d, "Base IVA " + d + " mes", "IVA");
+        foreach (var (r, m) in new[] { ("VAT_OUT", "IVA trasladado cobrado mes"), ("VAT_CREDIT", "IVA potencial acreditable pagado mes, uso empresarial/proporción validada"), ("VAT_SUFFERED", "IVA retenido por clientes mes"), ("VAT_CREDIT_PRIOR_RETAINED", "IVA retenido/enterado previamente legalmente acreditable mes"), ("VAT_ADJUST_OUT", "Ajuste manual IVA cargo, sin duplicar notas"), ("VAT_ADJUST_CREDIT", "Ajuste manual IVA acreditable, soporte"), ("VAT_PRIOR_AVAILABLE", "Saldo IVA anterior disponible, excluir solicitado devolución") }) AddCapture(r, m, "IVA");
+        AddCapture("VAT_RETAIN_OTHERS", "IVA retenido a terceros mes, entero separado", "IVA_RET"); AddCapture("ISR_RETAIN_OTHERS", "ISR retenido a terceros mes, no crédito propio", "ISR_RET");
+        AddCapture("PAYROLL_SAL", "ISR salarios emitidos porFechaPago", "SAL"); AddCapture("PAYROLL_ASIM", "ISR asimilados emitidos porFechaPago", "ASIM");
         foreach (var (c, n) in new[] { ("ISR", "ISR propio PF empresarial/profesional612"), ("IVA", "IVA propio mensual"), ("SAL", "ISR salarios emitidos"), ("ASIM", "ISR asimilados emitidos"), ("IVA_RET", "IVA retenido a terceros"), ("ISR_RET", "ISR retenido a terceros") }) s.Obligations.Add(new() { Code = c, Name = n });
         foreach (var (c, q) in new[]{("RESIDENT","PF residente México, régimen/obligación612 y vigencia revisados"),("ORDINARY","Caso recurrente ordinario sin107/AGAPES/copropiedad/transición RESICO/extraordinarios/arrendamiento financiero/venta activos/extranjeros/incentivos"),
         ("HISTORY","Historia completa enero–mes o apertura acumulada revisada hasta mes anterior+mes actual; ausencia no prueba cero"),("ACTIVITIES","Todas las actividades empresariales/profesionales SecciónI en una tarifa; salarios/intereses/renta aparte"),("DEDUCTIONS","Pagos/deducibilidad, nómina, límites y calendario inversiones revisados, sin gastos personales/IVA acreditable/compra íntegra activos"),("LOSS_SUPPORT","Pérdidas SecciónI: saldo inicial actualizado, origen/plazo/aplicaciones anuales/INPC y trabajo revisados o inexistencia expresa"),("PAYMENTS_SUPPORT","Provisionales anteriores reales y retenciones propias acumuladas conciliados por evidencia; no adeudo presentado sin pago ni retención salarial"),("COMPOSITION","Composición de obligaciones ordinarias revisada; mezcla plataformas/renta pendiente hasta módulo posterior")}) s.Questions.Add(new() { Code = c, Question = q });
@@ -99,7 +99,7 @@ public static class Pf612Determination
         string Kind(string id) { var v = (string)Pf612CashPaper.Xml(s.Dossier.Documents.Single(e => e.Document.Uuid == id)).Descendants(ns + "Nomina").Elements(ns + "Receptor").FirstOrDefault()?.Attribute("TipoRegimen"); return v == "02" ? "SAL" : v is "05" or "06" or "07" or "08" or "09" or "10" or "11" ? "ASIM" : "Pendiente"; }
         // A payroll receipt with no withheld ISR amount voids that capture's total rather than
         // adding zero.
-        foreach (var code in new[] { "SAL", "ASIM" }) { var ids = payroll.Where(n => Kind(n.Uuid) == code).ToArray(); Set("PAYROLL_" + code, ids.Length == 0 || ids.Any(n => !n.WithheldIsr.HasValue) ? null : ids.Sum(n => n.WithheldIsr), ids.Select(n => n.Uuid), "Nómina emitida porFechaPago; ISR separado del impuesto propio"); }
+        foreach (var code in new[] { "SAL", "ASIM" }) { var receipts = payroll.Where(n => Kind(n.Uuid) == code).ToArray(); Set("PAYROLL_" + code, receipts.Length == 0 || receipts.Any(n => !n.WithheldIsr.HasValue) ? null : receipts.Sum(n => n.WithheldIsr), receipts.Select(n => n.Uuid), "Nómina emitida porFechaPago; ISR separado del impuesto propio"); }
         return b;
     }
 
@@ -197,7 +197,7 @@ public static class Pf612Determination
             // Lifted nullable arithmetic: any null capture makes the chain null, which leaves
             // payableVat and carry null. E.g. out 1,600, credit 1,000, suffered 100, previous 200
             // gives 500 creditable and 300 payable.
-            var due = U("VAT_OUT") + U("VAT_ADJUST_OUT"); var card = due - U("VAT_CREDIT") - U("VAT_ADJUST_CREDIT"); var creditable = card - U("VAT_CREDIT_PRIOR_RETAINED") - U("VAT_SUFFERED"); var previous = U("VAT_PRIOR_AVAILABLE"); if (previous < 0) vatErrors.Add("Saldo IVA anterior negativo");
+            var due = U("VAT_OUT") + U("VAT_ADJUST_OUT"); var net = due - U("VAT_CREDIT") - U("VAT_ADJUST_CREDIT"); var creditable = net - U("VAT_CREDIT_PRIOR_RETAINED") - U("VAT_SUFFERED"); var previous = U("VAT_PRIOR_AVAILABLE"); if (previous < 0) vatErrors.Add("Saldo IVA anterior negativo");
             // A negative creditable result becomes the carried favor balance; the previous balance
             // only reduces a positive one, never below zero.
             decimal? payableVat = creditable is null || previous is null ? null : Math.Max(0m, creditable.Value - previous.Value); decimal? carry = creditable is null ? null : Math.Max(0m, -creditable.Value);
