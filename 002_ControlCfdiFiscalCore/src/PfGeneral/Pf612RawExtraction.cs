@@ -33,8 +33,8 @@ internal static class Pf612RawExtraction
             var dir=d.Direction(dossier.Profile);
             if(entry.Findings.Any(f=>f.Code=="UUID_CONFLICTO")){Issue("Conflicto UUID: excluido de agregados; primer original conservado.");paper.Excluded.Add(d.Uuid);continue;}
             if(dir=="Emitido y recibido"){Issue("RFC emisor y receptor iguales; excluido de agregados hasta revisión.");paper.Excluded.Add(d.Uuid);continue;}
-            var nature=x.Element(C+(dir=="Emitido"?"Emisor":"Receptor"));
-            if(!acceptedRegimes.Contains(Txt(nature,dir=="Emitido"?"RegimenFiscal":"RegimenFiscalReceptor"))){Issue("El régimen del contribuyente en este XML no es 612 o falta; excluido de agregados hasta confirmar.");paper.Excluded.Add(d.Uuid);continue;}
+            var party=x.Element(C+(dir=="Emitido"?"Emisor":"Receptor"));
+            if(!acceptedRegimes.Contains(Txt(party,dir=="Emitido"?"RegimenFiscal":"RegimenFiscalReceptor"))){Issue("El régimen del contribuyente en este XML no es 612 o falta; excluido de agregados hasta confirmar.");paper.Excluded.Add(d.Uuid);continue;}
             // A null rate makes every converted base and amount null, so such invoices never add
             // to MXN totals.
             var rate=d.Currency=="MXN"?1m:(d.ExchangeRate is{}r && r>0?d.ExchangeRate:null);
@@ -59,16 +59,16 @@ internal static class Pf612RawExtraction
                     // Amounts are added only when the invoice links cleanly and the balances
                     // close: ImpSaldoAnt must equal ImpPagado plus ImpSaldoInsoluto, e.g. 1000 =
                     // 400 + 600, with nothing negative. Any null value makes the check false.
-                    var links=found is not null&&issue.StartsWith("Vinculado")&&eq>0&&pr>0&&paid>0&&prev==paid+rem&&rem>=0;
-                    if(!links)issue+="; no agregado a IVA: revisar saldos/equivalencia/cambio";
-                    if(!links)Issue($"Pago {i+1}, {uuid}: {issue}; revisar saldos, equivalencia y tipo de cambio.");
+                    var linked=found is not null&&issue.StartsWith("Vinculado")&&eq>0&&pr>0&&paid>0&&prev==paid+rem&&rem>=0;
+                    if(!linked)issue+="; no agregado a IVA: revisar saldos/equivalencia/cambio";
+                    if(!linked)Issue($"Pago {i+1}, {uuid}: {issue}; revisar saldos, equivalencia y tipo de cambio.");
                     // Converts to MXN through the invoice currency: ImpPagado 116 USD with
                     // EquivalenciaDR 1 and TipoCambioP 17 gives 1972. A null or zero equivalence
                     // leaves the amount null.
                     paper.Payments.Add(new(d.Uuid,i+1,dp.Value,uuid,dir,Txt(pago,"MonedaP"),pr,Txt(dr,"MonedaDR"),eq,Txt(dr,"NumParcialidad"),prev,paid,rem,eq>0?paid/eq*pr:null,issue));
                     // DoctoRelacionado tax structure follows the SAT Pagos20 complement.
                     foreach(var tax in dr.Descendants().Where(t=>t.Name==P+"TrasladoDR"||t.Name==P+"RetencionDR"))
-                        paper.Taxes.Add(new("REP DR (flujo documentado)",d.Uuid,uuid,dir,dp.Value,Txt(dr,"MonedaDR"),tax.Name.LocalName=="TrasladoDR"?"Traslado":"Retencion",Txt(tax,"ImpuestoDR"),Txt(tax,"TipoFactorDR"),Num(tax,"TasaOCuotaDR"),links?Num(tax,"BaseDR")/eq*pr:null,links?Num(tax,"ImporteDR")/eq*pr:null,links?"Potencial; revisar acreditamiento y pago efectivo":"No agregado; vínculo/datos pendientes",""));
+                        paper.Taxes.Add(new("REP DR (flujo documentado)",d.Uuid,uuid,dir,dp.Value,Txt(dr,"MonedaDR"),tax.Name.LocalName=="TrasladoDR"?"Traslado":"Retencion",Txt(tax,"ImpuestoDR"),Txt(tax,"TipoFactorDR"),Num(tax,"TasaOCuotaDR"),linked?Num(tax,"BaseDR")/eq*pr:null,linked?Num(tax,"ImporteDR")/eq*pr:null,linked?"Potencial; revisar acreditamiento y pago efectivo":"No agregado; vínculo/datos pendientes",""));
                 }
             }
             if(d.Type=="N" && dir=="Emitido"){
