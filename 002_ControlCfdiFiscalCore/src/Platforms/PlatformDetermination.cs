@@ -51,7 +51,7 @@ public static class PlatformDetermination
                 Fields(isrErrors,activeIsr,true); Certificates(isrErrors,false); Mapped(isrErrors,"ISR_RET_MONTH");
                 // This is true only when every active 625 row came through a platform; an empty
                 // month is not treated as fully intermediated.
-                var activeDirect = activeIsr.Length>0 && activeIsr.All(c=>c.Channel==CollectionChannel.Platform);
+                var allViaPlatform = activeIsr.Length>0 && activeIsr.All(c=>c.Channel==CollectionChannel.Platform);
                 var definitive = profile.IsrOption==PlatformIsrOption.Definitive;
                 if(definitive) DefNotice(isrErrors,true);
                 bool unknown = activeIsr.Any(c=>c.Channel==CollectionChannel.Unknown);
@@ -63,7 +63,7 @@ public static class PlatformDetermination
                 // When the definitive option is fully covered by platform withholding, nothing
                 // more is payable once the real monthly retention is captured; a gap over one cent
                 // is flagged rather than turned into an extra payment.
-                if(definitive && activeDirect) { routeISR = "Definitiva íntegramente intermediario: satisfecha por retención real"; payable=Considered("ISR_RET_MONTH") is null?null:0m; retained=Considered("ISR_RET_MONTH"); if(caused is {} exp && retained is {} ret && Math.Abs(exp-ret)>0.01m) isrErrors.Add("Esperado vs retención definitiva discrepante: revisar, no fabricar pago propio adicional."); }
+                if(definitive && allViaPlatform) { routeISR = "Definitiva íntegramente intermediario: satisfecha por retención real"; payable=Considered("ISR_RET_MONTH") is null?null:0m; retained=Considered("ISR_RET_MONTH"); if(caused is {} exp && retained is {} ret && Math.Abs(exp-ret)>0.01m) isrErrors.Add("Esperado vs retención definitiva discrepante: revisar, no fabricar pago propio adicional."); }
                 else
                 {
                     routeISR = definitive?"Definitiva con directos: tasas113A menos retención real mensual":"Provisional exclusivo625: tasas actividad mensuales, sin deducciones/art106";
@@ -71,8 +71,8 @@ public static class PlatformDetermination
                     // Worked example: caused 1,000, retained 700, already paid 400 gives a diff of
                     // -100, so payable 0 and excess 100. Payable and excess are never both
                     // positive.
-                    if(caused is {} netBase && Considered("ISR_RET_MONTH") is {} retainedBase && Considered("SAME_MONTH_ISR_PAID") is {} paidBase)
-                    { var diff=netBase-retainedBase-paidBase; payable=Math.Max(0,diff); excess=Math.Max(0,-diff); }
+                    if(caused is {} causedIsr && Considered("ISR_RET_MONTH") is {} retainedIsr && Considered("SAME_MONTH_ISR_PAID") is {} paidIsr)
+                    { var diff=causedIsr-retainedIsr-paidIsr; payable=Math.Max(0,diff); excess=Math.Max(0,-diff); }
                 }
                 foreach(var c in activeIsr.Where(c=>c.Channel==CollectionChannel.Platform && Net(c) is not null && c.Activity!=PlatformActivity.Unknown))
                 { var op=s.Operators.SingleOrDefault(o=>o.Key==c.OperatorKey); if(op?.TaxpayerRfcCommunicated is null) isrErrors.Add("RFC comunicado por operador/periodo desconocido:"+c.OperatorKey); var rate=(op?.TaxpayerRfcCommunicated==false)?0.20m:PlatformRules.Rate(p.Year,c.Activity); var expected=Net(c)*rate; if(c.ActualSufferedIsr is {} real && expected is {} exp && Math.Abs(exp-real)>.01m) warnings.Add(c.CashEventKey+": ISR esperado="+expected+", real="+real+"; no reemplazar crédito real."); }
