@@ -214,8 +214,8 @@ public static class PlatformDetermination
             if((isr?profile.EligibilityIsrReviewed:profile.EligibilityVatReviewed)!=true) e.Add("Elegibilidad definitiva no revisada:"+(isr?"ISR":"IVA"));
             if(profile.NoHistoricalOptionLoss!=true) e.Add("Pérdida histórica opción/continuidad requiere revisión.");
             var income=profile.PreviousPlatformIncome ?? profile.StartIncomeEstimate;
-            if(income is null) e.Add("Ingreso previo o estimación inicio faltante."); var annual=profile.PreviousPlatformIncome ?? profile.StartIncomeEstimate;
-            if(annual>300000) e.Add("Referencia supera300000; no iniciar opción inválida."); if(annual<0) e.Add("Referencia negativa.");
+            if(income is null) e.Add("Ingreso previo o estimación inicio faltante.");
+            if(income>300000) e.Add("Referencia supera300000; no iniciar opción inválida."); if(income<0) e.Add("Referencia negativa.");
             var validAtStart=(isr ? profile.ValidDefinitiveIsrAtYearStart : profile.ValidDefinitiveVatAtYearStart)==true && profile.CurrentYearRequirementLossReviewed==true && !string.IsNullOrWhiteSpace(profile.RequirementLossEvidence);
             if(!(profile.HasGeneral612Activities==false && profile.HasRental606Activities==false))
             {
