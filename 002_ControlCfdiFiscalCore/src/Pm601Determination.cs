@@ -130,13 +130,13 @@ public static class Pm601Determination
         Precarga("INCOME_MONTH", incomes.Length == 0 || incomes.Any(e => RateToMxn(e.Document) is null) ? null : incomes.Sum(e => e.Document.Subtotal * RateToMxn(e.Document)), incomes.Select(e => e.Document.Uuid));
         var cash = CashTaxCandidates(s, paper);
         // The -1 marker for EX is never compared; the EX branch filters on Factor instead.
-        foreach (var (rate, number) in new[] { ("16", .16m), ("8", .08m), ("0", 0m), ("EX", -1m) })
+        foreach (var (suffix, rate) in new[] { ("16", .16m), ("8", .08m), ("0", 0m), ("EX", -1m) })
         {
-            var values = cash.Where(t => t.Direction == "Emitido" && t.Tax == "002" && t.Kind == "Traslado" && (rate == "EX" ? t.Factor == "Exento" : t.Factor == "Tasa" && t.Rate == number)).ToArray();
+            var values = cash.Where(t => t.Direction == "Emitido" && t.Tax == "002" && t.Kind == "Traslado" && (suffix == "EX" ? t.Factor == "Exento" : t.Factor == "Tasa" && t.Rate == rate)).ToArray();
             var ids = Ids(values);
             // Exempt VAT output is forced to 0 only when exempt lines exist; with none, it stays
             // null like the other rates.
-            Precarga("VAT_BASE" + rate, Mxn(values, true), ids); Precarga("VAT_OUT" + rate, rate == "EX" && values.Length > 0 ? 0m : Mxn(values), ids);
+            Precarga("VAT_BASE" + suffix, Mxn(values, true), ids); Precarga("VAT_OUT" + suffix, suffix == "EX" && values.Length > 0 ? 0m : Mxn(values), ids);
         }
         var received = cash.Where(t => t.Direction == "Recibido" && t.Tax == "002" && t.Kind == "Traslado" && t.Factor != "Exento").ToArray();
         Precarga("VAT_CREDITABLE", Mxn(received), Ids(received));
