@@ -195,20 +195,20 @@ public static class Pm601Determination
             if ((field.Captura is not null || (field.Ajuste ?? 0m) != 0m || field.Precargado is null) && string.IsNullOrWhiteSpace(field.Motivo)) errors.Add(field.Concepto + ": falta motivo/soporte de captura o ajuste");
             return value;
         }
-        void Apply(string code, Func<List<string>, (decimal? ResultBefore, decimal? RatioBefore, decimal? CoefficientIsr, decimal? Payable, decimal? Balance, string Explanation)> calculate)
+        void Apply(string code, Func<List<string>, (decimal? ResultBefore, decimal? RatioBefore, decimal? Credits, decimal? Payable, decimal? Balance, string Explanation)> calculate)
         {
             var obligation = s.Obligations.Single(o => o.Codigo == code);
             // "Not applicable" needs both Aplica false and a reason. False without a reason falls
             // through and is reported as pending.
             if (obligation.Aplica is false && obligation.Motivo.Length > 0) { results.Add(new(code, obligation.Obligacion, "No aplica confirmado", null, null, null, null, null, "", obligation.Motivo, null)); return; }
             var errors = new List<string>(); if (obligation.Aplica is not true) errors.Add("Confirma si aplica esta obligación y su motivo");
-            var (a, ratio, coefIsr, payable, balance, explanation) = calculate(errors);
+            var (a, ratio, credits, payable, balance, explanation) = calculate(errors);
             // The payable is withheld when there are local errors or when the source-conflict or
             // rule-version globals are present. Other globals only mark the status pending.
             var finalPayable = errors.Count == 0 && !global.Any(g => g.StartsWith("Fuente incluida con conflicto", StringComparison.Ordinal) || g.StartsWith("Ejercicio/versión", StringComparison.Ordinal)) ? payable : null;
             // Global messages are listed first. All amounts are blanked unless there are no errors
             // at all.
-            errors.InsertRange(0, global); results.Add(new(code, obligation.Obligacion, errors.Count == 0 ? "Determinado revisable" : "Pendiente", errors.Count == 0 ? a : null, errors.Count == 0 ? ratio : null, errors.Count == 0 ? coefIsr : null, errors.Count == 0 ? payable : null, errors.Count == 0 ? balance : null, explanation, string.Join(" | ", errors.Distinct()), finalPayable));
+            errors.InsertRange(0, global); results.Add(new(code, obligation.Obligacion, errors.Count == 0 ? "Determinado revisable" : "Pendiente", errors.Count == 0 ? a : null, errors.Count == 0 ? ratio : null, errors.Count == 0 ? credits : null, errors.Count == 0 ? payable : null, errors.Count == 0 ? balance : null, explanation, string.Join(" | ", errors.Distinct()), finalPayable));
         }
         Apply("ISR", errors =>
         {
