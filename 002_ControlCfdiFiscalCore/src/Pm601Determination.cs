@@ -224,7 +224,7 @@ public static class Pm601Determination
             if (p.Month == 1 && (isr["INCOME_PREVIOUS"] != 0 || isr["ISR_PREVIOUS"] != 0)) errors.Add("Enero: ingresos y pagos de meses anteriores del mismo ejercicio deben ser cero");
             // Nulls propagate through the arithmetic, so any missing field leaves the result null
             // while errors are collected.
-            var accIncome = isr["INCOME_PREVIOUS"] + isr["INCOME_MONTH"]; var monthIncome = accIncome + isr["INCOME_ADD"]; var nominal = monthIncome - isr["INCOME_REDUCE"]; if (nominal < 0) errors.Add("Disminuciones exceden ingresos nominales disponibles");
+            var nominal = isr["INCOME_PREVIOUS"] + isr["INCOME_MONTH"] + isr["INCOME_ADD"] - isr["INCOME_REDUCE"]; if (nominal < 0) errors.Add("Disminuciones exceden ingresos nominales disponibles");
             // The PTU share is eighths per month from May. Example: 8000 paid, month 7 gives
             // 8000/8×3 = 3000, capped at proportional income.
             var proportional = nominal * isr["COEFFICIENT"]; decimal? ptuDeduction = proportional is { } income && isr["PTU_PAID"] is { } ptu ? Math.Min(income, ptu / 8m * Math.Max(0, p.Month - 4)) : null;
@@ -235,7 +235,7 @@ public static class Pm601Determination
             // 30% is rounded to cents away from zero. Example: 1234.565 × 0.30 = 370.3695, which
             // becomes 370.37.
             decimal? ratioBefore = result is null ? null : Math.Round(result.Value * .30m, 2, MidpointRounding.AwayFromZero);
-            var accredited = isr["ISR_PREVIOUS"] + isr["ISR_ART54"]; var credits = accredited + isr["ISR_CREDITS"]; var balanceIsr = ratioBefore - credits;
+            var credits = isr["ISR_PREVIOUS"] + isr["ISR_ART54"] + isr["ISR_CREDITS"]; var balanceIsr = ratioBefore - credits;
             // Credits beyond the tax give a zero payable, not a negative one.
             decimal? payableIsr = balanceIsr is { } balance ? Math.Max(0, balance) : null;
             return (result, ratioBefore, credits, payableIsr, null, "Nominales acumulados×coeficiente − PTU min(utilidad,PTU pagada×meses mayo-diciembre/8) − anticipos procedentes − pérdidas aplicadas; 30%; menos pagos previos/art54/créditos sustentados; piso cero");
@@ -263,19 +263,19 @@ public static class Pm601Determination
             if (vat["VAT_PRIOR_AVAILABLE"] > 0 && !s.PriorCreditReviewed) errors.Add("Saldo anterior: falta revisión de origen/uso/devolución");
             // Zero-rate or exempt output must be exactly 0; a non-zero value is an error even
             // though it is still summed.
-            var out16 = vat["VAT_OUT16"] + vat["VAT_OUT8"]; var outEx = out16 + vat["VAT_OUT0"]; var outTotal = outEx + vat["VAT_OUTEX"]; if (vat["VAT_OUT0"] != 0 || vat["VAT_OUTEX"] != 0) errors.Add("Actividades cero/exentas no deben producir IVA causado");
-            var vatBefore = outTotal - vat["VAT_CREDITABLE"]; var vatNet = vatBefore - vat["VAT_RETAINED_OTHERS"]; var vatCredits = vatNet + vat["VAT_CHARGES"] - vat["VAT_CREDITS"];
+            var outTotal = vat["VAT_OUT16"] + vat["VAT_OUT8"] + vat["VAT_OUT0"] + vat["VAT_OUTEX"]; if (vat["VAT_OUT0"] != 0 || vat["VAT_OUTEX"] != 0) errors.Add("Actividades cero/exentas no deben producir IVA causado");
+            var vatNet = outTotal - vat["VAT_CREDITABLE"] - vat["VAT_RETAINED_OTHERS"] + vat["VAT_CHARGES"] - vat["VAT_CREDITS"];
             // A negative net becomes zero payable; the excess is reported separately as a
             // refundable balance.
-            decimal? vatPayable = vatCredits is { } credits ? Math.Max(0, credits) : null;
+            decimal? vatPayable = vatNet is { } credits ? Math.Max(0, credits) : null;
             // A prior balance may not exceed the current charge or the available amount. With
             // nulls the comparison is false and the missing-field errors apply.
             if (vat["VAT_PRIOR_APPLY"] > vatPayable || vat["VAT_PRIOR_APPLY"] > vat["VAT_PRIOR_AVAILABLE"]) errors.Add("Saldo anterior aplicado excede cargo actual o saldo disponible");
-            var vatAmount = vat["VAT_BASE16"] + vat["VAT_BASE8"]; var vatRateAmount = vatAmount + vat["VAT_BASE0"]; var vatExAmount = vatRateAmount + vat["VAT_BASEEX"];
+            var baseTotal = vat["VAT_BASE16"] + vat["VAT_BASE8"] + vat["VAT_BASE0"] + vat["VAT_BASEEX"];
             var vatConsidered = vat["VAT_CREDITABLE"] + vat["VAT_RETAINED_OTHERS"] + vat["VAT_CREDITS"] + vat["VAT_PRIOR_APPLY"];
             // The refund balance is the negative part of the net. Example: −500 gives 500.
-            var vatBalance = vatPayable - vat["VAT_PRIOR_APPLY"]; decimal? vatRefundBalance = vatCredits is { } value ? Math.Max(0, -value) : null;
-            return (vatExAmount, outTotal, vatConsidered, vatBalance, vatRefundBalance, "IVA causado − acreditable − IVA retenido por terceros + cargos sustentados − otros créditos; saldo previo hasta cargo y disponible. Saldo a favor corriente separado");
+            var vatBalance = vatPayable - vat["VAT_PRIOR_APPLY"]; decimal? vatRefundBalance = vatNet is { } value ? Math.Max(0, -value) : null;
+            return (baseTotal, outTotal, vatConsidered, vatBalance, vatRefundBalance, "IVA causado − acreditable − IVA retenido por terceros + cargos sustentados − otros créditos; saldo previo hasta cargo y disponible. Saldo a favor corriente separado");
         });
         // Each withholding obligation is evaluated alone and never offset against own ISR or VAT.
         foreach (var (obligation, field) in new[] { ("SAL", "PAYROLL_SAL"), ("ASIM", "PAYROLL_ASIM"), ("IVARET", "VAT_WITHHOLD"), ("ISRRET", "ISR_WITHHOLD") }) Apply(obligation, errs =>
