@@ -12,7 +12,7 @@ public static class Pm601Extraction
 
     public static Pm601Paper Build(Dossier dossier, Pm601Inputs input)
     {
-        const int guard = 1;
+        const int MxnRate = 1;
         // Validate() is called twice. The message comes from Validate() when it returns one, and
         // otherwise the kind error is used.
         if (dossier.Profile.Kind != TaxpayerKind.PersonaMoral || dossier.Profile.Validate() != null) throw new ArgumentException(dossier.Profile.Validate() ?? "El módulo 601 requiere persona moral.");
@@ -49,7 +49,7 @@ public static class Pm601Extraction
             // An MXN document uses rate 1. A foreign-currency document without a positive exchange
             // rate gets null, which turns the base and amount products below into null instead of
             // zero.
-            var rate = d.Currency == "MXN" ? guard : d.ExchangeRate > 0 ? d.ExchangeRate : null;
+            var rate = d.Currency == "MXN" ? MxnRate : d.ExchangeRate > 0 ? d.ExchangeRate : null;
             if (d.Type is "I" or "E" && dossier.Profile.Contains(d.IssuedAt))
             {
                 // Only concept-level taxes are read, so taxes summarised again at document level
@@ -65,7 +65,7 @@ public static class Pm601Extraction
                     var fecha = Date(pago, "FechaPago"); if (fecha is null || !dossier.Profile.Contains(fecha.Value)) continue;
                     // A payment's rate comes from its own MonedaP/TipoCambioP and not from the
                     // CFDI header, so each Pago node in one file is converted on its own.
-                    var paymentRate = Txt(pago, "MonedaP") == "MXN" ? guard : Num(pago, "TipoCambioP") is > 0 and var n ? n : (decimal?)null;
+                    var paymentRate = Txt(pago, "MonedaP") == "MXN" ? MxnRate : Num(pago, "TipoCambioP") is > 0 and var n ? n : (decimal?)null;
                     foreach (var dr in pago.Elements(P + "DoctoRelacionado"))
                     {
                         // The UUID is upper-cased for display. The dictionary lookup ignores case
@@ -105,11 +105,11 @@ public static class Pm601Extraction
                     if (!dossier.Profile.Contains(date.Value)) continue;
                     var perceptions = payroll.Element(N + "Percepciones");
                     var deductions = payroll.Element(N + "Deducciones");
-                    // When the Deducciones element is absent, machine is null and the withholding
+                    // When the Deducciones element is absent, isrDeductions is null and the withholding
                     // is null, not zero. If any 002 Importe fails to parse, the whole total is
                     // null so a partial sum is never shown.
-                    var machine = deductions?.Elements(N + "Deduccion").Where(e => Txt(e, "TipoDeduccion") == "002").ToArray();
-                    paper.Payroll.Add(new Pm601Payroll(d.Uuid, d.ReceiverRfc, d.ReceiverName, Txt(payroll.Element(N + "Receptor"), "NumEmpleado"), date, Num(perceptions, "TotalGravado"), Num(perceptions, "TotalExento"), machine is null || machine.Any(e => Num(e, "Importe") == null) ? null : machine.Sum(e => Num(e, "Importe"))));
+                    var isrDeductions = deductions?.Elements(N + "Deduccion").Where(e => Txt(e, "TipoDeduccion") == "002").ToArray();
+                    paper.Payroll.Add(new Pm601Payroll(d.Uuid, d.ReceiverRfc, d.ReceiverName, Txt(payroll.Element(N + "Receptor"), "NumEmpleado"), date, Num(perceptions, "TotalGravado"), Num(perceptions, "TotalExento"), isrDeductions is null || isrDeductions.Any(e => Num(e, "Importe") == null) ? null : isrDeductions.Sum(e => Num(e, "Importe"))));
                 }
         }
         // Repeated installments are grouped by invoice UUID plus NumParcialidad across all payment
