@@ -27,7 +27,7 @@ public static class Pm601Extraction
         foreach (var entry in dossier.Documents)
         {
             var d = entry.Document;
-            // 00310: no todo CFDI ajeno pertenece a IVA; pueden recibirse
+            // No todo CFDI ajeno pertenece a IVA; pueden recibirse
             // de terceros facturas de proveedores/servicios que no son ingresos propios.
             if (d.Direction(dossier.Profile) == "RFC ajeno") continue;
             using var stream = new MemoryStream(entry.OriginalXml);
@@ -79,7 +79,7 @@ public static class Pm601Extraction
                         var related = byUuid.TryGetValue(invoice, out var invoiceEntry);
                         // These checks run in order: a missing invoice comes first, then a type,
                         // RFC or currency mismatch, then a UUID conflict. Only the last branch
-                        // starts with "Vinculado", and line 66 depends on that.
+                        // starts with "Vinculado", and balanceMatches below depends on that.
                         var relation = !related ? "Factura ausente; cargar XML incluso de ejercicios anteriores" : invoiceEntry!.Document.Type != "I" || invoiceEntry.Document.IssuerRfc != d.IssuerRfc || invoiceEntry.Document.ReceiverRfc != d.ReceiverRfc || invoiceEntry.Document.Currency != relatedCurrency ? "Relación incompatible (tipo/RFC/moneda)" : invoiceEntry.Findings.Any(f => f.Code == "UUID_CONFLICTO") ? "Factura con conflicto UUID" : "Vinculado documentalmente; vigencia no confirmada";
                         // The balance must satisfy ImpSaldoAnt = ImpPagado + ImpSaldoInsoluto
                         // exactly, e.g. 1000 = 400 + 600. A null field makes the comparison false,
@@ -100,7 +100,7 @@ public static class Pm601Extraction
                 foreach (var payroll in xml.Descendants(N + "Nomina"))
                 {
                     var date = Date(payroll, "FechaPago");
-                    // 00311: sin FechaPago real, no se confunde con 01/01 ni se sube el ejercicio sin revisión.
+                    // Sin FechaPago real, no se confunde con 01/01 ni se sube el ejercicio sin revisión.
                     if (date is null) { Issue("Nómina sin FechaPago; excluida del periodo.", entry, d); continue; }
                     if (!dossier.Profile.Contains(date.Value)) continue;
                     var perceptions = payroll.Element(N + "Percepciones");
