@@ -49,18 +49,18 @@ public static class Precarga601Extraction
         // built. The second pass depends on the full excluded set when it checks related invoices.
         foreach (var item in dossier.Documents)
         {
-            var d = item.Document; var direction = d.Direction(profile); var x = Xml(item).Root!; var receiverForm = A(direction == "Emitido" ? x.Element(C + "Emisor") : x.Element(C + "Receptor"), direction == "Emitido" ? "RegimenFiscal" : "RegimenFiscalReceptor");
+            var d = item.Document; var direction = d.Direction(profile); var x = Xml(item).Root!; var ownRegime = A(direction == "Emitido" ? x.Element(C + "Emisor") : x.Element(C + "Receptor"), direction == "Emitido" ? "RegimenFiscal" : "RegimenFiscalReceptor");
             // No se oculta ningún CFDI: lo ajeno, el UUID en conflicto y la
             // 601 emitida por el contribuyente quedan visibles para revisión
             // y luego se excluyen —con aviso— de los totales operativos. En
             // CFDI recibido, aun régimen ausente/distinto permanece al
             // margen y se aclara cuál constancia prevalece.
-            bool auto = !(direction is "Emitido" or "Recibido") || item.Findings.Any(x => x.Code == "UUID_CONFLICTO") || (direction == "Emitido" && receiverForm != "601");
-            if (auto) { excluded.Add(d.Uuid); issues.Add(new PreIssue(d.Uuid, item.FileName, "Fuera de sumas: RFC ajeno/ambos lados, UUID en conflicto o régimen emisor distinto de 601. Se conserva el documento.")); }
-            if (direction == "Recibido" && receiverForm != "601") issues.Add(new PreIssue(d.Uuid, item.FileName, "Régimen receptor distinto de 601 o faltante: confirmar constancia y alcance."));
+            bool excludedFromSums = !(direction is "Emitido" or "Recibido") || item.Findings.Any(x => x.Code == "UUID_CONFLICTO") || (direction == "Emitido" && ownRegime != "601");
+            if (excludedFromSums) { excluded.Add(d.Uuid); issues.Add(new PreIssue(d.Uuid, item.FileName, "Fuera de sumas: RFC ajeno/ambos lados, UUID en conflicto o régimen emisor distinto de 601. Se conserva el documento.")); }
+            if (direction == "Recibido" && ownRegime != "601") issues.Add(new PreIssue(d.Uuid, item.FileName, "Régimen receptor distinto de 601 o faltante: confirmar constancia y alcance."));
             // For payment receipts, the payment form lists only the distinct forms of payments
             // dated inside the period. The peso net is null for excluded documents.
-            docs.Add(new PreDocument(d.Uuid, item.FileName, direction, d.Type, d.IssuedAt, d.Currency, d.ExchangeRate, d.Subtotal, d.Discount, auto ? null : (d.Subtotal - d.Discount) * Fx(d.Currency, d.ExchangeRate), d.PaymentMethod, d.Type == "P" ? string.Join(", ", x.Descendants(P + "Pago").Where(p => Date(p, "FechaPago") is { } dt && profile.Contains(dt)).Select(p => A(p, "FormaDePagoP")).Where(f => f.Length > 0).Distinct()) : d.PaymentForm, d.Usage, auto ? "Excluido con aviso" : "Integración documental", item.Sha256));
+            docs.Add(new PreDocument(d.Uuid, item.FileName, direction, d.Type, d.IssuedAt, d.Currency, d.ExchangeRate, d.Subtotal, d.Discount, excludedFromSums ? null : (d.Subtotal - d.Discount) * Fx(d.Currency, d.ExchangeRate), d.PaymentMethod, d.Type == "P" ? string.Join(", ", x.Descendants(P + "Pago").Where(p => Date(p, "FechaPago") is { } dt && profile.Contains(dt)).Select(p => A(p, "FormaDePagoP")).Where(f => f.Length > 0).Distinct()) : d.PaymentForm, d.Usage, excludedFromSums ? "Excluido con aviso" : "Integración documental", item.Sha256));
             var docScopedFindings = Precarga601Scope.FindingsForPeriod(item, scopedFindings).ToArray();
             foreach (var f in docScopedFindings.Where(f => f.Code != "FUERA_PERIODO")) issues.Add(new PreIssue(d.Uuid, item.FileName, f.Code + ": " + f.Message));
             // REP_HIST_ findings outside the period's scope are still shown, but they are labeled
@@ -116,22 +116,22 @@ public static class Precarga601Extraction
                         // per unit. It stays null when the rate is missing, when the equivalence
                         // is not positive, or when the same currency has an equivalence other than
                         // 1.
-                        var key = eq is > 0 && fxp is not null && (mda != pc || eq == 1m) ? fxp / eq : null;
+                        var pesoFactor = eq is > 0 && fxp is not null && (mda != pc || eq == 1m) ? fxp / eq : null;
                         var status = blockers.Count == 0 ? "Vinculado; revisar soporte de pago" : string.Join("; ", blockers);
-                        pays.Add(new PrePayment(d.Uuid, i + 1, col(), pf.Value, direction, id, form, pc, D(p[i], "Monto"), D(p[i], "TipoCambioP"), mda, eq, A(dr, "NumParcialidad"), prev, paid, after, paid * key, status));
+                        pays.Add(new PrePayment(d.Uuid, i + 1, Row(), pf.Value, direction, id, form, pc, D(p[i], "Monto"), D(p[i], "TipoCambioP"), mda, eq, A(dr, "NumParcialidad"), prev, paid, after, paid * pesoFactor, status));
                         foreach (var t in dr.Descendants().Where(x => x.Name == P + "TrasladoDR" || x.Name == P + "RetencionDR"))
                         {
-                            var race = t.Name.LocalName == "TrasladoDR" ? "Traslado" : "Retención"; var imp = A(t, "ImpuestoDR"); var fact2 = A(t, "TipoFactorDR");
+                            var kind = t.Name.LocalName == "TrasladoDR" ? "Traslado" : "Retención"; var imp = A(t, "ImpuestoDR"); var factor = A(t, "TipoFactorDR");
                             // A DR tax line is a flow candidate only when the balances reconcile,
                             // a conversion exists, and an amount is present (or it is exempt).
                             // Transfers also need a base.
-                            bool auto = !balancePending && key is not null && (fact2 == "Exento" || D(t, "ImporteDR") is not null) && (race != "Traslado" || D(t, "BaseDR") is not null);
-                            taxes.Add(new PreTax(d.Uuid, id, "REP DR", direction, pf.Value, i + 1, col(), imp, race, fact2, D(t, "TasaOCuotaDR"), mda, D(t, "BaseDR"), D(t, "ImporteDR"), D(t, "BaseDR") * key, fact2 == "Exento" ? 0 : D(t, "ImporteDR") * key, auto, AutoVatForm(form) ? (auto ? true : default(bool?)) : false, status + "; FormaDePagoP " + (form.Length == 0 ? "faltante" : form) + "; impuestos DR ya proporcionales al pago"));
+                            bool flowCandidate = !balancePending && pesoFactor is not null && (factor == "Exento" || D(t, "ImporteDR") is not null) && (kind != "Traslado" || D(t, "BaseDR") is not null);
+                            taxes.Add(new PreTax(d.Uuid, id, "REP DR", direction, pf.Value, i + 1, Row(), imp, kind, factor, D(t, "TasaOCuotaDR"), mda, D(t, "BaseDR"), D(t, "ImporteDR"), D(t, "BaseDR") * pesoFactor, factor == "Exento" ? 0 : D(t, "ImporteDR") * pesoFactor, flowCandidate, AutoVatForm(form) ? (flowCandidate ? true : default(bool?)) : false, status + "; FormaDePagoP " + (form.Length == 0 ? "faltante" : form) + "; impuestos DR ya proporcionales al pago"));
                         }
-                        if (blockers.Count > 0) issues.Add(new PreIssue(d.Uuid, item.FileName, $"Pago {i + 1}, renglón {col()}: {status}. Se conservan importes extraíbles; acreditamiento pendiente."));
+                        if (blockers.Count > 0) issues.Add(new PreIssue(d.Uuid, item.FileName, $"Pago {i + 1}, renglón {Row()}: {status}. Se conservan importes extraíbles; acreditamiento pendiente."));
                         // A local function, so the row number is always j + 1 for the current
                         // iteration.
-                        int col() => j + 1;
+                        int Row() => j + 1;
                     }
                     // P-level taxes are stored for reconciliation only and are never candidates,
                     // which avoids counting them twice with the DR taxes.
