@@ -55,7 +55,7 @@ public static class PaymentConversionBounds
         return true;
     }
 
-    /// <summary>Calcula el intervalo admisible para un pago con ImpPagado y TipoCambioP hasta 6 y 10 decimales.</summary>
+    /// <summary>Calcula el intervalo admisible para un pago con ImpPagado y EquivalenciaDR hasta 6 y 10 decimales.</summary>
     public static bool TryCalculate(string paid, string equivalence, bool sameCurrencyInMixedPayment, out Bounds? bounds)
     {
         bounds = null;
@@ -80,21 +80,21 @@ public static class PaymentConversionBounds
         }
 
         // Normaliza a 16 decimales: unidades de 10^-16.
-        var paidTenths = paidDigits * BigInteger.Pow(10, 16 - paidDecimals);
+        var paidScaled = paidDigits * BigInteger.Pow(10, 16 - paidDecimals);
         // The scale of 16 exceeds both maximum decimal counts (6 and 10), so each exponent stays
         // non-negative and the half-unit is an exact integer.
-        var equivalenceTenths = equivalenceDigits * BigInteger.Pow(10, 16 - equivalenceDecimals);
+        var equivalenceScaled = equivalenceDigits * BigInteger.Pow(10, 16 - equivalenceDecimals);
         var paidHalfUnit = BigInteger.Pow(10, 16 - paidDecimals) / 2;
         var equivalenceHalfUnit = BigInteger.Pow(10, 16 - equivalenceDecimals) / 2;
 
         // Cota entera exacta: el mínimo divide el importe mínimo entre el tipo de cambio máximo
         // y el máximo divide el importe máximo entre el tipo de cambio mínimo.
-        var minimumScaled = paidTenths - paidHalfUnit;
+        var minimumScaled = paidScaled - paidHalfUnit;
         // The upper edge of a rounding interval is half-open, so one scaled unit is subtracted to
         // stay inside it.
-        var maximumScaledNumerator = equivalenceTenths + equivalenceHalfUnit - 1;
-        var maximumScaled = paidTenths + paidHalfUnit - 1;
-        var minimumRateNumerator = equivalenceTenths - equivalenceHalfUnit;
+        var maximumScaledNumerator = equivalenceScaled + equivalenceHalfUnit - 1;
+        var maximumScaled = paidScaled + paidHalfUnit - 1;
+        var minimumRateNumerator = equivalenceScaled - equivalenceHalfUnit;
         if (minimumScaled < 0 || maximumScaledNumerator <= 0 || minimumRateNumerator <= 0)
         {
             return false;
