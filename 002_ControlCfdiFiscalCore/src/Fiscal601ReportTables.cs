@@ -357,9 +357,9 @@ internal static class Fiscal601ReportTables
         cells.AddRange(monthly.Select(x => new Fiscal601Cell(x, link, coefficient)));
         // For Selected rows the total column shows only the selected month's value, not a sum.
         // This expects Profile.Month to be between 1 and 12 and s.Months to hold twelve entries.
-        object total2 = total == Fiscal601Total.Selected ? monthly[s.Profile.Month - 1]! :
+        object totalValue = total == Fiscal601Total.Selected ? monthly[s.Profile.Month - 1]! :
             total == Fiscal601Total.Sum && monthly.Any(IsNumber) ? new Fiscal601Formula("SUM(B" + row + ":M" + row + ")", monthly.Where(IsNumber).Sum(Decimal)) : "";
-        cells.Add(new Fiscal601Cell(total2, null, coefficient));
+        cells.Add(new Fiscal601Cell(totalValue, null, coefficient));
         sh.Rows.Add(new Fiscal601Row(kind, cells));
     }
     private static bool IsNumber(object? v) => v is decimal or int or long or double;
