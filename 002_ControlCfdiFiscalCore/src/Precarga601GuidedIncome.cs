@@ -150,7 +150,7 @@ public static class Precarga601GuidedIncome
         }
         // The accumulated total stays null whenever anything is pending, so an incomplete figure
         // is never reported. Example: prior 50,000 plus month 12,500 gives 62,500.
-        var accumulated = effective is null || month is null || overlap || hasConceptTotal ? (decimal?)null : effective + month;
+        var accumulated = effective is null || month is null || overlap || hasConceptTotal ? null : effective + month;
         return new Pre601GuidedIncome(priorXml, priorManual, priorSaved, effective, monthXml, month, monthAdjustment, accumulated, source, overlap, fingerprint, pending);
     }
 }
