@@ -27,8 +27,7 @@ public static class Pm601Workflow
         // The copy gets its own lists and byte arrays so a cancelled or failed import leaves the
         // original dossier untouched; the parsed Document is shared rather than cloned.
         var copy = new Dossier { Profile = original.Profile, Outcomes = [.. original.Outcomes], Audit = [.. original.Audit], Documents = [.. original.Documents.Select(e => new ImportedDocument { FileName = e.FileName, Sha256 = e.Sha256, OriginalXml = e.OriginalXml.ToArray(), Document = e.Document, Findings = [.. e.Findings] })] };
-        var importer = new XmlBatchImporter();
-        if (importer.Import(copy, sources, "P.M Regimen General 601 incorporación XML", cancellation, progress).WasCancelled) throw new OperationCanceledException();
+        if (new XmlBatchImporter().Import(copy, sources, "P.M Regimen General 601 incorporación XML", cancellation, progress).WasCancelled) throw new OperationCanceledException();
         cancellation.ThrowIfCancellationRequested();
         return copy;
     }
