@@ -40,7 +40,7 @@ public static class FiscalReviewRequirements
 					"no validan pertenencia al régimen.");
 		DateOnly first = new(year, month, 1);
 		// This is the last calendar day of the month: for month 2, first is 2026-02-01 and last is
-		// 2026-01-28 plus one month less a day, which is 2026-02-28.
+		// 2026-03-01 less a day, which is 2026-02-28.
 		DateOnly last = first.AddMonths(1).AddDays(-1);
 		var windows = new List<FiscalReviewWindow>();
 		var requirements = new List<FiscalReviewRequirement>
@@ -151,8 +151,8 @@ public static class FiscalReviewRequirements
 				"CUMPLIMIENTO NI APRUEBA\n");
 		text.AppendLine($"Matriz de revisión {plan.Version}. Alcance inicial, no " +
 				"catálogo normativo completo.");
-		// Any state other than Active keeps the requirements only as history, and this warning
-		// comes before the windows.
+		// Any state other than PendienteDeRevisionFiscal keeps the requirements only as history,
+		// and this warning comes before the windows.
 		if (view.State != FiscalProposalState.PendienteDeRevisionFiscal)
 			text.AppendLine("Propuesta anulada o con evidencia cambiada: requisitos sólo " +
 					"históricos; no habilitan revisión aprobatoria ni reactivan evidencia.");
