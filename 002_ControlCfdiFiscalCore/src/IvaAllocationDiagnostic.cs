@@ -48,8 +48,8 @@ public sealed record IvaAllocationDiagnostic(
         sb.AppendLine($"Contrato {Version} · asignación {AllocationId} · huella {SnapshotSha256} · estado {State} · moneda {Currency}.");
         sb.AppendLine("Producto base×tasa exacto, sin redondeo ni tolerancia; diferencia = impuesto declarado/propuesto menos producto. Una diferencia NO declara inválido el XML: requiere revisar precisión, redondeo y asignación. No aplica fórmulas de límites SAT.");
 
-        // Any state other than Verified, including states added later to the enum, gets the
-        // historical-snapshot warning.
+        // Any state other than RegistradaSinAprobacionFiscal, including states added later to the
+        // enum, gets the historical-snapshot warning.
         if (State != IvaAllocationState.RegistradaSinAprobacionFiscal)
             sb.AppendLine("Sólo instantánea HISTÓRICA: no acredita que estas cifras correspondan a fuentes actuales.");
 
