@@ -142,8 +142,8 @@ public static class PaymentReconciliationReport
             .OrderBy(x => x.PaymentDate)
             .ThenBy(x => x.RecordedUtc))
         {
-            // A void takes precedence over any decision. Only a Probable decision reads as
-            // confirmed; any other active state is shown as needing review.
+            // A void takes precedence over any decision. Only a ConfirmadaDocumentalmente decision
+            // reads as confirmed; any other active state is shown as needing review.
             string manualStatus = manual_voids.TryGetValue(manual.Id, out _)
                 ? "ANULADA"
                 : active_decisions_by_evidence.TryGetValue(manual.Id, out ManualRepDecisionView? confirmed)
