@@ -4,7 +4,8 @@ using System.Collections.Generic;
 namespace ControlCfdiFiscal.Core;
 
 /// <summary>
-/// Container for a preliminary declaration result.
+/// Container for a preliminary declaration result. Nullable amounts let an uncomputed value stay
+/// distinct from a computed zero.
 /// </summary>
 public sealed record PreResult(
     decimal? Utilidad, decimal? PtuAplicada, decimal? BaseIsr, decimal? IsrAcumulado,
@@ -23,9 +24,6 @@ public sealed record PreResult(
     /// calculation from missing input.
     /// </summary>
     public IReadOnlyList<string> ErroresIsr { get; init; } = Array.Empty<string>();
-    /// <summary>
-    /// Nullable amounts let an uncomputed value stay distinct from a computed zero.
-    /// </summary>
     public IReadOnlyList<string> ErroresIva { get; init; } = Array.Empty<string>();
 
     /// <summary>Avisos singulares (coeficientes atipicos) que no bloquean el calculo.</summary>
