@@ -1,9 +1,9 @@
 namespace ControlCfdiFiscal.Core;
 
 /// <summary>
-/// F0a - precalculo DOCUMENTO + modelo <c>Correcciones.Documento</c>.
+/// Precalculo DOCUMENTO + modelo <c>Correcciones.Documento</c>.
 /// Un registro por CFDI del periodo. No consume otros precalculos.
-/// Conversion a MXN SOLO en ingresos/gastos (Enfoque 1): neto = total * TipoCambio.
+/// Conversion a MXN SOLO en ingresos/gastos: neto = total * TipoCambio.
 /// NUNCA convertir PUE ni liquidacion de nomina (el sueldo sigue en MXN).
 /// </summary>
 public sealed record PreDocument(
@@ -24,7 +24,7 @@ public sealed record PreDocument(
     string Sha256);
 
 /// <summary>
-/// F0b - precalculo IMPUESTO/CONCEPTO + modelo
+/// Precalculo IMPUESTO/CONCEPTO + modelo
 /// <c>Correcciones.DocumentoImpuesto</c>. Cimiento del libro-por-periodo (CTCC).
 ///
 /// Decision tributaria (no la del programador): el traslado/retencion se distribuye
