@@ -9,7 +9,7 @@ namespace ControlCfdiFiscal.Core;
 public sealed record PreDocument(
     string Uuid,
     string Archivo,
-    string Sentido,            // Ingreso | Gasto | Pago | Nomina
+    string Sentido,            // Emitido | Recibido | RFC ajeno | Emitido y recibido
     string Tipo,
     DateTime Fecha,
     string Moneda,
@@ -20,20 +20,16 @@ public sealed record PreDocument(
     string Metodo,
     string Forma,
     string Uso,
-    string Estado,             // Vigente | Cancelado
+    string Estado,             // Excluido con aviso | Integración documental
     string Sha256);
 
 /// <summary>
 /// Precalculo IMPUESTO/CONCEPTO + modelo
 /// <c>Correcciones.DocumentoImpuesto</c>. Cimiento del libro-por-periodo (CTCC).
 ///
-/// Decision tributaria (no la del programador): el traslado/retencion se distribuye
-/// a MXN prorrateandolo contra el NetoMxn del documento (recalculo PROPIO con 2
-/// decimales), NO convirtiendo el Base/Importe del XML (que queda en Moneda
-/// original, congelado como evidencia). Es la unica interpretacion consistente con
-/// la conversion total*TC de los ingresos y reconcilia documento vs libro al peso
-/// (diagnostico DOC-IMP). Por eso: BaseMxn = NetoMxn*BaseXml/Subtotal y
-/// ImporteMxn = NetoMxn*ImporteXml/Subtotal (en MXN). En CANCELADO se anulan -> null.
+/// BaseXml/ImporteXml quedan en la Moneda original como evidencia. BaseMxn e ImporteMxn
+/// convierten ese Base/Importe del XML a MXN con el tipo de cambio del documento o del pago
+/// (entre EquivalenciaDR en REP DR); en concepto y REP DR un renglón Exento lleva ImporteMxn 0.
 ///
 /// CandidatoFlujo es INDEPENDIENTE del signo del importe: la NC por devolucion
 /// entra al flujo. Es una marca interna conciliable, NO exportar al CSV.
@@ -41,7 +37,7 @@ public sealed record PreDocument(
 public sealed record PreTax(
     string Uuid,
     string IdDocumento,
-    string Fuente,             // documento | cfdi_pago
+    string Fuente,             // CFDI concepto n | REP DR | REP P (conciliación)
     string Sentido,
     DateTime Fecha,
     int Pago,
@@ -52,9 +48,9 @@ public sealed record PreTax(
     decimal? Tasa,
     string Moneda,             // del documento (normalmente MXN)
     decimal? BaseXml,          // en Moneda original; null si DocCancelado
-    decimal? ImporteXml,       // en Moneda original; algebraico: + traslado / - retencion
-    decimal? BaseMxn,          // recalculo propio por prorrateo vs NetoMxn; null si cancelado
-    decimal? ImporteMxn,       // recalculo propio MXN, con signo; null si cancelado
+    decimal? ImporteXml,       // en Moneda original; importe del XML tal cual, sin signo por tipo
+    decimal? BaseMxn,          // BaseXml por tipo de cambio
+    decimal? ImporteMxn,       // ImporteXml por tipo de cambio (Exento: 0, salvo REP P)
     bool CandidatoFlujo,
     bool? CandidatoBancario,   // null en documento (no aplica); se llena al conciliar banco
-    string Estado);            // Vigente | Cancelado
+    string Estado);            // aviso de revisión del renglón
