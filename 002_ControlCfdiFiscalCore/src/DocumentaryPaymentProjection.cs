@@ -38,7 +38,7 @@ public static class DocumentaryPaymentProjection {
         // Rejects before any parsing: empty input, anything over 10 MiB, or bytes whose SHA-256
         // differs from the stored fingerprint. The hex comparison ignores case, so a lowercase
         // stored hash still matches.
-        if (entry.OriginalXml is null || entry.OriginalXml.Length == 0 || entry.OriginalXml.Length > 10 * 1024 * 1024 ||
+        if (entry.OriginalXml is null || entry.OriginalXml.Length == 0 || entry.OriginalXml.Length > CfdiReader.MaxFileBytes ||
             !string.Equals(Convert.ToHexString(SHA256.HashData(entry.OriginalXml)), entry.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException("La huella del XML no coincide; no se proyectan pagos.");
         var expected = new CfdiReader().Read(entry.OriginalXml);
@@ -49,7 +49,7 @@ public static class DocumentaryPaymentProjection {
         using var stream = new MemoryStream(entry.OriginalXml, writable:false);
         // DTDs are prohibited and no resolver is set, so no external content is fetched. The
         // character cap mirrors the 10 MiB byte limit above.
-        using var reader = XmlReader.Create(stream, new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=10*1024*1024,IgnoreComments=true});
+        using var reader = XmlReader.Create(stream, new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=CfdiReader.MaxFileBytes,IgnoreComments=true});
         return ReadVerified(Cfdi33View.For40Projection(XDocument.Load(reader).Root!), expected.Uuid, entry.Sha256);
     }
     internal static DocumentaryPaymentSnapshot ReadVerified(XElement root, string uuid, string hash) {

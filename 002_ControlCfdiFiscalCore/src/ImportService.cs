@@ -138,7 +138,7 @@ public sealed class ImportService
             {
                 DtdProcessing = DtdProcessing.Prohibit,
                 XmlResolver = null,
-                MaxCharactersInDocument = 10 * 1024 * 1024,
+                MaxCharactersInDocument = CfdiReader.MaxFileBytes,
                 IgnoreWhitespace = true
             };
             using var reader = XmlReader.Create(stream, settings);

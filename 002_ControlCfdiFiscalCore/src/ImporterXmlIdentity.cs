@@ -26,9 +26,9 @@ public static class ImporterXmlIdentity
     internal static XElement Read(byte[] bytes)
     {
         // Files over 10 MB are rejected before parsing, matching the character limit below.
-        if (bytes.Length > 10 * 1024 * 1024) throw new XmlException("XML excede el límite por archivo.");
+        if (bytes.Length > CfdiReader.MaxFileBytes) throw new XmlException("XML excede el límite por archivo.");
         using var memory = new MemoryStream(bytes);
-        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 10_485_760 };
+        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = CfdiReader.MaxFileBytes };
         using var reader = XmlReader.Create(memory, settings);
         return XDocument.Load(reader, LoadOptions.PreserveWhitespace).Root ?? throw new XmlException("XML sin raíz.");
     }

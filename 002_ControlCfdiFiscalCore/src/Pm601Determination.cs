@@ -12,7 +12,7 @@ public static class Pm601Determination
         using var stream = new MemoryStream(doc.OriginalXml);
         // DTDs are prohibited and the resolver is null, so no external entity is fetched. The 10
         // MiB character cap bounds memory on oversized XML.
-        var settings = new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 10 * 1024 * 1024 };
+        var settings = new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = CfdiReader.MaxFileBytes };
         using var reader = System.Xml.XmlReader.Create(stream, settings);
         return System.Xml.Linq.XDocument.Load(reader).Root!;
     }

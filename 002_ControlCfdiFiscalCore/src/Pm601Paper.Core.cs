@@ -33,7 +33,7 @@ public static class Pm601Extraction
             using var stream = new MemoryStream(entry.OriginalXml);
             // DTDs and external resolution are disabled, and the document is capped at 10 MiB of
             // characters, before the original XML is parsed.
-            using var reader = XmlReader.Create(stream, new System.Xml.XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 10 * 1024 * 1024 });
+            using var reader = XmlReader.Create(stream, new System.Xml.XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = CfdiReader.MaxFileBytes });
             var xml = XDocument.Load(reader).Root!;
             var direction = d.Direction(dossier.Profile);
             // The conflict check runs before the regime check, so a conflicting UUID is reported

@@ -19,7 +19,7 @@ public static class Precarga601Extraction
         using var ms = new MemoryStream(e.OriginalXml);
         // DTDs are prohibited, no resolver is set, and size is capped at 10M characters, so
         // hostile or huge XML cannot expand or fetch external content.
-        using var r = XmlReader.Create(ms, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 10 * 1024 * 1024 });
+        using var r = XmlReader.Create(ms, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = CfdiReader.MaxFileBytes });
         return XDocument.Load(r);
     }
     /// <summary>

@@ -11,7 +11,7 @@ public static class Pf612CashPaper
     /// Prohibits DTDs, resolves no external entities and caps the document at 10485760 characters
     /// before the whole imported XML is loaded into memory.
     /// </summary>
-    public static XElement Xml(ImportedDocument e) { using var s = new MemoryStream(e.OriginalXml); var x = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 10485760 }; using var r = XmlReader.Create(s, x); return XDocument.Load(r).Root!; }
+    public static XElement Xml(ImportedDocument e) { using var s = new MemoryStream(e.OriginalXml); var x = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = CfdiReader.MaxFileBytes }; using var r = XmlReader.Create(s, x); return XDocument.Load(r).Root!; }
     static decimal? Num(XElement? e, string a) => decimal.TryParse((string?)e?.Attribute(a), NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var v) ? v : null;
     static string Txt(XElement? e, string a) => (string?)e?.Attribute(a) ?? "";
     static bool Period(string text, out DateTime date) => DateTime.TryParseExact(text, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out date);

@@ -28,7 +28,7 @@ internal static class Pf612RawExtraction
             using var ms=new MemoryStream(entry.OriginalXml);
             // DTDs and external resolution are refused and input is capped, so a hostile XML
             // cannot expand entities or fetch resources.
-            using var reader=XmlReader.Create(ms,new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=10_485_760});
+            using var reader=XmlReader.Create(ms,new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=CfdiReader.MaxFileBytes});
             var x=XDocument.Load(reader).Root!;
             var dir=d.Direction(dossier.Profile);
             if(entry.Findings.Any(f=>f.Code=="UUID_CONFLICTO")){Issue("Conflicto UUID: excluido de agregados; primer original conservado.");paper.Excluded.Add(d.Uuid);continue;}
