@@ -25,8 +25,7 @@ public static class PreloadProfileRules
     {
         PreloadCaptureWorkflow.Validate(year, paper.Context);
         PreloadTextContracts.InitializeNew(year, paper.Context.Taxpayer.Month);
-        Dictionary<string, string> signatures = [];
-        return new Engine(paper, year, false, signatures).Run();
+        return new Engine(paper, year, false, []).Run();
     }
 
     private sealed class Engine(PreloadPaper paper, PreloadYearCapture year, bool formerContracts, Dictionary<string, string> signatures)
@@ -311,7 +310,7 @@ public static class PreloadProfileRules
         private PreloadConcept Payroll()
         {
          List<string>b=[];List<string>m=new(1){"Nómina emitida por FechaPago. Salarios integran la tarjeta; asimilados quedan visibles fuera del total."};
-            var rows=PreloadPayrollSplit.Rows(paper,M);var fixedRows=rows.Where(r=>r.Group=="Salarios").ToArray();
+            var rows=PreloadPayrollSplit.Rows(paper,M);var salaryRows=rows.Where(r=>r.Group=="Salarios").ToArray();
             var assimilated=rows.Where(r=>r.Group=="Asimilados").ToArray();
             var others=rows.Where(r=>r.Group is not ("Salarios" or "Asimilados")).ToArray();
             // Absence holds only when it was confirmed, either through PayrollPresence or the
@@ -332,7 +331,7 @@ public static class PreloadProfileRules
             if(others.Length>0){if(effective is null)b.Add("CFDI de nómina sin clasificación: captura el ISR salarios para calcular.");warnings.Add("Nómina: "+others.Length+" CFDI sin clasificación de grupo; sus retenciones no se asignan automáticamente.");}
             if(effective is null)b.Add("ISR retenido por salarios sin importe comprobable; capturar reemplazo o declarar No aplica.");
             if(effectiveAssimilated is null)warnings.Add("ISR de asimilados sin importe confirmado: Sin datos, no equivale a cero.");
-            if(fixedRows.Length>0&&Choice("PayrollApplies")=="No")m.Add("Hay CFDI de salarios aunque antes se indicó no aplicable; conservar originales.");
+            if(salaryRows.Length>0&&Choice("PayrollApplies")=="No")m.Add("Hay CFDI de salarios aunque antes se indicó no aplicable; conservar originales.");
             Metric("PayrollSalaryXmlKnown","ISR salarios original XML",original,original is null?"Sin CFDI de salarios; no equivale a cero":"ISR 002 XML",Ids(PreloadPayrollSplit.Ids(rows,"Salarios")));
             Metric("PayrollAssimilatedXmlKnown","ISR asimilados original XML",originalAssimilated,originalAssimilated is null?"Sin CFDI de asimilados; no equivale a cero":"ISR 002 XML",Ids(PreloadPayrollSplit.Ids(rows,"Asimilados")));
             Metric("PayrollSalaryIsr","ISR retenido por salarios considerado",effective,salaryOrigin,Ids(PreloadPayrollSplit.Ids(rows,"Salarios")));
@@ -362,7 +361,7 @@ public static class PreloadProfileRules
             // All periods of the year are checked so that a change of deduction method between
             // months blocks the result. Quarterly rental ISR also needs M to be a quarter end,
             // that is 3, 6, 9 or 12.
-            var quarterly = Choice("RentalFrequency", "Mensual") == "Trimestral"; var first = quarterly ? (M - 1) / 3 * 3 + 1 : M; if (year.Periods.Values.Select(p => p.Choices.GetValueOrDefault("RentalMethod", "")).Where(s => s.Length > 0).Distinct().Count() > 1) b.Add("Opción de deducción debe ser global y estable en provisionales del ejercicio; reconciliar periodos anteriores."); if (quarterly && M % 3 != 0) b.Add("ISR trimestral requiere cierre de trimestre."); if (quarterly && paper.OtherIncomeRegimes) b.Add("Otras actividades emitidas en régimen distinto: trimestre 606 no habilitado por coexistencia AE/plataformas; revisar composición externa."); var method = Choice("RentalMethod"); if (method is not ("35%" or "Reales")) b.Add("Elegir deducción opcional 35% o deducciones reales."); var income = Income(first, M, b, m); var held = Held(first, M, b, m); decimal? deduction = null, basis = null, tax = null, excess = null, predialMetric = null;
+            var quarterly = Choice("RentalFrequency", "Mensual") == "Trimestral"; var first = quarterly ? (M - 1) / 3 * 3 + 1 : M; if (year.Periods.Values.Select(p => p.Choices.GetValueOrDefault("RentalMethod", "")).Where(s => s.Length > 0).Distinct().Count() > 1) b.Add("Opción de deducción debe ser global y estable en provisionales del ejercicio; reconciliar periodos anteriores."); if (quarterly && M % 3 != 0) b.Add("ISR trimestral requiere cierre de trimestre."); if (quarterly && paper.OtherIncomeRegimes) b.Add("Otras actividades emitidas en régimen distinto: trimestre 606 no habilitado por coexistencia AE/plataformas; revisar composición externa."); var method = Choice("RentalMethod"); if (method is not ("35%" or "Reales")) b.Add("Elegir deducción opcional 35% o deducciones reales."); var income = Income(first, M, b, m); var held = Held(first, M, b, m); decimal? deduction = null, payable = null, tax = null, excess = null, predialMetric = null;
             // 35% method: the deduction is 35% of income plus captured predial. For example,
             // income 100,000 and predial 2,000 give a deduction of 37,000.
             if (method == "35%") { var pred = Extra("Predial", b, m); predialMetric = pred; deduction = income is null || pred is null ? null : income.Value * .35m + pred.Value; m.Add("35% de rentas + predial pagado deducible; no se agregan otros gastos, nómina ni inversiones. Opción global durante provisionales del ejercicio."); }
@@ -380,7 +379,7 @@ public static class PreloadProfileRules
                 b.Add("Anualización requiere desmarcar modo XML y antecedentes anuales revisados; capturas conservadas sin aplicar.");
                 // In XML mode the annual path clears tax, payable and the held amount, so the
                 // concept carries no figures.
-                basis = null; tax = null; held = null;
+                payable = null; tax = null; held = null;
                 Metric("RentalAnnualIncome", "Ingreso anual considerado", null, "Captura anual conservada sin aplicar en modo XML");
                 Metric("RentalAnnualDeductions", "Deducción anual considerada", null, "Captura anual conservada sin aplicar en modo XML");
             }
@@ -388,25 +387,25 @@ public static class PreloadProfileRules
             {
                 if (M != 12) b.Add("La anualización solo corresponde al último periodo.");
                 var annualIncome = Parse("AnnualIncome", b); var annualDeductions = Parse("AnnualDeductions", b); var annualWithheld = Parse("AnnualWithheld", b); var annualPrevious = Parse("AnnualPrevious", b);
-                // In the annual path, basis holds the net payable after annual withholding and
-                // previous payments, not a taxable base. Concept receives it as payable.
-                if (annualIncome is not null && annualDeductions is not null && annualWithheld is not null && annualPrevious is not null) { var r = Pf612Rules.Calculate(C.Taxpayer.Year, 12, annualIncome.Value, annualDeductions.Value, 0, 0, annualWithheld.Value, annualPrevious.Value); tax = Cent(r.Caused); basis = Math.Max(0m, tax.Value - annualWithheld.Value - annualPrevious.Value); Metric("IsrBasis", "Base anual considerada", r.TariffBasis, "Antecedentes anuales capturados"); }
+                // In the annual path, payable is the net after annual withholding and previous
+                // payments.
+                if (annualIncome is not null && annualDeductions is not null && annualWithheld is not null && annualPrevious is not null) { var r = Pf612Rules.Calculate(C.Taxpayer.Year, 12, annualIncome.Value, annualDeductions.Value, 0, 0, annualWithheld.Value, annualPrevious.Value); tax = Cent(r.Caused); payable = Math.Max(0m, tax.Value - annualWithheld.Value - annualPrevious.Value); Metric("IsrBasis", "Base anual considerada", r.TariffBasis, "Antecedentes anuales capturados"); }
                 Metric("RentalAnnualIncome", "Ingreso anual considerado", annualIncome, "Captura anual sustentada"); Metric("RentalAnnualDeductions", "Deducción anual considerada", annualDeductions, "Captura anual sustentada"); held = annualWithheld; m.Add("Último pago anualizado: tarifa anual art.152 (tabla publicada diciembre), totales anuales manuales; revisiones y pagos reales externos.");
             }
-            else if (income is not null && deduction is not null && held is not null && income >= 0m && deduction >= 0m && held >= 0m) { var r = Rental606Rules.Calculate(C.Taxpayer.Year, quarterly ? Rental606PeriodMode.Quarterly : Rental606PeriodMode.Monthly, income.Value, deduction.Value + applications, held.Value); tax = r.TaxCents; basis = r.Payable; excess = Math.Max(0m, deduction.Value - income.Value); Metric("IsrBasis", "Base ISR de rentas del periodo", r.Basis, "Periodo no acumulado"); Metric("RentalExcessNew", "Exceso de deducciones del periodo", excess, "Revisable; registrar lote mismo ejercicio antes de aplicar después; no arrastre automático"); Metric("RentalRetentionExcess", "Retención excedente informativa", r.UnappliedRetention, "Conciliación anual; no devolución mensual automática"); }
+            else if (income is not null && deduction is not null && held is not null && income >= 0m && deduction >= 0m && held >= 0m) { var r = Rental606Rules.Calculate(C.Taxpayer.Year, quarterly ? Rental606PeriodMode.Quarterly : Rental606PeriodMode.Monthly, income.Value, deduction.Value + applications, held.Value); tax = r.TaxCents; payable = r.Payable; excess = Math.Max(0m, deduction.Value - income.Value); Metric("IsrBasis", "Base ISR de rentas del periodo", r.Basis, "Periodo no acumulado"); Metric("RentalExcessNew", "Exceso de deducciones del periodo", excess, "Revisable; registrar lote mismo ejercicio antes de aplicar después; no arrastre automático"); Metric("RentalRetentionExcess", "Retención excedente informativa", r.UnappliedRetention, "Conciliación anual; no devolución mensual automática"); }
             // The 10-UMA limit is a literal per year, with January treated separately. Any year
             // other than 2025 gets the values in the second pair.
             Metric("RentalPredial","Predial aplicado",predialMetric,FieldOrigin("Predial"));Metric("IsrHeld","ISR retenido considerado",held,"Documento/captura propia; marcar inquilino persona moral no genera retención",CashIds("Emitido",first,M));Metric("IsrIncome","Rentas cobradas del periodo",income,"Flujo/reemplazo",CashIds("Emitido",first,M));Metric("IsrDeductions","Deducciones rentas del periodo",deduction,method=="35%"?"35% + predial sustentado":"Total manual real revisado");Metric("RentalCarryUsed","Exceso mismo ejercicio aplicado",applications,"Lotes manuales controlados");Metric("QuarterUmaLimit","Límite mensual 10 UMA",C.Taxpayer.Year==2025?(M==1?33005.30m:34394.60m):(M==1?34394.60m:35662.20m),"UMA mensual × 10; no prueba elegibilidad");
-            return Concept("ISR","ISR arrendamiento",tax,basis,0m,"Rentas − deducciones elegidas + exceso mismo ejercicio aplicado; tarifa mensual/trimestral publicada − retención propia del periodo.",b,m,paper.Span("Emitido",first,M).SelectMany(r=>new[]{r.SourceUuid,r.InvoiceUuid}));
+            return Concept("ISR","ISR arrendamiento",tax,payable,0m,"Rentas − deducciones elegidas + exceso mismo ejercicio aplicado; tarifa mensual/trimestral publicada − retención propia del periodo.",b,m,paper.Span("Emitido",first,M).SelectMany(r=>new[]{r.SourceUuid,r.InvoiceUuid}));
         }
 
-        private (decimal? Cash, decimal? Expense, decimal? Held, decimal? OutputVat, decimal? WithheldVat, decimal? DirectTaxed, List<string> Ids) PlatformFacts(List<string> missing, List<string> assumptions)
+        private (decimal? Cash, decimal? ExpectedIsr, decimal? Held, decimal? OutputVat, decimal? WithheldVat, decimal? DirectTaxed, List<string> Ids) PlatformFacts(List<string> missing, List<string> assumptions)
         {
             // Retentions for the period are used unless a source decision with a matching UUID,
             // compared without regard to case, explicitly excludes them. A decision with Include
             // null keeps the document.
             var all = paper.Retentions.Where(r => r.Document.Period == C.Taxpayer.Period && !year.SourceDecisions.Any(s => s.Uuid.Equals(r.Document.Uuid, StringComparison.OrdinalIgnoreCase) && s.Include == false)).ToArray(); List<string> ids = [];
-            decimal? cash = null, expense = null, held = null, output = null, withheldVat = null, direct = 0m;
+            decimal? cash = null, expectedIsr = null, held = null, output = null, withheldVat = null, direct = 0m;
             if(all.Length > 0)
             {
                 foreach(var r in all) { ids.Add(r.Document.Uuid); if(r.Document.ReceiverRfc != C.Taxpayer.Rfc || r.Document.ReceiverRfc is "XAXX010101000" or "XEXX010101000") missing.Add("Retención ajena/genérica: asignación no automática."); warnings.AddRange(r.Document.BlockingIssues); }
@@ -415,9 +414,9 @@ public static class PreloadProfileRules
                 // known service type. Otherwise it stays null and the concept is left
                 // undetermined. Direct taxed VAT counts only payment code 01. A detail with only a
                 // 0% or exempt base counts as 0, and one with no base at all counts as unknown.
-                expense = all.SelectMany(r => r.Document.Details).All(d => d.Gross is not null && d.ServiceType is "01" or "02" or "03" or "04" or "05" or "06") ? all.SelectMany(r => r.Document.Details).Sum(d => d.Gross!.Value * PlatformRate(C.Taxpayer.Year, d.ServiceType)) : null;direct = PreloadPaper.Sum(all.SelectMany(r => r.Document.Details).Where(d => d.PaymentCode == "01").Select(d => d.VatBase16 ?? ((d.VatBase0 ?? d.VatExempt) is null ? default(decimal?) : 0m)), true);
+                expectedIsr = all.SelectMany(r => r.Document.Details).All(d => d.Gross is not null && d.ServiceType is "01" or "02" or "03" or "04" or "05" or "06") ? all.SelectMany(r => r.Document.Details).Sum(d => d.Gross!.Value * PlatformRate(C.Taxpayer.Year, d.ServiceType)) : null;direct = PreloadPaper.Sum(all.SelectMany(r => r.Document.Details).Where(d => d.PaymentCode == "01").Select(d => d.VatBase16 ?? ((d.VatBase0 ?? d.VatExempt) is null ? default(decimal?) : 0m)), true);
                 assumptions.Add("Retenciones son fuente primaria de ingresos de plataforma; CFDI de ventas se conserva para conciliar y no se agrega otra vez. Forma 01 ya incluida; bonos 09 sin IVA ficticio; comisión no disminuye base mensual exclusiva.");
-                if(held > expense) assumptions.Add("Retención efectiva excede tasa ordinaria (incluido posible 20% sin RFC); se conserva, sin devolución inventada.");
+                if(held > expectedIsr) assumptions.Add("Retención efectiva excede tasa ordinaria (incluido posible 20% sin RFC); se conserva, sin devolución inventada.");
             }
             else
             {
@@ -427,7 +426,7 @@ public static class PreloadProfileRules
                 cash = currentConcept==("ISR") ? Documentary("IncomeOverride", paper.Income(M, M), "Emitido", M, M, "PlatformIncomeXmlKnown", "Ingreso plataformas mensual sin IVA", missing, assumptions) : paper.Income(M, M);
                 var act = Choice("PlatformActivity");
                 if (currentConcept==("ISR")&&act is not ("01" or "04" or "05")) missing.Add("Sin retenciones detalladas: elegir actividad 01 transporte/entregas, 04 hospedaje o 05 bienes/otros.");
-                else if (currentConcept==("ISR")&&cash is not null) expense = cash.Value * PlatformRate(C.Taxpayer.Year, act);
+                else if (currentConcept==("ISR")&&cash is not null) expectedIsr = cash.Value * PlatformRate(C.Taxpayer.Year, act);
                 held = currentConcept==("ISR") ? Documentary("WithholdingOverride", paper.Tax("Emitido", Contract("Retención"), "001", M, M, false, false), "Emitido", M, M, "PlatformHeldXmlKnown", "ISR efectivo retenido plataforma", missing, assumptions) : paper.Tax("Emitido", Contract("Retención"), "001", M, M, false, false);
                 output = paper.Tax("Emitido", "Traslado", "002", M, M, false, false);
                 withheldVat = paper.Tax("Emitido", Contract("Retención"), "002", M, M, false, false);
@@ -439,7 +438,7 @@ public static class PreloadProfileRules
             // recomputed.
             if(currentConcept==("ISR")&&all.Length>0&&!Auto&&!string.IsNullOrWhiteSpace(P.Fields.GetValueOrDefault("IncomeOverride")))
             {
-                cash=Parse("IncomeOverride",missing);var act=Choice("PlatformActivity");if(act is not("01"or"04"or"05"))missing.Add("Reemplazo total de ingreso plataforma requiere actividad fiscal explícita única; mezclas se concilian por servicio.");else if(cash is not null)expense=cash.Value*PlatformRate(C.Taxpayer.Year,act);assumptions.Add("Ingreso manual reemplaza íntegramente los detalles; no se agrega a ventas/retenciones.");
+                cash=Parse("IncomeOverride",missing);var act=Choice("PlatformActivity");if(act is not("01"or"04"or"05"))missing.Add("Reemplazo total de ingreso plataforma requiere actividad fiscal explícita única; mezclas se concilian por servicio.");else if(cash is not null)expectedIsr=cash.Value*PlatformRate(C.Taxpayer.Year,act);assumptions.Add("Ingreso manual reemplaza íntegramente los detalles; no se agrega a ventas/retenciones.");
             }
             if(currentConcept==("ISR")&&!Auto&&!string.IsNullOrWhiteSpace(P.Fields.GetValueOrDefault("WithholdingOverride")))held=Parse("WithholdingOverride",missing);
             if(currentConcept==("ISR"))
@@ -457,7 +456,7 @@ public static class PreloadProfileRules
             {
                 var act=Choice("PlatformActivity");if(act is not("01"or"04"or"05"))missing.Add("Actividad de cobros directos adicionales requerida.");else
                 {
-                    cash=Add(cash,extra);expense=Add(expense,extra*PlatformRate(C.Taxpayer.Year,act));
+                    cash=Add(cash,extra);expectedIsr=Add(expectedIsr,extra*PlatformRate(C.Taxpayer.Year,act));
                     var vatMode=Choice("PlatformDirectVat");if(vatMode is not("16%"or"0%"or"Exento"))missing.Add("Tratamiento IVA de cobros directos adicionales requerido.");else
                     {
                         output=Add(output,extra*(vatMode=="16%"?.16m:0m));if(vatMode=="16%")direct=Add(direct,extra);
@@ -473,7 +472,7 @@ public static class PreloadProfileRules
                 Metric("PlatformHeldVat","IVA retenido efectivo plataforma",withheldVat,"Retenciones conciliadas; no inventar 50/100%",Ids(ids));
                 Metric("PlatformDirectTaxed","Cobro directo gravado incluido",direct,"Forma01 + adicionales 16%; 0/exento excluido del 8%",Ids(ids));
             }
-            return (cash, expense, held, output, withheldVat, direct, ids);
+            return (cash, expectedIsr, held, output, withheldVat, direct, ids);
         }
         private PreloadConcept PlatformsIsr()
         {
@@ -487,7 +486,7 @@ public static class PreloadProfileRules
             // Payable is the expected tax, rounded to cents, minus actual withholding, floored at
             // 0. For example, expected 2,100 with 2,500 held gives 0. The concept still reports
             // the unrounded expected amount as caused.
-            decimal? rate = facts.Expense is not null && facts.Held is not null ? Math.Max(0m, Cent(facts.Expense.Value) - facts.Held.Value) : null; if (facts.Expense is null) b.Add("Base/tipo de servicio pendiente para tasa ISR."); return Concept("ISR","ISR plataformas tecnológicas",facts.Expense,rate,0m,"Suma ingreso sin IVA por actividad × tasa del ejercicio − retención efectiva; exceso solo informativo, sin devolución automática.",b,m,facts.Ids);
+            decimal? payable = facts.ExpectedIsr is not null && facts.Held is not null ? Math.Max(0m, Cent(facts.ExpectedIsr.Value) - facts.Held.Value) : null; if (facts.ExpectedIsr is null) b.Add("Base/tipo de servicio pendiente para tasa ISR."); return Concept("ISR","ISR plataformas tecnológicas",facts.ExpectedIsr,payable,0m,"Suma ingreso sin IVA por actividad × tasa del ejercicio − retención efectiva; exceso solo informativo, sin devolución automática.",b,m,facts.Ids);
         }
         private PreloadConcept Vat(int first)
         {
@@ -563,7 +562,7 @@ public static class PreloadProfileRules
             var supplierHeld=paper.Tax("Recibido",Contract("Retención"),"002",first,M,false,false);
             Metric("VatSupplierRetention","IVA retenido a proveedores (obligación separada)",supplierHeld,"No reduce el entero propio; parte retenida excluida del candidato inmediato",CashIds("Recibido",first,M));
             Metric("VatOutput","IVA trasladado considerado",output,"Flujo/captura",Ids(paper.Span("Emitido",first,M).SelectMany(r=>new[]{r.SourceUuid,r.InvoiceUuid}).Concat(PlatformIds())));Metric("VatInput","IVA candidato considerado",input,"Pagado; procedencia y proporción por revisar",CashIds("Recibido",first,M));Metric("VatClientRetention","IVA retenido por clientes considerado",held,"Flujo/captura",Ids(paper.Span("Emitido",first,M).SelectMany(r=>new[]{r.SourceUuid,r.InvoiceUuid}).Concat(PlatformIds())));
-                // net is null when any of output, input, held or charges is null, and then cause
+                // net is null when any of output, input, held or charges is null, and then payable
                 // and favor are null as well.
                 var net=output-input-held+charges;
                 var appliedCredit=Auto?0m:year.VatCredits.Sum(v=>v.Applications.Where(a=>a.Month>=first&&a.Month<=M).Sum(a=>a.Amount));
@@ -575,9 +574,9 @@ public static class PreloadProfileRules
                 // A previous credit reduces only a positive net, and any credit beyond the tax due
                 // is blocked above. favor reflects only a negative net and ignores the applied
                 // credit.
-                decimal? cause=net is null?null:Math.Max(0m,net.Value-appliedCredit);
+                decimal? payable=net is null?null:Math.Max(0m,net.Value-appliedCredit);
                 decimal? favor=net is null?null:Math.Max(0m,-net.Value);
-                return Concept("IVA","IVA propio",output,cause,favor,"IVA trasladado − acreditable candidato − retenido por clientes + cargos − saldo anterior declarado aplicable. Saldo a favor separado; no compensación automática con ISR.",b,c,
+                return Concept("IVA","IVA propio",output,payable,favor,"IVA trasladado − acreditable candidato − retenido por clientes + cargos − saldo anterior declarado aplicable. Saldo a favor separado; no compensación automática con ISR.",b,c,
                     paper.Span("Emitido",first,M).Concat(paper.Span("Recibido",first,M)).SelectMany(r=>new[]{r.SourceUuid,r.InvoiceUuid}).Concat(PlatformIds()));
         }
     }
