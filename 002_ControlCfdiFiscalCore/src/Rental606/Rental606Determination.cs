@@ -125,11 +125,11 @@ public static class Rental606Determination
         // ISR income takes only regime 606 rows in the ISR window. VAT takes every candidate in
         // the VAT window, whatever its regime.
         var rows=candidateRows.Where(c=>c.Regime=="606"&&c.Nature!="Otra actividad"&&In(s,CashPeriod(c),false)).ToArray();
-        var credits=candidateRows.Where(c=>In(s,CashPeriod(c),true)).ToArray();
+        var vatRows=candidateRows.Where(c=>In(s,CashPeriod(c),true)).ToArray();
         S("INCOME",Sum(rows,Income),rows.Select(c=>c.InvoiceUuid.Length>0?c.InvoiceUuid:c.CashEventKey),"Cobros606 del periodo, no acumulado612");
         S("ISR_RET",Sum(rows,c=>Tax(c,"001",true,c.WithheldIsrManual??c.ManualActualIsr)),rows.Select(c=>c.InvoiceUuid),"ISR sufrido real del periodo, no esperado10%");
-        S("VAT_OUT",Sum(credits,c=>Tax(c,"002",false,c.VatManual??c.ManualOutputVat)),credits.Select(c=>c.InvoiceUuid),"IVA cobrado del periodo propio, IVA por uso independiente");
-        S("VAT_RET",Sum(credits,c=>Tax(c,"002",true,c.WithheldVatManual??c.ManualActualVat)),credits.Select(c=>c.InvoiceUuid),"IVA real sufrido, no2/3 fabricado");
+        S("VAT_OUT",Sum(vatRows,c=>Tax(c,"002",false,c.VatManual??c.ManualOutputVat)),vatRows.Select(c=>c.InvoiceUuid),"IVA cobrado del periodo propio, IVA por uso independiente");
+        S("VAT_RET",Sum(vatRows,c=>Tax(c,"002",true,c.WithheldVatManual??c.ManualActualVat)),vatRows.Select(c=>c.InvoiceUuid),"IVA real sufrido, no2/3 fabricado");
         // The deduction stays null, meaning pending, while any expense in the period lacks a
         // reviewed amount. It is not summed as a partial total.
         var costs=s.Expenses.Where(e=>In(s,e.Period,false)).ToArray(); S("ACTUAL_D",costs.Length==0||costs.Any(e=>e.ReviewedActualDeduction==null)?null:costs.Sum(e=>e.ReviewedActualDeduction),costs.Select(e=>e.InvoiceUuid),"Deducciones propuestas; opción real y requisitos requieren revisión");
@@ -215,7 +215,7 @@ public static class Rental606Determination
         decimal nonClaimedDeductions=0;
         // Lots use the current taxpayer year; month alone would incorrectly mix years.
         foreach(var l in s.DeductionLots.Where(l=>l.AppliedPeriod==IsrPeriod(s))){if(l.Reviewed==true&&l.ValidAmount!=null&&l.PreviouslyClaimed!=null&&l.ApplyNow!=null&&l.Evidence.Length>0&&l.SourcePeriod.StartsWith(t.Year+"-")&&DateTime.TryParseExact(l.SourcePeriod,"yyyy-MM",null,DateTimeStyles.None,out var d)&&d<=new DateTime(t.Year,Rental606Rules.LastMonth(t.Month,p.IsrPeriodMode),1)&&l.PreviouslyClaimed>=0&&l.ValidAmount>=0&&l.ApplyNow>=0&&l.PreviouslyClaimed+l.ApplyNow<=l.ValidAmount){nonClaimedDeductions+=l.ApplyNow!.Value;continue;}g.Add("Deducción no tomada sin procedencia/aplicación válida:"+l.Key);}
-        decimal? actual=null;if(p.DeductionOption==Rental606DeductionOption.Optional35PlusPredial){
+        decimal? deduction=null;if(p.DeductionOption==Rental606DeductionOption.Optional35PlusPredial){
             Ready(g,"PREDIAL");
             if(Value("PREDIAL") is > 0m && !s.PredialApplications.Any(a=>a.IsrPeriod==IsrPeriod(s)))
                 g.Add("Predial manual positivo requiere pago y aplicación identificados.");
@@ -230,19 +230,19 @@ public static class Rental606Determination
         }
         // Deduction = 35% of income plus predial. For example income 10000 and predial 800 give
         // 3500 + 800 = 4300. A missing predial counts as zero here but is flagged by Ready above.
-        actual=Value("INCOME")==null?null:Value("INCOME")*.35m+(Value("PREDIAL")??0m);
+        deduction=Value("INCOME")==null?null:Value("INCOME")*.35m+(Value("PREDIAL")??0m);
         if(nonClaimedDeductions!=0)warnings.Add("Deducciones no tomadas no se agregan a opción35%.");
         }else if(p.DeductionOption==Rental606DeductionOption.ActualReviewed){Ready(g,"ACTUAL_D","INVESTMENT_D");
             // Missing capture values count as zero in the arithmetic. Ready has already added a
             // blocker for each missing one.
-            actual=(Value("ACTUAL_D")??0m)+(Value("INVESTMENT_D")??0m)+nonClaimedDeductions;
+            deduction=(Value("ACTUAL_D")??0m)+(Value("INVESTMENT_D")??0m)+nonClaimedDeductions;
             foreach(var e in s.Expenses.Where(e=>In(s,e.Period,false)&&e.ReviewedActualDeduction<0))g.Add("Deducción individual negativa requiere tratamiento:"+e.Key);
             foreach(var e in s.Expenses.Where(e=>In(s,e.Period,false)&&e.ReviewedActualDeduction>0)){if(e.DeductibilityReviewed==true&&e.PaidReviewed==true&&e.Evidence.Length>0&&e.Investment!=true)continue;g.Add("Gasto/inversión/periodo no revisado:"+e.Key);}
         }
         Rental606Arithmetic? calc=null;
         // Requires income, a deduction and the ISR withheld. ArgumentException messages from the
         // rules become blockers instead of propagating.
-        if(Value("INCOME")!=null&&actual!=null)if(Value("ISR_RET") is {} ret&&p.IsrPeriodMode!=Rental606PeriodMode.Unknown)try{calc=Rental606Rules.Calculate(t.Year,p.IsrPeriodMode,Value("INCOME")!.Value,actual.Value,ret);}catch(ArgumentException x){g.Add(x.Message);}
+        if(Value("INCOME")!=null&&deduction!=null)if(Value("ISR_RET") is {} ret&&p.IsrPeriodMode!=Rental606PeriodMode.Unknown)try{calc=Rental606Rules.Calculate(t.Year,p.IsrPeriodMode,Value("INCOME")!.Value,deduction.Value,ret);}catch(ArgumentException x){g.Add(x.Message);}
         Return("ISR",IsrPeriod(s),g,calc?.TaxCents,calc?.Payable,calc?.UnappliedRetention);
         var iva=Base(true);
         // When VAT is quarterly, the quarter-eligibility blockers raised for ISR also block VAT.
@@ -256,20 +256,20 @@ public static class Rental606Determination
         if(p.HasPlatform625Income==true&&p.PlatformDefinitiveVatResolved!=true)iva.Add("Elección/rutaIVA plataformas no resuelta; ISR606 independiente.");
         foreach(var e in s.Expenses.Where(e=>In(s,e.Period,true)&&e.ReviewedVatCredit<0))iva.Add("IVA individual negativo requiere ajuste soportado:"+e.Key);
         foreach(var e in s.Expenses.Where(e=>In(s,e.Period,true)&&e.ReviewedVatCredit>0)){if(e.VatCreditabilityReviewed!=true||e.PaidReviewed!=true||e.Evidence.Length==0)iva.Add("IVA gasto no acreditado:"+e.Key);if(s.Properties.SingleOrDefault(x=>x.Key==e.PropertyKey)?.Use==Rental606PropertyUse.Residential)iva.Add("IVA de uso exento no acreditable:"+e.Key);}
-        decimal? due=null,fav=null,gen=null;
+        decimal? due=null,payable=null,gen=null;
         if(new[]{"VAT_OUT","VAT_CREDIT","VAT_RET","VAT_PRIOR","VAT_ADJUST_OUT","VAT_ADJUST_CREDIT"}.All(c=>Value(c)!=null))
         {
             var x=Value("VAT_OUT")+Value("VAT_ADJUST_OUT")-Value("VAT_CREDIT")-Value("VAT_ADJUST_CREDIT");
             // due = output + output adjustments - credits - credit adjustments - withheld. For
-            // example 1600 - 400 - 1066.67 = 133.33. fav subtracts the prior balance and is
+            // example 1600 - 400 - 1066.67 = 133.33. payable subtracts the prior balance and is
             // floored at zero, for example 133.33 - 100 = 33.33. gen is the negative part of due.
-            due=x-Value("VAT_RET");fav=Math.Max(decimal.Zero,(due-Value("VAT_PRIOR")).Value);gen=Math.Max(0m,-due.Value);
+            due=x-Value("VAT_RET");payable=Math.Max(decimal.Zero,(due-Value("VAT_PRIOR")).Value);gen=Math.Max(0m,-due.Value);
         }
-        Return("IVA",VatPeriod(s),iva,due,fav,gen);
+        Return("IVA",VatPeriod(s),iva,due,payable,gen);
         // The withholding and payroll obligations report their capture value as both caused and
         // payable, and carry no credit.
-        foreach(var (code,list) in new[]{("IVA_RET","IVA_RET_OTHERS"),("ISR_RET","ISR_RET_OTHERS"),("SAL","PAYROLL_SAL"),("ASIM","PAYROLL_ASIM")}){
-            var ids=Base(true);Ready(ids,list);Return(code,VatPeriod(s),ids,Value(list),Value(list),null);
+        foreach(var (code,captureCode) in new[]{("IVA_RET","IVA_RET_OTHERS"),("ISR_RET","ISR_RET_OTHERS"),("SAL","PAYROLL_SAL"),("ASIM","PAYROLL_ASIM")}){
+            var blockers=Base(true);Ready(blockers,captureCode);Return(code,VatPeriod(s),blockers,Value(captureCode),Value(captureCode),null);
         }
         warnings.Add("Sin descuento de provisionales anteriores; no pérdida612 ni arrastre por base negativa. Especiales y anual fuera cálculo ordinario.");
         Record(s);return new(t.Rfc,IsrPeriod(s),VatPeriod(s),calc,output,warnings);
