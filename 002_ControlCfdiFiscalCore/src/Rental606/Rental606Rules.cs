@@ -14,7 +14,7 @@ public static class Rental606Rules
     private static JsonDocument Load(){using var s=typeof(Rental606Rules).Assembly.GetManifestResourceStream("Rental606.Tariffs")??throw new InvalidOperationException("Tarifas606 ausentes.");return JsonDocument.Parse(s);}
     public static IReadOnlyList<Pf612Bracket> Tariff(int year,Rental606PeriodMode mode)
     {
-        // Only 2025 and 2026 are accepted; None is rejected before any rows are read.
+        // Only 2025 and 2026 are accepted; Unknown is rejected before any rows are read.
         if(year is not (2025 or 2026) || mode==Rental606PeriodMode.Unknown)throw new ArgumentException("Ejercicio/frecuencia606 requeridos.");
         var rows=Data.RootElement.GetProperty("rows").EnumerateArray().Where(r=>r.GetProperty("year").GetInt32()==year&&r.GetProperty("frequency").GetString()==mode.ToString());
         // A null upper marks the open top bracket; amounts are stored as invariant strings so
@@ -49,8 +49,8 @@ public static class Rental606Rules
         else throw new ArgumentException("UMA fuera catálogo.");
         // Example for 2026 after January: 35662.20 monthly against 117.31×30.4×10=35662.24, so the
         // minimum is the monthly product.
-        var threeMonths=monthly*10;var daily305=daily*30.4m*10;
-        return(Math.Min(threeMonths,daily305),Math.Max(threeMonths,daily305),$"INEGI UMA efectiva {year}-{month:00}:10×mensual y10×diaria×30.4; límite específico SAT no confirmado.");
+        var monthlyLimit=monthly*10;var dailyLimit=daily*30.4m*10;
+        return(Math.Min(monthlyLimit,dailyLimit),Math.Max(monthlyLimit,dailyLimit),$"INEGI UMA efectiva {year}-{month:00}:10×mensual y10×diaria×30.4; límite específico SAT no confirmado.");
     }
     /// <summary>
     /// Quarterly maps months 4–6 to 4, since (5-1)/3=1 gives 1×3+1; other modes return the month
