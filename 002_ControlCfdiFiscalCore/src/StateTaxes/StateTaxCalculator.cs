@@ -33,7 +33,7 @@ public static class StateTaxCalculator
                 var finals = sources.Where(s => s.Kind == StateTaxKind.Ish && s.Direction == "Emitido" &&
                     s.Concept == "Ingreso emitido" && s.Currency == "MXN" && s.LocalTax is not null &&
                     s.Date?.Year == year.Year && s.Date?.Month == month)
-                    .Select(s => s).GroupBy(s => s.Key, StringComparer.OrdinalIgnoreCase).Select(g => g.First());
+                    .GroupBy(s => s.Key, StringComparer.OrdinalIgnoreCase).Select(g => g.First());
                 // An XML counts toward the final lodging tax unless some allocation excludes it
                 // and none includes it; a document with no allocations, or with both include and
                 // exclude, still counts.
@@ -69,7 +69,7 @@ public static class StateTaxCalculator
                 .GroupBy(s => s.Key, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToArray();
             var rows = period.Allocations.Where(a => a.Treatment == StateTaxTreatment.Include && (catalog.TryGetValue(a.SourceKey, out var s) ? s.Kind == kind : ManualKey(a.SourceKey, kind)))
                 .ToArray();
-            var stateBuckets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var countedDocumentKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var grouped in sites.GroupBy(s => s.State, StringComparer.Ordinal))
             {
                 var state = grouped.Key;
@@ -106,10 +106,10 @@ public static class StateTaxCalculator
                     {
                         if (doc.Direction == "Recibido" && kind == StateTaxKind.Ish) { bucket.Add("ISH recibido no es deuda propia."); continue; }
                         usedDocumentsBySite[site.Id].Add(doc.Uuid);
-                        // stateBuckets lives across all states of this kind, so a document split
+                        // countedDocumentKeys lives across all states of this kind, so a document split
                         // among several sites or states adds its amount to the document base only
                         // once, on the first site reached.
-                        if (stateBuckets.Add(doc.Key)) documentBasesBySite[site.Id] = (documentBasesBySite[site.Id] ?? 0) + (doc.Amount ?? 0);
+                        if (countedDocumentKeys.Add(doc.Key)) documentBasesBySite[site.Id] = (documentBasesBySite[site.Id] ?? 0) + (doc.Amount ?? 0);
                         if (kind == StateTaxKind.Isn && doc.Currency != "MXN") bucket.Add("Conciliar moneda y tipo de cambio de " + doc.Uuid + ".");
                         if (kind == StateTaxKind.Isn && doc.Concept == "Nota de crédito emitida")
                             bucket.Add("Revisar nota mediante ajuste con periodo, evento y restitución.");
@@ -177,10 +177,10 @@ public static class StateTaxCalculator
                     if (rules.Count is 0 && kind == StateTaxKind.Ish && period.NoLodgingConfirmed.Contains(site.Id))
                         rule = StateTaxRules.VerifiedRules.FirstOrDefault(r => r.State == state && r.Kind == kind && r.Year == year.Year) ?? rule;
                     if (rule.Status != StateTaxRuleStatus.Verified) pending[site.Id].Add("Regla pendiente de verificación para entidad y modalidad.");
-                    decimal? tax = null, withhold = null, officialAmount = null, index = null;
+                    decimal? tax = null, additional = null, officialAmount = null, balance = null;
                     var components = new Dictionary<string,decimal>(StringComparer.Ordinal);
                     decimal? paid = null;
-                    var baseImported = 0m;
+                    var reliefWithheld = 0m;
                     if (pending[site.Id].Count is 0)
                     {
                         if (kind == StateTaxKind.Isn)
@@ -222,8 +222,8 @@ public static class StateTaxCalculator
                             // site base when given, otherwise on the tax.
                             components[first.Name] = Money((first.TheoreticalBaseRate is {} b ? basesBySite[site.Id] * b : tax!.Value) * first.RateOnTax);
                         }
-                        withhold = components.Values.Sum();
-                        officialAmount = tax + withhold;
+                        additional = components.Values.Sum();
+                        officialAmount = tax + additional;
                         if (state=="Chihuahua" && kind==StateTaxKind.Isn)
                         {
                             if(site.Municipality.Length==0) pending[site.Id].Add("Elige municipio; Expo Chihuahua y Paso del Norte pueden corresponder.");
@@ -231,17 +231,16 @@ public static class StateTaxCalculator
                                 pending[site.Id].Add("Cuota municipal semestral y calendario pendientes; importe mostrado es sólo subtotal ordinario.");
                         }
                         paid = (kind==StateTaxKind.Isn?period.IsnPayments:period.IshPayments).GetValueOrDefault(site.Id);
-                        baseImported = kind==StateTaxKind.Ish?rows.Where(a=>a.SiteId==site.Id && a.Responsible=="Plataforma" && PlatformReliefStates.Contains(state)).Sum(a=>a.PlatformWithheld ?? 0):0;
+                        reliefWithheld = kind==StateTaxKind.Ish?rows.Where(a=>a.SiteId==site.Id && a.Responsible=="Plataforma" && PlatformReliefStates.Contains(state)).Sum(a=>a.PlatformWithheld ?? 0):0;
                         // A balance is only reported when a payment was captured, the Chihuahua
                         // municipal items are not open, every platform withholding is identified,
                         // and the relieved withholding does not exceed the official amount.
-                        if (paid is not null && !pending[site.Id].Any(x=>x.Contains("Cuota municipal")||x.Contains("Elige municipio")) && !unidentifiedPlatformBySite[site.Id] && baseImported<=officialAmount)
+                        if (paid is not null && !pending[site.Id].Any(x=>x.Contains("Cuota municipal")||x.Contains("Elige municipio")) && !unidentifiedPlatformBySite[site.Id] && reliefWithheld<=officialAmount)
                         {
                             // The balance due is official amount minus captured payment minus
                             // platform withholding in a relief state; a negative value means
                             // overpayment.
-                            var difference = officialAmount-paid.Value-baseImported;
-                            index = difference;
+                            balance = officialAmount-paid.Value-reliefWithheld;
                         }
                     }
                     // The payment is read again here so a site with pending items still shows what
@@ -251,13 +250,13 @@ public static class StateTaxCalculator
                     if (unidentifiedPlatformBySite[site.Id]) pending[site.Id].Add("Conciliar retención/entero de plataforma y responsabilidad legal; no se descuenta del saldo.");
                     // Platform withholding above the period's tax clears any balance and flags the
                     // excess for reconciliation.
-                    if (officialAmount is not null && platformBySite[site.Id] > officialAmount.Value) { index = null; pending[site.Id].Add("Retención de plataforma mayor que impuesto del periodo; conciliar excedente."); }
+                    if (officialAmount is not null && platformBySite[site.Id] > officialAmount.Value) { balance = null; pending[site.Id].Add("Retención de plataforma mayor que impuesto del periodo; conciliar excedente."); }
                     // Only monthly rules give a balance; other frequencies keep the monthly figure
                     // as an aid but drop the balance.
-                    if (rule.Frequency is not StateTaxFrequency.Monthly) { index = null; pending[site.Id].Add("Cifra mensual auxiliar; conciliar periodicidad estatal antes de declarar."); }
+                    if (rule.Frequency is not StateTaxFrequency.Monthly) { balance = null; pending[site.Id].Add("Cifra mensual auxiliar; conciliar periodicidad estatal antes de declarar."); }
                     // The reported deduction is the site's share of the state deduction when both
                     // are positive, otherwise the state value unchanged.
-                    result.Add(new StateTaxLineResult(site.Id,state,site.Name,kind,month,documentBasesBySite[site.Id],basesBySite[site.Id],tax,withhold,officialAmount,kind == StateTaxKind.Ish ? platformBySite[site.Id] : null,paid,index,altDeduction is > 0 && stateBase>0?Money(altDeduction.Value*basesBySite[site.Id]/stateBase):altDeduction,
+                    result.Add(new StateTaxLineResult(site.Id,state,site.Name,kind,month,documentBasesBySite[site.Id],basesBySite[site.Id],tax,additional,officialAmount,kind == StateTaxKind.Ish ? platformBySite[site.Id] : null,paid,balance,altDeduction is > 0 && stateBase>0?Money(altDeduction.Value*basesBySite[site.Id]/stateBase):altDeduction,
                         rule.Status,rule.Source,rule.Frequency,pending[site.Id].Distinct(StringComparer.Ordinal).ToArray(),usedDocumentsBySite[site.Id].OrderBy(v=>v).ToArray(),components));
                 }
             }
@@ -272,7 +271,7 @@ public static class StateTaxCalculator
         if (rule.Moment == StateTaxMoment.Exigible) return a.ExigibleDate ?? a.TaxMomentDate;
         if (rule.Moment == StateTaxMoment.Paid) return a.PaidDate ?? a.TaxMomentDate;
         if (rule.Moment == StateTaxMoment.Service) return a.TaxMomentDate;
-        // When the rule names no tax moment, the earliest known date among paid, exigible,
+        // For EarliestOfPaidExigibleIssued, the earliest known date among paid, exigible,
         // document and captured moment is used; default stands for no date at all, which makes the
         // method return null.
         var minimum = new DateTime?[]{a.PaidDate,a.ExigibleDate,source?.Date,a.TaxMomentDate}.Where(d=>d.HasValue).Select(d=>d!.Value).DefaultIfEmpty(default).Min();
