@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace ControlCfdiFiscal.Core.StateTaxes;
 
-/// <summary>Cálculo explicable de ISN e IEPS por subcontrato con corte usable.</summary>
+/// <summary>Cálculo explicable de ISN e ISH por subcontrato con corte usable.</summary>
 public sealed record StateTaxLineResult(
     Guid SiteId,
     string State,
