@@ -31,32 +31,32 @@ public static class StateTaxSources
    if((direction!="Emitido"&&direction!="Recibido")) continue;
    if(d.Type=="N"&&direction=="Emitido")
    {
-    var nominas=Precarga601Extraction.Xml(imported).Root!.Descendants(N+"Nomina").ToArray();var root=nominas.FirstOrDefault();
-    var issued=Date(root,"FechaPago");
+    var nominas=Precarga601Extraction.Xml(imported).Root!.Descendants(N+"Nomina").ToArray();var nomina=nominas.FirstOrDefault();
+    var paidAt=Date(nomina,"FechaPago");
     // Payroll is placed by its XML payment date, not issue date; a missing or unparsable date
     // skips the receipt.
-    if(issued?.Year!=profile.Year||issued?.Month!=month) continue;
-    var territory=A(root?.Element(N+"Receptor"),"ClaveEntFed");
+    if(paidAt?.Year!=profile.Year||paidAt?.Month!=month) continue;
+    var territory=A(nomina?.Element(N+"Receptor"),"ClaveEntFed");
     var warning=$"FechaPago XML; {(territory.Length>0?$"ClaveEntFed {territory} es sólo indicio territorial. ":"")}Revisar erogación, naturaleza, territorio y sustituciones.";
-    if(nominas.Length>1){rows.Add(new(Id(d.Uuid,"N-SIN-DESGLOSE",1),d.Uuid,StateTaxKind.Isn,"Sin desglose","Nómina con más de un complemento",issued,direction,d.Currency,null,null,null,null,null,"","Revisar e integrar manualmente; no se desglosa.",true));continue;}
-    var perceptions=root?.Element(N+"Percepciones")?.Elements(N+"Percepcion").ToArray()??[];
+    if(nominas.Length>1){rows.Add(new(Id(d.Uuid,"N-SIN-DESGLOSE",1),d.Uuid,StateTaxKind.Isn,"Sin desglose","Nómina con más de un complemento",paidAt,direction,d.Currency,null,null,null,null,null,"","Revisar e integrar manualmente; no se desglosa.",true));continue;}
+    var perceptions=nomina?.Element(N+"Percepciones")?.Elements(N+"Percepcion").ToArray()??[];
     for(var i=0;i<perceptions.Length;i++)
     {
      var p=perceptions[i];
-     var gross=D(p,"ImporteGravado");var exempt=D(p,"ImporteExento");
+     var taxed=D(p,"ImporteGravado");var exempt=D(p,"ImporteExento");
      // Total is gravado plus exento only when both parse; one missing value leaves the total null.
-     rows.Add(new(Id(d.Uuid,"N-P",i+1),d.Uuid,StateTaxKind.Isn,A(p,"TipoPercepcion"),A(p,"Concepto"),issued,direction,d.Currency,gross is{} g&&exempt is{} e?g+e:null,gross,exempt,null,null,"",warning,true));
+     rows.Add(new(Id(d.Uuid,"N-P",i+1),d.Uuid,StateTaxKind.Isn,A(p,"TipoPercepcion"),A(p,"Concepto"),paidAt,direction,d.Currency,taxed is{} g&&exempt is{} e?g+e:null,taxed,exempt,null,null,"",warning,true));
     }
-    var otherPayments=root?.Element(N+"OtrosPagos")?.Elements(N+"OtroPago").ToArray()??[];
+    var otherPayments=nomina?.Element(N+"OtrosPagos")?.Elements(N+"OtroPago").ToArray()??[];
     for(var i=0;i<otherPayments.Length;i++)
     {
      var p=otherPayments[i];
-     rows.Add(new(Id(d.Uuid,"N-O",i+1),d.Uuid,StateTaxKind.Isn,A(p,"TipoOtroPago"),A(p,"Concepto"),issued,direction,d.Currency,D(p,"Importe"),null,null,null,null,"",$"OtrosPagos: su naturaleza y entrega al trabajador requieren revisión; {warning}",true));
+     rows.Add(new(Id(d.Uuid,"N-O",i+1),d.Uuid,StateTaxKind.Isn,A(p,"TipoOtroPago"),A(p,"Concepto"),paidAt,direction,d.Currency,D(p,"Importe"),null,null,null,null,"",$"OtrosPagos: su naturaleza y entrega al trabajador requieren revisión; {warning}",true));
     }
     // A receipt with no perceptions or other payments still gets one placeholder row so it stays
     // visible.
     if(perceptions.Length==0&&otherPayments.Length==0)
-     rows.Add(new(Id(d.Uuid,"N-SIN-DESGLOSE",1),d.Uuid,StateTaxKind.Isn,"Sin desglose","Nómina sin partidas de percepciones",issued,direction,d.Currency,null,null,null,null,null,"","No sumar encabezados y partidas; XML incompleto para precarga ISN.",true));
+     rows.Add(new(Id(d.Uuid,"N-SIN-DESGLOSE",1),d.Uuid,StateTaxKind.Isn,"Sin desglose","Nómina sin partidas de percepciones",paidAt,direction,d.Currency,null,null,null,null,null,"","No sumar encabezados y partidas; XML incompleto para precarga ISN.",true));
     continue;
    }
    if(d.Type is not("I"or"E")) continue;
