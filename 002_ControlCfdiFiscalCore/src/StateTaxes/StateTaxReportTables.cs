@@ -22,7 +22,7 @@ internal static class StateTaxReportTables
         // reach these matrices even when they share the year.
         for (int m = 1; m <= 12; m++) if (year.Periods.TryGetValue(m, out var p) && p.Included && p.OwnerProfile == owner) months[m] = StateTaxCalculator.Calculate(year, m, StateTaxSources.Read(dossier, m));
 
-        // 07/08/09: official-table matrix. Blank cells remain missing.
+        // Official-table matrix. Blank cells remain missing.
         var q = sheets["Resumen fiscal"];
         q.Text(Fiscal601RowKind.Section, "IMPUESTOS ESTATALES OPCIONALES - FUERA DEL TOTAL FEDERAL");
         q.Text(Fiscal601RowKind.Note, "RFC " + year.Rfc + "; ejercicio " + year.Year + ". Calculado, documentado, plataforma y pago real no son la misma cifra. Blanco = pendiente.");
@@ -49,7 +49,7 @@ internal static class StateTaxReportTables
             t.Text(Fiscal601RowKind.Note, "No modifica ISR retenido por salarios, IVA ni las tres tarjetas federales. Reglas y pendientes en Avisos y cobertura.");
         }
 
-        // 10: monthly concentrates show source, result and payment vs payable.
+        // Monthly concentrates show source, result and payment vs payable.
         var yearSheet = sheets["Concentrado anual"];
         yearSheet.Text(Fiscal601RowKind.Section, "RESUMEN ESTATAL POR MES - DESGLOSE AUXILIAR");
         foreach (var kind in new[] { StateTaxKind.Isn, StateTaxKind.Ish })
