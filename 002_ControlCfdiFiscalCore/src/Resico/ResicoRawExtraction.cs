@@ -69,7 +69,7 @@ static class ResicoRawExtraction
                         var invoiceKey = Txt(dr, "IdDocumento").ToUpperInvariant();
                         var drCurrency = Txt(dr, "MonedaDR");
                         var equivalence = Num(dr, "EquivalenciaDR");
-                        var paid2 = Num(dr, "ImpPagado"); var previous = Num(dr, "ImpSaldoAnt"); var balance = Num(dr, "ImpSaldoInsoluto");
+                        var paidAmount = Num(dr, "ImpPagado"); var previous = Num(dr, "ImpSaldoAnt"); var balance = Num(dr, "ImpSaldoInsoluto");
                         var invoiceFound = byUuid.TryGetValue(invoiceKey, out var invoice);
                         // The checks run in order, so a missing invoice is reported before a type,
                         // RFC or currency mismatch, and that mismatch is reported before a UUID
@@ -79,16 +79,16 @@ static class ResicoRawExtraction
                         // invoice, every rate is positive and the balances reconcile exactly, e.g.
                         // ImpSaldoAnt 1000 = ImpPagado 400 + ImpSaldoInsoluto 600. Any null value
                         // makes the equality false.
-                        var math = invoiceFound && relation.StartsWith("Vinculado", StringComparison.Ordinal) && equivalence is > 0 && paymentRate is > 0 && paid2 is > 0 && previous == paid2 + balance && balance >= 0;
-                        if (!math) relation += "; no agregado a IVA: revisar saldos/equivalencia/cambio";
-                        if (!math) Issue($"Pago {i + 1}, {invoiceKey}: {relation}; revisar saldos, equivalencia y tipo de cambio.");
-                        paper.Payments.Add(new(d.Uuid, i + 1, paid.Value, invoiceKey, direction, Txt(node, "MonedaP"), paymentRate, drCurrency, equivalence, Txt(dr, "NumParcialidad"), previous, paid2, balance, equivalence is > 0 ? paid2 / equivalence * paymentRate : null, relation));
+                        var reconciles = invoiceFound && relation.StartsWith("Vinculado", StringComparison.Ordinal) && equivalence is > 0 && paymentRate is > 0 && paidAmount is > 0 && previous == paidAmount + balance && balance >= 0;
+                        if (!reconciles) relation += "; no agregado a IVA: revisar saldos/equivalencia/cambio";
+                        if (!reconciles) Issue($"Pago {i + 1}, {invoiceKey}: {relation}; revisar saldos, equivalencia y tipo de cambio.");
+                        paper.Payments.Add(new(d.Uuid, i + 1, paid.Value, invoiceKey, direction, Txt(node, "MonedaP"), paymentRate, drCurrency, equivalence, Txt(dr, "NumParcialidad"), previous, paidAmount, balance, equivalence is > 0 ? paidAmount / equivalence * paymentRate : null, relation));
                         // Amounts are converted as value / EquivalenciaDR * TipoCambioP; for
                         // example, BaseDR 100 with equivalence 0.05 and payment rate 1 gives 2000
                         // pesos. When the check fails, the row is still listed but its amounts
                         // stay null.
                         foreach (var tax in dr.Descendants().Where(t => t.Name == P + "TrasladoDR" || t.Name == P + "RetencionDR"))
-                            paper.Taxes.Add(new("REP DR (flujo documentado)", d.Uuid, invoiceKey, direction, paid.Value, drCurrency, tax.Name.LocalName == "TrasladoDR" ? "Traslado" : "Retencion", Txt(tax, "ImpuestoDR"), Txt(tax, "TipoFactorDR"), Num(tax, "TasaOCuotaDR"), math ? Num(tax, "BaseDR") / equivalence * paymentRate : null, math ? Num(tax, "ImporteDR") / equivalence * paymentRate : null, math ? "Potencial; revisar acreditamiento y pago efectivo" : "No agregado; vínculo/datos pendientes", ""));
+                            paper.Taxes.Add(new("REP DR (flujo documentado)", d.Uuid, invoiceKey, direction, paid.Value, drCurrency, tax.Name.LocalName == "TrasladoDR" ? "Traslado" : "Retencion", Txt(tax, "ImpuestoDR"), Txt(tax, "TipoFactorDR"), Num(tax, "TasaOCuotaDR"), reconciles ? Num(tax, "BaseDR") / equivalence * paymentRate : null, reconciles ? Num(tax, "ImporteDR") / equivalence * paymentRate : null, reconciles ? "Potencial; revisar acreditamiento y pago efectivo" : "No agregado; vínculo/datos pendientes", ""));
                     }
                 }
             }
@@ -102,8 +102,8 @@ static class ResicoRawExtraction
                     var per = nomina.Element(N + "Percepciones"); var ded = nomina.Element(N + "Deducciones");
                     // This stays null when there are no deductions. Any 002 deduction without a
                     // parseable Importe makes the whole sum null rather than a partial figure.
-                    var overtime = ded?.Elements(N + "Deduccion").Where(e => Txt(e, "TipoDeduccion") == "002").ToArray();
-                    paper.Payroll.Add(new(d.Uuid, d.ReceiverRfc, d.ReceiverName, Txt(nomina.Element(N + "Receptor"), "NumEmpleado"), paid.Value, Num(per, "TotalGravado"), Num(per, "TotalExento"), overtime is null ? null : !overtime.Any(e => Num(e, "Importe") is null) ? overtime.Sum(e => Num(e, "Importe")) : null));
+                    var isrDeductions = ded?.Elements(N + "Deduccion").Where(e => Txt(e, "TipoDeduccion") == "002").ToArray();
+                    paper.Payroll.Add(new(d.Uuid, d.ReceiverRfc, d.ReceiverName, Txt(nomina.Element(N + "Receptor"), "NumEmpleado"), paid.Value, Num(per, "TotalGravado"), Num(per, "TotalExento"), isrDeductions is null ? null : !isrDeductions.Any(e => Num(e, "Importe") is null) ? isrDeductions.Sum(e => Num(e, "Importe")) : null));
                 }
             }
         }
