@@ -87,30 +87,30 @@ namespace ControlCfdiFiscal.Core.Resico
             {
                 // The sum starts at zero instead of null so that a year with all months present
                 // adds up, for example 100 + 120 + 90 = 310.
-                var rows = new List<object[]>(); decimal? remittedAnnual = 0m;
+                var rows = new List<object[]>(); decimal? causedTotal = 0m;
                 for (var month = 1; month <= profile.Month; month++)
                 {
                     var period = $"{profile.Year}-{month:00}";
                     // Only emitted cash rows of the period whose movement nature is "Actividad
                     // RESICO" count. Single throws if a cash key has no matching movement or more
                     // than one, so every row in paper.Cash needs exactly one movement.
-                    var pf = paper.Cash.Where(r => r.Period == period && r.Direction == "Emitido" && s.Movements.Single(m => m.Key == r.Key).Nature == "Actividad RESICO").ToArray();
+                    var monthRows = paper.Cash.Where(r => r.Period == period && r.Direction == "Emitido" && s.Movements.Single(m => m.Key == r.Key).Nature == "Actividad RESICO").ToArray();
                     // A month is null unless every RESICO movement in it has a valid link and a
                     // base; an empty month is also null, so a month with no invoices stays pending
                     // instead of counting as zero.
-                    decimal? note = pf.Length == 0 || pf.Any(r => !r.LinkValid || r.NetBasisMxn == null) ? null : pf.Sum(r => s.Movements.Single(m => m.Key == r.Key).NetBasisOverride ?? r.NetBasisMxn!.Value);
+                    decimal? basis = monthRows.Length == 0 || monthRows.Any(r => !r.LinkValid || r.NetBasisMxn == null) ? null : monthRows.Sum(r => s.Movements.Single(m => m.Key == r.Key).NetBasisOverride ?? r.NetBasisMxn!.Value);
                     // The monthly rate is applied to each month's own base and a negative base
                     // gives no caused amount. Summing these monthly results is not the same as
                     // applying a rate to the yearly base, which is why the summary row warns
                     // against that.
-                    var caused = note is null || note < 0 ? null : (decimal?)ResicoRules.Pf(note.Value, 0).Caused;
+                    var caused = basis is null || basis < 0 ? null : (decimal?)ResicoRules.Pf(basis.Value, 0).Caused;
                     // Once any month is null the running total stays null for the rest of the
                     // loop, so the "Suma meses" row is blank if even one month is missing. This
                     // keeps "empty means pending, not zero" from the cover table.
-                    remittedAnnual = remittedAnnual == null || caused == null ? null : remittedAnnual + caused;
-                    rows.Add(new object[]{period, note, caused, "Informativo por fuente; sin capturas adicionales/ajustes ni aprobación mensual. No declaración anual/tabla113F."});
+                    causedTotal = causedTotal == null || caused == null ? null : causedTotal + caused;
+                    rows.Add(new object[]{period, basis, caused, "Informativo por fuente; sin capturas adicionales/ajustes ni aprobación mensual. No declaración anual/tabla113F."});
                 }
-                rows.Add(new object[]{"Suma meses", null, remittedAnnual, "Suma de tasas mensuales; no volver a aplicar tasa sobre base anual. Si falta un mes, total pendiente."});
+                rows.Add(new object[]{"Suma meses", null, causedTotal, "Suma de tasas mensuales; no volver a aplicar tasa sobre base anual. Si falta un mes, total pendiente."});
                 Add("Resumen anual informativo", new object[] { "Periodo", "Base por fuentes MXN", "ISR causado por fuentes MXN", "Alcance" }, rows);
             }
             return new ResicoReportSnapshot(profile.Rfc, entity, profile.Period, regime, s.RuleVersion, generated, status, tables.AsReadOnly());
