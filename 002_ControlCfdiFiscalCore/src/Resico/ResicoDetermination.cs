@@ -122,7 +122,7 @@ public static class ResicoDetermination
     {
         var paper = ResicoCashPaper.Build(s);
         var p = s.Dossier.Profile;
-        var month = paper.Cash.Where(r => r.Period == p.Period).ToArray();
+        var monthRows = paper.Cash.Where(r => r.Period == p.Period).ToArray();
         // The year-to-date sales are every issued row on the paper, not only those of the current
         // period; the month subset is filtered from it next. Rows classified as excluded or as
         // other income stay out of the RESICO base.
@@ -178,8 +178,8 @@ public static class ResicoDetermination
         }
         else
         {
-            var av = paper.Cash.Where(r => r.Direction == "Recibido" && MovementFor(r).Nature == "Gasto autorizado").ToArray();
-            Field("DEDUCT_EXP_YTD", Sum(av), Ids(av), "Solo flujo clasificado Gasto autorizado; se revisan requisitos fiscales y devoluciones");
+            var authorizedExpenses = paper.Cash.Where(r => r.Direction == "Recibido" && MovementFor(r).Nature == "Gasto autorizado").ToArray();
+            Field("DEDUCT_EXP_YTD", Sum(authorizedExpenses), Ids(authorizedExpenses), "Solo flujo clasificado Gasto autorizado; se revisan requisitos fiscales y devoluciones");
             // Periods are "yyyy-MM" strings, so an ordinal comparison orders them correctly. For
             // example, with year 2024 and period "2024-05", the window is "2024-01" through
             // "2024-05". Entries of any other length are ignored here.
@@ -190,8 +190,8 @@ public static class ResicoDetermination
             Field("INVEST_DEDUCT_YTD", allocations.Length == 0 || allocations.Any(i => !i.Reviewed || i.FiscalDeduction is null or < 0 || i.Criterion.Length == 0) ? null : allocations.Sum(i => i.FiscalDeduction), allocations.Select(i => i.AssetUuid), "Calendario/importes fiscales capturados arts209/210/RMF3.13.15; sin motor depreciación ni exigencia indiscriminada de pago íntegro");
         }
 
-        var issued = month.Where(r => r.Direction == "Emitido" && MovementFor(r).Nature is not "Excluir" and not "Otro ingreso").ToArray();
-        var received = month.Where(r => r.Direction == "Recibido" && MovementFor(r).Nature != "Excluir").ToArray();
+        var issued = monthRows.Where(r => r.Direction == "Emitido" && MovementFor(r).Nature is not "Excluir" and not "Otro ingreso").ToArray();
+        var received = monthRows.Where(r => r.Direction == "Recibido" && MovementFor(r).Nature != "Excluir").ToArray();
         // The EX rate of -1 is only a marker; the exempt branch matches on Factor "Exento" instead
         // of on the rate.
         var rates = new[] { ("16", 0.16m), ("8", 0.08m), ("0", 0m), ("EX", -1m) };
@@ -356,8 +356,8 @@ public static class ResicoDetermination
                 if (new[] { "INCOME_YTD", "INCOME_ADDITIONAL", "INCOME_DECREASE", "DEDUCT_EXP_YTD", "PAYROLL_DEDUCT_YTD", "INVEST_DEDUCT_YTD", "PTU_PAID_YTD", "LOSS_UPDATED", "PREVIOUS_ACTUAL", "ART54_WITHHELD_YTD" }.All(c => Field(s, c).Considered is not null))
                     try
                     {
-                        var benefit = Field(s, "INCOME_YTD").Considered + Field(s, "INCOME_ADDITIONAL").Considered - Field(s, "INCOME_DECREASE").Considered!.Value;
-                        var pmResult = ResicoRules.Pm(benefit.Value, Field(s, "DEDUCT_EXP_YTD").Considered!.Value + Field(s, "PAYROLL_DEDUCT_YTD").Considered!.Value + Field(s, "INVEST_DEDUCT_YTD").Considered!.Value,
+                        var income = Field(s, "INCOME_YTD").Considered + Field(s, "INCOME_ADDITIONAL").Considered - Field(s, "INCOME_DECREASE").Considered!.Value;
+                        var pmResult = ResicoRules.Pm(income.Value, Field(s, "DEDUCT_EXP_YTD").Considered!.Value + Field(s, "PAYROLL_DEDUCT_YTD").Considered!.Value + Field(s, "INVEST_DEDUCT_YTD").Considered!.Value,
                             Field(s, "PTU_PAID_YTD").Considered!.Value, Field(s, "LOSS_UPDATED").Considered!.Value, Field(s, "PREVIOUS_ACTUAL").Considered!.Value,
                             Field(s, "ART54_WITHHELD_YTD").Considered!.Value);
                         caused = pmResult.Caused; payable = pmResult.Payable;
@@ -376,9 +376,9 @@ public static class ResicoDetermination
             RequireRows(errors, paper.Cash.Where(r => r.Period == p.Period));
             if (!s.CreditabilityReviewed) errors.Add("Revisar acreditamiento art5/RMF3.13.18; pago, deducibilidad y retenciones previas");
             if (Field(s, "VAT_BASE8").Considered > 0 && !s.BorderStimulusReviewed) errors.Add("IVA8%: confirmar estímulo y requisitos");
-            var base16 = Field(s, "VAT_OUT").Considered + Field(s, "VAT_ADJUST_OUT").Considered;
-            var candidate = base16 is null || Field(s, "VAT_CREDIT").Considered is null || Field(s, "VAT_ADJUST_CREDIT").Considered is null ? null
-                : base16 - Field(s, "VAT_CREDIT").Considered - Field(s, "VAT_ADJUST_CREDIT").Considered;
+            var output = Field(s, "VAT_OUT").Considered + Field(s, "VAT_ADJUST_OUT").Considered;
+            var candidate = output is null || Field(s, "VAT_CREDIT").Considered is null || Field(s, "VAT_ADJUST_CREDIT").Considered is null ? null
+                : output - Field(s, "VAT_CREDIT").Considered - Field(s, "VAT_ADJUST_CREDIT").Considered;
             // Lifted subtraction keeps the candidate null if the previously retained credit is
             // missing.
             candidate = candidate is null ? null : candidate - Field(s, "VAT_CREDIT_PRIOR_RETAINED").Considered;
