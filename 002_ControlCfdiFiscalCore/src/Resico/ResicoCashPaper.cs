@@ -60,10 +60,9 @@ public static class ResicoCashPaper
     {
       // UUID conflicts always block, even for an adjusted initial installment; foreign-RFC or
       // self-addressed documents also block.
-      var blocked = e.Findings.Any(f => f.Code == "UUID_CONFLICTO" ||
+      return e.Findings.Any(f => f.Code == "UUID_CONFLICTO" ||
         (f.BlocksReview && (!adjustedInitial || f.Code != "REP_HIST_INICIAL"))) ||
         e.Document.Direction(p) is "RFC ajeno" or "Emitido y recibido";
-      return blocked;
     }
     // Regime 626 is checked on the taxpayer's own side: the issuer for issued documents, the
     // receiver otherwise.
@@ -175,8 +174,8 @@ public static class ResicoCashPaper
           var taxes = rel.Descendants().Where(t => t.Name == P + "TrasladoDR" || t.Name == P + "RetencionDR")
             .Select(t => new ResicoCashTax(t.Name == P + "TrasladoDR" ? "Traslado" : "Retencion", Txt(t, "ImpuestoDR"),
               Txt(t, "TipoFactorDR"), Num(t, "TasaOCuotaDR"), Num(t, "BaseDR") * convert, Num(t, "ImporteDR") * convert)).ToArray();
-          decimal? netBasis = null; bool rates = false;
-          string vat = "Vínculo/saldos/monedas/factura/régimen pendientes; no agregar";
+          decimal? netBasis = null; bool basisProposal = false;
+          string status = "Vínculo/saldos/monedas/factura/régimen pendientes; no agregar";
           var ivaTax = taxes.Where(t => t.Kind == "Traslado" && t.Tax == "002").ToArray();
           bool baseOk = taxes.All(t => t.BaseMxn is not null && (t.AmountMxn is not null || t.Factor == "Exento"));
           // Two IVA lines with the same factor and rate are treated as ambiguous and block the IVA
@@ -196,35 +195,35 @@ public static class ResicoCashPaper
               if (ivaBase is not null && Math.Abs((ivaBase + transferred - withheld - paid * convert).Value) <= 0.01m)
               {
                 netBasis = ivaBase;
-                vat = "Contraprestación propuesta reconstruida con IVA DR y retenciones; revisar naturaleza/cobertura";
+                status = "Contraprestación propuesta reconstruida con IVA DR y retenciones; revisar naturaleza/cobertura";
               }
             }
             bool singleCurrency = moneyP == moneyD && moneyD == invoice!.Document.Currency && eq == rate;
             // The proportional fallback requires the invoice to carry only ISR or IVA at concept
             // level, no local taxes, and at most one transferred factor and rate.
-            bool noConceptIvaTaxes = !invoice!.Document.Taxes.Any(t => t.Level == "Complemento local" || t.Tax is not ("001" or "002")) &&
+            bool simpleInvoiceTaxes = !invoice!.Document.Taxes.Any(t => t.Level == "Complemento local" || t.Tax is not ("001" or "002")) &&
               invoice.Document.Taxes.Where(t => t.Kind == "Traslado" && t.Level == "Concepto").Select(t => (t.Factor, t.Rate)).Distinct().Count() <= 1;
-            if (netBasis is null && singleCurrency && noConceptIvaTaxes &&
+            if (netBasis is null && singleCurrency && simpleInvoiceTaxes &&
               adjusted.BaseMxn is not null && adjusted.TotalMxn is not null && paid <= adjusted.TotalMxn)
             {
               if (!adjusted.Adjusted)
               {
                 // Prorates the note-adjusted base by the share paid: base 1000, total 1160, paid
                 // 580 gives a proposed basis of 500 before conversion.
-                netBasis = adjusted.BaseMxn * paid / adjusted.TotalMxn * convert; rates = true;
-                vat = "Proporción documental simple: solo propuesta; confirmar composición neta, pago y retenciones";
+                netBasis = adjusted.BaseMxn * paid / adjusted.TotalMxn * convert; basisProposal = true;
+                status = "Proporción documental simple: solo propuesta; confirmar composición neta, pago y retenciones";
               }
               else if (paid == adjusted.TotalMxn)
-                { netBasis = adjusted.BaseMxn * convert; rates = true; vat = "Saldo íntegro ajustado por nota revisada nunca cobrada; no ingreso negativo adicional"; }
+                { netBasis = adjusted.BaseMxn * convert; basisProposal = true; status = "Saldo íntegro ajustado por nota revisada nunca cobrada; no ingreso negativo adicional"; }
             }
           }
           bool convertedOk = eligible && baseOk &&
             (taxes.Length != 0 || invoice is not null && invoice.Document.Concepts.All(c => c.TaxObject == "01")) && adjusted.Closed;
-          if (!adjusted.Closed) vat = "Notas pendientes: no prorratear ni restar otra vez; revisar cuenta/cobros";
-          if (adjusted.VatReview) vat += "; artículo7 IVA con retención/entero: revisión/complementaria específica, no cierre IVA automático";
+          if (!adjusted.Closed) status = "Notas pendientes: no prorratear ni restar otra vez; revisar cuenta/cobros";
+          if (adjusted.VatReview) status += "; artículo7 IVA con retención/entero: revisión/complementaria específica, no cierre IVA automático";
           rows.Add(new($"REP:{e.Document.Uuid}:{payIndex}:{id}:{relIndex}", e.Document.Uuid, id, "REP por FechaPago",
             e.Document.Direction(p), date.ToString("yyyy-MM"), date, moneyP, moneyD, paid, paid * convert, netBasis,
-            parcial, before, after, paymentRate, eq, taxes, eligible && adjusted.Closed, rates, convertedOk && !adjusted.VatReview, vat));
+            parcial, before, after, paymentRate, eq, taxes, eligible && adjusted.Closed, basisProposal, convertedOk && !adjusted.VatReview, status));
         }
       }
     }
@@ -251,11 +250,11 @@ public static class ResicoCashPaper
       // Refund taxes and amounts are negated so they reduce the month's totals.
       var taxes = note.Document.Taxes.Where(t => t.Level == "Concepto")
         .Select(t => new ResicoCashTax(t.Kind, t.Tax, t.Factor, t.Rate, -t.Base * fx, -t.Amount * fx)).ToArray();
-      bool iva = note.Document.Taxes.Any(t => t.Kind.StartsWith("Reten")) || (invoice?.Document.Taxes.Any(t => t.Kind.StartsWith("Reten")) ?? false);
+      bool hasWithholding = note.Document.Taxes.Any(t => t.Kind.StartsWith("Reten")) || (invoice?.Document.Taxes.Any(t => t.Kind.StartsWith("Reten")) ?? false);
       rows.Add(new($"NOTA:{n.Uuid}", n.Uuid, n.InvoiceUuid, "Devolución reconocida una vez",
         note.Document.Direction(p), n.Period, null, note.Document.Currency, note.Document.Currency,
         -note.Document.Total, -note.Document.Total * fx, match && fx is not null ? -(note.Document.Subtotal - note.Document.Discount) * fx : null,
-        "", null, null, fx, rate, taxes, match, true, match && !iva,
+        "", null, null, fx, rate, taxes, match, true, match && !hasWithholding,
         "Devolución con fecha mensual y reconocimiento previo confirmados; IVAretención/entero requiere revisión específica"));
     }
     for (int i = 0; i < rows.Count; i++)
