@@ -70,12 +70,12 @@ public static class PreloadV58Report
 
         foreach (var name in SheetNames)
         {
-            var year = name is "Resumen fiscal" or "ISR propio" or "IVA" or "Nomina" or "Concentrado anual";
+            var yearly = name is "Resumen fiscal" or "ISR propio" or "IVA" or "Nomina" or "Concentrado anual";
             // Yearly sheets use 14 columns: concept, twelve months and "Total disponible".
-            var sheet = new Fiscal601Sheet(name, year ? 14 : 10, year ? 4 : 5);
+            var sheet = new Fiscal601Sheet(name, yearly ? 14 : 10, yearly ? 4 : 5);
             sheet.Text(Fiscal601RowKind.Title, name == "ISR propio" ? $"ISR PROPIO - {Context(book)}" : $"{name.ToUpperInvariant()} - {Context(book)}");
             sheet.Text(Fiscal601RowKind.Note, $"{book.Context.Taxpayer.Rfc} - {book.Context.Taxpayer.Year} - corte {book.Context.Taxpayer.Period} - precarga revisable; calculado no equivale a pagado");
-            if (year)
+            if (yearly)
             {
                 // AbbreviatedMonthNames has 13 entries and the last one is empty, so Take(12)
                 // keeps only the real months.
