@@ -103,7 +103,7 @@ public static class Precarga601Scope
         var history = HistoryUntilPeriodEnd(d.Dossier);
         // PUE documents of the period and invoices linked by REP payments are in scope;
         // their blocking defects also block this scope.
-        var usedPayments = d.Pagos.Select(x => x.IdDocumento).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var paidInvoiceIds = d.Pagos.Select(x => x.IdDocumento).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Any payment row not in a linked state blocks, whatever the reason in Estado.
         foreach (var x in d.Pagos.Where(x => !x.Estado.StartsWith("Vinculado", StringComparison.Ordinal)))
             block(x.Uuid, $"Pago {x.Pago}, renglón {x.Renglon}: {x.Estado}");
@@ -141,7 +141,7 @@ public static class Precarga601Scope
             {
                 // The && binds first: a PUE document issued in the period, or any document paid
                 // through a complement, whatever its date.
-                if (p.Contains(doc.IssuedAt) && doc.PaymentMethod == "PUE" || usedPayments.Contains(doc.Uuid))
+                if (p.Contains(doc.IssuedAt) && doc.PaymentMethod == "PUE" || paidInvoiceIds.Contains(doc.Uuid))
                 {
                     foreach (var f in e.Findings.Where(f => f.BlocksReview))
                         block(doc.Uuid, $"{f.Code}: {f.Message}");
