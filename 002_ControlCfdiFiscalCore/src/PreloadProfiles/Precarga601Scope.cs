@@ -139,7 +139,7 @@ internal sealed class PreloadIssueScope
         if (documents.TryGetValue(issue.Uuid, out var d)) return DocumentRelevant(d, concept, issue.Detail);
         if (paper.Retentions.FirstOrDefault(r => r.Document.Uuid.Equals(issue.Uuid, StringComparison.OrdinalIgnoreCase)) is { } h) return concept != "NOMINA" && h.Document.ReceiverRfc == C.Taxpayer.Rfc && h.Document.Period == C.Taxpayer.Period && !Excluded(issue.Uuid);
         // Issues with no document and no parseable "yyyy-MM" period are treated as relevant.
-        return !DateTime.TryParseExact(issue.Period, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var celda) || Within(celda, First(concept));
+        return !DateTime.TryParseExact(issue.Period, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var periodStart) || Within(periodStart, First(concept));
     }
     public bool HasExcludedPayroll => documents.Values.Any(e => e.Document.Type == "N" && e.Document.IssuerRfc == C.Taxpayer.Rfc && Excluded(e.Document.Uuid) && Within(Precarga601Extraction.Date(Root(e).Descendants(N + "Nomina").FirstOrDefault(), "FechaPago"), C.Taxpayer.Month));
     /// <summary>
