@@ -70,7 +70,7 @@ public sealed class XmlBatchImporter
                     throw new InvalidDataException("No se admiten enlaces o redirecciones.");
                 if (Path.GetExtension(source).Equals(".xml", StringComparison.OrdinalIgnoreCase))
                 {
-                    var xml = ReadFile(source, 10 * 1024 * 1024);
+                    var xml = ReadFile(source, CfdiReader.MaxFileBytes);
                     // Written as a subtraction so the running total can't overflow; expandedBytes
                     // never exceeds MaxExpandedBytes.
                     if (xml.Length > MaxExpandedBytes - expandedBytes)
@@ -111,7 +111,7 @@ public sealed class XmlBatchImporter
                             try
                             {
                                 using var input = entry.Open();
-                                var xml = ReadBounded(input, 10 * 1024 * 1024);
+                                var xml = ReadBounded(input, CfdiReader.MaxFileBytes);
                                 acceptXml(entryLabel, xml);
                             }
                             catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)

@@ -40,7 +40,7 @@ public static class PreloadFolderReader
                     if (!Path.GetExtension(entry).Equals(".xml", StringComparison.OrdinalIgnoreCase)) continue;
                     try
                     {
-                        if (new FileInfo(entry).Length > 10485760L) { Record(Path.GetFileName(entry), "No importado", "XML supera 10 MB."); continue; }
+                        if (new FileInfo(entry).Length > CfdiReader.MaxFileBytes) { Record(Path.GetFileName(entry), "No importado", "XML supera 10 MB."); continue; }
                         var bytes = File.ReadAllBytes(entry);
                         if (!IsRetention(bytes)) { import.Import(dossier, entry, bytes, "Precarga"); continue; }
                         var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
