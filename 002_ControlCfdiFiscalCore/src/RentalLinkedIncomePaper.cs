@@ -304,10 +304,10 @@ public static class RentalLinkedIncomePaper
         {
             var candidate=selection.Candidates.Single(x=>x.DecisionId==row.DecisionId);
             var invoice=dossier.Documents.Single(x=>Same(x.Document.Uuid,candidate.InvoiceUuid));
-            var representation=dossier.Documents.Single(x=>Same(x.Document.Uuid,candidate.RepUuid));
+            var paymentEntry=dossier.Documents.Single(x=>Same(x.Document.Uuid,candidate.RepUuid));
             var link=dossier.ManualRepDecisions.Single(x=>x.Id==row.DecisionId);
             lines.AppendLine("\nInmueble declarado: "+row.PropertyReference+". Motivo: "+row.Reason+".");
-            lines.AppendLine("Factura "+candidate.InvoiceUuid+" · SHA-256 "+invoice.Sha256+"; REP "+candidate.RepUuid+" · SHA-256 "+representation.Sha256+".");
+            lines.AppendLine("Factura "+candidate.InvoiceUuid+" · SHA-256 "+invoice.Sha256+"; REP "+candidate.RepUuid+" · SHA-256 "+paymentEntry.Sha256+".");
             lines.AppendLine("Captura "+candidate.EvidenceId.ToString("D")+" · vínculo "+candidate.DecisionId.ToString("D")+" · contexto del vínculo "+link.ContextSha256+" · Pago "+candidate.PaymentNumber+" · parcialidad "+candidate.Installment+" · fecha de cobro "+candidate.PaymentDate.ToString("yyyy-MM-dd")+".");
             lines.AppendLine("Vínculo registrado por "+link.Actor+", UTC "+link.RecordedUtc.ToString("O")+": "+link.Reason+".");
             lines.AppendLine("Ingreso sin IVA "+MoneyText(row.IncomeWithoutVat)+" + IVA trasladado "+MoneyText(row.VatTransferred)+" − ISR retenido "+MoneyText(row.WithheldIsr)+" − IVA retenido "+MoneyText(row.VatWithheld)+" = cobro documentado "+MoneyText(candidate.DocumentedAmount)+" MXN.");
