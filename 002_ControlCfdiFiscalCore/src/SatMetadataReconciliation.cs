@@ -41,10 +41,9 @@ internal static class SatMetadataReconciliation
             xmlByKey.TryGetValue(key, out var xml);
             metadata.TryGetValue(key, out var observations);
             observations ??= Array.Empty<SatMetadataObservation>();
-            var latestObservations = observations
+            var latestObservation = observations
                 .OrderByDescending(x => x.PackageVerificationUtc)
-                .ToArray();
-            var latestObservation = latestObservations.FirstOrDefault();
+                .FirstOrDefault();
             // A conflict is either differing fingerprints across any observations, or differing
             // status or cancellation date among observations that share the latest verification
             // time.
