@@ -274,9 +274,8 @@ public sealed class SatDownloadQuery
         var date = rfc.Substring(rfc.Length - 9, 6);
         // The year is always taken as 20yy, which only matters for 29 February: "000229" is
         // accepted and "010229" is rejected.
-        if (!DateTime.TryParseExact("20" + date, "yyyyMMdd", CultureToken(), DateTimeStyles.None, out _))
+        if (!DateTime.TryParseExact("20" + date, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
             throw new ArgumentException("La fecha incluida en la estructura del RFC no es válida.");
-        static IFormatProvider CultureToken() => CultureInfo.InvariantCulture;
     }
     public override string ToString() => "Criterios locales de descarga (RFC omitido; no autorizan envío)";
 }
