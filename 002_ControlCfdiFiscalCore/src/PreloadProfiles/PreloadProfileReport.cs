@@ -55,7 +55,7 @@ public static class PreloadProfileReport
         // The VAT mode is resolved separately from the ISR mode, because each tax can be in XML or
         // manual mode on its own.
         summary.Add(new object?[]{"Modo IVA",period.IsXml("IVA")?"XML con supuestos":"Manual","Modo independiente; capturas conservadas",null});
-        // Each concept expands into seven summary rows. Pending items and assumptions are shown as
+        // Each concept expands into six summary rows. Pending items and assumptions are shown as
         // text, not as zero amounts, so missing data is not mistaken for a real zero.
         foreach(var c in result.Concepts){summary.Add(new object?[]{c.Name,c.Payable,c.State,string.Join(" ",c.Uuids)});
  summary.Add(new object?[]{c.Name+" causado",c.Caused,c.Formula,null});
