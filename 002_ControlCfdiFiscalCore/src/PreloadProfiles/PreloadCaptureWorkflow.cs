@@ -14,7 +14,7 @@ public static class PreloadCaptureWorkflow
         var textConfirmations = y.Periods.Values.Any(p => p.TextConfirmations is null || p.TextConfirmations.Count > 2 || p.TextConfirmations.Any(t => t.Key is not ("ISR" or "IVA") || t.Value is null || t.Value.Version is null || t.Value.Version.Length > 100 || t.Value.Detail is null || t.Value.Detail.Length > 2000));
         if (y.TextContractsVersion is null || y.TextContractsVersion.Length > 100 || textConfirmations) throw new ArgumentException("Confirmaciones de texto inválidas; conserva el expediente original.");
         c.Validate();
-        // The Form601 profile is always rejected here. The file must match the context's RFC, year
+        // The Pm601 profile is always rejected here. The file must match the context's RFC, year
         // and profile, and every collection is capped.
         if (c.Profile == PreloadProfile.Pm601 || y.FormatVersion != 1 || y.Profile != c.Profile || y.Rfc != c.Taxpayer.Rfc || y.Year != c.Taxpayer.Year || y.Periods.Count > 12 || y.Adjustments.Count > 1000 || y.Voids.Count > 1000 || y.VatCredits.Count > 1000 || y.History.Count > 5000 || y.SourceDecisions.Count > 2000) throw new ArgumentException("Expediente no corresponde al RFC, ejercicio y perfil; 601 conserva su formato propio.");
         // UUIDs are unique ignoring case. Any include, payment-date or exchange-rate decision
