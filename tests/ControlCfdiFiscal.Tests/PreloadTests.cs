@@ -116,6 +116,24 @@ public class PreloadTests
         Assert.Equal(5_000m, line.Payable);
     }
 
+    [Fact]
+    public void ChihuahuaIsnWithoutAMunicipalityIsReportedAsAPendingSubtotal()
+    {
+        var site = new StateTaxSite { Name = "Planta", State = "Chihuahua" };
+        var year = new StateTaxYearCapture { Rfc = Company, Year = 2026, Sites = [site] };
+        var period = year.Period(2);
+        period.IsnSelected = true;
+        period.Included = true;
+        period.OwnerProfile = "601";
+        period.Allocations.Add(new StateTaxAllocation { SourceKey = "manual:isn:febrero", SiteId = site.Id, Amount = 100_000m, Treatment = StateTaxTreatment.Include });
+        var sheets = new[] { "Resumen fiscal", "Nomina", "IVA", "Concentrado anual", "Fuentes CFDI", "Ajustes y capturas", "Avisos y cobertura" }.Select(n => new Fiscal601Sheet(n, 14)).ToArray();
+
+        StateTaxReportTables.Append(sheets, year, new Dossier { Profile = new TaxpayerProfile(Company, TaxpayerKind.PersonaMoral, 2026, 2) }, 2, "601");
+
+        // The calculated ISN row reads as a pending subtotal while the municipality is not chosen.
+        Assert.Contains(sheets[0].Rows, r => r.Cells[0].Value as string == "Subtotal ISN pendiente (02)");
+    }
+
     [Theory]
     [InlineData(0, "")]
     [InlineData(40, "40")]

@@ -138,7 +138,7 @@ internal static class StateTaxReportTables
         // or municipal ISH quota. Missing authorized components remain explicit.
         var missing = months
             .Where(pair => pair.Value.Any(line => line.Kind == kind && line.Calculated != null &&
-                line.Pending.Any(issue => issue.Contains("Cuota municipal", StringComparison.Ordinal) || issue.Contains("Confirmar municipio", StringComparison.Ordinal))))
+                line.Pending.Any(issue => issue.Contains("Cuota municipal", StringComparison.Ordinal) || issue.Contains("Elige municipio", StringComparison.Ordinal))))
             .Select(pair => pair.Key.ToString("00", CultureInfo.InvariantCulture))
             .OrderBy(x => x, StringComparer.Ordinal).ToArray();
         // If any month with a calculated line still has a municipal quota or municipality pending,
