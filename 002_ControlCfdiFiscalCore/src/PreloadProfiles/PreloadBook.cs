@@ -32,7 +32,7 @@ public sealed record PreloadConcept(
     public string State => Payable is null
         ? "Pendiente"
         : Assumptions.Any(s => s.StartsWith("SUPUESTO SIN FUENTES:"))
-            ? "Estimación XML � incluye 0 supuestos"
+            ? "Estimación XML · incluye 0 supuestos"
             : Assumptions.Any(s => s.StartsWith("ESTIMACIÓN XML:"))
                 ? "Estimación XML sin ajustes"
                 : "Estimación revisable";
