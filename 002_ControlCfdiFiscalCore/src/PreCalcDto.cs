@@ -16,7 +16,7 @@ public sealed record PreDocument(
     decimal? TipoCambio,       // null si MXN
     decimal Subtotal,
     decimal Descuento,
-    decimal? NetoMxn,          // null en Pago/Nomina
+    decimal? NetoMxn,          // null si el documento se excluye de sumas o no hay tipo de cambio
     string Metodo,
     string Forma,
     string Uso,
@@ -47,7 +47,7 @@ public sealed record PreTax(
     string Factor,
     decimal? Tasa,
     string Moneda,             // del documento (normalmente MXN)
-    decimal? BaseXml,          // en Moneda original; null si DocCancelado
+    decimal? BaseXml,          // en Moneda original; null si el XML no trae Base
     decimal? ImporteXml,       // en Moneda original; importe del XML tal cual, sin signo por tipo
     decimal? BaseMxn,          // BaseXml por tipo de cambio
     decimal? ImporteMxn,       // ImporteXml por tipo de cambio (Exento: 0, salvo REP P)
