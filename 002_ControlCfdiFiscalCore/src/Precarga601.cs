@@ -71,7 +71,7 @@ public sealed record Precarga601Data(
         return !valores.Any(x => x is null) ? valores.Sum(x => x!.Value) : null; // Sum de vacio == 0
     }
 
-    private static decimal? SumaConCero(IEnumerable<decimal?> v)
+    internal static decimal? SumaConCero(IEnumerable<decimal?> v)
     {
         var l = v.ToArray();
         // Unlike Suma, an empty sequence gives 0, so a group without retentions subtracts nothing.

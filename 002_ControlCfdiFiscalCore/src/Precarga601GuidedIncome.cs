@@ -67,9 +67,7 @@ public static class Precarga601GuidedIncome
                 }
                 if (y.Periods.TryGetValue(q, out var withoutXml) &&
                     withoutXml.IncomeConfirmed &&
-                    withoutXml.ConfirmedAccumulatedIncome == (priorDocs.Any(x => x.Fecha.Month < q)
-                        ? Precarga601Data.Suma(priorDocs.Where(x => x.Fecha.Month < q).Select(x => x.NetoMxn))
-                        : 0m))
+                    withoutXml.ConfirmedAccumulatedIncome == Precarga601Data.SumaConCero(priorDocs.Where(x => x.Fecha.Month < q).Select(x => x.NetoMxn)))
                 {
                     continue;
                 }
