@@ -154,7 +154,7 @@ public sealed partial class PreloadAdditionalView : UserControl
                     doc.FileName, d.Uuid));
                 seen.Add(d.Uuid);
             }
-        foreach (var item in data.Retentions.Where(x => x.Document.IssuerRfc == context.Taxpayer.Rfc))
+        foreach (var item in data.Retentions.Where(x => x.Document.ReceiverRfc == context.Taxpayer.Rfc))
         {
             var r = item.Document;
             // A retention matches on its own UUID or on the client invoice UUID in its detail.
