@@ -146,8 +146,9 @@ public sealed partial class Pm601View : UserControl
                 // visibility depends on each obligation's Aplica value.
                 if (grid == applicable) UpdateNecessaryFields();
                 // Redraws computed, read-only columns such as Considerado, which are not told
-                // about the change by the edited cell.
-                grid.Items.Refresh();
+                // about the change by the edited cell. A row edit still open (after Tab to another
+                // cell) is committed first, since Refresh is not allowed during an edit.
+                if (grid.CommitEdit(DataGridEditingUnit.Row, true)) grid.Items.Refresh();
             });
         }
         incomeFields.MouseDoubleClick += (_,_) => DrillField(incomeFields);
