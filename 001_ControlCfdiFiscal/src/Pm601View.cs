@@ -467,10 +467,9 @@ public sealed partial class Pm601View : UserControl
                 // The profile is read again after the background append, so a batch loaded for one
                 // RFC and period is never attached after the user has typed another.
                 if(ReadProfile()!=profile)throw new InvalidOperationException("El contexto cambió; no se aplicó el lote.");
-                // The paper rebuilt after appending stores empty captures. Under the equality
-                // check in SetBusy, export stays enabled after this path only while every capture
-                // box is empty.
-                loaded=Pm601Extraction.Build(merged,new Pm601Inputs(null,null,null,null,null,""));
+                // The paper rebuilt after appending keeps the captures read from the boxes, so the
+                // equality check in SetBusy leaves export enabled.
+                loaded=Pm601Extraction.Build(merged,input);
                 AttachFiscalSession(revised);
             }
             else
