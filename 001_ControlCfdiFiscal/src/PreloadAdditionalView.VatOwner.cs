@@ -139,10 +139,9 @@ public sealed partial class PreloadAdditionalView : UserControl
         Mutation(() =>
         {
             var origin = v["Origin"];
-            // Ordinal comparison of "yyyy-MM" strings matches date order, so the origin must be
-            // strictly earlier than the taxpayer's current month. The format itself is not parsed
-            // here, unlike in RentalExcess.
-            if (string.CompareOrdinal(origin, context.Taxpayer.Period) >= 0) throw new ArgumentException("Origen anterior al periodo actual.");
+            // The origin must parse as "yyyy-MM"; ordinal comparison of such strings matches date
+            // order, so it must also be strictly earlier than the taxpayer's current month.
+            if (!DateTime.TryParseExact(origin, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out _) || string.CompareOrdinal(origin, context.Taxpayer.Period) >= 0) throw new ArgumentException("Origen anterior al periodo actual.");
             var amount = Number(v["Amount"]);
             if (amount <= 0) throw new ArgumentException("Saldo inválido.");
             var lot = capture.VatCreditLots.FirstOrDefault(x => x.Origin == origin);
