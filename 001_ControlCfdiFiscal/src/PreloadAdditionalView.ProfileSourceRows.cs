@@ -131,7 +131,7 @@ public sealed partial class PreloadAdditionalView : UserControl
                 "PayrollWorkers" => null,
                 "PayrollGross" => e.Taxed + e.Exempt,
                 "PayrollExemptConsidered" => e.Exempt,
-                "PayrollPay" or "NOMINA" => e.Isr,
+                "PayrollPay" or "NOMINA" or "PayrollSalaryIsr" or "PayrollAssimilatedIsr" => e.Isr,
                 _ => e.Taxed
             };
             rows.Add(new(e.Name, e.Worker, e.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "", "Emitido", "N",
