@@ -163,16 +163,19 @@ public sealed partial class PreloadAdditionalView : UserControl
                 // reallocation happens.
                 if (lot.Status == "19 deducible por PUE") throw new ArgumentException("Periodo sin decisión manual por ingreso PUE.");
                 var liability = PreloadVatComputation.EffectiveLiability(capture, v["Current"]);
-                // Every lot's applied amount is reset and recomputed from scratch, so repeating an
-                // origin replaces the earlier allocation instead of adding to it.
-                foreach (var item in capture.VatCreditLots.OrderBy(x => x.Origin)) item.AmountApplied = 0;
+                // The applied amounts of this month's lots (the edited one and those already applied
+                // to this month) are reset and recomputed from scratch, so repeating an origin
+                // replaces the earlier allocation instead of adding to it. Lots applied to another
+                // month keep that month's application.
+                var pool = capture.VatCreditLots.Where(x => x == lot || x.Current == v["Current"]).OrderBy(x => x.Origin).ToArray();
+                foreach (var item in pool) item.AmountApplied = 0;
                 decimal left = liability;
                 if (liability > 0)
                 {
                     // Liability is consumed oldest origin first, because "yyyy-MM" strings sort
                     // chronologically. Example: liability 1,000 with lots 2023-05 (remaining 600)
                     // and 2024-01 (remaining 700) applies 600 then 400, leaving 0.
-                    foreach (var item in capture.VatCreditLots.OrderBy(x => x.Origin))
+                    foreach (var item in pool)
                     {
                         decimal take = Math.Min(left, item.Remaining); item.AmountApplied += take; left -= take;
                         if (left == 0) break;
